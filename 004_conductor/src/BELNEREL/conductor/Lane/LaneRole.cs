@@ -1,0 +1,3 @@
+namespace PriroTec.Conductor.Dispatch;
+
+public sealed record LaneRole(string Lane, string Role, string Source, string Evidence);

@@ -1,0 +1,3 @@
+namespace PriroTec.Conductor.Sandbox;
+
+public sealed record SandboxState(bool Enabled, string Source);

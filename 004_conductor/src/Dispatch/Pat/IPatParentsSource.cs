@@ -1,0 +1,8 @@
+namespace PriroTec.Conductor.Dispatch.Pat;
+
+public interface IPatParentsSource
+{
+    bool Exists { get; }
+
+    PatParentsConfig Load();
+}

@@ -1,0 +1,10 @@
+namespace PriroTec.Conductor.Dispatch.Process;
+
+public interface IProcessInputRunner
+{
+    Task<ProcessResult> RunWithInputAsync(
+        string fileName,
+        IReadOnlyList<string> arguments,
+        string standardInput,
+        CancellationToken cancellationToken);
+}

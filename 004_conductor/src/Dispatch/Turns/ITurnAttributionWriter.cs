@@ -1,0 +1,8 @@
+using PriroTec.AgentCli;
+
+namespace PriroTec.Conductor.Dispatch.Turns;
+
+public interface ITurnAttributionWriter
+{
+    IReadOnlyList<string> Apply(string worktreePath, string attribution);
+}

@@ -1,0 +1,6 @@
+namespace PriroTec.Conductor.Dispatch.Turns;
+
+public interface ITurnBirthScheduler
+{
+    void Run(Func<CancellationToken, Task> work);
+}

@@ -1,0 +1,6 @@
+namespace PriroTec.Conductor.Dispatch.Turns;
+
+public interface ITurnCallerSessionProbe
+{
+    TurnCallerSession Measure();
+}

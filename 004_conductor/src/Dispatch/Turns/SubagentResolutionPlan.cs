@@ -1,0 +1,10 @@
+namespace PriroTec.Conductor.Dispatch.Turns;
+
+internal enum CarriageKind
+{
+    Ancestor,
+    CarriedByResolution,
+    Resolving,
+    NotCarried,
+    Unmeasured
+}

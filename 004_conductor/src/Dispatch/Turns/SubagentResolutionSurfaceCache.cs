@@ -1,0 +1,4 @@
+using System.Collections.Concurrent;
+using PriroTec.AgentCli;
+
+namespace PriroTec.Conductor.Dispatch.Turns;

@@ -1,0 +1,4 @@
+using System.Threading.Channels;
+using PriroTec.LmStudio;
+
+namespace PriroTec.Conductor.Dispatch.Turns;

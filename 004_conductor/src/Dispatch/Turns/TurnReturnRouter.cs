@@ -1,0 +1,3 @@
+using PriroTec.AgentCli;
+
+namespace PriroTec.Conductor.Dispatch.Turns;

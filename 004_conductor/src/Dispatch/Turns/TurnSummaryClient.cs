@@ -1,0 +1,9 @@
+namespace PriroTec.Conductor.Dispatch.Turns;
+
+public enum TurnSummarySendOutcome
+{
+    Accepted,
+    Forbidden,
+    Rejected,
+    Unavailable
+}

@@ -1,0 +1,1 @@
+namespace PriroTec.Conductor.Dispatch.Turns;

@@ -1,0 +1,6 @@
+namespace PriroTec.Conductor.Dispatch.Local;
+
+public interface ILocalAnthropicObserved
+{
+    DateTimeOffset At { get; }
+}

@@ -1,0 +1,6 @@
+namespace PriroTec.Conductor.Dispatch.Local;
+
+public interface ILocalBackendProbe
+{
+    Task<LocalBackendReading> ProbeAsync(string model, CancellationToken cancellationToken = default);
+}

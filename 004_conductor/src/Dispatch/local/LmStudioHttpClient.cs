@@ -1,0 +1,6 @@
+namespace PriroTec.Conductor.Dispatch.Local;
+
+public static class LmStudioHttpClient
+{
+    public const string Name = "lmstudio";
+}

@@ -1,0 +1,4 @@
+using PriroTec.Conductor.Persistence;
+using PriroTec.Conductor.Raw;
+
+namespace PriroTec.Conductor.Dispatch.Local;

@@ -1,0 +1,10 @@
+namespace PriroTec.Conductor.Errors;
+
+public enum ConductorErrorKind
+{
+    Rejected,
+    NotFound,
+    Conflict,
+    Upstream,
+    Instrument
+}

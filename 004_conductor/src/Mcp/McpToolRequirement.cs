@@ -1,0 +1,9 @@
+namespace PriroTec.Conductor.Mcp;
+
+public enum McpToolRequirement
+{
+    Open,
+    Coordinate,
+    Sandbox,
+    LaneKey
+}

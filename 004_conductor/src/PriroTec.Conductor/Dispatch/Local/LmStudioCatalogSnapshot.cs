@@ -1,0 +1,4 @@
+using PriroTec.LmStudio;
+using Ledger.Cli;
+
+namespace PriroTec.Conductor.Dispatch.Local;

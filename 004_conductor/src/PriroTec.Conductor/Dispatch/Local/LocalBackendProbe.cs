@@ -1,0 +1,5 @@
+using System.Text.Json;
+using PriroTec.LmStudio;
+using Ledger.Cli;
+
+namespace PriroTec.Conductor.Dispatch.Local;

@@ -1,0 +1,4 @@
+using System.Text.Json;
+using PriroTec.LmStudio;
+
+namespace PriroTec.Conductor.Dispatch.Local;

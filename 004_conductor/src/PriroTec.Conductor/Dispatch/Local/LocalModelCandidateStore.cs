@@ -1,0 +1,5 @@
+using Dapper;
+using PriroTec.LmStudio;
+using PriroTec.Conductor.Persistence;
+
+namespace PriroTec.Conductor.Dispatch.Local;

@@ -1,0 +1,4 @@
+using PriroTec.LmStudio;
+using PriroTec.Conductor.Persistence;
+
+namespace PriroTec.Conductor.Dispatch.Local;

@@ -1,0 +1,4 @@
+using System.Diagnostics;
+using System.Security.Cryptography;
+
+namespace PriroTec.Conductor.Dispatch.Process;

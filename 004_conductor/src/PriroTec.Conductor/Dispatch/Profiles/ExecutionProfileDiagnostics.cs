@@ -1,0 +1,3 @@
+using PriroTec.Conductor.Settings;
+
+namespace PriroTec.Conductor.Dispatch.Profiles;

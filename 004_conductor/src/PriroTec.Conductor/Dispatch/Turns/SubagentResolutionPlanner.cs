@@ -1,0 +1,3 @@
+using System.Collections.Concurrent;
+
+namespace PriroTec.Conductor.Dispatch.Turns;

@@ -1,0 +1,9 @@
+namespace PriroTec.Conductor.Dispatch.Turns;
+
+internal enum TurnScopeKind
+{
+    Cone,
+    Changes,
+    WholeRepo,
+    Region
+}

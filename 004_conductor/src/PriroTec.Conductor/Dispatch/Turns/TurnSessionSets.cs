@@ -1,0 +1,4 @@
+using System.Text.Json;
+using PriroTec.Conductor.Persistence;
+
+namespace PriroTec.Conductor.Dispatch.Turns;

@@ -1,0 +1,5 @@
+using Dapper;
+using PriroTec.Conductor.Errors;
+using PriroTec.Conductor.Persistence;
+
+namespace PriroTec.Conductor.Dispatch.Turns;

@@ -1,0 +1,5 @@
+using System.Text.Json;
+using PriroTec.Conductor.Persistence;
+using PriroTec.Conductor.Raw;
+
+namespace PriroTec.Conductor.Dispatch.Turns;

@@ -1,0 +1,4 @@
+using System.Text.Json;
+using Ledger.Cli.Services;
+
+namespace PriroTec.Conductor.Dispatch.Turns;

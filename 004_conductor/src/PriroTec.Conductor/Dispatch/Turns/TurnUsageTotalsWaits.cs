@@ -1,0 +1,5 @@
+using System.Text.Json;
+using Ledger.Cli;
+using Ledger.Cli.Services;
+
+namespace PriroTec.Conductor.Dispatch.Turns;

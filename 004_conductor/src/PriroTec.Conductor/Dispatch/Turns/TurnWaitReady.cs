@@ -1,0 +1,4 @@
+using PriroTec.AgentCli;
+using PriroTec.Conductor.Settings;
+
+namespace PriroTec.Conductor.Dispatch.Turns;

@@ -1,0 +1,3 @@
+using ModelContextProtocol.Client;
+
+namespace PriroTec.Conductor.Mcp;

@@ -1,0 +1,3 @@
+using PriroTec.ProbeSuite.Orchestration;
+
+namespace PriroTec.Conductor.Probes;

@@ -1,0 +1,3 @@
+using PriroTec.Conductor.Persistence;
+
+namespace PriroTec.Conductor.Probes;

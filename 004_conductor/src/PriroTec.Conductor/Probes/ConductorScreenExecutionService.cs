@@ -1,0 +1,20 @@
+using PriroTec.AgentCli;
+using PriroTec.LmStudio;
+using PriroTec.ProbeSuite;
+using PriroTec.ProbeSuite.Axes;
+using PriroTec.ProbeSuite.Evidence;
+using PriroTec.ProbeSuite.LargeFiles;
+using PriroTec.ProbeSuite.Orchestration;
+using PriroTec.ProbeSuite.Orchestration.Screens;
+using PriroTec.Conductor.Dispatch.Local;
+using PriroTec.Conductor.Dispatch.Profiles;
+using PriroTec.Conductor.Dispatch.Turns;
+using PriroTec.Conductor.Persistence;
+using Ledger.Cli.Services;
+using PriroTec.Conductor.Hosting;
+using PriroTec.Conductor.Mcp;
+using PriroTec.Conductor.Settings;
+using System.Text.Json;
+using Microsoft.Extensions.Logging;
+
+namespace PriroTec.Conductor.Probes;

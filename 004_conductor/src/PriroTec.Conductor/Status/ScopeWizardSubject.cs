@@ -1,0 +1,3 @@
+namespace PriroTec.Conductor.Status;
+
+public sealed record ScopeWizardSubject(string Id, string Kind);

@@ -1,0 +1,3 @@
+using Dapper;
+
+namespace PriroTec.Conductor.Raw;

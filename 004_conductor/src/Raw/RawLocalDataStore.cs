@@ -1,0 +1,3 @@
+using Microsoft.Data.Sqlite;
+
+namespace PriroTec.Conductor.Raw;

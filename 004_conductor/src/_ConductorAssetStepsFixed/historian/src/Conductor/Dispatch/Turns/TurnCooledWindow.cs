@@ -1,0 +1,5 @@
+using System;
+
+namespace PriroTec.Conductor.Dispatch.Turns;
+
+public sealed record TurnCooledWindow(int? Hours, DateTimeOffset? Since, int Hidden);

@@ -1,0 +1,3 @@
+namespace PriroTec.Conductor.Dispatch.Turns;
+
+public sealed record TurnRosterCounts(int All, int Attention, int Running, int Waiting, int Cooled);

@@ -1,0 +1,10 @@
+namespace PriroTec.Conductor.Dispatch.Turns;
+
+public sealed record TurnRosterResolvedQuery(
+    int? CooledHours,
+    string Filter,
+    int GroupLimit,
+    int GroupOffset,
+    int CardLimit,
+    string? Group,
+    int CardOffset);

@@ -1,0 +1,3 @@
+namespace PriroTec.Conductor.Dispatch.Turns;
+
+internal sealed record AcceptOriginSync(string Line, bool FastForwarded);

@@ -1,0 +1,19 @@
+using PriroTec.Conductor.Errors;
+
+namespace PriroTec.Conductor.Persistence;
+
+public sealed record MigrationStep(string Store, MigrationStatus Status, string BackupPath, int Count,
+                                   string? Detail = null, bool NeedsAttention = false)
+{
+    /// <summary>
+    /// Coded form of <see cref="Detail"/>; null when no code is known for the detail.
+    /// </summary>
+    public CodedText? DetailCoded { get; init; }
+    /// <summary>Part refs for <see cref="DetailCoded"/>'s placeholders. Empty by default.</summary>
+    public IReadOnlyList<CodedPart> DetailParts { get; init; } = Array.Empty<CodedPart>();
+}
+
+public sealed record MigrationReport(IReadOnlyList<MigrationStep> Steps)
+{
+    public bool AnyMigrated => Steps.Any(s => s.Status == MigrationStatus.Migrated);
+}

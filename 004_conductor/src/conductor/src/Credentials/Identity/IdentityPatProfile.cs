@@ -1,0 +1,4 @@
+namespace PriroTec.Conductor.Settings.Provisioning;
+
+// Local project DTOs.
+public sealed record IdentityPatProfile(string Slug, string Kind, string ActorRole, bool CanIssueChildren, string Status);

@@ -1,0 +1,7 @@
+namespace PriroTec.Conductor.Dispatch.Turns;
+
+public sealed record TurnWaitCommand(
+    string State,
+    string Reason,
+    string? Command = null,
+    string? Shell = null);

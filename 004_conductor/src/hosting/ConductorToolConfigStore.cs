@@ -1,0 +1,5 @@
+using System.Text.Json;
+using PriroTec.Conductor.Dispatch.Process;
+using PriroTec.Conductor.Settings;
+
+namespace PriroTec.Conductor.Hosting;

@@ -1,0 +1,8 @@
+using PriroTec.AgentCli;
+
+namespace PriroTec.Conductor.Hosting;
+
+public interface IConductorVersionReader
+{
+    ConductorVersionReading Read();
+}

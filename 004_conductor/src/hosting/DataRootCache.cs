@@ -1,0 +1,4 @@
+using PriroTec.Conductor.Settings;
+using Microsoft.Extensions.Options;
+
+namespace PriroTec.Conductor.Hosting;

@@ -1,0 +1,9 @@
+using Microsoft.Extensions.Options;
+
+namespace PriroTec.Conductor.Hosting;
+
+public enum DataRootSource
+{
+    Configured,
+    Default
+}

@@ -1,0 +1,8 @@
+namespace PriroTec.Conductor.Hosting;
+
+public enum InstallKind
+{
+    Development,
+    Packaged,
+    UnrecognizedLayout
+}

@@ -1,0 +1,3 @@
+namespace PriroTec.Conductor.Dispatch.Builds;
+
+public sealed record BuildJobShare(string JobId, int TaskNumber, int PhaseNumber);

@@ -1,0 +1,4 @@
+namespace PriroTec.Conductor.Dispatch.Clients;
+
+public sealed record AgentProfileListResult(
+    IReadOnlyList<AgentProfileSummary> Items);

@@ -1,0 +1,4 @@
+namespace PriroTec.Conductor.Dispatch.Clients;
+
+public sealed record SubjectItemListResult(
+    IReadOnlyList<SubjectItemDto> Items);

@@ -1,0 +1,4 @@
+using Dapper;
+using PriroTec.Conductor.Persistence;
+
+namespace PriroTec.Conductor.Probes;

@@ -1,0 +1,6 @@
+namespace PriroTec.Conductor.Readiness;
+
+public interface IWslNetworkingReader
+{
+    WslNetworkingReading Read();
+}

@@ -1,0 +1,8 @@
+using Ledger.Cli.Services;
+
+namespace PriroTec.Conductor.Sandbox;
+
+public interface ISandboxKeyStatus
+{
+    SandboxKeyState Check(SandboxCaller caller);
+}

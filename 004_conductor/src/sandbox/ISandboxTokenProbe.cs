@@ -1,0 +1,6 @@
+namespace PriroTec.Conductor.Sandbox;
+
+public interface ISandboxTokenProbe
+{
+    Task<SandboxTokenState> ProbeAsync(string token, CancellationToken cancellationToken);
+}

@@ -1,0 +1,9 @@
+namespace PriroTec.ProbeSuite.Orchestration;
+
+/// <summary>
+/// Geçersiz girdi kontratı; onay #5: usage çıkışı bununla.
+/// </summary>
+public sealed class ProbeInputException : InvalidOperationException
+{
+    public ProbeInputException(string message, Exception? inner = null) : base(message, inner) { }
+}

@@ -1,0 +1,5 @@
+namespace PriroTec.ProbeSuite.Orchestration.Screens;
+
+/// <summary>One question put to every setting: its identifier and the
+/// prompt text.</summary>
+public sealed record EffortQuestion(string Id, string Prompt);
