@@ -224,6 +224,9 @@ internal static class ModularCatalogLoader
         return ok;
     }
 
+    /// <summary>Kaynak adi bir katalog dosyasi adina benziyor mu.</summary>
+    public static bool LooksLikeCatalogFile(string name) => SplitName(name) != null;
+
     /// <summary><c>messages.&lt;module&gt;.&lt;language&gt;.json</c> splits off the right even for module names containing <c>'.'</c>; <c>null</c> if it isn't a catalog file.</summary>
     private static (string Module, string Language)? SplitName(string name)
     {
