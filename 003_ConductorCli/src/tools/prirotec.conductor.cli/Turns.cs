@@ -67,6 +67,27 @@ internal sealed record TurnClosure(
 
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
+    /// <summary>
+    /// Reads a GET /turns/{id} body; a ledger entry shows as <c>createdAt</c>.
+    /// </summary>
+    public static TurnClosure Parse(string id, string body)
+    {
+        DetailDto? dto;
+        try
+        {
+            dto = JsonSerializer.Deserialize<DetailDto>(body, Json);
+        }
+        catch (JsonException ex)
+        {
+            throw Unexpected($"GET /turns/{id} yaniti cozulemedi ({ex.Message})");
+        }
+
+        if (dto is null)
+            throw Unexpected($"GET /turns/{id} yaniti bos");
+
+        return new(id, Found: true, Ledgered: dto.CreatedAt.HasValue, dto.ClosedAt, dto.RosterMeasured ?? false, dto.HostAlive);
+    }
+
     private static InstrumentException Unexpected(string message) =>
         new(16, message);
 }
@@ -125,7 +146,7 @@ internal sealed class TurnsClient : ITurnsSource
         // Only a 404 carrying the conductor's own not-found code reads as an absent turn;
         // any other failure is a rejection.
         if (response.StatusCode == HttpStatusCode.NotFound
-            && ProblemDetailsBody.Of(body).Code == TurnClosure.NotFoundCode)
+            && ProblemDetailsBody.Of(body).Title == TurnClosure.NotFoundCode)
         {
             return TurnClosure.Absent(turnId);
         }
