@@ -1,0 +1,20 @@
+namespace PriroTec.AgentCli;
+
+/// <summary>
+/// claude CLI'nin nasil baslatildigi: hedef (WSL ya da Windows), WSL kopru komutu ve claude yolu.
+/// </summary>
+public sealed record ClaudeCliLauncher(LaunchTarget Target, string? BridgeCommand, string? ClaudePath)
+{
+    /// <summary>Varsayilan WSL kopru komutu.</summary>
+    public const string DefaultBridge = "wsl";
+
+    /// <summary>WSL icindeki verilen claude yolu.</summary>
+    public static ClaudeCliLauncher Wsl(string claudePath) => new(LaunchTarget.Wsl, DefaultBridge, claudePath);
+
+    /// <summary>WSL icinde PATH'teki claude.</summary>
+    public static ClaudeCliLauncher WslDefault { get; } = Wsl("claude");
+
+    /// <summary>argv'i hedefe gore komuta cevirir; WSL'de calisma dizini betige girer.</summary>
+    internal LaunchCommand Compose(IReadOnlyList<string> claudeArgs, string? workDir = null) =>
+        ClaudeSessionCommand.Compose(Target, BridgeCommand, ClaudePath, claudeArgs, workDir);
+}
