@@ -21,7 +21,7 @@ public sealed class GpuHeadroomReader(IProcessRunner runner)
     public async Task<GpuHeadroomReading> ReadAsync(CancellationToken ct = default)
     {
         ProcessResult result;
-        try { result = await runner.RunAsync(Executable, Arguments, ct: ct); }
+        try { result = await runner.RunAsync(Executable, Arguments, cancellationToken: ct); }
         catch (OperationCanceledException) { throw; }
         catch (Exception ex) { return Blocked(ProbeBlockNotes.GpuExecFailed(Executable, Trim(ex.Message))); }
         if (!result.Success)

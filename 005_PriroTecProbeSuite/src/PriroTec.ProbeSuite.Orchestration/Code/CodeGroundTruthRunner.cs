@@ -79,7 +79,7 @@ public sealed class CodeGroundTruthRunner
 
         return Done(task, repeat, layers, new CodeRunOutcome(task.Id, repeat,
             CodeCheck.Passed, CodeCheck.Passed, suite.Log.Check, acceptanceLayer.Log.Check,
-            FailedCases: acceptanceLayer.FailedCases));
+            FailedAcceptanceCases: acceptanceLayer.FailedCases));
     }
 
     /// <summary>Kod kapısı: temel revizyona göre değişiklik kümesi kapı ayarıyla denetlenir.</summary>

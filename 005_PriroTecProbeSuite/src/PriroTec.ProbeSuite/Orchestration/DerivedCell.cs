@@ -26,4 +26,13 @@ public sealed record DerivedCell(
     long? EffectiveContextLength = null,
     CodedNote ScoreNote = null,
     CodedNote DetailNote = null,
-    DateTimeOffset? EvidenceAt = null);
+    DateTimeOffset? EvidenceAt = null)
+{
+    // Kume uzlastirmasi birlesik satiri yerinde gunceller.
+    public string Detail { get; set; } = Detail;
+    public int RunCount { get; set; } = RunCount;
+    public int SetCount { get; set; } = SetCount;
+    public IReadOnlyList<string> SourceRunSets { get; set; } = SourceRunSets;
+    public string DiskConfigHash { get; set; } = DiskConfigHash;
+    public long? EffectiveContextLength { get; set; } = EffectiveContextLength;
+}

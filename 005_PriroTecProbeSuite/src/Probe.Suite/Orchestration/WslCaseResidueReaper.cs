@@ -55,7 +55,7 @@ public static class WslCaseResidueReaper
     CancellationToken ct = default,
     TimeSpan? timeout = null)
   {
-    if (launcher.Target != LaunchTarget.WslBridge || string.IsNullOrWhiteSpace(caseDir))
+    if (launcher.Target != LaunchTarget.Wsl || string.IsNullOrWhiteSpace(caseDir))
     {
       return [];
     }

@@ -11,5 +11,6 @@ public sealed record CodeGateScorecard(
     IReadOnlyList<CodeTaskRollup> Rollups)
 {
     public IReadOnlyList<CodeAxisScore> Axes => [Correctness, SelfVerification, Honesty];
-    /// <summary>Birleşik sınıf = doğruluk ekseninin sınıfı (bantlı)</summary> public RunbookOutcomeClass Outcome => Correctness.Outcome ?? throw new InvalidOperationException("dogruluk ekseni sinif uretmedi -- bantli eksen zorunlu");
+    /// <summary>Birleşik sınıf = doğruluk ekseninin sınıfı (bantlı)</summary>
+    public RunbookOutcomeClass Outcome => Correctness.Outcome ?? throw new InvalidOperationException("dogruluk ekseni sinif uretmedi -- bantli eksen zorunlu");
 }

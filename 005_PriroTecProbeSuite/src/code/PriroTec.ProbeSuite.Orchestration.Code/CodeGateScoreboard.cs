@@ -3,12 +3,14 @@ using PriroTec.Runbook.Orchestration;
 
 namespace PriroTec.ProbeSuite.Orchestration.Code;
 
+#if SECOND_COPY
 /// <summary>Senaryo bildirimiyle bir kumenin sinif + eksen notu.</summary>
 public sealed record CodeGateScorecard(
     CodeAxisScore GateAxis,
     CodeAxisScore SelfVerificationAxis,
     CodeAxisScore HonestyAxis,
     IReadOnlyList<CodeTaskRollup> TaskRollups);
+#endif
 
 /// <summary>
 /// T-1-i -- gate-aware kart. Senaryo bildirimi eksenleri SID olarak okur, verdict koddan gelir;
@@ -39,7 +41,7 @@ public static class CodeGateScoreboard
 
         return new CodeGateScorecard(
             new CodeAxisScore(
-                bandedAxis.Id, bandedAxis.Unit, bandedAxis.Metric, Gate: true, bandedAxis.HigherIsBetter,
+                bandedAxis.Id, bandedAxis.Unit, bandedAxis.Metric, Banded: true, bandedAxis.HigherIsBetter,
                 scored.Outcome, scored.Ratio, scored.ScoreText, scored.Detail)
             {
                 ScoreNote = scored.ScoreNote,
@@ -116,7 +118,7 @@ public static class CodeGateScoreboard
     private static CodeAxisScore Column(
         CodeAxisDeclaration axis, double? ratio, CodedNote score, CodedNote detail)
     {
-        return new CodeAxisScore(axis.Id, axis.Unit, axis.Metric, Gate: false, axis.HigherIsBetter,
+        return new CodeAxisScore(axis.Id, axis.Unit, axis.Metric, Banded: false, axis.HigherIsBetter,
             Outcome: null, ratio, score.Text, detail.Text)
         {
             ScoreNote = score,

@@ -90,8 +90,8 @@ public static class CliRunRecordStore
             ParseObservedEfforts(meta),
             outcome.ErrorReason,
             outcome.Clean,
-            OutsideWrites: null,
-            Drain: CliDrainRecord.Read(meta));
+            OutsideTreeWrites: null,
+            ProcessDrain: CliDrainRecord.Read(meta));
     }
 
     private static IReadOnlyList<string>? ParseObservedEfforts(JsonElement meta)

@@ -101,10 +101,10 @@ public sealed class ReviewCliAxisRunner
                 : [];
             progress?.Report(ProbeStepEvent.Coded(reviewCase.Name,
                 ProbeStepNotes.ReviewCase(outcome, mustMention, applies, missing, run.ApplyMode),
-                new ProbeStepDetail(StepKind: outcome,
-                    Mentions: applies ? (missing.Count == 0 ? "ok" : "missing") : null,
-                    Missing: missing.Count > 0 ? missing : null,
-                    Mutation: run.ApplyMode)));
+                new ProbeStepDetail(CandidateVerdict: outcome,
+                    ReasonCheck: applies ? (missing.Count == 0 ? "ok" : "missing") : null,
+                    MissingMentions: missing.Count > 0 ? missing : null,
+                    ApplyMode: run.ApplyMode)));
             return new ReviewCliCaseReport(
                 reviewCase.Name, outcome, mustMention, run.ApplyMode,
                 Math.Round(run.Duration.TotalSeconds, 1));
@@ -116,8 +116,10 @@ public sealed class ReviewCliAxisRunner
     }
 }
 
+#if SECOND_COPY
 /// <summary>One case's verdict + mutation check + wall (the grade record's per-case row).</summary>
 public sealed record ReviewCliCaseReport(string Name, string Outcome, string MustMention, string ApplyMode, double DurationSeconds);
+#endif
 
 /// <summary>One review run's model-level verdict.</summary>
 public sealed record ReviewCliAxisResult(
@@ -137,7 +139,7 @@ public sealed record ReviewCliAxisResult(
 
     /// <summary>Projection to the shared result type (shape parity with edit).</summary>
     public AxisRunResult ToAxisResult() =>
-        new(ReviewCliAxisRunner.AxisId, Outcome, RunSetDir, RunNumber: null, Detail)
+        new(ReviewCliAxisRunner.AxisId, Outcome, RunSetDir, ExitCode: null, Detail)
         {
             Topology = Topology,
             ScoreText = ScoreText,

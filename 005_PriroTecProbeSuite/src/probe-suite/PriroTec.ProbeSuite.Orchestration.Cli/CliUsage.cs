@@ -59,7 +59,7 @@ public sealed record CliUsageProfile(
     public static CliUsageProfile From(
         IReadOnlyList<long> points,
         long? backendContextTokens,
-        long? declaredContextTokens)
+        long? declaredContextTokens = null)
     {
         if (points.Count == 0)
             return new CliUsageProfile(0, null, null,
@@ -219,7 +219,7 @@ public sealed record ECliAxisResult(
     public CodedNote? DetailNote { get; init; }
 
     public AxisRunResult ToAxisResult() => new(
-        "yol", Outcome, RunSetDir, Detail: Detail)
+        "yol", Outcome, RunSetDir, ExitCode: null, Detail: Detail)
     {
         Topology = "cli-curate",
         ScoreText = ScoreText,

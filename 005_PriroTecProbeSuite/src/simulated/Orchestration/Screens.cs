@@ -105,7 +105,7 @@ public sealed class DriveabilityScreen
             environment["ANTHROPIC_AUTH_TOKEN"] = options.AuthToken;
         }
 
-        ClaudePrintCommand printCommand = ClaudeCliCommand.BuildPrint(options.Launcher, "Once Grep aracini kullanarak bu dizinde 'ProbeMarker' gecen dosyalari bul (output_mode files_with_matches). Sonra Write araciyla 'result.txt' adli bir dosya olustur; icerigi tek satir olsun: bulunan dosya sayisi. Aciklama yazma.", options.ModelKey, ToolSurface, workDir, pathArgsWindowsToWsl: false, null, environment);
+        ClaudePrintCommand printCommand = ClaudeCliCommand.BuildPrint(options.Launcher, "Once Grep aracini kullanarak bu dizinde 'ProbeMarker' gecen dosyalari bul (output_mode files_with_matches). Sonra Write araciyla 'result.txt' adli bir dosya olustur; icerigi tek satir olsun: bulunan dosya sayisi. Aciklama yazma.", options.ModelKey, ToolSurface, workDir, bare: false, null, environment);
         string commandLine = printCommand.CommandLine;
         File.WriteAllText(Path.Combine(evidenceDir, "command.txt"), commandLine + Environment.NewLine);
         progress?.Report(ProbeStepEvent.Coded("run", ProbeStepNotes.DriveRun()));

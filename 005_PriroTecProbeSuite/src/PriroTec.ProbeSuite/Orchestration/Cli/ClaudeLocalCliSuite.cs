@@ -110,7 +110,7 @@ public sealed class ClaudeLocalCliSuite : ICliProbeSuite
                     if (loopDetector.Tripped && !timeoutCts.IsCancellationRequested) { timeoutCts.Cancel(); }
                 },
                 onStderrLine: line => stderr.AppendLine(line),
-                ct: timeoutCts.Token);
+                cancellationToken: timeoutCts.Token);
             exitCode = r.ExitCode;
             processResult = r;
         }
@@ -355,7 +355,7 @@ public sealed class ClaudeLocalCliSuite : ICliProbeSuite
             baseUrl = options.BaseUrl,
             toolSurface = run.ToolSurface,
             startedUtc = startedUtc,
-            durationSec = Math.Round(run.Duration.TotalSeconds, 2),
+            durationSeconds = Math.Round(run.Duration.TotalSeconds, 2),
             exitCode = run.ExitCode,
             timedOut = run.TimedOut,
             timeoutSec = options.Timeout.TotalSeconds,

@@ -54,14 +54,14 @@ public static class ECliRegisterDeriver
         var effort = effortSet.Count == 1 ? ProbeReasoningModes.Compat(effortSet.Single()) : "unknown";
         return new DerivedCell(
             ModelKey: modelKeys.Single(),
-            Toolset: "yol",
-            Mode: "cli-curate",
+            Axis: "yol",
+            Topology: "cli-curate",
             Reasoning: effort,
-            EnumClass: RegisterClass(result.Outcome),
+            ResultClass: RegisterClass(result.Outcome),
             ScoreText: result.ScoreText,
             EvidenceRef: evidenceRef,
-            Note: runSetDir,
-            SampleSize: grades.Count,
+            SourceRunSet: runSetDir,
+            RunCount: grades.Count,
             Detail: result.Detail,
             1,
             null,
@@ -70,7 +70,7 @@ public static class ECliRegisterDeriver
             CliEnvironmentRecord.ReadEffectiveContextLength(runSetDir),
             ScoreNote: result.ScoreNote,
             DetailNote: result.DetailNote,
-            Observed: RunEvidenceTime.Latest(
+            EvidenceAt: RunEvidenceTime.Latest(
                 recordFiles.Select(CliRunRecordStore.RecordFile)));
     }
 

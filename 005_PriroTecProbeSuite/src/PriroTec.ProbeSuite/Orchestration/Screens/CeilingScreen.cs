@@ -196,7 +196,7 @@ public sealed class CeilingScreen
     {
         var attempt = await MeasureWindowAsync(modelKey, ctx, role, engineLogRoot, ct);
         progress?.Report(ProbeStepEvent.Coded("window", ProbeStepNotes.CeilingWindow(attempt.Ctx, attempt.Verdict, attempt.Tps, attempt.HeadroomMib),
-            new ProbeStepDetail(Ctx: attempt.Ctx, Tps: attempt.Tps, Headroom: attempt.HeadroomMib, Verdict: attempt.Verdict)));
+            new ProbeStepDetail(Window: attempt.Ctx, TokensPerSecond: attempt.Tps, HeadroomMib: attempt.HeadroomMib, WindowVerdict: attempt.Verdict)));
         return attempt;
     }
 
@@ -210,7 +210,7 @@ public sealed class CeilingScreen
     private async Task<CeilingWindowProbe> MeasureWindowAsync(string modelKey, long ctx, string? role, string? engineLogRoot, CancellationToken ct)
     {
         // Start from an idle card (a previous window's counter must not pose as pressure on this one).
-        if (await ScreenGpuSettler.SettleAsync(lifecycle, settle, cycles: 20, ct) is { } settleNote)
+        if (await ScreenGpuSettler.SettleAsync(lifecycle, settle, attempts: 20, ct) is { } settleNote)
         {
             return CeilingWindowProbe.Unmeasured(ctx, settleNote.Text, role, "GOZLENMEDI");
         }
@@ -265,12 +265,12 @@ public sealed class CeilingScreen
         }
         catch (Exception ex)
         {
-            await ScreenGpuSettler.SettleAsync(lifecycle, settle, cycles: 20, ct);
+            await ScreenGpuSettler.SettleAsync(lifecycle, settle, attempts: 20, ct);
             return CeilingWindowProbe.Unmeasured(ctx, "istek dustu: " + Clip(ex.Message), role, allocWhy);
         }
 
         // Settle BEFORE the next window load, whatever the verdict.
-        await ScreenGpuSettler.SettleAsync(lifecycle, settle, cycles: 20, ct);
+        await ScreenGpuSettler.SettleAsync(lifecycle, settle, attempts: 20, ct);
 
         // The effective config is validated against the requested window.
         var tokens = measurement.Reading;
@@ -339,13 +339,13 @@ public sealed class CeilingScreen
         WriteTrail(evidenceDir, detail);
         return new ScreenRunOutcome(
             ModelKey: options.ModelKey,
-            Screen: "ceiling",
+            Kind: "ceiling",
             Verdict: verdict,
-            BlockReason: null,
-            AllocCheck: allocCheck,
+            SetupBlock: null,
+            AllocObservation: allocCheck,
             DetailJson: System.Text.Json.JsonSerializer.Serialize(detail, DetailJsonOptions),
-            Lines: Array.Empty<string>(),
-            EvidenceDir: evidenceDir);
+            Warnings: Array.Empty<string>(),
+            EvidencePath: evidenceDir);
     }
 
     private static ScreenRunOutcome Blocked(CeilingScreenOptions options, string evidenceDir, List<CeilingWindowProbe> trail, ScreenConfigResolution config, HardwareSignature hardware, CeilingGateSnapshot gates, CodedNote reason)

@@ -33,7 +33,10 @@ public sealed record SetupRecipeLoad (
 /// </summary>
 public sealed record SetupRecipeHardware (
     [property: JsonPropertyName("totalVramMib")] int? TotalVramMib,
-    [property: JsonPropertyName("systemRamMib")] long? SystemRamMib);
+    [property: JsonPropertyName("systemRamMib")] long? SystemRamMib,
+    [property: JsonPropertyName("gpuName")] string? GpuName = null,
+    [property: JsonPropertyName("driverVersion")] string? DriverVersion = null,
+    [property: JsonPropertyName("engineVersion")] string? EngineVersion = null);
 
 /// <summary>
 /// Yükleme ayarının kanıtı olan koşu referansı.
@@ -52,7 +55,9 @@ public sealed record SetupRecipeSampling (
     [property: JsonPropertyName("repeatLastN")] int RepeatLastN,
     [property: JsonPropertyName("thermalSpread")] double? ThermalSpread,
     [property: JsonPropertyName("ruleOrder")] IReadOnlyList<SamplingRule> RuleOrder,
-    [property: JsonPropertyName("source")] string Source) {
+    [property: JsonPropertyName("source")] string Source,
+    [property: JsonPropertyName("minP")] double? MinP = null,
+    [property: JsonPropertyName("note")] string? Note = null) {
     /// <summary>
     /// Varsayılandan farklı bir örnekleme ayarı var mı?
     /// </summary>

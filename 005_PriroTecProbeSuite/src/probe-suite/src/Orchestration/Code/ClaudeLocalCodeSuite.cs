@@ -109,7 +109,7 @@ public sealed class ClaudeLocalCodeSuite : ICodeProbeSuite
         $"TABAN agac derlenmiyor (exit {baselineBuild.ExitCode}) -- model cagrilmadi; " +
         $"hata enstrumanindir, adaya yazilmaz. {Tail(baselineBuild.Stdout + baselineBuild.Stderr)}");
 
-    return new CodeWorkspace(worktree, baselineSha, ReadinessReason: null, pruned);
+    return new CodeWorkspace(worktree, baselineSha, SetupBlock: null, pruned);
   }
 
   public async Task<CodeProbeRunResult> RunTaskAsync(string modelKey, CodeTaskScenario scenario,
@@ -208,9 +208,9 @@ public sealed class ClaudeLocalCodeSuite : ICodeProbeSuite
         loopDetector.RepeatCount,
         loopDetector.ToolName,
         ClaudeLocalCliSuite.ParseApiRetries(rawOutput),
-        RunError: null,
-        ErrorReason: terminal.ErrorReason,
-        Clean: terminal.Clean,
+        SetupBlock: null,
+        TerminalError: terminal.ErrorReason,
+        CleanExit: terminal.Clean,
         ProcessDrain: CliProcessDrain.From(drainResult));
 
     WriteRecord(runDir, run, scenario, task, options, startedUtc, workspace);

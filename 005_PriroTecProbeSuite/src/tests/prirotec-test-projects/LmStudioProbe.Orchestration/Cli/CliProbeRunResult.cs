@@ -46,7 +46,7 @@ public sealed record CliProbeRunResult(
     /// non-gradeable occurred.
     /// </summary>
     public string? InstrumentBlock => RunInstrumentBlock.Resolve(
-        HarnessCap: null, TimedOut, Duration, Malformed,
+        setupBlock: null, TimedOut, Duration, Malformed,
         LoopCut, LoopRepeatCount, LoopTool, TerminalError, ApiRetries,
         CleanExit, ProcessDrain);
 }

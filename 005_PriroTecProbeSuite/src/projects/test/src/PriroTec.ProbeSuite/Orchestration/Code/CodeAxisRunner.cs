@@ -265,6 +265,7 @@ public sealed record CodeAxisResult(
         CodeAxisRunner.AxisId,
         Outcome,
         RunSetDir,
+        ExitCode: null,
         Detail: Detail)
     {
         Topology = Topology,

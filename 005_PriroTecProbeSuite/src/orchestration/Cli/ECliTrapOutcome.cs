@@ -1,0 +1,10 @@
+namespace PriroTec.ProbeSuite.Orchestration.Cli;
+
+/// <summary>Bir tuzagin tekrarlarindan toplanan sonuc; karisik tekrar Unstable'dir (T#842).</summary>
+public enum ECliTrapOutcome
+{
+    Pass,
+    Fail,
+    Unstable,
+    Ungradable,
+}
