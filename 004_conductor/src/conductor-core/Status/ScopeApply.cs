@@ -3,6 +3,7 @@ using PriroTec.Conductor.Diagnostics;
 using PriroTec.Conductor.Dispatch.Builds;
 using PriroTec.Conductor.Dispatch.Process;
 using PriroTec.Conductor.Dispatch.Turns;
+using PriroTec.Conductor.Dispatch.Turns.Locks;
 using PriroTec.Conductor.Dispatch;
 using PriroTec.Conductor.Errors;
 using PriroTec.Conductor.Settings;

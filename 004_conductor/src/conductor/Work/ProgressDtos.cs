@@ -11,6 +11,8 @@ namespace PriroTec.Conductor.Work;
 /// </summary>
 public sealed record WorkFollowUp(string Category, string Text);
 
+// Ikinci kopya: derlenen WorkPhase products/conductor/work/WorkPhase.cs (cagiranlar onu kullanir).
+#if SECOND_COPY
 /// <summary>
 /// One DAG phase as the unified UI needs it (#256): the design task spec, the AI-written
 /// review, the applied tweak, and every plan/review/tweak/resolve session row with its
@@ -40,6 +42,7 @@ public sealed record WorkPhase(
     IReadOnlyList<string>? RecommendationLines = null,
     IReadOnlyList<string>? DecisionLines = null,
     IReadOnlyList<WorkFollowUp>? FollowUps = null);
+#endif
 
 /// <summary>
 /// One DAG session row (#256) — phases.json + outputs/ only, never .scratch/ (the

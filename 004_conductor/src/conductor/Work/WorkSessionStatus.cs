@@ -1,0 +1,4 @@
+namespace PriroTec.Conductor.Work;
+
+// DAG oturumunun durumu.
+public enum WorkSessionStatus { Running, Finished, Failed }

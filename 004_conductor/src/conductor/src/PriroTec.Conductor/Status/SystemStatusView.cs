@@ -1,0 +1,4 @@
+namespace PriroTec.Conductor.Status;
+
+// Izleyicinin gorunumu: son olcum (henuz yoksa null).
+public sealed record SystemStatusView(SystemStatusSnapshot? Last);
