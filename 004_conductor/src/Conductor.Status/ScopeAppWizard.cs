@@ -7,7 +7,7 @@ namespace PriroTec.Conductor.Status;
 public sealed record ScopeAppWizardArea(
     string Key, ScopeAppWizardRoot Root, IReadOnlyList<ScopeAppWizardChild> Children,
     IReadOnlyList<ScopeAppWizardStep> Steps, IReadOnlyList<ScopeAppWizardRead> Reads,
-    IReadOnlyList<ScopeAppWizardUngated> Ungated, IReadOnlyList<string> Removes, string Record);
+    IReadOnlyList<ScopeAppWizardUngated> Ungated, IReadOnlyList<string> Removes, string Record = null);
 
 public sealed record ScopeAppWizardRoot(string Path, ScopeText Reason, IReadOnlyList<string> Candidates);
 

@@ -216,7 +216,7 @@ public static class ScopeAppWizard
         var taken = Taken(areas, app);
 
         var probes = ScopeWizardReading.Probes(
-            areas.Areas.Values.Where(a => Same(a.App, app)).Select(a => a.AsMatch()).ToList(), coverage);
+            areas.Areas.Values.Where(a => Same(a.App, app)).Select(a => a.AsMatch()).ToList(), coverage, app);
 
         var layouts = keys.Select(key =>
         {

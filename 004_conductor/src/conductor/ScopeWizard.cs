@@ -46,8 +46,8 @@ public sealed record ScopeWizardPreview(
     IReadOnlyDictionary<string, object?>? ErrorParams,
     string? Manifest,
     string? ScopesFile,
-    string? CommitNote,
-    string? CommitTitle,
+    string? CommitNote = null,
+    string? CommitTitle = null,
     IReadOnlyList<string>? Produced = null,
     ScopeWizardPreviewReads? Reads = null,
     /// Active scopes the wizard intends to remove — counted into the code-loss question.

@@ -70,14 +70,14 @@ public sealed record ReadinessCheck(string Key, string Scope, string? Subject, s
     public static ReadinessCheck Ok(string key, string scope, string? subject, string measured, CodedText resolution) =>
         Of(key, scope, subject, "ok", null, measured, resolution);
 
-    public static ReadinessCheck Broken(string key, string scope, string? subject, string code, string measured, CodedText resolution) =>
-        Of(key, scope, subject, "broken", code, measured, resolution);
+    public static ReadinessCheck Broken(string key, string scope, string? subject, string failureCode, string measured, CodedText fix) =>
+        Of(key, scope, subject, "broken", failureCode, measured, fix);
 
-    public static ReadinessCheck Warning(string key, string scope, string? subject, string code, string measured, CodedText resolution) =>
-        Of(key, scope, subject, "warning", code, measured, resolution);
+    public static ReadinessCheck Warning(string key, string scope, string? subject, string failureCode, string measured, CodedText fix) =>
+        Of(key, scope, subject, "warning", failureCode, measured, fix);
 
-    public static ReadinessCheck Unmeasured(string key, string scope, string? subject, string code, string measured, CodedText resolution) =>
-        Of(key, scope, subject, "unmeasured", code, measured, resolution);
+    public static ReadinessCheck Unmeasured(string key, string scope, string? subject, string failureCode, string measured, CodedText fix) =>
+        Of(key, scope, subject, "unmeasured", failureCode, measured, fix);
 
     private static ReadinessCheck Of(string key, string scope, string? subject, string result, string? code, string measured, CodedText resolution) =>
         new(key, scope, subject, result, code, measured, resolution.Text)

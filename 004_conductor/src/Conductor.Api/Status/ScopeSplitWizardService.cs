@@ -264,7 +264,7 @@ public sealed partial class ScopeSplitWizardService
         foreach (var app in registry)
         {
             var resolved = LegacyAppPathCone.Resolve(
-                keys, AppPathResolver.BuildKey(project, app), clonePath, files);
+                keys, AppPathResolver.BuildKey(project, app, null), clonePath, files);
             if (resolved is not null)
             {
                 canonical[app] = resolved;
@@ -370,7 +370,7 @@ public sealed partial class ScopeSplitWizardService
 
         return !string.IsNullOrWhiteSpace(measured.Manifest)
             ? null
-            : new([], Error: ConductorException.Rejected("scope.wizard.apply.setup",
+            : new([], Invalid: ConductorException.Rejected("scope.wizard.apply.setup",
                 $"klonun {scopesFile} dosyasi yok (ilk kurulum): conductor yazmaz, manifest proje " +
                 "sihirbazinin kurulum onizlemesinden indirilir. Hicbir sey YAZILMADI."));
     }
@@ -379,7 +379,7 @@ public sealed partial class ScopeSplitWizardService
     internal static ScopeClonePlan Plan(ScopeWizardChecks.Evaluation evaluation)
         => evaluation is { Text: not null, Diff: not null }
             ? new(evaluation.Blockers, evaluation.Text, evaluation.Diff)
-            : new(evaluation.Blockers, Error: ConductorException.Rejected(
+            : new(evaluation.Blockers, Invalid: ConductorException.Rejected(
                 evaluation.Error?.Code ?? "scope.wizard.edit.invalid",
                 (evaluation.Error?.Text ?? "set uygulanamadi") + ". Hicbir sey YAZILMADI.",
                 null, evaluation.Error?.Params ?? ErrorParams.Of(("error", (string?)null))));
@@ -394,8 +394,8 @@ public sealed partial class ScopeSplitWizardService
             clone, measured.Branch, measured.BaseCommit, blockers,
             evaluation.Outcome, evaluation.Error?.Code, evaluation.Error?.Params,
             manifest ? SetupManifest(evaluation, blockers) : null, scopesFile,
-            Title: evaluation.Text is null ? null : Title(label, measured.Manifest ?? "", evaluation.Text),
-            Changes: evaluation.Produced, Removed: evaluation.Removed,
+            CommitTitle: evaluation.Text is null ? null : Title(label, measured.Manifest ?? "", evaluation.Text),
+            Produced: evaluation.Produced, Removed: evaluation.Removed,
             Losses: evaluation.Text is null ? null : evaluation.Losses, Steps: steps);
     }
 

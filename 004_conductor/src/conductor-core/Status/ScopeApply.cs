@@ -28,9 +28,9 @@ public sealed record ScopeCloneBase(
 /// diff/text, or the validation that rejected the edit.</summary>
 public sealed record ScopeClonePlan(
     IReadOnlyList<ScopeApplyBlocker> Blockers,
-    string? Text,
-    string? Diff,
-    ConductorException? Invalid);
+    string? Text = null,
+    string? Diff = null,
+    ConductorException? Invalid = null);
 
 /// <summary>Measures a project's main clone and commits a manifest edit on its branch
 /// -- the write half of the scope apply path: it answers "why can't I write into

@@ -10,23 +10,23 @@ namespace PriroTec.Conductor.Status;
 /// pending subjects.
 /// </summary>
 /// <remarks>
-/// Value-equal like the other records of its family. <see cref="Entry"/>,
-/// <see cref="Setup"/> and <see cref="Unowned"/> are optional and default to null.
+/// Value-equal like the other records of its family. <see cref="FirstRun"/>,
+/// <see cref="Preparation"/> and <see cref="UnownedDirs"/> are optional and default to null.
 /// </remarks>
 public sealed record ScopeProjectWizardResult(
     string Project,
     string CheckoutPath,
     string Head,
     DateTimeOffset MeasuredAt,
-    ScopeText Unmeasured,
+    ScopeText Why,
     IReadOnlyList<ScopeProjectWizardApp> Apps,
     IReadOnlyList<ScopeProjectWizardShared> Shared,
     ScopeProjectWizardRootFiles RootFiles,
     IReadOnlyList<ScopeProjectWizardUnregistered> Unregistered,
-    IReadOnlyList<ScopeWizardSubject> Pending,
-    string? Entry = null,
-    IReadOnlyList<ScopeAppWizardResult>? Setup = null,
-    IReadOnlyList<ScopeProjectWizardUnownedDir>? Unowned = null);
+    IReadOnlyList<ScopeWizardSubject> NextSubject,
+    string? FirstRun = null,
+    IReadOnlyList<ScopeAppWizardResult>? Preparation = null,
+    IReadOnlyList<ScopeProjectWizardUnownedDir>? UnownedDirs = null);
 
 /// <summary>
 /// One app's row in the wizard: its content <see cref="State"/>, what it still
@@ -45,7 +45,7 @@ public sealed record ScopeProjectWizardApp(
 public sealed record ScopeProjectWizardShared(
     string Area,
     bool Current,
-    bool Preselected,
+    bool Locked,
     string? Label,
     string? About,
     IReadOnlyList<string> Users);

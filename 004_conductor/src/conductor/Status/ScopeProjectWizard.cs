@@ -59,7 +59,7 @@ public static class ScopeProjectWizard
         var apps = RegistryApps(registry)
             .Select(app =>
             {
-                var layout = ScopeAppWizard.Lay(AppInput(input, app, input.Text), evidence: null);
+                var layout = ScopeAppWizard.Lay(AppInput(input, app, input.Text), null);
                 var tag = areas.LegacyKeyOf(app) is not null ? "eski"
                     : layout.Migrated || areas.Areas.Values.Any(a => Same(a.App, app)) ? "yeni"
                     : "kayitsiz";

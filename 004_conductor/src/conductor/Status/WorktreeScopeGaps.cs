@@ -146,7 +146,7 @@ public sealed class WorktreeScopeGaps
 
             IReadOnlyList<string> unresolved = UnresolvedApps(registry, project.Key, scan.Apps.Contains).ToList();
             foreach (string app in unresolved)
-                info.Add(StatusInfo.UnresolvedApp(project.Key, app, deferred: false));
+                info.Add(StatusInfo.UnresolvedApp(project.Key, app, legacy: false));
 
             if (target == null)
             {
@@ -249,7 +249,7 @@ public sealed class WorktreeScopeGaps
             .Where(p => keys.Keys.Any(k => k.StartsWith(p.Slug + "-", StringComparison.OrdinalIgnoreCase)));
         foreach (IdentityProject project in projects)
             foreach (string app in UnresolvedApps(registry, project.Slug, a => keys.ContainsKey(AppPathResolver.BuildKey(project.Slug, a, null))))
-                info.Add(StatusInfo.UnresolvedApp(project.Slug, app, deferred: true));
+                info.Add(StatusInfo.UnresolvedApp(project.Slug, app, legacy: true));
         return new(info, [], new(true, "build plani OLCULEMEDI (proje klonlari tasimasi ertelendi); kosul pasif sayilmadi"), []);
     }
 
@@ -264,7 +264,7 @@ public sealed class WorktreeScopeGaps
 
     private static ScopeEdit Edit(CloneState clone, string action, string? app, string? scope, string path, params ScopeEditField[] fields)
     {
-        ScopeEdit draft = new(action, app, scope, path, fields);
+        ScopeEdit draft = new(action, app, scope, path, fields, null);
         return fields.All(f => f.Source == "turetildi")
             ? draft.WithApplied(ScopeEdits.Apply(clone.Text, draft, null))
             : draft;

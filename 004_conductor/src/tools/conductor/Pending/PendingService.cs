@@ -38,7 +38,7 @@ public sealed class PendingService
                     Read: false,
                     Count: 0,
                     Total: null,
-                    LastRead: _clock.LastOf(project, kind),
+                    LastReadAt: _clock.LastOf(project, kind),
                     Failure: failure)).ToArray(),
                 "unmeasured",
                 _time.GetUtcNow(),

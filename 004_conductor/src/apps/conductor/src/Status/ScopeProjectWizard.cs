@@ -6,7 +6,7 @@ namespace PriroTec.Conductor.Status;
 public sealed record ScopeProjectWizardRootFiles(
     IReadOnlyList<WorktreeScopeOutsidePath> Undeclared,
     IReadOnlyList<WorktreeScopeOutsidePath> Declared,
-    ScopeText Unmeasured,
+    ScopeText Why,
     IReadOnlyList<ScopeProjectWizardCodeDir> Code)
 {
     public static readonly ScopeProjectWizardRootFiles Empty =
@@ -17,7 +17,7 @@ public sealed record ScopeProjectWizardRootFiles(
 // with the gate that settles it, so the operator chooses on evidence rather
 // than on a path list.
 public sealed record ScopeProjectWizardCodeDir(string Path, bool IsDirectory,
-    int Projects, string Gate);
+    int Creates, string GateImposed);
 
 // One unowned code directory, carrying what the wizard needs to settle it:
 // the earliest reserved path under it (its gate), whether that path
