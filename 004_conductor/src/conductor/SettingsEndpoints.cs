@@ -453,7 +453,7 @@ public static class SettingsEndpoints
    {
       project = scan.Project,
       root = scan.Root,
-      kind = scan.Kind == RootScanKind.RepoRoot ? "repo" : "folder",
+      kind = scan.Kind == ProjectRootKind.Repo ? "repo" : "folder",
       added = scan.Checkouts.Count(c => c.Added),
       checkouts = scan.Checkouts.Select(c => new
       {

@@ -16,7 +16,7 @@ public static class SecretEndpoints
         var readable = read.State != SecretStoreState.Unreadable;
         Func<SecretKey, object> entry = k =>
         {
-            var source = readable ? secrets.Resolve(k).source : SecretSource.None;
+            var source = readable ? secrets.Resolve(k).Source : SecretSource.None;
             return new { key = k.Key, label = k.Label, isSet = source != SecretSource.None, source = SourceName(source) };
         };
         var entries = SecretKeys.ApiKeys.Select(entry);
