@@ -80,7 +80,7 @@ public sealed class SandboxGuideService
 
         return new SandboxGuide(
             Version: manifest.PinnedRef,
-            Notice: problems.Count == 0 ? null : string.Join("; ", problems.Select(p => p.Text)),
+            ReferenceNote: problems.Count == 0 ? null : string.Join("; ", problems.Select(p => p.Text)),
             References: refs,
             RuntimeUsage: usage)
         {

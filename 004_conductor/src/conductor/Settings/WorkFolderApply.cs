@@ -211,7 +211,7 @@ namespace PriroTec.Conductor.Settings;
       var plan = Plan(folder);
       try {
         sandbox.RequireFor(folder.Surfaces); // a mid-flow toggle-off stops the items that follow.
-        await runner.RunMcpApiAsync(folder.Path, plan.ApiEditors, handoff.Token, plan.Surface, ct, strict: true);
+        await runner.RunMcpApiAsync(folder.Path, plan.ApiEditors, handoff.Token, plan.Surface, ct, conductorSandbox: true);
       } catch (ConductorException e) {
         return new WorkFolderStep(StepMcpApi, Failed, [CredentialText.Exception(e), .. NotWritten(handoff)]);
       }
@@ -427,7 +427,7 @@ namespace PriroTec.Conductor.Settings;
     private async Task<WorkFolderStep> SyncApiStepAsync(WorkFolder folder, string agentPat, CancellationToken ct) {
       var plan = Plan(folder);
       return await RunStepAsync(StepMcpApi, async () => {
-        await runner.RunMcpApiAsync(folder.Path, plan.ApiEditors, agentPat, plan.Surface, ct, strict: true);
+        await runner.RunMcpApiAsync(folder.Path, plan.ApiEditors, agentPat, plan.Surface, ct, conductorSandbox: true);
         var detail = new List<CredentialText> {
           CredentialText.Of("workfolder.step.api.synced", $"mevcut agent PAT yeniden yazildi (yuzey '{plan.Surface}', keyId {folder.KeyId}, bitis {folder.KeyExpiresAt:O}).",
             ("surface", plan.Surface), ("keyId", folder.KeyId), ("expiresAt", folder.KeyExpiresAt))

@@ -118,7 +118,7 @@ public sealed class CredentialPlanner(
     private PlannedCredential Decide(CredentialSlot slot, CredentialProperties wanted, IReadOnlyList<IdentityPatValidation> live, string? machineId)
     {
         if (live.Count == 0)
-            return new PlannedCredential(slot, kind: "new", wanted, null,
+            return new PlannedCredential(slot, Kind: "new", wanted, null,
                 [CredentialText.Of("credential.reason.slot.empty",
                     "yuvada aktif PAT yok (bos, gecersiz, suresi dolmus ya da iptal)")], []);
         var delivered = slots.FindSlot(slot.Key)?.Delivered;
@@ -127,8 +127,8 @@ public sealed class CredentialPlanner(
         var difference = Difference(slot, wanted,
             delivered?.KeyId == target.KeyId ? delivered : null, target.MachineId, machineId);
         return difference is not null
-            ? new PlannedCredential(slot, kind: "replace", wanted, target.KeyId, [difference], others)
-            : new PlannedCredential(slot, kind: "renew", wanted, target.KeyId,
+            ? new PlannedCredential(slot, Kind: "replace", wanted, target.KeyId, [difference], others)
+            : new PlannedCredential(slot, Kind: "renew", wanted, target.KeyId,
                 [CredentialText.Of("credential.reason.slot.same",
                     "aktif PAT istenen ozelliklerle ayni")], others);
     }
@@ -286,7 +286,7 @@ public sealed class CredentialPlanner(
         CredentialSlot slot, CredentialProperties wanted, IdentityPatValidation old, IReadOnlyList<string> covered)
     {
         var orphans = covered.Where(p => p != slot.Project).ToList();
-        return new PlannedCredential(slot, kind: "replace", wanted, old.KeyId,
+        return new PlannedCredential(slot, Kind: "replace", wanted, old.KeyId,
             [
                 CredentialText.Of("credential.reason.parent.replace",
                     $"eski cok projeli '{slot.Role}' parent'i ([{string.Join(", ", covered)}]) '{slot.Project}' parent'iyla degistirilir",

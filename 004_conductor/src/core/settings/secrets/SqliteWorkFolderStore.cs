@@ -34,11 +34,11 @@ public sealed class SqliteWorkFolderStore : SqliteRepositoryBase, IWorkFolderSto
         => InTransaction((conn, tx) =>
         {
             if (id is int current && conn.ExecuteScalar<int?>("SELECT Id FROM WorkFolders WHERE Id=@Id;", new { Id = current }, tx) is null)
-                return new WorkFolderWrite(null, null, Unknown: true);
+                return new WorkFolderWrite(null, null, Missing: true);
             var clash = conn.ExecuteScalar<int?>("SELECT Id FROM WorkFolders WHERE Path=@Path AND Id<>IFNULL(@Id, -1);",
                 new { Path = input.Path, Id = id }, tx);
             if (clash is not null)
-                return new WorkFolderWrite(null, clash, Unknown: false);
+                return new WorkFolderWrite(null, clash, Missing: false);
             var values = new
             {
                 Id = id,
@@ -71,7 +71,7 @@ public sealed class SqliteWorkFolderStore : SqliteRepositoryBase, IWorkFolderSto
                 SELECT last_insert_rowid();
                 """, values, tx);
             var folder = conn.QueryFirst<Row>(Select + " WHERE Id=@Id;", new { Id = rowId }, tx).ToFolder();
-            return new WorkFolderWrite(folder, null, Unknown: false);
+            return new WorkFolderWrite(folder, null, Missing: false);
         });
 
     public void RecordKey(int id, string keyId, DateTimeOffset keyExpiresAt, int? requestedLifetimeSeconds,

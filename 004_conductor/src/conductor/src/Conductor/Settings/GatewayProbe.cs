@@ -63,11 +63,11 @@ public sealed class GatewayProbe
         }
         catch (OperationCanceledException exception) when (!ct.IsCancellationRequested)
         {
-            return GatewayResponseClassifier.Of(exception, cancelled: true);
+            return GatewayResponseClassifier.Of(exception, timedOut: true);
         }
         catch (Exception exception) when (exception is HttpRequestException or ConductorException)
         {
-            return GatewayResponseClassifier.Of(exception, cancelled: false);
+            return GatewayResponseClassifier.Of(exception, timedOut: false);
         }
     }
 

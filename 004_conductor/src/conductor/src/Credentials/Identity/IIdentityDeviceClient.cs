@@ -1,3 +1,5 @@
+using PriroTec.Conductor.AppPaths;
+
 namespace PriroTec.Conductor.Settings.Provisioning;
 
 /// <summary>Cihaz akisi ve PAT dogrulamasi icin identity istemcisi.</summary>
