@@ -6,5 +6,11 @@ public enum ConductorErrorKind
     NotFound,
     Conflict,
     Upstream,
-    Instrument
+    Instrument,
+    // Cagiranlarin kullandigi ayni anlamli adlar
+    InvalidArgument = Rejected,
+    Request = Rejected,
+    ExecutionFailed = Rejected,
+    Config = Instrument,
+    Failed = Instrument
 }

@@ -19,5 +19,8 @@ public enum MigrationStatus
     Migrated,
     Failed,
     Deferred,
-    Ignored
+    Ignored,
+    None,
+    Obsolete,
+    Recovery
 }

@@ -170,8 +170,8 @@ public static class RunnerPathMigration
             return new MigrationStep(
                 "runner-paths",
                 MigrationStatus.Failed,
-                detail: failDetail.Text, pins: 0,
-                needsOperatorAction: true)
+                Detail: failDetail.Text, Count: 0,
+                Needs: true)
             { DetailCoded = failDetail, DetailParts = [.. failParts, .. cares, .. conflictValues] };
         }
 
@@ -202,8 +202,8 @@ public static class RunnerPathMigration
         return new MigrationStep(
             "runner-paths",
             notes.Count > 0 ? MigrationStatus.Migrated : MigrationStatus.None,
-            detail: outcome.Text, pins: written.Count,
-            needsOperatorAction: notes.Any(n => n.Code == "store.migration.runner.paths.note.overridden"))
+            Detail: outcome.Text, Count: written.Count,
+            Needs: notes.Any(n => n.Code == "store.migration.runner.paths.note.overridden"))
         { DetailCoded = outcome, DetailParts = writtenParts };
     }
 

@@ -285,16 +285,16 @@ public static class ConductorStartup
         var identity = app.Services.GetRequiredService<IIdentityClient>();
 
         var operatorSettingsReport = migrator.MigrateOperatorSettingsAsync(new OperatorSettingsSources(
-                LanesFile: Resolve(options.LanesFile),
+                LanesJsonPath: Resolve(options.LanesFile),
                 RetiredRunnerTarget: LegacyLaneKeys.RetiredRunnerTarget(configuration),
-                LoadProjects: async ct =>
+                Registry: async ct =>
                 {
                     // Proje listesi en fazla 15 saniye beklenir.
                     using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
                     timeout.CancelAfter(TimeSpan.FromSeconds(15));
                     return await identity.ListProjectsAsync(timeout.Token);
                 },
-                ResolveRepoRoot: repoRoots.NormalizeAsync),
+                NormalizeRepoRoot: repoRoots.NormalizeAsync),
             CancellationToken.None).GetAwaiter().GetResult();
         foreach (var step in operatorSettingsReport.Steps)
         {

@@ -31,7 +31,7 @@ public static class PanelCatalogEndpoints
 			throw ConductorException.Rejected(LanguageUnsupportedCode,
 				ConductorMessages.Text("host.panel.catalog.language.unsupported",
 					("received", lang), ("supported", string.Join(", ", ConductorMessages.Languages))),
-				param: ErrorParams.Of(("received", lang), ("supported", ConductorMessages.Languages.ToArray())));
+				extensions: ErrorParams.Of(("received", lang), ("supported", ConductorMessages.Languages.ToArray())));
 		return ConductorMessages.PanelTemplates(lang);
 	}
 }

@@ -2,9 +2,11 @@ using PriroTec.Conductor.Errors;
 
 namespace PriroTec.Conductor.Persistence;
 
-public sealed record MigrationStep(string Store, MigrationStatus Status, string BackupPath, int Count,
-                                   string? Detail = null, bool NeedsAttention = false)
+public sealed record MigrationStep(string Store, MigrationStatus Status, string? BackupPath = null, int Count = 0,
+                                   string? Detail = null, bool Needs = false)
 {
+    public bool NeedsAttention => Needs;
+
     /// <summary>
     /// Coded form of <see cref="Detail"/>; null when no code is known for the detail.
     /// </summary>

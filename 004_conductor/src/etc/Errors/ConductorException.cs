@@ -15,8 +15,8 @@ public sealed class ConductorException : Exception
         Extensions = error.Extensions;
     }
 
-    public ConductorException(string code, ConductorErrorKind kind, string message, Exception? inner = null)
-        : base(message, inner)
+    public ConductorException(string code, ConductorErrorKind kind, string message, Exception? innerException = null)
+        : base(message, innerException)
     {
         Code = code;
         Kind = kind;

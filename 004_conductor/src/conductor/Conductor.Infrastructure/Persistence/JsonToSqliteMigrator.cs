@@ -458,7 +458,7 @@ public sealed class JsonToSqliteMigrator
                 .Where(p => !string.IsNullOrWhiteSpace(p.Project) && !string.IsNullOrWhiteSpace(p.Lane))
                 .Select(p => (Project: p.Project.Trim(), Lane: p.Lane.Trim()))
                 .Distinct(ProjectRootComparer.Instance)
-                .OrderBy(p => p.Project, StringComparer.Ordinal).ThenBy(p => p.Lane, StringComparer.Ordinal);
+                .OrderBy(p => p.Project, StringComparer.Ordinal).ThenBy(p => p.Item2, StringComparer.Ordinal);
             foreach (var (project, lane) in history)
             {
                 var inserted = db.Execute(
