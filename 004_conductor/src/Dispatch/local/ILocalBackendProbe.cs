@@ -2,5 +2,5 @@ namespace PriroTec.Conductor.Dispatch.Local;
 
 public interface ILocalBackendProbe
 {
-    Task<LocalBackendReading> ProbeAsync(string model, CancellationToken cancellationToken = default);
+    Task<LocalBackendReading> ProbeAsync(string? model = null, CancellationToken ct = default);
 }

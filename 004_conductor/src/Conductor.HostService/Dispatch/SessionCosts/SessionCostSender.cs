@@ -117,7 +117,7 @@ public sealed class SessionCostSender
                     this.MarkRowFailure(item.SessionId, ex);
                 }
             }
-            return new TurnSummarySweepReport(attempted, sent, failed, Error: null);
+            return new TurnSummarySweepReport(attempted, sent, failed, Stopped: null);
         }
         finally
         {

@@ -4,4 +4,5 @@ public sealed record ModelCurationUpdate(
     string Id,
     bool Enabled,
     int Order,
-    bool? UseMeasuredEnvelope = null);
+    bool? UseMeasuredEnvelope = null,
+    string? EnvelopeId = null);

@@ -43,7 +43,7 @@ public sealed class ExecutionProfileService(
         return new ExecutionProfileVocabularyView(
             Catalogs: ExecutionProfileVocabulary.Catalogs,
             TurnLaunchable: ExecutionProfileVocabulary.TurnLaunchableFor(enabled),
-            SurfaceMembers: ExecutionProfileVocabulary.SurfaceMembers,
+            Surfaces: ExecutionProfileVocabulary.SurfaceMembers,
             Efforts: ExecutionProfileVocabulary.Efforts,
             // Measured tiers only behind the enabled state: a disabled catalog offers nothing.
             LocalEfforts:

@@ -105,7 +105,7 @@ public static class LocalAnthropicProxy
         {
             log.LogError(exception, "local-anthropic: upstream'e ulasilamadi ({Target}).", target);
             observations.RecordFailure(new LocalAnthropicUpstreamFailure(DateTimeOffset.UtcNow, ctx.Request.Method, path,
-                StatusCode: null, LocalAnthropicObservations.Truncate(exception.Message), Stage: "connect"));
+                Status: null, LocalAnthropicObservations.Truncate(exception.Message), Stage: "connect"));
             ctx.Response.StatusCode = StatusCodes.Status502BadGateway;
             await ctx.Response.WriteAsync(Messages.ConductorMessages.Text("dispatch.local.proxy.upstream.unreachable", ("target", target.ToString())));
             return;

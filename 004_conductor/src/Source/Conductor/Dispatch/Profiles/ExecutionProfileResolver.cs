@@ -7,6 +7,7 @@ using PriroTec.ProbeSuite.Orchestration.Screens;
 using Microsoft.Extensions.Options;
 
 namespace PriroTec.Conductor.Dispatch.Profiles;
+using Settings = PriroTec.Conductor.Settings;
 
 /// <summary>
 /// The ladder resolver and the single birth path (design §3). Resolution is one chain over the four bindings — phase
@@ -102,7 +103,7 @@ public sealed class ExecutionProfileResolver : ITurnExecutionProfileResolver
                     ("profile", fallback.Describe()), ("failure", slot.Failure?.ToString())));
         return new TurnExecutionProfile(
             profile.Name, fallback.ModelId!, fallback.Effort, current.Source, fallback.Catalog, fallback.SurfaceWire!,
-            "fallback", reason, IsDefinitional: false, slot.LoadedContextTokens, slot.LocalWindowSource, slot.LocalUnload,
+            "fallback", reason, HasFallback: false, slot.LoadedContextTokens, slot.LocalWindowSource, slot.LocalUnload,
             slot.LocalBudget);
     }
 
@@ -170,7 +171,7 @@ public sealed class ExecutionProfileResolver : ITurnExecutionProfileResolver
         try
         {
             ExecutionProfilePolicy.RequireTurnLaunchable(name, slot, spec, where,
-                localKnobsEnabled: localValues.CatalogEnabled);
+                localCatalogEnabled: localValues.CatalogEnabled);
             ExecutionProfilePolicy.RequireEffort(name, slot, spec, efforts);
             ExecutionProfilePolicy.RequireSurface(name, slot, spec);
         }
@@ -469,8 +470,7 @@ public sealed class ExecutionProfileResolver : ITurnExecutionProfileResolver
                     ConductorMessages.Text("profile.rule.ambiguous#dispatch", ("first", best.Describe()),
                         ("second", matching[1].Describe())))
                 with
-                { };
-            conflict.Extensions = ExecutionProfilePolicy.RuleAmbiguousParams(null, null, null, best.Describe(), matching[1].Describe());
+                { Extensions = ExecutionProfilePolicy.RuleAmbiguousParams(null, null, null, best.Describe(), matching[1].Describe()) };
             return Candidate.Fail("policy", ProfileSources.Policy(best.Id), best.Profile, conflict);
         }
 
