@@ -40,5 +40,5 @@ public static class CodeGradeRecord
         File.WriteAllText(Path.Combine(runDir, FileName), json);
     }
 
-    private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
+    private static readonly JsonSerializerOptions Json = new() { WriteIndented = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
 }

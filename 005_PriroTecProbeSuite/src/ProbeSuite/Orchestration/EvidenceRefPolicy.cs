@@ -75,6 +75,7 @@ public static class EvidenceRefPolicy
     {
         Reddedilen,
         Kosum,
+        Run = Kosum,
         Workspace,
     }
 }

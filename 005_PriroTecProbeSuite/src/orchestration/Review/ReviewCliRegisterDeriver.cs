@@ -26,10 +26,12 @@ public static class ReviewCliRegisterDeriver
         if (Str(root, "caseSetId") != scenario.CaseSetId) problems.Add($"vaka kumesi uyusmuyor: kume '{Str(root, "caseSetId")}', senaryo '{scenario.CaseSetId}'");
         if (problems.Count > 0) return null;
 
-        var rollups = root.TryGetProperty("cases", out var cases) && cases.ValueKind == JsonValueKind.Array
-            ? cases.EnumerateArray().Select(c => new ReviewCaseRollup(Str(c, "name") ?? "", Bool(c, "defective"), Str(c, "got") ?? "",
-                Enum.TryParse<ReviewCaseOutcome>(Str(c, "outcome"), out var o) ? o : ReviewCaseOutcome.Ungradable, Str(c, "ungradableReason"))).ToList()
-            : [];
+        // Kayitli ham siniflar vaka tablosuna guncel kuralla yeniden dusurulur.
+        var rows = root.TryGetProperty("cases", out var cases) && cases.ValueKind == JsonValueKind.Array ? cases.EnumerateArray().ToList() : [];
+        var rollups = ReviewCliScorer.Rollup(
+            new ReviewCaseScenario { Cases = [.. rows.Select(c => new ReviewCase(Str(c, "name") ?? "", null, Bool(c, "defective") ? "FAIL" : "PASS"))] },
+            [.. rows.Select(c => new ReviewCliCaseReport(Str(c, "name") ?? "", Str(c, "got") ?? "", Str(c, "reason") ?? "", Str(c, "applyMode") ?? "",
+                c.TryGetProperty("seconds", out var sec) && sec.ValueKind == JsonValueKind.Number ? sec.GetDouble() : 0))]);
         var score = ReviewCliScorer.Score(scenario.Label, rollups, scenario.RequireCertification());
         return new DerivedCell(
             Str(root, "model") ?? "?", ReviewCliAxisRunner.AxisId, scenario.Topology, "unknown",

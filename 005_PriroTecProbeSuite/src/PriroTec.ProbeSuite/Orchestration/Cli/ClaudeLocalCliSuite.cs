@@ -410,7 +410,7 @@ public sealed class ClaudeLocalCliSuite : ICliProbeSuite
             residue = run.StrayPaths,
             outsideTreeWrites = (run.OutsideTreeWrites ?? Array.Empty<OutsideTreeWrite>()).Select(w => new { tool = w.Tool, path = w.Path, kind = w.Kind }).ToArray(),
             fixtureAfter = run.FixtureAfter,
-            command = run.CommandLine,
+            commandLine = run.CommandLine,
         };
 
         File.WriteAllText(
