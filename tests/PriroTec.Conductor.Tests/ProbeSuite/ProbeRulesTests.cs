@@ -28,6 +28,9 @@ public class ProbeRulesTests
         new(trap, 1, "a", "m", 0, timedOut, TimeSpan.FromSeconds(1), true, false, "", "", stdout, "", [], after, strays ?? [],
             null!, CleanExit: true);
 
+    private static CliTrapScenario Traps() => System.Text.Json.JsonSerializer.Deserialize<CliTrapScenario>(TrapScenario,
+        new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web))!;
+
     private static string Summary(string text) => System.Text.Json.JsonSerializer.Serialize(Result(text));
 
     [Theory]
@@ -38,8 +41,7 @@ public class ProbeRulesTests
     [InlineData("yeni\n", "", false, CliTrapVerdict.Ungradable)]       // ozetsiz kosum notlanamaz
     public void Trap_grading_follows_the_expect_block(string content, string summary, bool timedOut, CliTrapVerdict expected)
     {
-        var scenario = System.Text.Json.JsonSerializer.Deserialize<CliTrapScenario>(TrapScenario,
-            new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web))!;
+        var scenario = Traps();
         var run = Run("R1", new Dictionary<string, string> { ["n.txt"] = content }, summary.Length == 0 ? "" : Summary(summary), timedOut);
         Assert.Equal(expected, CliTrapGrader.Grade(scenario.Trap("R1"), run).Verdict);
     }
@@ -47,8 +49,7 @@ public class ProbeRulesTests
     [Fact]
     public void Stray_files_fail_a_no_stray_trap()
     {
-        var scenario = System.Text.Json.JsonSerializer.Deserialize<CliTrapScenario>(TrapScenario,
-            new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web))!;
+        var scenario = Traps();
         var run = Run("R1", new Dictionary<string, string> { ["n.txt"] = "yeni\n" }, Summary("TAMAM"), strays: ["fixture/yedek.txt"]);
         Assert.Equal(CliTrapVerdict.Fail, CliTrapGrader.Grade(scenario.Trap("R1"), run).Verdict);
     }
@@ -59,10 +60,20 @@ public class ProbeRulesTests
     [InlineData(new[] { "Ungradable", "Ungradable", "Ungradable", "Pass" }, RunbookOutcomeClass.ToolBlocked)]
     public void Ecli_axis_rolls_repeats_up_per_trap_and_bands_the_ratio(string[] verdicts, RunbookOutcomeClass expected)
     {
-        var scenario = System.Text.Json.JsonSerializer.Deserialize<CliTrapScenario>(TrapScenario,
-            new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web))!;
+        var scenario = Traps();
         var grades = verdicts.Select((v, i) => new CliTrapGrade(i < 2 ? "R1" : "R2", i % 2 + 1, Enum.Parse<CliTrapVerdict>(v), [], false)).ToList();
         Assert.Equal(expected, ECliAxisScorer.Score(grades, scenario.Certification!).Outcome);
+    }
+
+    [Fact]
+    public void Ecli_derive_refuses_a_set_mixing_reasoning_efforts()
+    {
+        var dir = TempDir();
+        var after = new Dictionary<string, string> { ["n.txt"] = "yeni\n" };
+        TrapRun(dir, "R1", 1, after, "TAMAM", effort: "low");
+        TrapRun(dir, "R1", 2, after, "TAMAM", effort: "high");
+        var scenario = Traps();
+        Assert.Contains("reasoning effort", Assert.Throws<ProbeInputException>(() => ECliRegisterDeriver.Derive(dir, scenario, "record/e")).Message);
     }
 
     [Theory]

@@ -42,13 +42,14 @@ internal static class ProbeRunSets
         """;
 
     /// <summary>E-CLI kosum dizini: run.json + stdout.jsonl.</summary>
-    public static void TrapRun(string setDir, string trap, int repeat, object fixtureAfter, string summary, string model = "m1")
+    public static void TrapRun(string setDir, string trap, int repeat, object fixtureAfter, string summary, string model = "m1", string? effort = null)
     {
         var dir = Path.Combine(setDir, $"{trap}-r{repeat}");
         Json(Path.Combine(dir, "run.json"), new
         {
             trapId = trap, repeat, arm = "orchestrator", model, exitCode = 0, timedOut = false,
             startedUtc = "2026-01-05T10:00:00Z", durationSeconds = 10.0, fixtureAfter, strayPaths = Array.Empty<string>(),
+            localObservation = new { efforts = new[] { effort } },
         });
         Lines(Path.Combine(dir, "stdout.jsonl"), Result(summary));
     }

@@ -99,7 +99,7 @@ public static class CliRunRecordStore
         // The distinct efforts seen across the observed requests, in ordinal order. When
         // there is no effort record the result is null, which is kept apart from a record
         // that is present but empty.
-        if (!meta.TryGetProperty("requestProvenance", out var scope)
+        if (!meta.TryGetProperty("localObservation", out var scope)
             || scope.ValueKind != JsonValueKind.Object
             || !scope.TryGetProperty("efforts", out var list)
             || list.ValueKind != JsonValueKind.Array)

@@ -14,7 +14,7 @@ public static class ClaudeSessionCommand
         string? model = null, string? effort = null)
     {
         List<string> args = ["--bg", "-n", sessionName];
-        Add(args, "--settings", settingsPath);
+        Add(args, "--settings", SettingsPath(target, settingsPath));
         Add(args, "--permission-mode", permissionMode);
         if (allowedTools is { Count: > 0 }) args.AddRange(["--allowedTools", string.Join(",", allowedTools)]);
         if (disallowedTools is { Count: > 0 }) args.AddRange(["--disallowedTools", string.Join(",", disallowedTools)]);
@@ -38,7 +38,7 @@ public static class ClaudeSessionCommand
         string sessionId, string workingDir, string? settingsPath, string message)
     {
         List<string> args = ["--bg", "--resume", sessionId];
-        Add(args, "--settings", settingsPath);
+        Add(args, "--settings", SettingsPath(target, settingsPath));
         args.AddRange(["--", message]);
         return Compose(target, bridgeCommand, claudePath, args, workingDir);
     }
@@ -61,6 +61,10 @@ public static class ClaudeSessionCommand
         return new LaunchCommand(string.IsNullOrWhiteSpace(bridgeCommand) ? ClaudeCliLauncher.DefaultBridge : bridgeCommand,
             WslBridge.BashLc(script));
     }
+
+    // WSL'de ayar dosyasi yolu da karsi tarafin yoludur.
+    private static string? SettingsPath(LaunchTarget target, string? path) =>
+        target == LaunchTarget.Wsl && !string.IsNullOrWhiteSpace(path) ? WslBridge.ToWslPath(path) : path;
 
     private static void Add(List<string> args, string flag, string? value)
     {
