@@ -8,7 +8,7 @@ using PriroTec.Conductor.Messages;
 
 public sealed partial class TurnOrchestrator
 {
-    public async Task<TurnPermissionDenialReport> BuildPermissionDenialReport(int? turns, CancellationToken ct)
+    public async Task<TurnPermissionDenialReport> ReadPermissionDenialsAsync(int? turns, CancellationToken ct)
     {
         int limit = turns ?? DenialsDefaultTurns;
         if (limit < 1 || limit > 100)
@@ -125,6 +125,7 @@ public sealed partial class TurnOrchestrator
         { NoteParts = noteResidue.Select((n) => n.Part("notes")).ToList() };
     }
 
+#if SECOND_COPY // derlenen: ReadTurnEventsAsync
     public async Task<TurnEventPage> ReadEvents(string turnId,
                                                  IEnumerable<string>? kinds,
                                                  int? limit,
@@ -137,10 +138,11 @@ public sealed partial class TurnOrchestrator
             TurnEventExtraction.Kinds(kinds, limit, cursor));
         return TurnEventExtraction.Page(loaded.Digest, loaded.ChunkOrder);
     }
+#endif
 
     /// <summary>Roster plus open orders folded into per-lane occupancy; a partially read
     /// roster is reported as a warning and the occupancy is marked incomplete.</summary>
-    public async Task<IReadOnlyList<TurnLaneOccupant>> ReadLaneOccupancy(List<string> warnings, CancellationToken ct)
+    public async Task<IReadOnlyList<TurnLaneOccupant>> ReadSeatOccupantsAsync(List<string> warnings, CancellationToken ct)
     {
         (IReadOnlyList<TurnView> views, _, IReadOnlyList<string> unreadErrors, _)
             = await _clients.ReadRosterAsync(false, ct);
@@ -152,9 +154,9 @@ public sealed partial class TurnOrchestrator
         return TurnLaneOccupancy.Of(views, _orders.ListOpen(), unreadErrors.Count == 0);
     }
 
-    async Task<(bool? Clear, TurnBindingSource Source)> BindingReceiptAsync(int taskNumber,
+    async Task<(bool? Clear, TurnBindingSource Source)> ReadPreviousPhaseBindingAsync(PhaseDetail target,
+                                                                            int taskNumber,
                                                                             int phaseNumber,
-                                                                            PhaseDetail target,
                                                                             IReadOnlyList<PhaseSummary>? phases,
                                                                             string? listFailure,
                                                                             List<string> preflight,
@@ -199,6 +201,6 @@ public sealed partial class TurnOrchestrator
             : "turn.preflight.binding#previous",
             ("phase", bound.PhaseNumber)));
         return (bound.HasBinding, new TurnBindingSource(
-            bound.PhaseNumber, declared, inheritedFromBase: true));
+            bound.PhaseNumber, declared, InTargetRecord: true));
     }
 }

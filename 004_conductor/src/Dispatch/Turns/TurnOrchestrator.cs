@@ -25,7 +25,7 @@ public sealed partial class TurnOrchestrator
         CancellationToken ct)
     {
         string worktree = turn.Cwd;
-        TurnLedgerEntry? entry = ledger.FindBySessionName(turn.SessionName);
+        TurnLedgerEntry? entry = ledger.Find(turn.Id);
 
         (
             IReadOnlyList<TurnView> views,

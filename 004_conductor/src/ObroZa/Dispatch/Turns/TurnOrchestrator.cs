@@ -21,7 +21,7 @@ public sealed partial class TurnOrchestrator
     private sealed partial record TurnVerifyLaunch;
 
     /// <summary>Begin an issue dispatch: read the live roster, require the lane and the issue free, resolve the return leg, prepare and align the lane's worktree, apply the dispatch environment, and record the dispatch row. The returned hold carries the composed message, its launch recipe and the return-leg site.</summary>
-    public async Task<HeldIssueDispatch> BeginIssueAsync(DispatchIssueTurnRequest request, CancellationToken ct)
+    private async Task<HeldIssueDispatch> BeginIssueAsync(DispatchIssueTurnRequest request, CancellationToken ct)
     {
         DispatchRules.RequireComposable(request.Delta, "delta");
 

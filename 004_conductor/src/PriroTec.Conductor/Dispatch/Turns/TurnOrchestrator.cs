@@ -52,10 +52,10 @@ public sealed partial class TurnOrchestrator
         }
     }
 
-    private async Task<(bool? binding, TurnBindingSource? source)> readUpstreamBindingAsync(
+    private async Task<(bool? binding, TurnBindingSource? source)> ReadBoundPhaseBindingAsync(
         int taskNumber, int phaseNumber, PhaseSummary? current,
         IReadOnlyList<PhaseSummary>? phases, string? listFailure,
-        List<string> warnings, List<string> preflight, CancellationToken ct)
+        List<string> preflight, List<string> warnings, CancellationToken ct)
     {
         TurnBindingSource? source = null;
         if (current is null)

@@ -23,7 +23,7 @@ namespace PriroTec.Conductor.Dispatch.Turns;
 /// </summary>
 public sealed partial class TurnOrchestrator
 {
-    public async Task<TurnReturnDelivery> ProbeReturnFocusAsync(
+    public async Task<TurnReturnDelivery> MeasureReturnAsync(
         TurnView view,
         TurnLedgerEntry? entry,
         CancellationToken ct)
@@ -57,7 +57,7 @@ public sealed partial class TurnOrchestrator
         }
     }
 
-    public async Task<ReviveDelivery?> DeliverResumeAsync(
+    private async Task<ReviveDelivery?> MeasureReviveDeliveryAsync(
         TurnView turn,
         string body,
         IReadOnlySet<string> preResumeIds,
@@ -75,8 +75,8 @@ public sealed partial class TurnOrchestrator
         {
             (IReadOnlyList<TurnView> turns, _, _, _) = await _client.ReadRosterAsync(false, ct);
             TurnView? opened = turns.FirstOrDefault(candidate =>
-                candidate.OriginalId == turn.Id
-                && candidate.State == AgentSessionState.Running);
+                candidate.Id != turn.Id && !preResumeIds.Contains(candidate.Id)
+                && string.Equals(candidate.Cwd, turn.Cwd, StringComparison.OrdinalIgnoreCase));
             if (opened != null)
                 return new ReviveDelivery(
                     ConductorMessages.Text("turn.note.revive.delivery#copy"),
@@ -88,8 +88,7 @@ public sealed partial class TurnOrchestrator
                             ("copyId", opened.Id),
                             ("standing", opened.Standing))));
             copy = turns.FirstOrDefault(candidate =>
-                candidate.OriginalId == turn.Id
-                && TurnView.CompletedStates.Contains(candidate.State));
+                candidate.Id == turn.Id);
             if (copy != null)
             {
                 TurnTranscriptLoad load = await _client.LoadTranscriptAsync(
@@ -107,9 +106,7 @@ public sealed partial class TurnOrchestrator
                     {
                         TurnUserInput? accepted = digest.Events.MainInputs?.FirstOrDefault(input =>
                             input.Offset >= before.Value
-                            && input.Source == "client"
-                            && input.Role == "user"
-                            && input.Hash == expected);
+                            && input.Sha256 == expected);
                         if (accepted != null)
                             return new ReviveDelivery(
                                 ConductorMessages.Text(
@@ -120,7 +117,7 @@ public sealed partial class TurnOrchestrator
                                     ("standing", copy.Standing),
                                     ("attempt", attempt),
                                     ("attempts", attempts)),
-                                Error: null);
+                                Failure: null);
                     }
                 }
                 else
@@ -169,6 +166,7 @@ public sealed partial class TurnOrchestrator
                     ("reason", reason))));
     }
 
+#if SECOND_COPY // derlenen: ConfirmTurnSkillListingAsync
     public async Task<TurnSkillListing?> ListAsync(
         TurnView opened,
         CancellationToken ct)
@@ -211,8 +209,9 @@ public sealed partial class TurnOrchestrator
             await Task.Delay(interval, _gate, ct);
         }
     }
+#endif
 
-    public async Task<TurnCloseExemptionVerdict> VerifyCloseExemptionAsync(
+    private async Task<TurnCloseExemptionVerdict> MeasureCloseExemptionAsync(
         TurnView turn,
         TurnLedgerEntry? entry,
         TurnTranscriptLoad? transcript,

@@ -351,7 +351,7 @@ public sealed partial class TurnOrchestrator
                 StampLaunchFailure(entry.DispatchId, stamped);
                 return;
             }
-            await ObserveBirthAsync(new TurnBirthWatch(entry.DispatchId,
+            await RecordBirthAsync(new TurnBirthWatch(entry.DispatchId,
                     entry.SessionName, disconnects, attempt.Result, fallback, setup, entry.WorktreePath,
                     ConductorMessages.Text("turn.note.execution.fallback.prefix", ("reason", reason),
                         ("warnings", string.Join(" ", switched.Warnings)))), ct);

@@ -49,7 +49,7 @@ public sealed partial class TurnOrchestrator
     IReadOnlyList<TurnView> WithReturnSignals(
         IReadOnlyList<TurnView> rows, IReadOnlyDictionary<string, TurnLedgerEntry> entries)
     {
-        var held = rows.Select(view => entries.GetValueOrDefault(view.Id)?.CoordinatorSessionId)
+        var held = rows.Select(view => entries.GetValueOrDefault(view.Id)?.DispatchId)
             .OfType<string>().ToList();
         if (held.Count == 0) return rows;
 
@@ -60,8 +60,8 @@ public sealed partial class TurnOrchestrator
                 var entry = entries.GetValueOrDefault(view.Id);
                 return view with
                 {
-                    ReturnSignal = entry?.CoordinatorSessionId != null
-                        ? ReadReturnSignalStatus(unread, entry.CoordinatorSessionId)
+                    ReturnSignals = entry?.DispatchId != null
+                        ? ReadReturnSignalStatus(unread, entry.DispatchId)
                         : null,
                 };
             })
@@ -147,8 +147,8 @@ public sealed partial class TurnOrchestrator
                     ConductorMessages.Text("turn.not.found#part.detail.pruned.detail"));
 
             return new TurnDetailReport(
-                Turn: id,
-                Hub: null,
+                TurnId: id,
+                Project: null,
                 TaskRef: null,
                 TaskNumber: null,
                 PhaseNumber: null,
@@ -159,29 +159,29 @@ public sealed partial class TurnOrchestrator
                 CoordinatorLiveness: null,
                 CounterpartAddress: null,
                 ExecutionProfile: null,
-                ModelSpec: null,
-                EffortSpec: null,
+                Model: null,
+                Effort: null,
                 ProfileSource: null,
-                ProfileDerivations: null,
+                ProfileEvidence: null,
                 SessionId: null,
                 SessionName: null,
-                WorktreePath: null,
+                Worktree: null,
                 CreatedAt: null,
                 ClosedAt: null,
-                Open: false,
-                CurrentStanding: null,
+                RosterPresent: false,
+                Standing: null,
                 Evidence: null,
                 HostAlive: null,
                 StartedAt: null,
                 AgeHours: null,
                 TranscriptBytes: null,
-                SessionPresent: false,
+                RosterMeasured: false,
                 Warnings: warnings,
                 CoordinatorSessionId: null,
                 CoordinatorCurrentName: null,
                 DispatchId: null,
                 Birth: null,
-                BuildState: null,
+                Build: null,
                 ClosedBy: null,
                 CloseArm: null,
                 IssueRef: null,
@@ -216,8 +216,8 @@ public sealed partial class TurnOrchestrator
             : null;
 
         return new TurnDetailReport(
-            Turn: entry?.TurnId ?? enriched?.Id ?? id,
-            Hub: entry?.Project,
+            TurnId: entry?.TurnId ?? enriched?.Id ?? id,
+            Project: entry?.Project,
             TaskRef: entry?.TaskRef,
             TaskNumber: entry?.TaskNumber,
             PhaseNumber: entry?.PhaseNumber,
@@ -228,30 +228,30 @@ public sealed partial class TurnOrchestrator
             CoordinatorLiveness: coordinator?.Liveness,
             CounterpartAddress: entry?.CounterpartAddress,
             ExecutionProfile: entry?.ExecutionProfile,
-            ModelSpec: entry?.Model,
-            EffortSpec: entry?.Effort,
+            Model: entry?.Model,
+            Effort: entry?.Effort,
             ProfileSource: entry?.ProfileSource,
-            ProfileDerivations: entry?.ProfileEvidence,
+            ProfileEvidence: entry?.ProfileEvidence,
             SessionId: enriched?.SessionId ?? entry?.SessionId,
             SessionName: entry?.SessionName,
-            WorktreePath: enriched?.Worktree ?? entry?.WorktreePath,
+            Worktree: enriched?.Worktree ?? entry?.WorktreePath,
             CreatedAt: entry?.CreatedAt,
             ClosedAt: entry?.ClosedAt,
-            Open: enriched is not null,
-            CurrentStanding: enriched?.Standing
+            RosterPresent: enriched is not null,
+            Standing: enriched?.Standing
                 ?? (awaitingBuild ? "awaiting-build" : awaitingBirth ? "awaiting-birth" : null),
             Evidence: enriched?.Evidence ?? evidence?.Text.Text,
             HostAlive: enriched?.HostAlive,
             StartedAt: enriched?.StartedAt,
             AgeHours: enriched?.AgeHours,
             TranscriptBytes: enriched?.TranscriptBytes,
-            SessionPresent: sessionHere,
+            RosterMeasured: sessionHere,
             Warnings: warnings,
             CoordinatorSessionId: entry?.CoordinatorSessionId,
             CoordinatorCurrentName: coordinator?.CurrentName,
             DispatchId: entry?.DispatchId,
             Birth: entry is null ? null : BirthOf(entry),
-            BuildState: birthBuild,
+            Build: birthBuild,
             ClosedBy: entry?.ClosedBy,
             CloseArm: entry?.CloseArm,
             IssueRef: entry?.IssueRef,

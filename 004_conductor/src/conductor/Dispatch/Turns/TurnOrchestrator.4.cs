@@ -12,7 +12,7 @@ public sealed partial class TurnOrchestrator
     /// Waits for the build job and summarizes it. A missing or unreadable job is reported as text
     /// rather than thrown.
     /// </summary>
-    public async Task<string> VerifyAsync(string jobId, CancellationToken ct)
+    public async Task<string> AwaitVerifySummaryAsync(string jobId, CancellationToken ct)
     {
         try
         {
@@ -33,16 +33,16 @@ public sealed partial class TurnOrchestrator
     /// dependency; operational detail goes to <paramref name="warnings"/>. An accepted dependency
     /// that is not carried refuses the start with a conflict.
     /// </summary>
-    private static async Task<List<string>> verify_upstream_preflight(
-        IReadOnlyList<PhaseSummary>? summaries,
-        List<string> warnings,
-        string? listFailure,
-        IReadOnlyList<DependencyReading> chain,
-        int phaseNumber,
+    internal static async Task<List<string>> CheckDependenciesMergedAsync(
         TurnCarriage carriage,
         int taskNumber,
+        int phaseNumber,
         int? resolvesPhase,
+        IReadOnlyList<PhaseSummary>? summaries,
+        string? listFailure,
+        IReadOnlyList<DependencyReading> chain,
         string worktreePath,
+        List<string> warnings,
         CancellationToken ct)
     {
         var lines = new List<string>();

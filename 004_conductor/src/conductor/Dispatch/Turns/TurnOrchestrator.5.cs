@@ -8,7 +8,7 @@ namespace PriroTec.Conductor.Dispatch.Turns;
 
 public sealed partial class TurnOrchestrator
 {
-    public async Task<DispatchTurnReport> RunAsync(DispatchTurnRequest request, CancellationToken ct = default)
+    public async Task<DispatchTurnReport> DispatchTurnAsync(DispatchTurnRequest request, CancellationToken ct = default)
     {
         var intent = TurnIntent.Parse(request.Intent);
 

@@ -6,7 +6,7 @@ namespace PriroTec.Conductor.Dispatch.Turns;
 
 public sealed partial class TurnOrchestrator
 {
-    private async Task RunVerifyLaunchAsync(
+    private async Task LaunchAfterBuildAsync(
         TurnVerifyLaunch pending,
         CancellationToken ct)
     {
@@ -31,7 +31,7 @@ public sealed partial class TurnOrchestrator
             return;
         }
 
-        if (!turns.ReleaseForLaunch(ctx,
+        if (!kmj.ReleaseForLaunch(ctx,
                 ConductorMessages.Text("turn.note.verify.released", ("summary", summary)), message))
             return;
         IReadOnlySet<string> priorPeers;
@@ -91,7 +91,7 @@ public sealed partial class TurnOrchestrator
                 profile = switched.Profile;
                 message = compose(profile, summary);
                 args = launchArgs(profile, message);
-                if (!turns.SwitchToFallback(ctx, profile, null, message,
+                if (!kmj.SwitchToFallback(ctx, profile, null, message,
                         laneSlot.LaneKeyId(cwd)))
                 {
                     StampLaunchFailure(ctx,
@@ -133,7 +133,7 @@ public sealed partial class TurnOrchestrator
                 ("profile", profile.Describe()), ("reason", profile.FallbackReason))}";
         }
 
-        await ObserveBirthAsync(new TurnBirthWatch(ctx, cut, priorPeers, attempt.Result!,
+        await RecordBirthAsync(new TurnBirthWatch(ctx, cut, priorPeers, attempt.Result!,
             profile, launch, cwd, what), ct);
     }
 }

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using PriroTec.AgentCli;
 using PriroTec.Conductor.Errors;
 using PriroTec.Conductor.Messages;
 using PriroTec.Conductor.Utilities;
@@ -21,27 +22,28 @@ public sealed partial class TurnOrchestrator
     /// <param name="verifySummary">The profile verification summary.</param>
     /// <param name="launchArgs">Builds launch arguments for fallback profiles.</param>
     /// <param name="roster">The pre-launch runtime roster.</param>
-    private async Task<(TurnBirthReading Birth, TurnExecutionProfile Profile, string Message)> LaunchAndBirthAsync(
+    private async Task<(TurnBirthReading Birth, TurnExecutionProfile Profile, string Message)> LaunchDispatchNowAsync(
         string dispatchId,
         string sessionName,
-        TurnExecutionProfile profile,
+        IReadOnlyList<TurnView> roster,
         FallbackSite site,
+        TurnExecutionProfile profile,
+        string message,
         LaunchCommand args,
-        CancellationToken ct,
+        string? verifySummary,
+        Func<TurnExecutionProfile, string, string> compose,
+        Func<TurnExecutionProfile, string, LaunchCommand> launchArgs,
         List<string> refreshed,
         List<string> warnings,
-        string message,
-        Func<TurnExecutionProfile, string, string> compose,
-        string? verifySummary,
-        Func<TurnExecutionProfile, string, LaunchCommand> launchArgs,
-        IReadOnlyList<TurnView> roster)
+        CancellationToken ct)
     {
         TurnExecutionProfile current = profile;
         string worktreePath = site.WorktreePath;
         LaneLaunch laneLaunch = site.LaneLaunch;
+        LaunchAttempt attempt;
         try
         {
-            LaunchAttempt attempt = await this.TryLaunchAsync(args, worktreePath, ct);
+            attempt = await this.TryLaunchAsync(args, worktreePath, ct);
             string? failure = attempt.Failure;
             if (failure is not null)
             {
@@ -115,7 +117,7 @@ public sealed partial class TurnOrchestrator
         {
             try
             {
-                await this.birthResolver(dispatchId, sessionName, laneLaunch.ExistingAgents, regenerateContext: false, preLaunchIds, ct);
+                await this.RecordBirthAsync(new TurnBirthWatch(dispatchId, sessionName, preLaunchIds, attempt.Result!, current, laneLaunch, worktreePath), ct);
             }
             catch (Exception fault)
             {
@@ -133,11 +135,9 @@ public sealed partial class TurnOrchestrator
     /// <param name="fallback">The active fallback profile.</param>
     /// <param name="message">The composed prompt message.</param>
     /// <param name="ct">The cancellation token.</param>
-    private async Task<(IReadOnlySet<string> PreLaunchIds, LaunchAttempt Attempt)> RepairLaunchAsync(
-        string dispatchId,
-        string sessionName,
-        LaneLaunch setup,
+    private async Task<(IReadOnlySet<string> PreLaunchIds, LaunchAttempt Attempt)> LaunchMidTurnFallbackAsync(
         TurnLedgerEntry entry,
+        LaneLaunch setup,
         TurnExecutionProfile fallback,
         string message,
         CancellationToken ct)

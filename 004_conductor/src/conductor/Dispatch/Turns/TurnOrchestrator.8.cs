@@ -9,7 +9,7 @@ namespace PriroTec.Conductor.Dispatch.Turns;
 
 public sealed partial class TurnOrchestrator
 {
-    public async Task<(string Source, TurnLaneSelection Seat)> SelectResumeSeatAsync(
+    public async Task<(string Source, TurnLaneSelection Seat)> SelectOrOpenSeatAsync(
         Func<Task<TurnLaneSelectionInput>> measure,
         Action<string> deriveSessionName)
     {
@@ -27,19 +27,19 @@ public sealed partial class TurnOrchestrator
                     ("area", opening.Areas.Single()), ("kind", opening.Kind))
                 : ConductorMessages.Text("turn.note.dispatch.seat#raced",
                     ("lane", opening.Lane));
-            return (selected.Source, new TurnLaneSelection(
-                opened ? "opened" : selected.Seat.Source,
-                $"{openingNote}; {selected.Seat.Rationale}")
+            return (selected.Lane, new TurnLaneSelection(
+                opened ? "opened" : selected.Selection.Source,
+                $"{openingNote}; {selected.Selection.Rationale}")
             {
-                Brief = $"{openingNote}; {selected.Seat.Brief ?? selected.Seat.Rationale}"
+                Brief = $"{openingNote}; {selected.Selection.Brief ?? selected.Selection.Rationale}"
             });
         }
         var selectedSeat = TurnLaneSelector.Select(input);
         return selectedSeat;
     }
 
-    public async Task<TurnVerifyBuild> VerifyBuildAsync(PriroTec.Conductor.Dispatch.Clients.PhaseDetail phase,
-        int phaseNumber, string? taskRef, string dispatchId,
+    public async Task<TurnVerifyBuild> StartVerifyBuildAsync(PriroTec.Conductor.Dispatch.Clients.PhaseDetail phase,
+        string? taskRef, int phaseNumber, string dispatchId,
         BuildRequestOrigin origin, PhaseArea area, CancellationToken ct)
     {
         var context = phase.TaskContext;
@@ -94,7 +94,7 @@ public sealed partial class TurnOrchestrator
             : new(job.Id, AwaitingBuildSlot(job.Id), job);
     }
 
-    public async Task<LaunchAttempt> TryLaunchAsync(LaunchCommand args,
+    private async Task<LaunchAttempt> TryLaunchAsync(LaunchCommand args,
         string? worktreePath, CancellationToken ct)
     {
         try
@@ -110,7 +110,7 @@ public sealed partial class TurnOrchestrator
         }
     }
 
-    public async Task<IReadOnlyList<TurnView>> WithReturnStatusAsync(
+    public async Task<IReadOnlyList<TurnView>> WithReturnDeliveryAsync(
         IReadOnlyList<TurnView> rows, IReadOnlyDictionary<string, TurnLedgerEntry> entries,
         CancellationToken ct)
     {

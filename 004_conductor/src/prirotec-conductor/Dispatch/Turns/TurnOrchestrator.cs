@@ -3,6 +3,7 @@ using PriroTec.Conductor.Cli;
 using PriroTec.Conductor.Dispatch.Builds;
 using PriroTec.Conductor.Dispatch.Clients;
 using PriroTec.Conductor.Dispatch.Process;
+using PriroTec.Conductor.Dispatch.Profiles;
 using PriroTec.Conductor.Dispatch.Settings;
 using PriroTec.Conductor.Messages;
 using PriroTec.Conductor.Sessions;
@@ -11,17 +12,23 @@ namespace PriroTec.Conductor.Dispatch.Turns;
 
 public sealed partial class TurnOrchestrator
 {
-    async Task<HeldDispatch> PrepareHeldAsync(PhaseLaunchContext ctx, PhasePayload phase,
-        ProfileSelector requestedStamp, TurnReadiness ready,
-        string? foreignHolder, SendDispatchResult? reservation)
+    async Task<HeldDispatch> PrepareHeldDispatchAsync(DispatchTurnRequest request, PhaseDetail phase,
+        PhaseTaskContext ctx, string taskRef, string intent, string lane, LaneRole laneRole,
+        TurnLaneSelection laneSelection, DispatchReady ready, TurnExecutionProfile profile,
+        TurnProfileContext profileContext, string worktreePath, TurnResolutionTarget? resolutionTarget,
+        PrepareRequest prepareTemplate, ProfileSelector requestedStamp, TurnLanguage language,
+        TurnPermissionSet permissions, string sessionName, string? environment,
+        IReadOnlyList<PhaseSummary>? phaseList, string? phaseListFailure, IReadOnlyList<DependencyReading> chain,
+        string? foreignHolder, PhaseAreaDecision? areaDecision, TurnSkillExclusion? skillExclusion,
+        PriroTec.Conductor.Dispatch.Local.LocalModelReservation? reservation, List<string> refreshed, List<string> warnings, CancellationToken ct)
     {
         (IReadOnlyList<TurnView> roster, IReadOnlyList<TurnPeer> peers,
                 IReadOnlyList<string> issues, IReadOnlySet<string> _) =
-            await turnRead.ReadRosterAsync(includeExited: false, ct);
+            await turnRead.ReadRosterAsync(false, ct);
         var ledgerEntries = ledger.ListOpen();
         var laneWait = BlockerWait(request.ReturnAddress, request.DisjointTopology, peers);
         TurnOrchestrator.RequireLaneFree(roster, ledgerEntries, issues, worktreePath, lane,
-            wait: laneWait);
+            waitFor: laneWait);
         await laneSlots.RequireScopeFreeAsync(
             phase, intent, worktreePath, laneRole, ledgerEntries, warnings, wait: laneWait,
             ct, area: ready.Area);
@@ -79,7 +86,7 @@ public sealed partial class TurnOrchestrator
                 : null;
 
         await laneSlots.EnsureLaneDependenciesAsync(worktreePath, ready.Area, refreshed, warnings, ct);
-        IReadOnlyList<string> dependencies = await TurnOrchestrator.CheckDependenciesMergedAsync(
+        List<string> dependencies = await TurnOrchestrator.CheckDependenciesMergedAsync(
             Carriage, ctx.TaskNumber, request.PhaseNumber, resolutionTarget?.OriginalPhase,
             phaseList, phaseListFailure, chain, worktreePath, warnings, ct);
         (string? launchAuth, string? subject, double? dailyLimit) = ApplyDispatchEnvironment(

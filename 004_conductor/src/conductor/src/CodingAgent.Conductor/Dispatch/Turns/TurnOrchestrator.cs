@@ -8,10 +8,10 @@ namespace PriroTec.Conductor.Dispatch.Turns;
 
 public sealed partial class TurnOrchestrator
 {
-    public async Task<TurnRosterReport> RosterAsync(
-        string? lane, TurnRosterQuery? query, bool includeCompleted,
+    public async Task<TurnRosterReport> ListTurnsAsync(
+        string? lane, bool includeCompleted, string? coordinator,
         CancellationToken ct,
-        string? coordinator = null, int? cooledHours = null,
+        TurnRosterQuery? query = null, int? cooledOlderThanHours = null,
         bool measureReturnDelivery = false)
     {
         var resolved = query is null ? null : TurnRosterPaging.Resolve(query);
@@ -57,7 +57,7 @@ public sealed partial class TurnOrchestrator
         var scopedHandedOver = string.IsNullOrWhiteSpace(lane)
             ? handedOver
             : handedOver?.Where(
-                h => string.Equals(h.FromLane, lane, StringComparison.Ordinal)).ToList();
+                h => string.Equals(h.Lane, lane, StringComparison.Ordinal)).ToList();
         TurnWaitCommand? waitCommand = null;
         if (!string.IsNullOrWhiteSpace(coordinator))
         {
@@ -77,9 +77,9 @@ public sealed partial class TurnOrchestrator
         if (resolved is null)
         {
             TurnCooledWindow? cooledWindow = null;
-            if (cooledHours is not null)
+            if (cooledOlderThanHours is not null)
                 (enriched, cooledWindow) = TurnRosterPaging.ApplyCooledWindow(
-                    enriched, cooledHours, timeProvider.GetUtcNow());
+                    enriched, cooledOlderThanHours, timeProvider.GetUtcNow());
             var measured = measureReturnDelivery
                 ? await WithReturnDeliveryAsync(enriched, ledger, ct)
                 : enriched;
@@ -115,7 +115,7 @@ public sealed partial class TurnOrchestrator
     /// olmayan oturum teslim kanitliysa hemen doner; okuma basarili olup gorulmus oturum
     /// idle kaldiysa <c>born-idle</c>, hic gorulmediyse <c>not-confirmed</c> olur.
     /// </summary>
-    public async Task<(TurnBirthStamp Stamp, TurnView? View)> ObserveBirthAsync(
+    private async Task<(TurnBirthStamp Stamp, TurnView? View)> ObserveBirthAsync(
         TurnBirthWatch watch, CancellationToken ct)
     {
         var (_, session, knownTurnIds, result, _, _, _, _) = watch;
@@ -135,13 +135,13 @@ public sealed partial class TurnOrchestrator
                 var binding = TurnLaunchBinding.Resolve(views, session, knownTurnIds, result.Stdout);
                 var ambiguity = binding.Ambiguity;
                 if (ambiguity is not null)
-                    return BirthOutcome("ambiguous", ConductorMessages.Text(
+                    return StampBirth("ambiguous", ConductorMessages.Text(
                         "turn.note.birth.ambiguous", ("ambiguity", ambiguity)), null);
                 turn = binding.Turn;
                 if (turn is not null && turn.Standing != "idle")
                 {
                     if (DeliveryEvidenced(turn))
-                        return BornOutcome(turn, binding.Via, attempt, string.Empty);
+                        return StampBorn(turn, binding.Via, attempt, string.Empty, attempts);
                     seen = (turn, binding.Via, attempt);
                 }
             }
@@ -159,13 +159,13 @@ public sealed partial class TurnOrchestrator
             }
         }
         if (turn?.Standing == "idle")
-            return BirthOutcome("born-idle", ConductorMessages.Text(
+            return StampBirth("born-idle", ConductorMessages.Text(
                 "turn.note.birth.born.idle",
                 ("session", session), ("turnId", turn.Id), ("evidence", turn.Evidence)), turn);
         if (seen is { } pending)
-            return BornOutcome(pending.Turn, pending.Via, pending.Attempt, ConductorMessages.Text(
-                "turn.note.birth.born#part.delivery.unverified", ("standing", pending.Turn.Standing)));
-        return BirthOutcome("not-confirmed", ConductorMessages.Text(
+            return StampBorn(pending.Turn, pending.Via, pending.Attempt, ConductorMessages.Text(
+                "turn.note.birth.born#part.delivery.unverified", ("standing", pending.Turn.Standing)), attempts);
+        return StampBirth("not-confirmed", ConductorMessages.Text(
             "turn.note.birth.not.confirmed",
             ("session", session), ("attempts", attempts),
             ("output", TurnSessionHost.Tail(result.Stdout, result.Stderr))), null);

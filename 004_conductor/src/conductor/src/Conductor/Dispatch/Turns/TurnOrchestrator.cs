@@ -7,11 +7,11 @@ namespace PriroTec.Conductor.Dispatch.Turns;
 
 public sealed partial class TurnOrchestrator
 {
-    public async Task<TurnEventPage> ReadEventsAsync(
+    public async Task<TurnEventPage> ReadTurnEventsAsync(
         string turnId,
         IEnumerable<string>? kinds,
-        int? limit = null,
         int? cursor = null,
+        int? limit = null,
         CancellationToken ct = default)
     {
         var id = (turnId ?? "").Trim();
@@ -79,7 +79,7 @@ public sealed partial class TurnOrchestrator
                 + ConductorMessages.Text("turn.events.page#part.masked"));
     }
 
-    public async Task<(PhaseDetail? Detail, string? Failure)> CloseExemptionAsync(
+    public async Task<(PhaseDetail? Detail, string? Failure)> ReadTurnPhaseAsync(
         TurnLedgerEntry? entry,
         CancellationToken ct = default)
     {

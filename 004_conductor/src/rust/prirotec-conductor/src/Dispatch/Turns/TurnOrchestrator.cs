@@ -36,11 +36,11 @@ public sealed partial class TurnOrchestrator
             ("harvestFailure", harvestFailure), ("stopFailure", stopFailure), ("cancelWindows", TurnCancelWindows),
             ("session", entry.SessionName));
         return new CloseTurnReport(
-            entry.DispatchId, NotBornStanding, force, EvidenceProposal: "", Evidence: evidence,
-            HarvestFailure: harvestFailure, StopFailure: stopFailure, Source: "terminal-tail",
+            entry.DispatchId, NotBornStanding, force, Harvest: "", Message: evidence,
+            HarvestFailure: harvestFailure, StopFailure: stopFailure, HarvestSource: "terminal-tail",
             Transcript: new TurnTranscriptReading("unmeasured", null, null,
                 ConductorMessages.Text("turn.note.close.unborn#part.transcript")),
-            Events: null, Usage: usage, UsageFailure: null, Leases: null, ClosedAt: null, ClosedKeys: null);
+            Events: null, Usage: usage, Exemption: null, KeyRevocations: null, AlreadyClosedAt: null, Hints: null);
     }
 
     /// <summary>Idempotence: a second close of a closed unborn row reports the row as it stands
@@ -56,11 +56,11 @@ public sealed partial class TurnOrchestrator
             ("reason", entry.CloseReason ?? "olculemedi"), ("birth", entry.BirthOutcome),
             ("session", entry.SessionName));
         return new CloseTurnReport(
-            entry.DispatchId, NotBornStanding, force, EvidenceProposal: "", Evidence: evidence,
-            HarvestFailure: harvestFailure, StopFailure: stopFailure, Source: "terminal-tail",
+            entry.DispatchId, NotBornStanding, force, Harvest: "", Message: evidence,
+            HarvestFailure: harvestFailure, StopFailure: stopFailure, HarvestSource: "terminal-tail",
             Transcript: new TurnTranscriptReading("unmeasured", null, null,
                 ConductorMessages.Text("turn.note.close.unborn#part.transcript")),
-            Events: null, Usage: usage, UsageFailure: null, Leases: null, ClosedAt: entry.ClosedAt, ClosedKeys: null);
+            Events: null, Usage: usage, Exemption: null, KeyRevocations: null, AlreadyClosedAt: entry.ClosedAt, Hints: null);
     }
 
     /// <summary>A row that was bound and then lost its turn join: no process, transcript or slot of
@@ -83,14 +83,14 @@ public sealed partial class TurnOrchestrator
             : null;
         var stopFailure = "turn.close.stop.failed: " + ConductorMessages.Text("turn.close.stop.failed#rosterless");
         return new CloseTurnReport(
-            turnId, RosterlessStanding, force, EvidenceProposal: "",
-            Evidence: ConductorMessages.Text("turn.note.close.rosterless",
+            turnId, RosterlessStanding, force, Harvest: "",
+            Message: ConductorMessages.Text("turn.note.close.rosterless",
                 ("dispatchId", entry.DispatchId), ("birth", entry.BirthOutcome),
                 ("harvestFailure", harvestFailure is null ? "" : harvestFailure + " "), ("stopFailure", stopFailure))
             + NoWorkPart(events),
-            HarvestFailure: harvestFailure, StopFailure: stopFailure, Source: events is null ? "terminal-tail" : "transcript-events",
-            Transcript: transcript.Reading, Events: events, Usage: usage, UsageFailure: null, Leases: null,
-            ClosedAt: null, ClosedKeys: null);
+            HarvestFailure: harvestFailure, StopFailure: stopFailure, HarvestSource: events is null ? "terminal-tail" : "transcript-events",
+            Transcript: transcript.Reading, Events: events, Usage: usage, Exemption: null, KeyRevocations: null,
+            AlreadyClosedAt: null, Hints: null);
     }
 
     private static string CloseMessage(TurnView turn, TurnTranscriptReading transcript,

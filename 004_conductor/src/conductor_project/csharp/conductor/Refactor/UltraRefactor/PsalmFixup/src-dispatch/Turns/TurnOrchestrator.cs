@@ -61,6 +61,7 @@ public sealed partial class TurnOrchestrator
             kmr.ForCoordinator(name, peers));
     }
 
+#if SECOND_COPY // derlenen: CheckDependenciesMergedAsync (TurnOrchestrator.4.cs)
     internal static async Task<List<string>> CheckDependenciesMergedAsync(
         TurnCarriage carriage, int taskNumber, int phaseNumber, int? resolvesPhase,
         IReadOnlyList<PhaseSummary>? summaries, string? listFailure,
@@ -75,6 +76,7 @@ public sealed partial class TurnOrchestrator
         warnings.AddRange(preflight);
         return preflight;
     }
+#endif
 
     /// <summary>Refuses a do-dispatch of a pending phase while a dependency it builds on is still open.</summary>
     internal static void RequireDependenciesDone(
@@ -139,6 +141,7 @@ public sealed partial class TurnOrchestrator
         return new LaneBaseRequest(taskRef, context.TaskNumber, pending, branch, intent == "verify");
     }
 
+#if SECOND_COPY // derlenen: ReadPreviousPhaseBindingAsync (src/Api)
     /// <summary>Reads the previous phase's profile binding. A missing previous phase is legal
     /// (first phase); only a boundary failure throws.</summary>
     private async Task<(bool? Bound, TurnBindingSource Source)> ReadPreviousPhaseBindingAsync(
@@ -195,6 +198,7 @@ public sealed partial class TurnOrchestrator
             return (await ProfileBindingReader.ReadExactBindingStateFromHeadAsync(target, ct), TurnBindingSource.Unbound);
         }
     }
+#endif
 
     /// <summary>Reads the phase list for preflight binding checks. On an expected failure,
     /// returns null plus the failure text.</summary>
@@ -210,6 +214,7 @@ public sealed partial class TurnOrchestrator
         }
     }
 
+#if SECOND_COPY // derlenen: ReadBoundPhaseBindingAsync (src/PriroTec.Conductor)
     private async Task<(bool? Bound, TurnBindingSource Source)> ReadBoundPhaseBindingAsync(
         int taskNumber, int phaseNumber, PhaseSummary current, IReadOnlyList<PhaseSummary> phases,
         string? listFailure, List<string> preflight, List<string> warnings, CancellationToken ct)
@@ -250,7 +255,9 @@ public sealed partial class TurnOrchestrator
             ("phase", phaseNumber)));
         return (false, TurnBindingSource.Unbound);
     }
+#endif
 
+#if SECOND_COPY // derlenen: StartVerifyBuildAsync (TurnOrchestrator.8.cs)
     /// <summary>Starts a verify build for a dispatched phase. The entry is marked submitted
     /// before the start, so a lost response never strands a build already running; a start
     /// that faults releases the mark.</summary>
@@ -286,6 +293,7 @@ public sealed partial class TurnOrchestrator
         }
         return new TurnVerifyBuild(started.JobId, await AwaitVerifySummaryAsync(started.JobId, ct));
     }
+#endif
 
     /// <summary>The build origin of a verify dispatch, recording why no coordinator can be
     /// reached when its address or session is missing.</summary>
@@ -380,8 +388,8 @@ public sealed partial class TurnOrchestrator
             var recovered = setup!;
             var current = CurrentProfileOf(entry);
             var stored = entry.LaunchMessage;
-            kmn.Run(cancelToken => ResumeAwaitingBuildAsync(recovered, dispatchId, current, stored, recovered.JobId!, job!, cancelToken));
-            settled.Add($"{dispatchId}: {recovered.JobId} ({job!.Status})");
+            kmn.Run(cancelToken => ResumeAwaitingBuildAsync(recovered, dispatchId, current, stored, entry.BuildJobId!, job!, cancelToken));
+            settled.Add($"{dispatchId}: {entry.BuildJobId} ({job!.Status})");
         }
         return new TurnAwaitingBuildRecovery(settled, releases);
     }

@@ -1,0 +1,216 @@
+using PriroTec.Conductor.AppPaths;
+using PriroTec.Conductor.Configuration;
+using PriroTec.Conductor.Dispatch.Builds;
+using PriroTec.Conductor.Dispatch.Clients;
+using PriroTec.Conductor.Dispatch.Local;
+using PriroTec.Conductor.Issues;
+using PriroTec.Conductor.Settings;
+using PriroTec.Conductor.Errors;
+using PriroTec.Conductor.Messages;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+
+namespace PriroTec.Conductor.Dispatch.Turns;
+
+// Orkestratorun durumu: kurucunun doldurdugu alanlar.
+public sealed partial class TurnOrchestrator
+{
+    private readonly ITaskServerClient kmi;
+    private readonly ITurnLedger kmj;
+    private readonly TurnSessionHost kmk;
+    private readonly TurnLaneSlots kml;
+    private readonly BuildService kmm;
+    private readonly ITurnBirthScheduler kmn;
+    private readonly IOptions<ConductorOptions> kmo;
+    private readonly TimeProvider kmp;
+    private readonly ILogger<TurnOrchestrator> kmq;
+    private readonly TurnWaitCommandSource kmr;
+    private readonly ITurnPermissionRuleSource? kms;
+    private readonly IIssueClient? kmt;
+    private readonly IIdentityClient? kmu;
+    private readonly LocalModelReservations? kmv;
+    private readonly TurnPhaseHolderGate? kmw;
+    private readonly ITurnCallerSessionProbe? kmx;
+
+    // Govdelerin ayni durumu okudugu diger adlar.
+    private ITurnLedger ledger => kmj;
+    private ITurnLedger turnLedger => kmj;
+    private ITurnLedger dispatchLedger => kmj;
+    private ITurnLedger _orders => kmj;
+    private ITurnLedger _registry => kmj;
+    private TurnSessionHost turns => kmk;
+    private TurnSessionHost _clients => kmk;
+    private TurnSessionHost _client => kmk;
+    private TurnSessionHost _transcripts => kmk;
+    private TurnSessionHost _git => kmk;
+    private TurnSessionHost processes => kmk;
+    private TurnSessionHost rosterSource => kmk;
+    private TurnSessionHost rosters => kmk;
+    private TurnSessionHost roster => kmk;
+    private TurnSessionHost rosterReader => kmk;
+    private TurnSessionHost turnRead => kmk;
+    private TurnSessionHost cluster => kmk;
+    private TurnLaneSlots laneSlots => kml;
+    private TurnLaneSlots laneSlot => kml;
+    private TurnLaneSlots workspaces => kml;
+    private TurnLaneSlots prepare => kml;
+    private TurnLaneSlots _repos => kml;
+    private TurnLaneSlots keys => kml;
+    private TurnLaneSlots laneIdentities => kml;
+    private ITaskServerClient store => kmi;
+    private ITaskServerClient phases => kmi;
+    private ITaskServerClient _upstream => kmi;
+    private BuildService jobs => kmm;
+    private BuildService _builds => kmm;
+    private ITurnBirthScheduler backgroundTasks => kmn;
+    private TimeProvider timeProvider => kmp;
+    private TimeProvider _timeProvider => kmp;
+    private TimeProvider clock => kmp;
+    private TimeProvider _gate => kmp;
+    private ILogger<TurnOrchestrator> logger => kmq;
+    private TurnWaitCommandSource coordinators => kmr;
+    private TurnWaitCommandSource coordination => kmr;
+    private TurnWaitCommandSource returnSites => kmr;
+    private TurnWaitCommandSource turnLeases => kmr;
+    private IIdentityClient? projects => kmu;
+    private LocalModelReservations? reservations => kmv;
+    private TurnPhaseHolderGate? phaseHolders => kmw;
+    private TurnPhaseHolderGate? workerLease => kmw;
+    // Kapsam sorusu konsola yazilir (TurnReadLine konsoldan okur).
+    private TextWriter interactive => Console.Out;
+
+    // Sabitler: olay penceresi (1-100, varsayilan 50), izin reddi raporunun tur sayisi, hasat tavani.
+    private const int EventsDefaultLimit = 50;
+    private const int DenialsDefaultTurns = 20;
+    private const int SummaryProblemEvents = 5;
+    private const int HarvestMaxChars = 4000;
+    private const string NotBornStanding = "not-born";
+    private const string RosterlessStanding = "rosterless";
+    private const string MidTurnStopBlocker = "stop";
+    private const string DependencyNotDoneCode = "turn.dispatch.dependency.not.done";
+
+    // Dis surecin sinirindaki hata: isbirlikli iptal disindaki her istisna.
+    private static bool IsBoundaryFault(Exception ex) => ex is not OperationCanceledException;
+
+    // Kapanis (shutdown) iptali: istisna iptal, belirtec de iptal edilmis.
+    private static bool StoppedBy(Exception ex, CancellationToken ct) =>
+        ex is OperationCanceledException && ct.IsCancellationRequested;
+
+    // Sinir hatasini gunluge yazar, satira yazilacak metni dondurur.
+    private string BoundaryFault(Exception ex, string dispatchId, string where)
+    {
+        kmq.LogError(ex, "Tur {DispatchId} {Where} adiminda dustu", dispatchId, where);
+        return where + ": " + ConductorException.Describe(ex);
+    }
+
+    private void StampLaunchFailure(string dispatchId, string failure) =>
+        kmj.StampBirth(dispatchId, new TurnBirthStamp(TurnBirthOutcome.LaunchFailed, failure, kmp.GetUtcNow()));
+
+    private void StampShutdownCut(string dispatchId, string sessionName, string job, string what) =>
+        StampLaunchFailure(dispatchId, ConductorMessages.Text("turn.note.birth.shutdown",
+            ("session", sessionName), ("job", job), ("what", what)));
+
+    // Firlatan baslatma ya da dogum: dogum launch-failed damgalanir, dogmamis satir kapanir.
+    private void CloseFaultedLaunch(string dispatchId, Exception fault, string where)
+    {
+        var failure = BoundaryFault(fault, dispatchId, where);
+        StampLaunchFailure(dispatchId, failure);
+        kmj.MarkUnbornClosed(dispatchId, kmp.GetUtcNow(), where, failure);
+    }
+
+    private void CloseFaultedBirth(string dispatchId, Exception fault, string where) =>
+        CloseFaultedLaunch(dispatchId, fault, where);
+
+    // Dogum yoklamasinin sonucu deftere yazilir (varsa not onekiyle).
+    private async Task RecordBirthAsync(TurnBirthWatch watch, CancellationToken ct)
+    {
+        var (stamp, _) = await ObserveBirthAsync(watch, ct);
+        kmj.StampBirth(watch.DispatchId, watch.NotePrefix is null ? stamp : stamp with { Note = watch.NotePrefix + " " + stamp.Note });
+    }
+
+    private TurnBirthReading PendingBirth(string dispatchId, string sessionName) =>
+        new(dispatchId, TurnBirthOutcome.Pending, ConductorMessages.Text("turn.note.birth.pending"), null, null, sessionName);
+
+    private static TurnBirthReading BirthOf(TurnLedgerEntry entry) =>
+        new(entry.DispatchId, entry.BirthOutcome, entry.BirthNote ?? "", entry.TurnId, entry.SessionId, entry.SessionName,
+            entry.BirthMeasuredAt, entry.ProfileEvidence, entry.SkillEvidence, entry.SkillExclusion);
+
+    // Dogum okumasi: satir ve satirin hala acik olup olmadigi.
+    public (TurnBirthReading Reading, bool Open) ReadTurnBirthRow(string dispatchId)
+    {
+        var id = (dispatchId ?? "").Trim();
+        if (id.Length == 0) throw TurnErrors.IdRequired();
+        var entry = kmj.Find(id) ?? throw TurnErrors.NotFound(id, ConductorMessages.Text("turn.not.found#part.where.ledger"));
+        return (BirthOf(entry), entry.ClosedAt is null);
+    }
+
+    public TurnBirthReading ReadTurnBirth(string dispatchId) => ReadTurnBirthRow(dispatchId).Reading;
+
+    // Teslim kaniti: oturumun transcript'i icerik tasiyor.
+    private static bool DeliveryEvidenced(TurnView turn) => turn.TranscriptBytes is > 0;
+
+    private static string BytesText(long? bytes) => bytes is { } b ? b + " bayt" : "olculemedi";
+
+    private static IReadOnlyList<TurnReturnSignalView>? ReadReturnSignalStatus(
+        IReadOnlyDictionary<string, IReadOnlyList<TurnReturnSignal>> unread, string dispatchId) =>
+        unread.TryGetValue(dispatchId, out var signals) && signals.Count > 0
+            ? signals.Select(TurnReturnSignalView.Of).ToList()
+            : null;
+
+    private TurnUsageSummary RecordAndReadUsage(string dispatchId, TurnUsageMeasurement measurement)
+    {
+        kmj.RecordUsage(dispatchId, measurement);
+        return TurnUsageSummary.From(kmj.Find(dispatchId)!, kmj.ListUsage(dispatchId));
+    }
+
+    // Tur ortasi gecisin engeli: ayni engel bir kez, sabit onekle dogum notuna yazilir.
+    private void NoteMidTurnBlocker(TurnLedgerEntry entry, TurnExecutionFailureWatch watch, string blocker, string note, Exception? failure)
+    {
+        if (watch.BlockerNoted(entry.DispatchId, blocker)) return;
+        if (failure is not null) kmq.LogWarning(failure, "Tur {DispatchId} tur ortasi gecisi kosamadi", entry.DispatchId);
+        if (kmj.AppendBirthNote(entry.DispatchId, MidTurnBlockedNote + " " + note)) watch.MarkBlockerNoted(entry.DispatchId, blocker);
+    }
+
+    // Yedek profille yeniden baslatma mesaji: turun defterdeki ilk mesaji; yoksa gecis olmaz.
+    private static string? MidTurnFallbackMessage(TurnLedgerEntry entry, TurnExecutionProfile fallback, string reason) =>
+        string.IsNullOrWhiteSpace(entry.LaunchMessage) ? null : entry.LaunchMessage;
+
+    private static ConductorException AlreadyLive(TurnView turn) =>
+        ConductorException.Conflict("turn.revive.live", ConductorMessages.Text("turn.revive.live",
+            ("turnId", turn.Id), ("standing", turn.Standing), ("evidence", turn.Evidence)));
+
+    // Canlandirilan turun agacinda baska bir tur (defter ya da roster) olmamali.
+    private static void RequireReviveLaneFree(IReadOnlyList<TurnView> views, IReadOnlyList<TurnLedgerEntry> open,
+        IReadOnlyList<string> rosterWarnings, string worktree, string turnId, string? dispatchId)
+    {
+        var others = TurnLaneOccupancy.In(TurnLaneOccupancy.Of(views, open, rosterWarnings.Count == 0), worktree)
+            .Where(o => o.Id != turnId && o.Id != dispatchId).ToList();
+        if (others.Count > 0)
+            throw ConductorException.Conflict("turn.lane.busy", ConductorMessages.Text("turn.lane.busy",
+                ("worktree", worktree), ("occupants", string.Join("; ", others.Select(o => o.Describe))),
+                ("lane", others[0].Entry?.Lane ?? worktree), ("cancelWindows", TurnCancelWindows)));
+    }
+
+    private async Task<LaneIdentityRefresh?> RefreshReviveIdentityAsync(string worktree, string? surface,
+        List<string> refreshed, CancellationToken ct)
+    {
+        var refresh = await kml.Prepare.RefreshIdentityAsync(worktree, surface!, kmk.Driver.Writers.Profile.ProfileSyncEditor, ct);
+        refreshed.AddRange(refresh?.Lines ?? [LaneIdentityRefresh.NoTargetLine]);
+        return refresh;
+    }
+
+    // Canlandirma kosamadiysa yeni basilan anahtar iptal edilir.
+    private async Task RevokeUnusedAsync(string worktree, LaneIdentityRefresh? refresh, CancellationToken ct)
+    {
+        if (refresh is null || kml.Prepare.FindLaneTree(worktree) is not { } tree) return;
+        await kml.Prepare.RevokeLaneKeyAsync(tree.Project, tree.Lane, refresh.KeyId, ct);
+    }
+
+    public async Task<ReviveTurnReport> ReviveTurnAsync(string turnId, string? message, CancellationToken ct)
+    {
+        var turn = await RequireTurnAsync(turnId, ct);
+        var given = !string.IsNullOrWhiteSpace(message);
+        return await ReviveWorktreeTurnAsync(turn, null!,
+            given ? message : ConductorMessages.Text("turn.revive.message#default"), given, ct);
+    }
+}
