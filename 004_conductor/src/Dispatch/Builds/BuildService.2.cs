@@ -47,7 +47,7 @@ public sealed partial class BuildService : IShutdownDrain
         var tests = new List<BuildOldCodeTest>();
         var undetermined = new List<string>(
             diff.Unparsed.Select(u => ConductorMessages.Text("build.oldcode.undetermined#unparsed", ("entry", u))));
-        foreach (var file in diff.Files.Where(f => !f.Deleted && !f.Binary && BuildTestPowerPatterns.LanguageOf(f.Path) != BuildLanguage.None))
+        foreach (var file in diff.Files.Where(f => !f.Deleted && !f.Binary && BuildTestPowerPatterns.LanguageOf(f.Path) != BuildSourceLanguage.None))
         {
             var (text, textReason) = await trees.ReadBlobAsync(request.RepoPath, changes.Head, file.Path, ct);
             if (text is null)

@@ -280,7 +280,7 @@ public sealed partial class BuildService : IShutdownDrain
         BuildRequest lane, CancellationToken cancellationToken = default)
     {
         Validate(lane);
-        if (lane.TreeKind != BuildTreeKind.EphemeralProbe)
+        if (lane.TreeKind != BuildTreeKind.Lane)
         {
             throw TreeKindInvalid(ConductorMessages.Text("build.tree.kind.invalid#lane"));
         }

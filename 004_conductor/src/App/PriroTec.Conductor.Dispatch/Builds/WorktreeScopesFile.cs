@@ -687,7 +687,7 @@ public sealed class WorktreeScopesFile
         Dictionary<string, BuildStepClaim> graphs = new(StringComparer.OrdinalIgnoreCase);
         List<List<BuildStepClaim>> claims = [.. candidates.Select(c => c.Entry.Plan!.Steps.Select(step =>
         {
-            string key = $"{(step.Kind is BuildStepKind.Dotnet or BuildStepKind.DotnetAnalyze ? "dotnet" : step.Kind)}:{step.Path}";
+            string key = $"{(step.Kind is BuildStepKind.DotnetBuild or BuildStepKind.DotnetTest ? "dotnet" : step.Kind)}:{step.Path}";
             if (!graphs.TryGetValue(key, out BuildStepClaim? claim)) graphs[key] = claim = BuildStepGraph.Claim(step, tree);
             return claim;
         }).ToList())];

@@ -147,7 +147,7 @@ public sealed partial class BuildService : IShutdownDrain
         return finished;
     }
 
-    private async Task<BuildJobRecord> MeasureAsync(Measurement measurement, CancellationToken ct)
+    private async Task<BuildJobRecord> RestoreToolsAsync(Measurement measurement, CancellationToken ct)
     {
         BuildJobRecord current = measurement.Job;
         BeginStep(measurement, "deps:dotnet-tool-restore");
@@ -189,7 +189,7 @@ public sealed partial class BuildService : IShutdownDrain
                 ChangeBase = await gate.ReadHeadAsync(request.RepoPath, cancellationToken)
             };
         }
-        request = await WithOldCodeAsync(request, cancellationToken);
+        request = await ResolveOldCodeTestsAsync(request, cancellationToken);
         var (identity, identityError) = await ResolveIdentityAsync(request, cancellationToken);
         lock (shareGate)
         {

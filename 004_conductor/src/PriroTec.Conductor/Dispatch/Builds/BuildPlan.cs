@@ -17,6 +17,7 @@ namespace PriroTec.Conductor.Dispatch.Builds;
 /// runs it under `wsl -e` — Linux-only tests must never carry a Windows result (CON-047).</param>
 /// <param name="Reads">Paths, relative to the target work folder, that this step reads. Absent → the
 /// compiled project-reference closure is read.</param>
+#if SECOND_COPY // BuildStepSpec: apps/conductor/BuildStepSpec.cs derlenir
 public sealed record BuildStepSpec(
     BuildStepKind Kind,
     string Target = "",
@@ -25,6 +26,7 @@ public sealed record BuildStepSpec(
     IReadOnlyList<int>? InstrumentExitCodes = null,
     BuildStepHost Host = BuildStepHost.Windows,
     IReadOnlyList<string>? Reads = null);
+#endif
 
 /// <summary>The step kinds a build plan may declare — closed, like the verb vocabulary.</summary>
 public enum BuildStepKind

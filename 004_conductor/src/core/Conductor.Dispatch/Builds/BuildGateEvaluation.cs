@@ -22,6 +22,9 @@ public sealed partial record BuildGateRun(
 
     public bool Green => ExitCode == 0;
 
+    /// <summary>Surec basladi ve cikis kodu olculdu.</summary>
+    public bool Measured => ExitCode is not null;
+
     public string Describe()
     {
         var trimmed = OutputLines <= 40

@@ -89,8 +89,8 @@ public sealed partial class BuildService : IShutdownDrain
         // Only dotnet build and test steps write a file log; an EF verdict's lines are the verdict itself.
         var log = CarriesFileLog(spec.Kind) ? MsBuildFileLog.ReadDirectory(resultsDir, m.Job.TreePath) : null;
         var result = new BuildStepResult(DispatchBuildGate.StepName(spec), run, elapsed,
-            spec.Reporter, counts, Diagnostics: log, Failures: report.Failures,
-            Timings: report.Timings, Skipped: report.Skipped);
+            spec.Reporter, counts, Diagnostics: log, FailedTests: report.Failures,
+            Timings: report.Timings, SkippedTests: report.Skipped);
         var parts = result.ReporterNoteParts();
         m.Steps.Add(result with { Note = result.ReporterNote(), NoteParts = parts.Count == 0 ? null : parts });
         return counts;

@@ -87,7 +87,7 @@ public sealed partial class BuildService : IShutdownDrain
         return BuildTestPowerReport.Measure(changes, diff, head);
     }
 
-    private async Task<(BuildChanges? Changes, string? Failure)> ReadRequestedChangesAsync(
+    private async Task<(BuildChanges? Changes, string? Failure)> ReadChangesAsync(
         BuildRequest request, string workingDirectory, CancellationToken ct)
     {
         string? changeBase = request.ChangeBase?.Trim();
@@ -134,10 +134,8 @@ public sealed partial class BuildService : IShutdownDrain
         {
             return done;
         }
-        var finished = done with { };
-        finished.ProbeTreeResidue = await trees.RemoveProbeTreeAsync(
-                    done.Request.RepoPath, done.TreePath);
-        return finished;
+        return done with { ProbeTreeResidue = await trees.RemoveProbeTreeAsync(
+                    done.Request.RepoPath, done.TreePath) };
     }
 
     private async Task<BuildJobRecord?> PrepareOldCodeTreeAsync(Measurement m, CancellationToken ct)
@@ -163,7 +161,7 @@ public sealed partial class BuildService : IShutdownDrain
         return null;
     }
 
-    private async Task<(bool Completed, BuildJobRecord? Finished)?> RevertOldCodeAttributedFailuresAsync(
+    private async Task<(bool Completed, BuildJobRecord? Finished)?> OldCodeUncompiledAsync(
         Measurement m, BuildStepSpec spec, int attempt, CancellationToken ct)
     {
         List<BuildDiagnostic> errors = (m.Steps[m.Steps.Count - 1].Diagnostics ?? Array.Empty<BuildDiagnostic>())

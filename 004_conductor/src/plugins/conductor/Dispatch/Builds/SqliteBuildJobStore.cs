@@ -81,7 +81,7 @@ public sealed class SqliteBuildJobStore : SqliteRepositoryBase, IBuildJobStore
         InTransaction((conn, tx) =>
         {
             _ = conn.Execute(InsertSql, Row(record), transaction: tx);
-            _ = BuildJobRequestRows.Insert(conn, record.Id, record.Request, record.QueuedAt, firstRequest: true, tx);
+            _ = BuildJobRequestRows.Insert(conn, record.Id, record.Request, record.QueuedAt, opened: true, tx);
         });
     }
 
@@ -97,7 +97,7 @@ public sealed class SqliteBuildJobStore : SqliteRepositoryBase, IBuildJobStore
             }
             var now = DateTimeOffset.UtcNow;
             finished.OnFinished(conn, record, now, tx);
-            if (record.Kind == BuildJobKind.Build)
+            if (record.Kind == BuildMeasurementKind.Normal)
             {
                 BuildSummaryOutbox.Enqueue(conn, record.Id, now, tx);
             }
@@ -168,7 +168,7 @@ public sealed class SqliteBuildJobStore : SqliteRepositoryBase, IBuildJobStore
         }
         InTransaction((conn, tx) =>
         {
-            var inserted = BuildJobRequestRows.Insert(conn, jobId, request, at, firstRequest: false, tx);
+            var inserted = BuildJobRequestRows.Insert(conn, jobId, request, at, opened: false, tx);
             if (inserted && !string.IsNullOrWhiteSpace(request.DispatchId))
             {
                 BuildSummaryOutbox.Enqueue(conn, jobId, at, tx);

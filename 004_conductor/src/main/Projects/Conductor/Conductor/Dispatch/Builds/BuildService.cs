@@ -8,7 +8,7 @@ namespace PriroTec.Conductor.Dispatch.Builds;
 /// <summary>Runs builds in verify trees updated to named lane or checkout heads.</summary>
 public sealed partial class BuildService : IShutdownDrain
 {
-  async Task<BuildJobRecord?> StartBuildAsync(BuildRequest lane,
+  public async Task<BuildJobRecord?> RequestFromLaneAsync(BuildRequest lane,
     CancellationToken cancellationToken)
   {
     Validate(lane);
@@ -42,7 +42,7 @@ public sealed partial class BuildService : IShutdownDrain
     }, cancellationToken);
   }
 
-  async Task<BuildJobRecord?> PrepareMeasurementTreeAsync(Measurement m,
+  async Task<BuildJobRecord?> ResetTreeAsync(Measurement m,
     CancellationToken ct)
   {
     BuildJobRecord job = m.Job;
@@ -63,7 +63,7 @@ public sealed partial class BuildService : IShutdownDrain
     return null;
   }
 
-  async Task<(BuildMeasurementIdentity? Identity, CodedText? Absence)> MeasurementIdentityAsync(
+  async Task<(BuildMeasurementIdentity? Identity, CodedText? Absence)> ResolveIdentityAsync(
     BuildRequest request,
     CancellationToken ct)
   {
@@ -103,15 +103,15 @@ public sealed partial class BuildService : IShutdownDrain
     }
   }
 
-  async Task<(BuildPlan? Plan, BuildJobRecord? Finished)> MeasureCurrentTreeAsync(Measurement m,
+  async Task<(BuildPlan? Plan, BuildJobRecord? Finished)> ResolveMeasuredPlanAsync(Measurement m,
     CancellationToken ct)
   {
     BuildJobRecord job = m.Job;
     var (changes, changeNote) = await ReadChangesAsync(job.Request, job.TreePath, ct);
     string? note = changeNote;
 
-    m.SizeReport = await MeasureSizesAsync(job.TreePath, changes, note, ct);
-    m.TestPowerReport = await MeasureTestPowerAsync(job.TreePath, changes, note, ct);
+    m.SizeReport = await BuildSizeReportAsync(job.TreePath, changes, note, ct);
+    m.TestPowerReport = await BuildTestPowerReportAsync(job.TreePath, changes, note, ct);
     m.SubjectItemReport = await MeasureSubjectItemsAsync(job.Request, changes, note, ct);
     m.SequenceReport = await MeasureSequencesAsync(job, changes, note, ct);
 
