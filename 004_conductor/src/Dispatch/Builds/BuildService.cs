@@ -126,7 +126,7 @@ public sealed partial class BuildService : IShutdownDrain
         if (changes is null)
         {
             return BuildSubjectItemReport.Unmeasured(
-                changesFailure ?? ConductorMessages.Text("build.note.changes.unknown#bare"), reads: null);
+                changesFailure ?? ConductorMessages.Text("build.note.changes.unknown#bare"), range: null);
         }
         if (subjectItems is null)
         {
@@ -158,7 +158,7 @@ public sealed partial class BuildService : IShutdownDrain
         if (changes is null)
         {
             return BuildSequenceReport.Unmeasured(
-                changesFailure ?? ConductorMessages.Text("build.note.changes.unknown#bare"), reads: null);
+                changesFailure ?? ConductorMessages.Text("build.note.changes.unknown#bare"), range: null);
         }
         var owner = new BuildChangeOwner(
             job.Request.TaskRef, job.Request.TaskNumber, job.Request.PhaseNumber);

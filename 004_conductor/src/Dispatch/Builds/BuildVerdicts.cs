@@ -50,12 +50,12 @@ public static class BuildVerdicts
             note + " " + trace,
             baseline == null ? null : RunOf(baseline, "taban"),
             result == null ? null : RunOf(result, "sonuc"),
-            baselineId: baseline?.Id,
-            resultId: result?.Id,
-            producerId: producer?.Id,
-            producer: producer == null ? null : RunOf(producer, "uretici"),
-            attribution: attribution,
-            intervening: jobs.Intervening);
+            BaselineJobId: baseline?.Id,
+            ResultJobId: result?.Id,
+            ProducerJobId: producer?.Id,
+            Producer: producer == null ? null : RunOf(producer, "uretici"),
+            Attribution: attribution,
+            Intervening: jobs.Intervening);
 
         // Two legs that measured the same identity and still reached
         // different outcomes are unstable; nothing downstream can be
@@ -152,10 +152,10 @@ public static class BuildVerdicts
                     ("producer", State(jobs.Producer, jobs.ProducerAbsence)),
                     ("baseline", State(jobs.Baseline, jobs.BaselineAbsence)),
                     ("result", State(jobs.Result, jobs.ResultAbsence))),
-                resultId: jobs.Result?.Id,
-                baselineId: jobs.Baseline?.Id,
-                producerId: jobs.Producer?.Id,
-                intervening: jobs.Intervening);
+                ResultJobId: jobs.Result?.Id,
+                BaselineJobId: jobs.Baseline?.Id,
+                ProducerJobId: jobs.Producer?.Id,
+                Intervening: jobs.Intervening);
         }
 
         var verdict = Classify(jobs);

@@ -364,7 +364,7 @@ public static partial class SourceImports
 	{
 		try
 		{
-			var result = await runner.RunAsync("git", GrepArguments(commit), root, ct: ct);
+			var result = await runner.RunAsync("git", GrepArguments(commit), root, cancellationToken: ct);
 			// Exit 1 with nothing on stderr is git grep's "no match".
 			if (result.ExitCode == 1 && string.IsNullOrWhiteSpace(result.Stderr))
 				return (new Dictionary<string, IReadOnlyList<(int, string)>>(), null);

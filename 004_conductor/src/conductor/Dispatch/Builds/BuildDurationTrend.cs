@@ -90,7 +90,7 @@ public static class BuildDurationTrend
             : new BuildDurationWindowStats(
                 steps.Count,
                 Median(steps.Select(s => s.DurationMs)),
-                Median(steps.Select(s => s.Tests!.Total)));
+                Median(steps.Select(s => (long)s.Tests!.Total)));
 
     /// <summary>Iki pencerede de bulunan ve medyan suresi en cok artan test siniflari.</summary>
     private static IReadOnlyList<BuildClassGrowth> GrowingClasses(IReadOnlyList<BuildStepResult> current, IReadOnlyList<BuildStepResult> previous)

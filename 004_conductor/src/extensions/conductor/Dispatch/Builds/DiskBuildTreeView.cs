@@ -50,7 +50,7 @@ public sealed class DiskBuildTreeView : IBuildTreeView
     /// </summary>
     public static async Task<DiskBuildTreeView> LoadAsync(IProcessRunner runner, string root, CancellationToken ct)
     {
-        var (imports, importsAbsence) = await SourceImports.GrepAsync(runner, root, cancellationToken: ct);
+        var (imports, importsAbsence) = await SourceImports.GrepAsync(runner, root, null, ct);
         try
         {
             var unread = await runner.RunAsync(

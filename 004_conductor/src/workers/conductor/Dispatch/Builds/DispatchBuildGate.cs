@@ -628,6 +628,23 @@ public sealed class DispatchBuildGate
         return (resolved.Plan, resolved.Note);
     }
 
+    /// <summary>Adlanan commit'teki manifestte alanin kaydi var ama adim bildirmiyor mu.</summary>
+    public async Task<bool> AreaHasNoStepsAtCommitAsync(
+        string repoPath, string commit, PhaseArea area, CancellationToken cancellationToken)
+    {
+        if (area is not { HasRecord: true }) return false;
+        var label = $"{commit}:{options.Value.Worktree.ScopesFile.Replace('\\', '/')}";
+        var shown = await processRunner.RunAsync("git", ["cat-file", "blob", label], repoPath, cancellationToken: cancellationToken);
+        try
+        {
+            return shown.Success && new WorktreeScopesFile(label, shown.Stdout).Find(area) is { Entry.Plan: null };
+        }
+        catch (System.Text.Json.JsonException)
+        {
+            return false;
+        }
+    }
+
     /// <summary>The checkout's plan against the tree loaded from disk, with the tests
     /// the manifest leaves uncovered.</summary>
     public async Task<(BuildPlan Plan, string Note, BuildUncoveredTests Uncovered)> ResolvePlanAsync(
