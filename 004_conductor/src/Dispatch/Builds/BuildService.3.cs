@@ -89,16 +89,18 @@ public sealed partial class BuildService : IShutdownDrain
     private static ConductorException TreeKindInvalid(string message) =>
         ConductorException.Rejected("build.tree.kind.invalid", message);
 
-    /// <summary>Yeni isi kaydeder ve kuyruga koyar; ayni kimlikli olcum acikken (ve yeniden kosum istenmemisse)
-    /// istek o ise eklenir. <see cref="shareGate"/> altinda cagrilir.</summary>
+    /// <summary>Bir olcum kimligi bir kez olculur ve paylasilir: ayni kimligin en yeni isi acikken ya da hukum
+    /// vermisken istek o ise eklenir; yalniz kirmizi hukum yeniden kosum istenince yeniden olculur.
+    /// <see cref="shareGate"/> altinda cagrilir.</summary>
     private BuildJobRecord StartCore(BuildRequest request, BuildMeasurementIdentity? identity, CodedText? identityFailure)
     {
         var now = DateTimeOffset.UtcNow;
-        if (identity is not null && !request.Rerun
-            && store.FindByMeasurement(identity.Key).FirstOrDefault(j => j.Status != BuildJobStatus.Done) is { } open)
+        if (identity is not null && store.FindByMeasurement(identity.Key).FirstOrDefault() is { } prior
+            && (prior.Status != BuildJobStatus.Done
+                || prior.Measured && (!request.Rerun || prior.Outcome == BuildGateOutcome.Passed)))
         {
-            store.AddRequest(open.Id, request, now);
-            return WithPosition(open);
+            store.AddRequest(prior.Id, request, now);
+            return WithPosition(prior);
         }
         var id = Guid.NewGuid().ToString("N");
         var record = new BuildJobRecord(id, request, BuildJobStatus.Queued, TreePathOf(request, id), now,
