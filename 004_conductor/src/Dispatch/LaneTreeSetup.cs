@@ -35,41 +35,33 @@ public sealed partial class LaneTreeSetup(WorktreeProvisioner worktreeProvisione
 
     public async Task<PrepareReport> PrepareTreeAsync(PrepareRequest request, string project, LaneRole laneRole, LanesConfig lanes, LaunchDefaults launchDefaults, string surface, string repoPath, string branch, string path, CancellationToken cancellationToken)
     {
-        // The ledger stamp the agent will be called by - decided first, so the
-        // token is minted for the branch the agent will actually work.
-        LaneIdentity laneIdentity = identity.Decide(project, request.LaneId, branch);
-        // The branch the agent will actually WORK on.
-        string workBranch = laneIdentity.Branch is { Length: > 0 } id ? id : branch;
-        WorktreeInfo worktree = await worktreeProvisioner.CreateAsync(project, repoPath, workBranch, path, cancellationToken);
-        ProfileSelector selector = ProfileSelector.Parse(request.Profile);
+        // The lane route the agent will be called by - decided first, so the
+        // token is minted for the lane the agent will actually work.
+        string? laneMcpUrl = new LaneRoute(project, laneRole.Lane).UrlOn(options.Value.McpBaseUrl);
+        WorktreeInfo worktree = await worktreeProvisioner.ProvisionAsync(repoPath, path, branch, null, laneRole.Role, request.Scope, request.Area, cancellationToken);
+        ProfileSelector selector = new(laneRole.Role, request.WorkType, request.Scope, request.Stack, request.ModelTier, request.ExcludeSkills);
+        LaneTree? previous = laneTrees.Find(worktree.Path);
         // "none" is the deliberate plain surface (a read/research lane): no
         // leased pin, no token.
         AgentPatLease? lease = surface == LanePatLeaser.SurfaceNone
             ? null
-            : await identity.MintForLaneAsync(project, laneRole.Role, branch, request.Claim, laneIdentity, cancellationToken);
-        IReadOnlyList<string> clearedCred = identity.RevokeLeftoverCredentialFiles(worktree);
-
-        LaneName? lane = request.LaneId is { Length: > 0 } stamp ? new LaneName(stamp) : null;
-        ProfileBootstrap? bootstrap = request.Bootstrap is { Length: > 0 } script
-            ? new ProfileBootstrap(script, repoPath, worktree.Path, worktree.CreatedBranch ?? branch)
-            : null;
-        // The tree's lanes.json is stamped from the authoritative roster, not
-        // the bare role, so a named review seat pins instead of defaulting.
-        LanesConfig treeLanes = LanesConfig.StampForLane(lanes, laneRole.Lane, laneRole.Role, request.Model);
+            : await identity.MintForLaneAsync(project, laneRole.Lane, laneRole.Role, cancellationToken);
+        IReadOnlyList<string> clearedCred = identity.ClearStaleSurface(worktree.Path);
         // A failed sync (a live `copilot` holding the profile dir) must not
         // strand the lane: the worktree is already up and the token already
-        // minted. Write an empty pin instead of no pin, and report it.
+        // minted. Report it.
         string? syncWarning = null;
+        ProfileSyncRunner.McpPlan? plan = null;
+        List<string> mcpSkipped = [];
         try
         {
-            await profileSyncRunner.SyncAsync(worktree.Path, selector, treeLanes, request.WithOverlay, cancellationToken, request.WithBuiltinMap, lane, bootstrap);
-            await profileSyncRunner.PostRunAsync(worktree.Path);
+            plan = await profileSyncRunner.PrepareAsync(selector, worktree.Path, request.Editors, lease?.Token, surface, laneMcpUrl, cancellationToken, project);
+            mcpSkipped.AddRange(plan.Skipped);
         }
-        catch
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            await profileSyncRunner.EnsureConfigFileAsync(worktree.Path);
             syncWarning = "The project profile could not be copied in (its folder is likely held by a running " +
-                          "copilot process). A tree MCP config was written regardless, so the " +
+                          "copilot process: " + ex.Message + "), so the " +
                           (lease is null
                               ? "agent starts with Dev-only trust (no token was leased either, so no credential " +
                                 "injection is at risk)."
@@ -77,67 +69,32 @@ public sealed partial class LaneTreeSetup(WorktreeProvisioner worktreeProvisione
                                 "rootfile (tree-root creds, doc/creds-root.md) and the lease revokes when " +
                                 "the reset token retires.");
         }
-        // The agent's service URL carries the destination lane so the
-        // listener routes the socket to the right token.
-        string? laneMcpUrl = laneIdentity.Name is { } agentLane ? $"{options.Value.McpUrl}?lane={agentLane}" : null;
-        int outcome;
-        List<string> mcpSkipped = [];
-        switch (surface)
-        {
-            case LanePatLeaser.SurfaceSandbox:
-                outcome = Math.Sign(writeSandboxConfig(worktree.ConfigRoot));
-                break;
-            default:
-                if (surface.Contains(',', StringComparison.Ordinal) && laneMcpUrl is not null)
-                {
-                    // A renderer failure skips the seat; the rung carries on
-                    // with what it has.
-                    ProfileSyncRunner.McpPlan plan;
-                    try { plan = await profileSyncRunner.PrepareMcpPlanAsync(project, worktree.Path, worktree.CreatedBranch ?? branch, laneIdentity.Name, cancellationToken); }
-                    catch (Exception ex) { plan = ProfileSyncRunner.McpPlan.Skipped($"lane MCP seat: {ex.Message}"); }
-                    outcome = Math.Sign(profileSyncRunner.WriteMcpConfig(worktree.ConfigRoot, plan, laneMcpUrl));
-                    if (plan.SkipReason is { Length: > 0 } planReason)
-                        mcpSkipped.Add(planReason);
-                }
-                else
-                {
-                    outcome = 0;
-                }
-                break;
-        }
-        // Without a lane route, only the demo surfaces go on without a seat.
-        if (laneMcpUrl is null && surface is not (LanePatLeaser.SurfaceSandbox or ProfileSyncRunner.DemoOlibLane))
-        {
-            outcome = ProfileSyncRunner.WroteNone;
+        // Without a lane route, only the sandbox surface goes on without a seat.
+        if (laneMcpUrl is null && surface is not LanePatLeaser.SurfaceSandbox)
             mcpSkipped.Add(string.Format(LaneMessages.ConductorLaneSeatSkipped, laneRole.Lane));
-        }
-        string? configNote = outcome switch
-        {
-            ProfileSyncRunner.WroteNew => null,
-            ProfileSyncRunner.WroteRepair => LaneMessages.McpConfigRepaired,
-            ProfileSyncRunner.WroteNone => LaneMessages.McpConfigSkipped,
-            _ => LaneMessages.McpConfigKept
-        };
-        LowPrivIven iven = request.WithIven ? new LowPrivIven(null) : new LowPrivIven(PreserveIven: false);
-        await laneTrees.PutAsync(new LaneTree(project, laneRole.Lane, laneRole.Role, lease?.Id ?? default, worktree.Path, worktree.CreatedBranch ?? branch, surface, request.Profile, request.Model,
-            ProfileSyncRunner.DottedOptionalSubtree, Skills: [], EncryptionScheme.None, iven, request.CreatedBy, Action: "lane.id.prepared", TreeVisibility.FromLease(lease)), cancellationToken);
+        // The key the tree carried before is revoked once the new one is on record.
+        laneTrees.Record(new LaneTreeRecord(worktree.Path, project, request.App, request.Module, laneRole.Lane, lease?.KeyId,
+            DateTimeOffset.UtcNow, selector, await worktreeProvisioner.HeadAsync(worktree.Path, cancellationToken), lease?.ExpiresAtUtc));
+        KeyRevocation? replaced = previous?.KeyId is { Length: > 0 } oldKey && oldKey != lease?.KeyId
+            ? await identity.RevokeKeyAsync(project, laneRole.Role, oldKey, cancellationToken)
+            : null;
         // A failed sandbox-guide write is non-fatal: the tree and the ledger
         // row are already up.
         if (surface == LanePatLeaser.SurfaceSandbox && sandboxGuide is not null)
         {
-            try { await sandboxGuide.WriteAsync(worktree.Path, cancellationToken); }
+            try { await sandboxGuide.WriteLocalAsync(worktree.Path, laneRole.Role, cancellationToken); }
             catch (OperationCanceledException) { throw; }
             catch { }
         }
-        string message = ComposeMessage(project, laneRole, lease, surface, worktree, clearedCred, treeLanes.LastReplaced,
+        (LaneLaunch launch, AuthProbeResult auth) = await cliAuth.ProbeAsync(launchDefaults, lanes, project, laneRole.Lane, cancellationToken);
+        string message = ComposeMessage(project, laneRole, lease, surface, worktree, clearedCred, replaced,
             laneMcpUrl, mcpSkipped);
+        if (plan is null || (plan.ApiEditors is null && plan.LaneEditors is null))
+            message += LaneMessages.McpConfigSkipped;
         if (syncWarning is not null)
             message += $" {syncWarning}";
-        // Sandbox-default is a fact the agent acts on.
-        string? critical = lease is not null && surface == LanePatLeaser.SurfaceSandbox
-            ? PriroTec.Conductor.Mcp.ExecuteTool.SandboxLaneWarning
-            : null;
-        return new PrepareReport(project, laneRole.Lane, laneRole.Role, worktree.Path, worktree.CreatedBranch ?? branch, lease?.Id ?? string.Empty, lease?.CreatedAtUnixNanos ?? 0L, iven, PrepareReport.SurfacesThroughAuthority, selector.ToString(), laneIdentity.Name, message, Critical: critical);
+        return new PrepareReport(project, request.App, laneRole.Lane, laneRole.Role, worktree.Path, worktree.Branch, lease is not null, lease?.KeyId ?? string.Empty, message,
+            worktree.Identity, auth.LoggedIn, auth.Failure, launch.Target.ToString(), laneRole.Source, laneRole.Evidence, worktree.SparseDisabled, replaced);
     }
 
     /// <summary>

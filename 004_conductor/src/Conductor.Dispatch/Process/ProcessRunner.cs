@@ -55,7 +55,7 @@ public sealed class ProcessRunner : IProcessRunner, IProcessInputRunner
             TrimmedHeader = count => ConductorMessages.Text("dispatch.process.output.trimmed",
                 new ReadOnlySpan<(string Key, object Value)>([("count", count)])),
         };
-        runner = new ChildProcessRunner(options, new LoggingObserver(logger ?? NullLogger.Instance));
+        runner = new ChildProcessRunner(options, new LoggingObserver((ILogger?)logger ?? NullLogger.Instance));
     }
 
     /// <summary>How long stdout and stderr may take to close once the child has exited.</summary>
@@ -75,7 +75,7 @@ public sealed class ProcessRunner : IProcessRunner, IProcessInputRunner
         string standardInput, CancellationToken cancellationToken)
     {
         var result = await runner.RunAsync(fileName, arguments, workingDirectory: null, environment: null,
-            onOutputLine: null, onErrorLine: null, standardInput, cancellationToken);
+            onStdoutLine: null, onStderrLine: null, standardInput, cancellationToken);
         return new ProcessResult(result.ExitCode, result.Stdout, result.Stderr);
     }
 

@@ -174,7 +174,7 @@ public sealed class ProfileSyncRunner
             const string failure = "profile.sync.step.failed";
             throw new ConductorException(failure, ConductorErrorKind.Failed,
                 ConductorMessages.Text(failure, ("step", (object)step), ("exit", (object)result.ExitCode), ("target", (object)targetDir), ("stderr", (object)stderr)),
-                innerException: null)
+                inner: null)
             {
                 Extensions = new Dictionary<string, object?>
                 {
@@ -241,7 +241,7 @@ public sealed class ProfileSyncRunner
             throw new ConductorException(refusal, ConductorErrorKind.Conflict,
                 ConductorMessages.Text(refusal, ("installed", (object?)verdict.Reading.Version?.ToString()), ("minimum", (object)verdict.Minimum.ToString()),
                     ("reason", (object)verdict.Reason), ("evidence", (object?)verdict.Reading.Evidence), ("update", (object)updateCommand)),
-                innerException: null)
+                inner: null)
             {
                 Extensions = new Dictionary<string, object?>
                 {

@@ -21,6 +21,12 @@ public sealed record LaneBaseRequest(
 {
     public static LaneBaseRequest Unowned(string label, string laneBranch) =>
         new(label, 0, Array.Empty<LaneBaseOwner>(), laneBranch, true);
+
+    // Eski govdelerin okudugu adlar: hedef dal, istek adi ve hedef fazin kayitli commit'i.
+    public string? TargetBranch => LaneBranch;
+    public string RequestShortname => TaskRef;
+    public string? RecordedHead => Owners.Count > 0 ? Owners[0].RecordedCommit : null;
+    public string? ResumeWorktree { get; init; }
 }
 
 public sealed record LaneBaseOwner(int PhaseNumber, string RecordedCommit);

@@ -1,3 +1,4 @@
+using PriroTec.Conductor.Dispatch.Process;
 using PriroTec.Conductor.Errors;
 using PriroTec.Conductor.Messages;
 namespace PriroTec.Conductor.Dispatch;

@@ -137,7 +137,7 @@ namespace PriroTec.Conductor.Dispatch
                         ("project", project), ("app", name),
                         ("clones", string.Join("; ", unreadable))),
                     AppCheckoutResolution.UnresolvedParams("unmeasured", project, name,
-                        Unreadable: unreadable))
+                        clones: unreadable))
                 : AppCheckoutResolution.Failed(
                     "missing",
                     UnresolvedCode,
@@ -277,7 +277,7 @@ namespace PriroTec.Conductor.Dispatch
                     ConductorMessages.Text(
                         "worktree.app.checkout.legacy#missing",
                         ("key", key)),
-                    AppCheckoutResolution.UnresolvedParams("missing", Key: key));
+                    AppCheckoutResolution.UnresolvedParams("missing", key: key));
             var root = Path.GetFullPath(anchor);
             return Directory.Exists(root)
                 ? AppCheckoutResolution.Resolved(anchor)
@@ -287,7 +287,7 @@ namespace PriroTec.Conductor.Dispatch
                     ConductorMessages.Text(
                         "worktree.app.checkout.legacy#dir.missing",
                         ("key", key), ("path", anchor)),
-                    AppCheckoutResolution.UnresolvedParams("missing", Key: key, Anchor: anchor));
+                    AppCheckoutResolution.UnresolvedParams("missing", key: key, path: anchor));
         }
 
         /// <summary>

@@ -162,7 +162,7 @@ public sealed class ClaudeTargetReader
 
     ClaudeTargetReading Windows()
     {
-        var seam = RunnerPathResolver.Resolve(paths, "claude", ClaudeTargetNames.Windows);
+        var seam = RunnerPathResolver.Resolve(paths, "claude", ClaudeTargetNames.Windows, null);
         var resolution = ClaudeWindowsPathResolver.Resolve(WindowsInstall, seam.Value);
 
         return resolution.Resolved

@@ -175,11 +175,11 @@ public sealed class LaneTreeRemovalService
         if (checkouts is null)
             throw ConductorException.Instrument("lane.delete.tree.unmeasured",
                 $"Yuva silinmedi: '{worktreePath}' dizini yok ve proje klon listesi bagli degil; agacin deposu olculemedi.",
-                cause: null,
+                inner: null,
                 ErrorParams.Of(("where", worktreePath), ("detail", "dizin yok ve proje klon listesi bagli degil")));
         var clones = checkouts.ListFor(project).Select(c => c.Path).ToList();
-        return await worktreeProvisioner.LocateGoneLaneTreeAsync(clones, worktreePath, branch, cancellationToken) is { } repo
-            ? await worktreeProvisioner.MeasureLaneTreeAsync(repo, worktreePath, branch, cancellationToken)
+        return await worktreeProvisioner.LocateGoneLaneTreeAsync(clones, worktreePath, branch, cancellationToken) is { } clone
+            ? await worktreeProvisioner.MeasureLaneTreeAsync(clone, worktreePath, branch, cancellationToken)
             : WorktreeProvisioner.Untraced(worktreePath, branch);
     }
 
@@ -203,7 +203,7 @@ public sealed class LaneTreeRemovalService
             : null;
         return new LaneTreeRemoval(measure.WorktreePath, removed.TreeRemoved,
             measure.LaneBranch, removed.BranchDeleted, removed.BranchKeptText,
-            MovedBranch: moved, keys);
+            OtherBranch: moved, keys);
     }
 
     // Distinct warnings across the trees' measurements, order kept, repeats dropped: a
@@ -390,7 +390,7 @@ public sealed class LaneTreeRemovalService
             Head: measure?.Head ?? entry.Head, entry.Locked,
             Dirty: measure?.Dirty ?? "",
             Unaccepted: measure?.Unaccepted ?? (IReadOnlyList<string>)Array.Empty<string>(),
-            OccupantTurns: turns, BlockerParts: blockers);
+            Turns: turns, BlockerParts: blockers);
         return (tree, measure);
     }
 

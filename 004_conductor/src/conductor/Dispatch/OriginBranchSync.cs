@@ -192,6 +192,23 @@ public sealed class OriginBranchSync
                 ("stderr", merge.Stderr.Trim())));
     }
 
+    /// <summary>
+    /// Gecerli dalin <c>origin</c>'e gore hazirligi: <see cref="MeasureAsync"/> ile ilerletildikten sonra
+    /// yalniz ilerletilemeyen geride kalma kalir (ayrismissa Ahead).
+    /// </summary>
+    public async Task<OriginBranchReadiness> ReadinessAsync(string repoPath, CancellationToken ct)
+    {
+        var sync = await MeasureAsync(repoPath, null, ct);
+        var state = sync.Outcome switch
+        {
+            OriginSyncOutcome.NoRemote => OriginBranchState.Absent,
+            OriginSyncOutcome.Unmeasured => OriginBranchState.Unmeasured,
+            OriginSyncOutcome.Blocked => sync.Ahead > 0 ? OriginBranchState.Ahead : OriginBranchState.Behind,
+            _ => OriginBranchState.Current,
+        };
+        return new OriginBranchReadiness(state, sync.Behind, sync.Ahead, sync.Reason);
+    }
+
     private async Task<string?> DirtyAsync(string repoPath, CancellationToken ct)
     {
         var status = await _git(

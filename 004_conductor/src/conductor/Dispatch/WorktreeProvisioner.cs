@@ -146,6 +146,8 @@ public sealed partial class WorktreeProvisioner
     return (request.ResumeWorktree!, mainHead);
   }
 
+  // ListHoldsAsync: src/Dispatch/Worktree/WorktreeProvisioner.cs icindeki kopya derlenir
+#if SECOND_COPY
   async Task<IReadOnlyList<HoldRef>> ListHoldsAsync(string worktreePath, List<string> warnings, CancellationToken ct)
   {
     ProcessResult listed = await jfx.RunAsync("git", ["for-each-ref", "--format=%(refname:short) %(objectname)", "refs/heads/conductor/hold/"], worktreePath, ct: ct);
@@ -162,6 +164,7 @@ public sealed partial class WorktreeProvisioner
       .Select(static parts => new HoldRef(parts[0], parts[1].Trim()))
       .ToArray();
   }
+#endif
 
   async Task<string> ResolveRecordedAsync(
     string recordedCommit,

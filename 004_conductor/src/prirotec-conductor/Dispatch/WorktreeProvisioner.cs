@@ -59,8 +59,11 @@ public sealed partial class WorktreeProvisioner
 
     public static string IdentityEmail(string role) => $"{role}@{IdentityEmailDomain}";
 
+    // WorktreeInfo: src/Conductor.Dispatcher/Dispatch/WorktreeInfo.cs icindeki ust duzey kayit derlenir
+#if SECOND_COPY
     public sealed record WorktreeInfo(string Path, string Branch,
         string? SkipReason, WorktreeIdentity? Identity, string ScopeCheck);
+#endif
 
     /// <summary>
     /// The repository root holding <paramref name="repoPath"/>: the nearest directory at or

@@ -45,7 +45,7 @@ public static class LaneLaunchResolver
                 ConductorError.Rejected("lane.launch.ambiguous.seat", ambiguity + " (" + evidence + ")"),
                 UnresolvedSource,
                 ConductorMessages.Text("lane.launch.detail#seat.ambiguous", ("ambiguity", ambiguity), ("evidence", evidence)),
-                osSource: null);
+                ExeSource: null);
         }
 
         var pathBlock = opt.PathBlock;
@@ -56,7 +56,7 @@ public static class LaneLaunchResolver
                 ConductorError.Rejected(PathMigrationFailedCode, pathBlock + " (" + subject + ")") with { Extensions = ErrorParams.Of(("block", pathBlock), ("subject", subject)) },
                 UnresolvedSource,
                 ConductorMessages.Text("lane.launch.detail#path.migration.failed", ("block", pathBlock)),
-                osSource: null);
+                ExeSource: null);
         }
 
         var seat = match.Seat;
@@ -102,7 +102,7 @@ public static class LaneLaunchResolver
                         ("defaultHint", DefaultTargetHint)))
                 with { Extensions = ErrorParams.Of(("seat", seatName), ("subject", subject), ("origin", origin)) },
                 source,
-                ConductorMessages.Text("lane.launch.detail#target.unset", ("origin", origin)), osSource: null);
+                ConductorMessages.Text("lane.launch.detail#target.unset", ("origin", origin)), ExeSource: null);
         }
 
         if (!TryParseTarget(targetToken, out var target))
@@ -118,7 +118,7 @@ public static class LaneLaunchResolver
                 with { Extensions = ErrorParams.Of(("raw", targetToken), ("subject", subject), ("origin", origin)) },
                 source,
                 ConductorMessages.Text("lane.launch.detail#target.invalid", ("raw", targetToken), ("origin", origin)),
-                osSource: null);
+                ExeSource: null);
         }
 
         if (target == LaunchTarget.Wsl)
@@ -138,7 +138,7 @@ public static class LaneLaunchResolver
                 ConductorError.Instrument("lane.launch.windows.unresolved", windows.Failure + " (" + subject + ")")
                     with { Extensions = ErrorParams.Of(("failure", windows.Failure), ("subject", subject)) },
                 source,
-                ConductorMessages.Text("lane.launch.detail#windows.unresolved", ("origin", origin)), osSource: null);
+                ConductorMessages.Text("lane.launch.detail#windows.unresolved", ("origin", origin)), ExeSource: null);
         }
         return new LaneLaunch(
             LaunchTarget.Windows, opt.Command, windows.ExePath, windows.Version, null, source,
@@ -180,7 +180,7 @@ public static class LaneLaunchResolver
                         ("defaultHint", DefaultTargetHint))),
                 UnresolvedSource,
                 ConductorMessages.Text("lane.launch.detail#no.setup",
-                    ("evidence", lanes?.FileEvidence ?? LanesConfig.NotLoadedEvidence), ("key", DefaultTargetKey)), osSource: null));
+                    ("evidence", lanes?.FileEvidence ?? LanesConfig.NotLoadedEvidence), ("key", DefaultTargetKey)), ExeSource: null));
         }
         return outList;
     }

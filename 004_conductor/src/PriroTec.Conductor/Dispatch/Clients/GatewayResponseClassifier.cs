@@ -133,7 +133,7 @@ public static class GatewayResponseClassifier
 
     /// <summary>Taşıma/HTTP istisnasını sınıflandırır: zaman aşımı, erişilemeyen gateway
     /// ya da sınıfını Extensions'ta taşıyan bir <see cref="ConductorException"/>.</summary>
-    public static GatewayResponseVerdict Of(Exception ex, bool timedOut)
+    public static GatewayResponseVerdict Of(Exception ex, bool timedOut = false)
     {
         if (timedOut && ex is OperationCanceledException)
         {

@@ -1,4 +1,4 @@
-namespace PriroTec.Conductor.Dispatch.Dto;
+namespace PriroTec.Conductor.Dispatch.Clients;
 
 using System.Collections.Immutable;
 using System.Text.Json;

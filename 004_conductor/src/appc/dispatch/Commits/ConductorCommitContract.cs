@@ -66,6 +66,10 @@ public sealed record LaneCommit(string Sha, IReadOnlyList<string> Parents, strin
     public const string LogFormat = "--format=%H%x1f%P%x1f%s";
 
     public PhaseCommitOwner? Owner { get; } = PhaseCommitOwner.Parse(Subject);
+    // Govdelerin okudugu adlar: konu ve sahibin parcalari.
+    public string Message => Subject;
+    public string? TaskRef => Owner?.Ref;
+    public int? PhaseNumber => Owner?.PhaseNumber;
     public bool IsMerge => Parents.Count > 1;
 
     public string Describe() => $"{Sha[..Math.Min(10, Sha.Length)]} \"{Subject}\"";

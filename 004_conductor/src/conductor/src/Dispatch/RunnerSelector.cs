@@ -48,7 +48,7 @@ public sealed class RunnerSelector
             var local = string.Equals(r.Tier, "local", StringComparison.OrdinalIgnoreCase);
             return new RunnerDescriptor(r.Name, r.Label, r.Tier, r.ModelSource,
                 r.RequiresWorktree, r.RequiresProfileSync,
-                Available: !local || localCatalogEnabled,
-                UnavailableReason: local ? "local.catalog.enabled" : null);
+                Enabled: !local || localCatalogEnabled,
+                EnabledKey: local ? "local.catalog.enabled" : null);
         }).OrderBy(d => d.Tier, StringComparer.OrdinalIgnoreCase).ThenBy(d => d.Name, StringComparer.OrdinalIgnoreCase).ToList();
 }

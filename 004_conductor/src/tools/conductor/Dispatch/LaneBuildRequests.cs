@@ -249,12 +249,11 @@ public sealed class LaneBuildRequests
         var phase = target.Phase;
         var app = await appPaths.ResolveAsync(ctx.Project, ctx.App, ctx.Module, cancellationToken);
         return await worktrees.SyncConeAsync(
-            app,
             target.Tree,
             target.App,
             phase.Scope,
-            cancellationToken,
-            ledger.FindPhaseArea(taskNumber, phaseNumber));
+            ledger.FindPhaseArea(taskNumber, phaseNumber),
+            cancellationToken);
     }
 
     /// <summary>

@@ -293,7 +293,7 @@ internal static class EnvelopeExtensions
                     ("detail",
                         envelope.Message ?? ConductorMessages.Text(
                             "dispatch.http.failed#part.message.none"))),
-                code: envelope.Code);
+                upstreamCode: envelope.Code);
         }
 
         return envelope.Result;

@@ -35,7 +35,7 @@ public sealed partial class WorktreeProvisioner
                 return (laneCommit.Sha, ConductorMessages.Text("turn.note.lane.base.source#lane", ("label", label)));
             }
 
-            var hold = holds.FirstOrDefault(candidate => candidate.Owner == owner);
+            var hold = holds.FirstOrDefault(candidate => candidate.Owner.Is(request.TaskRef, request.TaskNumber, owner.PhaseNumber));
             var holdNote = hold is not null
                 ? ConductorMessages.Text("turn.note.lane.base.source#hold", ("label", label), ("branch", hold.Owner.HoldBranch))
                 : null;

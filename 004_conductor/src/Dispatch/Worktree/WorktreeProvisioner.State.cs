@@ -1,0 +1,22 @@
+using PriroTec.Conductor.Configuration;
+using PriroTec.Conductor.Dispatch.Process;
+using Microsoft.Extensions.Options;
+
+namespace PriroTec.Conductor.Dispatch;
+
+// Parca govdelerinin kullandigi adlar: hepsi kurucunun aldigi surec kosucusu ve ayarlardir.
+public sealed partial class WorktreeProvisioner
+{
+    public static readonly TimeSpan BaseFetchTimeout = TimeSpan.FromSeconds(30);
+
+    private static readonly string[] IdentityKeys = ["user.name", "user.email"];
+
+    private IProcessRunner jfx => _processRunner;
+    private IProcessRunner git => _processRunner;
+    private IProcessRunner runner => _processRunner;
+    private IProcessRunner _git => _processRunner;
+    private IOptions<ConductorOptions> layout => _options;
+
+    // Serit hizalanirken okunan hold dallari (ad, uc); kayitli commit'in devamini arar.
+    private IReadOnlyList<(string Ref, string Tip)> LaneBranches = [];
+}
