@@ -109,7 +109,7 @@ public sealed partial class WorktreeProvisioner
             throw ConductorException.Rejected("worktree.path.conflict",
                 ConductorMessages.Text("worktree.path.conflict",
                     ("path", path), ("selfRoot", selfRoot)),
-                detailParams: ErrorParams.Of(("path", path), ("selfRoot", selfRoot)));
+                extensions: ErrorParams.Of(("path", path), ("selfRoot", selfRoot)));
         }
 
         var current = await CurrentBranchAsync(path, cancellationToken);
@@ -158,7 +158,7 @@ public sealed partial class WorktreeProvisioner
             throw ConductorException.Instrument("worktree.add.failed",
                 ConductorMessages.Text("worktree.add.failed",
                     ("exitCode", addResult.ExitCode), ("repo", repoPath), ("stderr", addResult.Stderr.Trim())),
-                detailParams: ErrorParams.Of(("exitCode", addResult.ExitCode), ("repo", repoPath), ("stderr", addResult.Stderr.Trim())));
+                extensions: ErrorParams.Of(("exitCode", addResult.ExitCode), ("repo", repoPath), ("stderr", addResult.Stderr.Trim())));
         }
 
         scopeCheck = await ApplySparseAsync(path, scope, area, cancellationToken);
@@ -178,7 +178,7 @@ public sealed partial class WorktreeProvisioner
         throw ConductorException.Instrument("worktree.pointer.repair.failed",
             ConductorMessages.Text("worktree.pointer.repair.failed",
                 ("worktree", path), ("detail", reason)),
-            detailParams: ErrorParams.Of(("worktree", path), ("detail", reason)));
+            extensions: ErrorParams.Of(("worktree", path), ("detail", reason)));
     }
 
     public string RequireRoot()
@@ -203,7 +203,7 @@ public sealed partial class WorktreeProvisioner
             throw ConductorException.Instrument("worktree.status.unreadable",
                 ConductorMessages.Text("worktree.status.unreadable",
                     ("exitCode", result.ExitCode), ("worktree", worktreePath), ("stderr", result.Stderr.Trim())),
-                detailParams: ErrorParams.Of(("exitCode", result.ExitCode), ("worktree", worktreePath), ("stderr", result.Stderr.Trim())));
+                extensions: ErrorParams.Of(("exitCode", result.ExitCode), ("worktree", worktreePath), ("stderr", result.Stderr.Trim())));
         }
 
         return result.Stdout.Trim();

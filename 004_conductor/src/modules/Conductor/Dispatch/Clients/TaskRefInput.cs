@@ -52,7 +52,7 @@ public static class TaskRefInput
                     BareNumberCode,
                     ConductorMessages.Text("dispatch.task.ref.bare.number",
                         ("input", input), ("canonical", taskRefId), ("project", ctx.Project)),
-                    details: ErrorParams.Of(
+                    extensions: ErrorParams.Of(
                         ("input", input), ("canonical", taskRefId), ("project", ctx.Project)));
             }
         }
