@@ -103,7 +103,7 @@ public sealed class SqliteLaneSeatStore : SqliteRepositoryBase, ILaneSeatStore
             throw ConductorException.Rejected(
                 MigrationFailedCode,
                 Conductor.Messages.ConductorMessages.Text("lane.migration.failed", ("detail", state.Detail)),
-                parameters: ErrorParams.Of(("detail", state.Detail)));
+                extensions: ErrorParams.Of(("detail", state.Detail)));
         }
     }
 
@@ -143,7 +143,7 @@ public sealed class SqliteLaneSeatStore : SqliteRepositoryBase, ILaneSeatStore
                         ("error", ex.Message),
                         ("path", LaneSeatIdentity.OnDemandPath)),
                     inner: ex,
-                    parameters: ErrorParams.Of(("project", Project), ("lane", Lane), ("raw", Kind)));
+                    extensions: ErrorParams.Of(("project", Project), ("lane", Lane), ("raw", Kind)));
             }
         }
 
@@ -171,7 +171,7 @@ public sealed class SqliteLaneSeatStore : SqliteRepositoryBase, ILaneSeatStore
                         ("error", ex.Message),
                         ("path", LaneSeatIdentity.OnDemandPath)),
                     inner: ex,
-                    parameters: LaneAreaSelector.InvalidParams(
+                    extensions: LaneAreaSelector.InvalidParams(
                         null, null, null, Project, Lane, Areas));
             }
         }

@@ -92,7 +92,7 @@ public sealed record LaneSeatProposal(string Lane, string Role, string Area, str
                     new("suffix", ReviewSuffix),
                     new("review", "review"),
                 ]),
-                diagnostics: CollisionParams(role, area, name, null));
+                extensions: CollisionParams(role, area, name, null));
 
         return new(name, role, area.ToLowerInvariant(), kind);
     }
@@ -115,7 +115,7 @@ public sealed record LaneSeatProposal(string Lane, string Role, string Area, str
                         new("area", "~"),
                         new("project", project),
                     ]),
-                    diagnostics: CollisionParams(role, "~", null, project));
+                    extensions: CollisionParams(role, "~", null, project));
             }
             return;
         }
