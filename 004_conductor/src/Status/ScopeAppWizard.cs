@@ -479,8 +479,8 @@ public static class ScopeAppWizard
                 var xml = tree.Read(project);
                 if (xml is null) { unread.Add(project); continue; }
                 var refs = BuildStepGraph.References(project, xml);
-                read.Add((project, refs.References));
-                if (refs.Faults.Count > 0) unread.Add(project);
+                read.Add((project, refs.Projects));
+                if (refs.Unresolved.Count > 0) unread.Add(project);
             }
             catch (Exception fault) when (fault is IOException or UnauthorizedAccessException or System.Xml.XmlException)
             {

@@ -463,7 +463,7 @@ public static partial class ScopeWizardComposer
                 ("key", key), ("root", root), ("reason", "tree"), ("other", null));
         }
 
-        if (measured.Taken.FirstOrDefault(t => Same(t.Root, root)).Key is { } taken)
+        if (measured.Taken.FirstOrDefault(t => Same(t.Path, root)).App is { } taken)
         {
             throw new ScopeEditException(
                 "scope.wizard.root.invalid",
