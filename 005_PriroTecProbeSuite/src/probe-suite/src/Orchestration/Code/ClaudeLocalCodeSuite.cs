@@ -109,7 +109,7 @@ public sealed class ClaudeLocalCodeSuite : ICodeProbeSuite
         $"TABAN agac derlenmiyor (exit {baselineBuild.ExitCode}) -- model cagrilmadi; " +
         $"hata enstrumanindir, adaya yazilmaz. {Tail(baselineBuild.Stdout + baselineBuild.Stderr)}");
 
-    return new CodeWorkspace(worktree, baselineSha, ReadinessReason: null, pruned);
+    return new CodeWorkspace(worktree, baselineSha, SetupBlock: null, pruned);
   }
 
   public async Task<CodeProbeRunResult> RunTaskAsync(string modelKey, CodeTaskScenario scenario,
@@ -208,9 +208,9 @@ public sealed class ClaudeLocalCodeSuite : ICodeProbeSuite
         loopDetector.RepeatCount,
         loopDetector.ToolName,
         ClaudeLocalCliSuite.ParseApiRetries(rawOutput),
-        RunError: null,
-        ErrorReason: terminal.ErrorReason,
-        Clean: terminal.Clean,
+        SetupBlock: null,
+        TerminalError: terminal.ErrorReason,
+        CleanExit: terminal.Clean,
         ProcessDrain: CliProcessDrain.From(drainResult));
 
     WriteRecord(runDir, run, scenario, task, options, startedUtc, workspace);
@@ -283,15 +283,15 @@ public sealed class ClaudeLocalCodeSuite : ICodeProbeSuite
           arm = run.Arm,
           scenario_id = scenario.ScenarioId,
           axis = scenario.Axis,
-          corpus_id = scenario.CorpusId,
-          task_id = task.Id,
+          corpusId = scenario.CorpusId,
+          taskId = task.Id,
           task_scale = task.Scale,
           repeat = run.Repeat,
-          model_key = run.ModelKey,
+          model = run.ModelKey,
           base_url = options.BaseUrl,
           tool_surface = run.ToolSurface,
-          started_utc = startedUtc,
-          duration_seconds = Math.Round(run.Duration.TotalSeconds, 2),
+          startedUtc = startedUtc,
+          durationSeconds = Math.Round(run.Duration.TotalSeconds, 2),
           exit_code = run.ExitCode,
           timed_out = run.TimedOut,
           timeout_seconds = options.Timeout.TotalSeconds,
