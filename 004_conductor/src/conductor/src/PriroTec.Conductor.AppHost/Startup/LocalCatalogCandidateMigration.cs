@@ -30,7 +30,7 @@ public static class LocalCatalogCandidateMigration
         {
             var fail = CodedText.Of("store.migration.local.catalog.candidates.failed", $"local katalog aday gecisi basarisiz ({ex.Message}); katalog guncellenmez, sonraki acilis yeniden dener", ("reason", ex.Message));
             ledger.Set("local-catalog-candidates", "failed", fail);
-            return new MigrationStep("local-catalog-candidates", MigrationStatus.Failed, Detail: fail.Text, RetryNextStart: true) { DetailCoded = fail };
+            return new MigrationStep("local-catalog-candidates", MigrationStatus.Failed, Detail: fail.Text, Needs: true) { DetailCoded = fail };
         }
 
         if (missing.Count == 0)
@@ -43,7 +43,7 @@ public static class LocalCatalogCandidateMigration
         var parts = missing.Select(k => CodedText.Of("store.migration.local.catalog.candidates.model", k, ("model", k)).Part("models")).ToList();
         var detail = CodedText.Of("store.migration.local.catalog.candidates.migrated", $"{missing.Count} pinli modele aday isareti kondu: {string.Join(", ", missing)}", ("count", missing.Count));
         ledger.Set("local-catalog-candidates", "migrated", detail, parts);
-        return new MigrationStep("local-catalog-candidates", MigrationStatus.Migrated, RowsAffected: missing.Count, Detail: detail.Text, RetryNextStart: true) { DetailCoded = detail, DetailParts = parts };
+        return new MigrationStep("local-catalog-candidates", MigrationStatus.Migrated, Count: missing.Count, Detail: detail.Text, Needs: true) { DetailCoded = detail, DetailParts = parts };
     }
 
     /// <summary>Acilis kontrolu: yalnizca defteri okur. Gecis tamamlanmadiysa nedenini,
