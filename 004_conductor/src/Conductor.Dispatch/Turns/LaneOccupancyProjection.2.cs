@@ -156,10 +156,10 @@ public static class LaneOccupancyProjection
         bool releasable = dead || holder.Host == TurnLaneHost.NotInRoster;
         return new LaneLock(holder.Host,
             $"close_turn({holder.Id})",
-            Releasable: releasable,
-            ForceAvailable: dead && ownerAlive,
-            ReleaseReasonAbsenceCode: holder.HostCode,
-            ReleaseReasonCode: token.Code,
-            ReleaseReasonParams: token.Params);
+            Closable: releasable,
+            Revivable: dead && ownerAlive,
+            ReasonCode: holder.HostCode,
+            ReleasedByCode: token.Code,
+            ReleasedByParams: token.Params);
     }
 }

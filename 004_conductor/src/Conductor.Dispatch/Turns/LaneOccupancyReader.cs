@@ -74,8 +74,7 @@ public sealed class LaneOccupancyReader
         {
             if (row.Status == "kilitli")
             {
-                var updated = row with { };
-                updated.Git = await MeasureGitAsync(row, ct);
+                var updated = row with { Git = await MeasureGitAsync(row, ct) };
                 filtered.Add(updated);
                 continue;
             }

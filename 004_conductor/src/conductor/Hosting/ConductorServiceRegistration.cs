@@ -388,7 +388,7 @@ public static class ConductorServiceRegistration
         builder.Services.AddScoped<ExecutionProfileResolver>();
         builder.Services.AddScoped<ITurnExecutionProfileResolver>(sp => sp.GetRequiredService<ExecutionProfileResolver>());
         builder.Services.AddSingleton<ExecutionProfileService>();
-        builder.Services.AddSingleton<RepoRootLock>();
+        builder.Services.AddSingleton<PriroTec.Conductor.Dispatch.Turns.Locks.RepoRootLock>();
         builder.Services.AddSingleton<LaneTreeLock>();
         builder.Services.AddSingleton<ILocalBackendProbe, LmStudioBackendProbe>();
         builder.Services.AddSingleton<ILocalLoadedWindowReader, LmStudioLoadedWindowReader>();

@@ -72,8 +72,8 @@ public static class TurnRosterLedger
             "", standing, evidence.Text.Text,
             entry.CreatedAt, Math.Round((now - entry.CreatedAt).TotalHours, 1),
             false, entry.Lane,
-            Host: entry.Target,
-            WorktreeKey: TurnWorktreeKey.Normalize(entry.WorktreePath))
+            Target: entry.Target,
+            Worktree: TurnWorktreeKey.Normalize(entry.WorktreePath))
             .WithEvidence(evidence);
         return Merge(view, entry, peers, rosterWarnings);
     }

@@ -11,5 +11,5 @@ internal sealed record LinkCarriage(
     int? ExitCode = null,
     string? Output = null)
 {
-    public bool IsCarried => Kind is CarriageKind.SelfCarried or CarriageKind.Carried or CarriageKind.AncestryShortCircuit;
+    public bool IsCarried => Kind is CarriageKind.Resolving or CarriageKind.CarriedByResolution or CarriageKind.Ancestor;
 }

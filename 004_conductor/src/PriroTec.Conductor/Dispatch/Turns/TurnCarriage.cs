@@ -19,18 +19,18 @@ internal sealed class TurnCarriage
     {
         var sameTask = await _runGit(new[] { "merge-base", "--is-ancestor", commit, "HEAD" }, headPath, ct);
         if (sameTask.ExitCode == 0)
-            return new LinkCarriage(CarriageKind.AncestryShortCircuit);
+            return new LinkCarriage(CarriageKind.Ancestor);
         if (sameTask.ExitCode != 1)
-            return new LinkCarriage(CarriageKind.Repinned, ExitCode: sameTask.ExitCode, Output: TurnSessionHost.Tail(sameTask.Stderr, sameTask.Stdout));
+            return new LinkCarriage(CarriageKind.Unmeasured, ExitCode: sameTask.ExitCode, Output: TurnSessionHost.Tail(sameTask.Stderr, sameTask.Stdout));
         if (resolvesPhase == dependencyPhase)
-            return new LinkCarriage(CarriageKind.SelfCarried, ResolutionPhase: targetPhase);
+            return new LinkCarriage(CarriageKind.Resolving, ResolutionPhase: targetPhase);
         var recorded = _ledger.FindResolution(taskNumber, targetPhase);
         if (recorded is not null && recorded.OriginalPhase == dependencyPhase)
-            return new LinkCarriage(CarriageKind.SelfCarried, ResolutionPhase: targetPhase, CarriedCommit: recorded.CarriedCommit);
+            return new LinkCarriage(CarriageKind.Resolving, ResolutionPhase: targetPhase, CarriedCommit: recorded.CarriedCommit);
         var found = await CarriedByAsync(taskNumber, dependencyPhase, headPath, ct);
         return found is null
-            ? new LinkCarriage(CarriageKind.Mismatch)
-            : new LinkCarriage(CarriageKind.Carried, ResolutionPhase: found.ResolutionPhase, CarriedCommit: found.CarriedCommit);
+            ? new LinkCarriage(CarriageKind.NotCarried)
+            : new LinkCarriage(CarriageKind.CarriedByResolution, ResolutionPhase: found.ResolutionPhase, CarriedCommit: found.CarriedCommit);
     }
 
     public PhaseResolution? OpenResolutionOf(int taskNumber, int phaseNumber) =>

@@ -122,7 +122,7 @@ public sealed class TurnLaneSlots
     internal (ReadinessCheck Seat, LaneRole Role) CheckSeat(string project, string lane)
     {
         LanesConfig seats = prepare.LaneSeats();
-        return (ReadinessChecks.Seat(seats, project, lane, active: true), LaneRoleResolver.Resolve(seats, project, lane));
+        return (ReadinessChecks.Seat(seats, project, lane, forDispatch: true), LaneRoleResolver.Resolve(seats, project, lane));
     }
 
     internal async Task<ReadinessCheck> CheckAreaAsync(string project, string lane, PhaseDetail phase,

@@ -37,7 +37,7 @@ public static class TurnSkillExclusionGate
                 ("taskRef", taskRef),
                 ("phase", phaseNumber),
                 ("skills", skills)),
-                parameters: Params(taskRef, phaseNumber, skills));
+                extensions: Params(taskRef, phaseNumber, skills));
         }
 
         if (intent == "verify")
@@ -46,7 +46,7 @@ public static class TurnSkillExclusionGate
                 ("taskRef", taskRef),
                 ("phase", phaseNumber),
                 ("skills", skills)),
-                parameters: Params(taskRef, phaseNumber, skills));
+                extensions: Params(taskRef, phaseNumber, skills));
         }
 
         return new TurnSkillExclusion(normalized, true);

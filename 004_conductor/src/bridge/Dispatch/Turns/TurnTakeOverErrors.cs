@@ -25,7 +25,7 @@ public static class TurnTakeOverErrors
                     "turn.takeover.coordinator.unresolved",
                     ("name", name),
                     ("resolution", resolution)),
-                Data: p)
+                extensions: p)
             : ConductorException.Instrument(
                 "turn.takeover.coordinator.unmeasured",
                 ConductorMessages.Text(
@@ -33,7 +33,7 @@ public static class TurnTakeOverErrors
                     ("name", name),
                     ("resolution", resolution),
                     ("unreadTargets", unreadTargets)),
-                Data: p);
+                extensions: p);
     }
 
     /// <summary>The take-over escape is coordinator-only: a non-coordinator naming it is refused
@@ -46,7 +46,7 @@ public static class TurnTakeOverErrors
     public static ConductorException NoOpenTurns(string taskRef) => ConductorException.NotFound(
         "turn.takeover.no.open.turns",
         ConductorMessages.Text("turn.takeover.no.open.turns", ("taskRef", taskRef)),
-        Data: ErrorParams.Of(("taskRef", taskRef)));
+        extensions: ErrorParams.Of(("taskRef", taskRef)));
 
     /// <summary>The peer-holding refusal: names the holder agent(s), the turn identities held, and the
     /// liveness each holds under, then points at turn-take-over and its mandatory reason.</summary>
@@ -62,6 +62,6 @@ public static class TurnTakeOverErrors
                 ("taskRef", taskRef),
                 ("owners", string.Join(", ", owners)),
                 ("turns", string.Join(", ", turns))),
-            Data: ErrorParams.Of(("taskRef", taskRef), ("owners", owners), ("turns", turns)));
+            extensions: ErrorParams.Of(("taskRef", taskRef), ("owners", owners), ("turns", turns)));
     }
 }

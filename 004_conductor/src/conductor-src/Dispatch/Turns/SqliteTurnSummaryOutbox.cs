@@ -85,7 +85,7 @@ public sealed class SqliteTurnSummaryOutbox : SqliteRepositoryBase, ITurnSummary
     /// and decides per candidate with <see cref="TurnSummaryComposer.Covers"/>.</summary>
     public static int EnqueueForFinishedBuild(IDbConnection db, BuildJobRecord job, DateTimeOffset at, IDbTransaction? tx = null)
     {
-        if (job.Kind != BuildJobRequestKind.BuildTest)
+        if (job.Kind != BuildMeasurementKind.Normal)
         {
             return 0;
         }

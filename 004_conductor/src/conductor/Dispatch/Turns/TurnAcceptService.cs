@@ -4,6 +4,7 @@ using PriroTec.Conductor.Dispatch.Builds;
 using PriroTec.Conductor.Dispatch.Clients;
 using PriroTec.Conductor.Dispatch.Commits;
 using PriroTec.Conductor.Dispatch.Process;
+using PriroTec.Conductor.Dispatch.Turns.Locks;
 using PriroTec.Conductor.Settings;
 using PriroTec.Conductor.Errors;
 using Microsoft.Extensions.Hosting;
@@ -48,7 +49,7 @@ public sealed class TurnAcceptService(
     /// <summary>보류 가지 되돌림([TurnBranchRelease]).</summary>
     private TurnBranchRelease BranchRelease => new(taskServer, RunGitAsync);
 
-    private TurnAcceptSurfaceGate SurfaceGate => new(taskServer, RunGitAsync, ScopesFile: Opt.Worktree.ScopesFile);
+    private TurnAcceptSurfaceGate SurfaceGate => new(taskServer, RunGitAsync, scopesFileName: Opt.Worktree.ScopesFile);
 
     /// <summary>
     /// lane 커밋을 merge 한다. 이미 들어가 있으면 새 커밋 없이 성공을 돌려준다.
@@ -504,7 +505,7 @@ public sealed class TurnAcceptService(
         if (resolution is null) return null;
         ledger.MarkResolutionCarried(taskNumber, phaseNumber, laneCommit, clock.GetUtcNow());
         var hold = new PhaseCommitOwner(taskRef, resolution.OriginalPhase).HoldBranch;
-        var mark = resolution with { }; mark.CarriedCommit = laneCommit;
+        var mark = resolution with { CarriedCommit = laneCommit };
         return TurnResolutionView.Of(mark, Text("turn.accept.resolution#carries",
             ("resolution", phaseNumber), ("original", resolution.OriginalPhase), ("originalCommit", Short(resolution.OriginalCommit)), ("count", resolution.ConflictedFiles.Count), ("hold", hold)));
     }

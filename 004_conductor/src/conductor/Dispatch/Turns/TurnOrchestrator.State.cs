@@ -213,4 +213,49 @@ public sealed partial class TurnOrchestrator
         return await ReviveWorktreeTurnAsync(turn, null!,
             given ? message : ConductorMessages.Text("turn.revive.message#default"), given, ct);
     }
+
+    // Olculen kapanis: once hasat, sonra durdurma; defter satiri kapanir, kullanim yazilir, anahtarlar iptal edilir.
+    private async Task<(CloseTurnReport Report, bool Applied)> CloseMeasuredAsync(TurnView view, TurnLedgerEntry? entry,
+        TurnTranscriptLoad transcript, bool force, TurnCloseExemptionVerdict? exemption, string closedBy, string reason,
+        CancellationToken ct)
+    {
+        var setup = kmk.SetupForTurn(view);
+        var events = transcript.Reading.Status == "read" ? Summarize(view.Id, ProducedOnly(transcript.Digest)) : null;
+        var (harvest, harvestFailure) = await kmk.TryRunLegAsync(kmk.Driver.Harvest(setup, view.Id), "turn.close.harvest.failed", ct);
+        var (_, stopFailure) = await kmk.TryRunLegAsync(kmk.Driver.Stop(setup, view.Id), "turn.close.stop.failed", ct);
+        TurnUsageSummary? usage = null;
+        IReadOnlyList<string>? revoked = null;
+        var applied = false;
+        if (entry is not null)
+        {
+            var measurement = await kmk.MeasureUsageAsync(view.Id, view.SessionId, view.Cwd, view.Lane, view.Target,
+                transcript, kmj.ListReplacedSessions(entry.DispatchId), ct);
+            applied = kmj.MarkClosed(entry.DispatchId, kmp.GetUtcNow(), closedBy, exemption?.Arm, reason);
+            usage = RecordAndReadUsage(entry.DispatchId, measurement);
+            revoked = entry.Bound() switch
+            {
+                TurnRecordBinding.Phase phase => await RevokeWhenReviewMovedAsync(entry, phase, ct),
+                TurnRecordBinding.IssueWork work => await RevokeWhenWorkClosedAsync(entry, work, ct),
+                _ => null,
+            };
+        }
+        var message = CloseMessage(view, transcript.Reading, harvestFailure, stopFailure, exemption) + NoWorkPart(events);
+        return (new CloseTurnReport(view.Id, view.Standing, force, CapHarvest(harvest ?? ""), message, harvestFailure,
+            stopFailure, events is null ? "terminal-tail" : "transcript-events", transcript.Reading, events, usage,
+            exemption?.Arm, revoked), applied);
+    }
+
+    // Yeniden baslatmadan sonra build beklemesi: build bitince kayitli mesajin build.job slot'u yazilip tur baslatilir.
+    private Task ResumeAwaitingBuildAsync(LaneLaunch setup, string dispatchId, TurnExecutionProfile profile,
+        string? stored, string jobId, BuildJobRecord job, CancellationToken ct)
+    {
+        var entry = kmj.Find(dispatchId)!;
+        PriroTec.AgentCli.LaunchCommand Args(TurnExecutionProfile p, string body) =>
+            TurnLaunchArgs(setup, entry.SessionName, entry.WorktreePath, entry.Intent, entry.Project, entry.Lane, p, body);
+        return LaunchAfterBuildAsync(new TurnVerifyLaunch(dispatchId, entry.SessionName, entry.WorktreePath, jobId, profile,
+            setup, (_, summary) => TurnMessageComposer.WithBuildJob(stored ?? "", summary), Args,
+            async token => await FallbackPartsAsync(entry, profile, token) is { } parts
+                ? new FallbackSite(parts.Item1, entry.WorktreePath, setup, entry.Target, entry.Lane, parts.Item2)
+                : throw new InvalidOperationException("turn.profile.fallback.unresolved: " + dispatchId)), ct);
+    }
 }

@@ -380,7 +380,7 @@ public sealed class TurnSessionHost(
     {
         var split = homeRelatives.Select(ClaudeConfigDirectory.ForCurrentUser().Split).ToList();
         if (split.Count == 0) return Array.Empty<long>();
-        return TurnTranscript.ProbeLocal(split[0].Root, split.Select(s => s.InConfig));
+        return TurnTranscript.ProbeLocal(split[0].Base, split.Select(s => s.Subdirectory));
     }
 
     /// <summary>

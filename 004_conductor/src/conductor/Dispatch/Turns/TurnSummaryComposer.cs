@@ -30,15 +30,15 @@ public static class TurnSummaryComposer
             Lane: entry.Lane,
             Intent: entry.Intent,
             Model: entry.Model,
-            Profile: entry.ExecutionProfile,
+            ExecutionProfile: entry.ExecutionProfile,
             BirthOutcome: entry.BirthOutcome,
             InputTokens: totals.InputTokens,
             OutputTokens: totals.OutputTokens,
-            CacheCreationFiveMinuteInputTokens: totals.CacheWrite5m,
-            CacheCreationOneHourInputTokens: totals.CacheWrite1h,
-            CacheReadInputTokens: totals.CacheRead,
+            CacheWrite5mTokens: totals.CacheWrite5m,
+            CacheWrite1hTokens: totals.CacheWrite1h,
+            CacheReadTokens: totals.CacheRead,
             BuildResult: buildPass ? WireName(build!.Outcome) : null,
-            BuildMeasurementClass: buildPass ? WireName(build!.Class) : null,
+            BuildClass: buildPass ? WireName(build!.Class) : null,
             KeyId: entry.KeyId,
             CreatedAt: entry.CreatedAt.UtcDateTime,
             ClosedAt: entry.ClosedAt?.UtcDateTime,
@@ -47,14 +47,14 @@ public static class TurnSummaryComposer
                     c.ClosedAt.UtcDateTime, c.CloseReason, c.ClosedBy, c.CloseArm,
                     c.ReopenedAt?.UtcDateTime)).ToList()
                 : null,
-            Keys: keys is { Count: > 0 }
+            KeyIds: keys is { Count: > 0 }
                 ? keys.Select(k => new TurnSummaryKey(k.KeyId, k.BoundAt.UtcDateTime)).ToList()
                 : null,
             DispatchReviewId: entry.DispatchReviewId,
             DispatchReviewResult: entry.DispatchReviewResult,
             DispatchPhaseStatus: entry.DispatchPhaseStatus,
-            Issue: issueWork?.IssueRef,
-            IssueOrdinal: issueWork?.Ordinal);
+            IssueRef: issueWork?.IssueRef,
+            IssueWorkOrdinal: issueWork?.Ordinal);
     }
 
     /// <summary>
@@ -69,7 +69,7 @@ public static class TurnSummaryComposer
             return builds.Get(entry.BuildJobId!);
         return builds.FindByDispatch(entry.DispatchId)
             .FirstOrDefault(j => j.Status == BuildJobStatus.Done
-                                 && j.Kind == BuildKind.Task
+                                 && j.Kind == BuildMeasurementKind.Normal
                                  && Covers(entry.DispatchId, entry.BuildJobId, j, requestedByTurn: true));
     }
 

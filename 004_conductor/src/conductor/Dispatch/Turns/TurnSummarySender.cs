@@ -54,11 +54,11 @@ internal static class GatewaySummaryPost
             }
             catch (Exception ex)
             {
-                return new TurnSummarySendResult(TurnSummarySendOutcome.Failed,
+                return new TurnSummarySendResult(TurnSummarySendOutcome.Unavailable,
                     Error: $"{surface} body 2xx okundu ama cozumlenemedi: {ex.Message}",
                     HttpStatus: (int)response.StatusCode);
             }
-            return new TurnSummarySendResult(TurnSummarySendOutcome.Sent, Status: status,
+            return new TurnSummarySendResult(TurnSummarySendOutcome.Accepted, Status: status,
                 HttpStatus: (int)response.StatusCode);
         }
 
@@ -68,13 +68,13 @@ internal static class GatewaySummaryPost
         {
             400 or 401 or 403 or 422 => new TurnSummarySendResult(TurnSummarySendOutcome.Rejected,
                 Error: error, HttpStatus: (int)response.StatusCode),
-            429 => new TurnSummarySendResult(TurnSummarySendOutcome.Failed,
+            429 => new TurnSummarySendResult(TurnSummarySendOutcome.Unavailable,
                 Error: error + " (sinir — sonraki taramada tekrar denenecek)",
                 HttpStatus: (int)response.StatusCode),
-            >=500 => new TurnSummarySendResult(TurnSummarySendOutcome.Failed,
+            >=500 => new TurnSummarySendResult(TurnSummarySendOutcome.Unavailable,
                 Error: error + " (sunucu — sonraki taramada tekrar denenecek)",
                 HttpStatus: (int)response.StatusCode),
-            _ => new TurnSummarySendResult(TurnSummarySendOutcome.Failed, Error: error,
+            _ => new TurnSummarySendResult(TurnSummarySendOutcome.Unavailable, Error: error,
                 HttpStatus: (int)response.StatusCode)
         };
     }
@@ -167,7 +167,7 @@ public sealed class TurnSummarySender(
                         ledger.ListTurnKeys(entry.DispatchId));
                     var result = await client.SendAsync(entry.Project, payload, ct);
 
-                    if (result.Outcome == TurnSummarySendOutcome.Sent)
+                    if (result.Outcome == TurnSummarySendOutcome.Accepted)
                     {
                         if (outbox.MarkSent(item.DispatchId, item.Version, result.Status, clock.GetUtcNow()))
                             sent++;
@@ -182,7 +182,7 @@ public sealed class TurnSummarySender(
                         // Terminal for this row, never for the queue: the rejection count moves
                         // the row to DEAD past MaxRejections.
                         var dead = outbox.MarkRejected(item.DispatchId, error, clock.GetUtcNow(),
-                            maxAttempts: MaxRejections);
+                            maxRejections: MaxRejections);
                         failed++;
                         if (dead)
                             logger.LogError(

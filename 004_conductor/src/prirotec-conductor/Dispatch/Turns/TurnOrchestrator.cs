@@ -30,7 +30,7 @@ public sealed partial class TurnOrchestrator
         TurnOrchestrator.RequireLaneFree(roster, ledgerEntries, issues, worktreePath, lane,
             waitFor: laneWait);
         await laneSlots.RequireScopeFreeAsync(
-            phase, intent, worktreePath, laneRole, ledgerEntries, warnings, wait: laneWait,
+            phase, intent, worktreePath, laneRole, ledgerEntries, warnings, waitFor: laneWait,
             ct, area: ready.Area);
 
         IReadOnlyList<TurnLedgerEntry> phaseTurns = ledger.ListPhaseTurns(ctx.TaskNumber, request.PhaseNumber);

@@ -134,7 +134,7 @@ public sealed class BuildSummarySender
                         job, store.ListRequests(job.Id));
                     TurnSummarySendResult result =
                         await client.SendAsync(job.Request.Project, payload, ct);
-                    if (result.Outcome == TurnSummarySendOutcome.Delivered)
+                    if (result.Outcome == TurnSummarySendOutcome.Accepted)
                     {
                         if (outbox.MarkSent(item.JobId, item.Version, result.Status, clock.GetUtcNow()))
                         {

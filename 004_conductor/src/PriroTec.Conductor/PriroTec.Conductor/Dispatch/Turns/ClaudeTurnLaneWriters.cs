@@ -6,11 +6,11 @@ namespace PriroTec.Conductor.Dispatch.Turns;
 public static class ClaudeTurnLaneWriters
 {
     public static readonly TurnLaneWriters Instance = new(
-        mcp: new ClaudeTurnMcpWriter(),
-        permissions: new ClaudeTurnPermissionWriter(),
-        profile: new ClaudeTurnProfileWriter(),
-        backendEnv: new ClaudeTurnBackendEnvWriter(),
-        attribution: new ClaudeTurnAttributionWriter());
+        Mcp: new ClaudeTurnMcpWriter(),
+        Permissions: new ClaudeTurnPermissionWriter(),
+        Profile: new ClaudeTurnProfileWriter(),
+        BackendEnv: new ClaudeTurnBackendEnvWriter(),
+        Attribution: new ClaudeTurnAttributionWriter());
 }
 
 public sealed class ClaudeTurnMcpWriter : ITurnMcpWriter

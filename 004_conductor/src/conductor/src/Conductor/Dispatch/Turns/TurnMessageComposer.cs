@@ -398,7 +398,7 @@ public static class TurnMessageComposer
         {
             if (delta.Contains(p, StringComparison.OrdinalIgnoreCase))
             {
-                warnings.Add(PriroTec.Conductor.Messages.ConductorMessages.Text("turn.warning.delta.carried.ref", new("prefix", p)));
+                warnings.Add(PriroTec.Conductor.Messages.ConductorMessages.Text("turn.warning.delta.carried.ref", ("prefix", p)));
             }
         }
 
@@ -434,7 +434,7 @@ public static class TurnMessageComposer
     internal static ConductorException FallbackUnplaceable(string reason)
         => ConductorException.Rejected(
             "turn.message.fallback.unplaceable",
-            PriroTec.Conductor.Messages.ConductorMessages.Text("turn.message.fallback.unplaceable", new("reason", reason)));
+            PriroTec.Conductor.Messages.ConductorMessages.Text("turn.message.fallback.unplaceable", ("reason", reason)));
 
     /// <summary>Hazır mesaja lane satırından sonra yedek model slot'larını ekler.</summary>
     public static string WithFallback(string message, string fallback)
