@@ -42,6 +42,7 @@ namespace PriroTec.Conductor.Dispatch.Persistence { }
 namespace PriroTec.Conductor.Dispatch.Protocol { }
 namespace PriroTec.Conductor.Dispatch.Release { }
 namespace PriroTec.Conductor.Dispatch.Sessions { }
+namespace PriroTec.Conductor.Dispatch.Settings { }
 namespace PriroTec.Conductor.Dispatch.Sessions.Durability { }
 namespace PriroTec.Conductor.Dispatch.Sessions.Ledger { }
 namespace PriroTec.Conductor.Dispatch.Skills { }

@@ -57,7 +57,7 @@ public sealed partial class TurnOrchestrator
             .ProjectClaudeDirectories("selected")
             .Select((string directory) => Path.Combine(directory, "settings.json"))
             .ToArray();
-        Dictionary<(string Path, string Rule), TurnPermissionSet> effective = new Dictionary<(string Path, string Rule), TurnPermissionSet>();
+        Dictionary<(string Path, string Rule), TurnPermissionRuleCheck.Diagnosis> effective = new Dictionary<(string Path, string Rule), TurnPermissionRuleCheck.Diagnosis>();
 
         // Denials with the same rule, class, layer and verdict fold into one counted row.
         // Each row samples up to five distinct turn ids.

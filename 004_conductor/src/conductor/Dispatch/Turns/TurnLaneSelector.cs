@@ -40,7 +40,7 @@ public static class TurnLaneSelector
     {
         var lanes = string.Join(", ", descriptions);
         return lanes.Length == 0 ? "" : ConductorMessages.Text(
-            ConductorMessages.TurnLaneSelectionPartExcluded, ("lanes", lanes));
+            "turn.lane.selection#part.excluded", ("lanes", lanes));
     }
 
     /// <summary>The <see cref="TurnLaneSelection.Brief"/> exclusion segment: reasons without a counted name
@@ -63,17 +63,17 @@ public static class TurnLaneSelector
             return part;
         var reasons = counted.GroupBy(r => r).OrderBy(g => g.Key)
             .Select(g => CountedName(g.Key, g.Count())!);
-        return part + ConductorMessages.Text(ConductorMessages.TurnLaneSelectionPartCounted,
+        return part + ConductorMessages.Text("turn.lane.selection#part.counted",
             ("count", counted.Count), ("reasons", string.Join(", ", reasons)));
     }
 
     /// <summary>The counted-reason localized name, or null for reasons that keep their full text.</summary>
     private static string? CountedName(SeatExclusionReason reason, int count) => reason switch
     {
-        SeatExclusionReason.Role => ConductorMessages.Text(ConductorMessages.TurnLaneSelectionCountedRole, ("count", count)),
-        SeatExclusionReason.Area => ConductorMessages.Text(ConductorMessages.TurnLaneSelectionCountedArea, ("count", count)),
-        SeatExclusionReason.Kind => ConductorMessages.Text(ConductorMessages.TurnLaneSelectionCountedKind, ("count", count)),
-        SeatExclusionReason.ScopeRequired => ConductorMessages.Text(ConductorMessages.TurnLaneSelectionCountedScope, ("count", count)),
+        SeatExclusionReason.Role => ConductorMessages.Text("turn.lane.selection#counted.role", ("count", count)),
+        SeatExclusionReason.Area => ConductorMessages.Text("turn.lane.selection#counted.area", ("count", count)),
+        SeatExclusionReason.Kind => ConductorMessages.Text("turn.lane.selection#counted.kind", ("count", count)),
+        SeatExclusionReason.ScopeRequired => ConductorMessages.Text("turn.lane.selection#counted.scope", ("count", count)),
         _ => null,
     };
 
@@ -100,16 +100,16 @@ public static class TurnLaneSelector
             .ThenBy(c => c.Seat.Lane, StringComparer.OrdinalIgnoreCase)
             .First();
 
-        var brief = ConductorMessages.Text(ConductorMessages.TurnLaneSelectionChosen,
+        var brief = ConductorMessages.Text("turn.lane.selection#chosen",
             ("lane", chosen.Seat.Lane), ("role", input.Role), ("area", input.Area),
             ("real", RealNote(input)), ("covering", chosen.Covering),
             ("tier", Tier(chosen.Covering)), ("state", State(chosen)))
             + (tied.Count > 1
-                ? ConductorMessages.Text(ConductorMessages.TurnLaneSelectionPartTie,
+                ? ConductorMessages.Text("turn.lane.selection#part.tie",
                     ("count", tied.Count), ("candidates", string.Join(", ", tied.Select(Describe))))
                 : "")
             + (candidates.Count > tied.Count
-                ? ConductorMessages.Text(ConductorMessages.TurnLaneSelectionPartBroader,
+                ? ConductorMessages.Text("turn.lane.selection#part.broader",
                     ("candidates", string.Join(", ", candidates.Except(tied)
                         .Select(c => $"{c.Seat.Lane} ('{c.Covering}')"))))
                 : "");
@@ -124,9 +124,9 @@ public static class TurnLaneSelector
     {
         SeatExclusion Because(SeatExclusionReason reason, string text) => new(c.Seat.Lane, reason, text);
         if (c.Seat.IsDisabled)
-            return Because(SeatExclusionReason.Disabled, ConductorMessages.Text(ConductorMessages.TurnLaneSelectionExclusionDisabled));
+            return Because(SeatExclusionReason.Disabled, ConductorMessages.Text("turn.lane.selection#exclusion.disabled"));
         if (!string.Equals(c.Seat.EffectiveRole, input.Role, StringComparison.OrdinalIgnoreCase))
-            return Because(SeatExclusionReason.Role, ConductorMessages.Text(ConductorMessages.TurnLaneSelectionExclusionRole, ("role", c.Seat.EffectiveRole)));
+            return Because(SeatExclusionReason.Role, ConductorMessages.Text("turn.lane.selection#exclusion.role", ("role", c.Seat.EffectiveRole)));
         if (KindMismatch(input, c.Seat) is { } mismatch)
             return Because(SeatExclusionReason.Kind, mismatch);
         if (IsProducer(input, c.Seat.Lane))
@@ -134,17 +134,17 @@ public static class TurnLaneSelector
         return c.Fit.Kind switch
         {
             LaneAreaFitKind.Covered when c.Covering is null =>
-                Because(SeatExclusionReason.Unmeasured, ConductorMessages.Text(ConductorMessages.TurnLaneSelectionExclusionCoveringUnread)),
+                Because(SeatExclusionReason.Unmeasured, ConductorMessages.Text("turn.lane.selection#exclusion.covering.unread")),
             LaneAreaFitKind.Covered => null,
             LaneAreaFitKind.Unset =>
-                Because(SeatExclusionReason.AreaUnset, ConductorMessages.Text(ConductorMessages.TurnLaneSelectionExclusionUnset)),
+                Because(SeatExclusionReason.AreaUnset, ConductorMessages.Text("turn.lane.selection#exclusion.unset")),
             LaneAreaFitKind.ScopeRequired =>
-                Because(SeatExclusionReason.ScopeRequired, ConductorMessages.Text(ConductorMessages.TurnLaneSelectionExclusionScopeRequired)),
+                Because(SeatExclusionReason.ScopeRequired, ConductorMessages.Text("turn.lane.selection#exclusion.scope.required")),
             LaneAreaFitKind.Unmeasured =>
-                Because(SeatExclusionReason.Unmeasured, ConductorMessages.Text(ConductorMessages.TurnLaneSelectionExclusionUnmeasured, ("failure", c.Fit.Failure!))),
-            _ => Because(SeatExclusionReason.Area, ConductorMessages.Text(ConductorMessages.TurnLaneSelectionExclusionMismatch,
+                Because(SeatExclusionReason.Unmeasured, ConductorMessages.Text("turn.lane.selection#exclusion.unmeasured", ("failure", c.Fit.Failure!))),
+            _ => Because(SeatExclusionReason.Area, ConductorMessages.Text("turn.lane.selection#exclusion.mismatch",
                 ("areas", c.Seat.Areas.Count == 0
-                    ? ConductorMessages.Text(ConductorMessages.TurnLaneSelectionExclusionPartAreasEmpty)
+                    ? ConductorMessages.Text("turn.lane.selection#exclusion.part.areas.empty")
                     : string.Join(", ", c.Seat.Areas)))),
         };
     }
@@ -152,31 +152,31 @@ public static class TurnLaneSelector
     private static bool IsProducer(TurnLaneSelectionInput input, string lane)
         => input.ProducerLanes.Contains(lane, StringComparer.OrdinalIgnoreCase);
 
-    private static string ProducerText() => ConductorMessages.Text(ConductorMessages.TurnLaneSelectionExclusionProducer);
+    private static string ProducerText() => ConductorMessages.Text("turn.lane.selection#exclusion.producer");
 
     /// <summary>The kind-fit refusal reason, or null when the seat kind matches the wanted kind exactly.</summary>
     private static string? KindMismatch(TurnLaneSelectionInput input, LaneSeat seat)
     {
         var wanted = input.SeatKind;
         return string.Equals(seat.Kind, wanted, StringComparison.OrdinalIgnoreCase) ? null
-            : ConductorMessages.Text(ConductorMessages.TurnLaneSelectionExclusionKind,
+            : ConductorMessages.Text("turn.lane.selection#exclusion.kind",
                 ("kind", seat.Kind), ("intent", input.Intent), ("wanted", wanted));
     }
 
     private static string Tier(LaneAreaSelector selector) =>
-        selector.IsAll ? ConductorMessages.Text(ConductorMessages.TurnLaneSelectionTierAll)
-        : selector.IsProjectLevel ? ConductorMessages.Text(ConductorMessages.TurnLaneSelectionTierProject)
-        : selector.IsWholeApp ? ConductorMessages.Text(ConductorMessages.TurnLaneSelectionTierWholeApp)
-        : ConductorMessages.Text(ConductorMessages.TurnLaneSelectionTierArea);
+        selector.IsAll ? ConductorMessages.Text("turn.lane.selection#tier.all")
+        : selector.IsProjectLevel ? ConductorMessages.Text("turn.lane.selection#tier.project")
+        : selector.IsWholeApp ? ConductorMessages.Text("turn.lane.selection#tier.whole.app")
+        : ConductorMessages.Text("turn.lane.selection#tier.area");
 
     private static string State(TurnLaneCandidate c) =>
-        (c.Busy ? ConductorMessages.Text(ConductorMessages.TurnLaneSelectionStateBusy)
-            : ConductorMessages.Text(ConductorMessages.TurnLaneSelectionStateFree))
+        (c.Busy ? ConductorMessages.Text("turn.lane.selection#state.busy")
+            : ConductorMessages.Text("turn.lane.selection#state.free"))
         + ", "
         + (c.LastUsedAt is { } at
-            ? ConductorMessages.Text(ConductorMessages.TurnLaneSelectionStateLastUsed,
+            ? ConductorMessages.Text("turn.lane.selection#state.last.used",
                 ("at", at.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture)))
-            : ConductorMessages.Text(ConductorMessages.TurnLaneSelectionStateNeverUsed));
+            : ConductorMessages.Text("turn.lane.selection#state.never.used"));
 
     private static string Describe(TurnLaneCandidate c) => $"{c.Seat.Lane}: {State(c)}";
 
@@ -185,7 +185,7 @@ public static class TurnLaneSelector
         input.RealAreaKey is { } realKey
         && !string.Equals(realKey, input.Area.Key, StringComparison.OrdinalIgnoreCase)
         && input.Area.HasScope
-            ? ConductorMessages.Text(ConductorMessages.TurnLaneSelectionPartReal,
+            ? ConductorMessages.Text("turn.lane.selection#part.real",
                 ("real", realKey), ("scope", input.Area.Scope.Trim()))
             : "";
 
@@ -243,8 +243,8 @@ public static class TurnLaneSelector
     {
         if (input.RealAreaFailure is { } failure)
             return (null, CodedText.Of(
-                ConductorMessages.TurnLaneRefusalAreaUnmeasured,
-                ConductorMessages.Text(ConductorMessages.TurnLaneSelectionRefusalAreaUnmeasured, ("failure", failure)),
+                TurnLaneRefusalCodes.AreaUnmeasured,
+                ConductorMessages.Text("turn.lane.selection#refusal.area.unmeasured", ("failure", failure)),
                 ("failure", failure)));
 
         LaneSeatProposal proposal;
@@ -255,8 +255,8 @@ public static class TurnLaneSelector
         catch (ConductorException ex) when (IsNameRefusal(ex))
         {
             return (null, CodedText.Of(
-                ConductorMessages.TurnLaneRefusalName,
-                ConductorMessages.Text(ConductorMessages.TurnLaneSelectionRefusalName,
+                TurnLaneRefusalCodes.Name,
+                ConductorMessages.Text("turn.lane.selection#refusal.name",
                     ("code", ex.Code), ("error", ex.Message)),
                 ("code", ex.Code), ("error", ex.Message)));
         }
@@ -267,7 +267,7 @@ public static class TurnLaneSelector
 
         return (new(input.Project, proposal.Lane, proposal.Role, null, null, null)
         {
-            Areas = new(LaneAreaSelector.Parse(proposal.Area)),
+            Areas = [LaneAreaSelector.Parse(proposal.Area)],
             Kind = proposal.Kind,
         }, null);
     }
@@ -277,20 +277,20 @@ public static class TurnLaneSelector
     {
         if (same.Seat.IsDisabled)
             return CodedText.Of(
-                ConductorMessages.TurnLaneRefusalSameDisabled,
-                ConductorMessages.Text(ConductorMessages.TurnLaneSelectionRefusalSameDisabled, ("lane", same.Seat.Lane)),
+                TurnLaneRefusalCodes.SameDisabled,
+                ConductorMessages.Text("turn.lane.selection#refusal.same.disabled", ("lane", same.Seat.Lane)),
                 ("lane", same.Seat.Lane));
 
         var exclusion = Exclusion(input, same)?.Text;
         return IdentityMismatch(input, same)
             ? CodedText.Of(
-                ConductorMessages.TurnLaneRefusalSameIdentity,
-                ConductorMessages.Text(ConductorMessages.TurnLaneSelectionRefusalSameIdentity,
+                TurnLaneRefusalCodes.SameIdentity,
+                ConductorMessages.Text("turn.lane.selection#refusal.same.identity",
                     ("lane", same.Seat.Lane), ("exclusion", exclusion)),
                 ("lane", same.Seat.Lane), ("exclusion", exclusion))
             : CodedText.Of(
-                ConductorMessages.TurnLaneRefusalSame,
-                ConductorMessages.Text(ConductorMessages.TurnLaneSelectionRefusalSame,
+                TurnLaneRefusalCodes.Same,
+                ConductorMessages.Text("turn.lane.selection#refusal.same",
                     ("lane", same.Seat.Lane), ("exclusion", exclusion)),
                 ("lane", same.Seat.Lane), ("exclusion", exclusion));
     }
@@ -329,15 +329,15 @@ public static class TurnLaneSelector
             var proposal = Proposal(input);
             var existing = excluded.FirstOrDefault(e => e.StartsWith(
                 proposal.Lane + " (", StringComparison.OrdinalIgnoreCase));
-            suggestion = ConductorMessages.Text(ConductorMessages.TurnLaneNoCandidatePartSuggestion,
+            suggestion = ConductorMessages.Text("turn.lane.no.candidate#part.suggestion",
                 ("lane", proposal.Lane), ("role", input.Role), ("area", proposal.Area), ("kind", kind))
                 + (existing is not null
-                    ? ConductorMessages.Text(ConductorMessages.TurnLaneNoCandidatePartSuggestionExisting, ("existing", existing))
+                    ? ConductorMessages.Text("turn.lane.no.candidate#part.suggestion.existing", ("existing", existing))
                     : "");
         }
         catch (ConductorException ex) when (IsNameRefusal(ex))
         {
-            suggestion = ConductorMessages.Text(ConductorMessages.TurnLaneNoCandidatePartSuggestionRefused,
+            suggestion = ConductorMessages.Text("turn.lane.no.candidate#part.suggestion.refused",
                 ("code", ex.Code), ("error", ex.Message));
         }
 
@@ -346,15 +346,15 @@ public static class TurnLaneSelector
                 ConductorMessages.Text(NoCandidateCode,
                     ("project", input.Project), ("intent", input.Intent), ("role", input.Role),
                     ("area", input.Area), ("real", RealNote(input)), ("suggestion", suggestion)),
-                refusal is null ? "" : $" {ConductorMessages.Text(ConductorMessages.TurnLaneNoCandidatePartRefusal, ("refusal", refusal))}",
+                refusal is null ? "" : $" {ConductorMessages.Text("turn.lane.no.candidate#part.refusal", ("refusal", refusal))}",
                 " ",
-                ConductorMessages.Text(ConductorMessages.TurnLaneNoCandidatePartPath, ("path", LaneSeatIdentity.OnDemandPath)),
+                ConductorMessages.Text("turn.lane.no.candidate#part.path", ("path", LaneSeatIdentity.OnDemandPath)),
                 " ",
                 excluded.Count > 0
-                    ? ConductorMessages.Text(ConductorMessages.TurnLaneNoCandidatePartExcluded, ("lanes", string.Join(", ", excluded)))
-                    : ConductorMessages.Text(ConductorMessages.TurnLaneNoCandidatePartNone),
+                    ? ConductorMessages.Text("turn.lane.no.candidate#part.excluded", ("lanes", string.Join(", ", excluded)))
+                    : ConductorMessages.Text("turn.lane.no.candidate#part.none"),
                 " ",
-                ConductorMessages.Text(ConductorMessages.TurnLaneNoCandidatePartUntouched),
+                ConductorMessages.Text("turn.lane.no.candidate#part.untouched"),
             ]));
     }
 }

@@ -376,6 +376,9 @@ public sealed class TurnSessionHost(
     /// <see cref="ClaudeConfigDirectory.ForCurrentUser" /> and ask <see cref="TurnTranscript.ProbeLocal"/>
     /// for each in-config path.
     /// </summary>
+    // Izin katmanlarinin Claude dizinleri: bu makinedeki kullanicinin Claude config dizini.
+    internal IReadOnlyList<string> ProjectClaudeDirectories(string scope) => [ClaudeConfigDirectory.ForCurrentUser().Path];
+
     private static IReadOnlyList<long> ProbeLocalTranscripts(IReadOnlyList<string> homeRelatives)
     {
         var split = homeRelatives.Select(ClaudeConfigDirectory.ForCurrentUser().Split).ToList();

@@ -217,6 +217,41 @@ public static class TurnPermissionRuleCheck
     public sealed record Suggestion(string? Rule, string Class, CodedText NoteText)
     {
         public string Note => NoteText.Text;
+
+        // Olculmus bir ret olayindan: aracin ve konusunun baslangic kurali.
+        public Suggestion(TurnEvent denial) : this(Suggest(denial.Tool ?? "", denial.Subject, [], [])) { }
+    }
+
+    public enum RuleVerdict { Absent, Allowed, Denied }
+
+    /// <summary>Bir kuralin katmanlardaki durumu: ilk bulundugu settings dosyasi ve karari.</summary>
+    public sealed record Diagnosis(string Layer, RuleVerdict Verdict);
+
+    /// <summary>Retin geldigi katman: serit agaclarinin ust dizinindeki proje settings dosyasi.</summary>
+    public static string DenialLayer(string? parentDirectory) =>
+        parentDirectory is null ? "olculemedi" : Path.Combine(parentDirectory, ".claude", "settings.json");
+
+    /// <summary>Kural katmanlarda sirayla aranir: deny once, sonra allow; hicbirinde yoksa yok.</summary>
+    public static Diagnosis Diagnose(IEnumerable<string> layerPaths, string rule)
+    {
+        foreach (var path in layerPaths.Where(File.Exists))
+        {
+            try
+            {
+                using var document = System.Text.Json.JsonDocument.Parse(File.ReadAllText(path));
+                if (!document.RootElement.TryGetProperty("permissions", out var permissions)) continue;
+                bool Has(string list) => permissions.TryGetProperty(list, out var rules)
+                    && rules.ValueKind == System.Text.Json.JsonValueKind.Array
+                    && rules.EnumerateArray().Any(r => r.ValueKind == System.Text.Json.JsonValueKind.String && r.GetString() == rule);
+                if (Has("deny")) return new(path, RuleVerdict.Denied);
+                if (Has("allow")) return new(path, RuleVerdict.Allowed);
+            }
+            catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException)
+            {
+                // okunamayan katman karar vermez
+            }
+        }
+        return new("none", RuleVerdict.Absent);
     }
 
     private static Suggestion Suggested(string? rule, string cls, string code, string note, params (string, object)[] p) =>
