@@ -21,44 +21,37 @@ public sealed partial class TurnOrchestrator
     private sealed partial record TurnVerifyLaunch;
 
     /// <summary>Begin an issue dispatch: read the live roster, require the lane and the issue free, resolve the return leg, prepare and align the lane's worktree, apply the dispatch environment, and record the dispatch row. The returned hold carries the composed message, its launch recipe and the return-leg site.</summary>
-    private async Task<HeldIssueDispatch> BeginIssueAsync(DispatchIssueTurnRequest request, CancellationToken ct)
+    private async Task<HeldIssueDispatch> BeginIssueAsync(DispatchIssueTurnRequest request, List<string> refreshed,
+        List<string> warnings, CancellationToken ct)
     {
-        DispatchRules.RequireComposable(request.Delta, "delta");
+        TurnMessageComposer.NormalizeDelta(request.Delta);
 
-        var project = request.Project ?? throw new InvalidOperationException(Err.msg(Err.OperationFailed, ("message", $"The Issue target did not resolve a project for issue {request.IssueRef}.")));
-        var work = DispatchValidation.Issue(request.IssueRef);
-        var lane = DispatchValidation.Lane(request.Lane);
-        var worktreePath = request.WorktreePath;
-        if (string.IsNullOrWhiteSpace(worktreePath))
-            throw new InvalidOperationException(Err.msg(Err.OperationFailed, ("message", $"The Issue target did not supply a worktree for lane {lane}.")));
+        var project = request.Project;
+        var works = await (kmt ?? throw TurnErrors.IssueClientMissing()).ListIssueWorksAsync(project, request.IssueRef, ct);
+        var work = works.FirstOrDefault(w => w.Ordinal == request.WorkOrdinal)
+            ?? throw TurnErrors.IssueWorkNotFound(request.IssueRef, request.WorkOrdinal, works.Count);
+        if (work.Status != "open") throw TurnErrors.IssueWorkNotOpen(work.IssueRef, work.Ordinal, work.Status);
+        var (lane, laneSelection) = await ResolveIssueLaneAsync(project, request.App, work, warnings, ct);
+        var app = request.App;
+        var worktreePath = kml.WorktreePath(project, app, "", lane);
 
-        var dispatchTarget = request.Target.Kind switch
-        {
-            DispatchTargetKind.Coordinator => request.Target.SessionName ?? throw new InvalidOperationException(Err.msg(Err.OperationFailed, ("message", $"The {request.Target.Provider} provider coordinator is not registered."))),
-            DispatchTargetKind.Local or DispatchTargetKind.Claude => lane,
-            _ => throw new InvalidOperationException(Err.msg(Err.Internal)),
-        };
-        var profile = TurnExecutionProfile.MergeWithDefaults(request.Profile, request.Provider, request.Target.Model, request.Target.Effort, request.Target.LocalPrivacy);
-        var language = ResolveTurnLanguage(request.Target.Language) ?? throw new InvalidOperationException(Err.msg(Err.OperationFailed, ("message", $"The Issue target profile is unavailable for {request.Target}.")));
-        if (!TurnPreflight.TargetSupportsInteractiveProfile(request.Target, profile))
-            throw new InvalidOperationException(Err.msg(Err.OperationFailed, ("message", $"{profile.Describe()} has no supported interactive frontier adapter for the {request.Target} client.")));
-        var prepareTemplate = request.PrepareBase;
-        var refreshed = new List<string>();
-        var warnings = new List<string>();
-        string? app = null;
+        var laneLaunch = kmk.ResolveLaunch(project, lane);
+        var dispatchTarget = laneLaunch.Target.ToString().ToLowerInvariant();
+        var profileContext = TurnLaneSlots.IssueProfileContextOf(project, work.Stage, lane);
+        var profile = await kml.ResolveProfileAsync(profileContext, warnings, ct);
+        var language = await TurnProjectLanguage.ReadAsync(projects!, project, ct);
+        if (language.Warning is not null) warnings.Add(language.Warning);
+        var prepareTemplate = TurnLaneSlots.IssuePrepareTemplateOf(project, app, "", lane, work.Stage, profile);
         var permissions = ResolvePermissions("do", project, lane, prepare.RoleOf(project, lane));
-        var profileContext = TurnProfileContext.Managed(profile);
-        var laneLaunch = TurnClaudeAccountLaunch.Snapshot(request.Target, profile);
 
-        TurnRecordBinding.IssueWork? binding = null;
-        var sessionName = request.Target.SessionName;
-        TurnLaneSelection? laneSelection = null;
+        var binding = new TurnRecordBinding.IssueWork(work.IssueRef, work.Ordinal, work.Stage);
+        var sessionName = TurnSessionName.DeriveIssue(work.IssueRef, work.Ordinal, lane);
 
         return await PrepareHeldAsync();
 
         async Task<HeldIssueDispatch> PrepareHeldAsync()
         {
-            var (open, roster, leakedDesired, _) = await rosters.ReadRosterAsync(guarded: false, ct);
+            var (open, roster, leakedDesired, _) = await rosters.ReadRosterAsync(false, ct);
             var openLedger = ledger.ListOpen();
             RequireLaneFree(open, openLedger, leakedDesired, worktreePath, lane, BlockerWait(request.ReturnAddress, request.DisjointTopology, roster));
             RequireIssueFree(project, work.IssueRef, openLedger);
@@ -69,11 +62,11 @@ public sealed partial class TurnOrchestrator
             var gates = EvaluateCoordinatorGates(returnLeg.Address, dispatchTarget, lane, openLedger, roster, leakedDesired, warnings);
             warnings.AddRange(TurnMessageComposer.DetectCarriedRefs(request.Delta));
             _ = TurnMessageComposer.ComposeIssue(IssueMessageInput(project, work, lane, worktreePath, returnLeg, request, profile, language));
-            var (preparedPath, authentication) = await prepare.PrepareForDispatchAsync(worktreePath, forbidManualCheckout: true, prepareTemplate, profile, refreshed, warnings, ct);
+            var (preparedPath, authentication) = await prepare.PrepareForDispatchAsync(worktreePath, true, prepareTemplate, profile, refreshed, warnings, ct);
             worktreePath = preparedPath;
             var branch = PrepareOrchestrator.BranchName(AppPathResolver.BuildKey(project, app, null), lane);
             await prepare.AlignLaneBaseAsync(
-                project, app, variant: null, worktreePath,
+                project, app, "", worktreePath,
                 LaneBaseRequest.Unowned(work.IssueRef, branch),
                 refreshed, warnings, ct);
             var (appliedModel, appliedEffort, budgetUsd) = ApplyDispatchEnvironment(worktreePath, profile, refreshed, warnings);

@@ -258,4 +258,44 @@ public sealed partial class TurnOrchestrator
                 ? new FallbackSite(parts.Item1, entry.WorktreePath, setup, entry.Target, entry.Lane, parts.Item2)
                 : throw new InvalidOperationException("turn.profile.fallback.unresolved: " + dispatchId)), ct);
     }
+
+    // Is turu: tutulan dagitim baslatilir, dogum arka planda izlenir; rapor defter satirindan kurulur.
+    public async Task<DispatchIssueTurnReport> DispatchIssueTurnAsync(DispatchIssueTurnRequest request, CancellationToken ct)
+    {
+        List<string> refreshed = [], warnings = [];
+        var held = await BeginIssueAsync(request, refreshed, warnings, ct);
+        var entry = kmj.Find(held.DispatchId)!;
+        var site = held.Site;
+        var (birth, profile, message) = await LaunchDispatchNowAsync(held.DispatchId, entry.SessionName, held.Roster, site,
+            CurrentProfileOf(entry), held.Message, held.Args, null, held.ComposeMessage, held.LaunchArgs, refreshed, warnings, ct);
+        var permissions = ResolvePermissions("do", entry.Project, site.Lane, kml.RoleOf(entry.Project, site.Lane));
+        return new DispatchIssueTurnReport(entry.SessionName, held.DispatchId, site.Lane, site.WorktreePath, entry.Intent,
+            entry.IssueRef, request.WorkOrdinal, entry.IssueWorkStage, site.DispatchTarget, site.LaneLaunch.Source,
+            site.LaneLaunch.Evidence, held.ReturnSource ?? "", held.JournalChannel, held.SettingsPath ?? "",
+            held.PermissionMode ?? "", permissions.AllowedTools, permissions.DisallowedTools, message.Length, birth,
+            refreshed, warnings, message, held.Gates.Item1, held.Gates.Item2, held.Gates.Item4, profile.Name,
+            NullIfBlank(profile.Model), NullIfBlank(profile.Effort), profile.Source, held.ReturnAddress, held.IdentityAge,
+            held.Gates.Item3, profile.Surface, profile.Slot, profile.FallbackReason, permissions.AllowedSources,
+            held.WaitCommand, entry.LaneSelection)
+        {
+            ResponseMessage = held.ComposeResponse(profile),
+        };
+    }
+
+    private static TurnIssueMessageInput IssueMessageInput(string project, IssueWork work, string lane, string worktreePath,
+        TurnReturn returnLeg, DispatchIssueTurnRequest request, TurnExecutionProfile profile, TurnLanguage language) =>
+        new(project, work.IssueRef, work.Ordinal, work.Stage, lane, worktreePath, returnLeg, request.Delta,
+            request.Environment, TurnLaneSlots.FallbackSlot(profile), language.Value, language.User);
+
+    // Bir is (issue) ayni anda tek acik turla calisilir.
+    private static void RequireIssueFree(string project, string issueRef, IReadOnlyList<TurnLedgerEntry> open)
+    {
+        if (open.FirstOrDefault(e => string.Equals(e.IssueRef, issueRef, StringComparison.OrdinalIgnoreCase)
+                && string.Equals(e.Project, project, StringComparison.OrdinalIgnoreCase)) is { } occupant)
+            throw TurnErrors.IssueBusy(issueRef, $"{occupant.SessionName} ({occupant.DispatchId})");
+    }
+
+    // Yerel profilin teslim yolu yok: is turu yalniz frontier profille acilir.
+    private static TurnExecutionProfile RequireFrontier(TurnExecutionProfile profile) =>
+        profile.IsLocal ? throw TurnErrors.IssueProfileLocal(profile.Describe()) : profile;
 }
