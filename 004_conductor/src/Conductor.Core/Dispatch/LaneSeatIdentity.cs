@@ -33,7 +33,7 @@ public static class LaneSeatKinds
             Conductor.Messages.ConductorMessages.Text(InvalidCode,
                 ("raw", raw),
                 ("values", string.Join(" | ", All))),
-            parameters: Conductor.Errors.ErrorParams.Of(("project", null), ("lane", null),                ("raw", raw)));
+            extensions: Conductor.Errors.ErrorParams.Of(("project", null), ("lane", null),                ("raw", raw)));
         }
 
         return match;

@@ -154,7 +154,7 @@ public sealed record LaneAreaSelector
     public static LaneAreaSelector Parse(string raw)
     {
         if (!TryParse(raw, out var selector, out var reason))
-            throw ConductorException.Rejected(InvalidCode, ConductorMessages.Text(InvalidCode, ("raw", raw), ("reason", reason), ("forms", Forms)), details: InvalidParams(raw, reason));
+            throw ConductorException.Rejected(InvalidCode, ConductorMessages.Text(InvalidCode, ("raw", raw), ("reason", reason), ("forms", Forms)), extensions: InvalidParams(raw, reason));
         return selector;
     }
 
@@ -183,7 +183,7 @@ public sealed record LaneAreaSelector
             if (!parsed.Contains(selector)) parsed.Add(selector);
         }
         if (problems.Count > 0)
-            throw ConductorException.Rejected(InvalidCode, ConductorMessages.Text("lane.area.invalid#list", ("items", string.Join("; ", problems)), ("forms", Forms)), details: InvalidParams(items: rejected));
+            throw ConductorException.Rejected(InvalidCode, ConductorMessages.Text("lane.area.invalid#list", ("items", string.Join("; ", problems)), ("forms", Forms)), extensions: InvalidParams(items: rejected));
         return parsed;
     }
 

@@ -99,7 +99,7 @@ public sealed class LaneIdentityService
             return;
         }
         var slot = CredentialSlot.Parent(project, role).Key;
-        throw ConductorException.Rejected(code: ParentMissingCode, message: ConductorMessages.Text(ParentMissingCode, ("project", project), ("lane", lane), ("role", role), ("slot", slot)), module: null, errorParams: ErrorParams.Of(new (string, object)[] { ("project", project), ("lane", lane), ("role", role), ("slot", slot) }));
+        throw ConductorException.Rejected(code: ParentMissingCode, message: ConductorMessages.Text(ParentMissingCode, ("project", project), ("lane", lane), ("role", role), ("slot", slot)), extensions: ErrorParams.Of(new (string, object)[] { ("project", project), ("lane", lane), ("role", role), ("slot", slot) }));
     }
 
     /// <summary>
@@ -119,7 +119,7 @@ public sealed class LaneIdentityService
             : unrevokedKeyId is null
                 ? ConductorMessages.Text("turn.dispatch.lane.parent.lost#part.previous.closed", ("detail", replaced.Detail))
                 : ConductorMessages.Text("turn.dispatch.lane.parent.lost#part.previous.alive", ("detail", replaced.Detail));
-        throw ConductorException.Rejected(code: ParentLostCode, message: ConductorMessages.Text(ParentLostCode, ("project", project), ("lane", lane), ("role", role), ("slot", slot), ("worktree", worktree), ("previous", previous)), module: null, errorParams: ErrorParams.Of(new (string, object)[] { ("project", project), ("lane", lane), ("role", role), ("slot", slot), ("worktree", worktree), ("unrevokedKeyId", unrevokedKeyId) }));
+        throw ConductorException.Rejected(code: ParentLostCode, message: ConductorMessages.Text(ParentLostCode, ("project", project), ("lane", lane), ("role", role), ("slot", slot), ("worktree", worktree), ("previous", previous)), extensions: ErrorParams.Of(new (string, object)[] { ("project", project), ("lane", lane), ("role", role), ("slot", slot), ("worktree", worktree), ("unrevokedKeyId", unrevokedKeyId) }));
     }
 
     /// <summary>
@@ -171,7 +171,7 @@ public sealed class LaneIdentityService
                         var minted = await _credentials.MintForLaneAsync(project, lane, role, cancellationToken);
                         if (minted is null)
                         {
-                            throw ConductorException.Rejected(code: "lane.identity.refresh.no.parent", message: ConductorMessages.Text("lane.identity.refresh.no.parent", ("reason", AgentCredentialService.SkippedReason(project, role))), module: null, errorParams: ErrorParams.Of(new (string, object)[] { ("project", project), ("role", role), ("reason", AgentCredentialService.SkippedReason(project, role)) }));
+                            throw ConductorException.Rejected(code: "lane.identity.refresh.no.parent", message: ConductorMessages.Text("lane.identity.refresh.no.parent", ("reason", AgentCredentialService.SkippedReason(project, role))), extensions: ErrorParams.Of(new (string, object)[] { ("project", project), ("role", role), ("reason", AgentCredentialService.SkippedReason(project, role)) }));
                         }
                         try
                         {
@@ -192,7 +192,7 @@ public sealed class LaneIdentityService
                 }
             }
             // A worktree with no recorded lane is refused explicitly.
-            throw ConductorException.Rejected(code: "lane.identity.refresh.unrecorded", message: ConductorMessages.Text("lane.identity.refresh.unrecorded", ("worktree", worktreePath)), module: null, errorParams: ErrorParams.Of(new (string, object)[] { ("worktree", worktreePath) }));
+            throw ConductorException.Rejected(code: "lane.identity.refresh.unrecorded", message: ConductorMessages.Text("lane.identity.refresh.unrecorded", ("worktree", worktreePath)), extensions: ErrorParams.Of(new (string, object)[] { ("worktree", worktreePath) }));
         }, cancellationToken);
     }
 
