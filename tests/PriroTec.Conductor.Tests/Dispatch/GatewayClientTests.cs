@@ -1,0 +1,73 @@
+using System.Net;
+using System.Text;
+using PriroTec.Conductor.Dispatch.Clients;
+using PriroTec.Conductor.Dispatch.Pat;
+using PriroTec.Conductor.Errors;
+using PriroTec.Pat.Lease;
+
+namespace PriroTec.Conductor.Tests.Dispatch;
+
+public class GatewayClientTests
+{
+    private sealed class Handler(Func<HttpRequestMessage, string, HttpResponseMessage> answer) : HttpMessageHandler
+    {
+        public List<(HttpRequestMessage Request, string Body)> Seen { get; } = [];
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var body = request.Content is null ? "" : await request.Content.ReadAsStringAsync(ct);
+            Seen.Add((request, body));
+            return answer(request, body);
+        }
+    }
+
+    private static HttpResponseMessage Json(string json, HttpStatusCode status = HttpStatusCode.OK)
+        => new(status) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+
+    private sealed class Parents : IPatParentsSource
+    {
+        public bool Exists => true;
+
+        public PatParentsConfig Load() => new(new Dictionary<string, IReadOnlyDictionary<string, string>>
+        {
+            ["acme"] = new Dictionary<string, string> { ["dev"] = "ts_pat_v1_parent" },
+        }, 600);
+    }
+
+    [Fact]
+    public async Task Lane_pat_is_leased_with_the_parent_of_its_project_and_role()
+    {
+        var handler = new Handler((_, _) => Json("""{"succeeded":true,"result":{"token":"ts_pat_v1_child","keyId":"k1","expiresAt":null}}"""));
+        var minter = new DispatchPatMinter(new PatLeaseClient(new HttpClient(handler) { BaseAddress = new Uri("http://gateway.test/api/") }), new Parents());
+
+        var lease = await minter.MintAsync("acme", "lane-1", "dev", CancellationToken.None);
+
+        Assert.Equal(("ts_pat_v1_child", "k1"), (lease!.Token, lease.KeyId));
+        Assert.Equal("/api/identity/pat/lease", handler.Seen[0].Request.RequestUri!.AbsolutePath);
+        Assert.Equal("Bearer ts_pat_v1_parent", handler.Seen[0].Request.Headers.Authorization!.ToString());
+        Assert.Contains("\"ttlSeconds\":600", handler.Seen[0].Body);
+        Assert.Null(await minter.MintAsync("acme", "lane-1", "review", CancellationToken.None));
+    }
+
+    // Gateway yaniti: zarf acilir; HTML ya da zarf olmayan govde gecerli sanilmaz.
+    [Theory]
+    [InlineData(200, "application/json", """{"succeeded":true,"result":[{"number":1,"name":"a","role":"dev","status":"open","hasCheckpoint":false,"scope":"s","workType":"w","stack":"x"}]}""", null)]
+    [InlineData(200, "text/html", "<html>login</html>", "gateway.response.html", Skip = "ConductorMessages.Text needs the catalog files (issue 12)")]
+    [InlineData(200, "application/json", """{"data":[]}""", "gateway.response.not.envelope", Skip = "ConductorMessages.Text needs the catalog files (issue 12)")]
+    [InlineData(401, "application/json", """{"succeeded":false,"message":"no"}""", "gateway.response.unauthorized", Skip = "ConductorMessages.Text needs the catalog files (issue 12)")]
+    public async Task Task_server_reads_only_envelopes(int status, string mediaType, string body, string? failure)
+    {
+        var handler = new Handler((_, _) => new HttpResponseMessage((HttpStatusCode)status) { Content = new StringContent(body, Encoding.UTF8, mediaType) });
+        var client = new TaskServerClient(new HttpClient(handler) { BaseAddress = new Uri("http://gateway.test/api/") });
+
+        if (failure is null)
+        {
+            var phases = await client.ListPhasesAsync("T#13");
+            Assert.Equal("dev", Assert.Single(phases).Role);
+            Assert.Equal("/api/agent-ops/tasks/T%2313/phases", handler.Seen[0].Request.RequestUri!.AbsolutePath);
+            return;
+        }
+        var error = await Assert.ThrowsAsync<ConductorException>(() => client.ListPhasesAsync(13));
+        Assert.Equal(failure, error.Extensions!["gatewayResponse"]);
+    }
+}
