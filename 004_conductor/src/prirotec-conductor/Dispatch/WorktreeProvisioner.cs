@@ -169,7 +169,7 @@ public sealed partial class WorktreeProvisioner
         CancellationToken cancellationToken)
     {
         var reason = await WorktreePointer.EnsureRelativeAsync(_processRunner, repoPath, path,
-            excludePaths: [], cancellationToken);
+            gitConfig: [], cancellationToken);
         if (reason is null)
         {
             return;

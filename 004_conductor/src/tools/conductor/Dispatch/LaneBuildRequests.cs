@@ -217,7 +217,7 @@ public sealed class LaneBuildRequests
     /// </summary>
     public static BuildRequestOrigin OriginOf(LaneSeat seat, string tree, TurnLedgerEntry? turn,
         CodedText? turnAbsence, string trigger = "lane-request")
-        => new(
+        => new BuildRequestOrigin(
             Trigger: trigger,
             Lane: seat.Lane,
             Tree: tree,
