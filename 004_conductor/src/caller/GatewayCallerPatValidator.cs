@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 using PriroTec.Conductor.AppPaths;
 using PriroTec.Conductor.Configuration;
+using PriroTec.Conductor.Diagnostics;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 
@@ -22,15 +23,18 @@ public sealed class GatewayCallerPatValidator(
         if (key.Length > 0 && cache.TryGet(key, out var cached))
             return cached;
 
-        var validation = await identity.ValidatePatAsync(token, cancellationToken);
-        if (validation.Unavailable)
+        IdentityPatValidation validation;
+        try { validation = await identity.ValidatePatAsync(token ?? "", cancellationToken); }
+        catch (Exception ex) when (ExpectedFailures.IsExpected(ex, cancellationToken))
+        {
             return options.Value.Auth.Enforce
                 ? CallerIdentity.Failed("auth.gateway.unavailable")
                 : CallerIdentity.Anonymous;
+        }
 
-        var result = validation.Result is null
+        var result = !validation.Valid
             ? CallerIdentity.Failed("auth.pat.invalid")
-            : CallerIdentity.FromPat(validation.Result.Scopes, validation.Result.KeyId, validation.Result.UserName);
+            : CallerIdentity.FromPat(validation.Scopes, validation.KeyId ?? "", validation.UserName ?? "");
         // Five minutes on a pass, thirty seconds on a miss.
         if (key.Length > 0)
             cache.Set(key, result, result.Failure is null ? TimeSpan.FromMinutes(5) : TimeSpan.FromSeconds(30));

@@ -59,7 +59,7 @@ public sealed class SandboxJobRequests
           ? ConductorMessages.Text("sandbox.guide.tool.not.found#no.reference", ("name", wanted), ("note", current.ReferenceNote))
           : ConductorMessages.Text("sandbox.guide.tool.not.found", ("name", wanted), ("servers", string.Join(", ", servers.Select(s => s.Server)))));
 
-    using JsonDocument body = JsonDocument.Parse(found.Value.Schema);
+    using JsonDocument body = JsonDocument.Parse(found.Value.Json);
     return new SandboxGuideView(current.Version, JobsDirName + "/_guide/README.md", null, current.ReferenceNote, servers, found.Value.Server, body.RootElement.Clone());
   }
 
@@ -161,7 +161,7 @@ public sealed class SandboxJobRequests
 
     if (surface.ServerName == "conductor-lane")
     {
-      LaneTree tree = access.LaneTree().Tree;
+      LaneTree tree = access.LaneTree().Lane!;
       return (new SandboxCaller(SandboxCallerKind.Lane, tree.Project ?? string.Empty, tree.Lane ?? string.Empty, identity.KeyId), tree.WorktreePath, tree.Stamp?.Role);
     }
 

@@ -94,7 +94,7 @@ public static class SecretStoreMigration
     private static Dictionary<string, string> Values(string text)
     {
         var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var (key, value) in DotNetEnv.Env.NoEnvVars().LoadContents(text))
+        foreach (var (key, value) in DotNetEnv.Env.LoadContents(text, DotNetEnv.Env.NoEnvVars()))
             values[key] = value;
         return values;
     }
