@@ -3,6 +3,7 @@ using PriroTec.Conductor.Diagnostics;
 using PriroTec.Conductor.Dispatch.Builds;
 using PriroTec.Conductor.Dispatch.Process;
 using PriroTec.Conductor.Dispatch.Turns;
+using PriroTec.Conductor.Dispatch.Turns.Locks;
 using PriroTec.Conductor.Dispatch;
 using PriroTec.Conductor.Errors;
 using PriroTec.Conductor.Settings;
@@ -27,9 +28,9 @@ public sealed record ScopeCloneBase(
 /// diff/text, or the validation that rejected the edit.</summary>
 public sealed record ScopeClonePlan(
     IReadOnlyList<ScopeApplyBlocker> Blockers,
-    string? Text,
-    string? Diff,
-    ConductorException? Invalid);
+    string? Text = null,
+    string? Diff = null,
+    ConductorException? Invalid = null);
 
 /// <summary>Measures a project's main clone and commits a manifest edit on its branch
 /// -- the write half of the scope apply path: it answers "why can't I write into

@@ -59,8 +59,11 @@ public sealed partial class WorktreeProvisioner
 
     public static string IdentityEmail(string role) => $"{role}@{IdentityEmailDomain}";
 
+    // WorktreeInfo: src/Conductor.Dispatcher/Dispatch/WorktreeInfo.cs icindeki ust duzey kayit derlenir
+#if SECOND_COPY
     public sealed record WorktreeInfo(string Path, string Branch,
         string? SkipReason, WorktreeIdentity? Identity, string ScopeCheck);
+#endif
 
     /// <summary>
     /// The repository root holding <paramref name="repoPath"/>: the nearest directory at or
@@ -106,7 +109,7 @@ public sealed partial class WorktreeProvisioner
             throw ConductorException.Rejected("worktree.path.conflict",
                 ConductorMessages.Text("worktree.path.conflict",
                     ("path", path), ("selfRoot", selfRoot)),
-                detailParams: ErrorParams.Of(("path", path), ("selfRoot", selfRoot)));
+                extensions: ErrorParams.Of(("path", path), ("selfRoot", selfRoot)));
         }
 
         var current = await CurrentBranchAsync(path, cancellationToken);
@@ -155,7 +158,7 @@ public sealed partial class WorktreeProvisioner
             throw ConductorException.Instrument("worktree.add.failed",
                 ConductorMessages.Text("worktree.add.failed",
                     ("exitCode", addResult.ExitCode), ("repo", repoPath), ("stderr", addResult.Stderr.Trim())),
-                detailParams: ErrorParams.Of(("exitCode", addResult.ExitCode), ("repo", repoPath), ("stderr", addResult.Stderr.Trim())));
+                extensions: ErrorParams.Of(("exitCode", addResult.ExitCode), ("repo", repoPath), ("stderr", addResult.Stderr.Trim())));
         }
 
         scopeCheck = await ApplySparseAsync(path, scope, area, cancellationToken);
@@ -175,7 +178,7 @@ public sealed partial class WorktreeProvisioner
         throw ConductorException.Instrument("worktree.pointer.repair.failed",
             ConductorMessages.Text("worktree.pointer.repair.failed",
                 ("worktree", path), ("detail", reason)),
-            detailParams: ErrorParams.Of(("worktree", path), ("detail", reason)));
+            extensions: ErrorParams.Of(("worktree", path), ("detail", reason)));
     }
 
     public string RequireRoot()
@@ -200,7 +203,7 @@ public sealed partial class WorktreeProvisioner
             throw ConductorException.Instrument("worktree.status.unreadable",
                 ConductorMessages.Text("worktree.status.unreadable",
                     ("exitCode", result.ExitCode), ("worktree", worktreePath), ("stderr", result.Stderr.Trim())),
-                detailParams: ErrorParams.Of(("exitCode", result.ExitCode), ("worktree", worktreePath), ("stderr", result.Stderr.Trim())));
+                extensions: ErrorParams.Of(("exitCode", result.ExitCode), ("worktree", worktreePath), ("stderr", result.Stderr.Trim())));
         }
 
         return result.Stdout.Trim();
