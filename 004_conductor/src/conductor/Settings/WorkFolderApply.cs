@@ -355,7 +355,7 @@ namespace PriroTec.Conductor.Settings;
       if (unknown.Count > 0) {
         throw ConductorException.Rejected("work.folder.sync.step.invalid",
           $"Esitle adimi [{string.Join(", ", unknown)}] gecersiz. Gecerli kume: {string.Join(" | ", SyncSteps)}.",
-          paramsValue: ErrorParams.Of(("unknown", unknown.ToArray()), ("valid", SyncSteps.ToArray())));
+          extensions: ErrorParams.Of(("unknown", unknown.ToArray()), ("valid", SyncSteps.ToArray())));
       }
       return (requested.Count == 0 ? SyncSteps : requested).ToHashSet(StringComparer.Ordinal);
     }
@@ -374,7 +374,7 @@ namespace PriroTec.Conductor.Settings;
       if (folder.KeyExpiresAt is not { } expiresAt || expiresAt <= DateTimeOffset.UtcNow) {
         throw ConductorException.Rejected("work.folder.sync.key.expired",
           $"klasorun PAT'inin ({folder.KeyId}) suresi doldu ({folder.KeyExpiresAt:O}). {ProfileSyncMessages.WorkApplyRemedy}",
-          paramsValue: ErrorParams.Of(("keyId", folder.KeyId), ("expiresAt", folder.KeyExpiresAt)));
+          extensions: ErrorParams.Of(("keyId", folder.KeyId), ("expiresAt", folder.KeyExpiresAt)));
       }
       // Verify before touching the file: the file's PAT must be the one the folder's record names; a token
       // revoked at the panel or expired at identity is not reused (and not rewritten), so the row is never
@@ -388,7 +388,7 @@ namespace PriroTec.Conductor.Settings;
       var difference = CredentialPlanner.Difference(slot, selected, delivery, "-", "-");
       if (difference is not null) {
         throw ConductorException.Rejected("work.folder.sync.selection.changed", $"klasorun PAT'i ({folder.KeyId}) kaydin istedigini tasimiyor: {difference.Text}. " +
-          ProfileSyncMessages.WorkApplyRemedy, paramsValue: ErrorParams.Of(("keyId", folder.KeyId), ("difference", difference.Code), ("differenceFrom", difference.Params.GetValueOrDefault("from")), ("differenceTo", difference.Params.GetValueOrDefault("to"))));
+          ProfileSyncMessages.WorkApplyRemedy, extensions: ErrorParams.Of(("keyId", folder.KeyId), ("difference", difference.Code), ("differenceFrom", difference.Params.GetValueOrDefault("from")), ("differenceTo", difference.Params.GetValueOrDefault("to"))));
       }
       var pats = CredentialPlanner.FolderPats(folder, await CredentialPlanner.DesktopConfigPathAsync(folder, folders.Desktop, ct));
       foreach (var pat in pats) {
@@ -399,7 +399,7 @@ namespace PriroTec.Conductor.Settings;
       }
       throw ConductorException.Rejected("work.folder.sync.key.mismatch", $"klasorun PAT dosyalarindaki {pats.Count} PAT'in hicbiri kayittaki key'e ({folder.KeyId}) canli cozulmuyor (panelden " +
         $"iptal edilmis, identity'de suresi dolmus ya da dosya baska PAT tasiyor). {ProfileSyncMessages.WorkApplyRemedy}",
-        paramsValue: ErrorParams.Of(("keyId", folder.KeyId), ("patCount", pats.Count)));
+        extensions: ErrorParams.Of(("keyId", folder.KeyId), ("patCount", pats.Count)));
     }
     /// <summary>
     /// Esitle's prepare step writes the profile for the projects the folder's key was delivered with; without a

@@ -66,7 +66,7 @@ public sealed class GitLocalExclude
             throw ConductorException.Instrument(
                 GitFailedCode,
                 ConductorMessages.Text("settings.git.exclude.git.failed", ("arguments", string.Join(' ', arguments)), ("dir", dir), ("exit", result.ExitCode), ("stderr", result.Stderr.Trim())),
-                detail: ErrorParams.Of(("arguments", string.Join(' ', arguments)), ("dir", dir), ("exit", result.ExitCode), ("stderr", result.Stderr.Trim())));
+                extensions: ErrorParams.Of(("arguments", string.Join(' ', arguments)), ("dir", dir), ("exit", result.ExitCode), ("stderr", result.Stderr.Trim())));
         }
         return result.Stdout;
     }

@@ -138,7 +138,7 @@ public sealed class WorkFolderService
         if (result.DuplicateOf is int duplicateId)
             throw ConductorException.Conflict("work.folder.duplicate",
                 $"'{input.Path}' zaten kayitli: calisma klasoru #{duplicateId}.",
-                ErrorParams.Of(("path", input.Path), ("duplicateId", duplicateId)));
+                null, ErrorParams.Of(("path", input.Path), ("duplicateId", duplicateId)));
         var saved = result.Saved;
         var warning = readiness.WarningText;
         var warnings = warning is null
@@ -215,7 +215,7 @@ public sealed class WorkFolderService
         var value = (path ?? "").Trim();
         if (value.Length == 0 || !Path.IsPathFullyQualified(value))
             throw ConductorException.Rejected("work.folder.path.not.absolute",
-                $"'{path}' mutlak bir dizin yolu degil.", ErrorParams.Of(("path", path)));
+                $"'{path}' mutlak bir dizin yolu degil.", null, ErrorParams.Of(("path", path)));
         return RepoRootNormalizer.Normalize(value);
     }
 
@@ -267,7 +267,7 @@ public sealed class WorkFolderService
                 throw ConductorException.Rejected("work.folder.mcp.not.ignored",
                     $"'{path}' icinde '{mcpFile}' git'te ignore edilmemis (ya da izleniyor). Dosya PAT tasir; .gitignore'a ekleyin " +
                     $"ya da yerel ignore ekleyin (info/exclude, commit'lenmez); izleniyorsa 'git rm --cached' ile izlemeden cikarin, sonra yeniden deneyin.",
-                    ErrorParams.Of(("path", path), ("mcpFile", mcpFile)));
+                    null, ErrorParams.Of(("path", path), ("mcpFile", mcpFile)));
         }
     }
 
@@ -301,7 +301,7 @@ public sealed class WorkFolderService
                     throw ConductorException.Rejected("work.folder.mcp.tracked",
                         $"'{folder.Path}' icinde '{mcpFile}' git'te izleniyor; yerel ignore izlenen dosyayi kapsamaz ve ekleme yapilmadi. " +
                         $"'git rm --cached -- {mcpFile}' ile izlemeden cikarin (commit gerekir), sonra yeniden deneyin.",
-                        ErrorParams.Of(("path", folder.Path), ("mcpFile", mcpFile)));
+                        null, ErrorParams.Of(("path", folder.Path), ("mcpFile", mcpFile)));
                 var (excludePath, pattern, added) = await _git.AddAsync(folder.Path, mcpFile,
                     "conductor calisma klasoru: MCP dosyasi PAT tasir", ct);
                 // Eklemeden sonra yeniden dogrula: bir .gitignore '!' kurali yerel ignore'u ezebilir.
@@ -309,7 +309,7 @@ public sealed class WorkFolderService
                     throw ConductorException.Rejected("work.folder.mcp.ignore.overridden",
                         $"'{pattern}' {excludePath} dosyasinda ama '{mcpFile}' hala ignore degil: bir .gitignore '!' kurali yerel " +
                         $"ignore'u eziyor. O kurali kaldirin, sonra yeniden deneyin.",
-                        ErrorParams.Of(("pattern", pattern), ("excludePath", excludePath), ("mcpFile", mcpFile)));
+                        null, ErrorParams.Of(("pattern", pattern), ("excludePath", excludePath), ("mcpFile", mcpFile)));
                 return added
                     ? new WorkFolderLocalIgnore(LocalIgnoreAdded, excludePath, pattern,
                         CodedText.Of("work.folder.local.ignore.added",
@@ -330,7 +330,7 @@ public sealed class WorkFolderService
             return IgnoreState.NoRepository;
         throw ConductorException.Rejected("work.folder.not.git",
             $"'{path}' git deposu icinde ama okunamadi ({probe.Failure}); '{mcpFile}' ignore durumu olculemedi.",
-            ErrorParams.Of(("path", path), ("mcpFile", mcpFile), ("failure", probe.Failure)));
+            null, ErrorParams.Of(("path", path), ("mcpFile", mcpFile), ("failure", probe.Failure)));
     }
 
     private enum IgnoreState { Ignored, NotIgnored, NoRepository }
@@ -369,7 +369,7 @@ public sealed class WorkFolderService
     {
         if (!Directory.Exists(path))
             throw ConductorException.Rejected("work.folder.path.missing",
-                $"'{path}' dizini yok.", ErrorParams.Of(("path", path)));
+                $"'{path}' dizini yok.", null, ErrorParams.Of(("path", path)));
     }
 
     // Editorun MCP dosyasi; bilinmeyen editor reddedilir.
