@@ -1,0 +1,66 @@
+using System.Security.Cryptography;
+using System.Text;
+using PriroTec.Conductor.Errors;
+using PriroTec.Conductor.Settings;
+using PriroTec.Conductor.Settings.Secrets;
+
+namespace PriroTec.Conductor.Tests.Settings;
+
+// secrets.dat: koruyucu uzerinden tum belge yazilir/okunur; eski duz metin kaynaklari depoya tasinir
+public sealed class SecretStoreTests : IDisposable
+{
+    readonly string dir = Directory.CreateTempSubdirectory().FullName;
+
+    public void Dispose() => Directory.Delete(dir, true);
+
+    // Test koruyucusu: bayt XOR'u; Broken iken acamaz (DPAPI'nin baska kullanicidaki hali)
+    sealed class XorProtector : ISecretProtector
+    {
+        public bool Broken { get; set; }
+        public byte[] Protect(byte[] plain) => plain.Select(b => (byte)(b ^ 0x5A)).ToArray();
+        public byte[] Unprotect(byte[] data) => Broken ? throw new CryptographicException("bad key") : Protect(data);
+    }
+
+    sealed class MemoryLedger : IStoreMigrationLedger
+    {
+        public Dictionary<string, StoreMigrationState> States { get; } = [];
+        public IReadOnlyList<StoreMigrationState> List() => [.. States.Values];
+        public StoreMigrationState? Find(string step) => States.GetValueOrDefault(step);
+        public void Set(string step, string status, CodedText detail, IReadOnlyList<CodedPart>? parts = null)
+            => States[step] = new(step, status, detail.Text, DateTimeOffset.UtcNow) { DetailCode = detail.Code };
+    }
+
+    FileSecretStore Store(XorProtector? protector = null) => new(Path.Combine(dir, FileSecretStore.FileName), protector ?? new XorProtector());
+
+    [Fact]
+    public void Values_and_parents_round_trip_through_the_protector_only()
+    {
+        var store = Store();
+        Assert.Equal(SecretStoreState.Missing, store.Read().State);
+
+        store.Update(d => d.WithValue("gateway.pat", "ts_pat_v1_gw").WithParent("proj", "dev", "ts_pat_v1_parent"));
+
+        var again = Store().Load();
+        Assert.Equal("ts_pat_v1_gw", again.Find("GATEWAY.PAT"));
+        Assert.Equal("ts_pat_v1_parent", again.PatParents!.Projects["proj"]["dev"]);
+        Assert.DoesNotContain("ts_pat_v1_gw", Encoding.UTF8.GetString(File.ReadAllBytes(store.Path)));
+    }
+
+    [Theory]
+    [InlineData("""{"projects":{"proj":{"dev":"ts_pat_v1_p"}},"prepareLeaseLifetimeSeconds":600}""", "migrated", false)]
+    [InlineData("""{"roles":{"dev":"ts_pat_v1_p"}}""", "failed", true)]
+    public void Pat_parents_file_moves_into_the_store_or_stays_when_unreadable(string json, string status, bool fileKept)
+    {
+        var file = Path.Combine(dir, "pat-parents.json");
+        File.WriteAllText(file, json);
+        var store = Store();
+        var ledger = new MemoryLedger();
+
+        var step = SecretStoreMigration.Run(store, ledger, file, Path.Combine(dir, ".env"))[0];
+
+        Assert.Equal(status, step.Status);
+        Assert.Equal(status, ledger.Find(SecretStoreMigration.PatParentsStep)!.Status);
+        Assert.Equal(fileKept, File.Exists(file));
+        Assert.Equal(fileKept ? null : "ts_pat_v1_p", store.Load().PatParents?.Projects["proj"]["dev"]);
+    }
+}
