@@ -11,7 +11,9 @@ public enum CampaignStatus
     Stopped,
     Interrupted,
     Failed,
-    Completed
+    Completed,
+    Held,
+    CanaryOnlyCompleted
 }
 
 public enum CampaignStepRole

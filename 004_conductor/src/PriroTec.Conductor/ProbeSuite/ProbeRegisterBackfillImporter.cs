@@ -129,7 +129,7 @@ public sealed class ProbeRegisterBackfillImporter(IProbeRegisterStore store)
             string? configHash = string.IsNullOrWhiteSpace(c.DiskConfigHash) ? null : c.DiskConfigHash.Trim();
             return new ProbeRegisterCell(
                 c.ModelKey, c.Axis, topology, reasoning, c.ResultClass, c.ScoreText,
-                c.EvidenceRef, c.KorNoktaKatkisi, Source: "backfill", ConfigHash: configHash,
+                c.EvidenceRef, c.KorNoktaKatkisi, Source: "backfill", DiskConfigHash: configHash,
                 UpdatedAt: c.UpdatedAt ?? at, SetCount: c.SetCount,
                 SourceRunSets: string.IsNullOrWhiteSpace(c.SourceRunSets) ? null : c.SourceRunSets.Trim(), Detail: string.IsNullOrWhiteSpace(c.Detail) ? null : c.Detail.Trim())
                 .WithNotes(

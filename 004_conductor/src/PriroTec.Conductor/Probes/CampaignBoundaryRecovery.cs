@@ -30,7 +30,7 @@ public static class CampaignBoundaryRecovery
             return null;
         }
 
-        var decision = ProbeCampaignPlanner.Next(campaign);
+        var decision = ProbeCampaignPlanner.Next(campaign, 0);
         if (decision.Status != CampaignStatus.AwaitingPublish)
         {
             return null;

@@ -102,6 +102,8 @@ public static class CampaignStatusSlugs
         CampaignStatus.Stopped => "stopped",
         CampaignStatus.Interrupted => "interrupted",
         CampaignStatus.Completed => "completed",
+        CampaignStatus.Held => "held",
+        CampaignStatus.CanaryOnlyCompleted => "canary-only-completed",
         _ => "failed",
     };
 
@@ -115,6 +117,8 @@ public static class CampaignStatusSlugs
         "stopped" => CampaignStatus.Stopped,
         "interrupted" => CampaignStatus.Interrupted,
         "completed" => CampaignStatus.Completed,
+        "held" => CampaignStatus.Held,
+        "canary-only-completed" => CampaignStatus.CanaryOnlyCompleted,
         _ => CampaignStatus.Failed,
     };
 }

@@ -478,17 +478,19 @@ public sealed class ProbeCampaignRunner : IShutdownDrain
             ModelKey: campaign.ModelKey,
             Status: ProbeRunStatus.Queued,
             PlanType: ProbePlanType.NewCandidate,
-            AxisIds: [CampaignStepAxes.Of(role)],
-            SelectedRuleId: null,
+            Axes: [CampaignStepAxes.Of(role)],
+            RepoRoot: null,
             BaseUrl: setup.BaseUrl,
-            ContextLength: budget.ContextLength,
-            DeclaredContext: budget.DeclaredContext,
-            MaxOutput: budget.MaxOutput,
-            Sampling: campaign.SamplingDeclared,
-            HiddenFixtureValidationCases: hiddenFixtureValidationCases,
-            CaseTimeoutSource: "axis",
+            null, null, null, null, null, null, null, null,
             CreatedAt: now,
-            UpdatedAt: now)
+            UpdatedAt: now,
+            CompletedAt: null,
+            ContextLength: budget.ContextLength,
+            DeclaredContextTokens: budget.DeclaredContext,
+            MaxOutputTokens: budget.MaxOutput,
+            SamplingDeclared: campaign.SamplingDeclared,
+            Cases: hiddenFixtureValidationCases,
+            Kind: "axis")
         {
             FixtureVersionId = setup.FixtureVersionOf(arm)
         };

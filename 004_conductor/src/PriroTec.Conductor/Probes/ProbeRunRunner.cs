@@ -144,48 +144,31 @@ public sealed class ProbeRunRunner : IShutdownDrain
     /// </summary>
     public async Task ExecuteAsync(string runId)
     {
-        var job = jobs.Find(runId);
+        var job = jobs.Get(runId);
         ProbeRunRecord? run = null;
         var settled = false;
         try
         {
-            job?.Phase("preparing");
+            job?.EmitText("preparing", runId);
             try
             {
                 run = runStore.Get(runId);
                 if (run is null)
                 {
-                    job?.Fault(ProbeErrors.NotFound(runId));
+                    job?.Fault(ProbeRunErrorCodes.FromException(ProbeErrors.RunNotFound(runId).ToException()));
                     return;
                 }
 
-                job?.Phase("probing");
-                IProgress<RunbookAxisSeries> progress = new DelegateProgress<RunbookAxisSeries>(
-                    r => job?.Emit("axis", RunbookOrchestrationEvents.CodedForAxis(r)));
-                RunbookOrchestrationResult result = await execution.RunAsync(run, progress, CancellationToken.None);
+                job?.EmitText("probing", run.ModelKey);
+                var progress = job is null ? null : new DelegateProgress<ProbeStepEvent>(job.Emit);
+                RunbookOrchestrationResult result = await execution.ExecuteAsync(run, progress, runs.Stopping);
                 DateTimeOffset now = DateTimeOffset.UtcNow;
 
-                ProbeRunStatus status = result.PartialSuccess == true ? ProbeRunStatus.Partial : ProbeRunStatus.Completed;
-                ProbeRunRecord completed = run with
-                {
-                    Status = status,
-                    RunDir = result.RunDir,
-                    ResultPath = result.ResultPath,
-                    Verdict = result.Verdict,
-                    MetricsPayload = RunbookOrchestrationEvents.FromAxisResults(result.Axes),
-                    AxisSeries = result.Axes,
-                    Notes = result.Notes,
-                    UpdatedAt = now,
-                    CompletedAt = now,
-                    Seed = null,
-                    StepsCompleted = run.StepsTotal,
-                    CurrentAxis = null,
-                    EstimatedMinutesRemaining = null,
-                };
+                ProbeRunRecord completed = ProbeRunPersistence.ApplyOrchestrationResult(run, result);
 
                 try
                 {
-                    WriteRegisterCells(run.Model, runId, result, now);
+                    WriteRegisterCells(run.ModelKey, runId, result, now);
                 }
                 catch (Exception importEx)
                 {
@@ -197,7 +180,7 @@ public sealed class ProbeRunRunner : IShutdownDrain
 
                 runStore.Update(completed);
                 RecordPostCompletionWarnings(completed, stepWarnings, job);
-                job?.Phase("persisting");
+                job?.EmitText("persisting", runId);
                 job?.Complete();
                 settled = true;
             }

@@ -35,6 +35,37 @@ public sealed class ProbeRunService
         this.fixtures = fixtures;
     }
 
+    /// <summary>Kosuyu dogrular ve kaydeder; execute ise GPU kilidiyle arka plana devreder.</summary>
+    public ProbeOutcome<ProbeRunRecord> Create(CreateProbeRunBody body)
+    {
+        if (string.IsNullOrWhiteSpace(body.Model)) return ProbeErrors.ModelRequired();
+        var axes = (body.Axes ?? []).Where(a => !string.IsNullOrWhiteSpace(a)).Select(a => a.Trim()).Distinct(StringComparer.Ordinal).ToList();
+        if (RejectAxes(axes) is { } rejection) return rejection;
+        var cases = (body.Cases ?? []).Where(c => !string.IsNullOrWhiteSpace(c)).Select(c => c.Trim()).ToList();
+        var run = BuildRun(body, Guid.NewGuid().ToString("n"), DateTimeOffset.UtcNow, axes,
+            string.IsNullOrWhiteSpace(body.Sampling) ? null : body.Sampling.Trim(), cases);
+        // Fikstur surumu kosu baslamadan dondurulur.
+        if (AxisRoutingProbeExecutionService.FixtureScenarioOf(axes) is { } scenario)
+        {
+            var version = fixtures.Latest(scenario);
+            if (version is null) return ProbeErrors.FixtureMissing(scenario);
+            run = run with { FixtureVersionId = version.Id };
+        }
+        if (body.Execute is false)
+        {
+            store.Insert(run);
+            return run;
+        }
+        if (!gpuLock.TryAcquire(GpuLockHolder.Of(GpuLockKinds.ProbeRun, run.Id, run.ModelKey, axes[0], string.Join(",", axes), DateTimeOffset.UtcNow)))
+            return ProbeErrors.GpuBusy();
+        gpuLock.HandOff(() =>
+        {
+            store.Insert(run);
+            runner.Start(run.Id);
+        });
+        return run;
+    }
+
     /// <summary>
     /// Validation common to every submitted run, checked once the profile has resolved
     /// (§9): an empty <c>axes</c> list, retired axes, axes that are not canonical, and a
@@ -102,27 +133,21 @@ public sealed class ProbeRunService
             tracked, body.ContextLength, body.DeclaredContext, body.MaxOutput);
         return new ProbeRunRecord(
             Id: runId,
-            Model: body.Model.Trim(),
+            ModelKey: body.Model.Trim(),
             Status: ProbeRunStatus.Queued,
-            Plan: ParsePlan(body.Plan),
+            PlanType: ParsePlan(body.Plan),
             Axes: axes,
-            PresetPath: null,
+            RepoRoot: string.IsNullOrWhiteSpace(body.RepoRoot) ? null : body.RepoRoot.Trim(),
             BaseUrl: string.IsNullOrWhiteSpace(body.BaseUrl) ? null : body.BaseUrl.Trim(),
-            RunDir: null,
-            ResultPath: null,
-            Verdict: null,
-            MetricsPayload: null,
-            AxisSeries: null,
-            Notes: null,
+            null, null, null, null, null, null, null, null,
             CreatedAt: now,
             UpdatedAt: now,
             CompletedAt: null,
-            Seed: null,
             ContextLength: resolved.ContextLength,
-            DeclaredContext: resolved.DeclaredContext,
-            MaxOutput: resolved.MaxOutput,
-            Sampling: sampling,
-            TargetCases: cases);
+            DeclaredContextTokens: resolved.DeclaredContext,
+            MaxOutputTokens: resolved.MaxOutput,
+            SamplingDeclared: sampling,
+            Cases: cases);
     }
 
     /// <summary>

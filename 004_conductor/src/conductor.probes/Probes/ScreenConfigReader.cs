@@ -6,7 +6,7 @@ namespace PriroTec.Conductor.Probes;
 public sealed class ScreenConfigReader : IScreenConfigReader
 {
     public ScreenConfigResolution Resolve(string modelKey) =>
-        ScreenConfigResolver.Resolve(modelKey, ScreenConfigPins.Load(), evidenceRef: null, thresholdProof: null);
+        ScreenConfigResolver.Resolve(modelKey, ScreenConfigPins.Load());
 }
 
 /// <summary>Screen-run execution service over the probe library, the health gate and the local target resolver.</summary>

@@ -34,14 +34,14 @@ public sealed class GatewayEvidenceRefVerifier(IHttpClientFactory factory, strin
             using var response = await client.GetAsync(path, ct).ConfigureAwait(false);
             if (response.IsSuccessStatusCode) return new(EvidenceRefState.Var, null);
             if (response.StatusCode == HttpStatusCode.NotFound)
-                return new(EvidenceRefState.ExistsAndIsNot,
+                return new(EvidenceRefState.Yok,
                     ConductorMessages.Text("probe.evidence.ref.not.found#workspace", ("project", project), ("key", key)));
-            return new(EvidenceRefState.Indeterminate,
+            return new(EvidenceRefState.Dogrulanamadi,
                 ConductorMessages.Text("probe.evidence.ref.unverified#workspace.status", ("status", (int)response.StatusCode)));
         }
         catch (Exception ex) when (ExpectedFailures.IsExpected(ex, ct))
         {
-            return new(EvidenceRefState.Indeterminate,
+            return new(EvidenceRefState.Dogrulanamadi,
                 ConductorMessages.Text("probe.evidence.ref.unverified#workspace.unread", ("error", ex.Message)));
         }
     }
@@ -54,19 +54,19 @@ public sealed class RunEvidenceRefVerifier(IProbeRunStore runs) : IEvidenceRefVe
     {
         var runId = PriroTec.ProbeSuite.Orchestration.EvidenceRefPolicy.RunIdOf(key);
         if (runId is null)
-            return Task.FromResult(new EvidenceRefCheck(EvidenceRefState.ExistsAndIsNot,
+            return Task.FromResult(new EvidenceRefCheck(EvidenceRefState.Yok,
                 ConductorMessages.Text("probe.evidence.ref.not.found#run.shape", ("key", key), ("prefix", "run/"))));
         try
         {
             var exists = runs.Get(runId) is not null;
             return Task.FromResult(exists
                 ? new EvidenceRefCheck(EvidenceRefState.Var, null)
-                : new EvidenceRefCheck(EvidenceRefState.ExistsAndIsNot,
+                : new EvidenceRefCheck(EvidenceRefState.Yok,
                     ConductorMessages.Text("probe.evidence.ref.not.found#run", ("runId", runId))));
         }
         catch (Exception ex)
         {
-            return Task.FromResult(new EvidenceRefCheck(EvidenceRefState.Indeterminate,
+            return Task.FromResult(new EvidenceRefCheck(EvidenceRefState.Dogrulanamadi,
                 ConductorMessages.Text("probe.evidence.ref.unverified#run.store", ("error", ex.Message))));
         }
     }
@@ -81,7 +81,7 @@ public sealed class CompositeEvidenceRefVerifier(IEvidenceRefVerifier workspace,
         {
             PriroTec.ProbeSuite.Orchestration.EvidenceRefPolicy.EvidenceRefKind.Run => run.CheckAsync(key, ct),
             PriroTec.ProbeSuite.Orchestration.EvidenceRefPolicy.EvidenceRefKind.Workspace => workspace.CheckAsync(key, ct),
-            _ => Task.FromResult(new EvidenceRefCheck(EvidenceRefState.ExistsAndIsNot,
+            _ => Task.FromResult(new EvidenceRefCheck(EvidenceRefState.Yok,
                     ConductorMessages.Text("probe.evidence.ref.not.found#shape",
                         ("key", key), ("expectation", ProbeErrors.EvidenceExpectation)))),
         };

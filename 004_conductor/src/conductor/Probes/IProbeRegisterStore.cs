@@ -22,7 +22,7 @@ public sealed class ProbeRegisterWriteRefusedException(
    ProbeRegisterCell cell,
    Exception inner)
    : InvalidOperationException(
-      $"sicil yazimi reddedildi: {cell.Key.ModelKey} {cell.Key.Axis}/{cell.Key.Topology}/{cell.Key.Reasoning}",
+      $"sicil yazimi reddedildi: {cell.ModelKey} {cell.Axis}/{cell.Topology}/{cell.Reasoning}",
       inner)
 {
     public ProbeRegisterCell Cell { get; } = cell;

@@ -60,7 +60,7 @@ public static class ProbeCampaignEndpoints
         => ProbeHttp.Ok((await campaigns.Publish(id, body, ct))
             .Map(p => new PublishResultView(ToView(p.Campaign), p.Axes)));
 
-    private static CampaignView ToView(ProbeCampaignRecord c)
+    internal static CampaignView ToView(ProbeCampaignRecord c)
         => new(
             c.Id, c.ModelKey, c.CriterionVersion, c.SamplingDeclared,
             c.SetupJson,

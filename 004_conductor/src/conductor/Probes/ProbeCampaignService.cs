@@ -4,6 +4,9 @@ using PriroTec.Conductor.Errors;
 using PriroTec.Conductor.Messages;
 using PriroTec.ProbeSuite.Orchestration;
 using PriroTec.ProbeSuite.Orchestration.Review;
+using PriroTec.ProbeSuite.Campaigns;
+using PriroTec.ProbeSuite.State;
+using PriroTec.ProbeSuite.Suite;
 
 namespace PriroTec.Conductor.Probes;
 
@@ -42,7 +45,7 @@ public sealed class ProbeCampaignService
         this.fixtures = fixtures;
     }
 
-    public ProbeOutcome<ProbeCampaignRecord> Create(CreateCampaignBody body)
+    public ProbeOutcome<ProbeCampaignRecord> Create(CreateCampaignBody body, string? id = null)
     {
         if (string.IsNullOrWhiteSpace(body.Model))
         {
@@ -109,10 +112,22 @@ public sealed class ProbeCampaignService
         {
             DiskSampling = diskSampling.Read(body.Model.Trim()),
         };
+        if (id is not null) campaign = campaign with { Id = id };
         store.Upsert(campaign);
         runner.Advance(campaign.Id);
         return campaign;
     }
+
+    /// <summary>Kampanyayi verilen kimlikle baslatir; kimlik doluysa <see cref="RunAlreadyExistsException"/>,
+    /// red <see cref="SuiteException"/> olur.</summary>
+    public ProbeCampaignRecord BeginCampaign(string id, CampaignConfig config)
+    {
+        if (store.Get(id) is not null) throw new RunAlreadyExistsException(id);
+        var outcome = Create(config.Body, id);
+        return outcome.Rejection is { } r ? throw new SuiteException(r.Code, r.Error.Message) : outcome.Value!;
+    }
+
+    public ProbeCampaignRecord? LoadCampaign(string id) => store.Get(id);
 
     public ProbeOutcome<ProbeCampaignRecord> Decide(string id, DecideBody body)
     {
@@ -227,7 +242,7 @@ public sealed class ProbeCampaignService
         return ProbeErrors.GateClosed(status, ConductorMessages.Text("probe.campaign.gate.closed#part.decided"));
     }
 
-    private static ProbeRejection? RejectArms(List<string> arms, CreateCampaignBody body, CampaignSetup setupProbe)
+    internal static ProbeRejection? RejectArms(List<string> arms, CreateCampaignBody body, CampaignSetup setupProbe)
     {
         var currentArms = CampaignArms.All.Where(a => !CampaignArms.IsRetired(a)).ToList();
         // A retired arm never joins a NEW campaign; its documented route is
@@ -312,9 +327,9 @@ public sealed class ProbeCampaignService
         var now = DateTimeOffset.UtcNow;
         return new ProbeCampaignRecord(
             Id: Guid.NewGuid().ToString("n"),
-            Model: body.Model.Trim(),
+            ModelKey: body.Model.Trim(),
             CriterionVersion: criterionVersion,
-            Sampling: string.IsNullOrWhiteSpace(body.Sampling) ? null : body.Sampling.Trim(),
+            SamplingDeclared: string.IsNullOrWhiteSpace(body.Sampling) ? null : body.Sampling.Trim(),
             SetupJson: JsonSerializer.Serialize(
                 new CampaignSetup
                 {
@@ -330,7 +345,7 @@ public sealed class ProbeCampaignService
                 }, Json),
             Status: CampaignStatus.Running,
             Steps: Array.Empty<CampaignStep>(),
-            Notable: null,
+            StatusReason: null,
             CreatedAt: now,
             UpdatedAt: now);
     }

@@ -36,7 +36,7 @@ public static class ProbeRunEndpoints
             ?? throw ProbeRejection.NotFound(
                 "probe.run.not.streaming",
                 ConductorMessages.Text("probe.run.not.streaming", ("id", id)),
-                [id]).ToException();
+                new { id }).ToException();
 
         ctx.Response.Headers.ContentType = "text/event-stream";
         ctx.Response.Headers.CacheControl = "no-cache";

@@ -11,7 +11,7 @@ public sealed record RecipeView(
     string State,
     SetupRecipe? Recipe,
     RecipeVerificationView? Verification,
-    string Why,
+    string? Why = null,
     string? WhyCode = null,
     IReadOnlyDictionary<string, object>? WhyParams = null);
 

@@ -33,14 +33,14 @@ public static class MeasuredEffortEndpoints
             RunId: measured.RunId,
             MeasuredAt: measured.MeasuredAt,
             DiskConfigHash: measured.DiskConfigHash,
-            Freshness: freshness,
-            ContentHash: diskHash,
+            Staleness: freshness,
+            CurrentConfigHash: diskHash,
             Hardware: measured.Hardware,
             Arms: measured.Detail?.Arms ?? Array.Empty<EffortArm>(),
             Setup: measured.Detail?.Setup,
-            History: [.. history.SameConfig.Select(e => new EffortHistoryEntry(e.State, e.Classes, e.RunId, e.MeasuredAt))],
-            OtherCount: history.OtherCount,
-            LastBlocked: reader.LastBlocked(modelKey)) { Acceptance = measured.Detail?.Acceptance });
+            SameConfigHistory: [.. history.SameConfig.Select(e => new EffortHistoryEntry(e.State, e.Classes, e.RunId, e.MeasuredAt))],
+            OtherConfigCount: history.OtherCount,
+            LastBlockedAttempt: reader.LastBlocked(modelKey)) { Acceptance = measured.Detail?.Acceptance });
     }
 }
 

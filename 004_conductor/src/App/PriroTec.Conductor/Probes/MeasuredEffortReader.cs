@@ -78,7 +78,7 @@ public sealed class MeasuredEffortReader
     }
 
     private IEnumerable<ProbeRunRecord> Completed(string modelKey) => _runs
-        .ListByModel(modelKey, take: ScanDepth, skip: 0, screenKind: "effort")
+        .ListByModel(modelKey, limit: ScanDepth, offset: 0, kind: "effort")
         .Where(r => r.Status == ProbeRunStatus.Completed)
         .OrderByDescending(r => r.CompletedAt ?? r.UpdatedAt);
 

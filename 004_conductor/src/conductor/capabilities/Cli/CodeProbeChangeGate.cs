@@ -25,8 +25,8 @@ public sealed class CodeProbeChangeGate : ICodeChangeGate
         var result = ChangeGate.Evaluate(parsed, options);
         return new CodeChangeGateVerdict(
             Passed: result.Passed,
-            ChangeCount: parsed.Changes.Count,
-            Violations: result.Violations.Select(v => v.Code).ToList(),
-            Observations: result.Observations.Select(o => o.Code).ToList());
+            ChangedFileCount: parsed.Changes.Count,
+            ViolationCodes: result.Violations.Select(v => v.Code).ToList(),
+            ObservationCodes: result.Observations.Select(o => o.Code).ToList());
     }
 }

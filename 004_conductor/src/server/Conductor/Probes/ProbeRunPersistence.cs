@@ -102,18 +102,18 @@ public static class ProbeRunPersistence
             var topology = !string.IsNullOrWhiteSpace(a.Topology) ? a.Topology : cfg.Topology;
             var reasoning = !string.IsNullOrWhiteSpace(a.Reasoning) ? a.Reasoning : cfg.Reasoning;
             yield return new ProbeRegisterCell(
-                Model: modelKey,
+                ModelKey: modelKey,
                 Axis: ProbeOutcomeMapper.ToRegisterAxis(a.AxisId),
                 Topology: topology,
                 Reasoning: reasoning,
-                Grade: klass,
-                Score: a.ScoreText,
-                EvidencePath: PriroTec.ProbeSuite.Orchestration.EvidenceRefPolicy.RunAnchor(runId),
-                ModelId: null,
+                ResultClass: klass,
+                ScoreText: a.ScoreText,
+                EvidenceRef: PriroTec.ProbeSuite.Orchestration.EvidenceRefPolicy.RunAnchor(runId),
+                KorNoktaKatkisi: null,
                 Source: "orchestrator",
-                LoadConfig: result.DiskConfig?.ContentHash,
-                ReportUtc: updatedAt,
-                AxisLocale: 1,
+                DiskConfigHash: result.DiskConfig?.ContentHash,
+                UpdatedAt: updatedAt,
+                SetCount: 1,
                 null,
                 !string.IsNullOrWhiteSpace(a.Detail) ? a.Detail : null)
                     .WithNotes(a.ScoreNote, a.DetailNote);
@@ -194,6 +194,11 @@ public static class ProbeRunPersistence
             UpdatedAt = DateTimeOffset.UtcNow,
         };
     }
+
+    /// <summary>Tabloya aktarim dustu: kosu tamam kalir, uyari eklenir.</summary>
+    public static ProbeRunRecord WithRegisterImportFailure(ProbeRunRecord run, Exception ex) =>
+        AppendWarnings(run, [CodedText.Of(ProbeRunWarningCodes.RegisterWriteFailed,
+            ConductorMessages.Text(ProbeRunWarningCodes.RegisterWriteFailed, ("error", ex.Message)), ("error", ex.Message))]);
 
     private static List<string> ReadWarnings(string? json)
     {

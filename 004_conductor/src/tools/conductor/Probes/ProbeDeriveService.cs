@@ -154,7 +154,7 @@ namespace PriroTec.Conductor.Probes
                 {
                     return ProbeErrors.RunNotFound(id);
                 }
-                if (PriroTec.ProbeSuite.Orchestration.ProbeRunKinds.IsScreen(run.Kind))
+                if (ProbeRunKinds.IsScreen(run.Kind))
                 {
                     // SCREEN KOSUSU bir MATRIS HUCRESI DEGILDIR.
                     return ProbeRejection.Invalid(
@@ -245,7 +245,7 @@ namespace PriroTec.Conductor.Probes
             return known.Max();
         }
         private static ProbeRegisterCell ToRegisterCell(PriroTec.ProbeSuite.Orchestration.DerivedCell c, DateTimeOffset at)
-            => new(c.ModelKey, c.Axis, c.Topology, c.Reasoning, c.ResultClass, c.ScoreText, c.EvidenceRef, null, DeriveSource, c.DiskConfigHash, at, c.SetCount, c.SourceRunSets is { Count: > 0 } ? string.Join(" · ", c.SourceRunSets) : null, string.IsNullOrWhiteSpace(c.Detail) ? null : c.Detail)
+            => new ProbeRegisterCell(c.ModelKey, c.Axis, c.Topology, c.Reasoning, c.ResultClass, c.ScoreText, c.EvidenceRef, null, DeriveSource, c.DiskConfigHash, at, c.SetCount, c.SourceRunSets is { Count: > 0 } ? string.Join(" · ", c.SourceRunSets) : null, string.IsNullOrWhiteSpace(c.Detail) ? null : c.Detail)
                 .WithNotes(c.ScoreNote, c.DetailNote);
     }
 }

@@ -71,7 +71,7 @@ public sealed class CCodeProbeExecutionService : CliProbeExecutionBase<CodeTaskS
         var gate = new CodeGroundTruthRunner(exec, new CodeProbeChangeGate());
         var axis = await new CodeAxisRunner(suite, gate).RunAsync(
             run.ModelKey, (CodeTaskScenario)arm.Scenario!, options,
-            cases: run.Cases, progress: arm.Progress, ct: ct);
+            taskIds: run.Cases, progress: arm.Progress, ct: ct);
         return axis.ToAxisResult();
     }
 

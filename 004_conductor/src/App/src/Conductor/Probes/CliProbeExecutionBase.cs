@@ -78,25 +78,26 @@ public abstract partial class CliProbeExecutionBase<TScenario> : IProbeExecution
 
     private RunbookOrchestrationResult Blocked(string modelKey, CodedNote detail, ProbeRunWarningList warnings, bool gpuIdle) =>
         new(
-            modelKey: modelKey,
-            axisResults:
+            ModelKey: modelKey,
+            Axes:
             [
                 new AxisRunResult(
-                    axisId: AxisId,
-                    outcome: RunbookOutcomeClass.Blocked,
-                    score: null,
-                    taskScore: null,
-                    detailText: detail.Text)
+                    AxisId: AxisId,
+                    Outcome: RunbookOutcomeClass.Blocked,
+                    EvidencePath: null,
+                    ExitCode: null,
+                    Detail: detail.Text)
                 {
                     Topology = "cli-curate",
                     DetailNote = detail
                 }
             ],
-            loadError: null,
-            loadedConfigSnapshot: null,
-            loadConfig: null,
-            warnings: warnings.Texts.ToList(),
-            gpuIdle: gpuIdle)
+            LoadInstanceId: null,
+            EffectiveConfig: null,
+            DiskConfig: null,
+            Warnings: warnings.Texts.ToList(),
+            GpuIdleAtStart: gpuIdle,
+            UnloadedCount: 0)
         {
             WarningNotes = warnings.Notes
         };

@@ -18,6 +18,9 @@ public static class CampaignArms
     /// <summary>Rol verilmediğinde varsayılan kollar.</summary>
     public static readonly IReadOnlyList<string> Default = [Review, Path];
 
+    /// <summary>Yeni kampanyaya girebilen (emekli olmayan) kollar.</summary>
+    public static IEnumerable<string> ValidArms() => All.Where(a => !IsRetired(a));
+
     /// <summary>Kolun kanonik ekseni emekliye ayrılmışsa <c>true</c>; boş veya bilinmeyen
     /// kol için <c>false</c>.</summary>
     public static bool IsRetired(string arm)

@@ -106,7 +106,7 @@ public sealed class ProbeLocalTargetResolver(
     private static ConductorException Unset(string setting)
         => ProbeRejection.Unavailable("probe.local.target.unset",
             ConductorMessages.Text("probe.local.target.unset", ("setting", setting)),
-            [setting]).ToException();
+            new { setting }).ToException();
 }
 
 /// <summary>Durum karti hedef icerigi; eksik adres <see cref="AddressCode"/> ve

@@ -5,6 +5,8 @@ using PriroTec.ProbeSuite.State;
 using PriroTec.ProbeSuite.Suite;
 using PriroTec.ProbeSuite.Verdicts;
 using Microsoft.AspNetCore.Mvc;
+using Campaign = PriroTec.Conductor.Probes.ProbeCampaignRecord;
+using CampaignState = PriroTec.Conductor.Probes.ProbeCampaignRecord;
 
 namespace PriroTec.Conductor.Probes;
 
@@ -13,7 +15,7 @@ namespace PriroTec.Conductor.Probes;
 /// (campaigns run for hours and outlive any request). A false 404 beats a 500 for the blind Gemma.</summary>
 [ApiController]
 [Route("api/probes/campaigns/{id}")]
-public sealed class CampaignsController(ProbeSuiteContext probes, HostingContext hosting) : ControllerBase
+public sealed partial class CampaignsController(ProbeSuiteContext probes, HostingContext hosting) : ControllerBase
 {
     [HttpPost]
     public async Task<IActionResult> Create([FromRoute] string id, [FromBody] CreateCampaignBody body)
@@ -74,11 +76,7 @@ public sealed class CampaignsController(ProbeSuiteContext probes, HostingContext
     {
         var c = probes.Orchestration.Campaigns.LoadCampaign(id);
         if (c is null) return ApiJson.Error(StatusCode.RunNotFound, new() { { "id", id } });
-        return Ok(new CampaignView(c.Id, c.ModelKey, c.CriterionVersion, c.SamplingDeclared, c.Setup, c.Status,
-            c.StatusReason, c.Steps.Select(s => new CampaignStepView(s.Category, s.Run?.Id, s.Survived, s.MaxContext)).ToList(),
-            c.Program, c.CreatedAt, c.UpdatedAt,
-            StatusReasonCode: c.StatusReasonCode, StatusReasonParams: c.StatusReasonParams, StatusReasonParts: c.StatusReasonParts,
-            DiskSampling: c.DiskSampling));
+        return Ok(ProbeCampaignEndpoints.ToView(c));
     }
 
     [HttpPost("decision")]
