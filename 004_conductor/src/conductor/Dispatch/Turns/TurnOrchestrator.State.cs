@@ -213,4 +213,89 @@ public sealed partial class TurnOrchestrator
         return await ReviveWorktreeTurnAsync(turn, null!,
             given ? message : ConductorMessages.Text("turn.revive.message#default"), given, ct);
     }
+
+    // Olculen kapanis: once hasat, sonra durdurma; defter satiri kapanir, kullanim yazilir, anahtarlar iptal edilir.
+    private async Task<(CloseTurnReport Report, bool Applied)> CloseMeasuredAsync(TurnView view, TurnLedgerEntry? entry,
+        TurnTranscriptLoad transcript, bool force, TurnCloseExemptionVerdict? exemption, string closedBy, string reason,
+        CancellationToken ct)
+    {
+        var setup = kmk.SetupForTurn(view);
+        var events = transcript.Reading.Status == "read" ? Summarize(view.Id, ProducedOnly(transcript.Digest)) : null;
+        var (harvest, harvestFailure) = await kmk.TryRunLegAsync(kmk.Driver.Harvest(setup, view.Id), "turn.close.harvest.failed", ct);
+        var (_, stopFailure) = await kmk.TryRunLegAsync(kmk.Driver.Stop(setup, view.Id), "turn.close.stop.failed", ct);
+        TurnUsageSummary? usage = null;
+        IReadOnlyList<string>? revoked = null;
+        var applied = false;
+        if (entry is not null)
+        {
+            var measurement = await kmk.MeasureUsageAsync(view.Id, view.SessionId, view.Cwd, view.Lane, view.Target,
+                transcript, kmj.ListReplacedSessions(entry.DispatchId), ct);
+            applied = kmj.MarkClosed(entry.DispatchId, kmp.GetUtcNow(), closedBy, exemption?.Arm, reason);
+            usage = RecordAndReadUsage(entry.DispatchId, measurement);
+            revoked = entry.Bound() switch
+            {
+                TurnRecordBinding.Phase phase => await RevokeWhenReviewMovedAsync(entry, phase, ct),
+                TurnRecordBinding.IssueWork work => await RevokeWhenWorkClosedAsync(entry, work, ct),
+                _ => null,
+            };
+        }
+        var message = CloseMessage(view, transcript.Reading, harvestFailure, stopFailure, exemption) + NoWorkPart(events);
+        return (new CloseTurnReport(view.Id, view.Standing, force, CapHarvest(harvest ?? ""), message, harvestFailure,
+            stopFailure, events is null ? "terminal-tail" : "transcript-events", transcript.Reading, events, usage,
+            exemption?.Arm, revoked), applied);
+    }
+
+    // Yeniden baslatmadan sonra build beklemesi: build bitince kayitli mesajin build.job slot'u yazilip tur baslatilir.
+    private Task ResumeAwaitingBuildAsync(LaneLaunch setup, string dispatchId, TurnExecutionProfile profile,
+        string? stored, string jobId, BuildJobRecord job, CancellationToken ct)
+    {
+        var entry = kmj.Find(dispatchId)!;
+        PriroTec.AgentCli.LaunchCommand Args(TurnExecutionProfile p, string body) =>
+            TurnLaunchArgs(setup, entry.SessionName, entry.WorktreePath, entry.Intent, entry.Project, entry.Lane, p, body);
+        return LaunchAfterBuildAsync(new TurnVerifyLaunch(dispatchId, entry.SessionName, entry.WorktreePath, jobId, profile,
+            setup, (_, summary) => TurnMessageComposer.WithBuildJob(stored ?? "", summary), Args,
+            async token => await FallbackPartsAsync(entry, profile, token) is { } parts
+                ? new FallbackSite(parts.Item1, entry.WorktreePath, setup, entry.Target, entry.Lane, parts.Item2)
+                : throw new InvalidOperationException("turn.profile.fallback.unresolved: " + dispatchId)), ct);
+    }
+
+    // Is turu: tutulan dagitim baslatilir, dogum arka planda izlenir; rapor defter satirindan kurulur.
+    public async Task<DispatchIssueTurnReport> DispatchIssueTurnAsync(DispatchIssueTurnRequest request, CancellationToken ct)
+    {
+        List<string> refreshed = [], warnings = [];
+        var held = await BeginIssueAsync(request, refreshed, warnings, ct);
+        var entry = kmj.Find(held.DispatchId)!;
+        var site = held.Site;
+        var (birth, profile, message) = await LaunchDispatchNowAsync(held.DispatchId, entry.SessionName, held.Roster, site,
+            CurrentProfileOf(entry), held.Message, held.Args, null, held.ComposeMessage, held.LaunchArgs, refreshed, warnings, ct);
+        var permissions = ResolvePermissions("do", entry.Project, site.Lane, kml.RoleOf(entry.Project, site.Lane));
+        return new DispatchIssueTurnReport(entry.SessionName, held.DispatchId, site.Lane, site.WorktreePath, entry.Intent,
+            entry.IssueRef, request.WorkOrdinal, entry.IssueWorkStage, site.DispatchTarget, site.LaneLaunch.Source,
+            site.LaneLaunch.Evidence, held.ReturnSource ?? "", held.JournalChannel, held.SettingsPath ?? "",
+            held.PermissionMode ?? "", permissions.AllowedTools, permissions.DisallowedTools, message.Length, birth,
+            refreshed, warnings, message, held.Gates.Item1, held.Gates.Item2, held.Gates.Item4, profile.Name,
+            NullIfBlank(profile.Model), NullIfBlank(profile.Effort), profile.Source, held.ReturnAddress, held.IdentityAge,
+            held.Gates.Item3, profile.Surface, profile.Slot, profile.FallbackReason, permissions.AllowedSources,
+            held.WaitCommand, entry.LaneSelection)
+        {
+            ResponseMessage = held.ComposeResponse(profile),
+        };
+    }
+
+    private static TurnIssueMessageInput IssueMessageInput(string project, IssueWork work, string lane, string worktreePath,
+        TurnReturn returnLeg, DispatchIssueTurnRequest request, TurnExecutionProfile profile, TurnLanguage language) =>
+        new(project, work.IssueRef, work.Ordinal, work.Stage, lane, worktreePath, returnLeg, request.Delta,
+            request.Environment, TurnLaneSlots.FallbackSlot(profile), language.Value, language.User);
+
+    // Bir is (issue) ayni anda tek acik turla calisilir.
+    private static void RequireIssueFree(string project, string issueRef, IReadOnlyList<TurnLedgerEntry> open)
+    {
+        if (open.FirstOrDefault(e => string.Equals(e.IssueRef, issueRef, StringComparison.OrdinalIgnoreCase)
+                && string.Equals(e.Project, project, StringComparison.OrdinalIgnoreCase)) is { } occupant)
+            throw TurnErrors.IssueBusy(issueRef, $"{occupant.SessionName} ({occupant.DispatchId})");
+    }
+
+    // Yerel profilin teslim yolu yok: is turu yalniz frontier profille acilir.
+    private static TurnExecutionProfile RequireFrontier(TurnExecutionProfile profile) =>
+        profile.IsLocal ? throw TurnErrors.IssueProfileLocal(profile.Describe()) : profile;
 }

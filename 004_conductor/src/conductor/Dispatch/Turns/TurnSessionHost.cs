@@ -376,11 +376,14 @@ public sealed class TurnSessionHost(
     /// <see cref="ClaudeConfigDirectory.ForCurrentUser" /> and ask <see cref="TurnTranscript.ProbeLocal"/>
     /// for each in-config path.
     /// </summary>
+    // Izin katmanlarinin Claude dizinleri: bu makinedeki kullanicinin Claude config dizini.
+    internal IReadOnlyList<string> ProjectClaudeDirectories(string scope) => [ClaudeConfigDirectory.ForCurrentUser().Path];
+
     private static IReadOnlyList<long> ProbeLocalTranscripts(IReadOnlyList<string> homeRelatives)
     {
         var split = homeRelatives.Select(ClaudeConfigDirectory.ForCurrentUser().Split).ToList();
         if (split.Count == 0) return Array.Empty<long>();
-        return TurnTranscript.ProbeLocal(split[0].Root, split.Select(s => s.InConfig));
+        return TurnTranscript.ProbeLocal(split[0].Base, split.Select(s => s.Subdirectory));
     }
 
     /// <summary>
