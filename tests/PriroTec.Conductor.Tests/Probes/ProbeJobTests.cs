@@ -1,0 +1,113 @@
+using PriroTec.Conductor.Persistence;
+using PriroTec.Conductor.Probes;
+using PriroTec.ProbeSuite.Orchestration;
+
+namespace PriroTec.Conductor.Tests.Probes;
+
+/// <summary>Probe isleri gercek SQLite depolariyla: kosu, tablo arsivi/aktarimi, zarf dondurma, GPU kilidi.</summary>
+public sealed class ProbeJobTests : IDisposable
+{
+    private readonly string dir = Directory.CreateTempSubdirectory("probes-").FullName;
+    private readonly SqliteConnectionFactory db;
+
+    public ProbeJobTests()
+    {
+        db = new SqliteConnectionFactory(Path.Combine(dir, "conductor.db"));
+        new ConductorDbBootstrapper(db).Initialize();
+    }
+
+    public void Dispose() => Directory.Delete(dir, true);
+
+    private sealed class FixedExecution(RunbookOrchestrationResult result) : IProbeExecutionService
+    {
+        public Task<RunbookOrchestrationResult> ExecuteAsync(ProbeRunRecord run, IProgress<ProbeStepEvent>? progress = null,
+            CancellationToken ct = default) => Task.FromResult(result);
+    }
+
+    private static ProbeRegisterCell Cell(string axis, string cls, DateTimeOffset at) =>
+        new("m", axis, "cli-curate", "unknown", cls, "3/3", "run/r1", null, "orchestrator", null, at, 1);
+
+    [Fact]
+    public async Task Run_job_executes_in_background_writes_register_cell_and_frees_gpu()
+    {
+        var runs = new SqliteProbeRunStore(db);
+        var register = new SqliteProbeRegisterStore(db);
+        var gpu = new GpuResourceLock();
+        var envelopes = new SqliteEnvelopeProfileStore(db);
+        envelopes.Upsert(new EnvelopeProfile("m", "path", 40000, 30000, 8000, "declared", null, null, "katalog", DateTimeOffset.UtcNow));
+        var result = new RunbookOrchestrationResult("m",
+            [new AxisRunResult("yol", RunbookOutcomeClass.Pass, null, 0, "ok") { Topology = "cli-curate", Reasoning = "unknown", ScoreText = "3/3" }],
+            "i1", new Dictionary<string, string>(), null!, [], true, 1);
+        var runner = new ProbeRunRunner(runs, register, new SqliteProbeRunStepStore(db), new FixedExecution(result), new ProbeJobRegistry(), gpu);
+        var service = new ProbeRunService(runs, runner, gpu, envelopes, new SqliteProbeFixtureStore(db));
+
+        var created = service.Create(new CreateProbeRunBody("m", "custom_axes", ["yol"], "", "", null, true, MaxOutput: 6000));
+        Assert.Null(created.Rejection);
+        Assert.Equal(6000, created.Value!.MaxOutputTokens);   // istek profili ezer
+        Assert.Equal(40000, created.Value.ContextLength);      // eksik alan profilden dolar
+
+        var id = created.Value.Id;
+        for (var i = 0; i < 100 && runs.Get(id)!.Status != ProbeRunStatus.Completed; i++) await Task.Delay(50);
+        Assert.Equal(ProbeRunStatus.Completed, runs.Get(id)!.Status);
+        Assert.False(gpu.Snapshot().Busy);
+        var cell = Assert.Single(register.ByModel("m"));
+        Assert.Equal(("GECER", "run/" + id), (cell.ResultClass, cell.EvidenceRef));
+    }
+
+    [Fact]
+    public void Gpu_lock_admits_one_holder_and_a_failed_handoff_frees_it()
+    {
+        var gpu = new GpuResourceLock();
+        var holder = GpuLockHolder.Of("screen", "s1", "m", "ceiling", "ceiling", DateTimeOffset.UtcNow);
+        Assert.True(gpu.TryAcquire(holder));
+        Assert.False(gpu.TryAcquire(GpuLockHolder.Of("probe-run", "r1", "m", "yol", "yol", DateTimeOffset.UtcNow)));
+        Assert.Same(holder, gpu.Snapshot().Holder);
+        Assert.Throws<InvalidOperationException>(() => gpu.HandOff(() => throw new InvalidOperationException()));
+        Assert.False(gpu.Snapshot().Busy);
+    }
+
+    [Fact]
+    public void Register_archive_hides_cell_and_fresh_write_restores_it()
+    {
+        var store = new SqliteProbeRegisterStore(db);
+        var service = new ProbeRegisterService(store);
+        store.Upsert(Cell("yol", "GECER", DateTimeOffset.UtcNow));
+
+        Assert.True(service.ArchiveCell(new ArchiveCellBody("m", "yol", "cli-curate", "unknown", "yanlis olcum")).Value!.Archived);
+        Assert.Empty(store.ByModel("m"));
+        Assert.False(store.Archive("m", "yol", "cli-curate", "unknown", "x"));
+
+        store.Upsert(Cell("yol", "RED-E", DateTimeOffset.UtcNow));
+        Assert.Equal("RED-E", Assert.Single(store.ListAll()).ResultClass);
+    }
+
+    [Fact]
+    public void Register_backfill_imports_payload_and_skips_older_orchestrator_rows()
+    {
+        var store = new SqliteProbeRegisterStore(db);
+        var now = DateTimeOffset.UtcNow;
+        store.Upsert(Cell("yol", "GECER", now));
+        var payload = $$"""
+            { "cells": [
+              { "modelKey": "m", "axis": "yol", "topology": "cli-curate", "resultClass": "RED-E", "evidenceRef": "run/old", "updatedAt": "{{now.AddDays(-1):O}}" },
+              { "modelKey": "m", "axis": "kabiliyet/kod", "topology": "cli-curate", "resultClass": "OLCULDU", "evidenceRef": "run/k", "setCount": 2 } ] }
+            """;
+        var report = new ProbeRegisterService(store).Backfill(payload).Value!;
+        Assert.Equal((1, 1, "request-body"), (report.Imported, report.Skipped, report.Source));
+        Assert.Equal("GECER", store.ByModel("m").Single(c => c.Axis == "yol").ResultClass);
+        Assert.Equal("backfill", store.ByModel("m").Single(c => c.Axis == "kabiliyet/kod").Source);
+    }
+
+    [Theory]
+    [InlineData(CampaignStatus.Held)]
+    [InlineData(CampaignStatus.CanaryOnlyCompleted)]
+    [InlineData(CampaignStatus.AwaitingOperator)]
+    public void Campaign_store_keeps_every_planner_status(CampaignStatus status)
+    {
+        var now = DateTimeOffset.UtcNow;
+        var store = new SqliteProbeCampaignStore(db);
+        store.Upsert(new ProbeCampaignRecord("c1", "m", "v1", null, "{}", status,
+            [new CampaignStep(CampaignStepRole.Canary, "r1", "completed", "GECER", "h")], null, now, now));
+        Assert.Equal(status, store.Get("c1")!.Status);
+    }
+}
