@@ -161,7 +161,7 @@ public sealed class ProbeRunRunner : IShutdownDrain
 
                 job?.EmitText("probing", run.ModelKey);
                 var progress = job is null ? null : new DelegateProgress<ProbeStepEvent>(job.Emit);
-                RunbookOrchestrationResult result = await execution.ExecuteAsync(run, progress, runs.Stopping);
+                RunbookOrchestrationResult result = await execution.ExecuteAsync(run, progress, CancellationToken.None);
                 DateTimeOffset now = DateTimeOffset.UtcNow;
 
                 ProbeRunRecord completed = ProbeRunPersistence.ApplyOrchestrationResult(run, result);
