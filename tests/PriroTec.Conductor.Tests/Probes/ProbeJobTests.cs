@@ -54,6 +54,23 @@ public sealed class ProbeJobTests : IDisposable
         Assert.Equal(("GECER", "run/" + id), (cell.ResultClass, cell.EvidenceRef));
     }
 
+    [Theory]
+    [InlineData("", "yol", "probe.model.required")]
+    [InlineData("m", "", "probe.axes.required")]
+    [InlineData("m", "bilinmeyen", "probe.axis.unknown")]
+    [InlineData("m", "yol,kabiliyet/kod", "probe.axis.family.mixed")]
+    [InlineData("m", "yol", "probe.gpu.busy")]
+    public void Run_create_rejects_before_storing(string model, string axes, string code)
+    {
+        var runs = new SqliteProbeRunStore(db);
+        var gpu = new GpuResourceLock();
+        gpu.TryAcquire(GpuLockHolder.Of("screen", "s1", "m", "ceiling", "ceiling", DateTimeOffset.UtcNow));
+        var service = new ProbeRunService(runs, null!, gpu, new SqliteEnvelopeProfileStore(db), new SqliteProbeFixtureStore(db));
+        var outcome = service.Create(new CreateProbeRunBody(model, "", axes.Split(',', StringSplitOptions.RemoveEmptyEntries), "", "", null, true));
+        Assert.Equal(code, outcome.Rejection?.Code);
+        Assert.Equal(0, runs.Count());
+    }
+
     [Fact]
     public void Gpu_lock_admits_one_holder_and_a_failed_handoff_frees_it()
     {
@@ -73,9 +90,10 @@ public sealed class ProbeJobTests : IDisposable
         var service = new ProbeRegisterService(store);
         store.Upsert(Cell("yol", "GECER", DateTimeOffset.UtcNow));
 
+        Assert.Equal("probe.register.reason.required", service.ArchiveCell(new ArchiveCellBody("m", "yol", "cli-curate", "unknown", " ")).Rejection?.Code);
         Assert.True(service.ArchiveCell(new ArchiveCellBody("m", "yol", "cli-curate", "unknown", "yanlis olcum")).Value!.Archived);
         Assert.Empty(store.ByModel("m"));
-        Assert.False(store.Archive("m", "yol", "cli-curate", "unknown", "x"));
+        Assert.Equal("probe.register.cell.not.found", service.ArchiveCell(new ArchiveCellBody("m", "yol", "cli-curate", "unknown", "x")).Rejection?.Code);
 
         store.Upsert(Cell("yol", "RED-E", DateTimeOffset.UtcNow));
         Assert.Equal("RED-E", Assert.Single(store.ListAll()).ResultClass);
@@ -96,6 +114,17 @@ public sealed class ProbeJobTests : IDisposable
         Assert.Equal((1, 1, "request-body"), (report.Imported, report.Skipped, report.Source));
         Assert.Equal("GECER", store.ByModel("m").Single(c => c.Axis == "yol").ResultClass);
         Assert.Equal("backfill", store.ByModel("m").Single(c => c.Axis == "kabiliyet/kod").Source);
+    }
+
+    [Fact]
+    public void Campaign_planner_waits_for_the_operator_on_one_blocked_canary_and_holds_on_two()
+    {
+        var now = DateTimeOffset.UtcNow;
+        var campaign = new ProbeCampaignRecord("c1", "m", "v1", null, """{"arms":["review"],"canaryCases":["a"]}""", CampaignStatus.Running,
+            [new CampaignStep(CampaignStepRole.Canary, "r1", "completed", "GECER", "h")], null, now, now);
+        Assert.Equal(CampaignStepRole.ReviewSet1, ProbeCampaignPlanner.Next(campaign, 0).NextStep);
+        Assert.Equal(CampaignStatus.AwaitingOperator, ProbeCampaignPlanner.Next(campaign, 1).Status);
+        Assert.Equal(CampaignStatus.Held, ProbeCampaignPlanner.Next(campaign, 2).Status);
     }
 
     [Theory]
