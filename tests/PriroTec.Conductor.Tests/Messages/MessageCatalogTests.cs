@@ -13,6 +13,15 @@ public sealed class MessageCatalogTests
     // dizi ya da sabit adli argumanla cagrilanlar ve {@place...} referanslari. Bicim: "anahtar: arg arg".
     private static readonly string[] Rendered =
     [
+        "probe.envelope.canary.run.unread: arm run",
+        "probe.envelope.canary.already: arm run",
+        "probe.envelope.canary.class.ungradable: arm count",
+        "probe.envelope.canary.blocked: arm status",
+        "probe.envelope.canary.no.envelope: arm",
+        "probe.envelope.canary.invalid: arm reason",
+        "probe.envelope.canary.updated: arm context declared output run",
+        "probe.envelope.canary.note: run",
+        "probe.run.warning.register.write.failed: error",
         "build.oldcode.summary: base green red skipped uncompiled unmeasured",
         "build.oldcode.undetermined#name: line path",
         "build.oldcode.undetermined#no.test: path",

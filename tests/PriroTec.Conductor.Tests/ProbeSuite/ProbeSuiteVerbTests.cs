@@ -112,6 +112,7 @@ public class ProbeSuiteVerbTests
     {
         var scenarioPath = Path.Combine(AppContext.BaseDirectory, "Scenarios", "c-code-tasks.json");
         Directory.CreateDirectory(Path.GetDirectoryName(scenarioPath)!);
+        var shipped = File.Exists(scenarioPath) ? File.ReadAllText(scenarioPath) : null;
         File.WriteAllText(scenarioPath, ProbeRulesTests.CodeScenario);
         try
         {
@@ -132,7 +133,8 @@ public class ProbeSuiteVerbTests
         }
         finally
         {
-            File.Delete(scenarioPath);
+            // Dagitilan senaryo dosyasi geri konur.
+            if (shipped is null) File.Delete(scenarioPath); else File.WriteAllText(scenarioPath, shipped);
         }
     }
 
