@@ -1,4 +1,3 @@
-using Dapper;
 using PriroTec.Conductor.Dispatch.Discovery;
 using PriroTec.Conductor.Dispatch.Local;
 using PriroTec.Conductor.Persistence;
@@ -14,11 +13,7 @@ public sealed class ModelCurationTests : IDisposable
     public ModelCurationTests()
     {
         db = new SqliteConnectionFactory(Path.Combine(dir, "conductor.db"));
-        using var conn = db.Create();
-        conn.Execute(ConductorDbSchema.Ddl);
-        foreach (var column in ConductorDbSchema.ModelDiscoveryReasonColumns)
-            conn.Execute($"ALTER TABLE ModelConfig ADD COLUMN {column} TEXT;");
-        conn.Execute(ConductorDbSchema.LmStudioCatalogSnapshot);
+        new ConductorDbBootstrapper(db).Initialize();
     }
 
     public void Dispose()

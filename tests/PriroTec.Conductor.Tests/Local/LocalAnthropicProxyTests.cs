@@ -1,0 +1,52 @@
+using System.Net;
+using System.Text;
+using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.DependencyInjection;
+using PriroTec.Conductor.Configuration;
+using PriroTec.Conductor.Dispatch.Local;
+
+namespace PriroTec.Conductor.Tests.Local;
+
+// /local-anthropic: govde duzeltilip LM Studio'ya gecer, akis istemciye akar, yarim akis gozleme yazilir
+public class LocalAnthropicProxyTests
+{
+    sealed class Upstream(string sse) : HttpMessageHandler
+    {
+        public string? Path, Body;
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            (Path, Body) = (request.RequestUri!.AbsolutePath, await request.Content!.ReadAsStringAsync(ct));
+            return new HttpResponseMessage(HttpStatusCode.OK)
+            { Content = new StringContent(sse, Encoding.UTF8, "text/event-stream") };
+        }
+    }
+
+    [Theory]
+    [InlineData("event: message_stop\ndata: {\"type\":\"message_stop\"}\n\n", 0)]
+    [InlineData("event: content_block_delta\ndata: {}\n\n", 1)]
+    public async Task MessagesCallIsNormalizedAndRelayed(string sse, int failures)
+    {
+        var upstream = new Upstream(sse);
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.Services.AddSingleton<LocalAnthropicObservations>();
+        builder.Services.AddOptions<ConductorOptions>();
+        builder.Services.AddHttpClient(LocalAnthropicProxy.HttpClientName, c => c.BaseAddress = new Uri("http://lm.test"))
+            .ConfigurePrimaryHttpMessageHandler(() => upstream);
+        await using var app = builder.Build();
+        app.MapLocalAnthropicProxy();
+        await app.StartAsync();
+        using var http = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
+
+        var response = await http.PostAsync("/local-anthropic/v1/messages", new StringContent(
+            """{"model":"m","messages":[{"role":"system","content":"s"},{"role":"user","content":"a"}]}""", Encoding.UTF8, "application/json"));
+
+        Assert.Equal(sse, await response.Content.ReadAsStringAsync());
+        Assert.Equal("/v1/messages", upstream.Path);
+        Assert.Equal("user", JsonNode.Parse(upstream.Body!)!["messages"]![0]!["role"]!.GetValue<string>());
+        var seen = JsonNode.Parse(await http.GetStringAsync("/local-anthropic/observations"))!;
+        Assert.Equal((1, failures), (seen["observations"]!.AsArray().Count, seen["upstreamFailures"]!.AsArray().Count));
+    }
+}
