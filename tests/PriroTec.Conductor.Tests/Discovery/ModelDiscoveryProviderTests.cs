@@ -1,10 +1,50 @@
+using System.Net;
+using Microsoft.Extensions.Options;
+using PriroTec.Conductor.Configuration;
 using PriroTec.Conductor.Dispatch.Discovery;
+using PriroTec.Conductor.Settings.Secrets;
 
 namespace PriroTec.Conductor.Tests.Discovery;
 
-// runner model kaynaklari: cursor agent models ciktisi
+// runner model kaynaklari: Anthropic Models API (sayfali) ve cursor agent models ciktisi
 public class ModelDiscoveryProviderTests
 {
+    sealed class Pages : HttpMessageHandler
+    {
+        public readonly List<string> Seen = [];
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            Seen.Add(request.RequestUri!.PathAndQuery + " " + string.Join("", request.Headers.GetValues("x-api-key")));
+            var body = request.RequestUri.Query.Contains("after_id=m2")
+                ? """{"data":[{"id":"m3","display_name":"M3"}],"has_more":false,"last_id":"m3"}"""
+                : """{"data":[{"id":"m1","display_name":"M1"},{"id":"m2"}],"has_more":true,"last_id":"m2"}""";
+            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body) });
+        }
+    }
+
+    static ConductorSecrets Secrets(string? key) =>
+        new(new FileSecretStore(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dat"), null!),
+            Options.Create(new ConductorOptions { Discovery = { AnthropicApiKey = key } }));
+
+    [Fact]
+    public async Task Claude_PagesThroughModelsApi()
+    {
+        var pages = new Pages();
+        var outcome = await new ClaudeModelDiscoveryProvider(new HttpClient(pages) { BaseAddress = new Uri("http://api.test/") }, Secrets("k1")).DiscoverAsync();
+        Assert.True(outcome.IsMeasured);
+        Assert.Equal(["m1:M1", "m2:m2", "m3:M3"], outcome.Models.Select(m => $"{m.Id}:{m.Label}"));
+        Assert.Equal(["/v1/models?limit=1000 k1", "/v1/models?limit=1000&after_id=m2 k1"], pages.Seen);
+    }
+
+    [Fact]
+    public async Task Claude_WithoutKeyIsNotConfigured()
+    {
+        var pages = new Pages();
+        var outcome = await new ClaudeModelDiscoveryProvider(new HttpClient(pages), Secrets(null)).DiscoverAsync();
+        Assert.Equal(("not-configured", false), (outcome.Status, outcome.IsMeasured));
+        Assert.Empty(pages.Seen);
+    }
+
     [Fact]
     public void Cursor_ParsesIdLabelLines()
     {
