@@ -1,0 +1,59 @@
+using System.Net;
+using Microsoft.Extensions.DependencyInjection;
+using PriroTec.Conductor.Dispatch.Discovery;
+using PriroTec.Conductor.Dispatch.Local;
+using PriroTec.Conductor.Persistence;
+using PriroTec.Conductor.Probes;
+using PriroTec.Conductor.Settings;
+
+namespace PriroTec.Conductor.Tests.Discovery;
+
+// POST /models/discover local: aday modeller LM Studio katalogundaki durumlariyla ModelConfig'e yazilir
+public sealed class LocalModelDiscoveryTests : IDisposable
+{
+    readonly string dir = Directory.CreateTempSubdirectory().FullName;
+
+    public void Dispose()
+    {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Directory.Delete(dir, true);
+    }
+
+    sealed class LmStudio : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
+            {
+                Content = new StringContent("""
+                    {"models":[{"key":"qwen","loaded_instances":[{"id":"qwen","config":{"context_length":32768}}],"capabilities":{"vision":true}},
+                               {"key":"gemma@q4","loaded_instances":[]}]}
+                    """)
+            });
+    }
+
+    [Fact]
+    public async Task DiscoverMergesCandidatesWithLiveState()
+    {
+        var db = new SqliteConnectionFactory(Path.Combine(dir, "conductor.db"));
+        new ConductorDbBootstrapper(db).Initialize();
+        var candidates = new SqliteLocalModelCandidateStore(db);
+        candidates.Set("qwen", true, "Qwen 3");
+        candidates.Set("gemma", true, null);
+        var (register, ledger, snapshot) = (new SqliteProbeRegisterStore(db), new SqliteStoreMigrationLedger(db), new SqliteLmStudioCatalogSnapshotStore(db));
+        LocalCatalogCandidateMigration.Run(register, candidates, ledger);
+        var services = new ServiceCollection();
+        services.AddHttpClient(LmStudioHttpClient.Name, c => c.BaseAddress = new Uri("http://lm.test"))
+            .ConfigurePrimaryHttpMessageHandler(() => new LmStudio());
+        var discovery = new ModelDiscoveryService([new LocalModelDiscoveryProvider(
+            services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>(), register, candidates, ledger, snapshot)]);
+        var models = new SqliteModelConfigStore(db);
+
+        await ModelDiscoveryEndpoints.PostDiscover("local", discovery, models, default);
+
+        var byId = models.Get("local").Models.ToDictionary(m => m.Id);
+        Assert.Equal(("Qwen 3", "available", "vision"), (byId["qwen"].Label, byId["qwen"].Availability, string.Join(",", byId["qwen"].Capabilities)));
+        Assert.Equal(["content", "ctx:32768", "loaded"], byId["qwen"].Tags.Order());
+        Assert.Equal(("missing", "content,stale-key:gemma@q4"), (byId["gemma"].Availability, string.Join(",", byId["gemma"].Tags.Order())));
+        Assert.Equal(["gemma@q4", "qwen"], snapshot.Read().ModelKeys.Order());
+    }
+}
