@@ -1,4 +1,5 @@
 using PriroTec.Conductor.Dispatch.Profiles;
+using PriroTec.Conductor.Errors;
 
 namespace PriroTec.Conductor.Tests.Profiles;
 
@@ -29,6 +30,15 @@ public class ExecutionProfileRuleTests
     [Theory]
     [InlineData("sandbox, MCP", "mcp,sandbox")]
     [InlineData("none", "none")]
-    public void SurfaceWireIsCanonical(string wire, string canonical) =>
-        Assert.Equal(canonical, ExecutionProfileVocabulary.CanonicalSurfaceWire("test", wire));
+    [InlineData("agent-runtime", "surface.retired")]
+    [InlineData("gpu", "surface.unknown")]
+    public void SurfaceWireIsCanonical(string wire, string canonicalOrCode)
+    {
+        try { Assert.Equal(canonicalOrCode, ExecutionProfileVocabulary.CanonicalSurfaceWire("test", wire)); }
+        catch (ConductorException e) { Assert.Equal(canonicalOrCode, e.Code); }
+    }
+
+    [Fact]
+    public void WildcardMixedWithValuesIsRejected() =>
+        Assert.Equal("profile.rule.axis.invalid", Assert.Throws<ConductorException>(() => RuleAxis.Parse("do,*", "intent")).Code);
 }
