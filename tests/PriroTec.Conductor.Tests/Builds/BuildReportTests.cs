@@ -68,6 +68,30 @@ public sealed class BuildReportTests : IDisposable
         Assert.Equal("src/a.test.ts > math later", Assert.Single(report.Skipped!.Tests).Name);
     }
 
+    [Fact]
+    public void Scopes_file_area_declares_the_plan_a_build_runs()
+    {
+        var file = new WorktreeScopesFile("worktree-scopes.json", """
+            {
+              "web": { "cone": ["src/web"], "steps": [
+                { "kind": "dotnet-build", "target": "src/web/Web.csproj" },
+                { "kind": "dotnet-test", "target": "tests/Web.Tests/Web.Tests.csproj", "host": "wsl" },
+                { "kind": "npm-script", "dir": "src/web/ui", "script": "test", "reporter": "vitest-json" } ] },
+              "api": { "build": "src/api/Api.csproj" }
+            }
+            """);
+
+        var plan = file.Find(new PhaseArea("own", "web"))!.Entry.Plan!;
+
+        Assert.Equal(["dotnet-build src/web/Web.csproj", "dotnet-test@wsl tests/Web.Tests/Web.Tests.csproj", "npm-script:test src/web/ui"],
+            plan.Steps.Select(DispatchBuildGate.StepName));
+        Assert.Equal([null, "trx", "vitest-json"], plan.Steps.Select(s => s.Reporter));
+        // Adimsiz kayit kok kuralina duser: bir build, bir test adimi.
+        Assert.Equal([BuildStepKind.DotnetBuild, BuildStepKind.DotnetTest],
+            file.Find(new PhaseArea("own", "api"))!.Entry.Plan!.Steps.Select(s => s.Kind));
+        Assert.Null(file.Find(new PhaseArea("own", "cli")));
+    }
+
     [Theory]
     [InlineData("Calc.cs", new[] { 5, 6, 7, 8, 9 }, "CalcTests.Adds", BuildOldCodeChange.New)]
     [InlineData("Calc.cs", new[] { 8 }, "CalcTests.Adds", BuildOldCodeChange.Existing)]
