@@ -56,11 +56,11 @@ public sealed partial class BuildService : IShutdownDrain
 
     // --- Baslatma ------------------------------------------------------------
 
-    /// <summary>Adlanan commit'in dogrulama agacinda olcumu.</summary>
+    /// <summary>Adlanan commit'in dogrulama (kabul kapisinda kabul) agacinda olcumu.</summary>
     public async Task<BuildJobRecord> StartMeasurementAsync(BuildRequest request, CancellationToken cancellationToken)
     {
         Validate(request);
-        if (request.TreeKind != BuildTreeKind.Verify)
+        if (request.TreeKind == BuildTreeKind.Lane)
         {
             throw TreeKindInvalid(ConductorMessages.Text("build.tree.kind.invalid#verify"));
         }
@@ -77,7 +77,7 @@ public sealed partial class BuildService : IShutdownDrain
             : string.IsNullOrWhiteSpace(request.App) ? "app"
             : string.IsNullOrWhiteSpace(request.RepoPath) ? "repoPath"
             : request.TreeKind == BuildTreeKind.Lane && string.IsNullOrWhiteSpace(request.LaneTreePath) ? "laneTreePath"
-            : request.TreeKind == BuildTreeKind.Verify && string.IsNullOrWhiteSpace(request.Commit) ? "commit"
+            : request.TreeKind != BuildTreeKind.Lane && string.IsNullOrWhiteSpace(request.Commit) ? "commit"
             : null;
         if (missing is not null)
         {
@@ -123,7 +123,6 @@ public sealed partial class BuildService : IShutdownDrain
     {
         BuildMeasurementKind.Probe => trees.ProbeTreePath(request.Project, request.RepoPath, id),
         BuildMeasurementKind.OldCode => trees.OldCodeTreePath(request.Project, request.RepoPath, id),
-        _ when request.TreeKind == BuildTreeKind.Checkout => request.RepoPath,
         _ when request.Accept is not null && ConductorSettings.AcceptTreeOf(settings, options.Value) =>
             trees.AcceptTreePath(request.Project, request.RepoPath),
         _ => trees.VerifyTreePath(request.Project, request.RepoPath),

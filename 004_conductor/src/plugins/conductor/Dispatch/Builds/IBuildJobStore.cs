@@ -13,6 +13,8 @@ public interface IBuildJobStore
     void AddRequest(string jobId, BuildRequest request, DateTimeOffset at);
     IReadOnlyList<BuildJobRequestRow> ListRequestRows(string jobId);
     IReadOnlyList<BuildLaneTreeRequest> ListLatestByLaneTree();
+    void InsertAccept(BuildAcceptRecord record);
+    void DeleteAccept(string id);
     IReadOnlyList<BuildAcceptRecord> ListAccepts(int taskNumber, int phaseNumber);
     BuildJobPage List(BuildJobFilter filter, int offset, int limit);
     IReadOnlyList<BuildJobRequester> ListRequests(string jobId);
