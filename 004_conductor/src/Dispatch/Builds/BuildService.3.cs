@@ -51,6 +51,16 @@ public sealed partial class BuildService : IShutdownDrain
 
     public IReadOnlyList<BuildJobRequester> ListRequests(string jobId) => store.ListRequests(jobId);
 
+    /// <summary>Is bitene dek bekler (saniyede bir okur); bulunmayan is icin null.</summary>
+    public async Task<BuildJobRecord?> WaitAsync(string jobId, CancellationToken ct)
+    {
+        while (Get(jobId) is { Status: not BuildJobStatus.Done })
+        {
+            await Task.Delay(TimeSpan.FromSeconds(1), ct).ConfigureAwait(false);
+        }
+        return Get(jobId);
+    }
+
     private BuildJobRecord WithPosition(BuildJobRecord job) =>
         job.Status == BuildJobStatus.Queued ? job with { QueuePosition = queue.PositionOf(job.Id) } : job;
 
