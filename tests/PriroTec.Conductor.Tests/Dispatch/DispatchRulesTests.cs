@@ -63,4 +63,17 @@ public class DispatchRulesTests
         Assert.Equal(expected, readiness.State);
         Assert.Equal(counts == "3\t0" && status.Length == 0 && remoteExit == 0, merged);
     }
+
+    // Hazirlikta hangi MCP yazicilari calisir: API/sandbox yolu PAT ister, serit yolu serit adresi; desktop yalniz mcp yolunda.
+    [Theory]
+    [InlineData("claude-code,claude-desktop", true, true, "mcp", "claude-code,claude-desktop", "claude-code")]
+    [InlineData("claude-code", true, false, "sandbox", "claude-code", null)]
+    [InlineData("claude-code", false, true, "mcp", null, "claude-code")]
+    [InlineData("cursor", true, true, "none", null, "cursor")]
+    public void Mcp_plan_routes_editors(string editors, bool pat, bool lane, string surface, string? api, string? laneEditors)
+    {
+        var plan = ProfileSyncRunner.PlanMcp(editors, pat, lane, [surface]);
+
+        Assert.Equal((api, laneEditors), (plan.ApiEditors, plan.LaneEditors));
+    }
 }

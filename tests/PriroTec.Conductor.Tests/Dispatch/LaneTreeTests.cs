@@ -1,0 +1,54 @@
+using Microsoft.Extensions.Options;
+using PriroTec.Conductor.Configuration;
+using PriroTec.Conductor.Dispatch;
+using PriroTec.Conductor.Dispatch.Process;
+using PriroTec.Conductor.Dispatch.Turns.Locks;
+
+namespace PriroTec.Conductor.Tests.Dispatch;
+
+public sealed class LaneTreeTests : IDisposable
+{
+    private readonly string root = Directory.CreateTempSubdirectory("lane-tree-").FullName;
+
+    public void Dispose() => Directory.Delete(root, recursive: true);
+
+    private static async Task Git(string dir, params string[] args)
+    {
+        var result = await new ProcessRunner().RunAsync("git", ["-c", "user.name=t", "-c", "user.email=t@t", .. args], dir);
+        Assert.True(result.Success, result.Stderr);
+    }
+
+    // Serit agaci: kok/uygulama-anahtari/prepare-serit; kabul edilmemis commit ve kirlilik olculur, kabulden sonra dal da silinir.
+    [Fact]
+    public async Task Lane_tree_is_listed_measured_and_removed_with_its_branch()
+    {
+        var repo = Directory.CreateDirectory(Path.Combine(root, "repo")).FullName;
+        var tree = Path.Combine(root, "trees", "acme-app", "prepare-dev");
+        const string branch = "conductor/prepare-acme-app-dev";
+        await Git(repo, "init", "-q", "-b", "main");
+        await Git(repo, "commit", "-q", "--allow-empty", "-m", "base");
+        await Git(repo, "worktree", "add", "-q", "-b", branch, tree);
+        var provisioner = new WorktreeProvisioner(new ProcessRunner(), Options.Create(new ConductorOptions()), new RepoRootLock());
+
+        var entry = Assert.Single(await provisioner.ListLaneWorktreesAsync(repo, default));
+        Assert.Equal(("acme-app", "dev", branch), (entry.AppKey, entry.Lane, entry.Branch));
+        Assert.Equal(repo, await provisioner.LaneTreeRepoAsync(tree, default));
+
+        File.WriteAllText(Path.Combine(tree, "a.txt"), "a");
+        await Git(tree, "add", "a.txt");
+        await Git(tree, "commit", "-q", "-m", "T#1 Faz 1: a");
+        File.WriteAllText(Path.Combine(tree, "b.txt"), "b");
+        var before = await provisioner.MeasureLaneTreeAsync(repo, tree, branch, default);
+        Assert.Contains("T#1 Faz 1: a", Assert.Single(before.Unaccepted!));
+        Assert.Contains("b.txt", before.Dirty);
+
+        await Git(repo, "merge", "-q", "--ff-only", branch);
+        var accepted = await provisioner.MeasureLaneTreeAsync(repo, tree, branch, default);
+        Assert.Empty(accepted.Unaccepted!);
+
+        var removed = await provisioner.RemoveLaneTreeAsync(accepted, default);
+        Assert.True(removed.TreeRemoved && removed.BranchDeleted);
+        Assert.False(Directory.Exists(tree));
+        Assert.Empty(await provisioner.ListLaneWorktreesAsync(repo, default));
+    }
+}
