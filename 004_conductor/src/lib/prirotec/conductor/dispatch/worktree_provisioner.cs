@@ -42,7 +42,7 @@ public sealed partial class WorktreeProvisioner
             var held = hold is null
                 ? null
                 : await OutsideMainAsync(hold.Tip, holdNote, mainHead, worktreePath, warnings, ct);
-            var recorded = await ResolveRecordedAsync(owner.RecordedCommit, label, mainHead, worktreePath, warnings, ct);
+            var recorded = await ProvisionedFromSourceAsync(owner.RecordedCommit, label, mainHead, worktreePath, warnings, ct);
 
             if (held is null && recorded is null)
             {
