@@ -1,8 +1,9 @@
+using PriroTec.Conductor.Errors;
 using PriroTec.Conductor.Sandbox;
 
 namespace PriroTec.Conductor.Tests.Sandbox;
 
-// is klasoru: yalniz env.json + script.ts kopyalanir, kaynak kuyruga girince silinir
+// is klasoru: tek parcali ad, baglanti yok; yalniz env.json + script.ts, sinir icinde kopyalanir
 public sealed class SandboxJobInputTests : IDisposable
 {
     readonly string jobs = Directory.CreateTempSubdirectory().FullName;
@@ -18,6 +19,19 @@ public sealed class SandboxJobInputTests : IDisposable
         return path;
     }
 
+    [Theory]
+    [InlineData("..", SandboxJobCodes.InputPathInvalid)]
+    [InlineData(".", SandboxJobCodes.InputPathInvalid)]
+    [InlineData("a/b", SandboxJobCodes.InputPathInvalid)]
+    [InlineData("", SandboxJobCodes.InputPathInvalid)]
+    [InlineData("missing", SandboxJobCodes.InputMissing)]
+    [InlineData("link", SandboxJobCodes.InputPathInvalid)]
+    public void Resolve_refuses_what_is_not_one_job_folder(string name, string code)
+    {
+        Directory.CreateSymbolicLink(Path.Combine(jobs, "link"), Job("real"));
+        Assert.Equal(code, Assert.Throws<ConductorException>(() => SandboxJobInput.Resolve(jobs, name)).Code);
+    }
+
     [Fact]
     public void Copy_takes_only_the_two_input_files_and_the_source_is_removed()
     {
@@ -29,5 +43,14 @@ public sealed class SandboxJobInputTests : IDisposable
         Assert.Equal(["env.json", "script.ts"], Directory.GetFiles(target).Select(Path.GetFileName).Order());
         Assert.Null(SandboxJobInput.RemoveSource(source));
         Assert.False(Directory.Exists(source));
+    }
+
+    [Fact]
+    public void Copy_refuses_input_over_the_byte_limit()
+    {
+        var source = Job("big", scriptBytes: 2000);
+        var ex = Assert.Throws<ConductorException>(() => SandboxJobInput.Copy(source, Path.Combine(jobs, "_copy"), 1024));
+        Assert.Equal(SandboxJobCodes.InputTooLarge, ex.Code);
+        Assert.False(Directory.Exists(Path.Combine(jobs, "_copy")));
     }
 }

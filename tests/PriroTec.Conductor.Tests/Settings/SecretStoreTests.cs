@@ -46,6 +46,46 @@ public sealed class SecretStoreTests : IDisposable
         Assert.DoesNotContain("ts_pat_v1_gw", Encoding.UTF8.GetString(File.ReadAllBytes(store.Path)));
     }
 
+    [Fact]
+    public void Unreadable_store_is_reported_refused_on_load_and_moved_aside_on_write()
+    {
+        var protector = new XorProtector();
+        var store = Store(protector);
+        store.Update(d => d.WithValue("a", "1"));
+        protector.Broken = true;
+
+        var reading = store.Read();
+        Assert.Equal(SecretStoreState.Unreadable, reading.State);
+        Assert.Equal(SecretStoreReasonCodes.Crypto, reading.ReasonCode);
+        Assert.Equal("secret.store.unreadable", Assert.Throws<ConductorException>(() => store.Load()).Code);
+
+        store.Update(d => d.WithValue("b", "2"));
+        Assert.Single(Directory.GetFiles(dir, "secrets.dat.unreadable-*"));
+        protector.Broken = false;
+        Assert.Equal("2", store.Load().Find("b"));
+        Assert.Null(store.Load().Find("a"));
+    }
+
+    [Fact]
+    public void Env_secrets_move_into_the_store_and_leave_the_env_file()
+    {
+        var env = Path.Combine(dir, ".env");
+        File.WriteAllText(env, $"OTHER=1\n{SecretKeys.GatewayPat.EnvName}=ts_pat_v1_env\n{SecretKeys.AnthropicApiKey.EnvName}=sk-env\n");
+        var store = Store();
+        store.Update(d => d.WithValue(SecretKeys.AnthropicApiKey.Key, "sk-store"));
+        var ledger = new MemoryLedger();
+
+        var steps = SecretStoreMigration.Run(store, ledger, Path.Combine(dir, "pat-parents.json"), env);
+
+        Assert.Equal(["skipped", "migrated"], steps.Select(s => s.Status));
+        Assert.Equal([SecretKeys.GatewayPat], steps[1].Moved);
+        Assert.Equal(2, steps[1].Removed.Count);
+        Assert.Equal("ts_pat_v1_env", store.Load().Find(SecretKeys.GatewayPat.Key));
+        Assert.Equal("sk-store", store.Load().Find(SecretKeys.AnthropicApiKey.Key)); // depodaki deger gecerli
+        Assert.Equal("OTHER=1", File.ReadAllText(env).Trim());
+        Assert.Equal("migrated", ledger.Find(SecretStoreMigration.EnvStep)!.Status);
+    }
+
     [Theory]
     [InlineData("""{"projects":{"proj":{"dev":"ts_pat_v1_p"}},"prepareLeaseLifetimeSeconds":600}""", "migrated", false)]
     [InlineData("""{"roles":{"dev":"ts_pat_v1_p"}}""", "failed", true)]
