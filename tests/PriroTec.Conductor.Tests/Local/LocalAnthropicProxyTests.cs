@@ -30,7 +30,7 @@ public class LocalAnthropicProxyTests
     {
         var upstream = new Upstream(sse);
         var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.Configuration["Kestrel:Endpoints:Http:Url"] = "http://127.0.0.1:0"; // servisin appsettings 5100 adresi ezilir
         builder.Services.AddSingleton<LocalAnthropicObservations>();
         builder.Services.AddOptions<ConductorOptions>();
         builder.Services.AddHttpClient(LocalAnthropicProxy.HttpClientName, c => c.BaseAddress = new Uri("http://lm.test"))
