@@ -22,8 +22,8 @@ public sealed partial class BuildService : IShutdownDrain
 
     private static string StoppedNote => ConductorMessages.Text("build.note.conductorShutdown");
 
-    public static ConductorException NotFound(string id) =>
-        ConductorException.NotFound("build.job.not.found", ConductorMessages.Text("build.job.not.found", ("id", id)));
+    public static ConductorException NotFound(string id, string? scope = null) =>
+        ConductorException.NotFound("build.not.found", ConductorMessages.Text("build.not.found", ("id", id)) + scope);
 
     // --- Depo okumalari ------------------------------------------------------
 
