@@ -169,7 +169,7 @@ public static class ConductorServiceRegistration
     /// <summary>Secret store: file-backed and DPAPI-protected under the data root; setup orchestration over it.</summary>
     private static void AddConductorSecrets(this WebApplicationBuilder builder, string dataRoot)
     {
-        builder.Services.AddSingleton<ISecretProtector, DpapiSecretProtector>();
+        builder.Services.AddSingleton<ISecretProtector>(_ => OperatingSystem.IsWindows() ? new DpapiSecretProtector() : new DataProtectionSecretProtector(dataRoot));
         builder.Services.AddSingleton<ISecretStore>(sp => new FileSecretStore(Path.Combine(dataRoot, "secrets.dat"), sp.GetRequiredService<ISecretProtector>()));
         builder.Services.AddSingleton<ConductorSecrets>();
         // Setup orchestration (device-flow login, agent handoff); the wizard reads its state.
