@@ -51,16 +51,26 @@ public sealed partial class BuildService : IShutdownDrain
 
     public IReadOnlyList<BuildJobRequester> ListRequests(string jobId) => store.ListRequests(jobId);
 
+    /// <summary>Is bitene dek bekler (saniyede bir okur); bulunmayan is icin null.</summary>
+    public async Task<BuildJobRecord?> WaitAsync(string jobId, CancellationToken ct)
+    {
+        while (Get(jobId) is { Status: not BuildJobStatus.Done })
+        {
+            await Task.Delay(TimeSpan.FromSeconds(1), ct).ConfigureAwait(false);
+        }
+        return Get(jobId);
+    }
+
     private BuildJobRecord WithPosition(BuildJobRecord job) =>
         job.Status == BuildJobStatus.Queued ? job with { QueuePosition = queue.PositionOf(job.Id) } : job;
 
     // --- Baslatma ------------------------------------------------------------
 
-    /// <summary>Adlanan commit'in dogrulama agacinda olcumu.</summary>
+    /// <summary>Adlanan commit'in dogrulama (kabul kapisinda kabul) agacinda olcumu.</summary>
     public async Task<BuildJobRecord> StartMeasurementAsync(BuildRequest request, CancellationToken cancellationToken)
     {
         Validate(request);
-        if (request.TreeKind != BuildTreeKind.Verify)
+        if (request.TreeKind == BuildTreeKind.Lane)
         {
             throw TreeKindInvalid(ConductorMessages.Text("build.tree.kind.invalid#verify"));
         }
@@ -77,7 +87,7 @@ public sealed partial class BuildService : IShutdownDrain
             : string.IsNullOrWhiteSpace(request.App) ? "app"
             : string.IsNullOrWhiteSpace(request.RepoPath) ? "repoPath"
             : request.TreeKind == BuildTreeKind.Lane && string.IsNullOrWhiteSpace(request.LaneTreePath) ? "laneTreePath"
-            : request.TreeKind == BuildTreeKind.Verify && string.IsNullOrWhiteSpace(request.Commit) ? "commit"
+            : request.TreeKind != BuildTreeKind.Lane && string.IsNullOrWhiteSpace(request.Commit) ? "commit"
             : null;
         if (missing is not null)
         {
@@ -123,7 +133,6 @@ public sealed partial class BuildService : IShutdownDrain
     {
         BuildMeasurementKind.Probe => trees.ProbeTreePath(request.Project, request.RepoPath, id),
         BuildMeasurementKind.OldCode => trees.OldCodeTreePath(request.Project, request.RepoPath, id),
-        _ when request.TreeKind == BuildTreeKind.Checkout => request.RepoPath,
         _ when request.Accept is not null && ConductorSettings.AcceptTreeOf(settings, options.Value) =>
             trees.AcceptTreePath(request.Project, request.RepoPath),
         _ => trees.VerifyTreePath(request.Project, request.RepoPath),

@@ -4,6 +4,7 @@ using PriroTec.Conductor.Dispatch.Commits;
 using PriroTec.Conductor.Dispatch.Paths;
 using PriroTec.Conductor.Dispatch.Process;
 using PriroTec.Conductor.Dispatch.Turns;
+using PriroTec.Conductor.Dispatch.Turns.Locks;
 using PriroTec.Conductor.Errors;
 using PriroTec.Conductor.Messages;
 using PriroTec.Conductor.Settings;

@@ -220,8 +220,8 @@ public sealed class LaneBuildRequests
         => new BuildRequestOrigin(
             Trigger: trigger,
             Lane: seat.Lane,
-            Tree: tree,
-            Session: turn?.SessionName,
+            LaneTreePath: tree,
+            TurnName: turn?.SessionName,
             CoordinatorAddress: NullIfBlank(turn?.CoordinatorAddress),
             CoordinatorSessionId: NullIfBlank(turn?.CoordinatorSessionId)).WithCoordinatorAbsence(
             turn is null ? turnAbsence
