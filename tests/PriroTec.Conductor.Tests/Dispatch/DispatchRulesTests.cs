@@ -38,8 +38,8 @@ public class DispatchRulesTests
     [InlineData(1, "0\t2", "", 0, OriginBranchState.Absent)]
     [InlineData(0, "0\t2", "", 0, OriginBranchState.Current)]
     [InlineData(0, "3\t0", "", 0, OriginBranchState.Current)]
-    [InlineData(0, "3\t1", "", 0, OriginBranchState.Ahead, Skip = "ConductorMessages.Text needs the catalog files (issue 12)")]
-    [InlineData(0, "3\t0", " M a.cs", 0, OriginBranchState.Behind, Skip = "ConductorMessages.Text needs the catalog files (issue 12)")]
+    [InlineData(0, "3\t1", "", 0, OriginBranchState.Ahead)]
+    [InlineData(0, "3\t0", " M a.cs", 0, OriginBranchState.Behind)]
     public async Task Origin_readiness_follows_the_sync(int remoteExit, string counts, string status, int mergeExit, OriginBranchState expected)
     {
         var merged = false;
