@@ -1,0 +1,9 @@
+namespace PriroTec.Conductor.Desktop;
+
+// ShellActionGate karari.
+internal enum GateVerdict
+{
+    Allowed,
+    Busy,
+    Updating
+}

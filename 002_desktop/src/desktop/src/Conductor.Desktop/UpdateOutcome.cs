@@ -1,0 +1,10 @@
+namespace PriroTec.Conductor.Desktop;
+
+// Guncelleme denetiminin sonucu.
+internal enum UpdateOutcome
+{
+    Disabled,
+    UpToDate,
+    Available,
+    Failed,
+}

@@ -1,0 +1,9 @@
+namespace PriroTec.Conductor.Desktop;
+
+// Pencere kapatilirken ne olacagi (MainWindow.DecideClose).
+internal enum CloseDecision
+{
+    Hide,
+    ExitShell,
+    Close
+}
