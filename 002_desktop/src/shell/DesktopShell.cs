@@ -8,7 +8,6 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace PriroTec.Conductor.Desktop;
 
@@ -20,7 +19,6 @@ internal sealed class DesktopShell : ApplicationContext
     const string Title = "Conductor";
 
     readonly string dataRoot;
-    readonly ConductorFileLog? fileLog;
     readonly SingleInstance single;
     readonly ShellArgs args;
     readonly ILogger log;
@@ -37,7 +35,7 @@ internal sealed class DesktopShell : ApplicationContext
     WebApplication? linked; // pencerenin oturum linkini aldigi servis
     Uri? dashboard;
     EnvFileResult? envFile;
-    ConductorFileLog? hostLog; // yeniden baslatilan servisin logu
+    ConductorFileLog? logFile; // tek yazici: en son baslatilan servisin logu
     IDisposable? notices;
     UpdateOffer? offer;
     string? noticeTarget;
@@ -48,11 +46,10 @@ internal sealed class DesktopShell : ApplicationContext
     {
         this.dataRoot = dataRoot;
         this.envFile = envFile;
-        this.fileLog = fileLog;
+        logFile = fileLog;
         this.single = single;
         this.args = args;
-        log = fileLog?.CreateLogger("PriroTec.Conductor.Desktop")
-            ?? NullLogger.Instance;
+        log = new ShellLog(() => logFile);
         admission = new ShellActionAdmission(gate, log);
         runner = new ShellActionRunner(log, ReportFailure);
         actions = new ShellCommandActions(Open, OpenInBrowser, OpenLogs,
@@ -179,6 +176,8 @@ internal sealed class DesktopShell : ApplicationContext
 
     async Task StartHost()
     {
+        // Yeni servis ayni gunluk dosyasina yazacak: eski log once kapanir.
+        logFile?.Dispose();
         var host = ConductorHost.Prepare(
             ConductorHost.WithDataRootArgument(args.HostArgs, dataRoot),
             AppContext.BaseDirectory);
@@ -194,13 +193,13 @@ internal sealed class DesktopShell : ApplicationContext
                 host.RecordStartFailure(ex);
             else
                 await host.AbandonStartAsync(next, ex);
-            host.FileLog?.Dispose();
+            logFile = host.FileLog;
             host.EnvFile?.WithdrawFromProcess();
             window.ShowNotice("Conductor baslatilamadi", ex.Message);
             throw;
         }
         envFile = host.EnvFile;
-        hostLog = host.FileLog;
+        logFile = host.FileLog;
         Attach(next);
     }
 
@@ -235,8 +234,6 @@ internal sealed class DesktopShell : ApplicationContext
         finally
         {
             await running.DisposeAsync();
-            hostLog?.Dispose();
-            hostLog = null;
             // .env degerleri geri alinir; sonraki baslatma dosyayi yeniden okur.
             envFile?.WithdrawFromProcess();
             envFile = null;
@@ -321,8 +318,7 @@ internal sealed class DesktopShell : ApplicationContext
             notices?.Dispose();
             tray.Dispose();
             window.Dispose();
-            hostLog?.Dispose();
-            fileLog?.Dispose();
+            logFile?.Dispose();
         }
         base.Dispose(disposing);
     }
