@@ -35,9 +35,11 @@ public class GatewayClientTests
     }
 
     [Fact]
-    public async Task Lane_pat_is_leased_with_the_parent_of_its_project_and_role()
+    public async Task Lane_pat_is_leased_with_the_parent_and_revoked_through_the_lease()
     {
-        var handler = new Handler((_, _) => Json("""{"succeeded":true,"result":{"token":"ts_pat_v1_child","keyId":"k1","expiresAt":null}}"""));
+        var handler = new Handler((request, _) => request.RequestUri!.AbsolutePath.EndsWith("/revoke")
+            ? Json("""{"succeeded":true,"result":{"revoked":false}}""")
+            : Json("""{"succeeded":true,"result":{"token":"ts_pat_v1_child","keyId":"k1","expiresAt":null}}"""));
         var minter = new DispatchPatMinter(new PatLeaseClient(new HttpClient(handler) { BaseAddress = new Uri("http://gateway.test/api/") }), new Parents());
 
         var lease = await minter.MintAsync("acme", "lane-1", "dev", CancellationToken.None);
@@ -46,15 +48,16 @@ public class GatewayClientTests
         Assert.Equal("/api/identity/pat/lease", handler.Seen[0].Request.RequestUri!.AbsolutePath);
         Assert.Equal("Bearer ts_pat_v1_parent", handler.Seen[0].Request.Headers.Authorization!.ToString());
         Assert.Contains("\"ttlSeconds\":600", handler.Seen[0].Body);
+        Assert.True((await lease.RevokeNowAsync()).AlreadyRevoked);
         Assert.Null(await minter.MintAsync("acme", "lane-1", "review", CancellationToken.None));
     }
 
     // Gateway yaniti: zarf acilir; HTML ya da zarf olmayan govde gecerli sanilmaz.
     [Theory]
     [InlineData(200, "application/json", """{"succeeded":true,"result":[{"number":1,"name":"a","role":"dev","status":"open","hasCheckpoint":false,"scope":"s","workType":"w","stack":"x"}]}""", null)]
-    [InlineData(200, "text/html", "<html>login</html>", "gateway.response.html", Skip = "ConductorMessages.Text needs the catalog files (issue 12)")]
-    [InlineData(200, "application/json", """{"data":[]}""", "gateway.response.not.envelope", Skip = "ConductorMessages.Text needs the catalog files (issue 12)")]
-    [InlineData(401, "application/json", """{"succeeded":false,"message":"no"}""", "gateway.response.unauthorized", Skip = "ConductorMessages.Text needs the catalog files (issue 12)")]
+    [InlineData(200, "text/html", "<html>login</html>", "gateway.response.html")]
+    [InlineData(200, "application/json", """{"data":[]}""", "gateway.response.not.envelope")]
+    [InlineData(401, "application/json", """{"succeeded":false,"message":"no"}""", "gateway.response.unauthorized")]
     public async Task Task_server_reads_only_envelopes(int status, string mediaType, string body, string? failure)
     {
         var handler = new Handler((_, _) => new HttpResponseMessage((HttpStatusCode)status) { Content = new StringContent(body, Encoding.UTF8, mediaType) });
