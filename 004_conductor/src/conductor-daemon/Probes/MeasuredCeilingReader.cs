@@ -155,7 +155,7 @@ public sealed class MeasuredCeilingReader
             return new MeasuredCeiling(
                 ModelKey: run.ModelKey,
                 State: verdict,
-                Ceiling: verdict == "TAVAN_VAR" ? Long(result, "ceiling") : null,
+                Ceiling: verdict == "TAVAN_VAR" ? Long(result, "ceilingCtx") : null,
                 RunId: run.Id,
                 MeasuredAt: run.CompletedAt ?? run.UpdatedAt,
                 DiskConfigHash: Text(Child(detail, "diskConfig"), "contentHash"),
