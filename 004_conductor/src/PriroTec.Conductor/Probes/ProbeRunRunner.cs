@@ -159,6 +159,7 @@ public sealed class ProbeRunRunner : IShutdownDrain
                     return;
                 }
 
+                runStore.Update(run = ProbeRunPersistence.MarkRunning(run));
                 job?.EmitText("probing", run.ModelKey);
                 var progress = job is null ? null : new DelegateProgress<ProbeStepEvent>(job.Emit);
                 RunbookOrchestrationResult result = await execution.ExecuteAsync(run, progress, CancellationToken.None);
