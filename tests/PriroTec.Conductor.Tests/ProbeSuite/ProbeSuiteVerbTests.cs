@@ -75,6 +75,13 @@ public class ProbeSuiteVerbTests
         var row = JsonDocument.Parse(File.ReadAllText(outFile)).RootElement.GetProperty("rows")[0];
         Assert.Equal("GECER", row.GetProperty("result_class").GetString());
         Assert.Equal(2, row.GetProperty("set_count").GetInt32());
+
+        // Turetim ciktisi servisin backfill govdesidir.
+        var db = new PriroTec.Conductor.Persistence.SqliteConnectionFactory(Path.Combine(root, "c.db"));
+        new PriroTec.Conductor.Persistence.ConductorDbBootstrapper(db).Initialize();
+        var store = new PriroTec.Conductor.Probes.SqliteProbeRegisterStore(db);
+        Assert.Equal(1, new PriroTec.Conductor.Probes.ProbeRegisterService(store).Backfill(File.ReadAllText(outFile)).Value!.Imported);
+        Assert.Equal((2, "GECER"), (store.ByModel("m1").Single().SetCount, store.ByModel("m1").Single().ResultClass));
     }
 
     [Fact]

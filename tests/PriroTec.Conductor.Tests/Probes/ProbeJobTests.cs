@@ -106,9 +106,9 @@ public sealed class ProbeJobTests : IDisposable
         var now = DateTimeOffset.UtcNow;
         store.Upsert(Cell("yol", "GECER", now));
         var payload = $$"""
-            { "cells": [
-              { "modelKey": "m", "axis": "yol", "topology": "cli-curate", "resultClass": "RED-E", "evidenceRef": "run/old", "updatedAt": "{{now.AddDays(-1):O}}" },
-              { "modelKey": "m", "axis": "kabiliyet/kod", "topology": "cli-curate", "resultClass": "OLCULDU", "evidenceRef": "run/k", "setCount": 2 } ] }
+            { "rows": [
+              { "model_key": "m", "axis": "yol", "topology": "cli-curate", "result_class": "RED-E", "evidence_ref": "run/old", "evidence_at": "{{now.AddDays(-1):O}}" },
+              { "model_key": "m", "axis": "kabiliyet/kod", "topology": "cli-curate", "result_class": "OLCULDU", "evidence_ref": "run/k", "set_count": 2 } ] }
             """;
         var report = new ProbeRegisterService(store).Backfill(payload).Value!;
         Assert.Equal((1, 1, "request-body"), (report.Imported, report.Skipped, report.Source));
@@ -138,5 +138,19 @@ public sealed class ProbeJobTests : IDisposable
         store.Upsert(new ProbeCampaignRecord("c1", "m", "v1", null, "{}", status,
             [new CampaignStep(CampaignStepRole.Canary, "r1", "completed", "GECER", "h")], null, now, now));
         Assert.Equal(status, store.Get("c1")!.Status);
+    }
+
+    [Fact]
+    public void Fixture_package_seeds_once_and_the_run_store_sees_its_latest_version()
+    {
+        var pack = Path.Combine(dir, "pack");
+        PriroTec.ProbeSuite.Orchestration.Fixtures.ProbeFixturePackBuilder.WritePackage(pack,
+            [new("d-review-cli", [new("scenario", "scenarios/d-review-cli.json", "{}"u8.ToArray())])]);
+        var store = new SqliteProbeFixtureStore(db);
+        var ledger = new PriroTec.Conductor.Settings.SqliteStoreMigrationLedger(db);
+
+        Assert.Equal(MigrationStatus.Migrated, ProbeFixtureSeeding.Run(store, ledger, pack).Status);
+        Assert.Equal(MigrationStatus.Skipped, ProbeFixtureSeeding.Run(store, ledger, pack).Status);
+        Assert.NotNull(store.Latest("d-review-cli"));
     }
 }

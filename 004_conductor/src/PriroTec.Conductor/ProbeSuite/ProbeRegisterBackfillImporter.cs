@@ -140,8 +140,9 @@ public sealed class ProbeRegisterBackfillImporter(IProbeRegisterStore store)
         return Import(cells, source: "backfill");
     }
 
+    // probe-suite *-derive ciktisi: snake_case "rows" satirlari.
     private static readonly JsonSerializerOptions Json =
-        new(JsonSerializerDefaults.Web);
+        new(JsonSerializerDefaults.Web) { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
 
     private sealed class BackfillFile
     {
@@ -151,6 +152,7 @@ public sealed class ProbeRegisterBackfillImporter(IProbeRegisterStore store)
             init;
         }
 
+        [JsonPropertyName("rows")]
         public List<BackfillCell> Cells
         {
             get;
@@ -212,6 +214,7 @@ public sealed class ProbeRegisterBackfillImporter(IProbeRegisterStore store)
             init;
         }
 
+        [JsonPropertyName("key_sets")]
         public string? SourceRunSets
         {
             get;
@@ -224,6 +227,7 @@ public sealed class ProbeRegisterBackfillImporter(IProbeRegisterStore store)
             init;
         }
 
+        [JsonPropertyName("evidence_at")]
         public DateTimeOffset? UpdatedAt
         {
             get;
