@@ -30,7 +30,7 @@ public sealed class SqliteProbeFixtureStore(IDbConnectionFactory factory)
                         new
                         {
                             fixture.Id, scenario.ScenarioId, fixture.Kind, fixture.BaselineRef,
-                            fixture.FileName, fixture.Content.Length, fixture.Content, CreatedAt = now,
+                            fixture.FileName, Size = fixture.Content.Length, fixture.Content, CreatedAt = now,
                         }, tx);
                 }
 
