@@ -1,0 +1,63 @@
+using System.Net;
+using System.Text;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using PriroTec.Conductor.Dispatch.SessionCosts;
+using PriroTec.Conductor.Dispatch.Turns;
+using PriroTec.Conductor.Persistence;
+using PriroTec.Conductor.Settings;
+
+namespace PriroTec.Conductor.Tests.Local;
+
+// oturum maliyeti: taranan transcript, cwd'yi tasiyan calisma klasorunun projesine Gateway'e gonderilir
+public sealed class SessionCostSweepTests : IDisposable
+{
+    readonly string dir = Directory.CreateTempSubdirectory().FullName;
+
+    public void Dispose()
+    {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Directory.Delete(dir, true);
+    }
+
+    sealed class Gateway : HttpMessageHandler
+    {
+        public string? Path, Body;
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            (Path, Body) = (request.RequestUri!.AbsolutePath, await request.Content!.ReadAsStringAsync(ct));
+            return new(HttpStatusCode.OK) { Content = new StringContent("""{"sessions":[{"sessionId":"s1","status":"created"}]}""", Encoding.UTF8, "application/json") };
+        }
+    }
+
+    [Fact]
+    public async Task SweepSendsScannedSessionToFolderProject()
+    {
+        var db = new SqliteConnectionFactory(Path.Combine(dir, "conductor.db"));
+        new ConductorDbBootstrapper(db).Initialize();
+        var work = Directory.CreateDirectory(Path.Combine(dir, "w")).FullName;
+        var root = Directory.CreateDirectory(Path.Combine(dir, "projects", "p")).FullName;
+        File.WriteAllText(Path.Combine(root, "s1.jsonl"),
+            "{\"type\":\"assistant\",\"sessionId\":\"s1\",\"cwd\":\"" + work + "/sub\",\"timestamp\":\"2026-03-01T10:00:00Z\","
+            + "\"message\":{\"id\":\"m1\",\"model\":\"gpt-oss-20b\",\"usage\":{\"input_tokens\":40,\"output_tokens\":2}}}\n");
+        var folders = new SqliteWorkFolderStore(db);
+        folders.Save(null, new WorkFolderInput(work, "claude-code", ["p1"], "developer", ["mcp"], false, 3600, []));
+        var store = new SqliteSessionCostStore(db);
+        await new SessionTranscriptScanner([new LocalSessionTranscriptSource(() => Path.Combine(dir, "projects"))], store,
+            new ClaudeTurnSessionDriver(), NullLogger<SessionTranscriptScanner>.Instance).ScanAsync();
+        var gateway = new Gateway();
+        var services = new ServiceCollection();
+        services.AddHttpClient(GatewayTurnSummaryClient.ClientName, c => c.BaseAddress = new Uri("http://gw.test/api/"))
+            .ConfigurePrimaryHttpMessageHandler(() => gateway);
+        var sender = new SessionCostSender(new SqliteTurnLedger(db), store, folders,
+            new GatewaySessionCostClient(services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>()),
+            NullLogger<SessionCostSender>.Instance);
+
+        var sweep = await sender.SweepAsync();
+
+        Assert.Equal((1, 1), (sweep.Attempted, sweep.Sent));
+        Assert.Equal("/api/agent-ops/session-costs/p1", gateway.Path);
+        Assert.Contains("\"inputTokens\":40", gateway.Body);
+        Assert.Equal(1, sender.Status().Sent);
+    }
+}
