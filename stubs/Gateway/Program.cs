@@ -285,7 +285,8 @@ open.MapPost("identity/device/token", (JsonObject body) => Locked(() =>
             continue;
         }
         // "{project}" tasiyan kapsam her proje icin acilir.
-        var scopes = ((item["selectedScopes"] ?? profile["scopes"]) as JsonArray ?? []).Select(Str).OfType<string>()
+        // Secilen kapsamlar profilin kapsamlarina eklenir.
+        var scopes = (item["selectedScopes"] as JsonArray ?? []).Concat(profile["scopes"] as JsonArray ?? []).Select(Str).OfType<string>().Distinct()
             .SelectMany(s => s.Contains("{project}") ? projects.Select(p => s.Replace("{project}", p)) : [s]).ToList();
         if (Str(item["actorRole"]) is { Length: > 0 } role) scopes.Add("actor:" + role);
         var pat = store.Mint(Str(item["keyId"]), scopes, (int?)item["lifetimeSeconds"] ?? store.PatSeconds, store.Data["approver"], machineId);
