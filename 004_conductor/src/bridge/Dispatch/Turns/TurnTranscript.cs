@@ -64,7 +64,7 @@ public static class TurnTranscript
     /// </remarks>
     public static string ProbeScript(IEnumerable<string> relativePaths)
     {
-        var list = WslBridge.ToBase64(string.Join("\n", relativePaths));
+        var list = WslBridge.ToBase64(string.Join("\n", relativePaths) + "\n"); // son satir da okunsun
         return $"echo {list} | base64 -d | while IFS= read -r rel; do " +
                $"p=\"$HOME/$rel\"; if [ -f \"$p\" ]; then wc -c < \"$p\" | tr -d ' '; else echo -1; fi; done";
     }
