@@ -115,7 +115,7 @@ public sealed partial class SqliteSandboxJobStore : SqliteRepositoryBase, ISandb
         r.Id,
         r.Caller.Project,
         CallerKind = Wire(r.Caller.Kind),
-        r.Caller.Address,
+        CallerAddress = r.Caller.Address,
         r.Caller.KeyId,
         Status = Wire(r.Status),
         Record = JsonSerializer.Serialize(r, Json),
