@@ -2,11 +2,14 @@ using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
 using PriroTec.Conductor.Hosting;
+using PriroTec.Conductor.Pending;
+using PriroTec.Conductor.Settings;
 
 namespace PriroTec.Conductor.Tests.Work;
 
-// Servis kendi baslangiciyla kalkar; is panosu, bekleyenler ve issue okumasi sahte Gateway'den HTTP ile gelir
+// Servis kendi baslangiciyla kalkar; is panosu, bekleyenler, tepsi bildirimi ve issue okumasi sahte Gateway uzerinden
 public sealed class WorkBoardHostTests : IDisposable
 {
     private readonly string root = Directory.CreateTempSubdirectory("conductor-work-").FullName;
@@ -29,7 +32,7 @@ public sealed class WorkBoardHostTests : IDisposable
     };
 
     [Fact]
-    public async Task WorkBoard_Pending_Issues_AreReadFromTheGatewayThroughTheHost()
+    public async Task WorkBoard_Pending_Notice_Issues_RunThroughTheHostAgainstTheGateway()
     {
         var gw = WebApplication.CreateSlimBuilder();
         gw.Configuration["Kestrel:Endpoints:Http:Url"] = "http://127.0.0.1:0";
@@ -61,7 +64,7 @@ public sealed class WorkBoardHostTests : IDisposable
             // ilk okuma taban kurar; sonra gelen soru okundu isaretlenene dek okunmamis kalir
             async Task<bool> ReadFlag() => JsonNode.Parse(await http.GetStringAsync("pending?project=demo"))!["items"]![0]!["read"]!.GetValue<bool>();
             await http.GetStringAsync("pending?project=demo");
-            questions.Add(new { key = "DEM-3/1/1", group = "tasks", kind = "question", title = "soru", waitingSince = "2026-01-05T00:00:00Z",
+            questions.Add(new { key = "DEM-3/1/1", group = "tasks", kind = "question", title = "soru", blocking = true, waitingSince = "2026-01-05T00:00:00Z",
                 address = new { taskRef = "DEM-3", phaseNumber = 1, questionOrdinal = 1 } });
             Assert.False(await ReadFlag());
             var marked = await http.PostAsJsonAsync("pending/read", new { project = "demo", keys = new[] { "DEM-3/1/1" } });
@@ -70,6 +73,12 @@ public sealed class WorkBoardHostTests : IDisposable
 
             var issue = JsonNode.Parse(await http.GetStringAsync("issues/demo/ref/ISS-1"))!;
             Assert.Equal(7, issue["issue"]!["number"]!.GetValue<int>());
+
+            // tepsi dinlemeye baslayinca yoklama kayitli projenin yeni blocking kalemi icin bildirim yayinlar
+            app.Services.GetRequiredService<IProjectRootStore>().Set("demo", root);
+            var notice = new TaskCompletionSource<PendingNotice>();
+            using (app.Services.GetRequiredService<PendingNoticeHub>().Listen(n => notice.TrySetResult(n)))
+                Assert.Equal("DEM-3/1/1", (await notice.Task.WaitAsync(TimeSpan.FromSeconds(30))).Lead.Key);
         }
         finally
         {
