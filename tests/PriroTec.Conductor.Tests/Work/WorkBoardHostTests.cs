@@ -9,7 +9,7 @@ using PriroTec.Conductor.Settings;
 
 namespace PriroTec.Conductor.Tests.Work;
 
-// Servis kendi baslangiciyla kalkar; is panosu, bekleyenler, tepsi bildirimi ve issue okumasi sahte Gateway uzerinden
+// Servis kendi baslangiciyla kalkar; is panosu, bekleyenler, issue, hazirlik ve tepsi bildirimi sahte Gateway uzerinden
 public sealed class WorkBoardHostTests : IDisposable
 {
     private readonly string root = Directory.CreateTempSubdirectory("conductor-work-").FullName;
@@ -32,7 +32,7 @@ public sealed class WorkBoardHostTests : IDisposable
     };
 
     [Fact]
-    public async Task WorkBoard_Pending_Notice_Issues_RunThroughTheHostAgainstTheGateway()
+    public async Task WorkBoard_Pending_Issues_Readiness_Notice_RunThroughTheHost()
     {
         var gw = WebApplication.CreateSlimBuilder();
         gw.Configuration["Kestrel:Endpoints:Http:Url"] = "http://127.0.0.1:0";
@@ -51,7 +51,7 @@ public sealed class WorkBoardHostTests : IDisposable
 
         var app = ConductorHost.Prepare(
             [ConductorHost.DataRootArgument(Path.Combine(root, "data")), "--Kestrel:Endpoints:Http:Url=http://127.0.0.1:0",
-             $"--Conductor:Gateway:ApiBase={gateway.Urls.Single()}/api", "--Conductor:Gateway:Pat=ts_pat_v1_test", "--Conductor:Auth:Enforce=false"],
+             $"--Conductor:Gateway:ApiBase={gateway.Urls.Single()}/api", "--Conductor:Gateway:Pat=ts_pat_v1_test", "--Conductor:Auth:Enforce=false", "--Conductor:Worktree:Root="],
             root, ConductorInstallLayout.Development).Build();
         await app.StartAsync();
         try
@@ -73,6 +73,11 @@ public sealed class WorkBoardHostTests : IDisposable
 
             var issue = JsonNode.Parse(await http.GetStringAsync("issues/demo/ref/ISS-1"))!;
             Assert.Equal(7, issue["issue"]!["number"]!.GetValue<int>());
+
+            // hazirlik: kurulum boslugu ve kayitsiz klon kirik, Gateway bekleyenler ucu cevap veriyor
+            var checks = JsonNode.Parse(await http.GetStringAsync("readiness?project=demo"))!["checks"]!.AsArray();
+            string Result(string key) => checks.First(c => c!["key"]!.GetValue<string>() == key)!["result"]!.GetValue<string>();
+            Assert.Equal(("broken", "broken", "ok"), (Result("makine.worktree-root"), Result("proje.klonlar"), Result("proje.bekleyenler-ucu")));
 
             // tepsi dinlemeye baslayinca yoklama kayitli projenin yeni blocking kalemi icin bildirim yayinlar
             app.Services.GetRequiredService<IProjectRootStore>().Set("demo", root);
