@@ -16,7 +16,7 @@ public static class StatusItemLabels
     public static StatusLabel Harbor(string shell) => Sandbox(
         "harbor", shell,
         "system.status.title.harbor", "Harbor kimligi",
-        CodedText.Of("system.status.measures.harbor", "Docker config'inde registry.sample-host.example girisi kayitli ve registry kimligi kabul ediyor", ("registry", "registry.sample-host.example")));
+        CodedText.Of("system.status.measures.harbor", "Docker config'inde registry.harbor.example girisi kayitli ve registry kimligi kabul ediyor", ("registry", "registry.harbor.example")));
 
     public static StatusLabel AgentRuntimeLeak(string shell) => Sandbox(
         "agent-runtime-leak", shell,
