@@ -27,7 +27,7 @@ public static class BuildTestPowerPatterns
     public static readonly Regex ScriptAssertion = new(@"(?<![\w.$])(?:expect|assert)(?:\.\w+)*\s*\(", Options);
 
     // Test bildirimi: C#'ta test ozniteligi, betikte it(...)/test(...).
-    public static readonly Regex CSharpTestDeclaration = new(@"\[\s*(?:Fact|Theory|Test|TestMethod|DataTestMethod|TestCase)\b", Options);
+    public static readonly Regex CSharpTestDeclaration = new(@"\[\s*(?:[\w.]+\.)?(?:Fact|Theory|Test|TestMethod|DataTestMethod|TestCase)\b", Options);
 
     public static readonly Regex ScriptTestDeclaration = new(@"(?<![\w.$])(?:it|test)(?:\.\w+)*\s*\(", Options);
 
