@@ -28,7 +28,7 @@ public static class BuildStats
         var interrupted = done.Count(SqliteBuildJobStore.WasInterrupted);
         return new BuildStatsVolume(list.Count,
             done.Count(j => j.Outcome == BuildGateOutcome.Passed),
-            done.Count(j => j.Outcome is BuildGateOutcome.Failed or BuildGateOutcome.Red or BuildGateOutcome.StepFailed),
+            done.Count(j => j.Outcome is BuildGateOutcome.Failed or BuildGateOutcome.StepFailed),
             done.Count(j => j.Outcome is BuildGateOutcome.Error or BuildGateOutcome.Refused or BuildGateOutcome.HostLost) - interrupted,
             interrupted,
             done.Count(j => j.Outcome is null or BuildGateOutcome.NotRun or BuildGateOutcome.Skipped or BuildGateOutcome.Pending or BuildGateOutcome.Unmeasured),
