@@ -101,11 +101,11 @@ public sealed partial class BuildService : IShutdownDrain
 
     /// <summary>Bir olcum kimligi bir kez olculur ve paylasilir: ayni kimligin en yeni isi acikken ya da hukum
     /// vermisken istek o ise eklenir; yalniz kirmizi hukum yeniden kosum istenince yeniden olculur.
-    /// <see cref="shareGate"/> altinda cagrilir.</summary>
+    /// Olcum isleri (prob, eski kod) paylasilmaz: her istek yeni istir. <see cref="shareGate"/> altinda cagrilir.</summary>
     private BuildJobRecord StartCore(BuildRequest request, BuildMeasurementIdentity? identity, CodedText? identityFailure)
     {
         var now = DateTimeOffset.UtcNow;
-        if (identity is not null && store.FindByMeasurement(identity.Key).FirstOrDefault() is { } prior
+        if (identity is not null && request.Kind == BuildMeasurementKind.Normal && store.FindByMeasurement(identity.Key).FirstOrDefault() is { } prior
             && (prior.Status != BuildJobStatus.Done
                 || prior.Measured && (!request.Rerun || prior.Outcome == BuildGateOutcome.Passed)))
         {
