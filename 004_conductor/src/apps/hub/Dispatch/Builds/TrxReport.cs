@@ -4,7 +4,7 @@ using System.Xml.Linq;
 
 namespace PriroTec.Conductor.Dispatch.Builds;
 
-/// <summary>Sonuc klasorundeki TRX raporlari: sayilar ResultSummary sayaclarindan, basarisiz ve atlanan
+/// <summary>Sonuc klasorundeki TRX raporlari: sayilar ResultSummary sayaclarindan (atlanan sonuclardan), basarisiz ve atlanan
 /// testler sonuclardan, sinif basina sure tanimlardaki sinif adindan.</summary>
 public static class TrxReport
 {
@@ -26,7 +26,7 @@ public static class TrxReport
             catch (Exception ex) when (ex is XmlException or IOException or UnauthorizedAccessException) { return TestReport.None; }
             if (root.Element(Ns + "ResultSummary")?.Element(Ns + "Counters") is not { } c) return TestReport.None;
             int N(params string[] names) => names.Sum(n => (int?)c.Attribute(n) ?? 0);
-            counts = counts.Add(new(N("total"), N("passed"), N("failed", "error", "timeout", "aborted"), N("notExecuted")));
+            var skippedBefore = skipped.Count;
             var classById = (root.Element(Ns + "TestDefinitions")?.Elements(Ns + "UnitTest") ?? [])
                 .Where(u => u.Attribute("id") is not null)
                 .ToDictionary(u => (string)u.Attribute("id")!, u => (string?)u.Element(Ns + "TestMethod")?.Attribute("className"));
@@ -46,6 +46,8 @@ public static class TrxReport
                     && TimeSpan.TryParse((string?)result.Attribute("duration"), CultureInfo.InvariantCulture, out var duration))
                     classes[cls] = classes.GetValueOrDefault(cls) + (long)duration.TotalMilliseconds;
             }
+            // Atlanan sayisi NotExecuted sonuclarindan: vstest notExecuted sayacina atlananlari yazmaz.
+            counts = counts.Add(new(N("total"), N("passed"), N("failed", "error", "timeout", "aborted"), skipped.Count - skippedBefore));
         }
         return new TestReport(counts, failures,
             classes.Count == 0 ? null : new TestTimings([.. classes.Select(k => new TestClassDuration(k.Key, k.Value))]),
