@@ -129,6 +129,16 @@ app.MapPost("/v1/messages", async (JsonObject body, HttpContext http, Cancellati
 {
     var inst = Serve((string?)body["model"]);
     if (inst is null) return Error(404, $"Model '{body["model"]}' not found");
+    ServerLog($"[INFO] [{inst.Key}] Running chat completion (/v1/messages)");
+    if ((string?)body["output_config"]?["effort"] is { } effort)
+    {
+        // Modelin desteklemedigi akil yurutme ayari: destek listesi yoksa atlanir, varsa 'medium'a (ya da ilkine) duser.
+        var allowed = specs.FirstOrDefault(x => x.Key == inst.Key)?.Reasoning ?? [];
+        if (allowed.Length == 0) ServerLog($"[WARN] [{inst.Key}] Reasoning setting '{effort}' is not supported by this model. Skipping");
+        else if (!allowed.Contains(effort))
+            ServerLog($"[WARN] [{inst.Key}] Reasoning setting '{effort}' is not supported. Supported settings: {string.Join(", ", allowed.Select(a => $"'{a}'"))}. " +
+                $"Falling back to reasoning setting '{(allowed.Contains("medium") ? "medium" : allowed[0])}'");
+    }
     var messages = body["messages"] as JsonArray ?? [];
     var prompt = Text(messages.LastOrDefault(m => (string?)m?["role"] == "user")?["content"]);
     var input = Tokens(Text(body["system"]) + string.Concat(messages.Select(m => Text(m?["content"]))));
@@ -173,6 +183,15 @@ app.MapPost("/v1/messages", async (JsonObject body, HttpContext http, Cancellati
     await Send("message_stop", new());
     return Results.Empty;
 });
+
+// LM Studio gibi sunucu gunlugu: ~/.lmstudio/server-logs/YYYY-MM/YYYY-MM-DD.1.log (ya da LmStudio:ServerLogRoot).
+void ServerLog(string line)
+{
+    var now = DateTime.Now;
+    var dir = Path.Combine(cfg["ServerLogRoot"] ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".lmstudio", "server-logs"), now.ToString("yyyy-MM"));
+    Directory.CreateDirectory(dir);
+    lock (specs) File.AppendAllText(Path.Combine(dir, now.ToString("yyyy-MM-dd") + ".1.log"), $"[{now:yyyy-MM-dd HH:mm:ss}]{line}\n");
+}
 
 app.Run();
 
