@@ -55,7 +55,8 @@ public sealed partial class LaneTreeSetup(WorktreeProvisioner worktreeProvisione
         List<string> mcpSkipped = [];
         try
         {
-            plan = await profileSyncRunner.PrepareAsync(selector, worktree.Path, request.Editors, lease?.Token, surface, laneMcpUrl, cancellationToken, project);
+            // editors verilmezse McpPlan gibi claude-code varsayilir.
+            plan = await profileSyncRunner.PrepareAsync(selector, worktree.Path, request.Editors ?? Profiles.ExecutionProfileVocabulary.ClaudeCode, lease?.Token, surface, laneMcpUrl, cancellationToken, project);
             mcpSkipped.AddRange(plan.Skipped);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
