@@ -24,6 +24,14 @@ public static class TurnUsageTotals
         return new(facts.Count, measured, partial, unmeasured, notMeasured, measured == facts.Count);
     }
 
+    // Kodlu metin: ayni parametrelerle hem metin hem kod.
+    private static CodedText Coded(string code, params (string Name, object? Value)[] p) =>
+        CodedText.Of(code, ConductorMessages.Text(code, p), p);
+
+    private static CodedText CoverageMessage(TurnUsageCoverage c) => Coded(TurnUsageReportCodes.Coverage,
+        ("turns", c.Turns), ("measured", c.Measured), ("partial", c.Partial), ("unmeasured", c.Unmeasured),
+        ("notMeasured", c.NotMeasured));
+
     private static TurnUsageGroup Group(string key, IReadOnlyCollection<TurnUsageFact> facts) =>
         new(key, CoverageOf(facts), Sum(facts.SelectMany(f => f.Rows)), facts.Min(f => f.Turn.ClosedAt));
 
@@ -67,17 +75,12 @@ public static class TurnUsageTotals
         var coverage = CoverageOf(facts);
         var all = Sorted(Groups(facts, group), order);
         int? next = page.Offset + page.Limit < all.Count ? page.Offset + page.Limit : null;
-        var message = CodedText.Of(TurnUsageReportCodes.Coverage, ConductorMessages.Text(TurnUsageReportCodes.Coverage,
-                ("turns", coverage.Turns), ("measured", coverage.Measured), ("partial", coverage.Partial),
-                ("unmeasured", coverage.Unmeasured), ("notMeasured", coverage.NotMeasured)),
-            ("turns", coverage.Turns), ("measured", coverage.Measured), ("partial", coverage.Partial),
-            ("unmeasured", coverage.Unmeasured), ("notMeasured", coverage.NotMeasured));
+        var message = CoverageMessage(coverage);
         var parts = new List<CodedPart> { message.Part(TurnUsageReportCodes.NotesSlot) };
         if (filter.HasDateRange)
-            parts.Add(CodedText.Of(TurnUsageReportCodes.DateAxis, ConductorMessages.Text(TurnUsageReportCodes.DateAxis)).Part(TurnUsageReportCodes.NotesSlot));
-        parts.Add(CodedText.Of(TurnUsageReportCodes.Page, ConductorMessages.Text(TurnUsageReportCodes.Page,
-                ("offset", page.Offset), ("limit", page.Limit), ("total", all.Count)),
-            ("offset", page.Offset), ("limit", page.Limit), ("total", all.Count)).Part(TurnUsageReportCodes.NotesSlot));
+            parts.Add(Coded(TurnUsageReportCodes.DateAxis).Part(TurnUsageReportCodes.NotesSlot));
+        parts.Add(Coded(TurnUsageReportCodes.Page, ("offset", page.Offset), ("limit", page.Limit), ("total", all.Count))
+            .Part(TurnUsageReportCodes.NotesSlot));
         return new TurnUsageTotalsReport(filter, group ?? "", coverage, Sum(facts.SelectMany(f => f.Rows)),
             all.Skip(page.Offset).Take(page.Limit).ToList(), all.Count, page.Offset, page.Limit, next,
             message.Code, message.Params, parts, order.Sort, order.Dir);
@@ -104,13 +107,8 @@ public static class TurnUsageTotals
                 group is null ? [] : Groups(inBucket, TurnUsageGroupBy.Model)));
         }
         var coverage = CoverageOf(facts);
-        var note = CodedText.Of(TurnUsageReportCodes.SeriesNote, ConductorMessages.Text(TurnUsageReportCodes.SeriesNote,
-            ("range", range), ("bucket", bucket)), ("range", range), ("bucket", bucket));
-        var message = CodedText.Of(TurnUsageReportCodes.Coverage, ConductorMessages.Text(TurnUsageReportCodes.Coverage,
-                ("turns", coverage.Turns), ("measured", coverage.Measured), ("partial", coverage.Partial),
-                ("unmeasured", coverage.Unmeasured), ("notMeasured", coverage.NotMeasured)),
-            ("turns", coverage.Turns), ("measured", coverage.Measured), ("partial", coverage.Partial),
-            ("unmeasured", coverage.Unmeasured), ("notMeasured", coverage.NotMeasured));
+        var note = Coded(TurnUsageReportCodes.SeriesNote, ("range", range), ("bucket", bucket));
+        var message = CoverageMessage(coverage);
         return new TurnUsageSeriesReport(filter, range, bucket, group ?? "", from, until, coverage,
             Sum(facts.SelectMany(f => f.Rows)), buckets, note.Code, note.Params, message.Code, message.Params);
     }
