@@ -8,12 +8,11 @@ namespace PriroTec.Conductor.Dispatch.Turns;
 // Kullanim toplamlari: satirlarin toplami, gruplanmis sayfa ve sabit aralikli seri.
 public static class TurnUsageTotals
 {
-    private static long? Add(long? a, long? b) => a is null && b is null ? null : (a ?? 0) + (b ?? 0);
-
     public static TurnUsageTokens Sum(IEnumerable<TurnUsageRow> rows) =>
         rows.Aggregate(new TurnUsageTokens(null, null, null, null, null, 0), (t, r) => new TurnUsageTokens(
-            Add(t.InputTokens, r.InputTokens), Add(t.OutputTokens, r.OutputTokens), Add(t.CacheWrite1h, r.CacheWrite1h),
-            Add(t.CacheWrite5m, r.CacheWrite5m), Add(t.CacheRead, r.CacheRead), t.MessageCount + r.MessageCount));
+            TurnSessionHost.Add(t.InputTokens, r.InputTokens), TurnSessionHost.Add(t.OutputTokens, r.OutputTokens),
+            TurnSessionHost.Add(t.CacheWrite1h, r.CacheWrite1h), TurnSessionHost.Add(t.CacheWrite5m, r.CacheWrite5m),
+            TurnSessionHost.Add(t.CacheRead, r.CacheRead), t.MessageCount + r.MessageCount));
 
     // Kapsam: olculen, kismi, olculemeyen ve hic olculmemis turlar.
     public static TurnUsageCoverage CoverageOf(IReadOnlyCollection<TurnUsageFact> facts)

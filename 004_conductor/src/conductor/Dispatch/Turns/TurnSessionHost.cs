@@ -654,7 +654,7 @@ public sealed class TurnSessionHost(
     }
 
     /// <summary>Sum usage columns, keeping unmeasured unmeasured rather than treating it as zero.</summary>
-    private static long? Add(long? a, long? b)
+    internal static long? Add(long? a, long? b)
     {
         if (a is null) return b;
         if (b is null) return a;
