@@ -14,7 +14,7 @@ public sealed record LaneBuildState(string JobId, string Source, BuildJobStatus?
         {
             return builds.Get(jobId) is { } job
                 ? new(jobId, source, job.Status, job.QueuePosition, job.StartedAt, job.FinishedAt, job.Outcome)
-                : new(jobId, source, Failure: "turn.build.state.missing");
+                : new(jobId, source, Failure: TurnEvidenceCodes.BuildMissing);
         }
         catch (Exception ex) when (ExpectedFailures.IsExpected(ex))
         {
