@@ -26,7 +26,6 @@ public sealed partial class WorktreeProvisioner
         }
         if (await LogAsync(worktreePath, [laneHead, "^" + mainHead], ct) is not { } pending)
             return Unmeasured(ConductorMessages.Text("turn.warning.lane.base.unmeasured#part.log", ("worktree", worktreePath)), warnings);
-        LaneBranches = (await ListHoldsAsync(worktreePath, warnings, ct)).Select(h => (h.Owner.HoldBranch, h.Tip)).ToList();
         var (baseCommit, source) = await PickLaneBaseAsync(request, pending, mainHead, worktreePath, warnings, ct);
         await ReportForeignBaseCommitsAsync(request, worktreePath, baseCommit, mainHead, ct, warnings);
         if (request.Detach)

@@ -17,6 +17,6 @@ public sealed partial class WorktreeProvisioner
     private IProcessRunner _git => _processRunner;
     private IOptions<ConductorOptions> layout => _options;
 
-    // Serit hizalanirken okunan hold dallari (ad, uc); kayitli commit'in devamini arar.
+    // ResolveRecordedAsync'in taradigi hold dallari (ad, uc); hizalama yolu doldurmaz (PickLaneBaseAsync kendisi okur).
     private IReadOnlyList<(string Ref, string Tip)> LaneBranches = [];
 }
