@@ -74,9 +74,9 @@ public sealed partial class WorktreeProvisioner
         {
             var remove = await GitAsync(measure.RepoPath, ["worktree", "remove", "--force", measure.WorktreePath], ct);
             if (!remove.Success)
-                throw new ConductorException(LaneTreeRemoveFailedCode, ConductorErrorKind.Instrument, ConductorMessages.Text(LaneTreeRemoveFailedCode,
-                    ("path", measure.WorktreePath), ("exitCode", remove.ExitCode), ("stderr", remove.Stderr.Trim())))
-                { Extensions = ErrorParams.Of(("path", measure.WorktreePath), ("exitCode", remove.ExitCode), ("stderr", remove.Stderr.Trim())) };
+                throw ConductorException.Instrument(LaneTreeRemoveFailedCode, ConductorMessages.Text(LaneTreeRemoveFailedCode,
+                    ("path", measure.WorktreePath), ("exitCode", remove.ExitCode), ("stderr", remove.Stderr.Trim())),
+                    null, ErrorParams.Of(("path", measure.WorktreePath), ("exitCode", remove.ExitCode), ("stderr", remove.Stderr.Trim())));
             removed = true;
         }
         await GitAsync(measure.RepoPath, ["worktree", "prune"], ct);
