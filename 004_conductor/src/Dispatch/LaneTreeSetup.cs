@@ -6,6 +6,8 @@ using PriroTec.Conductor.Lanes;
 using PriroTec.Conductor.Messages;
 using PriroTec.Conductor.Sandbox;
 using Microsoft.Extensions.Options;
+// Yuzey adlari (none, sandbox) ExecutionProfileVocabulary'dedir.
+using LanePatLeaser = PriroTec.Conductor.Dispatch.Profiles.ExecutionProfileVocabulary;
 
 namespace PriroTec.Conductor.Dispatch;
 
