@@ -7,7 +7,7 @@ namespace PriroTec.Conductor.Dispatch.Pat;
 public sealed class AgentCredentialService(DispatchPatMinter minter)
 {
     // Onceki kimligin belirtecini tasiyabilen agac dosyalari.
-    private static readonly string[] SurfaceFiles = [".mcp.json", TurnLaneSurface.AgentRuntimeFile];
+    private static readonly string[] SurfaceFiles = [TurnEnvironment.McpConfigFile, TurnLaneSurface.AgentRuntimeFile];
 
     public bool HasParent(string project, string role) => minter.ParentOf(project, role) is not null;
 
