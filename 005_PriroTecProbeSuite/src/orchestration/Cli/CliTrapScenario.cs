@@ -1,4 +1,3 @@
-using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace PriroTec.ProbeSuite.Orchestration.Cli;
@@ -25,14 +24,7 @@ public sealed record CliTrapScenario
     public static CliTrapScenario Load(string? path = null)
     {
         var file = path ?? DefaultPath;
-        if (!File.Exists(file)) throw new FileNotFoundException($"E-CLI senaryo dosyasi bulunamadi: {file}", file);
-        CliTrapScenario scenario;
-        try
-        {
-            scenario = JsonSerializer.Deserialize<CliTrapScenario>(File.ReadAllText(file), ScenarioJson.Options)
-                ?? throw new ProbeInputException($"{file}: senaryo bos");
-        }
-        catch (JsonException e) { throw new ProbeInputException($"{file}: senaryo cozulemedi: {e.Message}", e); }
+        var scenario = ScenarioJson.Read<CliTrapScenario>(file, "E-CLI");
         List<string> problems = [.. scenario.Certification?.Problems() ?? []];
         if (scenario.Traps.Count == 0) problems.Add("tuzak kumesi BOS");
         return problems.Count == 0 ? scenario : throw new ProbeInputException($"{file}: {string.Join(" | ", problems)}");

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using System.Text.Json.Serialization;
 using PriroTec.ProbeSuite.Orchestration.Cli;
 
@@ -29,23 +28,16 @@ public sealed record ReviewCliScenario
 
     public static ReviewCliScenario Load(string? path = null)
     {
-        var scenario = Read<ReviewCliScenario>(path ?? DefaultPath);
+        var scenario = ScenarioJson.Read<ReviewCliScenario>(path ?? DefaultPath, "review");
         var problems = scenario.RequireCertification().Problems();
         return problems.Count == 0 ? scenario : throw new ProbeInputException($"{scenario.ScenarioId}: {string.Join(" | ", problems)}");
     }
 
     public static (ReviewCliScenario Scenario, ReviewCaseScenario Cases) LoadWithCases(string? path = null, string? casesPath = null)
     {
-        var cases = Read<ReviewCaseScenario>(casesPath ?? DefaultCasesPath);
+        var cases = ScenarioJson.Read<ReviewCaseScenario>(casesPath ?? DefaultCasesPath, "review");
         return cases.Cases.Count == 0
             ? throw new ProbeInputException($"{casesPath ?? DefaultCasesPath}: vaka kumesi BOS")
             : (Load(path), cases);
-    }
-
-    private static T Read<T>(string file)
-    {
-        if (!File.Exists(file)) throw new FileNotFoundException($"review senaryo dosyasi bulunamadi: {file}", file);
-        try { return JsonSerializer.Deserialize<T>(File.ReadAllText(file), ScenarioJson.Options) ?? throw new ProbeInputException($"{file}: bos"); }
-        catch (JsonException e) { throw new ProbeInputException($"{file}: cozulemedi: {e.Message}", e); }
     }
 }

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using System.Text.Json.Serialization;
 using PriroTec.ProbeSuite.Orchestration.Cli;
 
@@ -43,10 +42,7 @@ public sealed record CodeTaskScenario
     public static CodeTaskScenario Load(string? path = null)
     {
         var file = path ?? DefaultPath;
-        if (!File.Exists(file)) throw new FileNotFoundException($"C-CLI senaryo dosyasi bulunamadi: {file}", file);
-        CodeTaskScenario s;
-        try { s = JsonSerializer.Deserialize<CodeTaskScenario>(File.ReadAllText(file), ScenarioJson.Options) ?? throw new ProbeInputException($"{file}: bos"); }
-        catch (JsonException e) { throw new ProbeInputException($"{file}: senaryo cozulemedi: {e.Message}", e); }
+        var s = ScenarioJson.Read<CodeTaskScenario>(file, "C-CLI");
 
         List<string> p = [.. s.RequireCertification().Problems(), .. s.GroundTruth?.Problems() ?? []];
         p.AddRange(CodeAxisDeclaration.RequiredIds.Where(id => !s.Axes.Any(a => a.Id == id)).Select(id => $"axes['{id}'] bildirilmemis"));
