@@ -30,7 +30,7 @@ public static class ClaudeCliCommand
             return new ClaudePrintCommand(launcher.ClaudePath ?? "claude", args, workDir, env, prompt);
 
         // WSL: degiskenler WSLENV ile karsiya gecer, dizin betikte secilir.
-        var launch = launcher.Compose(args, workDir);
+        var launch = ClaudeSessionCommand.Compose(launcher.Target, launcher.BridgeCommand, launcher.ClaudePath, args, workDir);
         return new ClaudePrintCommand(launch.FileName, launch.Arguments, null,
             WslBridge.WithWslEnvBridge(env, WslBridge.AmbientWslEnv()), prompt);
     }

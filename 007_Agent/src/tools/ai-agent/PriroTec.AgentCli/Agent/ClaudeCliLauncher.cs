@@ -13,8 +13,4 @@ public sealed record ClaudeCliLauncher(LaunchTarget Target, string? BridgeComman
 
     /// <summary>WSL icinde PATH'teki claude.</summary>
     public static ClaudeCliLauncher WslDefault { get; } = Wsl("claude");
-
-    /// <summary>argv'i hedefe gore komuta cevirir; WSL'de calisma dizini betige girer.</summary>
-    internal LaunchCommand Compose(IReadOnlyList<string> claudeArgs, string? workDir = null) =>
-        ClaudeSessionCommand.Compose(Target, BridgeCommand, ClaudePath, claudeArgs, workDir);
 }
