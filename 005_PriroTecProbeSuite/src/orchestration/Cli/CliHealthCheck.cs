@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Text.Json;
 using PriroTec.AgentCli;
 using PriroTec.ProbeSuite.Process;
 
@@ -30,7 +29,7 @@ public sealed class CliHealthCheck(IProcessRunner runner) : ICliHealthCheck
         {
             var result = await runner.RunPrintAsync(command, line =>
             {
-                if (init is null && IsInit(line)) { init = sw.Elapsed; cts.Cancel(); }
+                if (init is null && ClaudeLocalCliSuite.ParseAmbientSurface(line) is not null) { init = sw.Elapsed; cts.Cancel(); }
             }, null, cts.Token);
             return init is { } at
                 ? CliHealthResult.Healthy(at, options.InitTimeout)
@@ -50,19 +49,6 @@ public sealed class CliHealthCheck(IProcessRunner runner) : ICliHealthCheck
         {
             try { Directory.Delete(workDir, true); } catch (IOException) { }
         }
-    }
-
-    internal static bool IsInit(string line)
-    {
-        if (!line.TrimStart().StartsWith('{')) return false;
-        try
-        {
-            var root = JsonDocument.Parse(line).RootElement;
-            return root.ValueKind == JsonValueKind.Object
-                && root.TryGetProperty("type", out var t) && t.GetString() == "system"
-                && root.TryGetProperty("subtype", out var s) && s.GetString() == "init";
-        }
-        catch (JsonException) { return false; }
     }
 
     private static string? Tail(string text) => string.IsNullOrWhiteSpace(text) ? null : text.Trim()[^Math.Min(200, text.Trim().Length)..];
