@@ -124,7 +124,6 @@ namespace PriroTec.Conductor.Workspace { }
 namespace PriroTec.ConductorScope { }
 namespace PriroTec.LmStudio.Client { }
 namespace PriroTec.ProbeSuite.Axes { }
-namespace PriroTec.ProbeSuite.Campaigns { }
 namespace PriroTec.ProbeSuite.Evidence { }
 namespace PriroTec.ProbeSuite.LargeFiles { }
 namespace PriroTec.ProbeSuite.Rating { }
@@ -134,4 +133,3 @@ namespace PriroTec.ProbeSuite.Scenarios { }
 namespace PriroTec.ProbeSuite.Screens { }
 namespace PriroTec.ProbeSuite.Sweeps { }
 namespace PriroTec.ProbeSuite.Target { }
-namespace PriroTec.ProbeSuite.Verdicts { }
