@@ -39,7 +39,7 @@ public sealed class SystemStatusService(
     private const string Always = "her kurulumda gerekir";
 
     public const string KitItemKey = "agent-runtime-kit";
-    public const string RegistryHost = "registry.harbor.example";
+    public const string RegistryHost = StatusProbes.HarborRegistry;
 
     public static readonly Version GitMinimumVersion = new(2, 48, 0);
     public const string DetailSlot = "detail";
