@@ -154,7 +154,7 @@ internal sealed class TurnsClient : ITurnsSource
         throw Rejection("GET /turns/" + turnId, response.StatusCode, body);
     }
 
-    private async Task<HttpResponseMessage> SendAsync(Uri uri, CancellationToken ct)
+    internal async Task<HttpResponseMessage> SendAsync(Uri uri, CancellationToken ct)
     {
         using HttpRequestMessage request = new(HttpMethod.Get, uri);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", endpoint.Token);
@@ -175,7 +175,7 @@ internal sealed class TurnsClient : ITurnsSource
         }
     }
 
-    private static InstrumentException Rejection(string what, HttpStatusCode status, string body)
+    internal static InstrumentException Rejection(string what, HttpStatusCode status, string body)
     {
         (string code, string detail) = ProblemDetailsBody.Of(body);
         return new InstrumentException(
