@@ -1,3 +1,4 @@
+using PriroTec.Conductor.Diagnostics;
 using PriroTec.Conductor.Errors;
 using PriroTec.Conductor.Hosting;
 
@@ -37,6 +38,6 @@ static int StartFailed(Exception failure, string? dataRoot)
 {
     Console.Error.WriteLine("Conductor servisi baslatilamadi: " + ConductorException.Describe(failure));
     if (dataRoot is not null)
-        Console.Error.WriteLine("Ayrinti: " + Path.Combine(dataRoot, "logs"));
+        Console.Error.WriteLine("Ayrinti: " + Path.Combine(dataRoot, ConductorFileLog.DirectoryName));
     return 1;
 }
