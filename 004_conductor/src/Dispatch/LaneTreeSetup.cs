@@ -96,6 +96,9 @@ public sealed partial class LaneTreeSetup(WorktreeProvisioner worktreeProvisione
             message += LaneMessages.McpConfigSkipped;
         if (syncWarning is not null)
             message += $" {syncWarning}";
+        // Sandbox-default is a fact the agent acts on (PrepareReport'ta Critical alani yok: mesaja eklenir).
+        if (lease is not null && surface == LanePatLeaser.SurfaceSandbox)
+            message += " " + PriroTec.Conductor.Mcp.ExecuteTool.SandboxLaneWarning;
         return new PrepareReport(project, request.App, laneRole.Lane, laneRole.Role, worktree.Path, worktree.Branch, lease is not null, lease?.KeyId ?? string.Empty, message,
             worktree.Identity, auth.LoggedIn, auth.Failure, launch.Target.ToString(), laneRole.Source, laneRole.Evidence, worktree.SparseDisabled, replaced);
     }
