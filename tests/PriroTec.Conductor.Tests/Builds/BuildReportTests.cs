@@ -4,12 +4,8 @@ using PriroTec.Conductor.Dispatch.Builds;
 namespace PriroTec.Conductor.Tests.Builds;
 
 /// <summary>Test raporlarinin okunmasi (trx, vitest) ve eski kod tanimasi.</summary>
-public sealed class BuildReportTests : IDisposable
+public sealed class BuildReportTests : TempDirTest
 {
-    private readonly string dir = Directory.CreateTempSubdirectory("builds-").FullName;
-
-    public void Dispose() => Directory.Delete(dir, recursive: true);
-
     [Fact]
     public void Trx_reads_totals_failures_skips_and_class_times()
     {

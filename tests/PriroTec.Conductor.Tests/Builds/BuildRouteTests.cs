@@ -3,32 +3,19 @@ using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using PriroTec.Conductor.Auth;
 using PriroTec.Conductor.Dispatch.Builds;
-using PriroTec.Conductor.Hosting;
 
 namespace PriroTec.Conductor.Tests.Builds;
 
 /// <summary>GET /conductor/builds yollari gercek servisle; kirmizi build olculmus kanittir.</summary>
-public sealed class BuildRouteTests : IDisposable
+public sealed class BuildRouteTests : TempDirTest
 {
-    private readonly string root = Directory.CreateTempSubdirectory("builds-route-").FullName;
-
-    public void Dispose()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(root, true);
-    }
-
     [Theory]
     [InlineData(BuildGateOutcome.Red, BuildMeasurementClass.Subject, "failed", true)]
     [InlineData(BuildGateOutcome.Passed, null, "passed", true)]
     [InlineData(BuildGateOutcome.Error, BuildMeasurementClass.Instrument, "error", false)]
     public async Task Build_routes_list_and_detail_a_stored_job(BuildGateOutcome outcome, BuildMeasurementClass? cls, string wire, bool evidence)
     {
-        var app = ConductorHost.Prepare(
-            [ConductorHost.DataRootArgument(Path.Combine(root, "data")), "--Kestrel:Endpoints:Http:Url=http://127.0.0.1:0"],
-            root, ConductorInstallLayout.Development).Build();
-        await app.StartAsync();
-        try
+        await TestHosts.RunConductorAsync(dir, async app =>
         {
             var at = DateTimeOffset.UtcNow.AddMinutes(-5);
             app.Services.GetRequiredService<IBuildJobStore>().Insert(new BuildJobRecord("j1",
@@ -48,11 +35,6 @@ public sealed class BuildRouteTests : IDisposable
             using var stats = JsonDocument.Parse(await http.GetStringAsync("/conductor/builds/stats?range=1d"));
             Assert.Equal(1, stats.RootElement.GetProperty("summary").GetProperty("volume").GetProperty(wire).GetInt32());
             Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("/conductor/builds/none")).StatusCode);
-        }
-        finally
-        {
-            await app.StopAsync();
-            await app.DisposeAsync();
-        }
+        });
     }
 }

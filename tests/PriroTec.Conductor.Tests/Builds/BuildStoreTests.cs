@@ -1,19 +1,11 @@
 using PriroTec.Conductor.Dispatch.Builds;
-using PriroTec.Conductor.Persistence;
 
 namespace PriroTec.Conductor.Tests.Builds;
 
 /// <summary>Is deposu (saklama), kuyruk kabulu, istatistik ve sure egilimi.</summary>
-public sealed class BuildStoreTests : IDisposable
+public sealed class BuildStoreTests : TempDirTest
 {
     private static readonly DateTimeOffset Now = new(2026, 1, 10, 12, 30, 0, TimeSpan.Zero);
-    private readonly string dir = Directory.CreateTempSubdirectory("builds-").FullName;
-
-    public void Dispose()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(dir, recursive: true);
-    }
 
     private static BuildJobRecord Job(string id, int task, DateTimeOffset queued, BuildJobStatus status = BuildJobStatus.Done,
         string lane = "A", int runMinutes = 10, BuildGateOutcome outcome = BuildGateOutcome.Passed, BuildMeasurementClass? cls = null,
@@ -28,8 +20,7 @@ public sealed class BuildStoreTests : IDisposable
     [Fact]
     public void Retention_deletes_old_phase_groups_but_keeps_recent_and_open_work()
     {
-        var factory = new SqliteConnectionFactory(Path.Combine(dir, "conductor.db"));
-        new ConductorDbBootstrapper(factory).Initialize();
+        var factory = Database(dir);
         var store = new SqliteBuildJobStore(factory, finished: null!);
         store.Insert(Job("old", 1, Now.AddDays(-100)));
         store.Insert(Job("open", 3, Now.AddDays(-100), BuildJobStatus.Queued));

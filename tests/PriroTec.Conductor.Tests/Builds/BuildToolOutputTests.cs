@@ -3,12 +3,8 @@ using PriroTec.Conductor.Dispatch.Builds;
 namespace PriroTec.Conductor.Tests.Builds;
 
 /// <summary>Araclarin gercekte yazdigi bicimler: vstest trx sayaclari, ad alanli xunit ozniteligi.</summary>
-public sealed class BuildToolOutputTests : IDisposable
+public sealed class BuildToolOutputTests : TempDirTest
 {
-    private readonly string dir = Directory.CreateTempSubdirectory("builds-tool-").FullName;
-
-    public void Dispose() => Directory.Delete(dir, recursive: true);
-
     [Fact]
     public void Trx_counts_a_skipped_test_that_vstest_leaves_out_of_notExecuted()
     {

@@ -4,10 +4,9 @@ using PriroTec.Conductor.Cli;
 
 namespace PriroTec.Conductor.Tests.Cli;
 
-public sealed class CliAppTests : IDisposable
+public sealed class CliAppTests : TempDirTest
 {
     private const string Token = "ts_pat_v1_secret";
-    private readonly string dir = Directory.CreateTempSubdirectory("cli-").FullName;
     private readonly List<string> paths = [];
 
     public CliAppTests() => File.WriteAllText(Path.Combine(dir, ".mcp.json"), $$$"""
@@ -15,8 +14,6 @@ public sealed class CliAppTests : IDisposable
           "conductor": {"url": "http://conductor.test/mcp", "headers": {"Authorization": "Bearer {{{Token}}}"}},
           "conductor-lane": {"url": "http://conductor.test/mcp/lane/proj/s1", "headers": {"Authorization": "Bearer {{{Token}}}"} } } }
         """);
-
-    public void Dispose() => Directory.Delete(dir, true);
 
     [Theory]
     [InlineData("")]

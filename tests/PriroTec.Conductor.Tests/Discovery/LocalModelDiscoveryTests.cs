@@ -2,23 +2,14 @@ using System.Net;
 using Microsoft.Extensions.DependencyInjection;
 using PriroTec.Conductor.Dispatch.Discovery;
 using PriroTec.Conductor.Dispatch.Local;
-using PriroTec.Conductor.Persistence;
 using PriroTec.Conductor.Probes;
 using PriroTec.Conductor.Settings;
 
 namespace PriroTec.Conductor.Tests.Discovery;
 
 // POST /models/discover local: aday modeller LM Studio katalogundaki durumlariyla ModelConfig'e yazilir
-public sealed class LocalModelDiscoveryTests : IDisposable
+public sealed class LocalModelDiscoveryTests : TempDirTest
 {
-    readonly string dir = Directory.CreateTempSubdirectory().FullName;
-
-    public void Dispose()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(dir, true);
-    }
-
     sealed class LmStudio : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
@@ -34,8 +25,7 @@ public sealed class LocalModelDiscoveryTests : IDisposable
     [Fact]
     public async Task DiscoverMergesCandidatesWithLiveState()
     {
-        var db = new SqliteConnectionFactory(Path.Combine(dir, "conductor.db"));
-        new ConductorDbBootstrapper(db).Initialize();
+        var db = Database(dir);
         var candidates = new SqliteLocalModelCandidateStore(db);
         candidates.Set("qwen", true, "Qwen 3");
         candidates.Set("gemma", true, null);

@@ -5,21 +5,13 @@ using PriroTec.Conductor.Persistence;
 namespace PriroTec.Conductor.Tests.Discovery;
 
 // kesif sonucu ModelConfig'e birlesir, operator kurasyonu (acik/sira) ustune yazilir
-public sealed class ModelCurationTests : IDisposable
+public sealed class ModelCurationTests : TempDirTest
 {
-    readonly string dir = Directory.CreateTempSubdirectory().FullName;
     readonly SqliteConnectionFactory db;
 
     public ModelCurationTests()
     {
-        db = new SqliteConnectionFactory(Path.Combine(dir, "conductor.db"));
-        new ConductorDbBootstrapper(db).Initialize();
-    }
-
-    public void Dispose()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(dir, true);
+        db = Database(dir);
     }
 
     static DiscoveredModel M(string id, params string[] tags) => new(id, id.ToUpperInvariant(), "discovered", tags, []);

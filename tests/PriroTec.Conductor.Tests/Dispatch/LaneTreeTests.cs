@@ -6,12 +6,8 @@ using PriroTec.Conductor.Dispatch.Turns.Locks;
 
 namespace PriroTec.Conductor.Tests.Dispatch;
 
-public sealed class LaneTreeTests : IDisposable
+public sealed class LaneTreeTests : TempDirTest
 {
-    private readonly string root = Directory.CreateTempSubdirectory("lane-tree-").FullName;
-
-    public void Dispose() => Directory.Delete(root, recursive: true);
-
     private static async Task Git(string dir, params string[] args)
     {
         var result = await new ProcessRunner().RunAsync("git", ["-c", "user.name=t", "-c", "user.email=t@t", .. args], dir);
@@ -22,8 +18,8 @@ public sealed class LaneTreeTests : IDisposable
     [Fact]
     public async Task Lane_tree_is_listed_measured_and_removed_with_its_branch()
     {
-        var repo = Directory.CreateDirectory(Path.Combine(root, "repo")).FullName;
-        var tree = Path.Combine(root, "trees", "acme-app", "prepare-dev");
+        var repo = Directory.CreateDirectory(Path.Combine(dir, "repo")).FullName;
+        var tree = Path.Combine(dir, "trees", "acme-app", "prepare-dev");
         const string branch = "conductor/prepare-acme-app-dev";
         await Git(repo, "init", "-q", "-b", "main");
         await Git(repo, "commit", "-q", "--allow-empty", "-m", "base");

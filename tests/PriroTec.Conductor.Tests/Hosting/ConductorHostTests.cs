@@ -4,22 +4,13 @@ using PriroTec.Conductor.Hosting;
 
 namespace PriroTec.Conductor.Tests.Hosting;
 
-public sealed class ConductorHostTests : IDisposable
+public sealed class ConductorHostTests : TempDirTest
 {
-    private readonly string root = Directory.CreateTempSubdirectory("conductor-host-").FullName;
-
-    public void Dispose() => Directory.Delete(root, true);
-
     [Fact]
     public async Task Host_OnTempDataRoot_AnswersHealth()
     {
-        var data = Path.Combine(root, "data");
-        var host = ConductorHost.Prepare(
-            [ConductorHost.DataRootArgument(data), "--Kestrel:Endpoints:Http:Url=http://127.0.0.1:0"],
-            root, ConductorInstallLayout.Development);
-        var app = host.Build();
-        await app.StartAsync();
-        try
+        var data = Path.Combine(dir, "data");
+        await TestHosts.RunConductorAsync(dir, async app =>
         {
             using var http = new HttpClient();
             var response = await http.GetAsync(app.Urls.Single() + "/conductor/health");
@@ -27,20 +18,15 @@ public sealed class ConductorHostTests : IDisposable
             Assert.Contains("\"setup\"", await response.Content.ReadAsStringAsync());
             Assert.True(File.Exists(Path.Combine(data, "conductor.db")));
             Assert.True(Directory.Exists(Path.Combine(data, "logs")));
-        }
-        finally
-        {
-            await app.StopAsync();
-            await app.DisposeAsync();
-        }
+        });
     }
 
     [Fact]
     public void EnvFile_OverridesJson_CommandLineOverridesEnvFile()
     {
-        File.WriteAllText(Path.Combine(root, "appsettings.json"), """{ "Conductor": { "EvidenceProject": "json", "LanesFile": "json" } }""");
-        File.WriteAllText(Path.Combine(root, ".env"), "Conductor__EvidenceProject=env\nConductor__LanesFile=env\n");
-        var host = ConductorHost.Prepare([ConductorHost.DataRootArgument(root), "--Conductor:LanesFile=cli"], root, ConductorInstallLayout.Development);
+        File.WriteAllText(Path.Combine(dir, "appsettings.json"), """{ "Conductor": { "EvidenceProject": "json", "LanesFile": "json" } }""");
+        File.WriteAllText(Path.Combine(dir, ".env"), "Conductor__EvidenceProject=env\nConductor__LanesFile=env\n");
+        var host = ConductorHost.Prepare([ConductorHost.DataRootArgument(dir), "--Conductor:LanesFile=cli"], dir, ConductorInstallLayout.Development);
         var configuration = host.LoadConfiguration();
         host.EnvFile!.WithdrawFromProcess();
         Assert.Equal("env", configuration["Conductor:EvidenceProject"]);
@@ -50,10 +36,10 @@ public sealed class ConductorHostTests : IDisposable
     [Fact]
     public void DataDirLock_RefusesSecondHolderUntilReleased()
     {
-        var first = ConductorDataDirLock.Acquire(root);
-        Assert.Equal("data.dir.locked", Assert.Throws<ConductorException>(() => ConductorDataDirLock.Acquire(root)).Code);
+        var first = ConductorDataDirLock.Acquire(dir);
+        Assert.Equal("data.dir.locked", Assert.Throws<ConductorException>(() => ConductorDataDirLock.Acquire(dir)).Code);
         first.Dispose();
-        ConductorDataDirLock.Acquire(root).Dispose();
+        ConductorDataDirLock.Acquire(dir).Dispose();
     }
 
     [Theory]
@@ -61,9 +47,9 @@ public sealed class ConductorHostTests : IDisposable
     [InlineData(null, InstallKind.UnrecognizedLayout, "install.layout.unrecognized")]
     public void ResolveDataRoot_RefusesInstallRoot(string? configured, InstallKind kind, string code)
     {
-        var install = new ConductorInstallLayout(kind, Path.Combine(root, "install"), true, "test");
+        var install = new ConductorInstallLayout(kind, Path.Combine(dir, "install"), true, "test");
         var refused = Assert.Throws<ConductorInstallationException>(() => ConductorStartup.ResolveDataRoot(
-            configured is null ? null : Path.Combine(root, configured), root, install, Path.Combine(root, "local")));
+            configured is null ? null : Path.Combine(dir, configured), dir, install, Path.Combine(dir, "local")));
         Assert.Equal(code, refused.Code);
     }
 
@@ -72,9 +58,9 @@ public sealed class ConductorHostTests : IDisposable
     [InlineData(null, "local/" + ConductorStartup.DefaultDataDirName, DataRootSource.Default)]
     public void ResolveDataRoot_PlacesDataOutsideInstall(string? configured, string expected, DataRootSource source)
     {
-        var install = new ConductorInstallLayout(InstallKind.Packaged, Path.Combine(root, "install"), true, "test");
-        var resolved = ConductorStartup.ResolveDataRoot(configured, root, install, Path.Combine(root, "local"));
-        Assert.Equal(Path.Combine(root, expected), resolved.Path);
+        var install = new ConductorInstallLayout(InstallKind.Packaged, Path.Combine(dir, "install"), true, "test");
+        var resolved = ConductorStartup.ResolveDataRoot(configured, dir, install, Path.Combine(dir, "local"));
+        Assert.Equal(Path.Combine(dir, expected), resolved.Path);
         Assert.Equal(source, resolved.Source);
         Assert.True(Directory.Exists(resolved.Path));
     }

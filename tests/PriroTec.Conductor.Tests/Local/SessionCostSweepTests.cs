@@ -4,22 +4,13 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using PriroTec.Conductor.Dispatch.SessionCosts;
 using PriroTec.Conductor.Dispatch.Turns;
-using PriroTec.Conductor.Persistence;
 using PriroTec.Conductor.Settings;
 
 namespace PriroTec.Conductor.Tests.Local;
 
 // oturum maliyeti: taranan transcript, cwd'yi tasiyan calisma klasorunun projesine Gateway'e gonderilir
-public sealed class SessionCostSweepTests : IDisposable
+public sealed class SessionCostSweepTests : TempDirTest
 {
-    readonly string dir = Directory.CreateTempSubdirectory().FullName;
-
-    public void Dispose()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(dir, true);
-    }
-
     sealed class Gateway : HttpMessageHandler
     {
         public string? Path, Body;
@@ -33,8 +24,7 @@ public sealed class SessionCostSweepTests : IDisposable
     [Fact]
     public async Task SweepSendsScannedSessionToFolderProject()
     {
-        var db = new SqliteConnectionFactory(Path.Combine(dir, "conductor.db"));
-        new ConductorDbBootstrapper(db).Initialize();
+        var db = Database(dir);
         var work = Directory.CreateDirectory(Path.Combine(dir, "w")).FullName;
         var root = Directory.CreateDirectory(Path.Combine(dir, "projects", "p")).FullName;
         File.WriteAllText(Path.Combine(root, "s1.jsonl"),

@@ -1,25 +1,16 @@
 using PriroTec.Conductor.Pending;
-using PriroTec.Conductor.Persistence;
 
 namespace PriroTec.Conductor.Tests.Pending;
 
-public sealed class PendingReadMarksTests : IDisposable
+public sealed class PendingReadMarksTests : TempDirTest
 {
     private static readonly DateTimeOffset Since = new(2025, 1, 10, 8, 0, 0, TimeSpan.Zero);
-    private readonly string dir = Directory.CreateTempSubdirectory("conductor-pending-").FullName;
     private readonly PendingReadMarks marks;
 
     public PendingReadMarksTests()
     {
-        var factory = new SqliteConnectionFactory(Path.Combine(dir, "conductor.db"));
-        new ConductorDbBootstrapper(factory).Initialize();
+        var factory = Database(dir);
         marks = new PendingReadMarks(new SqlitePendingReadStore(factory), TimeProvider.System);
-    }
-
-    public void Dispose()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(dir, true);
     }
 
     private static PendingItem Item(string kind, string key, DateTimeOffset since) =>

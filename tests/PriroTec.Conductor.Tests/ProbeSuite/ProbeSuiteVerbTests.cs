@@ -77,9 +77,7 @@ public class ProbeSuiteVerbTests
         Assert.Equal(2, row.GetProperty("set_count").GetInt32());
 
         // Turetim ciktisi servisin backfill govdesidir.
-        var db = new PriroTec.Conductor.Persistence.SqliteConnectionFactory(Path.Combine(root, "c.db"));
-        new PriroTec.Conductor.Persistence.ConductorDbBootstrapper(db).Initialize();
-        var store = new PriroTec.Conductor.Probes.SqliteProbeRegisterStore(db);
+        var store = new PriroTec.Conductor.Probes.SqliteProbeRegisterStore(TempDirTest.Database(root));
         Assert.Equal(1, new PriroTec.Conductor.Probes.ProbeRegisterService(store).Backfill(File.ReadAllText(outFile)).Value!.Imported);
         Assert.Equal((2, "GECER"), (store.ByModel("m1").Single().SetCount, store.ByModel("m1").Single().ResultClass));
     }

@@ -5,18 +5,14 @@ using PriroTec.ProbeSuite.Orchestration;
 namespace PriroTec.Conductor.Tests.Probes;
 
 /// <summary>Probe isleri gercek SQLite depolariyla: kosu, tablo arsivi/aktarimi, zarf dondurma, GPU kilidi.</summary>
-public sealed class ProbeJobTests : IDisposable
+public sealed class ProbeJobTests : TempDirTest
 {
-    private readonly string dir = Directory.CreateTempSubdirectory("probes-").FullName;
     private readonly SqliteConnectionFactory db;
 
     public ProbeJobTests()
     {
-        db = new SqliteConnectionFactory(Path.Combine(dir, "conductor.db"));
-        new ConductorDbBootstrapper(db).Initialize();
+        db = Database(dir);
     }
-
-    public void Dispose() => Directory.Delete(dir, true);
 
     private sealed class FixedExecution(RunbookOrchestrationResult result) : IProbeExecutionService
     {

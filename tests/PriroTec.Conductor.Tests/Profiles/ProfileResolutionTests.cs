@@ -7,9 +7,8 @@ using PriroTec.Conductor.Persistence;
 namespace PriroTec.Conductor.Tests.Profiles;
 
 // profil cozumu: faz override > politika kurali > varsayilan; profil yazimi kapali modeli acar
-public sealed class ProfileResolutionTests : IDisposable
+public sealed class ProfileResolutionTests : TempDirTest
 {
-    readonly string dir = Directory.CreateTempSubdirectory().FullName;
     readonly SqliteConnectionFactory db;
     readonly SqliteExecutionProfileStore store;
     readonly SqliteModelConfigStore models;
@@ -17,8 +16,7 @@ public sealed class ProfileResolutionTests : IDisposable
 
     public ProfileResolutionTests()
     {
-        db = new SqliteConnectionFactory(Path.Combine(dir, "conductor.db"));
-        new ConductorDbBootstrapper(db).Initialize();
+        db = Database(dir);
         (store, models) = (new SqliteExecutionProfileStore(db), new SqliteModelConfigStore(db));
         models.MergeDiscovered("claude-code", DiscoveryOutcome.Measured(
             [new("opus", "Opus", "discovered", [], []), new("sonnet", "Sonnet", "discovered", [], [])]));
@@ -30,12 +28,6 @@ public sealed class ProfileResolutionTests : IDisposable
         service.SaveRule(null, 1, "verify", null, null, null, "deep");
         service.SetOverride("prj", 7, 1, "deep");
         resolver = new ExecutionProfileResolver(store, models, lanes);
-    }
-
-    public void Dispose()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(dir, true);
     }
 
     [Theory]

@@ -6,12 +6,8 @@ using PriroTec.Conductor.Sandbox;
 namespace PriroTec.Conductor.Tests.Sandbox;
 
 // sandbox isi: kopyalanan girdi kosturulur, sonuc dosyasi ve cikis koduyla siniflanir, kayit saklanir
-public sealed class SandboxJobServiceTests : IDisposable
+public sealed class SandboxJobServiceTests : TempDirTest
 {
-    readonly string dir = Directory.CreateTempSubdirectory().FullName;
-
-    public void Dispose() => Directory.Delete(dir, true);
-
     sealed class MemoryStore : ISandboxJobStore
     {
         public readonly Dictionary<string, SandboxJobRecord> Rows = [];

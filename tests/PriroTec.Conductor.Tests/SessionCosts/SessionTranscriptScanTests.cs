@@ -1,21 +1,12 @@
 using Microsoft.Extensions.Logging.Abstractions;
 using PriroTec.Conductor.Dispatch.SessionCosts;
 using PriroTec.Conductor.Dispatch.Turns;
-using PriroTec.Conductor.Persistence;
 
 namespace PriroTec.Conductor.Tests.SessionCosts;
 
 // oturum maliyeti taramasi: transcript okunur, kullanim kaydedilir, degismeyen atlanir, eklenen kaldigi yerden okunur
-public sealed class SessionTranscriptScanTests : IDisposable
+public sealed class SessionTranscriptScanTests : TempDirTest
 {
-    readonly string dir = Directory.CreateTempSubdirectory().FullName;
-
-    public void Dispose()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(dir, true);
-    }
-
     static string Line(string id, int input) =>
         "{\"type\":\"assistant\",\"sessionId\":\"s1\",\"cwd\":\"/w\",\"timestamp\":\"2026-03-01T10:00:00Z\","
         + "\"message\":{\"id\":\"" + id + "\",\"model\":\"opus\",\"usage\":{\"input_tokens\":" + input + ",\"output_tokens\":1}}}\n";
@@ -23,8 +14,7 @@ public sealed class SessionTranscriptScanTests : IDisposable
     [Fact]
     public async Task ScanReadsUsageAndResumesAfterAppend()
     {
-        var db = new SqliteConnectionFactory(Path.Combine(dir, "conductor.db"));
-        new ConductorDbBootstrapper(db).Initialize();
+        var db = Database(dir);
         var root = Path.Combine(dir, "projects");
         var file = Path.Combine(Directory.CreateDirectory(Path.Combine(root, "p")).FullName, "s1.jsonl");
         File.WriteAllText(file, Line("m1", 10) + Line("m1", 10));

@@ -7,7 +7,6 @@ using PriroTec.Conductor.AppPaths;
 using PriroTec.Conductor.Configuration;
 using PriroTec.Conductor.Dispatch;
 using PriroTec.Conductor.Dispatch.Process;
-using PriroTec.Conductor.Persistence;
 using PriroTec.Conductor.Settings;
 using PriroTec.Conductor.Settings.Provisioning;
 using PriroTec.Conductor.Settings.Secrets;
@@ -15,16 +14,8 @@ using PriroTec.Conductor.Settings.Secrets;
 namespace PriroTec.Conductor.Tests.Settings;
 
 // cihaz akisi: yetki istenir, teslim sorgusu bekler/yavaslar, onayda muhurlu PAT cozulup depoya yazilir
-public sealed class CredentialFlowTests : IDisposable
+public sealed class CredentialFlowTests : TempDirTest
 {
-    readonly string dir = Directory.CreateTempSubdirectory().FullName;
-
-    public void Dispose()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(dir, true);
-    }
-
     sealed class PlainProtector : ISecretProtector
     {
         public byte[] Protect(byte[] plain) => plain;
@@ -72,8 +63,7 @@ public sealed class CredentialFlowTests : IDisposable
 
     (CredentialProvisioningService Service, IServiceProvider Services) Build(IIdentityDeviceClient identity)
     {
-        var db = new SqliteConnectionFactory(Path.Combine(dir, "conductor.db"));
-        new ConductorDbBootstrapper(db).Initialize();
+        var db = Database(dir);
         var services = new ServiceCollection()
             .AddSingleton<IOptions<ConductorOptions>>(Options.Create(new ConductorOptions()))
             .AddSingleton<ISecretStore>(new FileSecretStore(Path.Combine(dir, "secrets.dat"), new PlainProtector()))

@@ -7,12 +7,8 @@ using PriroTec.Conductor.Settings.Secrets;
 namespace PriroTec.Conductor.Tests.Settings;
 
 // secrets.dat: koruyucu uzerinden tum belge yazilir/okunur; eski duz metin kaynaklari depoya tasinir
-public sealed class SecretStoreTests : IDisposable
+public sealed class SecretStoreTests : TempDirTest
 {
-    readonly string dir = Directory.CreateTempSubdirectory().FullName;
-
-    public void Dispose() => Directory.Delete(dir, true);
-
     // Test koruyucusu: bayt XOR'u; Broken iken acamaz (DPAPI'nin baska kullanicidaki hali)
     sealed class XorProtector : ISecretProtector
     {

@@ -5,38 +5,25 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using PriroTec.Conductor.Auth;
-using PriroTec.Conductor.Hosting;
 
 namespace PriroTec.Conductor.Tests.Settings;
 
 // servis bastan baslar: dashboard linki, Gateway'de PAT dogrulama, makine ayari, secret, klon/kok, yol, izin kurali
-public sealed class SettingsRoutesTests : IDisposable
+public sealed class SettingsRoutesTests : TempDirTest
 {
-    private readonly string root = Directory.CreateTempSubdirectory("conductor-settings-").FullName;
-
-    public void Dispose() => Directory.Delete(root, true);
-
     [Fact]
     public async Task Settings_routes_run_through_the_host_with_session_and_gateway_pats()
     {
-        var gateway = WebApplication.CreateSlimBuilder();
-        gateway.Configuration["Kestrel:Endpoints:Http:Url"] = "http://127.0.0.1:0";
-        var fake = gateway.Build();
-        fake.MapPost("/api/identity/pat/validate", async (HttpContext c) =>
+        await using var fake = await TestHosts.StartFakeAsync(gateway => gateway.MapPost("/api/identity/pat/validate", async (HttpContext c) =>
         {
             var pat = (await c.Request.ReadFromJsonAsync<Dictionary<string, string>>())!["credential"];
             var scopes = pat == "ts_pat_v1_coord" ? "p:conductor:coordinate" : pat == "ts_pat_v1_lane" ? "p:conductor:lane" : null;
             return Results.Json(new { succeeded = true, result = new { valid = scopes is not null, scopes, keyId = "k1", userName = "u" } });
-        });
-        await fake.StartAsync();
-        var repo = Directory.CreateDirectory(Path.Combine(root, "roots", "a")).FullName;
+        }));
+        var repo = Directory.CreateDirectory(Path.Combine(dir, "roots", "a")).FullName;
         Process.Start("git", ["init", "-q", repo])!.WaitForExit();
-        var data = Path.Combine(root, "data");
-        var app = ConductorHost.Prepare([ConductorHost.DataRootArgument(data), "--Kestrel:Endpoints:Http:Url=http://127.0.0.1:0",
-            $"--Conductor:Gateway:ApiBase={fake.Urls.Single()}/api", "--Conductor:Gateway:Pat=ts_pat_v1_service"],
-            root, ConductorInstallLayout.Development).Build();
-        await app.StartAsync();
-        try
+        var data = Path.Combine(dir, "data");
+        await TestHosts.RunConductorAsync(dir, async app =>
         {
             var b = app.Urls.Single() + "/conductor";
             using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
@@ -57,7 +44,7 @@ public sealed class SettingsRoutesTests : IDisposable
             var put = await Send(HttpMethod.Put, "/secrets/discovery.anthropic.api.key", new { value = "sk-secret-123" });
             Assert.DoesNotContain("sk-secret-123", await put.Content.ReadAsStringAsync());
             Assert.DoesNotContain("sk-secret-123", File.ReadAllText(Path.Combine(data, "secrets.dat")));
-            Assert.Equal(HttpStatusCode.OK, (await Send(HttpMethod.Put, "/machine-settings/worktree.root", new { value = Directory.CreateDirectory(Path.Combine(root, "wt")).FullName })).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await Send(HttpMethod.Put, "/machine-settings/worktree.root", new { value = Directory.CreateDirectory(Path.Combine(dir, "wt")).FullName })).StatusCode);
             Assert.Contains("\"complete\":true", await http.GetStringAsync(b + "/health"));
 
             Assert.Contains("\"created\":true", await (await Send(HttpMethod.Post, "/project-checkouts", new { project = "p", path = repo })).Content.ReadAsStringAsync());
@@ -65,12 +52,6 @@ public sealed class SettingsRoutesTests : IDisposable
             Assert.Equal(HttpStatusCode.OK, (await Send(HttpMethod.Put, "/runner-paths/claude/wsl", new { path = "/usr/bin/claude" })).StatusCode);
             Assert.Equal(HttpStatusCode.OK, (await Send(HttpMethod.Post, "/turn-permissions/rules", new { rule = "Bash(npm test *)", intent = "do" })).StatusCode);
             Assert.Contains("Bash(npm test *)", await (await Send(HttpMethod.Get, "/turn-permissions")).Content.ReadAsStringAsync());
-        }
-        finally
-        {
-            await app.StopAsync();
-            await app.DisposeAsync();
-            await fake.DisposeAsync();
-        }
+        }, $"--Conductor:Gateway:ApiBase={fake.Urls.Single()}/api", "--Conductor:Gateway:Pat=ts_pat_v1_service");
     }
 }

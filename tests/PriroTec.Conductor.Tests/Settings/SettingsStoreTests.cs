@@ -4,21 +4,13 @@ using PriroTec.Conductor.Settings;
 namespace PriroTec.Conductor.Tests.Settings;
 
 // ayar depolari: ayni secim ayni koordinatta iki kez kaydedilmez, silinmis satir duzenlenmez
-public sealed class SettingsStoreTests : IDisposable
+public sealed class SettingsStoreTests : TempDirTest
 {
-    readonly string dir = Directory.CreateTempSubdirectory().FullName;
     readonly SqliteConnectionFactory db;
 
     public SettingsStoreTests()
     {
-        db = new SqliteConnectionFactory(Path.Combine(dir, "conductor.db"));
-        new ConductorDbBootstrapper(db).Initialize();
-    }
-
-    public void Dispose()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(dir, true);
+        db = Database(dir);
     }
 
     [Fact]

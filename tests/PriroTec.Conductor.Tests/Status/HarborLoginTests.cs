@@ -5,24 +5,16 @@ using PriroTec.Conductor.Dispatch;
 using PriroTec.Conductor.Dispatch.Process;
 using PriroTec.Conductor.Dispatch.Profiles;
 using PriroTec.Conductor.Errors;
-using PriroTec.Conductor.Persistence;
 using PriroTec.Conductor.Sandbox;
 using PriroTec.Conductor.Settings;
 using PriroTec.Conductor.Status;
 
 namespace PriroTec.Conductor.Tests.Status;
 
-public sealed class HarborLoginTests : IDisposable
+public sealed class HarborLoginTests : TempDirTest
 {
-    private readonly string dir = Directory.CreateTempSubdirectory("conductor-harbor-").FullName;
     private readonly List<string> ran = [];
     private string? stdin;
-
-    public void Dispose()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(dir, true);
-    }
 
     // docker cagrilarini kaydeder; "login" cevabini testin verdigi sonuc belirler.
     private sealed class Docker(HarborLoginTests test, ProcessResult login) : IProcessRunner, IProcessInputRunner
@@ -46,8 +38,7 @@ public sealed class HarborLoginTests : IDisposable
 
     private HarborLoginService Service(ProcessResult login)
     {
-        var factory = new SqliteConnectionFactory(Path.Combine(dir, "conductor.db"));
-        new ConductorDbBootstrapper(factory).Initialize();
+        var factory = Database(dir);
         var options = Options.Create(new ConductorOptions());
         var machine = new SqliteMachineSettingsStore(factory);
         machine.Set("sandbox.enabled", "true");

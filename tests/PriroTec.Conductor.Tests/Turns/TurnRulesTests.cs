@@ -1,24 +1,14 @@
 using PriroTec.Conductor.Dispatch.Process;
 using PriroTec.Conductor.Dispatch.Turns;
-using PriroTec.Conductor.Persistence;
 
 namespace PriroTec.Conductor.Tests.Turns;
 
 // turlarin dayandigi kurallar: bagimlilik tasinmasi, kod ureten is, korunan agac, izin katmani
-public class TurnRulesTests : IDisposable
+public class TurnRulesTests : TempDirTest
 {
-    readonly string dir = Directory.CreateTempSubdirectory().FullName;
-
-    public void Dispose()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(dir, true);
-    }
-
     SqliteTurnLedger Ledger()
     {
-        var factory = new SqliteConnectionFactory(Path.Combine(dir, "conductor.db"));
-        new ConductorDbBootstrapper(factory).Initialize();
+        var factory = Database(dir);
         return new SqliteTurnLedger(factory);
     }
 

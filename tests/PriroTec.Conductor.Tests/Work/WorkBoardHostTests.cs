@@ -3,19 +3,14 @@ using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
-using PriroTec.Conductor.Hosting;
 using PriroTec.Conductor.Pending;
 using PriroTec.Conductor.Settings;
 
 namespace PriroTec.Conductor.Tests.Work;
 
 // Servis kendi baslangiciyla kalkar; is panosu, bekleyenler, issue, hazirlik ve tepsi bildirimi sahte Gateway uzerinden
-public sealed class WorkBoardHostTests : IDisposable
+public sealed class WorkBoardHostTests : TempDirTest
 {
-    private readonly string root = Directory.CreateTempSubdirectory("conductor-work-").FullName;
-
-    public void Dispose() => Directory.Delete(root, true);
-
     private static readonly object Issue = new
     {
         id = 1, project = "demo", issueRef = "ISS-1", title = "talep", source = "manual", number = 7, kind = "bug",
@@ -34,27 +29,21 @@ public sealed class WorkBoardHostTests : IDisposable
     [Fact]
     public async Task WorkBoard_Pending_Issues_Readiness_Notice_RunThroughTheHost()
     {
-        var gw = WebApplication.CreateSlimBuilder();
-        gw.Configuration["Kestrel:Endpoints:Http:Url"] = "http://127.0.0.1:0";
-        await using var gateway = gw.Build();
-        gateway.MapGet("/api/agent-ops/issues/{p}", () => Ok(new { items = new[] { Issue }, total = 1 }));
-        gateway.MapGet("/api/agent-ops/issues/{p}/ref/{r}", () => Ok(new { issue = Issue, criteria = Array.Empty<object>(), links = Array.Empty<object>() }));
-        gateway.MapGet("/api/agent-ops/tasks", () => Ok(new { items = new[] { Task(3, "2026-01-03T00:00:00Z"), Task(4, "2026-01-04T00:00:00Z") }, total = 2 }));
-        gateway.MapGet("/api/agent-ops/tasks/{n}/phases", () => Ok(Array.Empty<object>()));
         var questions = new List<object>();
-        gateway.MapGet("/api/agent-ops/pending", () => Ok(new
+        await using var gateway = await TestHosts.StartFakeAsync(gateway =>
         {
-            project = "demo", coverage = "complete", readAt = DateTimeOffset.UtcNow, items = questions,
-            sources = new[] { new { kind = "question", read = true, count = questions.Count, total = questions.Count } },
-        }));
-        await gateway.StartAsync();
+            gateway.MapGet("/api/agent-ops/issues/{p}", () => Ok(new { items = new[] { Issue }, total = 1 }));
+            gateway.MapGet("/api/agent-ops/issues/{p}/ref/{r}", () => Ok(new { issue = Issue, criteria = Array.Empty<object>(), links = Array.Empty<object>() }));
+            gateway.MapGet("/api/agent-ops/tasks", () => Ok(new { items = new[] { Task(3, "2026-01-03T00:00:00Z"), Task(4, "2026-01-04T00:00:00Z") }, total = 2 }));
+            gateway.MapGet("/api/agent-ops/tasks/{n}/phases", () => Ok(Array.Empty<object>()));
+            gateway.MapGet("/api/agent-ops/pending", () => Ok(new
+            {
+                project = "demo", coverage = "complete", readAt = DateTimeOffset.UtcNow, items = questions,
+                sources = new[] { new { kind = "question", read = true, count = questions.Count, total = questions.Count } },
+            }));
+        });
 
-        var app = ConductorHost.Prepare(
-            [ConductorHost.DataRootArgument(Path.Combine(root, "data")), "--Kestrel:Endpoints:Http:Url=http://127.0.0.1:0",
-             $"--Conductor:Gateway:ApiBase={gateway.Urls.Single()}/api", "--Conductor:Gateway:Pat=ts_pat_v1_test", "--Conductor:Auth:Enforce=false", "--Conductor:Worktree:Root="],
-            root, ConductorInstallLayout.Development).Build();
-        await app.StartAsync();
-        try
+        await TestHosts.RunConductorAsync(dir, async app =>
         {
             using var http = new HttpClient { BaseAddress = new Uri(app.Urls.Single() + "/conductor/") };
             var board = JsonNode.Parse(await http.GetStringAsync("work/overview?project=demo&filter=acik&limit=1"))!;
@@ -80,15 +69,10 @@ public sealed class WorkBoardHostTests : IDisposable
             Assert.Equal(("broken", "broken", "ok"), (Result("makine.worktree-root"), Result("proje.klonlar"), Result("proje.bekleyenler-ucu")));
 
             // tepsi dinlemeye baslayinca yoklama kayitli projenin yeni blocking kalemi icin bildirim yayinlar
-            app.Services.GetRequiredService<IProjectRootStore>().Set("demo", root);
+            app.Services.GetRequiredService<IProjectRootStore>().Set("demo", dir);
             var notice = new TaskCompletionSource<PendingNotice>();
             using (app.Services.GetRequiredService<PendingNoticeHub>().Listen(n => notice.TrySetResult(n)))
                 Assert.Equal("DEM-3/1/1", (await notice.Task.WaitAsync(TimeSpan.FromSeconds(30))).Lead.Key);
-        }
-        finally
-        {
-            await app.StopAsync();
-            await app.DisposeAsync();
-        }
+        }, $"--Conductor:Gateway:ApiBase={gateway.Urls.Single()}/api", "--Conductor:Gateway:Pat=ts_pat_v1_test", "--Conductor:Auth:Enforce=false", "--Conductor:Worktree:Root=");
     }
 }
