@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text;
 using PriroTec.Conductor.Cli;
 
 namespace PriroTec.Conductor.Tests.Cli;
@@ -47,7 +46,7 @@ public sealed class CliAppTests : TempDirTest
     [Fact]
     public async Task Turns_wait_coordinator_wakes_when_a_turn_awaits_its_coordinator()
     {
-        var (code, output, _) = await Run((path, n) => Json(200, $$$"""
+        var (code, output, _) = await Run((path, n) => FakeHttp.Json($$$"""
             {"turns":[{"id":"turn-1","taskRef":"T-7","phaseNumber":2,"standing":"{{{(n == 1 ? "running" : "awaiting-coordinator")}}}",
               "returnDelivery":{"status":"delivered","detail":"sent","line":3}}],"warnings":[]}
             """), "turns", "wait", "--coordinator", "coord a");
@@ -60,8 +59,8 @@ public sealed class CliAppTests : TempDirTest
     public async Task Turns_wait_until_closed_ends_when_every_turn_is_released()
     {
         var (code, output, _) = await Run((path, n) => path == "/turns/gone"
-            ? Json(404, """{"title":"turn.not.found","status":404}""")
-            : Json(200, $$"""{"turnId":"t1","createdAt":"2025-01-01T00:00:00Z","closedAt":{{(n < 3 ? "null" : "\"2025-01-02T00:00:00Z\"")}},"rosterMeasured":true,"hostAlive":true}"""),
+            ? FakeHttp.Json("""{"title":"turn.not.found","status":404}""", HttpStatusCode.NotFound)
+            : FakeHttp.Json($$"""{"turnId":"t1","createdAt":"2025-01-01T00:00:00Z","closedAt":{{(n < 3 ? "null" : "\"2025-01-02T00:00:00Z\"")}},"rosterMeasured":true,"hostAlive":true}"""),
             "turns", "wait", "--until-closed", "t1", "--until-closed", "gone");
         Assert.Equal(0, code);
         Assert.Equal(["closed=t1 status=closed at=2025-01-02T00:00:00.0000000+00:00", "closed=gone status=not-found at=-"], Lines(output));
@@ -73,7 +72,7 @@ public sealed class CliAppTests : TempDirTest
     [InlineData("locks")]
     public async Task Lane_job_wait_polls_the_lane_route_until_done(string verb)
     {
-        var (code, output, _) = await Run((path, n) => Json(200, n == 1
+        var (code, output, _) = await Run((path, n) => FakeHttp.Json(n == 1
             ? """{"id":"j1","status":"queued","outcome":null,"class":null,"queuePosition":1}"""
             : """{"id":"j1","status":"done","outcome":"Failed","class":"unmeasured"}"""), verb, "wait", "--job", "j1");
         Assert.Equal(0, code);
@@ -98,7 +97,7 @@ public sealed class CliAppTests : TempDirTest
     public async Task Answers_map_to_exit_codes(string verb, int status, string body, int expected)
     {
         string[] args = verb == "turns" ? ["turns", "wait", "--coordinator", "a"] : [verb, "wait", "--job", "j1"];
-        var (code, _, err) = await Run((_, _) => Json(status, body), args);
+        var (code, _, err) = await Run((_, _) => FakeHttp.Json(body, (HttpStatusCode)status), args);
         Assert.Equal(expected, code);
         Assert.DoesNotContain(Token, err);
     }
@@ -106,7 +105,7 @@ public sealed class CliAppTests : TempDirTest
     [Fact]
     public async Task An_unfinished_job_times_out_with_3_and_an_unreachable_service_gives_14()
     {
-        var (code, _, err) = await Run((_, _) => Json(200, """{"id":"j1","status":"running"}"""), "locks", "wait", "--job", "j1", "--timeout", "25s");
+        var (code, _, err) = await Run((_, _) => FakeHttp.Json("""{"id":"j1","status":"running"}"""), "locks", "wait", "--job", "j1", "--timeout", "25s");
         Assert.Equal(CliExitCodes.Timeout, code);
         Assert.Contains("zaman asimi: 25s", err);
         Assert.Equal(4, paths.Count); // 0, 10, 20, 25. saniye
@@ -145,7 +144,7 @@ public sealed class CliAppTests : TempDirTest
     {
         paths.Clear();
         var clock = new Clock();
-        var handler = new Handler(request =>
+        var handler = new FakeHttp((request, _) =>
         {
             Assert.Equal(Token, request.Headers.Authorization?.Parameter);
             paths.Add(request.RequestUri!.PathAndQuery);
@@ -157,20 +156,11 @@ public sealed class CliAppTests : TempDirTest
         return (code, output.ToString(), errors.ToString());
     }
 
-    private static HttpResponseMessage Json(int status, string body) =>
-        new((HttpStatusCode)status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
-
     private static string[] Lines(string text) => text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
     private sealed class Clock : TimeProvider
     {
         public DateTimeOffset Now = new(2025, 1, 1, 0, 0, 0, TimeSpan.Zero);
         public override DateTimeOffset GetUtcNow() => Now;
-    }
-
-    private sealed class Handler(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            Task.FromResult(answer(request));
     }
 }

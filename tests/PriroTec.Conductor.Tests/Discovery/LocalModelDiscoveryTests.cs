@@ -10,18 +10,6 @@ namespace PriroTec.Conductor.Tests.Discovery;
 // POST /models/discover local: aday modeller LM Studio katalogundaki durumlariyla ModelConfig'e yazilir
 public sealed class LocalModelDiscoveryTests : TempDirTest
 {
-    sealed class LmStudio : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
-            {
-                Content = new StringContent("""
-                    {"models":[{"key":"qwen","loaded_instances":[{"id":"qwen","config":{"context_length":32768}}],"capabilities":{"vision":true}},
-                               {"key":"gemma@q4","loaded_instances":[]}]}
-                    """)
-            });
-    }
-
     [Fact]
     public async Task DiscoverMergesCandidatesWithLiveState()
     {
@@ -33,7 +21,13 @@ public sealed class LocalModelDiscoveryTests : TempDirTest
         LocalCatalogCandidateMigration.Run(register, candidates, ledger);
         var services = new ServiceCollection();
         services.AddHttpClient(LmStudioHttpClient.Name, c => c.BaseAddress = new Uri("http://lm.test"))
-            .ConfigurePrimaryHttpMessageHandler(() => new LmStudio());
+            .ConfigurePrimaryHttpMessageHandler(() => new FakeHttp((_, _) => new HttpResponseMessage(HttpStatusCode.OK)
+            {
+                Content = new StringContent("""
+                    {"models":[{"key":"qwen","loaded_instances":[{"id":"qwen","config":{"context_length":32768}}],"capabilities":{"vision":true}},
+                               {"key":"gemma@q4","loaded_instances":[]}]}
+                    """)
+            }));
         var discovery = new ModelDiscoveryService([new LocalModelDiscoveryProvider(
             services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>(), register, candidates, ledger, snapshot)]);
         var models = new SqliteModelConfigStore(db);

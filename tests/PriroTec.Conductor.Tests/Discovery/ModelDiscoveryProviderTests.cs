@@ -9,18 +9,12 @@ namespace PriroTec.Conductor.Tests.Discovery;
 // runner model kaynaklari: Anthropic Models API (sayfali) ve cursor agent models ciktisi
 public class ModelDiscoveryProviderTests
 {
-    sealed class Pages : HttpMessageHandler
+    static FakeHttp Pages() => new((request, _) => new HttpResponseMessage(HttpStatusCode.OK)
     {
-        public readonly List<string> Seen = [];
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            Seen.Add(request.RequestUri!.PathAndQuery + " " + string.Join("", request.Headers.GetValues("x-api-key")));
-            var body = request.RequestUri.Query.Contains("after_id=m2")
-                ? """{"data":[{"id":"m3","display_name":"M3"}],"has_more":false,"last_id":"m3"}"""
-                : """{"data":[{"id":"m1","display_name":"M1"},{"id":"m2"}],"has_more":true,"last_id":"m2"}""";
-            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body) });
-        }
-    }
+        Content = new StringContent(request.RequestUri!.Query.Contains("after_id=m2")
+            ? """{"data":[{"id":"m3","display_name":"M3"}],"has_more":false,"last_id":"m3"}"""
+            : """{"data":[{"id":"m1","display_name":"M1"},{"id":"m2"}],"has_more":true,"last_id":"m2"}""")
+    });
 
     static ConductorSecrets Secrets(string? key) =>
         new(new FileSecretStore(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".dat"), null!),
@@ -29,17 +23,17 @@ public class ModelDiscoveryProviderTests
     [Fact]
     public async Task Claude_PagesThroughModelsApi()
     {
-        var pages = new Pages();
+        var pages = Pages();
         var outcome = await new ClaudeModelDiscoveryProvider(new HttpClient(pages) { BaseAddress = new Uri("http://api.test/") }, Secrets("k1")).DiscoverAsync();
         Assert.True(outcome.IsMeasured);
         Assert.Equal(["m1:M1", "m2:m2", "m3:M3"], outcome.Models.Select(m => $"{m.Id}:{m.Label}"));
-        Assert.Equal(["/v1/models?limit=1000 k1", "/v1/models?limit=1000&after_id=m2 k1"], pages.Seen);
+        Assert.Equal(["/v1/models?limit=1000 k1", "/v1/models?limit=1000&after_id=m2 k1"], pages.Seen.Select(s => s.Request.RequestUri!.PathAndQuery + " " + string.Join("", s.Request.Headers.GetValues("x-api-key"))));
     }
 
     [Fact]
     public async Task Claude_WithoutKeyIsNotConfigured()
     {
-        var pages = new Pages();
+        var pages = Pages();
         var outcome = await new ClaudeModelDiscoveryProvider(new HttpClient(pages), Secrets(null)).DiscoverAsync();
         Assert.Equal(("not-configured", false), (outcome.Status, outcome.IsMeasured));
         Assert.Empty(pages.Seen);

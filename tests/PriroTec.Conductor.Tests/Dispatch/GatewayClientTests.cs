@@ -9,21 +9,6 @@ namespace PriroTec.Conductor.Tests.Dispatch;
 
 public class GatewayClientTests
 {
-    private sealed class Handler(Func<HttpRequestMessage, string, HttpResponseMessage> answer) : HttpMessageHandler
-    {
-        public List<(HttpRequestMessage Request, string Body)> Seen { get; } = [];
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            var body = request.Content is null ? "" : await request.Content.ReadAsStringAsync(ct);
-            Seen.Add((request, body));
-            return answer(request, body);
-        }
-    }
-
-    private static HttpResponseMessage Json(string json, HttpStatusCode status = HttpStatusCode.OK)
-        => new(status) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
-
     private sealed class Parents : IPatParentsSource
     {
         public bool Exists => true;
@@ -37,9 +22,9 @@ public class GatewayClientTests
     [Fact]
     public async Task Lane_pat_is_leased_with_the_parent_and_revoked_through_the_lease()
     {
-        var handler = new Handler((request, _) => request.RequestUri!.AbsolutePath.EndsWith("/revoke")
-            ? Json("""{"succeeded":true,"result":{"revoked":false}}""")
-            : Json("""{"succeeded":true,"result":{"token":"ts_pat_v1_child","keyId":"k1","expiresAt":null}}"""));
+        var handler = new FakeHttp((request, _) => request.RequestUri!.AbsolutePath.EndsWith("/revoke")
+            ? FakeHttp.Json("""{"succeeded":true,"result":{"revoked":false}}""")
+            : FakeHttp.Json("""{"succeeded":true,"result":{"token":"ts_pat_v1_child","keyId":"k1","expiresAt":null}}"""));
         var minter = new DispatchPatMinter(new PatLeaseClient(new HttpClient(handler) { BaseAddress = new Uri("http://gateway.test/api/") }), new Parents());
 
         var lease = await minter.MintAsync("acme", "lane-1", "dev", CancellationToken.None);
@@ -60,7 +45,7 @@ public class GatewayClientTests
     [InlineData(401, "application/json", """{"succeeded":false,"message":"no"}""", "gateway.response.unauthorized")]
     public async Task Task_server_reads_only_envelopes(int status, string mediaType, string body, string? failure)
     {
-        var handler = new Handler((_, _) => new HttpResponseMessage((HttpStatusCode)status) { Content = new StringContent(body, Encoding.UTF8, mediaType) });
+        var handler = new FakeHttp((_, _) => new HttpResponseMessage((HttpStatusCode)status) { Content = new StringContent(body, Encoding.UTF8, mediaType) });
         var client = new TaskServerClient(new HttpClient(handler) { BaseAddress = new Uri("http://gateway.test/api/") });
 
         if (failure is null)

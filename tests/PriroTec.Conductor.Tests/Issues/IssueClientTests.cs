@@ -1,30 +1,14 @@
-using System.Net;
-using System.Text;
 using PriroTec.Conductor.Issues;
 
 namespace PriroTec.Conductor.Tests.Issues;
 
 public sealed class IssueClientTests
 {
-    private sealed class Gateway(string result) : HttpMessageHandler
-    {
-        public List<string> Asked { get; } = [];
-
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            Asked.Add(request.RequestUri!.PathAndQuery);
-            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
-            {
-                Content = new StringContent("{\"succeeded\":true,\"result\":" + result + "}", Encoding.UTF8, "application/json"),
-            });
-        }
-    }
-
     private const string Detail = """{"issue":{"issueRef":"IS-7","title":"Giris","number":7,"linkedTaskRefs":["T0003"]},"criteria":[],"links":[]}""";
 
-    private static (IssueClient Client, Gateway Gateway) Client(string result)
+    private static (IssueClient Client, FakeHttp Gateway) Client(string result)
     {
-        var gateway = new Gateway(result);
+        var gateway = new FakeHttp((_, _) => FakeHttp.Json("{\"succeeded\":true,\"result\":" + result + "}"));
         return (new IssueClient(new HttpClient(gateway) { BaseAddress = new Uri("http://gateway.test/") }), gateway);
     }
 
@@ -37,7 +21,7 @@ public sealed class IssueClientTests
 
         Assert.Equal(4, page.Total);
         Assert.Equal("IS-7", page.Items.Single().IssueRef);
-        Assert.Equal("/agent-ops/issues/demo?progress=delivered&includeArchived=true&limit=50", gateway.Asked.Single());
+        Assert.Equal("/agent-ops/issues/demo?progress=delivered&includeArchived=true&limit=50", gateway.Seen.Single().Request.RequestUri!.PathAndQuery);
     }
 
     [Theory]
@@ -52,6 +36,6 @@ public sealed class IssueClientTests
         var detail = await client.GetIssueAsync("demo", new IssueAddress(source, number, external, issueRef));
 
         Assert.Equal(["T0003"], detail.Issue.LinkedTaskRefs);
-        Assert.Equal(path, gateway.Asked.Single());
+        Assert.Equal(path, gateway.Seen.Single().Request.RequestUri!.PathAndQuery);
     }
 }

@@ -17,15 +17,9 @@ public class LmStudioBackendTests
     {
         var services = new ServiceCollection();
         services.AddHttpClient(LmStudioHttpClient.Name, c => { if (baseUrl is not null) c.BaseAddress = new Uri(baseUrl); })
-            .ConfigurePrimaryHttpMessageHandler(() => new Reply(status));
+            .ConfigurePrimaryHttpMessageHandler(() => new FakeHttp((request, _) =>
+                new HttpResponseMessage(request.RequestUri!.AbsolutePath == "/api/v1/models" ? status : HttpStatusCode.NotFound) { Content = new StringContent(Models) }));
         return services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
-    }
-
-    sealed class Reply(HttpStatusCode status) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            Task.FromResult(new HttpResponseMessage(request.RequestUri!.AbsolutePath == "/api/v1/models" ? status : HttpStatusCode.NotFound)
-            { Content = new StringContent(Models) });
     }
 
     [Theory]

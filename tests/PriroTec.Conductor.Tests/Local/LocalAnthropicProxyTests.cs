@@ -12,23 +12,13 @@ namespace PriroTec.Conductor.Tests.Local;
 // /local-anthropic: govde duzeltilip LM Studio'ya gecer, akis istemciye akar, yarim akis gozleme yazilir
 public class LocalAnthropicProxyTests
 {
-    sealed class Upstream(string sse) : HttpMessageHandler
-    {
-        public string? Path, Body;
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            (Path, Body) = (request.RequestUri!.AbsolutePath, await request.Content!.ReadAsStringAsync(ct));
-            return new HttpResponseMessage(HttpStatusCode.OK)
-            { Content = new StringContent(sse, Encoding.UTF8, "text/event-stream") };
-        }
-    }
-
     [Theory]
     [InlineData("event: message_stop\ndata: {\"type\":\"message_stop\"}\n\n", 0)]
     [InlineData("event: content_block_delta\ndata: {}\n\n", 1)]
     public async Task MessagesCallIsNormalizedAndRelayed(string sse, int failures)
     {
-        var upstream = new Upstream(sse);
+        var upstream = new FakeHttp((_, _) => new HttpResponseMessage(HttpStatusCode.OK)
+        { Content = new StringContent(sse, Encoding.UTF8, "text/event-stream") });
         var builder = WebApplication.CreateSlimBuilder();
         builder.Configuration["Kestrel:Endpoints:Http:Url"] = "http://127.0.0.1:0"; // servisin appsettings 5100 adresi ezilir
         builder.Services.AddSingleton<LocalAnthropicObservations>();
@@ -44,8 +34,8 @@ public class LocalAnthropicProxyTests
             """{"model":"m","messages":[{"role":"system","content":"s"},{"role":"user","content":"a"}]}""", Encoding.UTF8, "application/json"));
 
         Assert.Equal(sse, await response.Content.ReadAsStringAsync());
-        Assert.Equal("/v1/messages", upstream.Path);
-        Assert.Equal("user", JsonNode.Parse(upstream.Body!)!["messages"]![0]!["role"]!.GetValue<string>());
+        Assert.Equal("/v1/messages", upstream.Seen[^1].Request.RequestUri!.AbsolutePath);
+        Assert.Equal("user", JsonNode.Parse(upstream.Seen[^1].Body)!["messages"]![0]!["role"]!.GetValue<string>());
         var seen = JsonNode.Parse(await http.GetStringAsync("/local-anthropic/observations"))!;
         Assert.Equal((1, failures), (seen["observations"]!.AsArray().Count, seen["upstreamFailures"]!.AsArray().Count));
     }

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using PriroTec.Conductor.Dispatch.SessionCosts;
@@ -11,16 +9,6 @@ namespace PriroTec.Conductor.Tests.Local;
 // oturum maliyeti: taranan transcript, cwd'yi tasiyan calisma klasorunun projesine Gateway'e gonderilir
 public sealed class SessionCostSweepTests : TempDirTest
 {
-    sealed class Gateway : HttpMessageHandler
-    {
-        public string? Path, Body;
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            (Path, Body) = (request.RequestUri!.AbsolutePath, await request.Content!.ReadAsStringAsync(ct));
-            return new(HttpStatusCode.OK) { Content = new StringContent("""{"sessions":[{"sessionId":"s1","status":"created"}]}""", Encoding.UTF8, "application/json") };
-        }
-    }
-
     [Fact]
     public async Task SweepSendsScannedSessionToFolderProject()
     {
@@ -35,7 +23,7 @@ public sealed class SessionCostSweepTests : TempDirTest
         var store = new SqliteSessionCostStore(db);
         await new SessionTranscriptScanner([new LocalSessionTranscriptSource(() => Path.Combine(dir, "projects"))], store,
             new ClaudeTurnSessionDriver(), NullLogger<SessionTranscriptScanner>.Instance).ScanAsync();
-        var gateway = new Gateway();
+        var gateway = new FakeHttp((_, _) => FakeHttp.Json("""{"sessions":[{"sessionId":"s1","status":"created"}]}"""));
         var services = new ServiceCollection();
         services.AddHttpClient(GatewayTurnSummaryClient.ClientName, c => c.BaseAddress = new Uri("http://gw.test/api/"))
             .ConfigurePrimaryHttpMessageHandler(() => gateway);
@@ -46,8 +34,8 @@ public sealed class SessionCostSweepTests : TempDirTest
         var sweep = await sender.SweepAsync();
 
         Assert.Equal((1, 1), (sweep.Attempted, sweep.Sent));
-        Assert.Equal("/api/agent-ops/session-costs/p1", gateway.Path);
-        Assert.Contains("\"inputTokens\":40", gateway.Body);
+        Assert.Equal("/api/agent-ops/session-costs/p1", gateway.Seen[^1].Request.RequestUri!.AbsolutePath);
+        Assert.Contains("\"inputTokens\":40", gateway.Seen[^1].Body);
         Assert.Equal(1, sender.Status().Sent);
     }
 }

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text;
 using PriroTec.LmStudio;
 
 namespace PriroTec.Conductor.Tests.ProbeSuite;
@@ -7,18 +6,8 @@ namespace PriroTec.Conductor.Tests.ProbeSuite;
 public class LmStudioTests
 {
     /// <summary>Istegi kaydeden ve yol basina sabit govde donen sahte LM Studio.</summary>
-    private sealed class Handler(Dictionary<string, string> bodies) : HttpMessageHandler
-    {
-        public List<string> Requests { get; } = [];
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            Requests.Add($"{request.Method} {request.RequestUri!.AbsolutePath} {(request.Content is null ? "" : await request.Content.ReadAsStringAsync(ct))}");
-            return bodies.TryGetValue(request.RequestUri.AbsolutePath, out var body)
-                ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body, Encoding.UTF8, "application/json") }
-                : new HttpResponseMessage(HttpStatusCode.NotFound);
-        }
-    }
+    private static FakeHttp Handler(Dictionary<string, string> bodies) => new((request, _) =>
+        bodies.TryGetValue(request.RequestUri!.AbsolutePath, out var body) ? FakeHttp.Json(body) : new HttpResponseMessage(HttpStatusCode.NotFound));
 
     private const string Models = """
         { "models": [
@@ -30,7 +19,7 @@ public class LmStudioTests
     [Fact]
     public async Task Lifecycle_lists_loads_and_unloads_over_the_rest_api()
     {
-        var handler = new Handler(new()
+        var handler = Handler(new()
         {
             ["/api/v1/models"] = Models,
             ["/api/v1/models/load"] = """{ "status": "loaded", "instance_id": "gemma-3", "load_config": { "context_length": 8192 } }""",
@@ -46,16 +35,16 @@ public class LmStudioTests
 
         var load = await lifecycle.LoadAsync("gemma-3", 8192);
         Assert.True(load.Loaded);
-        Assert.Contains("\"context_length\":8192", handler.Requests.Single(r => r.Contains("/load")));
+        Assert.Contains("\"context_length\":8192", handler.Seen.Single(r => r.Request.RequestUri!.AbsolutePath.Contains("/load")).Body);
 
         Assert.Equal(1, await lifecycle.UnloadAllAsync());
-        Assert.Contains("{\"instance_id\":\"qwen3-8b\"}", handler.Requests.Last());
+        Assert.Contains("{\"instance_id\":\"qwen3-8b\"}", handler.Seen[^1].Body);
     }
 
     [Fact]
     public async Task Catalog_reads_live_tags_and_finds_a_key_by_its_base()
     {
-        var info = await new LmStudioModelCatalog(new HttpClient(new Handler(new() { ["/api/v1/models"] = Models }))
+        var info = await new LmStudioModelCatalog(new HttpClient(Handler(new() { ["/api/v1/models"] = Models }))
             { BaseAddress = new Uri("http://lm.test") }).GetAsync("qwen3-8b");
         Assert.Equal(["loaded", "ctx:32768"], LmStudioAvailabilityOverlay.LiveTags(info!));
         Assert.Equal(["trained_for_tool_use"], LmStudioAvailabilityOverlay.LiveCapabilities(info!));
