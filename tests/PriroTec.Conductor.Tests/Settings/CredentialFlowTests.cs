@@ -6,7 +6,6 @@ using Microsoft.Extensions.Options;
 using PriroTec.Conductor.AppPaths;
 using PriroTec.Conductor.Configuration;
 using PriroTec.Conductor.Dispatch;
-using PriroTec.Conductor.Dispatch.Process;
 using PriroTec.Conductor.Settings;
 using PriroTec.Conductor.Settings.Provisioning;
 using PriroTec.Conductor.Settings.Secrets;
@@ -20,13 +19,6 @@ public sealed class CredentialFlowTests : TempDirTest
     {
         public byte[] Protect(byte[] plain) => plain;
         public byte[] Unprotect(byte[] data) => data;
-    }
-
-    sealed class NoProcess : IProcessRunner
-    {
-        public Task<ProcessResult> RunAsync(string fileName, IReadOnlyList<string> arguments, string? workingDirectory = null,
-            IReadOnlyDictionary<string, string>? environment = null, Action<string>? onOutputLine = null,
-            Action<string>? onErrorLine = null, CancellationToken cancellationToken = default) => throw new NotSupportedException();
     }
 
     // Identity yerine: once bekletir, sonra yavaslatir, sonra ac anahtarla muhurlenmis PAT'i teslim eder
@@ -72,7 +64,7 @@ public sealed class CredentialFlowTests : TempDirTest
             .AddSingleton<ICredentialSlotStore>(new SqliteCredentialSlotStore(db))
             .AddSingleton<ILaneSeatStore>(new SqliteLaneSeatStore(db))
             .AddSingleton<IProjectRootStore>(new SqliteProjectRootStore(db))
-            .AddSingleton(sp => new ClaudeDesktopTarget(dir, new NoProcess(), sp.GetRequiredService<IOptions<ConductorOptions>>()))
+            .AddSingleton(sp => new ClaudeDesktopTarget(dir, new FakeProcess((_, _) => throw new NotSupportedException()), sp.GetRequiredService<IOptions<ConductorOptions>>()))
             .AddSingleton(identity)
             .AddSingleton<IParentProfileCatalog, Catalog>()
             .AddSingleton<ConductorSettings>()

@@ -6,23 +6,11 @@ using PriroTec.Conductor.Status;
 
 namespace PriroTec.Conductor.Tests.Status;
 
-public sealed class StatusProbesTests : IDisposable
+public sealed class StatusProbesTests : TempDirTest
 {
-    private readonly string dockerDir = Directory.CreateTempSubdirectory("conductor-docker-").FullName;
-
-    public void Dispose() => Directory.Delete(dockerDir, true);
-
     // Komut adina gore cevap veren surec kosucusu; cevabi olmayan komut baslatilamamis sayilir.
-    private sealed class Runner(Func<string, IReadOnlyList<string>, ProcessResult> answer) : IProcessRunner
-    {
-        public Task<ProcessResult> RunAsync(string fileName, IReadOnlyList<string> arguments, string? workingDirectory = null,
-            IReadOnlyDictionary<string, string>? environment = null, Action<string>? onOutputLine = null,
-            Action<string>? onErrorLine = null, CancellationToken cancellationToken = default) =>
-            Task.FromResult(answer(fileName, arguments));
-    }
-
     private StatusProbes Probes(Func<string, IReadOnlyList<string>, ProcessResult> answer) =>
-        new(new Runner(answer), Options.Create(new ConductorOptions()), windowsDockerConfigDir: dockerDir);
+        new(new FakeProcess(answer), Options.Create(new ConductorOptions()), windowsDockerConfigDir: dir);
 
     [Theory]
     [InlineData(0, "git version 2.49.0.windows.1", "saglikli")]
@@ -58,7 +46,7 @@ public sealed class StatusProbesTests : IDisposable
     [Fact]
     public async Task Harbor_RegisteredIdentityIsCheckedAgainstTheRegistry()
     {
-        File.WriteAllText(Path.Combine(dockerDir, "config.json"),
+        File.WriteAllText(Path.Combine(dir, "config.json"),
             """{"auths":{"https://Registry.Harbor.Example/v2/":{"auth":"dXNlcjpwYXNz"}}}""");
         var asked = new List<string>();
         var result = await Probes((file, args) =>
