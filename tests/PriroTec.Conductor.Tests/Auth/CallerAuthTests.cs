@@ -30,12 +30,6 @@ public sealed class CallerAuthTests
     public void Requirement_decides_who_passes(CallerIdentity caller, CallerRequirement requirement, string? denial)
         => Assert.Equal(denial, CallerAuth.DenialOf(caller, requirement));
 
-    sealed class Clock : TimeProvider
-    {
-        public DateTimeOffset Now { get; set; } = DateTimeOffset.UnixEpoch;
-        public override DateTimeOffset GetUtcNow() => Now;
-    }
-
     sealed class Identity(Func<string, IdentityPatValidation> answer) : IIdentityClient
     {
         public int Calls;
@@ -48,14 +42,14 @@ public sealed class CallerAuthTests
         }
     }
 
-    static GatewayCallerPatValidator Validator(IIdentityClient identity, Clock clock, bool enforce = true)
+    static GatewayCallerPatValidator Validator(IIdentityClient identity, TestClock clock, bool enforce = true)
         => new(identity, new CallerPatCache(clock), Options.Create(new ConductorOptions { Auth = { Enforce = enforce } }),
             NullLogger<GatewayCallerPatValidator>.Instance);
 
     [Fact]
     public async Task Pat_validation_is_cached_five_minutes_on_a_pass_and_thirty_seconds_on_a_miss()
     {
-        var clock = new Clock();
+        var clock = new TestClock();
         var identity = new Identity(pat => new(pat == "ts_pat_v1_good", 1, """["conductor:coordinate"]""", null, null, "ali", "key-1"));
         var validator = Validator(identity, clock);
 
@@ -78,7 +72,7 @@ public sealed class CallerAuthTests
     public async Task Unreachable_gateway_fails_closed_only_when_enforced(bool enforce, string? failure)
     {
         var identity = new Identity(_ => throw new HttpRequestException("down"));
-        var caller = await Validator(identity, new Clock(), enforce).ValidateAsync("ts_pat_v1_x", default);
+        var caller = await Validator(identity, new TestClock(), enforce).ValidateAsync("ts_pat_v1_x", default);
         Assert.Equal((failure, CallerKind.None), (caller.Failure, caller.Kind));
     }
 }

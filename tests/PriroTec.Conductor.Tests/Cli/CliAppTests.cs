@@ -143,7 +143,7 @@ public sealed class CliAppTests : TempDirTest
     private async Task<(int Code, string Out, string Err)> Run(Func<string, int, HttpResponseMessage> answer, params string[] args)
     {
         paths.Clear();
-        var clock = new Clock();
+        var clock = new TestClock { Now = new(2025, 1, 1, 0, 0, 0, TimeSpan.Zero) };
         var handler = new FakeHttp((request, _) =>
         {
             Assert.Equal(Token, request.Headers.Authorization?.Parameter);
@@ -157,10 +157,4 @@ public sealed class CliAppTests : TempDirTest
     }
 
     private static string[] Lines(string text) => text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-
-    private sealed class Clock : TimeProvider
-    {
-        public DateTimeOffset Now = new(2025, 1, 1, 0, 0, 0, TimeSpan.Zero);
-        public override DateTimeOffset GetUtcNow() => Now;
-    }
 }
