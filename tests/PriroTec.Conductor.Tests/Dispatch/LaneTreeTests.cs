@@ -8,12 +8,6 @@ namespace PriroTec.Conductor.Tests.Dispatch;
 
 public sealed class LaneTreeTests : TempDirTest
 {
-    private static async Task Git(string dir, params string[] args)
-    {
-        var result = await new ProcessRunner().RunAsync("git", ["-c", "user.name=t", "-c", "user.email=t@t", .. args], dir);
-        Assert.True(result.Success, result.Stderr);
-    }
-
     // Serit agaci: kok/uygulama-anahtari/prepare-serit; kabul edilmemis commit ve kirlilik olculur, kabulden sonra dal da silinir.
     [Fact]
     public async Task Lane_tree_is_listed_measured_and_removed_with_its_branch()
@@ -21,9 +15,9 @@ public sealed class LaneTreeTests : TempDirTest
         var repo = Directory.CreateDirectory(Path.Combine(dir, "repo")).FullName;
         var tree = Path.Combine(dir, "trees", "acme-app", "prepare-dev");
         const string branch = "conductor/prepare-acme-app-dev";
-        await Git(repo, "init", "-q", "-b", "main");
-        await Git(repo, "commit", "-q", "--allow-empty", "-m", "base");
-        await Git(repo, "worktree", "add", "-q", "-b", branch, tree);
+        Git(repo, "init", "-q", "-b", "main");
+        Git(repo, "commit", "-q", "--allow-empty", "-m", "base");
+        Git(repo, "worktree", "add", "-q", "-b", branch, tree);
         var provisioner = new WorktreeProvisioner(new ProcessRunner(), Options.Create(new ConductorOptions()), new RepoRootLock());
 
         var entry = Assert.Single(await provisioner.ListLaneWorktreesAsync(repo, default));
@@ -31,14 +25,14 @@ public sealed class LaneTreeTests : TempDirTest
         Assert.Equal(repo, await provisioner.LaneTreeRepoAsync(tree, default));
 
         File.WriteAllText(Path.Combine(tree, "a.txt"), "a");
-        await Git(tree, "add", "a.txt");
-        await Git(tree, "commit", "-q", "-m", "T#1 Faz 1: a");
+        Git(tree, "add", "a.txt");
+        Git(tree, "commit", "-q", "-m", "T#1 Faz 1: a");
         File.WriteAllText(Path.Combine(tree, "b.txt"), "b");
         var before = await provisioner.MeasureLaneTreeAsync(repo, tree, branch, default);
         Assert.Contains("T#1 Faz 1: a", Assert.Single(before.Unaccepted!));
         Assert.Contains("b.txt", before.Dirty);
 
-        await Git(repo, "merge", "-q", "--ff-only", branch);
+        Git(repo, "merge", "-q", "--ff-only", branch);
         var accepted = await provisioner.MeasureLaneTreeAsync(repo, tree, branch, default);
         Assert.Empty(accepted.Unaccepted!);
 

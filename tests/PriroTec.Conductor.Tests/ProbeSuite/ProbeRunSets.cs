@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json;
 using PriroTec.ProbeSuite.Orchestration;
 
@@ -52,15 +51,5 @@ internal static class ProbeRunSets
             localObservation = new { efforts = new[] { effort } },
         });
         Lines(Path.Combine(dir, "stdout.jsonl"), Result(summary));
-    }
-
-    public static string Git(string dir, params string[] args)
-    {
-        var info = new ProcessStartInfo("git") { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in args) info.ArgumentList.Add(a);
-        using var p = Process.Start(info)!;
-        var output = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return output.Trim();
     }
 }

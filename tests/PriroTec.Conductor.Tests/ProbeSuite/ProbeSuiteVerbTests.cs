@@ -1,5 +1,6 @@
 using System.Text.Json;
 using static PriroTec.Conductor.Tests.ProbeSuite.ProbeRunSets;
+using static PriroTec.Conductor.Tests.TempDirTest;
 
 namespace PriroTec.Conductor.Tests.ProbeSuite;
 
@@ -28,7 +29,7 @@ public class ProbeSuiteVerbTests
         File.WriteAllText(Path.Combine(repo, "src", "a.cs"), "class A {}");
         File.WriteAllText(Path.Combine(repo, "src", "secret", "s.txt"), "gizli");
         Git(repo, "add", "-A");
-        Git(repo, "-c", "user.name=t", "-c", "user.email=t@t", "commit", "-qm", "taban");
+        Git(repo, "commit", "-qm", "taban");
         var baseline = Git(repo, "rev-parse", "HEAD");
         var scenarios = Path.Combine(repo, "client", "conductor", "probe-suite", "Scenarios");
         Json(Path.Combine(scenarios, "c-code-tasks.json"), new
@@ -37,7 +38,7 @@ public class ProbeSuiteVerbTests
         });
         File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(scenarios, "c-code-acceptance")).FullName, "T.cs"), "class T {}");
         Git(repo, "add", "-A");
-        Git(repo, "-c", "user.name=t", "-c", "user.email=t@t", "commit", "-qm", "senaryo");
+        Git(repo, "commit", "-qm", "senaryo");
         var pack = Path.Combine(TempDir(), "pack");
 
         Assert.Equal(0, Run("fixtures-pack", "--out", pack, "--repo-root", repo));

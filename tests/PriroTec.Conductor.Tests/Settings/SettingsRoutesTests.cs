@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Builder;
@@ -21,7 +20,7 @@ public sealed class SettingsRoutesTests : TempDirTest
             return Results.Json(new { succeeded = true, result = new { valid = scopes is not null, scopes, keyId = "k1", userName = "u" } });
         }));
         var repo = Directory.CreateDirectory(Path.Combine(dir, "roots", "a")).FullName;
-        Process.Start("git", ["init", "-q", repo])!.WaitForExit();
+        Git(repo, "init", "-q");
         var data = Path.Combine(dir, "data");
         await TestHosts.RunConductorAsync(dir, async app =>
         {

@@ -1,37 +1,21 @@
-using System.Diagnostics;
 using PriroTec.Conductor.Dispatch.Process;
 using PriroTec.Conductor.Errors;
 using PriroTec.Conductor.Status;
 
 namespace PriroTec.Conductor.Tests.Status;
 
-public sealed class ScopeManifestCommitTests : IDisposable
+public sealed class ScopeManifestCommitTests : TempDirTest
 {
     private const string File = "worktree-scopes.json";
-    private readonly string repo = Directory.CreateTempSubdirectory("conductor-scope-").FullName;
-
-    public void Dispose() => Directory.Delete(repo, true);
-
-    private string Git(params string[] args)
-    {
-        var info = new ProcessStartInfo("git") { WorkingDirectory = repo, RedirectStandardOutput = true };
-        foreach (var a in args) info.ArgumentList.Add(a);
-        using var p = Process.Start(info)!;
-        var output = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        Assert.Equal(0, p.ExitCode);
-        return output.Trim();
-    }
-
     private string Base()
     {
-        Git("init", "-q", "-b", "main");
-        Git("config", "user.name", "t");
-        Git("config", "user.email", "t@t");
-        System.IO.File.WriteAllText(Path.Combine(repo, File), "{}\n");
-        Git("add", File);
-        Git("commit", "-q", "-m", "taban");
-        return Git("rev-parse", "HEAD");
+        Git(dir, "init", "-q", "-b", "main");
+        Git(dir, "config", "user.name", "t");
+        Git(dir, "config", "user.email", "t@t");
+        System.IO.File.WriteAllText(Path.Combine(dir, File), "{}\n");
+        Git(dir, "add", File);
+        Git(dir, "commit", "-q", "-m", "taban");
+        return Git(dir, "rev-parse", "HEAD");
     }
 
     [Fact]
@@ -41,15 +25,15 @@ public sealed class ScopeManifestCommitTests : IDisposable
         var committer = new ScopeManifestCommitter(new ProcessRunner());
         const string text = "{ \"web\": { \"cone\": [\"src/web\"] } }\n";
 
-        var commit = await committer.CommitAsync(repo, File, baseCommit, text, "kapsam kaydi ekle web", CancellationToken.None);
+        var commit = await committer.CommitAsync(dir, File, baseCommit, text, "kapsam kaydi ekle web", CancellationToken.None);
 
-        Assert.Equal(baseCommit, Git("rev-parse", commit + "^"));
-        Assert.Equal(text.Trim(), Git("show", commit + ":" + File));
-        Assert.Equal("kapsam kaydi ekle web", Git("log", "-1", "--format=%s"));
+        Assert.Equal(baseCommit, Git(dir, "rev-parse", commit + "^"));
+        Assert.Equal(text.Trim(), Git(dir, "show", commit + ":" + File));
+        Assert.Equal("kapsam kaydi ekle web", Git(dir, "log", "-1", "--format=%s"));
 
         var moved = await Assert.ThrowsAsync<ConductorException>(() =>
-            committer.CommitAsync(repo, File, baseCommit, "{}\n", "tekrar", CancellationToken.None));
+            committer.CommitAsync(dir, File, baseCommit, "{}\n", "tekrar", CancellationToken.None));
         Assert.Equal("scope.apply.base.moved", moved.Code);
-        Assert.Equal(commit, Git("rev-parse", "HEAD"));
+        Assert.Equal(commit, Git(dir, "rev-parse", "HEAD"));
     }
 }
