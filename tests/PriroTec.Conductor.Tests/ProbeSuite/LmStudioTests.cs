@@ -3,7 +3,7 @@ using PriroTec.LmStudio;
 
 namespace PriroTec.Conductor.Tests.ProbeSuite;
 
-public class LmStudioTests
+public class LmStudioTests : TempDirTest
 {
     /// <summary>Istegi kaydeden ve yol basina sabit govde donen sahte LM Studio.</summary>
     private static FakeHttp Handler(Dictionary<string, string> bodies) => new((request, _) =>
@@ -54,9 +54,8 @@ public class LmStudioTests
     [Fact]
     public void Disk_config_is_located_by_model_key_and_unchecked_fields_stay_unset()
     {
-        var root = Directory.CreateTempSubdirectory("lmcfg").FullName;
-        var dir = Directory.CreateDirectory(Path.Combine(root, "lmstudio-community", "Qwen3-8B-GGUF")).FullName;
-        File.WriteAllText(Path.Combine(dir, "Qwen3-8B-Q4_K_M.gguf.json"), """
+        var model = Directory.CreateDirectory(Path.Combine(dir, "lmstudio-community", "Qwen3-8B-GGUF")).FullName;
+        File.WriteAllText(Path.Combine(model, "Qwen3-8B-Q4_K_M.gguf.json"), """
             { "load": { "fields": [ { "key": "llm.load.contextLength", "value": 32768 },
                 { "key": "llm.load.llama.kCacheQuantizationType", "value": { "checked": true, "value": "q8_0" } },
                 { "key": "llm.load.llama.vCacheQuantizationType", "value": { "checked": false, "value": "q4_0" } } ] },
@@ -64,10 +63,10 @@ public class LmStudioTests
                 { "key": "llm.prediction.topKSampling", "value": 20 } ] } }
             """);
 
-        var snapshot = LoadConfigProbe.Locate("qwen/qwen3-8b", root);
+        var snapshot = LoadConfigProbe.Locate("qwen/qwen3-8b", dir);
         Assert.Equal(LoadConfigState.SingleMatched, snapshot.State);
         Assert.Equal((32768L, "q8_0", (string?)null), (snapshot.ContextLength!.Value, snapshot.KCacheQuantization, snapshot.VCacheQuantization));
         Assert.Equal((0.6, 20), (snapshot.Prediction!.Temperature!.Value, snapshot.Prediction.TopK!.Value));
-        Assert.Equal(LoadConfigState.None, LoadConfigProbe.Locate("gemma-3", root).State);
+        Assert.Equal(LoadConfigState.None, LoadConfigProbe.Locate("gemma-3", dir).State);
     }
 }

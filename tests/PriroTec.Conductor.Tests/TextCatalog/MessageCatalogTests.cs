@@ -3,7 +3,7 @@ using PriroTec.TextCatalog;
 namespace PriroTec.Conductor.Tests.TextCatalog;
 
 #pragma warning disable CS0618 // Format, Validate, MessageSpec: eski ama calisan yuzey
-public sealed class MessageCatalogTests
+public sealed class MessageCatalogTests : TempDirTest
 {
     private static readonly string[] Languages = ["en", "tr"];
 
@@ -42,29 +42,21 @@ public sealed class MessageCatalogTests
     [Fact]
     public void The_usage_scanner_finds_missing_unused_and_mismatched_keys()
     {
-        var root = Directory.CreateTempSubdirectory("catalog-scan-").FullName;
-        try
-        {
-            File.WriteAllText(Path.Combine(root, "Use.cs"), """
-                var a = messages.Text("greet.hello", ("name", "a, (b)") /* ) */);
-                var b = messages.Text("greet.missing");
-                var c = messages.Text(key: "greet.hello", ("who", x));
-                var d = messages.Text("greet.hello", values);
-                """);
-            var report = MessageKeyUsageScanner.Scan(Load(), [root], runtimeKeys: ["greet.runtime"]);
+        File.WriteAllText(Path.Combine(dir, "Use.cs"), """
+            var a = messages.Text("greet.hello", ("name", "a, (b)") /* ) */);
+            var b = messages.Text("greet.missing");
+            var c = messages.Text(key: "greet.hello", ("who", x));
+            var d = messages.Text("greet.hello", values);
+            """);
+        var report = MessageKeyUsageScanner.Scan(Load(), [dir], runtimeKeys: ["greet.runtime"]);
 
-            Assert.False(report.IsClean);
-            Assert.Equal(4, report.UsageCount);
-            Assert.Equal("greet.missing", Assert.Single(report.MissingFromCatalog).Key);
-            Assert.Equal(["greet.bye"], report.UnusedInCatalog);
-            Assert.Equal(["greet.runtime"], report.DeclaredNotInCatalog);
-            Assert.Equal(3, Assert.Single(report.ParameterMismatches).Usage.Line);
-            Assert.Single(report.UnevaluatedParameters);
-        }
-        finally
-        {
-            Directory.Delete(root, true);
-        }
+        Assert.False(report.IsClean);
+        Assert.Equal(4, report.UsageCount);
+        Assert.Equal("greet.missing", Assert.Single(report.MissingFromCatalog).Key);
+        Assert.Equal(["greet.bye"], report.UnusedInCatalog);
+        Assert.Equal(["greet.runtime"], report.DeclaredNotInCatalog);
+        Assert.Equal(3, Assert.Single(report.ParameterMismatches).Usage.Line);
+        Assert.Single(report.UnevaluatedParameters);
     }
 
     [Theory]
