@@ -31,14 +31,13 @@ Instance Load(ModelSpec s, long? ctx, bool? flash)
 }
 
 // Istek modeli yuklu degilse JIT yuklenir (LM Studio varsayilani); katalogda yoksa null.
-Instance? Serve(string? key)
-{
-    var s = Find(key);
-    if (s is null) return null;
-    return Of(s).FirstOrDefault() ?? Load(s, null, null);
-}
+Instance? Serve(string? key) => Find(key) is { } s ? Of(s).FirstOrDefault() ?? Load(s, null, null) : null;
 
 JsonObject Config(Instance i) => new() { ["context_length"] = i.ContextLength, ["flash_attention"] = i.FlashAttention };
+
+// Istem: son kullanici iletisinin metni; girdi tokeni: sistem metni + tum iletiler.
+string Prompt(JsonObject body) => Text((body["messages"] as JsonArray ?? []).LastOrDefault(m => (string?)m?["role"] == "user")?["content"]);
+int InputTokens(JsonObject body) => Tokens(Text(body["system"]) + string.Concat((body["messages"] as JsonArray ?? []).Select(m => Text(m?["content"]))));
 
 app.MapGet("/api/v1/models", () => Results.Json(new
 {
@@ -98,10 +97,8 @@ app.MapPost("/api/v0/chat/completions", async (JsonObject body, CancellationToke
 {
     var inst = Serve((string?)body["model"]);
     if (inst is null) return Error(404, $"Model '{body["model"]}' not found");
-    var messages = body["messages"] as JsonArray ?? [];
-    var prompt = Text(messages.LastOrDefault(m => (string?)m?["role"] == "user")?["content"]);
-    var g = await GenerateAsync(inst, prompt, (int?)body["max_tokens"] ?? -1, ct);
-    var input = Tokens(string.Concat(messages.Select(m => Text(m?["content"]))));
+    var g = await GenerateAsync(inst, Prompt(body), (int?)body["max_tokens"] ?? -1, ct);
+    var input = InputTokens(body);
     return Results.Json(new JsonObject
     {
         ["id"] = "chatcmpl-" + Guid.NewGuid().ToString("N")[..12], ["object"] = "chat.completion",
@@ -123,7 +120,7 @@ app.MapPost("/api/v0/chat/completions", async (JsonObject body, CancellationToke
 });
 
 app.MapPost("/v1/messages/count_tokens", (JsonObject body) =>
-    Results.Json(new { input_tokens = Tokens(Text(body["system"]) + string.Concat((body["messages"] as JsonArray ?? []).Select(m => Text(m?["content"])))) }));
+    Results.Json(new { input_tokens = InputTokens(body) }));
 
 app.MapPost("/v1/messages", async (JsonObject body, HttpContext http, CancellationToken ct) =>
 {
@@ -133,15 +130,14 @@ app.MapPost("/v1/messages", async (JsonObject body, HttpContext http, Cancellati
     if ((string?)body["output_config"]?["effort"] is { } effort)
     {
         // Modelin desteklemedigi akil yurutme ayari: destek listesi yoksa atlanir, varsa 'medium'a (ya da ilkine) duser.
-        var allowed = specs.FirstOrDefault(x => x.Key == inst.Key)?.Reasoning ?? [];
+        var allowed = Find(inst.Key)!.Reasoning ?? [];
         if (allowed.Length == 0) ServerLog($"[WARN] [{inst.Key}] Reasoning setting '{effort}' is not supported by this model. Skipping");
         else if (!allowed.Contains(effort))
             ServerLog($"[WARN] [{inst.Key}] Reasoning setting '{effort}' is not supported. Supported settings: {string.Join(", ", allowed.Select(a => $"'{a}'"))}. " +
                 $"Falling back to reasoning setting '{(allowed.Contains("medium") ? "medium" : allowed[0])}'");
     }
-    var messages = body["messages"] as JsonArray ?? [];
-    var prompt = Text(messages.LastOrDefault(m => (string?)m?["role"] == "user")?["content"]);
-    var input = Tokens(Text(body["system"]) + string.Concat(messages.Select(m => Text(m?["content"]))));
+    var prompt = Prompt(body);
+    var input = InputTokens(body);
     var id = "msg_" + Guid.NewGuid().ToString("N")[..24];
     if ((bool?)body["stream"] != true)
     {
