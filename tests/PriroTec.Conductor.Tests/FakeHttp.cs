@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace PriroTec.Conductor.Tests;
 
@@ -13,6 +14,14 @@ internal sealed class FakeHttp(Func<HttpRequestMessage, string, HttpResponseMess
         var body = request.Content is null ? "" : await request.Content.ReadAsStringAsync(ct);
         Seen.Add((request, body));
         return answer(request, body);
+    }
+
+    // Adli istemcisi bu uca giden IHttpClientFactory
+    public IHttpClientFactory Factory(string name, string? baseUrl)
+    {
+        var services = new ServiceCollection();
+        services.AddHttpClient(name, c => { if (baseUrl is not null) c.BaseAddress = new Uri(baseUrl); }).ConfigurePrimaryHttpMessageHandler(() => this);
+        return services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
     }
 
     public static HttpResponseMessage Json(string json, HttpStatusCode status = HttpStatusCode.OK) =>

@@ -1,5 +1,4 @@
 using System.Net;
-using Microsoft.Extensions.DependencyInjection;
 using PriroTec.Conductor.Dispatch.Discovery;
 using PriroTec.Conductor.Dispatch.Local;
 using PriroTec.Conductor.Probes;
@@ -19,17 +18,15 @@ public sealed class LocalModelDiscoveryTests : TempDirTest
         candidates.Set("gemma", true, null);
         var (register, ledger, snapshot) = (new SqliteProbeRegisterStore(db), new SqliteStoreMigrationLedger(db), new SqliteLmStudioCatalogSnapshotStore(db));
         LocalCatalogCandidateMigration.Run(register, candidates, ledger);
-        var services = new ServiceCollection();
-        services.AddHttpClient(LmStudioHttpClient.Name, c => c.BaseAddress = new Uri("http://lm.test"))
-            .ConfigurePrimaryHttpMessageHandler(() => new FakeHttp((_, _) => new HttpResponseMessage(HttpStatusCode.OK)
-            {
-                Content = new StringContent("""
-                    {"models":[{"key":"qwen","loaded_instances":[{"id":"qwen","config":{"context_length":32768}}],"capabilities":{"vision":true}},
-                               {"key":"gemma@q4","loaded_instances":[]}]}
-                    """)
-            }));
+        var lmStudio = new FakeHttp((_, _) => new HttpResponseMessage(HttpStatusCode.OK)
+        {
+            Content = new StringContent("""
+                {"models":[{"key":"qwen","loaded_instances":[{"id":"qwen","config":{"context_length":32768}}],"capabilities":{"vision":true}},
+                           {"key":"gemma@q4","loaded_instances":[]}]}
+                """)
+        });
         var discovery = new ModelDiscoveryService([new LocalModelDiscoveryProvider(
-            services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>(), register, candidates, ledger, snapshot)]);
+            lmStudio.Factory(LmStudioHttpClient.Name, "http://lm.test"), register, candidates, ledger, snapshot)]);
         var models = new SqliteModelConfigStore(db);
 
         await ModelDiscoveryEndpoints.PostDiscover("local", discovery, models, default);

@@ -1,5 +1,4 @@
 using System.Net;
-using Microsoft.Extensions.DependencyInjection;
 using PriroTec.Conductor.Dispatch.Local;
 
 namespace PriroTec.Conductor.Tests.Local;
@@ -13,14 +12,9 @@ public class LmStudioBackendTests
           {"key":"gemma","loaded_instances":[]}]}
         """;
 
-    static IHttpClientFactory Factory(string? baseUrl, HttpStatusCode status = HttpStatusCode.OK)
-    {
-        var services = new ServiceCollection();
-        services.AddHttpClient(LmStudioHttpClient.Name, c => { if (baseUrl is not null) c.BaseAddress = new Uri(baseUrl); })
-            .ConfigurePrimaryHttpMessageHandler(() => new FakeHttp((request, _) =>
-                new HttpResponseMessage(request.RequestUri!.AbsolutePath == "/api/v1/models" ? status : HttpStatusCode.NotFound) { Content = new StringContent(Models) }));
-        return services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
-    }
+    static IHttpClientFactory Factory(string? baseUrl, HttpStatusCode status = HttpStatusCode.OK) => new FakeHttp((request, _) =>
+        new HttpResponseMessage(request.RequestUri!.AbsolutePath == "/api/v1/models" ? status : HttpStatusCode.NotFound) { Content = new StringContent(Models) })
+        .Factory(LmStudioHttpClient.Name, baseUrl);
 
     [Theory]
     [InlineData(null, HttpStatusCode.OK, null, "unmeasured")]

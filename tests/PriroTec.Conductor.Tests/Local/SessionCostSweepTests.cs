@@ -1,4 +1,3 @@
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using PriroTec.Conductor.Dispatch.SessionCosts;
 using PriroTec.Conductor.Dispatch.Turns;
@@ -24,11 +23,8 @@ public sealed class SessionCostSweepTests : TempDirTest
         await new SessionTranscriptScanner([new LocalSessionTranscriptSource(() => Path.Combine(dir, "projects"))], store,
             new ClaudeTurnSessionDriver(), NullLogger<SessionTranscriptScanner>.Instance).ScanAsync();
         var gateway = new FakeHttp((_, _) => FakeHttp.Json("""{"sessions":[{"sessionId":"s1","status":"created"}]}"""));
-        var services = new ServiceCollection();
-        services.AddHttpClient(GatewayTurnSummaryClient.ClientName, c => c.BaseAddress = new Uri("http://gw.test/api/"))
-            .ConfigurePrimaryHttpMessageHandler(() => gateway);
         var sender = new SessionCostSender(new SqliteTurnLedger(db), store, folders,
-            new GatewaySessionCostClient(services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>()),
+            new GatewaySessionCostClient(gateway.Factory(GatewayTurnSummaryClient.ClientName, "http://gw.test/api/")),
             NullLogger<SessionCostSender>.Instance);
 
         var sweep = await sender.SweepAsync();
