@@ -9,6 +9,9 @@ public abstract class TempDirTest : IDisposable
 {
     protected readonly string dir = Directory.CreateTempSubdirectory("conductor-test-").FullName;
 
+    // test klasorunun altinda yeni bos klasor
+    protected string TempDir() => Directory.CreateDirectory(Path.Combine(dir, Path.GetRandomFileName())).FullName;
+
     // klasorde semasi kurulmus conductor.db
     public static SqliteConnectionFactory Database(string folder)
     {

@@ -8,7 +8,7 @@ using static PriroTec.Conductor.Tests.ProbeSuite.ProbeRunSets;
 
 namespace PriroTec.Conductor.Tests.ProbeSuite;
 
-public class ProbeRulesTests
+public class ProbeRulesTests : TempDirTest
 {
     public const string CodeScenario = """
         { "scenarioId": "c-code-tasks", "toolSurface": ["Bash"],

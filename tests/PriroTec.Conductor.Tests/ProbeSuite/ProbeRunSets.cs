@@ -10,8 +10,6 @@ internal static class ProbeRunSets
     public static int Run(params string[] args) =>
         (int)typeof(ProbeInputException).Assembly.EntryPoint!.Invoke(null, [args])!;
 
-    public static string TempDir() => Directory.CreateTempSubdirectory("probe-test").FullName;
-
     public static void Json(string path, object value)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);

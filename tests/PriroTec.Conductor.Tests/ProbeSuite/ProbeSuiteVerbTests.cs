@@ -1,10 +1,9 @@
 using System.Text.Json;
 using static PriroTec.Conductor.Tests.ProbeSuite.ProbeRunSets;
-using static PriroTec.Conductor.Tests.TempDirTest;
 
 namespace PriroTec.Conductor.Tests.ProbeSuite;
 
-public class ProbeSuiteVerbTests
+public class ProbeSuiteVerbTests : TempDirTest
 {
     [Theory]
     [InlineData(0, "--help")]
@@ -78,7 +77,7 @@ public class ProbeSuiteVerbTests
         Assert.Equal(2, row.GetProperty("set_count").GetInt32());
 
         // Turetim ciktisi servisin backfill govdesidir.
-        var store = new PriroTec.Conductor.Probes.SqliteProbeRegisterStore(TempDirTest.Database(root));
+        var store = new PriroTec.Conductor.Probes.SqliteProbeRegisterStore(Database(root));
         Assert.Equal(1, new PriroTec.Conductor.Probes.ProbeRegisterService(store).Backfill(File.ReadAllText(outFile)).Value!.Imported);
         Assert.Equal((2, "GECER"), (store.ByModel("m1").Single().SetCount, store.ByModel("m1").Single().ResultClass));
     }

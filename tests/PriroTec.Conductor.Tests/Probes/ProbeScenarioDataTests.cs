@@ -5,7 +5,7 @@ using static PriroTec.Conductor.Tests.ProbeSuite.ProbeRunSets;
 namespace PriroTec.Conductor.Tests.Probes;
 
 /// <summary>Ikiliyle gelen senaryo verisi okuyucularinin bekledigi bicimde ve sozlesme denetiminden gecer.</summary>
-public class ProbeScenarioDataTests
+public class ProbeScenarioDataTests : TempDirTest
 {
     [Fact]
     public void Shipped_review_and_code_scenarios_load_with_their_diffs_and_acceptance_assets()
