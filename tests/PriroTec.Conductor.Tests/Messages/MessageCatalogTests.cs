@@ -239,8 +239,7 @@ public sealed class MessageCatalogTests
     public void Every_key_the_service_uses_renders_in_both_languages()
     {
         ConductorMessages.Load();
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "PriroTec.Conductor.sln"))) root = Path.GetDirectoryName(root)!;
+        var root = TestRepo.Root;
         var rendered = Rendered.Select(r => r.Split(':')).ToDictionary(p => p[0], p => p.Length > 1 ? p[1].Split(' ', StringSplitOptions.RemoveEmptyEntries) : []);
         bool Mine(string key) => !Pending.Contains(key.Split('.', '#', '@')[0]);
         foreach (var language in ConductorMessages.Languages)

@@ -15,16 +15,9 @@ public class ProbeScenarioDataTests : TempDirTest
         Assert.Contains(cases.Cases, c => !c.IsDefective);
         Assert.All(cases.Cases, c => Assert.True(File.Exists(Path.Combine(scenarios, "d-review-cases", c.Diff!))));
         // c-code-tasks.json cikti kopyasini ProbeSuiteVerbTests gecici olarak degistirir; kaynaktan okunur.
-        var source = Path.Combine(Repo(), "005_PriroTecProbeSuite", "src", "client", "conductor", "probe-suite", "Scenarios");
+        var source = Path.Combine(TestRepo.Root, "005_PriroTecProbeSuite", "src", "client", "conductor", "probe-suite", "Scenarios");
         Assert.All(CodeTaskScenario.Load(Path.Combine(source, "c-code-tasks.json")).Tasks,
             t => Assert.True(File.Exists(Path.Combine(source, t.Acceptance!.Asset))));
-    }
-
-    private static string Repo()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(dir.FullName, "005_PriroTecProbeSuite"))) dir = dir.Parent!;
-        return dir.FullName;
     }
 
     [Fact]
