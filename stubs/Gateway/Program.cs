@@ -37,7 +37,6 @@ var api = app.MapGroup("/api").AddEndpointFilter(async (ctx, next) =>
 // ---- agent-ops: gorevler ----
 JsonObject? Task(string id) => store.List("tasks").OfType<JsonObject>().FirstOrDefault(t =>
     int.TryParse(id, out var n) ? (int?)t["number"] == n : Is(t["taskRef"], id));
-JsonObject? Phase(JsonObject? t, int m) => (t?["phases"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(p => (int?)p["number"] == m);
 IEnumerable<JsonObject> Phases(JsonObject t) => (t["phases"] as JsonArray ?? []).OfType<JsonObject>();
 string Progress(JsonObject p) => $"{(p["checklist"] as JsonArray ?? []).Count(c => Truthy(c?["isDone"]))}/{(p["checklist"] as JsonArray ?? []).Count}";
 

@@ -65,6 +65,10 @@ public sealed class Store
         return pat;
     }
 
+    /// <summary>Gorevin numarali fazi ya da null.</summary>
+    public static JsonObject? Phase(JsonNode? task, int number) =>
+        (task?["phases"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(p => (int?)p["number"] == number);
+
     public static string? Str(JsonNode? n) => n switch
     {
         null => null,
