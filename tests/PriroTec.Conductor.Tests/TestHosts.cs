@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 using PriroTec.Conductor.Hosting;
 
 namespace PriroTec.Conductor.Tests;
@@ -24,11 +25,12 @@ internal static class TestHosts
         }
     }
 
-    // Sahte Gateway: testin verdigi uclarla kalkar
-    public static async Task<WebApplication> StartFakeAsync(Action<WebApplication> map)
+    // Kucuk sunucu (sahte Gateway ya da tek uc): testin verdigi servisler ve uclarla kalkar
+    public static async Task<WebApplication> StartLocalAsync(Action<WebApplication> map, Action<IServiceCollection>? services = null)
     {
         var builder = WebApplication.CreateSlimBuilder();
-        builder.Configuration["Kestrel:Endpoints:Http:Url"] = "http://127.0.0.1:0";
+        builder.Configuration["Kestrel:Endpoints:Http:Url"] = "http://127.0.0.1:0"; // servisin appsettings 5100 adresi ezilir
+        services?.Invoke(builder.Services);
         var fake = builder.Build();
         map(fake);
         await fake.StartAsync();

@@ -1,8 +1,6 @@
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using PriroTec.Conductor.Configuration;
 using PriroTec.Conductor.Dispatch.Local;
@@ -19,15 +17,13 @@ public class LocalAnthropicProxyTests
     {
         var upstream = new FakeHttp((_, _) => new HttpResponseMessage(HttpStatusCode.OK)
         { Content = new StringContent(sse, Encoding.UTF8, "text/event-stream") });
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Configuration["Kestrel:Endpoints:Http:Url"] = "http://127.0.0.1:0"; // servisin appsettings 5100 adresi ezilir
-        builder.Services.AddSingleton<LocalAnthropicObservations>();
-        builder.Services.AddOptions<ConductorOptions>();
-        builder.Services.AddHttpClient(LocalAnthropicProxy.HttpClientName, c => c.BaseAddress = new Uri("http://lm.test"))
-            .ConfigurePrimaryHttpMessageHandler(() => upstream);
-        await using var app = builder.Build();
-        app.MapLocalAnthropicProxy();
-        await app.StartAsync();
+        await using var app = await TestHosts.StartLocalAsync(a => a.MapLocalAnthropicProxy(), services =>
+        {
+            services.AddSingleton<LocalAnthropicObservations>();
+            services.AddOptions<ConductorOptions>();
+            services.AddHttpClient(LocalAnthropicProxy.HttpClientName, c => c.BaseAddress = new Uri("http://lm.test"))
+                .ConfigurePrimaryHttpMessageHandler(() => upstream);
+        });
         using var http = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
 
         var response = await http.PostAsync("/local-anthropic/v1/messages", new StringContent(

@@ -13,7 +13,7 @@ public sealed class SettingsRoutesTests : TempDirTest
     [Fact]
     public async Task Settings_routes_run_through_the_host_with_session_and_gateway_pats()
     {
-        await using var fake = await TestHosts.StartFakeAsync(gateway => gateway.MapPost("/api/identity/pat/validate", async (HttpContext c) =>
+        await using var fake = await TestHosts.StartLocalAsync(gateway => gateway.MapPost("/api/identity/pat/validate", async (HttpContext c) =>
         {
             var pat = (await c.Request.ReadFromJsonAsync<Dictionary<string, string>>())!["credential"];
             var scopes = pat == "ts_pat_v1_coord" ? "p:conductor:coordinate" : pat == "ts_pat_v1_lane" ? "p:conductor:lane" : null;

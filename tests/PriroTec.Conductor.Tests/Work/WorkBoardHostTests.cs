@@ -30,7 +30,7 @@ public sealed class WorkBoardHostTests : TempDirTest
     public async Task WorkBoard_Pending_Issues_Readiness_Notice_RunThroughTheHost()
     {
         var questions = new List<object>();
-        await using var gateway = await TestHosts.StartFakeAsync(gateway =>
+        await using var gateway = await TestHosts.StartLocalAsync(gateway =>
         {
             gateway.MapGet("/api/agent-ops/issues/{p}", () => Ok(new { items = new[] { Issue }, total = 1 }));
             gateway.MapGet("/api/agent-ops/issues/{p}/ref/{r}", () => Ok(new { issue = Issue, criteria = Array.Empty<object>(), links = Array.Empty<object>() }));
