@@ -1,51 +1,32 @@
 using System.Net;
-using Microsoft.Extensions.DependencyInjection;
 using PriroTec.Conductor.Dispatch.Discovery;
 using PriroTec.Conductor.Dispatch.Local;
-using PriroTec.Conductor.Persistence;
 using PriroTec.Conductor.Probes;
 using PriroTec.Conductor.Settings;
 
 namespace PriroTec.Conductor.Tests.Discovery;
 
 // POST /models/discover local: aday modeller LM Studio katalogundaki durumlariyla ModelConfig'e yazilir
-public sealed class LocalModelDiscoveryTests : IDisposable
+public sealed class LocalModelDiscoveryTests : TempDirTest
 {
-    readonly string dir = Directory.CreateTempSubdirectory().FullName;
-
-    public void Dispose()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(dir, true);
-    }
-
-    sealed class LmStudio : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
-            {
-                Content = new StringContent("""
-                    {"models":[{"key":"qwen","loaded_instances":[{"id":"qwen","config":{"context_length":32768}}],"capabilities":{"vision":true}},
-                               {"key":"gemma@q4","loaded_instances":[]}]}
-                    """)
-            });
-    }
-
     [Fact]
     public async Task DiscoverMergesCandidatesWithLiveState()
     {
-        var db = new SqliteConnectionFactory(Path.Combine(dir, "conductor.db"));
-        new ConductorDbBootstrapper(db).Initialize();
+        var db = Database(dir);
         var candidates = new SqliteLocalModelCandidateStore(db);
         candidates.Set("qwen", true, "Qwen 3");
         candidates.Set("gemma", true, null);
         var (register, ledger, snapshot) = (new SqliteProbeRegisterStore(db), new SqliteStoreMigrationLedger(db), new SqliteLmStudioCatalogSnapshotStore(db));
         LocalCatalogCandidateMigration.Run(register, candidates, ledger);
-        var services = new ServiceCollection();
-        services.AddHttpClient(LmStudioHttpClient.Name, c => c.BaseAddress = new Uri("http://lm.test"))
-            .ConfigurePrimaryHttpMessageHandler(() => new LmStudio());
+        var lmStudio = new FakeHttp((_, _) => new HttpResponseMessage(HttpStatusCode.OK)
+        {
+            Content = new StringContent("""
+                {"models":[{"key":"qwen","loaded_instances":[{"id":"qwen","config":{"context_length":32768}}],"capabilities":{"vision":true}},
+                           {"key":"gemma@q4","loaded_instances":[]}]}
+                """)
+        });
         var discovery = new ModelDiscoveryService([new LocalModelDiscoveryProvider(
-            services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>(), register, candidates, ledger, snapshot)]);
+            lmStudio.Factory(LmStudioHttpClient.Name, "http://lm.test"), register, candidates, ledger, snapshot)]);
         var models = new SqliteModelConfigStore(db);
 
         await ModelDiscoveryEndpoints.PostDiscover("local", discovery, models, default);

@@ -1,5 +1,4 @@
 using System.Net;
-using Microsoft.Extensions.DependencyInjection;
 using PriroTec.Conductor.Dispatch.Local;
 
 namespace PriroTec.Conductor.Tests.Local;
@@ -13,20 +12,9 @@ public class LmStudioBackendTests
           {"key":"gemma","loaded_instances":[]}]}
         """;
 
-    static IHttpClientFactory Factory(string? baseUrl, HttpStatusCode status = HttpStatusCode.OK)
-    {
-        var services = new ServiceCollection();
-        services.AddHttpClient(LmStudioHttpClient.Name, c => { if (baseUrl is not null) c.BaseAddress = new Uri(baseUrl); })
-            .ConfigurePrimaryHttpMessageHandler(() => new Reply(status));
-        return services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
-    }
-
-    sealed class Reply(HttpStatusCode status) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            Task.FromResult(new HttpResponseMessage(request.RequestUri!.AbsolutePath == "/api/v1/models" ? status : HttpStatusCode.NotFound)
-            { Content = new StringContent(Models) });
-    }
+    static IHttpClientFactory Factory(string? baseUrl, HttpStatusCode status = HttpStatusCode.OK) => new FakeHttp((request, _) =>
+        new HttpResponseMessage(request.RequestUri!.AbsolutePath == "/api/v1/models" ? status : HttpStatusCode.NotFound) { Content = new StringContent(Models) })
+        .Factory(LmStudioHttpClient.Name, baseUrl);
 
     [Theory]
     [InlineData(null, HttpStatusCode.OK, null, "unmeasured")]

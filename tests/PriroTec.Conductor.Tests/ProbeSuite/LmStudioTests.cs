@@ -1,24 +1,13 @@
 using System.Net;
-using System.Text;
 using PriroTec.LmStudio;
 
 namespace PriroTec.Conductor.Tests.ProbeSuite;
 
-public class LmStudioTests
+public class LmStudioTests : TempDirTest
 {
     /// <summary>Istegi kaydeden ve yol basina sabit govde donen sahte LM Studio.</summary>
-    private sealed class Handler(Dictionary<string, string> bodies) : HttpMessageHandler
-    {
-        public List<string> Requests { get; } = [];
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            Requests.Add($"{request.Method} {request.RequestUri!.AbsolutePath} {(request.Content is null ? "" : await request.Content.ReadAsStringAsync(ct))}");
-            return bodies.TryGetValue(request.RequestUri.AbsolutePath, out var body)
-                ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body, Encoding.UTF8, "application/json") }
-                : new HttpResponseMessage(HttpStatusCode.NotFound);
-        }
-    }
+    private static FakeHttp Handler(Dictionary<string, string> bodies) => new((request, _) =>
+        bodies.TryGetValue(request.RequestUri!.AbsolutePath, out var body) ? FakeHttp.Json(body) : new HttpResponseMessage(HttpStatusCode.NotFound));
 
     private const string Models = """
         { "models": [
@@ -30,7 +19,7 @@ public class LmStudioTests
     [Fact]
     public async Task Lifecycle_lists_loads_and_unloads_over_the_rest_api()
     {
-        var handler = new Handler(new()
+        var handler = Handler(new()
         {
             ["/api/v1/models"] = Models,
             ["/api/v1/models/load"] = """{ "status": "loaded", "instance_id": "gemma-3", "load_config": { "context_length": 8192 } }""",
@@ -46,16 +35,16 @@ public class LmStudioTests
 
         var load = await lifecycle.LoadAsync("gemma-3", 8192);
         Assert.True(load.Loaded);
-        Assert.Contains("\"context_length\":8192", handler.Requests.Single(r => r.Contains("/load")));
+        Assert.Contains("\"context_length\":8192", handler.Seen.Single(r => r.Request.RequestUri!.AbsolutePath.Contains("/load")).Body);
 
         Assert.Equal(1, await lifecycle.UnloadAllAsync());
-        Assert.Contains("{\"instance_id\":\"qwen3-8b\"}", handler.Requests.Last());
+        Assert.Contains("{\"instance_id\":\"qwen3-8b\"}", handler.Seen[^1].Body);
     }
 
     [Fact]
     public async Task Catalog_reads_live_tags_and_finds_a_key_by_its_base()
     {
-        var info = await new LmStudioModelCatalog(new HttpClient(new Handler(new() { ["/api/v1/models"] = Models }))
+        var info = await new LmStudioModelCatalog(new HttpClient(Handler(new() { ["/api/v1/models"] = Models }))
             { BaseAddress = new Uri("http://lm.test") }).GetAsync("qwen3-8b");
         Assert.Equal(["loaded", "ctx:32768"], LmStudioAvailabilityOverlay.LiveTags(info!));
         Assert.Equal(["trained_for_tool_use"], LmStudioAvailabilityOverlay.LiveCapabilities(info!));
@@ -65,9 +54,8 @@ public class LmStudioTests
     [Fact]
     public void Disk_config_is_located_by_model_key_and_unchecked_fields_stay_unset()
     {
-        var root = Directory.CreateTempSubdirectory("lmcfg").FullName;
-        var dir = Directory.CreateDirectory(Path.Combine(root, "lmstudio-community", "Qwen3-8B-GGUF")).FullName;
-        File.WriteAllText(Path.Combine(dir, "Qwen3-8B-Q4_K_M.gguf.json"), """
+        var model = Directory.CreateDirectory(Path.Combine(dir, "lmstudio-community", "Qwen3-8B-GGUF")).FullName;
+        File.WriteAllText(Path.Combine(model, "Qwen3-8B-Q4_K_M.gguf.json"), """
             { "load": { "fields": [ { "key": "llm.load.contextLength", "value": 32768 },
                 { "key": "llm.load.llama.kCacheQuantizationType", "value": { "checked": true, "value": "q8_0" } },
                 { "key": "llm.load.llama.vCacheQuantizationType", "value": { "checked": false, "value": "q4_0" } } ] },
@@ -75,10 +63,10 @@ public class LmStudioTests
                 { "key": "llm.prediction.topKSampling", "value": 20 } ] } }
             """);
 
-        var snapshot = LoadConfigProbe.Locate("qwen/qwen3-8b", root);
+        var snapshot = LoadConfigProbe.Locate("qwen/qwen3-8b", dir);
         Assert.Equal(LoadConfigState.SingleMatched, snapshot.State);
         Assert.Equal((32768L, "q8_0", (string?)null), (snapshot.ContextLength!.Value, snapshot.KCacheQuantization, snapshot.VCacheQuantization));
         Assert.Equal((0.6, 20), (snapshot.Prediction!.Temperature!.Value, snapshot.Prediction.TopK!.Value));
-        Assert.Equal(LoadConfigState.None, LoadConfigProbe.Locate("gemma-3", root).State);
+        Assert.Equal(LoadConfigState.None, LoadConfigProbe.Locate("gemma-3", dir).State);
     }
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json;
 using PriroTec.ProbeSuite.Orchestration;
 
@@ -10,8 +9,6 @@ internal static class ProbeRunSets
     /// <summary>probe-suite'i kendi giris noktasindan kosar (komut satiriyla ayni yol).</summary>
     public static int Run(params string[] args) =>
         (int)typeof(ProbeInputException).Assembly.EntryPoint!.Invoke(null, [args])!;
-
-    public static string TempDir() => Directory.CreateTempSubdirectory("probe-test").FullName;
 
     public static void Json(string path, object value)
     {
@@ -52,15 +49,5 @@ internal static class ProbeRunSets
             localObservation = new { efforts = new[] { effort } },
         });
         Lines(Path.Combine(dir, "stdout.jsonl"), Result(summary));
-    }
-
-    public static string Git(string dir, params string[] args)
-    {
-        var info = new ProcessStartInfo("git") { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in args) info.ArgumentList.Add(a);
-        using var p = Process.Start(info)!;
-        var output = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return output.Trim();
     }
 }

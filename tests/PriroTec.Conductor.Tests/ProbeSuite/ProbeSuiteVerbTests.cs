@@ -3,7 +3,7 @@ using static PriroTec.Conductor.Tests.ProbeSuite.ProbeRunSets;
 
 namespace PriroTec.Conductor.Tests.ProbeSuite;
 
-public class ProbeSuiteVerbTests
+public class ProbeSuiteVerbTests : TempDirTest
 {
     [Theory]
     [InlineData(0, "--help")]
@@ -28,7 +28,7 @@ public class ProbeSuiteVerbTests
         File.WriteAllText(Path.Combine(repo, "src", "a.cs"), "class A {}");
         File.WriteAllText(Path.Combine(repo, "src", "secret", "s.txt"), "gizli");
         Git(repo, "add", "-A");
-        Git(repo, "-c", "user.name=t", "-c", "user.email=t@t", "commit", "-qm", "taban");
+        Git(repo, "commit", "-qm", "taban");
         var baseline = Git(repo, "rev-parse", "HEAD");
         var scenarios = Path.Combine(repo, "client", "conductor", "probe-suite", "Scenarios");
         Json(Path.Combine(scenarios, "c-code-tasks.json"), new
@@ -37,7 +37,7 @@ public class ProbeSuiteVerbTests
         });
         File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(scenarios, "c-code-acceptance")).FullName, "T.cs"), "class T {}");
         Git(repo, "add", "-A");
-        Git(repo, "-c", "user.name=t", "-c", "user.email=t@t", "commit", "-qm", "senaryo");
+        Git(repo, "commit", "-qm", "senaryo");
         var pack = Path.Combine(TempDir(), "pack");
 
         Assert.Equal(0, Run("fixtures-pack", "--out", pack, "--repo-root", repo));
@@ -77,9 +77,7 @@ public class ProbeSuiteVerbTests
         Assert.Equal(2, row.GetProperty("set_count").GetInt32());
 
         // Turetim ciktisi servisin backfill govdesidir.
-        var db = new PriroTec.Conductor.Persistence.SqliteConnectionFactory(Path.Combine(root, "c.db"));
-        new PriroTec.Conductor.Persistence.ConductorDbBootstrapper(db).Initialize();
-        var store = new PriroTec.Conductor.Probes.SqliteProbeRegisterStore(db);
+        var store = new PriroTec.Conductor.Probes.SqliteProbeRegisterStore(Database(root));
         Assert.Equal(1, new PriroTec.Conductor.Probes.ProbeRegisterService(store).Backfill(File.ReadAllText(outFile)).Value!.Imported);
         Assert.Equal((2, "GECER"), (store.ByModel("m1").Single().SetCount, store.ByModel("m1").Single().ResultClass));
     }

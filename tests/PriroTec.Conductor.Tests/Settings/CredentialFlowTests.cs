@@ -6,8 +6,6 @@ using Microsoft.Extensions.Options;
 using PriroTec.Conductor.AppPaths;
 using PriroTec.Conductor.Configuration;
 using PriroTec.Conductor.Dispatch;
-using PriroTec.Conductor.Dispatch.Process;
-using PriroTec.Conductor.Persistence;
 using PriroTec.Conductor.Settings;
 using PriroTec.Conductor.Settings.Provisioning;
 using PriroTec.Conductor.Settings.Secrets;
@@ -15,27 +13,12 @@ using PriroTec.Conductor.Settings.Secrets;
 namespace PriroTec.Conductor.Tests.Settings;
 
 // cihaz akisi: yetki istenir, teslim sorgusu bekler/yavaslar, onayda muhurlu PAT cozulup depoya yazilir
-public sealed class CredentialFlowTests : IDisposable
+public sealed class CredentialFlowTests : TempDirTest
 {
-    readonly string dir = Directory.CreateTempSubdirectory().FullName;
-
-    public void Dispose()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(dir, true);
-    }
-
     sealed class PlainProtector : ISecretProtector
     {
         public byte[] Protect(byte[] plain) => plain;
         public byte[] Unprotect(byte[] data) => data;
-    }
-
-    sealed class NoProcess : IProcessRunner
-    {
-        public Task<ProcessResult> RunAsync(string fileName, IReadOnlyList<string> arguments, string? workingDirectory = null,
-            IReadOnlyDictionary<string, string>? environment = null, Action<string>? onOutputLine = null,
-            Action<string>? onErrorLine = null, CancellationToken cancellationToken = default) => throw new NotSupportedException();
     }
 
     // Identity yerine: once bekletir, sonra yavaslatir, sonra ac anahtarla muhurlenmis PAT'i teslim eder
@@ -72,8 +55,7 @@ public sealed class CredentialFlowTests : IDisposable
 
     (CredentialProvisioningService Service, IServiceProvider Services) Build(IIdentityDeviceClient identity)
     {
-        var db = new SqliteConnectionFactory(Path.Combine(dir, "conductor.db"));
-        new ConductorDbBootstrapper(db).Initialize();
+        var db = Database(dir);
         var services = new ServiceCollection()
             .AddSingleton<IOptions<ConductorOptions>>(Options.Create(new ConductorOptions()))
             .AddSingleton<ISecretStore>(new FileSecretStore(Path.Combine(dir, "secrets.dat"), new PlainProtector()))
@@ -82,7 +64,7 @@ public sealed class CredentialFlowTests : IDisposable
             .AddSingleton<ICredentialSlotStore>(new SqliteCredentialSlotStore(db))
             .AddSingleton<ILaneSeatStore>(new SqliteLaneSeatStore(db))
             .AddSingleton<IProjectRootStore>(new SqliteProjectRootStore(db))
-            .AddSingleton(sp => new ClaudeDesktopTarget(dir, new NoProcess(), sp.GetRequiredService<IOptions<ConductorOptions>>()))
+            .AddSingleton(sp => new ClaudeDesktopTarget(dir, new FakeProcess((_, _) => throw new NotSupportedException()), sp.GetRequiredService<IOptions<ConductorOptions>>()))
             .AddSingleton(identity)
             .AddSingleton<IParentProfileCatalog, Catalog>()
             .AddSingleton<ConductorSettings>()
