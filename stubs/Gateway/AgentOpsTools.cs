@@ -19,8 +19,7 @@ public sealed class AgentOpsTools
         lock (store.Gate)
         {
             var caller = store.Caller(http.HttpContext!);
-            var task = store.List("tasks").OfType<JsonObject>().FirstOrDefault(t => Is(t["taskRef"], task_ref) && (project is null || Is(t["project"], project)));
-            var phase = Phase(task, phase_number);
+            var phase = Phase(store.Task(task_ref, project), phase_number);
             if (caller is null) return Reply(true, new { code = "auth.unauthorized", message = "gecerli PAT gerekli", status_code = 401 });
             if (phase is null) return Reply(true, new { code = "phase.not.found", message = $"faz yok: {task_ref}/{phase_number}", status_code = 404 });
             var previous = Str(phase["holder"]?["root"]);

@@ -35,8 +35,6 @@ var api = app.MapGroup("/api").AddEndpointFilter(async (ctx, next) =>
     store.Caller(ctx.HttpContext) is null ? Fail(401, "auth.unauthorized", "gecerli bir PAT gerekli") : await next(ctx));
 
 // ---- agent-ops: gorevler ----
-JsonObject? Task(string id) => store.List("tasks").OfType<JsonObject>().FirstOrDefault(t =>
-    int.TryParse(id, out var n) ? (int?)t["number"] == n : Is(t["taskRef"], id));
 IEnumerable<JsonObject> Phases(JsonObject t) => (t["phases"] as JsonArray ?? []).OfType<JsonObject>();
 string Progress(JsonObject p) => $"{(p["checklist"] as JsonArray ?? []).Count(c => Truthy(c?["isDone"]))}/{(p["checklist"] as JsonArray ?? []).Count}";
 
@@ -65,7 +63,7 @@ api.MapGet("agent-ops/tasks", (HttpRequest r) => Locked(() =>
     return Ok(new { items, total = rows.Count });
 }));
 
-api.MapGet("agent-ops/tasks/{id}/phases", (string id) => Locked(() => Task(id) is { } t
+api.MapGet("agent-ops/tasks/{id}/phases", (string id) => Locked(() => store.Task(id) is { } t
     ? Ok(Phases(t).Select(p => new
     {
         number = (int?)p["number"], name = Str(p["name"]), role = Str(p["role"]), status = Str(p["status"]),
@@ -76,7 +74,7 @@ api.MapGet("agent-ops/tasks/{id}/phases", (string id) => Locked(() => Task(id) i
 
 api.MapGet("agent-ops/tasks/{id}/phases/{m:int}", (string id, int m) => Locked(() =>
 {
-    var t = Task(id);
+    var t = store.Task(id);
     if (Phase(t, m) is not { } p) return Fail(404, "phase.not.found", $"faz yok: {id}/{m}");
     var detail = Without(p, "questions", "events");
     detail["taskContext"] = new JsonObject
@@ -89,13 +87,13 @@ api.MapGet("agent-ops/tasks/{id}/phases/{m:int}", (string id, int m) => Locked((
 
 api.MapGet("agent-ops/tasks/{id}/phases/{m:int}/questions", (string id, int m) => Locked(() =>
 {
-    if (Phase(Task(id), m) is not { } p) return Fail(404, "phase.not.found", $"faz yok: {id}/{m}");
+    if (Phase(store.Task(id), m) is not { } p) return Fail(404, "phase.not.found", $"faz yok: {id}/{m}");
     var qs = (p["questions"] as JsonArray ?? []).OfType<JsonObject>().ToList();
     var open = qs.Where(x => Str(x["answeredAt"]) is null).ToList();
     return Ok(new { total = qs.Count, unanswered = open.Count, unansweredBlocking = open.Count(x => Truthy(x["blocking"])), questions = qs });
 }));
 
-api.MapGet("agent-ops/tasks/{id}/timeline", (string id) => Locked(() => Task(id) is { } t
+api.MapGet("agent-ops/tasks/{id}/timeline", (string id) => Locked(() => store.Task(id) is { } t
     ? Ok(new { taskRef = Str(t["taskRef"]), project = Str(t["project"]),
         phases = Phases(t).Select(p => new { number = (int?)p["number"], events = p["events"] ?? new JsonArray() }).ToList() })
     : Fail(404, "task.not.found", $"gorev yok: {id}")));

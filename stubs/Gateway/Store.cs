@@ -65,6 +65,11 @@ public sealed class Store
         return pat;
     }
 
+    /// <summary>Gorev: sayi ise satir numarasi (number, projeler arasi tekil), degilse taskRef (PRI-1 = PRI onekli projenin 1. gorevi);
+    /// proje verilirse yalniz o projede aranir.</summary>
+    public JsonObject? Task(string id, string? project = null) => List("tasks").OfType<JsonObject>().FirstOrDefault(t =>
+        (project is null || Is(t["project"], project)) && (int.TryParse(id, out var n) ? (int?)t["number"] == n : Is(t["taskRef"], id)));
+
     /// <summary>Gorevin numarali fazi ya da null.</summary>
     public static JsonObject? Phase(JsonNode? task, int number) =>
         (task?["phases"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault(p => (int?)p["number"] == number);
