@@ -128,6 +128,8 @@ api.MapGet("agent-ops/issues/{project}/ref/{issueRef}/works", (string project, s
     Issues(project).FirstOrDefault(i => Is(i["issueRef"], issueRef)) is { } i ? Ok(i["works"] ?? new JsonArray()) : Fail(404, "issue.not.found", $"issue yok: {issueRef}")));
 
 // ---- agent-ops: bekleyenler (yanitsiz faz sorulari + veri dosyasindaki kalemler) ----
+// Gateway'in kuyruklari; kb-candidates bilgi tabanindan gelir, o sunulmadigindan okunamaz (read:false) ve kapsama eksik kalir.
+string[] queues = ["checkpoint", "question", "review", "issue-answer", "kb-candidates", "criterion-approval"];
 api.MapGet("agent-ops/pending", (string project, int? limit) => Locked(() =>
 {
     var questions = store.List("tasks").OfType<JsonObject>().Where(t => Is(t["project"], project)).SelectMany(t => Phases(t).SelectMany(p =>
@@ -140,8 +142,11 @@ api.MapGet("agent-ops/pending", (string project, int? limit) => Locked(() =>
         })));
     var all = questions.Concat(store.List("pending").OfType<JsonObject>().Where(i => Is(i["project"], project)).Select(i => (JsonNode)Without(i, "project"))).ToList();
     var items = all.Take(limit ?? all.Count).ToList();
-    var sources = all.GroupBy(i => Str(i!["kind"])).Select(g => new { kind = g.Key, read = true, count = items.Count(i => Str(i!["kind"]) == g.Key), total = g.Count() });
-    return Ok(new { project, items, sources, coverage = "complete", readAt = DateTimeOffset.UtcNow });
+    var sources = queues.Select(kind => kind == "kb-candidates"
+        ? new { kind, read = false, count = 0, total = (int?)null, failure = (object?)new { code = "kb.unavailable", message = "bilgi tabani sunulmuyor" } }
+        : new { kind, read = true, count = items.Count(i => Str(i!["kind"]) == kind), total = (int?)all.Count(i => Str(i!["kind"]) == kind), failure = (object?)null }).ToList();
+    var coverage = sources.All(s => s.read) ? "complete" : "partial";
+    return Ok(new { project, items, sources, coverage, readAt = DateTimeOffset.UtcNow });
 }));
 
 open.MapGet("agent-ops/client-versions", () => Locked(() => Ok(store.Data["clientVersions"])));
