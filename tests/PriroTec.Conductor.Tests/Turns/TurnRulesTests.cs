@@ -1,9 +1,12 @@
+using Microsoft.Extensions.DependencyInjection;
+using PriroTec.Conductor.Dispatch.Builds;
+using PriroTec.Conductor.Dispatch.Clients;
 using PriroTec.Conductor.Dispatch.Process;
 using PriroTec.Conductor.Dispatch.Turns;
 
 namespace PriroTec.Conductor.Tests.Turns;
 
-// turlarin dayandigi kurallar: bagimlilik tasinmasi, kod ureten is, korunan agac, izin katmani
+// turlarin dayandigi kurallar: bagimlilik tasinmasi, kod ureten is, korunan agac, izin katmani, kabul kapisi
 public class TurnRulesTests : TempDirTest
 {
     SqliteTurnLedger Ledger()
@@ -47,6 +50,47 @@ public class TurnRulesTests : TempDirTest
         Assert.False(Target(open with { ConflictedFiles = [] }).KeepsTree("/w/lane"));
         Assert.False(Target(open with { CarriedCommit = "c3" }).KeepsTree("/w/lane"));
         Assert.False(Target(null).KeepsTree("/w/lane"));
+    }
+
+    // Kabul kapisi, fazin defterdeki alaniyla ve birlestirmenin degisiklikleriyle plani cozer; bacaklar baslar, kayit yazilir
+    [Fact]
+    public async Task AcceptGate_WritesTheRecordForAPhaseWithAnArea()
+    {
+        var repo = TempDir();
+        Git(repo, "init", "-q", "-b", "main");
+        Directory.CreateDirectory(Path.Combine(repo, "src"));
+        File.WriteAllText(Path.Combine(repo, "worktree-scopes.json"),
+            """{ "app/mod": { "cone": ["src"], "steps": [ { "kind": "dotnet-build", "target": "src/Yok.csproj" } ] } }""");
+        File.WriteAllText(Path.Combine(repo, "src", "a.cs"), "// 1");
+        Git(repo, "add", "-A");
+        Git(repo, "commit", "-qm", "taban");
+        var baseline = Git(repo, "rev-parse", "HEAD");
+        Git(repo, "checkout", "-qb", "serit");
+        File.WriteAllText(Path.Combine(repo, "src", "a.cs"), "// 2");
+        Git(repo, "commit", "-qam", "T7 Faz 3: degisiklik");
+        var lane = Git(repo, "rev-parse", "HEAD");
+        Git(repo, "checkout", "-q", "main");
+        Git(repo, "merge", "-q", "--no-ff", "-m", "kabul", "serit");
+        var merge = Git(repo, "rev-parse", "HEAD");
+
+        await TestHosts.RunConductorAsync(dir, async app =>
+        {
+            using var scope = app.Services.CreateScope();
+            scope.ServiceProvider.GetRequiredService<ITurnLedger>().Record(new TurnLedgerEntry("D1", "T1", "s", "S1", "demo", 7, 3,
+                "a", "wsl", "do", repo, "", "", DateTimeOffset.UtcNow, AreaSource: "own", AreaKey: "app/mod"));
+            var gate = scope.ServiceProvider.GetRequiredService<TurnAcceptGate>();
+            var ctx = new PhaseTaskContext(7, "demo", "app", "mod");
+            var phase = new PhaseDetail(3, "Uygulama", "developer", "done", "mod", "code", "dotnet", ctx);
+
+            var config = await gate.ResolveMergedConfigAsync(ctx, phase, repo, baseline, merge, default);
+            await gate.StartAcceptGateAsync(config, ctx, phase, 3, "T7", repo, repo, lane, baseline, merge, null, [], default);
+
+            Assert.Equal(["dotnet-build src/Yok.csproj"], config!.Steps);
+            var builds = scope.ServiceProvider.GetRequiredService<BuildService>();
+            var record = Assert.Single(builds.ListAccepts(7, 3));
+            Assert.Equal(merge, record.Result.Commit);
+            Assert.Equal("app/mod", builds.Get(record.Result.JobId!)!.Request.Area?.Key);
+        }, "--Conductor:Worktree:Root=" + TempDir());
     }
 
     [Fact]

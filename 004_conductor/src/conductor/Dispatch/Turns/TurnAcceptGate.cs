@@ -12,14 +12,22 @@ namespace PriroTec.Conductor.Dispatch.Turns;
 /// birlestirmeden hemen once niyet olarak yazilir, kapi basladiginda bacaklarin isleriyle yenilenir.
 /// </summary>
 public sealed class TurnAcceptGate(DispatchBuildGate gate, BuildService builds, IBuildJobStore store,
-    ITaskServerClient taskServer, TimeProvider clock)
+    ITaskServerClient taskServer, ITurnLedger ledger, TimeProvider clock)
 {
-    public EffectiveBuildGate ResolveConfig(PhaseTaskContext ctx, PhaseDetail phase, string repoRoot) => gate.Resolve(repoRoot);
+    // Fazin alani, dagitilan turunun defterdeki damgasidir.
+    private PhaseArea? Area(int taskNumber, int phaseNumber) => ledger.FindPhaseArea(taskNumber, phaseNumber);
 
-    // Birlestirmeden sonra repo kok dizini birlestirme commit'indedir: plan oradan okunur.
-    public Task<EffectiveBuildGate?> ResolveMergedConfigAsync(PhaseTaskContext ctx, PhaseDetail phase, string repoRoot,
-        string? baselineCommit, string? mergeCommit, CancellationToken ct) =>
-        Task.FromResult(mergeCommit is null ? null : (EffectiveBuildGate?)gate.Resolve(repoRoot));
+    public EffectiveBuildGate ResolveConfig(PhaseTaskContext ctx, PhaseDetail phase, string repoRoot) =>
+        gate.Resolve(repoRoot, area: Area(ctx.TaskNumber, phase.Number));
+
+    // Birlestirmeden sonra repo kok dizini birlestirme commit'indedir: plan oradan, birlestirmenin degisiklikleriyle okunur.
+    public async Task<EffectiveBuildGate?> ResolveMergedConfigAsync(PhaseTaskContext ctx, PhaseDetail phase, string repoRoot,
+        string? baselineCommit, string? mergeCommit, CancellationToken ct)
+    {
+        if (mergeCommit is null) return null;
+        var changes = baselineCommit is null ? null : (await gate.ReadChangesAsync(repoRoot, baselineCommit, mergeCommit, ct)).Changes;
+        return gate.Resolve(repoRoot, changes: changes, area: Area(ctx.TaskNumber, phase.Number));
+    }
 
     public BuildAcceptRecord WriteAcceptIntent(PhaseTaskContext ctx, int phaseNumber, string taskRef, string laneCommit,
         string baselineCommit, List<string> warnings)
@@ -58,7 +66,8 @@ public sealed class TurnAcceptGate(DispatchBuildGate gate, BuildService builds, 
         Task<BuildJobRecord> Start(string stage, string commit, string? baselineJobId) =>
             builds.StartMeasurementAsync(new BuildRequest(ctx.Project, ctx.App, phase.Scope, phase.Role, ctx.TaskNumber,
                 phaseNumber, BuildTreeKind.Checkout, repoRoot, null, commit, taskRef,
-                new BuildAcceptLink(stage, baselineJobId), Origin: new BuildRequestOrigin(BuildRequestOrigin.AcceptGate)), ct);
+                new BuildAcceptLink(stage, baselineJobId), baselineCommit, mergeCommit,
+                Origin: new BuildRequestOrigin(BuildRequestOrigin.AcceptGate), Area: Area(ctx.TaskNumber, phaseNumber)), ct);
         var producer = await Start(BuildAcceptLink.Uretici, laneCommit, null);
         var baseline = baselineCommit is null ? null : await Start(BuildAcceptLink.Taban, baselineCommit, null);
         var result = await Start(BuildAcceptLink.Sonuc, mergeCommit, baseline?.Id);
@@ -88,7 +97,8 @@ public sealed class TurnAcceptGate(DispatchBuildGate gate, BuildService builds, 
         var result = await builds.StartMeasurementAsync(new BuildRequest(ctx.Project, ctx.App, phase.Scope, phase.Role,
             request.TaskNumber, request.PhaseNumber, BuildTreeKind.Checkout, priorJob?.Request.RepoPath ?? "", null,
             prior.Result.Commit, prior.TaskRef, new BuildAcceptLink(BuildAcceptLink.Sonuc, prior.Baseline.JobId),
-            Rerun: true, Origin: new BuildRequestOrigin(BuildRequestOrigin.AcceptGate)), ct);
+            prior.Baseline.Commit, prior.Result.Commit, Rerun: true, Origin: new BuildRequestOrigin(BuildRequestOrigin.AcceptGate),
+            Area: Area(request.TaskNumber, request.PhaseNumber)), ct);
         var record = prior with
         {
             Id = "acc-" + Guid.NewGuid().ToString("n"), At = clock.GetUtcNow(),
