@@ -28,7 +28,7 @@ public class ClaudeCommandTests
     [InlineData("stop", "stop t-1")]
     [InlineData("auth", "auth status --json")]
     [InlineData("launch", "--bg -n s1 --permission-mode acceptEdits --allowedTools Read,Edit --model m -- govde")]
-    [InlineData("resume", "--bg --resume sid -- mesaj")]
+    [InlineData("resume", "--bg --resume 7cd1eab0-fb41-462c-9612-3b9717993380 -- mesaj")]
     public void Session_verbs_compose_the_claude_argv(string verb, string expected)
     {
         var command = verb switch
@@ -39,7 +39,7 @@ public class ClaudeCommandTests
             "auth" => ClaudeSessionCommand.BuildAuthStatus(LaunchTarget.Windows, null, "claude"),
             "launch" => ClaudeSessionCommand.BuildLaunch(LaunchTarget.Windows, null, "claude", "s1", "govde", "/w", null,
                 "acceptEdits", ["Read", "Edit"], [], model: "m"),
-            _ => ClaudeSessionCommand.BuildResume(LaunchTarget.Windows, null, "claude", "sid", "/w", null, "mesaj"),
+            _ => ClaudeSessionCommand.BuildResume(LaunchTarget.Windows, null, "claude", "7cd1eab0-fb41-462c-9612-3b9717993380", "/w", "mesaj"),
         };
         Assert.Equal(expected, string.Join(" ", command.Arguments));
     }

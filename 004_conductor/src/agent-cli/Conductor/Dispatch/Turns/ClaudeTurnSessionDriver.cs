@@ -39,7 +39,7 @@ public sealed class ClaudeTurnSessionDriver : ITurnSessionDriver
 
     public LaunchCommand Resume(LaneLaunch setup, string sessionId, string workingDir, string message) =>
         ClaudeSessionCommand.BuildResume(
-            setup.Target, setup.BridgeCommand, setup.ClaudePath, sessionId, workingDir, null, message);
+            setup.Target, setup.BridgeCommand, setup.ClaudePath, sessionId, workingDir, message);
 
     public LaunchCommand AuthStatus(LaneLaunch setup) =>
         ClaudeSessionCommand.BuildAuthStatus(setup.Target, setup.BridgeCommand, setup.ClaudePath);

@@ -33,15 +33,11 @@ public static class ClaudeSessionCommand
     public static LaunchCommand BuildStop(LaunchTarget target, string? bridgeCommand, string? claudePath, string turnId) =>
         Compose(target, bridgeCommand, claudePath, ["stop", turnId]);
 
+    // Yalniz tam oturum kimligi ve mesaj: baska bir bayrak ya da kisa kimlik claude'a oturumun kopyasini actirir.
     public static LaunchCommand BuildResume(
         LaunchTarget target, string? bridgeCommand, string? claudePath,
-        string sessionId, string workingDir, string? settingsPath, string message)
-    {
-        List<string> args = ["--bg", "--resume", sessionId];
-        Add(args, "--settings", SettingsPath(target, settingsPath));
-        args.AddRange(["--", message]);
-        return Compose(target, bridgeCommand, claudePath, args, workingDir);
-    }
+        string sessionId, string workingDir, string message) =>
+        Compose(target, bridgeCommand, claudePath, ["--bg", "--resume", sessionId, "--", message], workingDir);
 
     public static LaunchCommand BuildAuthStatus(LaunchTarget target, string? bridgeCommand, string? claudePath) =>
         Compose(target, bridgeCommand, claudePath, ["auth", "status", "--json"]);
