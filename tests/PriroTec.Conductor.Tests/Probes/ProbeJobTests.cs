@@ -1,3 +1,7 @@
+using System.Net;
+using System.Net.Http.Json;
+using Microsoft.Extensions.DependencyInjection;
+using PriroTec.Conductor.Auth;
 using PriroTec.Conductor.Persistence;
 using PriroTec.Conductor.Probes;
 using PriroTec.ProbeSuite.Orchestration;
@@ -148,5 +152,21 @@ public sealed class ProbeJobTests : TempDirTest
         Assert.Equal(MigrationStatus.Migrated, ProbeFixtureSeeding.Run(store, ledger, pack).Status);
         Assert.Equal(MigrationStatus.Skipped, ProbeFixtureSeeding.Run(store, ledger, pack).Status);
         Assert.NotNull(store.Latest("d-review-cli"));
+    }
+
+    [Fact]
+    public async Task Steps_import_of_a_missing_run_set_answers_404_with_its_code()
+    {
+        await TestHosts.RunConductorAsync(dir, async app =>
+        {
+            var baseUri = new Uri(app.Urls.Single());
+            using var http = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() }) { BaseAddress = baseUri };
+            await http.GetAsync(app.Services.GetRequiredService<DashboardSessions>().IssueLinkUri(baseUri));
+            var missing = app.Services.GetRequiredService<ProbeOutputRoot>().For("yok");
+
+            var response = await http.PostAsJsonAsync("/conductor/probes/steps/import", new { runSetDir = missing });
+            Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+            Assert.Contains("probe.step.run.set.not.found", await response.Content.ReadAsStringAsync());
+        });
     }
 }

@@ -58,10 +58,10 @@ public static class ProbeStepEndpoints
                     ("setting", ProbeImportRoots.FirstSettingEnvName),
                     ("file", roots.DescribeSettingFile()))).ToException();
         if (!System.IO.Directory.Exists(body.RunSetDir))
-            throw ProbeRejection.Invalid(
+            throw ProbeRejection.NotFound(
                 "probe.step.run.set.not.found",
                 ConductorMessages.Text("probe.step.run.set.not.found",
-                    ("path", body.RunSetDir)), body.RunSetDir).ToException();
+                    ("path", body.RunSetDir)), new { path = body.RunSetDir }).ToException();
 
         var axis = string.IsNullOrWhiteSpace(body.Axis)
             ? "kabiliyet/review"
