@@ -1,4 +1,7 @@
 using System.Net;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using PriroTec.Conductor.Configuration;
 using PriroTec.Conductor.Dispatch.Discovery;
@@ -7,7 +10,7 @@ using PriroTec.Conductor.Settings.Secrets;
 namespace PriroTec.Conductor.Tests.Discovery;
 
 // runner model kaynaklari: Anthropic Models API (sayfali) ve cursor agent models ciktisi
-public class ModelDiscoveryProviderTests
+public class ModelDiscoveryProviderTests : TempDirTest
 {
     static FakeHttp Pages() => new((request, _) => new HttpResponseMessage(HttpStatusCode.OK)
     {
@@ -28,6 +31,19 @@ public class ModelDiscoveryProviderTests
         Assert.True(outcome.IsMeasured);
         Assert.Equal(["m1:M1", "m2:m2", "m3:M3"], outcome.Models.Select(m => $"{m.Id}:{m.Label}"));
         Assert.Equal(["/v1/models?limit=1000 k1", "/v1/models?limit=1000&after_id=m2 k1"], pages.Seen.Select(s => s.Request.RequestUri!.PathAndQuery + " " + string.Join("", s.Request.Headers.GetValues("x-api-key"))));
+    }
+
+    [Fact]
+    public async Task Claude_HostUsesConfiguredModelsApiBase()
+    {
+        await using var api = await TestHosts.StartLocalAsync(a => a.MapGet("/anthropic/v1/models", () =>
+            Results.Json(new { data = new[] { new { id = "m1" } }, has_more = false })));
+        await TestHosts.RunConductorAsync(dir, async app =>
+        {
+            using var scope = app.Services.CreateScope();
+            var outcome = await scope.ServiceProvider.GetRequiredService<ModelDiscoveryService>().DiscoverAsync("claude-code");
+            Assert.Equal(["m1"], outcome.Models.Select(m => m.Id));
+        }, $"--Conductor:Discovery:AnthropicBaseUrl={api.Urls.Single()}/anthropic", "--Conductor:Discovery:AnthropicApiKey=k1");
     }
 
     [Fact]

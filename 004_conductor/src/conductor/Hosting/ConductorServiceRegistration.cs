@@ -304,7 +304,10 @@ public static class ConductorServiceRegistration
         builder.Services.AddScoped<IAgentRunner, ClaudeLocalRunner>();
         builder.Services.AddScoped<RunnerSelector>();
         builder.Services.AddScoped<IModelDiscoveryProvider, CursorModelDiscoveryProvider>();
-        builder.Services.AddHttpClient<IModelDiscoveryProvider, ClaudeModelDiscoveryProvider>();
+        builder.Services.AddHttpClient<IModelDiscoveryProvider, ClaudeModelDiscoveryProvider>(c =>
+        {
+            if (!string.IsNullOrWhiteSpace(options.Discovery.AnthropicBaseUrl)) c.BaseAddress = new Uri(options.Discovery.AnthropicBaseUrl.TrimEnd('/') + "/");
+        });
         builder.Services.AddHttpClient("lmstudio", (sp, c) =>
         {
             UseLmStudioBase(sp, c);

@@ -71,6 +71,9 @@ public sealed class PendingOptions
 public sealed class DiscoveryOptions
 {
     public string? AnthropicApiKey { get; set; }
+
+    /// <summary>Anthropic Models API kok adresi (GET v1/models); bos ise https://api.anthropic.com/.</summary>
+    public string? AnthropicBaseUrl { get; set; }
 }
 
 public sealed class WorktreeOptions
