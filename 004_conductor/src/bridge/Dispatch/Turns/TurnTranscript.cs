@@ -22,6 +22,9 @@ public static class TurnTranscript
     /// <summary>The per-profile root, repo-relative so it composes under any HOME a host reports.</summary>
     public const string RootRelative = ".claude/projects";
 
+    // Uzak kabukta $rel'in (".claude/..." ile baslar) yolu: claude'un kurali, CLAUDE_CONFIG_DIR ya da ~/.claude.
+    private const string ConfigPathOfRel = "${CLAUDE_CONFIG_DIR:-$HOME/.claude}/${rel#.claude/}";
+
     /// <summary>The reported size when the file is absent: less than every real byte count, so the
     /// first sighting of a file that does appear is read as growth rather than colliding with the
     /// nothing-to-compare-yet sentinel.</summary>
@@ -66,7 +69,7 @@ public static class TurnTranscript
     {
         var list = WslBridge.ToBase64(string.Join("\n", relativePaths) + "\n"); // son satir da okunsun
         return $"echo {list} | base64 -d | while IFS= read -r rel; do " +
-               $"p=\"$HOME/$rel\"; if [ -f \"$p\" ]; then wc -c < \"$p\" | tr -d ' '; else echo -1; fi; done";
+               "p=\"" + ConfigPathOfRel + "\"; " + $"if [ -f \"$p\" ]; then wc -c < \"$p\" | tr -d ' '; else echo -1; fi; done";
     }
 
     /// <summary>The local probe: one size per path in input order.</summary>
@@ -130,7 +133,7 @@ public static class TurnTranscript
     public static string ReadScript(string relativePath)
     {
         var path = WslBridge.ToBase64(relativePath);
-        return $"p=\"$HOME/$(echo {path} | base64 -d)\"; " +
+        return $"rel=$(echo {path} | base64 -d); p=\"" + ConfigPathOfRel + "\"; " +
                $"if [ -f \"$p\" ]; then echo {ReadMarker}; cat \"$p\"; else echo {MissingMarker}; fi";
     }
 
@@ -188,7 +191,7 @@ public static class TurnTranscript
     public static string SubagentsReadScript(string relativeDir)
     {
         var path = WslBridge.ToBase64(relativeDir);
-        return $"d=\"$HOME/$(echo {path} | base64 -d)\"; " +
+        return $"rel=$(echo {path} | base64 -d); d=\"" + ConfigPathOfRel + "\"; " +
                $"if [ -d \"$d\" ]; then echo {ReadMarker}; for f in \"$d\"/*.jsonl; do [ -f \"$f\" ] || continue; " +
                $"echo \"{FileMarker}$(basename \"$f\")\"; cat \"$f\"; echo; done; else echo {MissingMarker}; fi";
     }
