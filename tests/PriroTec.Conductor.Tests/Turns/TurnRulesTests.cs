@@ -1,9 +1,10 @@
 using PriroTec.Conductor.Dispatch.Process;
 using PriroTec.Conductor.Dispatch.Turns;
+using PriroTec.Conductor.Errors;
 
 namespace PriroTec.Conductor.Tests.Turns;
 
-// turlarin dayandigi kurallar: bagimlilik tasinmasi, kod ureten is, korunan agac, izin katmani
+// turlarin dayandigi kurallar: bagimlilik tasinmasi, kod ureten is, is turu asamasi, korunan agac, izin katmani
 public class TurnRulesTests : TempDirTest
 {
     SqliteTurnLedger Ledger()
@@ -35,6 +36,14 @@ public class TurnRulesTests : TempDirTest
     [InlineData(" analysis ", false)]
     public void ChangeProduction_OnlyReadingWorkProducesNoCode(string? workType, bool produces) =>
         Assert.Equal(produces, ChangeProduction.ProducesCode(workType));
+
+    // is turunun profili asamadan secilir: kabul inceleme, giris analiz; baska asama reddedilir
+    [Fact]
+    public void IssueStage_SelectsTheWorkTypeOfItsProfile()
+    {
+        Assert.Equal(["review", "analysis"], new[] { "acceptance", "intake" }.Select(TurnIssueProfile.WorkTypeOf));
+        Assert.Equal("turn.issue.work.stage.unknown", Assert.Throws<ConductorException>(() => TurnIssueProfile.WorkTypeOf("closure")).Code);
+    }
 
     [Fact]
     public void ResolutionTarget_KeepsOnlyItsOwnConflictedTree()
