@@ -82,8 +82,8 @@ public sealed partial class LaneTreeSetup(WorktreeProvisioner worktreeProvisione
             ? await identity.RevokeKeyAsync(project, laneRole.Role, oldKey, cancellationToken)
             : null;
         // A failed sandbox-guide write is non-fatal: the tree and the ledger
-        // row are already up.
-        if (surface == LanePatLeaser.SurfaceSandbox && sandboxGuide is not null)
+        // row are already up. Yuzey bir kumedir (mcp,sandbox): sandbox uyesi olan her seride yazilir.
+        if (surface?.Split(',').Contains(LanePatLeaser.SurfaceSandbox) == true && sandboxGuide is not null)
         {
             try { await sandboxGuide.WriteLocalAsync(worktree.Path, laneRole.Role, cancellationToken); }
             catch (OperationCanceledException) { throw; }
