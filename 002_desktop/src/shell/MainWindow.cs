@@ -81,12 +81,14 @@ internal sealed class MainWindow : Form
             webView = new WebView2 { Dock = DockStyle.Fill };
             Controls.Add(webView);
             await webView.EnsureCoreWebView2Async(environment);
-            // New-window requests open in the system browser; the webview
-            // does not gain windows of its own.
+            // New-window requests for http/https targets open in the system
+            // browser; the webview does not gain windows of its own.
             webView.CoreWebView2.NewWindowRequested += (_, args) =>
             {
                 args.Handled = true;
-                OpenExternal(args.Uri);
+                if (Uri.TryCreate(args.Uri, UriKind.Absolute, out var target)
+                    && (target.Scheme == Uri.UriSchemeHttp || target.Scheme == Uri.UriSchemeHttps))
+                    OpenExternal(args.Uri);
             };
             // Theme chrome messages are honored only from the dashboard's
             // own origin.
