@@ -52,7 +52,10 @@ public sealed class MeasuredEffortReader
         var sameConfig = string.IsNullOrEmpty(hash)
             ? [latest]
             : all.Where(e => string.Equals(e.DiskConfigHash, hash, StringComparison.Ordinal)).Take(max).ToList();
-        return new MeasuredEffortHistory(latest, sameConfig, all.Count - sameConfig.Count);
+        var otherCount = string.IsNullOrEmpty(hash)
+            ? all.Count - 1
+            : all.Count(e => !string.Equals(e.DiskConfigHash, hash, StringComparison.Ordinal));
+        return new MeasuredEffortHistory(latest, sameConfig, otherCount);
     }
 
     /// <summary>Son completed etki koşusunun kabul denemesi — <see cref="MeasuredCeilingReader.BlockedFromRun"/> ile okunur.</summary>
