@@ -27,7 +27,7 @@ public static partial class TaskServerClientExtensions
         TaskListPage page;
         do
         {
-            page = await client.ListTasksAsync(project: project, app: app, limit: OpenPhasePageSize,
+            page = await client.ListTasksAsync(project: project, app: null, limit: OpenPhasePageSize,
                 offset: tasks.Count, openOnly: true, cancellationToken: cancellationToken);
             tasks.AddRange(page.Items);
             total = page.Total;
