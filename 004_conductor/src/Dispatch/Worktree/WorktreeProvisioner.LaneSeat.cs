@@ -67,12 +67,16 @@ public sealed partial class WorktreeProvisioner
     private async Task<string?> CarryDirtyAsync(string worktreePath, string head, CancellationToken ct)
     {
         if ((await PendingChangesAsync(worktreePath, ct)).Length == 0) return null;
-        var stashed = await GitAsync(worktreePath, ["stash", "push", "-m", "conductor carry " + Short(head)], ct);
-        var carrier = await GitAsync(worktreePath, ["rev-parse", "stash@{0}"], ct);
-        if (!stashed.Success || !carrier.Success)
+        var mark = "conductor carry " + Short(head) + " " + worktreePath;
+        var stashed = await GitAsync(worktreePath, ["stash", "push", "-m", mark], ct);
+        var carrier = await GitAsync(worktreePath, ["stash", "list", "--format=%H %s"], ct);
+        var entry = stashed.Success && carrier.Success
+            ? Lines(carrier.Stdout).FirstOrDefault(l => l.EndsWith(": " + mark, StringComparison.Ordinal))
+            : null;
+        if (entry is null)
             throw ConductorException.Instrument("turn.lane.base.failed", ConductorMessages.Text("turn.lane.base.failed#carry",
                 ("worktree", worktreePath), ("stderr", (stashed.Stderr + carrier.Stderr).Trim())));
-        return carrier.Stdout.Trim();
+        return entry.Split(' ')[0];
     }
 
     private async Task PopDirtyAsync(string path, string carrier, CancellationToken ct)
