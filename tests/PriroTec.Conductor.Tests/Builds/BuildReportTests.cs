@@ -1,5 +1,8 @@
 using System.Diagnostics;
+using Microsoft.Extensions.Options;
+using PriroTec.Conductor.Configuration;
 using PriroTec.Conductor.Dispatch.Builds;
+using PriroTec.Conductor.Dispatch.Process;
 
 namespace PriroTec.Conductor.Tests.Builds;
 
@@ -106,5 +109,21 @@ public sealed class BuildReportTests : TempDirTest
         Assert.Equal((name, change), (test.Name, test.Change));
         Assert.Equal(path.EndsWith(".cs") ? "N" : null, test.Namespace);
         Assert.Empty(undetermined);
+    }
+
+    // Eski kod geri alimi: ASCII disi adli dosya tabandaki icerigine doner, silinmez.
+    [Fact]
+    public async Task Old_code_revert_restores_a_non_ascii_path_at_the_base()
+    {
+        Git(dir, "init", "-q", "-b", "main");
+        File.WriteAllText(Path.Combine(dir, "Ölçü.cs"), "eski\n");
+        Git(dir, "add", ".");
+        Git(dir, "commit", "-q", "-m", "taban");
+        var baseCommit = Git(dir, "rev-parse", "HEAD");
+        File.WriteAllText(Path.Combine(dir, "Ölçü.cs"), "yeni\n");
+        var trees = new BuildTrees(new ProcessRunner(), Options.Create(new ConductorOptions()));
+
+        Assert.Null(await trees.RevertOldCodeFilesAsync(dir, baseCommit, ["Ölçü.cs"], default));
+        Assert.Equal("eski\n", File.ReadAllText(Path.Combine(dir, "Ölçü.cs")));
     }
 }

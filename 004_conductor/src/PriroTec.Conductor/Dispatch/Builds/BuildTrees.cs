@@ -219,14 +219,14 @@ public sealed class BuildTrees
         HashSet<string> present = new(StringComparer.Ordinal);
         foreach (string[] chunk in paths.Chunk(PathChunk))
         {
-            ProcessResult listed = await GitAsync(treePath, cancellationToken, ["ls-tree", "-r", "--name-only", commit, "--", .. chunk.Select(p => ":(literal)" + p)]);
+            ProcessResult listed = await GitAsync(treePath, cancellationToken, ["ls-tree", "-r", "-z", "--name-only", commit, "--", .. chunk.Select(p => ":(literal)" + p)]);
             if (!listed.Success)
             {
                 return ConductorMessages.Text("build.tree.oldcode#list.failed",
                     ("commit", BuildChanges.Short(commit)), ("exit", listed.ExitCode),
                     ("stderr", listed.Stderr.Trim()));
             }
-            present.UnionWith(listed.Stdout.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+            present.UnionWith(listed.Stdout.Split('\0', StringSplitOptions.RemoveEmptyEntries));
         }
         foreach (string[] chunk in paths.Where(present.Contains).Chunk(PathChunk))
         {
