@@ -47,7 +47,7 @@ public sealed record ProbeRegisterCell(
         {
             Score = ProbeNotes.Text(score),
             ScoreParts = ProbeNotes.Parts(score),
-            DetailCoded = Detail is null ? null : ProbeNotes.Text(detail),
-            DetailParts = Detail is null ? null : ProbeNotes.Parts(detail),
+            DetailCoded = detail is null ? null : ProbeNotes.Text(detail),
+            DetailParts = detail is null ? null : ProbeNotes.Parts(detail),
         };
 }
