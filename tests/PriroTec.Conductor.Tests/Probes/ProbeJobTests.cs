@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using PriroTec.Conductor.Auth;
 using PriroTec.Conductor.Persistence;
 using PriroTec.Conductor.Probes;
@@ -22,6 +23,26 @@ public sealed class ProbeJobTests : TempDirTest
     {
         public Task<RunbookOrchestrationResult> ExecuteAsync(ProbeRunRecord run, IProgress<ProbeStepEvent>? progress = null,
             CancellationToken ct = default) => Task.FromResult(result);
+    }
+
+    // Durma belirteci kesene kadar bekleyen yurutme.
+    private sealed class HangingExecution : IProbeExecutionService
+    {
+        public async Task<RunbookOrchestrationResult> ExecuteAsync(ProbeRunRecord run, IProgress<ProbeStepEvent>? progress = null,
+            CancellationToken ct = default)
+        {
+            await Task.Delay(Timeout.Infinite, ct);
+            return null!;
+        }
+    }
+
+    private sealed class StoppingLifetime : IHostApplicationLifetime
+    {
+        private readonly CancellationTokenSource stopping = new();
+        public CancellationToken ApplicationStarted => CancellationToken.None;
+        public CancellationToken ApplicationStopping => stopping.Token;
+        public CancellationToken ApplicationStopped => CancellationToken.None;
+        public void StopApplication() => stopping.Cancel();
     }
 
     private static ProbeRegisterCell Cell(string axis, string cls, DateTimeOffset at) =>
@@ -52,6 +73,25 @@ public sealed class ProbeJobTests : TempDirTest
         Assert.False(gpu.Snapshot().Busy);
         var cell = Assert.Single(register.ByModel("m"));
         Assert.Equal(("GECER", "run/" + id), (cell.ResultClass, cell.EvidenceRef));
+    }
+
+    [Fact]
+    public async Task Run_job_is_cancelled_when_the_host_stops_and_drain_returns()
+    {
+        var runs = new SqliteProbeRunStore(db);
+        var gpu = new GpuResourceLock();
+        var lifetime = new StoppingLifetime();
+        var runner = new ProbeRunRunner(runs, new SqliteProbeRegisterStore(db), new SqliteProbeRunStepStore(db), new HangingExecution(),
+            new ProbeJobRegistry(), gpu, lifetime);
+        var service = new ProbeRunService(runs, runner, gpu, new SqliteEnvelopeProfileStore(db), new SqliteProbeFixtureStore(db));
+
+        var id = service.Create(new CreateProbeRunBody("m", "custom_axes", ["yol"], "", "", null, true)).Value!.Id;
+        lifetime.StopApplication();
+        using var budget = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        await runner.DrainAsync(budget.Token);   // kesilmeyen kosu drenaji tavana kadar bekletir
+
+        Assert.Equal(ProbeRunStatus.Cancelled, runs.Get(id)!.Status);
+        Assert.False(gpu.Snapshot().Busy);
     }
 
     [Theory]

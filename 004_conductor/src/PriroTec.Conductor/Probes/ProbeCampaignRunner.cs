@@ -515,7 +515,7 @@ public sealed class ProbeCampaignRunner : IShutdownDrain
             throw;
         }
 
-        await runRunner.ExecuteAsync(run.Id);
+        await runRunner.ExecuteAsync(run.Id, flightRuns.Stopping);
         return run.Id;
     }
 

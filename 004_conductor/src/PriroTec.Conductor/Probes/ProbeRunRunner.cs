@@ -136,13 +136,13 @@ public sealed class ProbeRunRunner : IShutdownDrain
             throw;
         }
 
-        runs.Run(_ => ExecuteAsync(runId));
+        runs.Run(stopping => ExecuteAsync(runId, stopping));
     }
 
     /// <summary>
     /// Drives a running probe run to a terminal state and persists it.
     /// </summary>
-    public async Task ExecuteAsync(string runId)
+    public async Task ExecuteAsync(string runId, CancellationToken cancellationToken)
     {
         var job = jobs.Get(runId);
         ProbeRunRecord? run = null;
@@ -162,7 +162,7 @@ public sealed class ProbeRunRunner : IShutdownDrain
                 runStore.Update(run = ProbeRunPersistence.MarkRunning(run));
                 job?.EmitText("probing", run.ModelKey);
                 var progress = job is null ? null : new DelegateProgress<ProbeStepEvent>(job.Emit);
-                RunbookOrchestrationResult result = await execution.ExecuteAsync(run, progress, CancellationToken.None);
+                RunbookOrchestrationResult result = await execution.ExecuteAsync(run, progress, cancellationToken);
                 DateTimeOffset now = DateTimeOffset.UtcNow;
 
                 ProbeRunRecord completed = ProbeRunPersistence.ApplyOrchestrationResult(run, result);
