@@ -121,4 +121,14 @@ public class TurnRulesTests : TempDirTest
 
         static (string, TurnPermissionRuleCheck.RuleVerdict) Verdict(TurnPermissionRuleCheck.Diagnosis d) => (d.Layer, d.Verdict);
     }
+
+    // ":*" ile biten deny, ayni komutun "*" bicimli onerisini de kapsar; oneri reddedilmis sayilir
+    [Fact]
+    public void PermissionSuggestion_ColonStarDenyCoversTheSpaceStarRule()
+    {
+        var suggestion = TurnPermissionRuleCheck.Suggest("Bash", "git status -s", [], ["Bash(git status:*)"]);
+
+        Assert.Equal(("Bash(git status *)", "denied"), (suggestion.Rule, suggestion.Class));
+    }
+
 }

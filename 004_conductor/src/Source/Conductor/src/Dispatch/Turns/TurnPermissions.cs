@@ -358,7 +358,7 @@ public static class TurnPermissionRuleCheck
     private static bool GlobCovers(string pattern, string text, bool shell)
     {
         var glob = shell
-            ? string.Join(".*", pattern.Split('*').Select(Regex.Escape))
+            ? string.Join(".*", (pattern.EndsWith(":*", StringComparison.Ordinal) ? pattern[..^2] + "*" : pattern).Split('*').Select(Regex.Escape))
             : Regex.Escape(pattern).Replace(@"\*\*/", "(?:.*/)?", StringComparison.Ordinal)
                 .Replace(@"\*\*", ".*", StringComparison.Ordinal)
                 .Replace(@"\*", "[^/]*", StringComparison.Ordinal);
