@@ -49,7 +49,9 @@ public sealed class LocalModelDiscoveryProvider : IModelDiscoveryProvider
             .GroupBy(c => c.ModelKey, StringComparer.Ordinal)
             .Select(g => (Key: g.Key, Pins: RolePinDeriver.Derive([.. g]).Where(v => v.Pinned).ToList()))
             .Where(x => x.Pins.Count > 0)
-            .ToDictionary(x => x.Key, x => x.Pins, StringComparer.OrdinalIgnoreCase);
+            // Pin'ler anahtar basina turetilir (GET /probes/roles gibi); harf farkli anahtarlar tek girdide birlesir.
+            .GroupBy(x => x.Key, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.SelectMany(x => x.Pins).ToList(), StringComparer.OrdinalIgnoreCase);
 
     public async Task<DiscoveryOutcome> DiscoverAsync(CancellationToken cancellationToken = default)
     {
