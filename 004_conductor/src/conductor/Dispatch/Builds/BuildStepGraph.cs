@@ -100,7 +100,7 @@ public static class BuildStepGraph
     private static string? OutsidePrefix(string dir, string value)
     {
         var slashed = value.Trim().Replace('\\', '/');
-        var declaresOutside = slashed.StartsWith("../") || DirectoryProperties.Any(p => slashed.StartsWith(p + "../", StringComparison.OrdinalIgnoreCase));
+        var declaresOutside = slashed.StartsWith("../") || DirectoryProperties.Any(p => slashed.StartsWith(p + "../", StringComparison.OrdinalIgnoreCase) || slashed.StartsWith(p + "/../", StringComparison.OrdinalIgnoreCase));
         if (!declaresOutside)
         {
             return null;
