@@ -164,11 +164,18 @@ public sealed class OriginBranchSync
             return new OriginSync(OriginSyncOutcome.Blocked, branch, leftCount, rightCount, measuremsEarly, dirty);
         }
 
-        var merge = await _git(
-            new[] { "merge", "--ff-only", "--quiet", remoteRef },
-            repoPath,
-            null,
-            ct);
+        var current = await _git(new[] { "symbolic-ref", "-q", "--short", "HEAD" }, repoPath, null, ct);
+        var merge = current.Success && current.Stdout.Trim() == branch
+            ? await _git(
+                new[] { "merge", "--ff-only", "--quiet", remoteRef },
+                repoPath,
+                null,
+                ct)
+            : await _git(
+                new[] { "fetch", "--quiet", ".", remoteRef + ":refs/heads/" + branch },
+                repoPath,
+                null,
+                ct);
         if (merge.Success)
         {
             return new OriginSync(
