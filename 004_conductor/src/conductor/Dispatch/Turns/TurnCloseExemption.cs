@@ -179,6 +179,11 @@ public static class TurnCloseExemption
                 ("failure", workFailure ?? "olculemedi"));
         }
 
+        if (entry is null)
+        {
+            return ConductorMessages.Text("turn.close.exemption.completed#entry.missing");
+        }
+
         if (work.IsOpen)
         {
             return ConductorMessages.Text("turn.close.exemption.issue#open",
@@ -268,7 +273,7 @@ public static class TurnCloseExemption
     // was born (entry.BirthMeasuredAt) decided its phase.
     internal static bool ReviewDecidedByTurn(TurnLedgerEntry? entry, PhaseDetail? phase) =>
         entry is { Intent: "verify" } && entry.BirthMeasuredAt is { } birth
-        && ReviewAfter(phase, birth) is null;
+        && phase is not null && ReviewAfter(phase, birth) is null;
 
     // A do turn is completed once its phase no longer reads "in-progress". A verify turn is
     // completed when a review stands at or after the entry's birth; without one, a
