@@ -42,7 +42,18 @@ internal static class GatewaySummaryPost
         string surface, System.Func<TResult, string?> statusOf, CancellationToken ct)
     {
         var http = factory.CreateClient(GatewayTurnSummaryClient.ClientName);
-        using var response = await send(http, ct);
+        System.Net.Http.HttpResponseMessage reply;
+        try
+        {
+            reply = await send(http, ct);
+        }
+        catch (Exception ex) when (ex is System.Net.Http.HttpRequestException
+            || (ex is OperationCanceledException && !ct.IsCancellationRequested))
+        {
+            return new TurnSummarySendResult(TurnSummarySendOutcome.Unavailable,
+                Error: $"{surface} ulasilamadi: {ex.Message}");
+        }
+        using var response = reply;
 
         if (response.IsSuccessStatusCode)
         {
