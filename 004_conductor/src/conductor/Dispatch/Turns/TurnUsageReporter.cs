@@ -180,7 +180,7 @@ public sealed class TurnUsageReporter
             }
             var usage = entry.ClosedAt is not null
                 ? TurnUsageSummary.From(entry, closedUsage[entry.DispatchId])
-                : await ReadLiveUsageAsync(entry, view.Id, view.SessionId, view.Cwd, view.Lane, view.Target, ct);
+                : await ReadLiveUsageAsync(entry, entry.TurnId, view.SessionId, view.Cwd, view.Lane, view.Target, ct);
             result.Add(view with { Usage = usage });
         }
         return result;
