@@ -860,12 +860,21 @@ public sealed class ReadinessService(
             catch (Exception ex) when (ExpectedFailures.IsExpected(ex, ct))
             {
                 var reason = Describe(ex);
-                var refused = await RefusedAsync(
-                    window.Phases.Select(p => (p.Area.App, p.Area.Module, Owner: p)), ct);
-                var uncounted = refused
-                    .Select(group => new AppRefusal(group.App, group.Refusal, Count: null, CountFailure: reason))
-                    .ToList();
-                return appRefusals = uncounted;
+                using var retry = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                retry.CancelAfter(UpstreamTimeout);
+                try
+                {
+                    var refused = await RefusedAsync(
+                        window.Phases.Select(p => (p.Area.App, p.Area.Module, Owner: p)), retry.Token);
+                    var uncounted = refused
+                        .Select(group => new AppRefusal(group.App, group.Refusal, Count: null, CountFailure: reason))
+                        .ToList();
+                    return appRefusals = uncounted;
+                }
+                catch (Exception again) when (ExpectedFailures.IsExpected(again, ct))
+                {
+                    return appRefusals = Array.Empty<AppRefusal>();
+                }
             }
         }
 
