@@ -26,7 +26,7 @@ public sealed class ScopeManifestCommitter(IProcessRunner runner)
                     extensions: ErrorParams.Of(
                         ("commit", commit), ("parent", parent), ("baseCommit", baseCommit),
                         ("rollback", null)));
-            var committed = await GitAsync(worktree, ct, "show", commit + ":" + fileName);
+            var committed = await GitAsync(worktree, ct, "show", commit + ":" + fileName.Replace('\\', '/'));
             if (!string.Equals(committed, text, StringComparison.Ordinal))
                 throw ConductorException.Instrument(MismatchCode,
                     $"commit {commit} icindeki {fileName} onaylanan metinle ayni degil (satir sonu donusumu ya da filtre).",
