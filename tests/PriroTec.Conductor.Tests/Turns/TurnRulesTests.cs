@@ -131,4 +131,19 @@ public class TurnRulesTests : TempDirTest
         Assert.Equal(("Bash(git status *)", "denied"), (suggestion.Rule, suggestion.Class));
     }
 
+    // Serit verilmeden okunan roster, bir seride ait acik defter satirini da listeler
+    [Fact]
+    public async Task Roster_WithoutLane_ListsTheOpenLedgerRowsOfEveryLane()
+    {
+        await TestHosts.RunConductorAsync(dir, async app =>
+        {
+            using var scope = app.Services.CreateScope();
+            scope.ServiceProvider.GetRequiredService<ITurnLedger>().Record(new TurnLedgerEntry("D1", "T1", "s", "S1", "demo", 7, 3,
+                "a", "wsl", "do", dir, "", "", DateTimeOffset.UtcNow));
+
+            var report = await scope.ServiceProvider.GetRequiredService<TurnOrchestrator>().ListTurnsAsync(null, false, null, default);
+
+            Assert.Equal("awaiting-birth", Assert.Single(report.Turns, v => v.Id == "D1").Standing);
+        }, "--Conductor:Worktree:Root=" + TempDir());
+    }
 }

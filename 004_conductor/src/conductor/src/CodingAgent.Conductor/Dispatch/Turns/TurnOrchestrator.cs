@@ -27,7 +27,7 @@ public sealed partial class TurnOrchestrator
             : views.Where(v => string.Equals(v.Lane, lane, StringComparison.Ordinal)).ToList();
         var ledger = turnLedger.FindMany(listed.Select(v => v.Id));
         IReadOnlyList<TurnView> enriched = TurnRosterLedger.Enrich(listed, ledger, peers, warnings);
-        var open = turnLedger.ListOpen().Where(e => string.Equals(e.Lane, lane, StringComparison.Ordinal)).ToList();
+        var open = turnLedger.ListOpen().Where(e => string.IsNullOrWhiteSpace(lane) || string.Equals(e.Lane, lane, StringComparison.Ordinal)).ToList();
         var conflicts = TurnLaneOccupancy.ConflictsCoded(
             TurnLaneOccupancy.Of(listed, open, warnings.Count == 0));
         var laneConflicts = conflicts.Select(c => c.Text).ToList();
