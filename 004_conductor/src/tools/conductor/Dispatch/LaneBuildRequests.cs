@@ -438,7 +438,11 @@ public sealed class LaneBuildRequests
 
         var record = builds.Get(id);
         if (record is null || !string.Equals(
-                record.Request.Project, seat.Project, StringComparison.OrdinalIgnoreCase))
+                record.Request.Project, seat.Project, StringComparison.OrdinalIgnoreCase)
+            || !string.Equals(
+                record.Request.Origin?.Lane, seat.Lane, StringComparison.OrdinalIgnoreCase)
+            && !builds.ListRequestRows(record.Id).Any(row => string.Equals(
+                row.Origin?.Lane, seat.Lane, StringComparison.OrdinalIgnoreCase)))
         {
             throw BuildService.NotFound(
                 id, ConductorMessages.Text(
