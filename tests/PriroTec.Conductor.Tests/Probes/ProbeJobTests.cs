@@ -148,12 +148,14 @@ public sealed class ProbeJobTests : TempDirTest
         var payload = $$"""
             { "rows": [
               { "model_key": "m", "axis": "yol", "topology": "cli-curate", "result_class": "RED-E", "evidence_ref": "run/old", "evidence_at": "{{now.AddDays(-1):O}}" },
-              { "model_key": "m", "axis": "kabiliyet/kod", "topology": "cli-curate", "result_class": "OLCULDU", "evidence_ref": "run/k", "set_count": 2 } ] }
+              { "model_key": "m", "axis": "kabiliyet/kod", "topology": "cli-curate", "result_class": "OLCULDU", "evidence_ref": "run/k", "set_count": 2,
+                "score_note": { "code": "probe.axis.score", "params": { "passed": true }, "text": "2/2" } } ] }
             """;
         var report = new ProbeRegisterService(store).Backfill(payload).Value!;
         Assert.Equal((1, 1, "request-body"), (report.Imported, report.Skipped, report.Source));
         Assert.Equal("GECER", store.ByModel("m").Single(c => c.Axis == "yol").ResultClass);
         Assert.Equal("backfill", store.ByModel("m").Single(c => c.Axis == "kabiliyet/kod").Source);
+        Assert.Equal("True", store.ByModel("m").Single(c => c.Axis == "kabiliyet/kod").Score!.Params["passed"]?.ToString()); // bool param gidip gelir
     }
 
     [Fact]

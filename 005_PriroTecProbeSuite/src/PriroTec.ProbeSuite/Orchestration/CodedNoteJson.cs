@@ -104,6 +104,8 @@ public static class CodedNoteJson
             values[property.Name] = property.Value.ValueKind switch
             {
                 JsonValueKind.String => property.Value.GetString(),
+                JsonValueKind.True => true,
+                JsonValueKind.False => false,
                 JsonValueKind.Number => property.Value.TryGetInt32(out var integer) ? (object)integer
                     : property.Value.TryGetInt64(out var bigInteger) ? (object)bigInteger : (object)property.Value.GetDouble(),
                 JsonValueKind.Array => property.Value.EnumerateArray()
