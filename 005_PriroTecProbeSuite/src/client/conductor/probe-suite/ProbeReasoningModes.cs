@@ -76,11 +76,11 @@ public static class ProbeReasoningModes
         var native = Text(container, "reasoning");
         if (!string.IsNullOrWhiteSpace(native))
         {
-            return NativePrefix + native.Trim().ToLowerInvariant();
+            return string.Equals(native.Trim(), "default", StringComparison.OrdinalIgnoreCase) ? Unknown : NativePrefix + native.Trim().ToLowerInvariant();
         }
 
         var compat = Text(container, "reasoningEffort");
-        return string.IsNullOrWhiteSpace(compat) ? Unknown : CompatPrefix + compat.Trim().ToLowerInvariant();
+        return string.IsNullOrWhiteSpace(compat) || string.Equals(compat.Trim(), "default", StringComparison.OrdinalIgnoreCase) ? Unknown : CompatPrefix + compat.Trim().ToLowerInvariant();
     }
 
     private static string? Text(JsonElement root, string name)
