@@ -478,7 +478,7 @@ public sealed class WorktreeScopesFile
         {
             return new HeadReading(null, null);
         }
-        ProcessResult shown = await git(["show", "HEAD:" + scopesFileName], ct);
+        ProcessResult shown = await git(["show", "HEAD:" + scopesFileName.Replace('\\', '/')], ct);
         return shown.Success
             ? new HeadReading(new WorktreeScopesFile($"{label}@HEAD:{scopesFileName}", shown.Stdout), null, shown.Stdout)
             : new HeadReading(null, CodedText.Of("scope.head.show.failed", $"git show exit {shown.ExitCode}: {shown.Stderr.Trim()}", ("exitCode", shown.ExitCode), ("stderr", shown.Stderr.Trim())));
