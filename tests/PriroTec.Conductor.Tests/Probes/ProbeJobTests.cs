@@ -45,6 +45,10 @@ public sealed class ProbeJobTests : TempDirTest
         public void StopApplication() => stopping.Cancel();
     }
 
+    private static ProbeRunRecord Completed(string id, string kind, string outcome, DateTimeOffset at) =>
+        new(id, "m", ProbeRunStatus.Completed, ProbePlanType.NewCandidate, null, "", "", outcome, "{}", null, null, "[]", "[]", "{}", null,
+            at, at, at, Kind: kind);
+
     private static ProbeRegisterCell Cell(string axis, string cls, DateTimeOffset at) =>
         new("m", axis, "cli-curate", "unknown", cls, "3/3", "run/r1", null, "orchestrator", null, at, 1);
 
@@ -92,6 +96,26 @@ public sealed class ProbeJobTests : TempDirTest
 
         Assert.Equal(ProbeRunStatus.Cancelled, runs.Get(id)!.Status);
         Assert.False(gpu.Snapshot().Busy);
+    }
+
+    [Fact]
+    public void Measured_history_counts_only_other_config_runs_beyond_the_history_depth()
+    {
+        var runs = new SqliteProbeRunStore(db);
+        var now = DateTimeOffset.UtcNow;
+        string[] hashes = ["h0", "h1", "h1", "h1", "h1"];   // en eskisi baska config'te, dordu ayni config'te
+        for (var i = 0; i < hashes.Length; i++)
+        {
+            var disk = "\"diskConfig\":{\"contentHash\":\"" + hashes[i] + "\"}";
+            runs.Insert(Completed("e" + i, "effort",
+                "{\"verdict\":\"ETKISIZ\",\"detail\":{" + disk + ",\"judgment\":{\"classes\":[]},\"acceptance\":{\"judgment\":{}}}}", now.AddMinutes(i)));
+            runs.Insert(Completed("c" + i, "ceiling", "{\"verdict\":\"TAVAN_YOK\",\"detail\":{" + disk + "}}", now.AddMinutes(i)));
+        }
+
+        var effort = new MeasuredEffortReader(runs).History("m");
+        var ceiling = new MeasuredCeilingReader(runs).History("m");
+        Assert.Equal((3, 1), (effort.SameConfig.Count, effort.OtherCount));
+        Assert.Equal((3, 1), (ceiling.SameConfig.Count, ceiling.OtherCount));
     }
 
     [Theory]

@@ -47,7 +47,10 @@ public sealed class MeasuredCeilingReader
             ? [latest]
             : all.Where(c => string.Equals(c.DiskConfigHash, hash, StringComparison.Ordinal))
                  .Take(max).ToList();
-        return new MeasuredCeilingHistory(latest, sameConfig, all.Count - sameConfig.Count);
+        var otherCount = string.IsNullOrEmpty(hash)
+            ? all.Count - 1
+            : all.Count(c => !string.Equals(c.DiskConfigHash, hash, StringComparison.Ordinal));
+        return new MeasuredCeilingHistory(latest, sameConfig, otherCount);
     }
 
     private List<MeasuredCeiling> ReadAll(string modelKey)
