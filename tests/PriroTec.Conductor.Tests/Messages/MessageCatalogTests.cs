@@ -232,7 +232,7 @@ public sealed class MessageCatalogTests
     // cagiran src/PriroTec.Conductor kopyasindaki ReportForeignBaseCommitsAsync (base, commits).
     private static readonly string[] Unreached =
     [
-        "turn.warning.lane.base.foreign src/conductor/Dispatch/WorktreeProvisioner.cs",
+        "turn.warning.lane.base.foreign src/conductor/Dispatch/WorktreeProvisioner.BaseAlign.cs",
     ];
 
     [Fact]

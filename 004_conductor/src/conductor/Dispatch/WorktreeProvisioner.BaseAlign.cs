@@ -146,7 +146,7 @@ public sealed partial class WorktreeProvisioner
     return (request.ResumeWorktree!, mainHead);
   }
 
-  // ListHoldsAsync: src/Dispatch/Worktree/WorktreeProvisioner.cs icindeki kopya derlenir
+  // ListHoldsAsync: src/Dispatch/Worktree/WorktreeProvisioner.FreshWorktree.cs icindeki kopya derlenir
 #if SECOND_COPY
   async Task<IReadOnlyList<HoldRef>> ListHoldsAsync(string worktreePath, List<string> warnings, CancellationToken ct)
   {
