@@ -228,11 +228,11 @@ public sealed class MessageCatalogTests
     ];
 
     // Derlenmeyen ya da cagrilmayan kopyanin farkli argumanli cagrisi: "anahtar dosya". WorktreeProvisioner'in
-    // src/conductor kopyasi (SelectBaseAsync -> WarnForeignUnderBaseAsync) hicbir yerden cagrilmiyor; derlenen
-    // cagiran src/PriroTec.Conductor kopyasindaki ReportForeignBaseCommitsAsync (base, commits).
+    // src/Dispatch/WorktreeProvisioner.BaseAlign.cs kopyasi (SelectBaseAsync -> WarnForeignUnderBaseAsync) hicbir yerden cagrilmiyor; derlenen
+    // cagiran src/Dispatch/WorktreeProvisioner.ForeignBaseReport.cs kopyasindaki ReportForeignBaseCommitsAsync (base, commits).
     private static readonly string[] Unreached =
     [
-        "turn.warning.lane.base.foreign src/conductor/Dispatch/WorktreeProvisioner.BaseAlign.cs",
+        "turn.warning.lane.base.foreign src/Dispatch/WorktreeProvisioner.BaseAlign.cs",
     ];
 
     [Fact]
