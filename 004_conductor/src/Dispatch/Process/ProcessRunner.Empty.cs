@@ -1,4 +1,0 @@
-using System.Diagnostics;
-using System.Security.Cryptography;
-
-namespace PriroTec.Conductor.Dispatch.Process;

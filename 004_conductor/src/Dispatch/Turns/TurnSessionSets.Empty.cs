@@ -1,4 +1,0 @@
-using System.Text.Json;
-using PriroTec.Conductor.Persistence;
-
-namespace PriroTec.Conductor.Dispatch.Turns;
