@@ -101,7 +101,7 @@ public static class ConductorServiceRegistration
     private static void AddConductorSystemStatus(this WebApplicationBuilder builder, string dataRoot)
     {
         builder.Services.AddSingleton(new AgentRuntimeKitRoot(Path.Combine(dataRoot, "agent-runtime-kit")));
-        // The sandbox (conductor#211): job store, the docker/Claude-auth runner, the process-local job
+        // The sandbox: job store, the docker/Claude-auth runner, the process-local job
         // service, the hourly retention worker, and the kit hash/container status, stage, orphan, and prune.
         builder.Services.AddSingleton<SandboxDocker>();
         builder.Services.AddSingleton<AgentRuntimeKitService>();
@@ -134,12 +134,12 @@ public static class ConductorServiceRegistration
         builder.Services.AddScoped<MachineReadiness>();
         builder.Services.AddScoped<ReadinessService>();
         // The Dispatch page's Claude-target resolver: the configured settings file and the plugin marketplace read-only,
-        // the install tree strictly from this bundle's own manifest via the process boundary (slice 2).
+        // the install tree strictly from this bundle's own manifest via the process boundary.
         builder.Services.AddSingleton<ClaudeTargetReader>();
         // This machine's own user settings file wins over the committed project one on the Claude status check and the
         // /reload recipe (PM-2026-07-02-006 directive 4) — a checkout is shared, a settings file is personal.
         builder.Services.AddSingleton<ClaudeUserSettingsFile>(_ => ClaudeUserSettingsFile.ForCurrentUser());
-        // The System-status scope split (conductor#255, slice 6a): the projection's reader and the main-checkout
+        // The System-status scope split: the projection's reader and the main-checkout
         // apply, plus the wizard page's manifest reads and guarded pin action.
         builder.Services.AddSingleton<ScopeManifestCommitter>();
         builder.Services.AddScoped<ScopeCloneApply>();
@@ -202,14 +202,14 @@ public static class ConductorServiceRegistration
     private static void AddConductorPersistence(this WebApplicationBuilder builder, string dataRoot)
     {
         // The sqlite factory resolves its data-root-relative file against the startup data root,
-        // never the working directory (slice 10, conductor#185).
+        // never the working directory.
         string At(string name) => ConductorStartup.ResolveDataFile(dataRoot, name);
         builder.Services.AddSingleton<IDbConnectionFactory>(
             new SqliteConnectionFactory(At("conductor.db"), 5000));
         builder.Services.AddSingleton<ConductorDbBootstrapper>();
     }
 
-    // The central gateway agent-task tree + catalog clients (conductor#219): the create/update/inspect/close
+    // The central gateway agent-task tree + catalog clients: the create/update/inspect/close
     // tools and the host UI's tree board + close bind to these; the host PAT attaches bearing the human
     // actor, the MCP orchestrator passes a lane identity. Shared caches stay singletons: client versions and
     // the gateway probe mint from their singleton construction graph.
@@ -229,7 +229,7 @@ public static class ConductorServiceRegistration
         builder.Services.AddSingleton<GatewayProbe>();
     }
 
-    /// <summary>Application-root feature: the SQLite-backed global registry + service, both probe strategies (conductor#154).</summary>
+    /// <summary>Application-root feature: the SQLite-backed global registry + service, both probe strategies.</summary>
     private static void AddConductorAppPaths(this WebApplicationBuilder builder, ConductorOptions options, string dataRoot)
     {
         // project_checkouts: the durable one-row-per-project table the Client build consults (its PRIMARY KEY
@@ -242,7 +242,7 @@ public static class ConductorServiceRegistration
         builder.Services.AddSingleton<RepoRootNormalizer>();
         builder.Services.AddSingleton<ConductorSettings>();
         builder.Services.AddSingleton<LocalModelSettings>();
-        // The operator sandbox config (conductor#211), editable from System status beside the local-lane knobs.
+        // The operator sandbox config, editable from System status beside the local-lane knobs.
         builder.Services.AddSingleton<SandboxSettings>();
         builder.Services.AddScoped<MachineSettingsService>();
         builder.Services.AddSingleton<IRunnerPathStore>(sp => new SqliteRunnerPathStore(sp.GetRequiredService<IDbConnectionFactory>()));
@@ -262,19 +262,19 @@ public static class ConductorServiceRegistration
         builder.Services.AddSingleton<AppCheckoutResolver>();
         builder.Services.AddSingleton(sp =>
             new AppPathResolver(sp.GetRequiredService<AppCheckoutResolver>()));
-        // The bound-PAT identity client the App-paths guided flow calls (conductor#191).
+        // The bound-PAT identity client the App-paths guided flow calls.
         builder.Services.AddHttpClient<IIdentityClient, IdentityClient>((sp, c) => UseGateway(sp, c));
     }
 
     /// <summary>Dispatch core: Code-Area live read, both process execution shapes, worktree provisioning, launch envelope,
-    /// and the launch-PAT minter (conductor#151).</summary>
+    /// and the launch-PAT minter.</summary>
     private static void AddConductorDispatchCore(this WebApplicationBuilder builder)
     {
-        // The app's machine-local structural map (code-area-registry.dispatch-v1, conductor#70v2-B): Code Area is the preferred target map
-        // and the fail-closed floor below it (conductor#70v2-A); the envelope + grant check are the slot-readiness gate.
+        // The app's machine-local structural map (code-area-registry.dispatch-v1): Code Area is the preferred target map
+        // and the fail-closed floor below it; the envelope + grant check are the slot-readiness gate.
         builder.Services.AddSingleton<CodeAreaRegistryCache>();
         builder.Services.AddScoped<CodeAreaRegistryReader>();
-        builder.Services.AddScoped<PhaseAreaService>(); // IPhaseAreaReader: __unassigned, suggested_at, setChoice (conductor#76 slice 5/6)
+        builder.Services.AddScoped<PhaseAreaService>(); // IPhaseAreaReader: __unassigned, suggested_at, setChoice
         builder.Services.AddScoped<IPhaseAreaReader>(sp => sp.GetRequiredService<PhaseAreaService>());
         builder.Services.AddSingleton<IPhaseAreaChoiceStore, SqlitePhaseAreaChoiceStore>(); // the local phase.areaChoice store behind setChoice
         builder.Services.AddSingleton<IProcessRunner, ProcessRunner>();
@@ -335,12 +335,12 @@ public static class ConductorServiceRegistration
         if (resolved is not null) c.BaseAddress = new Uri(resolved);
     }
 
-    /// <summary>Prepare cohort services — per-checkout execution slot + lane-tree dependency trio (conductor#132).</summary>
+    /// <summary>Prepare cohort services — per-checkout execution slot + lane-tree dependency trio.</summary>
     private static void AddConductorPrepare(this WebApplicationBuilder builder)
     {
         builder.Services.AddScoped<ClaudeAuthProbe>();
         // inventory.seats is the seat-UI authority; lane identity, the Prepare identity verification, and
-        // the app-authenticated Phase 0 re-proof (conductor#240).
+        // the app-authenticated Phase 0 re-proof.
         builder.Services.AddScoped<LaneTreeOccupants>();
         builder.Services.AddScoped<LaneIdentityService>();
         builder.Services.AddScoped<LaneCliAuthCheck>();
@@ -349,21 +349,20 @@ public static class ConductorServiceRegistration
         builder.Services.AddScoped<PrepareOrchestrator>();
     }
 
-    /// <summary>Detached turn execution, its stores and workers, embedded agent sessions, the turn-actor gate, and the MCP detached-state anchors
-    /// (conductor#164 slices 3-11).</summary>
+    /// <summary>Detached turn execution, its stores and workers, embedded agent sessions, the turn-actor gate, and the MCP detached-state anchors.</summary>
     private static void AddConductorTurns(this WebApplicationBuilder builder, ConductorOptions options)
     {
         builder.Services.AddScoped<ITurnLedger, SqliteTurnLedger>();
         builder.Services.AddSingleton<PriroTec.Conductor.Dispatch.Pat.ILaneTreeStore>(sp => new SqliteLaneTreeStore(sp.GetRequiredService<IDbConnectionFactory>()));
         builder.Services.AddSingleton<ITurnSummaryOutbox>(sp => new SqliteTurnSummaryOutbox(sp.GetRequiredService<IDbConnectionFactory>()));
-        // Turn-scoped Gateway grant for outbound agent-ops telemetry (conductor#396).
+        // Turn-scoped Gateway grant for outbound agent-ops telemetry.
         builder.Services.AddHttpClient("agent-ops-telemetry", (sp, c) =>
         {
             UseGateway(sp, c, userAgent: true);
             c.Timeout = TimeSpan.FromSeconds(20);
         });
         builder.Services.AddSingleton<ITurnSummaryClient, GatewayTurnSummaryClient>();
-        // The build-outcome on-write hook (conductor#238): the store derives the stable output and
+        // The build-outcome on-write hook: the store derives the stable output and
         // inserts the summary eligibility record; the sender composes and posts it like the turn
         // arm. Terminal causes cost no tokens — the sender never raises.
         builder.Services.AddSingleton(sp => new TurnSummarySender(
@@ -373,8 +372,8 @@ public static class ConductorServiceRegistration
         builder.Services.AddSingleton<IBuildSummaryOutbox>(sp => new SqliteBuildSummaryOutbox(sp.GetRequiredService<IDbConnectionFactory>()));
         builder.Services.AddSingleton<IBuildSummaryClient, GatewayBuildSummaryClient>();
         builder.Services.AddSingleton<BuildSummarySender>();
-        // Session cost (conductor#413): store, Gateway client, and the dual local/WSL transcript scan —
-        // slice boundary above #411's turn-exit path; the scan worker runs after turn/build posting.
+        // Session cost: store, Gateway client, and the dual local/WSL transcript scan —
+        // above the turn-exit path; the scan worker runs after turn/build posting.
         builder.Services.AddSingleton<ISessionCostStore>(sp => new SqliteSessionCostStore(sp.GetRequiredService<IDbConnectionFactory>()));
         builder.Services.AddSingleton<ISessionCostClient, GatewaySessionCostClient>();
         builder.Services.AddSingleton<ISessionTranscriptSource>(_ => new LocalSessionTranscriptSource());
@@ -407,7 +406,7 @@ public static class ConductorServiceRegistration
         builder.Services.AddSingleton<TurnSessionHost>();
         builder.Services.AddScoped<TurnLaneSlots>();
         builder.Services.AddSingleton<TurnWaitCommandSource>(_ => TurnWaitCommandSource.Installed());
-        // The take-my-seat host call (PM-2026-07-11-002 slice 3): a loopback POST to the MCP host when MCP_PORT is
+        // The take-my-seat host call (PM-2026-07-11-002): a loopback POST to the MCP host when MCP_PORT is
         // set, else a no-op — the supported turn signal joins the job's outcome log and the uniform outcome path.
         builder.Services.AddHttpClient("phase-take-over", c => c.Timeout = TimeSpan.FromSeconds(30));
         builder.Services.AddSingleton<IPhaseTakeOverClient, McpPhaseTakeOverClient>();
@@ -416,7 +415,7 @@ public static class ConductorServiceRegistration
         builder.Services.AddSingleton(_ => TurnCallerSessionFiles.ForCurrentUser());
         builder.Services.AddSingleton<ITurnCallerSessionProbe, TurnCallerSessionProbe>();
         builder.Services.AddScoped<TurnOrchestrator>();
-        // Accept a turn's completed output: recompute the agreed acceptance verdict and move state to accepted (conductor#160).
+        // Accept a turn's completed output: recompute the agreed acceptance verdict and move state to accepted.
         builder.Services.AddScoped<TurnAcceptGate>();
         builder.Services.AddScoped<TurnKeyRevocation>();
         builder.Services.AddScoped<TurnAcceptService>();
@@ -427,7 +426,7 @@ public static class ConductorServiceRegistration
         builder.Services.AddHostedService<TurnAwaitingBuildRecoveryService>();
         builder.Services.AddHostedService<TurnExecutionFailureService>();
         builder.Services.AddHostedService<TurnFinishedSweepService>();
-        // Per-request caller actor identity for turn_accept / turn_cancel, including the health-ping-validated Host response key (conductor#215).
+        // Per-request caller actor identity for turn_accept / turn_cancel, including the health-ping-validated Host response key.
         builder.Services.AddHttpContextAccessor();
         builder.Services.AddScoped<TurnActorGate>();
     }
@@ -438,15 +437,15 @@ public static class ConductorServiceRegistration
     {
         builder.Services.AddMcpServer(o => { o.ServerInfo = new Implementation { Name = "conductor", Version = "1.0.0" }; })
             .WithConductorHttpTransport()
-            // The host-side route gate with the caps-tier tool-access floor (conductor#120 slices 1 + 3): every
+            // The host-side route gate with the caps-tier tool-access floor: every
             // conductor_call_tool request is first checked against its target's authorization and capability gates;
-            // destructive-annotated targets also require explicit settlement consent (conductor#349).
+            // destructive-annotated targets also require explicit settlement consent.
             .AddConductorCallToolGate()
             .AddConductorToolAccessGate()
             // The central turn-role floor: a caller session bearing a current turn secret invokes only the six public
             // step tools; unauthenticated direct MCP is unaffected (2026-07-09-002 directives 2+3).
             .AddConductorTurnRoleGate()
-            // The retired-argument floor: a request naming a retired request-id parameter fails closed and names the clean one (slice 1 of #143) —
+            // The retired-argument floor: a request naming a retired request-id parameter fails closed and names the clean one —
             // a compatibility escape must never end in a dead or misleading join.
             .AddConductorRetiredArgumentGate()
             // Setup is a host-mediated gate after that request-shape floor, not a tool catalog: only setup
@@ -455,8 +454,7 @@ public static class ConductorServiceRegistration
             .AddConductorSetupGate()
             .WithConductorTools();
         // The orchestrator owns concurrency for a lane's builds: the service calls both run methods under
-        // one per-lane lock (IBuildOperations); the old process-local idempotency maps are gone with
-        // conductor#198.
+        // one per-lane lock (IBuildOperations); the old process-local idempotency maps are gone.
         builder.Services.AddScoped<LaneBuildRequests>();
         builder.Services.AddScoped<PriroTec.Conductor.Dispatch.LaneLocks.LaneLockRequests>();
         builder.Services.AddSingleton(sp => new PriroTec.Conductor.Dispatch.LaneLocks.LaneLockService(
@@ -465,7 +463,7 @@ public static class ConductorServiceRegistration
             sp.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping));
         _ = builder.Services.AddSingleton<IShutdownDrain>(sp => sp.GetRequiredService<PriroTec.Conductor.Dispatch.LaneLocks.LaneLockService>());
         builder.Services.AddSingleton<LaneCiAncestry>();
-        builder.Services.AddScoped<SandboxJobRequests>(); // idempotency reservations (conductor#211)
+        builder.Services.AddScoped<SandboxJobRequests>(); // idempotency reservations
     }
 
     /// <summary>Builds subsystem: job store + service, retention and duration-trend workers, and the bounded read stores the Builds page consumes.</summary>
@@ -484,14 +482,14 @@ public static class ConductorServiceRegistration
                 sp.GetRequiredService<IOptions<ConductorOptions>>(), Path.Combine(dataRoot, "build-results"),
                 sp.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping, sp.GetRequiredService<ILogger<BuildService>>(),
                 sp.GetRequiredService<IBuildSubjectItemInputs>(),
-                // The configured Conductor data root: translates the unit's MCP_CONFIG_PATH mount path back to the host path (conductor#205 slice 5).
+                // The configured Conductor data root: translates the unit's MCP_CONFIG_PATH mount path back to the host path.
                 sp.GetRequiredService<ConductorSettings>()));
         _ = builder.Services.AddSingleton<IShutdownDrain>(sp => sp.GetRequiredService<BuildService>());
         builder.Services.AddHostedService<BuildRetentionWorker>();
         // Persistent monthly P75 report: lock-guarded rewrite, live /Builds/stats, and lock-free /Builds/stats-report.html download.
         builder.Services.AddSingleton(new BuildDurationTrendOutput(Path.Combine(dataRoot, BuildDurationTrendWorker.ReportFile)));
         builder.Services.AddHostedService<BuildDurationTrendWorker>();
-        // Bounded read models for the Builds page's newest-100 table, single-window stats/chart, and group totals (conductor#234/#271).
+        // Bounded read models for the Builds page's newest-100 table, single-window stats/chart, and group totals.
         builder.Services.AddSingleton<BuildStatsReader>();
         builder.Services.AddSingleton<BuildGroupTotalsReader>();
     }
@@ -518,14 +516,14 @@ public static class ConductorServiceRegistration
     private static void AddConductorProbes(this WebApplicationBuilder builder, ConductorOptions options, string dataRoot)
     {
         builder.Services.AddSingleton(new ProbeOutputRoot(Path.Combine(dataRoot, "probe-out")));
-        // The read-only Gateway client for sourcing probe registrations from agent-ops (conductor#115);
+        // The read-only Gateway client for sourcing probe registrations from agent-ops;
         // 20s timing budget per probe-ecosystem-conventions.md §13.
         builder.Services.AddHttpClient("agent-ops-read", (sp, c) =>
         {
             UseGateway(sp, c);
             c.Timeout = TimeSpan.FromSeconds(20);
         });
-        // Composition mirrors probe-suite's canonical Conductor slot (ADR-009 slice 2): Gateway
+        // Composition mirrors probe-suite's canonical Conductor slot (ADR-009): Gateway
         // sightings first, run-export lineage the fallback, unresolvable stays distinct from missing.
         builder.Services.AddSingleton<IEvidenceRefVerifier>(sp => new CompositeEvidenceRefVerifier(
             new GatewayEvidenceRefVerifier(sp.GetRequiredService<IHttpClientFactory>(), options.EvidenceProject),
@@ -554,23 +552,23 @@ public static class ConductorServiceRegistration
         builder.Services.AddSingleton<ProbeCampaignRunner>();
         _ = builder.Services.AddSingleton<IShutdownDrain>(sp => sp.GetRequiredService<ProbeCampaignRunner>());
         builder.Services.AddSingleton<IEnvelopeProfileStore>(sp => new SqliteEnvelopeProfileStore(sp.GetRequiredService<IDbConnectionFactory>()));
-        // Probe run control (conductor#114): the process-local job registry, the shared GPU/model lock, the
+        // Probe run control: the process-local job registry, the shared GPU/model lock, the
         // orchestration service (off-loop launch + cancel/force-unload), and the registrations workflow skeleton.
         builder.Services.AddSingleton<ProbeJobRegistry>();
         builder.Services.AddSingleton<GpuResourceLock>();
         builder.Services.AddSingleton<ProbeRunService>();
         builder.Services.AddSingleton<ProbeRegisterService>();
-        // Generosity derive (payload-contract §3.2c entailment; slice F3.1).
+        // Generosity derive (payload-contract §3.2c entailment).
         builder.Services.AddSingleton<ProbeDeriveService>();
         builder.Services.AddSingleton<IDiskSamplingReader, LmStudioDiskSamplingReader>();
         builder.Services.AddSingleton<IProbeFixtureStore>(sp => new SqliteProbeFixtureStore(sp.GetRequiredService<IDbConnectionFactory>()));
         builder.Services.AddSingleton(new ProbeFixtureWorkRoot(Path.Combine(dataRoot, "probe-fixture-work")));
-        builder.Services.AddSingleton<ProbeRunFixtures>();  // validates calibration fixture refs (conductor#118)
+        builder.Services.AddSingleton<ProbeRunFixtures>();  // validates calibration fixture refs
         builder.Services.AddSingleton<ProbeCampaignService>();
         builder.Services.AddSingleton(sp => ProbeImportRoots.For(
             sp.GetRequiredService<ProbeOutputRoot>(), options.Probes.ImportRoots, ConductorEnvFile.PathIn(dataRoot)));
         builder.Services.AddSingleton<ProbeLedgerImportService>();
-        builder.Services.AddSingleton<ProbeModelListService>(); // the wizard model picker (agent-ops#956, slice 12b)
+        builder.Services.AddSingleton<ProbeModelListService>(); // the wizard model picker
         builder.Services.AddSingleton<IScreenConfigReader, ScreenConfigReader>();
         // Env-configured GPU tool paths (PROBE_GPU_TOOL_* / file-contract §3.25); nothing-configured,
         // enabled mode contributes the explicit mode_not_applicable row.
