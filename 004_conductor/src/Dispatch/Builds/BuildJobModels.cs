@@ -33,7 +33,7 @@ public sealed record BuildResultView(
 {
     public const int DefaultItemLimit = 20;
 
-    /// <summary>The literal wire vocabulary #1085 exposes: `summary`/`warnings`/`all`. Owned here so every
+    /// <summary>The literal wire vocabulary: `summary`/`warnings`/`all`. Owned here so every
     /// caller shares one canonical value set; an unknown value is a rejection, never a heuristic.</summary>
     public static BuildResultDetail ParseDetail(string? detail) => (detail ?? string.Empty).Trim().ToLowerInvariant() switch
     {
@@ -47,7 +47,7 @@ public sealed record BuildResultView(
     public static BuildResultView From(BuildJobRecord job, BuildResultDetail detail = BuildResultDetail.Summary)
     {
         var steps = job.Steps ?? Array.Empty<BuildStepResult>();
-        // #1085 REQ F: `--detail all` is the ONLY sanctioned path to the unbounded lists — it sets this flag,
+        // `--detail all` is the ONLY sanctioned path to the unbounded lists — it sets this flag,
         // and then the item cap is lifted. Every other value (including any future unknown one) stays bounded.
         var all = detail == BuildResultDetail.All;
         var errorsAll = steps.SelectMany(s => s.Diagnostics ?? Array.Empty<BuildDiagnostic>())
@@ -55,7 +55,7 @@ public sealed record BuildResultView(
         var warnings = steps.SelectMany(s => s.Diagnostics ?? Array.Empty<BuildDiagnostic>())
             .Where(d => d.Severity == BuildDiagnosticSeverity.Warning).Distinct().ToList();
         var failed = steps.SelectMany(s => s.FailedTests ?? Array.Empty<FailedTest>()).ToList();
-        // #1878 REQ A: the per-step skipped-test reports merge into ONE report; it is trimmed to the item
+        // The per-step skipped-test reports merge into ONE report; it is trimmed to the item
         // limit unless `--detail all` was asked for. Per-STEP detail stays on `BuildStepView.SkippedTests`.
         var skip = SkippedTestReport.Merge(steps.Select(s => s.SkippedTests));
         var omitted = 0;
@@ -77,26 +77,26 @@ public sealed record BuildResultView(
             job.Identity, job.IdentityAbsence, job.Repeat, job.QueuePosition,
             job.QueueWaitMs, job.Platform,
             detail == BuildResultDetail.Summary ? null : warnings,
-            // #2818 REQ B: `locks` and `plan` are carried only under `--detail all`.
+            // `locks` and `plan` are carried only under `--detail all`.
             all ? job.Locks : null, all ? job.Plan : null, job.SupersededBy,
-            // #2126 REQ J: the per-package size table is kept whole under `--detail all`, otherwise trimmed.
+            // The per-package size table is kept whole under `--detail all`, otherwise trimmed.
             all ? job.SizeReport : job.SizeReport?.Trim(10),
-            // #1878 REQ A: the merged report is trimmed unless `--detail all` lifts the cap.
+            // The merged report is trimmed unless `--detail all` lifts the cap.
             !all ? skip?.Trim(DefaultItemLimit) : skip,
-            // #4452 REQ B: the liveness report is lifted ONLY under `--detail all`; every other path trims it.
+            // The liveness report is lifted ONLY under `--detail all`; every other path trims it.
             all ? job.UncoveredTests : job.UncoveredTests?.Trim(10),
-            // #3556 REQ B: the power evidence is whole under `--detail all`, otherwise trimmed.
+            // The power evidence is whole under `--detail all`, otherwise trimmed.
             all ? job.TestPowerReport : job.TestPowerReport?.Trim(10),
-            // #1419 REQ H: the subject-item projection is lifted ONLY under all.
+            // The subject-item projection is lifted ONLY under all.
             all ? job.SubjectItemReport : job.SubjectItemReport?.Trim(10),
-            // #2884 REQ F: hints are never carried by the build view.
+            // Hints are never carried by the build view.
             Hints: null,
             all ? job.SequenceReport : job.SequenceReport?.Trim(10),
             job.Kind,
-            // #5149: the build probe view is built in full under `--detail all` and capped otherwise.
+            // The build probe view is built in full under `--detail all` and capped otherwise.
             job.Request.Probe is { } probe ? BuildProbeView.From(probe, all) : null,
             job.ProbeTreeResidue,
-            // #7116 REQ E: OldCode is on EVERY tier.
+            // OldCode is on EVERY tier.
             job.OldCode);
     }
 

@@ -9,16 +9,16 @@ using Microsoft.Extensions.Options;
 namespace PriroTec.Conductor.Dispatch.Builds;
 
 /// <summary>
-/// The conductor's build gate (worker/#331): the health claims that narrate a
+/// The conductor's build gate: the health claims that narrate a
 /// dispatch, gathered from the repository being dispatched, never the conductor's
 /// own checkout.
 /// </summary>
 public sealed class DispatchBuildGate
 {
-    /// <summary>The one executable every phase's steps run under (worker/#781).</summary>
+    /// <summary>The one executable every phase's steps run under.</summary>
     public const string Executable = "dotnet";
 
-    /// <summary>How many build-output lines a failure report carries (worker/#331): the
+    /// <summary>How many build-output lines a failure report carries: the
     /// tail names the failing step without an unbounded payload.</summary>
     public const int MaxReportedOutputLines = 40;
 
@@ -43,7 +43,7 @@ public sealed class DispatchBuildGate
     private readonly IProcessRunner processRunner;
     private readonly IOptions<ConductorOptions> options;
 
-    /// <summary>Graph blobs shared by every commit tree this gate loads (worker/#852).</summary>
+    /// <summary>Graph blobs shared by every commit tree this gate loads.</summary>
     private readonly CommitBuildTreeView.BlobCache graphBlobs = new();
 
     public DispatchBuildGate(IProcessRunner processRunner, IOptions<ConductorOptions> options)
@@ -509,7 +509,7 @@ public sealed class DispatchBuildGate
 
     /// <summary>
     /// What the orientation's bare invocation resolves to: the configured switch,
-    /// overridden by the named request (worker/#877), with the steps the plan will run.
+    /// overridden by the named request, with the steps the plan will run.
     /// </summary>
     public EffectiveBuildGate Resolve(
         string manifestRoot,
@@ -527,7 +527,7 @@ public sealed class DispatchBuildGate
         }
 
         // The steps that will actually run, named so a plan can read the gate it will
-        // settle against (worker/#953). A manifest that will not resolve is not enumerated.
+        // settle against. A manifest that will not resolve is not enumerated.
         var resolved = ResolvePlan(manifestRoot, changes, area);
         return new EffectiveBuildGate(enabled, named,
             resolved.Plan is null ? null : resolved.Plan.Steps.Select(StepName).ToArray(),
@@ -539,7 +539,7 @@ public sealed class DispatchBuildGate
     public static string StepName(BuildStepSpec step) => $"{step.RunLabel} {step.Path}";
 
     /// <summary>
-    /// The build plan a checkout's manifest declares for its own changes (worker/#968),
+    /// The build plan a checkout's manifest declares for its own changes,
     /// with the note the gate names in a report.
     /// </summary>
     public (BuildPlan Plan, string Note) ResolvePlan(
@@ -568,8 +568,8 @@ public sealed class DispatchBuildGate
     }
 
     /// <summary>
-    /// The plan for a build at a <b>named commit</b>, not the checkout's working tree
-    /// (worker/#1053): the manifest is read at that commit with
+    /// The plan for a build at a <b>named commit</b>, not the checkout's working tree:
+    /// the manifest is read at that commit with
     /// <c>git cat-file blob &lt;commit&gt;:&lt;manifest&gt;</c>, and the graph is that
     /// commit's own. A refusal leaves the plan unresolved and the note names the cause.
     /// </summary>
@@ -610,8 +610,7 @@ public sealed class DispatchBuildGate
                 ("stderr", shown.Stderr.Trim())));
         }
 
-        // A named commit is its own graph, loaded only when there are changes to own
-        // (worker/#1056).
+        // A named commit is its own graph, loaded only when there are changes to own.
         IBuildTreeView tree = null;
         if (changes is { Paths.Count: > 0 })
         {
@@ -694,7 +693,7 @@ public sealed class DispatchBuildGate
         PhaseArea area)
     {
 
-        // Dispatched revision ownership is the machine authority (worker/#974): the
+        // Dispatched revision ownership is the machine authority: the
         // changed paths resolve through declared records to their owner steps, and
         // the plan is the owners' combined steps in manifest order.
         if (changes is { Paths.Count: > 0 })
@@ -728,13 +727,13 @@ public sealed class DispatchBuildGate
                 (note is null ? "" : "; " + note));
     }
 
-    /// <summary>The named whole-gate action already attached to each named role (worker/#1008).</summary>
+    /// <summary>The named whole-gate action already attached to each named role.</summary>
     public static string OwnershipAction =>
         ConductorMessages.Text("build.gate.plan.ownership.action");
 
     /// <summary>
     /// The action for one named path group: an ungated area is named rather than
-    /// borrowed from the global manifest choice (worker/#1016).
+    /// borrowed from the global manifest choice.
     /// </summary>
     public static string OwnershipActionOf(string area) =>
         area is null
@@ -757,7 +756,7 @@ public sealed class DispatchBuildGate
                 $"{OwnershipActionOf(g.Key.Length == 0 ? null : g.Key)}"));
 
     /// <summary>
-    /// The project manifest's ownership coverage (worker/#981), read once per plan:
+    /// The project manifest's ownership coverage, read once per plan:
     /// the note a verdict carries names how much of the tree the manifest leaves unowned.
     /// </summary>
     private static (string Note, WorktreeScopeCoverage Coverage) Coverage(
@@ -771,7 +770,7 @@ public sealed class DispatchBuildGate
 
         if (tree.Files is null)
         {
-            // No path inventory names the gap instead of counting one (worker/#989).
+            // No path inventory names the gap instead of counting one.
             var absence = tree.FilesAbsence;
             return (
                 absence is null
@@ -809,7 +808,7 @@ public sealed class DispatchBuildGate
             return "";
         }
 
-        // The project count each group line names beside its path (worker/#985).
+        // The project count each group line names beside its path.
         var sizes = coverage.Groups.ToDictionary(
             g => g.Path,
             g => g.Projects,
@@ -893,7 +892,7 @@ public sealed class DispatchBuildGate
             }
 
             var plan = new BuildPlan(steps);
-            // The area's own record, compared against the owners by key (worker/#989).
+            // The area's own record, compared against the owners by key.
             var keyed = area is null ? null : file.Find(area);
             var graph = Graph(ownership);
             if (IsWholeSolution(ownership)
@@ -947,8 +946,7 @@ public sealed class DispatchBuildGate
     }
 
     /// <summary>
-    /// Both records carry one identity: the same key, compared case-insensitively
-    /// (worker/#975).
+    /// Both records carry one identity: the same key, compared case-insensitively.
     /// </summary>
     private static bool IsSameRecord(WorktreeScopeMatch keyed, WorktreeScopeMatch owner) =>
         string.Equals(keyed.Key, owner.Key, StringComparison.OrdinalIgnoreCase);
@@ -958,7 +956,7 @@ public sealed class DispatchBuildGate
 
     /// <summary>
     /// The graph's verdict: each owner's own gaps, then the surface paths each
-    /// carries up to the trim (worker/#1009).
+    /// carries up to the trim.
     /// </summary>
     private static string Graph(WorktreeScopeOwnership ownership)
     {
@@ -983,7 +981,7 @@ public sealed class DispatchBuildGate
         return String.Concat(lines);
     }
 
-    /// <summary>The settle's own trim mark for one list (worker/#1007).</summary>
+    /// <summary>The settle's own trim mark for one list.</summary>
     private static string ListTrimmed(int count) =>
         count <= MaxReportedUnownedPaths
             ? ""
@@ -1058,7 +1056,7 @@ public sealed class DispatchBuildGate
             var match = file.Find(area);
             if (match is null)
             {
-                // Named so the mapping agent finds the area's record to edit (worker/#945).
+                // Named so the mapping agent finds the area's record to edit.
                 return (null, ConductorMessages.Text(
                     "build.gate.plan.stamp.not.in.map",
                     ("code", "turn.phase.area.stamp.missing"), ("area", area.Describe()),
@@ -1079,8 +1077,8 @@ public sealed class DispatchBuildGate
     }
 
     /// <summary>
-    /// The caption for a plan resolved from a stamp that is not the area's own
-    /// (worker/#1042, worker/#1055); an <i>own</i> stamp keeps the unremarkable tail.
+    /// The caption for a plan resolved from a stamp that is not the area's own;
+    /// an <i>own</i> stamp keeps the unremarkable tail.
     /// </summary>
     private static string StampNote(PhaseArea area) =>
         area.Source == "own"
@@ -1089,8 +1087,8 @@ public sealed class DispatchBuildGate
 
     /// <summary>
     /// Whether the numbered entries the delivery adds collide with those the fleet last
-    /// landed on <paramref name="main"/> (worker/#701, worker/#755) or with those carried by
-    /// live evidence branches (worker/#834), excepting the agent's own lane. A read that
+    /// landed on <paramref name="main"/> or with those carried by
+    /// live evidence branches, excepting the agent's own lane. A read that
     /// cannot answer comes back unmeasured, never as a measured zero.
     /// </summary>
     public async Task<BuildSequenceReport> ReadSequenceReportAsync(
@@ -1109,7 +1107,7 @@ public sealed class DispatchBuildGate
         }
 
         // The working tree and an unknown main name what they are rather than pass
-        // as a measurement that did not happen (worker/#701).
+        // as a measurement that did not happen.
         if (changes.Head == "calisma-agaci")
         {
             return BuildSequenceReport.Unmeasured(
@@ -1139,14 +1137,13 @@ public sealed class DispatchBuildGate
                     continue;
                 }
 
-                // The carried entries against what main holds under the same label
-                // (worker/#761).
+                // The carried entries against what main holds under the same label.
                 var removed = BuildSequenceReport.AddedBetween(conflicts, head);
                 var onMain = await ReadSequenceAsync(workingDirectory, main, source, cancellationToken);
                 foreach (var (entry, held) in BuildSequenceReport.Clashes(carried, onMain, removed))
                 {
                     // The commit that put the resident there, searched from the
-                    // dispatch base to main first (worker/#821).
+                    // dispatch base to main first.
                     var carrier = await ReadCarrierAsync(
                         workingDirectory, changes.Base, main, held, cancellationToken);
                     collisions.Add(new BuildSequenceCollision(
@@ -1168,7 +1165,7 @@ public sealed class DispatchBuildGate
                     var mergeBase = await ReadMergeBaseAsync(
                         workingDirectory, side.Tip, main, cancellationToken);
                     // The side's own additions, measured against its own base with
-                    // main (worker/#834).
+                    // main.
                     var sideEntries = await ReadSequenceAsync(
                         workingDirectory, side.Tip, source, cancellationToken);
                     var sideBase = await ReadSequenceAsync(
@@ -1214,9 +1211,9 @@ public sealed class DispatchBuildGate
     /// <summary>
     /// One revision's numbered entries for one source: <b>exit status 1 is no match,
     /// not failure</b> — a revision with no matching text is a well-defined zero, while
-    /// any other exit must not read as "no entries here" (worker/#755). Unparsed output
+    /// any other exit must not read as "no entries here". Unparsed output
     /// raises rather than collapsing into an ordinary zero. The root is passed as a
-    /// <c>:(literal)</c> pathspec so a leading <c>-</c> is never read as magic (worker/#983).
+    /// <c>:(literal)</c> pathspec so a leading <c>-</c> is never read as magic.
     /// </summary>
     private async Task<IReadOnlyList<BuildSequenceEntry>> ReadSequenceAsync(
         string workingDirectory,
@@ -1252,7 +1249,7 @@ public sealed class DispatchBuildGate
     }
 
     /// <summary>
-    /// The live evidence branches (worker/#834), each with its tip: the agent's own lane
+    /// The live evidence branches, each with its tip: the agent's own lane
     /// is told apart by its task and phase numbers and skipped, and a branch whose tip is
     /// already part of <paramref name="main"/> or of <paramref name="head"/> has landed
     /// and is skipped too.
@@ -1328,7 +1325,7 @@ public sealed class DispatchBuildGate
         };
     }
 
-    /// <summary>The common base of two revisions (worker/#833). No common history
+    /// <summary>The common base of two revisions. No common history
     /// throws like every other sequence read, so it never reads as a measured zero.</summary>
     private async Task<string> ReadMergeBaseAsync(
         string workingDirectory,
@@ -1354,7 +1351,7 @@ public sealed class DispatchBuildGate
 
     /// <summary>The commit that carried an entry onto main: the oldest commit touching
     /// the entry's name in its file, searched from <paramref name="laneBase"/> to main
-    /// first and then in all of main (worker/#815). The result is the carrier's owner,
+    /// first and then in all of main. The result is the carrier's owner,
     /// or its description when it has none; a failed or empty search comes back as the
     /// reason instead.</summary>
     private async Task<(string Owner, string Failure)> ReadCarrierAsync(
