@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace PriroTec.Conductor.Sandbox;
 
 /// <summary>
-/// One page of an audit-format job's records (#1827). Cut from the record array the per-type
+/// One page of an audit-format job's records. Cut from the record array the per-type
 /// route builder produced — the wire shape (<c>offset</c>/<c>limit</c>/<c>returned</c>/
 /// <c>total</c>/<c>nextOffset</c> plus the bare <c>items</c>) is byte-for-byte the old
 /// <c>AuditPage</c>, so the MCP/CLI tools that render it are untouched. Items are opaque JSON:

@@ -4,8 +4,8 @@ using System.Text.Json.Serialization;
 namespace PriroTec.Conductor.Sandbox;
 
 /// <summary>
-/// One sandbox job's state, assembled fresh for a regular read route (#1827). <see cref="Result"/>
-/// holds the job's content for the route along with the window metadata (#1464):
+/// One sandbox job's state, assembled fresh for a regular read route. <see cref="Result"/>
+/// holds the job's content for the route along with the window metadata:
 /// <see cref="ResultOmitted"/> is set only when nothing of the content was returned, and
 /// <see cref="ResultWindow"/> only when a window was applied; both null means the full result
 /// fits or a side route was requested. The per-type field contract lives in
@@ -20,7 +20,7 @@ namespace PriroTec.Conductor.Sandbox;
 /// <param name="StartedAt">When the runner picked the job up.</param>
 /// <param name="FinishedAt">When the job went terminal.</param>
 /// <param name="Outcome">Terminal-state summary — a <see cref="SandboxJobOutcome"/> rendered snake_case, or <see langword="null"/> while in flight.</param>
-/// <param name="Class">Failure class for the state word (#1333) — a
+/// <param name="Class">Failure class for the state word — a
 /// <see cref="SandboxJobClass"/> rendered snake_case, or <see langword="null"/> unless the job
 /// closed with a determined failure class. Written from exit 124 and <see cref="SandboxJobCode.OutputExhausted"/>.</param>
 /// <param name="Code">Machine-readable reason some jobs carry (see <see cref="SandboxJobCode"/>).</param>
@@ -32,24 +32,24 @@ namespace PriroTec.Conductor.Sandbox;
 /// <see langword="null"/> when the route had no part split to make.</param>
 /// <param name="FailedCalls">Failed MCP tool calls — probe <c>logs</c> only, otherwise
 /// <see langword="null"/>. Populated only for an unreadable-outcome job whose log contains
-/// failed-invocation records (#1333): the capped list of entries, or <see langword="null"/>
-/// when no such records were found (pre-#1326 log shape).</param>
+/// failed-invocation records: the capped list of entries, or <see langword="null"/>
+/// when no such records were found (older log shape).</param>
 /// <param name="FailedCallsTruncated">Probe <c>logs</c> only; otherwise
 /// <see langword="null"/>. <see langword="true"/> when
 /// the failure-detection window cut the ring-buffer log's earliest lines before parsing
 /// (<see cref="SandboxLogView.FailedCallTruncated"/>) while <c>logs</c> echoed the key — records
 /// parsed from the kept remainder may understate the call count.
 /// Distinguishes truncated (<see langword="true"/>) from complete (<see langword="false"/>) from
-/// unknown-because-log-unavailable-or-uncapped (<see langword="null"/>) (#1351). Populated only
-/// for an unreadable-outcome job whose log contains failed-invocation records (#1333), like the
+/// unknown-because-log-unavailable-or-uncapped (<see langword="null"/>). Populated only
+/// for an unreadable-outcome job whose log contains failed-invocation records, like the
 /// other <b>fc</b>-row fields.</param>
 /// <param name="Result">The raw result document, or <see langword="null"/> when
 /// <see cref="ResultOmitted"/> or <see cref="AuditPage"/> carries the job's content.</param>
 /// <param name="ResultOmitted">Why the result text was withheld — the file's oversized, or carries
-/// capture failures (#1368) — or <see langword="null"/> when it was returned whole.</param>
-/// <param name="ResultWindow">The windowing applied to the returned result text (#1464), or
+/// capture failures — or <see langword="null"/> when it was returned whole.</param>
+/// <param name="ResultWindow">The windowing applied to the returned result text, or
 /// <see langword="null"/> when the full result text was returned.</param>
-/// <param name="AuditPage">One page of an audit-format job's records (#1827) — the shape a text
+/// <param name="AuditPage">One page of an audit-format job's records — the shape a text
 /// reader of the old bare <c>result</c>/<c>logs</c> audit route saw: the record array's
 /// <c>offset</c>/<c>limit</c>/<c>returned</c>/<c>total</c>/<c>nextOffset</c> plus the bare
 /// <c>items</c>. Set instead of <see cref="Result"/> on the per-type audit routes (<c>describe</c>,
@@ -57,15 +57,15 @@ namespace PriroTec.Conductor.Sandbox;
 /// otherwise <see langword="null"/>.</param>
 /// <param name="OutputTail">Raw container output for jobs whose result file is absent/corrupt,
 /// or <see langword="null"/> when a readable result is present.</param>
-/// <param name="Image">Docker image this job ran under (#289), or <see langword="null"/> for
+/// <param name="Image">Docker image this job ran under, or <see langword="null"/> for
 /// jobs that pre-date the field.</param>
 /// <param name="PartialWritePossible">The job reached the running state without reaching a
-/// sandbox-observed terminal state — host SIGKILL/OOM (#1359) — so the job's writes to the work
+/// sandbox-observed terminal state — host SIGKILL/OOM — so the job's writes to the work
 /// tree may be partial and unverifiable. The terminal result is the service's conservative
 /// record, not a sandbox-authored record.</param>
 /// <param name="ServiceRestartedAt">When the service restarted (the watchdog certainty line's
 /// timestamp), or <see langword="null"/> unless <see cref="PartialWritePossible"/>.</param>
-/// <param name="Hints">Soft notes the view attaches to a readable result (#2060) — v1: a
+/// <param name="Hints">Soft notes the view attaches to a readable result — v1: a
 /// status_change tuple on a green run's result telling the caller the lane's v1.x names and the
 /// removal date. <see langword="null"/> (omitted from the wire) when there is nothing to say.</param>
 public sealed record SandboxJobView(
