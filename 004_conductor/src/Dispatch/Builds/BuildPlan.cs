@@ -14,7 +14,7 @@ namespace PriroTec.Conductor.Dispatch.Builds;
 /// <param name="Reporter">Machine summary format; absent → plain exit-code semantics.</param>
 /// <param name="InstrumentExitCodes">Failures the script converts to success (npm-script step).</param>
 /// <param name="Host">The machine the step runs on. Absent → Windows; <see cref="BuildStepHost.Wsl"/>
-/// runs it under `wsl -e` — Linux-only tests must never carry a Windows result (CON-047).</param>
+/// runs it under `wsl -e` — Linux-only tests must never carry a Windows result.</param>
 /// <param name="Reads">Paths, relative to the target work folder, that this step reads. Absent → the
 /// compiled project-reference closure is read.</param>
 #if SECOND_COPY // BuildStepSpec: Dispatch/Builds/BuildStepSpec.cs derlenir
@@ -31,14 +31,13 @@ public sealed record BuildStepSpec(
 /// <summary>The step kinds a build plan may declare — closed, like the verb vocabulary.</summary>
 public enum BuildStepKind
 {
-    /// <summary>`dotnet build` on a .NET build project (CON-046).</summary>
+    /// <summary>`dotnet build` on a .NET build project.</summary>
     DotnetBuild,
-    /// <summary>`dotnet test` against a .NET source build project (CON-046).</summary>
+    /// <summary>`dotnet test` against a .NET source build project.</summary>
     DotnetTest,
-    /// <summary>An allow-listed npm script in a package directory (CON-048) — an instrumentation step.</summary>
+    /// <summary>An allow-listed npm script in a package directory — an instrumentation step.</summary>
     NpmScript,
-    /// <summary>`dotnet ef migrations has-pending-model-changes` against the source-built startup
-    /// host (CON-051).</summary>
+    /// <summary>`dotnet ef migrations has-pending-model-changes` against the source-built startup host.</summary>
     EfPendingModelChanges
 }
 
@@ -57,14 +56,14 @@ public sealed record BuildPlan(IReadOnlyList<BuildStepSpec> Steps)
 
     internal static bool RequiresScript(BuildStepKind kind) => kind == BuildStepKind.NpmScript;
 
-    /// <summary>The inferred one-step fallback for repos that declare no `## Builds` section (CON-046).</summary>
+    /// <summary>The inferred one-step fallback for repos that declare no `## Builds` section.</summary>
     public static BuildPlan FromTarget(string target) => new(
     [
         new BuildStepSpec(BuildStepKind.DotnetBuild, target),
         new BuildStepSpec(BuildStepKind.DotnetTest, target, Reporter: "trx")
     ]);
 
-    /// <summary>Parse and validate raw step payloads (CON-046/047/048): a malformed plan is input
+    /// <summary>Parse and validate raw step payloads: a malformed plan is input
     /// invalid, never guessed around at run time.</summary>
     public static IReadOnlyList<BuildStepSpec> Parse(IReadOnlyList<StepPayload> steps)
     {
@@ -120,7 +119,7 @@ public sealed record BuildPlan(IReadOnlyList<BuildStepSpec> Steps)
         return result;
     }
 
-    /// <summary>The declared reads, normalized repo-relative and boundary-checked (CON-201): absent →
+    /// <summary>The declared reads, normalized repo-relative and boundary-checked: absent →
     /// the project-reference-closure fallback; present → relative paths, no `..`, lexically inside
     /// the work folder. An empty list is rejected.</summary>
     private static IReadOnlyList<string>? Reads(string where, StepPayload step)
@@ -151,7 +150,7 @@ public sealed record BuildPlan(IReadOnlyList<BuildStepSpec> Steps)
         return result;
     }
 
-    /// <summary>The execution host (CON-047) — absent means Windows; Wsl is valid for test steps only,
+    /// <summary>The execution host — absent means Windows; Wsl is valid for test steps only,
     /// so a value the code doesn't know, or Wsl on a build step, is rejected rather than mapped to
     /// Windows and silently wrong.</summary>
     private static BuildStepHost Host(string where, BuildStepKind kind, StepPayload step)
@@ -201,7 +200,7 @@ public sealed record BuildPlan(IReadOnlyList<BuildStepSpec> Steps)
     public sealed record StepPayload(string Kind, string? Target = null, string? Dir = null, string? Script = null,
         string? Reporter = null, List<int>? InstrumentExitCodes = null, string? Host = null, List<string>? Reads = null)
     {
-        /// <summary>The wire name of the per-step reads payload (CON-201).</summary>
+        /// <summary>The wire name of the per-step reads payload.</summary>
         public const string ReadsField = "reads";
 
         internal static readonly IReadOnlyList<string> Fields =

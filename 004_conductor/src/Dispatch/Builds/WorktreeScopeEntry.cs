@@ -7,9 +7,9 @@ namespace PriroTec.Conductor.Dispatch.Builds;
 /// <see cref="Closure"/> is the sibling set run-tests cannot label on its own;
 /// in <see cref="WorktreeScopeOwnership.Owners"/> it is attributed to its
 /// tightest owner only, and in <see cref="WorktreeScopeOwnership.Unowned"/>
-/// left unowned rather than faked (643-R1). <see cref="Steps"/> is the configured
-/// build recipe (637-R4): empty until the planner has merged the overlay recipe
-/// plane (643-R19), so <see cref="Plan"/> falls back to the root convention.
+/// left unowned rather than faked. <see cref="Steps"/> is the configured
+/// build recipe: empty until the planner has merged the overlay recipe
+/// plane, so <see cref="Plan"/> falls back to the root convention.
 /// </summary>
 public sealed record WorktreeScopeEntry(
     IReadOnlyList<string> Cone,
@@ -26,7 +26,7 @@ public sealed record WorktreeScopeEntry(
             .MaxBy(u => u.Prefix.Length);
 
     /// <summary>
-    /// The build this scope owns (643-R5, 643-R19). Configured steps — the
+    /// The build this scope owns. Configured steps — the
     /// merged overlay recipe plane once <c>AgentToolsScopePlanner</c> has folded
     /// its recipe in; empty against the whole-repo manifest — else the
     /// <see cref="BuildTarget"/> root convention. Neither means no declared
@@ -36,7 +36,7 @@ public sealed record WorktreeScopeEntry(
         Steps is { Count: > 0 } configured ? new BuildPlan(configured) :
         BuildTarget is { } target ? BuildPlan.FromTarget(target) : null;
 
-    /// <summary>Every checkout path a clone needs (643-R8) — <see cref="Cone"/> and
+    /// <summary>Every checkout path a clone needs — <see cref="Cone"/> and
     /// the <see cref="Closure"/> — distinct, cone first, with <see cref="Shared"/>
     /// inputs merged in once.</summary>
     public IReadOnlyList<string> Materialized
@@ -53,7 +53,7 @@ public sealed record WorktreeScopeEntry(
     }
 
     /// <summary>
-    /// Every repository prefix this scope builds FROM (643-R9, 643-R19): the
+    /// Every repository prefix this scope builds FROM: the
     /// configured steps' roots plus the <see cref="Closure"/> — the paths
     /// restore consumes before its own graph — else <see cref="Cone"/> plus the
     /// closure. A graph file's owning root is its directory (its siblings

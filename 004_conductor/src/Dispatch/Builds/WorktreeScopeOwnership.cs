@@ -3,12 +3,12 @@ using PriroTec.Conductor.Dispatch.Paths;
 namespace PriroTec.Conductor.Dispatch.Builds;
 
 /// <summary>
-/// A resolved touch attributed to one scope (643-R3) and the build steps that
-/// prove it (643-R4): <c>sln(tasks)</c> proves <c>Tasks/**</c>, not
+/// A resolved touch attributed to one scope and the build steps that
+/// prove it: <c>sln(tasks)</c> proves <c>Tasks/**</c>, not
 /// <c>Worktrees/tasks-cli/**</c>, which shares its stem but no path. The full
-/// plan always — a configured scope's steps (637-R4) before its build-target
-/// convention; steps are what an increment proves (643-R5) and what a clone
-/// materializes, <see cref="WorktreeScopeMatch.Checkouts"/> (643-R8) —
+/// plan always — a configured scope's steps before its build-target
+/// convention; steps are what an increment proves and what a clone
+/// materializes, <see cref="WorktreeScopeMatch.Checkouts"/> —
 /// <see cref="IsWhole"/> exactly when nothing has narrowed.
 /// </summary>
 public sealed record WorktreeScopeOwner(
@@ -27,10 +27,10 @@ public sealed record WorktreeScopeOwner(
 
 /// <summary>
 /// The ownership join's result: each touched path owned by its tightest
-/// configured scope (643-R3), the resolved build steps that prove it (643-R4),
-/// or left unowned (643-R1) — never faked against a coarser scope or the
-/// whole-repo plan. <see cref="Declared"/> adds the blast radius's second tier
-/// (631-R19): checkout materializations (643-R8), build inputs, and each file
+/// configured scope, the resolved build steps that prove it,
+/// or left unowned — never faked against a coarser scope or the
+/// whole-repo plan. <see cref="Declared"/> adds the blast radius's second tier:
+/// checkout materializations, build inputs, and each file
 /// owner's versioned gate — again exactly owner-limited, so a gate change in
 /// one app never declares another.
 /// </summary>
@@ -40,7 +40,7 @@ public sealed record WorktreeScopeOwnership(
     IReadOnlyList<WorktreeScopeDeclaredPath> Declared);
 
 /// <summary>
-/// One declared line (631-R19): the authored path, its owner limit — the
+/// One declared line: the authored path, its owner limit — the
 /// owning prefix, a directory with a trailing <c>/</c> or a file exactly —
 /// the gate the owner's scope keys versioning on, and an optional area.
 /// </summary>
