@@ -21,7 +21,7 @@ public sealed record PatParentsConfig(IReadOnlyDictionary<string, IReadOnlyDicti
     {
         if (Projects.TryGetValue(project, out var projectRoles) && projectRoles.TryGetValue(role, out var projectParent))
         {
-            return projectParent;   // Proje-ozgul kayit onceligi (T#773).
+            return projectParent;   // Proje-ozgul kayit onceligi.
         }
         return Roles.TryGetValue(role, out var roleParent) ? roleParent : null;   // Rol-genel legacy geri-donusu.
     }

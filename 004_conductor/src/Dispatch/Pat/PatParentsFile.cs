@@ -23,7 +23,7 @@ public sealed class PatParentsFile : IPatParentsSource
         return record is null ? PatParentsConfig.Empty : SecretPatParentsSource.ToConfig(record);
     }
 
-    /// <summary>Dosya yoksa veya bossa null; legacy 'roles' semasi reddedilir (T#773 proje-ekseni).</summary>
+    /// <summary>Dosya yoksa veya bossa null; legacy 'roles' semasi reddedilir.</summary>
     public SecretPatParents? ReadRecord()
     {
         if (!File.Exists(Path))

@@ -6,7 +6,7 @@ using Dapper;
 
 namespace PriroTec.Conductor.Dispatch.Pat;
 
-/// <summary>ILaneTreeStore SQLite impl (ATK-0185 1.B.1) — <c>LaneTrees</c> kayıtları.
+/// <summary>ILaneTreeStore SQLite impl — <c>LaneTrees</c> kayıtları.
 /// Çok deyimli yazımlar (Record, MarkKeyRevoked, Remove) tek transaction içinde çalışır.</summary>
 public sealed class SqliteLaneTreeStore : SqliteRepositoryBase, ILaneTreeStore
 {
@@ -53,7 +53,7 @@ ON CONFLICT(WorktreeKey) DO UPDATE SET
                     ExcludedSkills = ProfileSelector.NormalizeSkills(record.Stamp?.ExcludedSkills) is { } skills
                         ? string.Join(",", skills) : null
                 }, transaction: tx);
-            // T#728 — onarım backfill'i (LaneKeys satırı) varsa atomik kaldır.
+            // Onarım backfill'i (LaneKeys satırı) varsa atomik kaldır.
             db.Execute("DELETE FROM LaneKeys WHERE WorktreeKey=@Key;", new { Key = key }, transaction: tx);
         });
     }
@@ -74,7 +74,7 @@ FROM LaneTrees WHERE WorktreeKey=@Key;", new { Key = key });
         {
             return row.ToTree();
         }
-        // T#728 — LaneTrees'te yoksa LaneKeys onarım backfill'ine bak; o da yoksa null.
+        // LaneTrees'te yoksa LaneKeys onarım backfill'ine bak; o da yoksa null.
         var legacy = db.QueryFirstOrDefault<LegacyRow>(
             "SELECT WorktreePath, KeyId, RecordedAt FROM LaneKeys WHERE WorktreeKey=@Key;", new { Key = key });
         return legacy is null ? null
@@ -94,7 +94,7 @@ FROM LaneTrees WHERE @Project IS NULL OR Project = @Project COLLATE NOCASE ORDER
                 new { Project = scope })
             .Select(row => row.ToTree())
             .ToList();
-        // T#728 — onarım backfill'i: LaneTrees'te olmayan LaneKeys satırları (Project bilinmiyor → null).
+        // Onarım backfill'i: LaneTrees'te olmayan LaneKeys satırları (Project bilinmiyor → null).
         // project scope'u verildiyse legacy satırlar DIŞLANIR (Project bilinmiyor → kıyaslanamaz).
         if (scope is not null)
         {
@@ -121,7 +121,7 @@ WHERE WorktreeKey NOT IN (SELECT WorktreeKey FROM LaneTrees) ORDER BY WorktreeKe
             new { Key = key, KeyId = keyId.Trim(), Expires = Format(keyExpiresAt) }) == 1;
     }
 
-    // ATK-0199: tek atomik transaction — önce LaneTrees, sonra RevokedKeys TOMBSTONE.
+    // Tek atomik transaction — önce LaneTrees, sonra RevokedKeys TOMBSTONE.
     // UPDATE 0 satır etkilese bile INSERT OR IGNORE tombstone'u yazar.
     public void MarkKeyRevoked(string keyId, DateTimeOffset revokedAt)
     {
@@ -139,7 +139,7 @@ WHERE WorktreeKey NOT IN (SELECT WorktreeKey FROM LaneTrees) ORDER BY WorktreeKe
         });
     }
 
-    // ATK-0199: revoke tombstone okuması (RevokedKeys). null = temiz (revoke edilmemiş) lease.
+    // Revoke tombstone okuması (RevokedKeys). null = temiz (revoke edilmemiş) lease.
     public DateTimeOffset? FindKeyRevokedAt(string keyId)
     {
         if (string.IsNullOrWhiteSpace(keyId))
@@ -158,7 +158,7 @@ WHERE WorktreeKey NOT IN (SELECT WorktreeKey FROM LaneTrees) ORDER BY WorktreeKe
         {
             return false;
         }
-        // T#728 — LaneTrees + LaneKeys onarım backfill'i atomik birlikte silinir.
+        // LaneTrees + LaneKeys onarım backfill'i atomik birlikte silinir.
         var removed = 0;
         InTransaction((db, tx) =>
         {
@@ -168,7 +168,7 @@ WHERE WorktreeKey NOT IN (SELECT WorktreeKey FROM LaneTrees) ORDER BY WorktreeKe
         return removed > 0;
     }
 
-    /// <summary>Store-intern anahtar (ATK-91). Yol tek kaynak TurnWorktreeKey.Normalize; lower-case (LIKE-bağımsız ==).</summary>
+    /// <summary>Store-intern anahtar. Yol tek kaynak TurnWorktreeKey.Normalize; lower-case (LIKE-bağımsız ==).</summary>
     public static string Key(string worktreePath) => TurnWorktreeKey.Normalize(worktreePath).ToLowerInvariant();
 
     private static string? Blank(string? value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
@@ -202,13 +202,13 @@ WHERE WorktreeKey NOT IN (SELECT WorktreeKey FROM LaneTrees) ORDER BY WorktreeKe
             WorktreePath, Project, App, Module, Lane, KeyId, Parse(PreparedAt),
             Stamp(), PreparedCommit, Parse(KeyRevokedAt), Parse(KeyExpiresAt));
 
-        /// <summary>Rol+tier stamp'i varsa (ATK-0197) selector; stamp yoksa null.</summary>
+        /// <summary>Rol+tier stamp'i varsa selector; stamp yoksa null.</summary>
         public ProfileSelector? Stamp() => !string.IsNullOrWhiteSpace(StampRole) && !string.IsNullOrWhiteSpace(StampTier)
             ? new ProfileSelector(StampRole!, StampWorkType, StampScope, StampStack, StampTier!,
                 ProfileSelector.NormalizeSkills(StampExcludedSkills?.Split(','))) : null;
     }
 
-    // T#728 — LaneKeys onarım backfill'i (project/lane/stamp bilinmiyor → null).
+    // LaneKeys onarım backfill'i (project/lane/stamp bilinmiyor → null).
     private sealed class LegacyRow
     {
         public string WorktreePath { get; init; } = "";
