@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace PriroTec.Conductor.Dispatch.Turns;
 
-/// <summary>TURN-GEN-PIN-SPONGE-02: отчёт <c>turn revive --json</c>/<c>turn refresh --json</c>.
+/// <summary>Отчёт <c>turn revive --json</c>/<c>turn refresh --json</c>.
 /// Когда revive перевоевал live turn (restart pass после перехвата) — несёт
 /// новый live turn, чтобы агент сразу ждал по нему <c>turn wait</c>; данные
 /// старого мёртвого окна этим больше не затираются.</summary>

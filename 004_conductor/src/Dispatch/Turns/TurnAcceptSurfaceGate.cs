@@ -10,7 +10,7 @@ using PriroTec.Conductor.Messages;
 namespace PriroTec.Conductor.Dispatch.Turns;
 
 /// <summary>
-/// Denies <c>turn accept</c> when its own diff stepped on a surface the lane pass is obliged to freeze (TASK-4897).
+/// Denies <c>turn accept</c> when its own diff stepped on a surface the lane pass is obliged to freeze.
 /// A design-pinning doc under the declared <c>alwaysLoaded</c> prefixes, or the committed acceptance matrix itself
 /// (the fixed asserter and its committed profiles), must carry a current owner decision for the phase being
 /// accepted or the gate denies, with the missing provenance named. A verification recorded by the lane itself is

@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 using PriroTec.Conductor.Services;
 
 /// <summary>
-/// Klasör doğum okuması — task #8 (klasör doğumu üç şeritli). Bu kayıt
+/// Klasör doğum okuması (klasör doğumu üç şeritli). Bu kayıt
 /// yalnız okunur; ham iç defter yerine yalnız türemiş ölçümleri taşır.
 /// </summary>
 public sealed record TurnBirthReading(

@@ -16,7 +16,7 @@ public static class TurnDriverEvent
     public const string TurnEnd = "turn-end";
     public const string ExecutionError = "execution-error";
     public const string Usage = "usage";
-    /// <summary>Dönüş gönderimi — panel tuşu /state/input ucundan geçer (task #5).</summary>
+    /// <summary>Dönüş gönderimi — panel tuşu /state/input ucundan geçer.</summary>
     public const string ReturnSend = "return-send";
     /// <summary>Oturum skill listesi — oturum-kapsamı, yapay tur ile ölçülür
     /// (farez § Skill bildirimleri baz alan ölçümü).</summary>

@@ -42,7 +42,7 @@ public static class TurnEndpoints
     public static async Task<IResult> GetTurn(string id, TurnOrchestrator orchestrator, CancellationToken ct)
         => Results.Ok(await orchestrator.GetTurnAsync(id, ct));
 
-    // Klasör doğum üç şeritli — task #8. Yazar-dışı okuyucu (eon): yalnız
+    // Klasör doğum üç şeritli. Yazar-dışı okuyucu (eon): yalnız
     // türemiş ölçümler, ham iç defter yok, yetki hattı yok.
     public static IResult GetBirth(string id, TurnOrchestrator orchestrator)
         => Results.Ok(orchestrator.ReadTurnBirth(id));
@@ -57,7 +57,7 @@ public static class TurnEndpoints
         return Results.Ok(report);
     }
 
-    // Task #8: faz-alan seçimini bilinçli silme — panel ölçüm yüzeyi. Silme
+    // Faz-alan seçimini bilinçli silme — panel ölçüm yüzeyi. Silme
     // yalnız orchestratör hattında; dağıtıcının aracı silmez
     // (turn-phase-area.md § Yaşam döngüsü).
     public static IResult DeletePhaseAreaChoice(string project, int taskNumber, int phaseNumber, TurnOrchestrator orchestrator)
@@ -74,7 +74,7 @@ public static class TurnEndpoints
 
     // Accept = the flat test PASS closing its phase loop. It advances a task
     // phase, so it routes to the orchestrator, never the worker inbox
-    // (turn-runtime.md § Departman seat'leri; task #1030). The seam still holds:
+    // (turn-runtime.md § Departman seat'leri). The seam still holds:
     // the headlines name a task and a phase, never a worktree path.
     public static async Task<IResult> PostAccept(
         TurnPhaseAddressBody body, TurnAcceptService accept, ITaskServerClient taskServer, CancellationToken ct)
@@ -96,8 +96,8 @@ public static class TurnEndpoints
         string id, bool? force, TurnOrchestrator orchestrator, CancellationToken ct)
         => Results.Ok(await orchestrator.CloseTurnAsync(id, force == true, ct));
 
-    // Olay okuması ayrı route (task #7): panel akışı kullanıcı istediğinde çeker;
-    // tuval isteği yalnız status + son etkinlik (task #6 kuralı 6).
+    // Olay okuması ayrı route: panel akışı kullanıcı istediğinde çeker;
+    // tuval isteği yalnız status + son etkinlik.
     public static async Task<IResult> GetEvents(
         string id, string? kinds, int? cursor, int? limit, TurnOrchestrator orchestrator, CancellationToken ct)
         => Results.Ok(await orchestrator.ReadTurnEventsAsync(
@@ -142,7 +142,7 @@ public static class TurnEndpoints
         string id, TurnUsageReporter usage, CancellationToken ct)
         => Results.Ok(await usage.ReadTurnUsageAsync(id, ct));
 
-    // Budanmış bir oturum için tekrar var olma kapısı (task #1046); çift
+    // Budanmış bir oturum için tekrar var olma kapısı; çift
     // tıklamada, turun hâlâ çalıştığı her durumda doğru sonuç.
     public static async Task<IResult> PostRevive(
         string id, TurnOrchestrator orchestrator, CancellationToken ct,

@@ -25,7 +25,7 @@ public static class TurnEnvironment
     private const string EnabledServersKey = "enabledMcpjsonServers";
 
     /// <summary>Lane kimlik dosyasının (.mcp.json) son yazımından bu yana geçen
-    /// saat (task #8). Dosya yoksa null; yenilenmeyen kimlik yaşı büyüdükçe
+    /// saat. Dosya yoksa null; yenilenmeyen kimlik yaşı büyüdükçe
     /// görünür olur.</summary>
     public static double? IdentityAgeHours(string worktreePath, DateTimeOffset now)
     {

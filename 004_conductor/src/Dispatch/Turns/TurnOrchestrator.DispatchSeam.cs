@@ -6,11 +6,11 @@ using PriroTec.Conductor.Dispatch.Teams;
 namespace PriroTec.Conductor.Dispatch.Turns;
 
 /// <summary>
-/// The pure dispatch seam (task 18416 Phase 7): composes the ordered lane launch and the
-/// task-18409 Build Preflight from one input, and carries a dispatch across Build Preflight
+/// The pure dispatch seam: composes the ordered lane launch and the
+/// Build Preflight from one input, and carries a dispatch across Build Preflight
 /// hold/resume so the held composition replays exactly, including its one-shot fallback.
 ///
-/// The noun is the orchestration itself, not either face of it: <c>dispatch</c> (task 18926) is a
+/// The noun is the orchestration itself, not either face of it: <c>dispatch</c> is a
 /// noun, and both faces CONSUME it — the CLI renders this (input, result) to the dispatch sheet,
 /// POST /dispatch returns the body and parks the spawn through here. The result owns its operator
 /// text (<see cref="DispatchResult.Sheet"/>) and its spawn (<see cref="DispatchResult.Spawn"/>).
@@ -85,7 +85,7 @@ public sealed partial class TurnOrchestrator
     /// The row anchor <see cref="RowAnimator"/> seizes on: ONE description of the
     /// row this dispatch animates, over BOTH iteration row shapes. The two surfaces re-derive it
     /// independently and byte-alike (CLI <c>Dispatch/Cli.cs</c> runker row, MCP
-    /// <c>Dispatcher.RunkerRow</c> card) — and PR-19105 review found they had diverged (the issue
+    /// <c>Dispatcher.RunkerRow</c> card) — and a review found they had diverged (the issue
     /// head's <c>"issue:"</c> TaskRef and human-work TITLE), so the shared forms live HERE.
     /// </summary>
     private sealed record DispatchRowAnchor(
@@ -101,8 +101,8 @@ public sealed partial class TurnOrchestrator
             taskRef, phase.LatestReview?.Id, NullIfBlank(phase.LatestReview?.Result),
             phase.Status);
 
-        /// <summary>The anchor of an issue work head: rides issue #<c>work.IssueNumber</c>
-        /// (the task #191258310 v3 keying), the head's surfaced label, no review/status — an
+        /// <summary>The anchor of an issue work head: rides issue #<c>work.IssueNumber</c>,
+        /// the head's surfaced label, no review/status — an
         /// issue head has neither.</summary>
         public static DispatchRowAnchor OfIssue(string? project, TurnRecordBinding.IssueWork work) => new(
             project, work, null, null, null, null);

@@ -2,7 +2,7 @@ namespace PriroTec.Conductor.Dispatch.Turns;
 
 /// <summary>
 /// One narrow aggregate over a turn's records — what channels receive instead
-/// of N per-record payloads (ADR-009, locked Stage 1). The `doot.turns.<id>`
+/// of N per-record payloads (ADR-009). The `doot.turns.<id>`
 /// subject (`tools/conductor/README.md`) carries this once per turn; each
 /// channel decides its own fast path and aggregation as subscribers.
 /// </summary>
@@ -11,16 +11,16 @@ namespace PriroTec.Conductor.Dispatch.Turns;
 /// read model, not a new store. `CostFragment` is deliberately ABSENT:
 /// token counts here are passed through raw, and
 /// `PriroTec.Conductor.Pricing.Cost.From` stays the single USD derivation the
-/// channel applies per row (Stage 2 Slice 4 dispatch problem statement §
+/// channel applies per row (dispatch problem statement §
 /// "One new concern... mechanically: a row is one row").
 ///
 /// `GoalId` is deliberately NOT a field (ADR-009 §"Goal detection —
 /// deferred") — goal correlation ships as a pure derivation over a turn's
 /// `procedure` records (`Goal.DeriveGoal`), degraded to `[]` off 1c2's
-/// attribution. Stage 2's goals table projects that derivation forward rather
+/// attribution. A goals table projects that derivation forward rather
 /// than demanding 1c2 implicitly.
 ///
-/// Single timestamp rule (Stage 2 Slice 4 / ADR-009 failure-modes § 2):
+/// Single timestamp rule (ADR-009 failure-modes § 2):
 /// `CreatedAt`/`ClosedAt` are the earliest dispatched row's `DispatchedAt`
 /// and the turn's self-close row's `ClosedAt` — never a second "when this
 /// turn happened" clock. `ClosedAt` is `null` when no self-close row
