@@ -10,14 +10,14 @@ namespace PriroTec.Conductor.Dispatch;
 /// A lane's area-ownership selector — the slice of the project-scoped area pool a lane is bound to
 /// at adoption, and that gates which worktree builds it may provision. This is the «a в лейне» model
 /// (plan/adr/004): the areas a request touches never rebind a live lane — the lane owns a fixed
-/// selector for its lifetime and only re-adoption (<c>lane_release</c> + admit, PAT-105) swaps it.
+/// selector for its lifetime and only re-adoption (<c>lane_release</c> + admit) swaps it.
 /// Worktree ADDRESSING is a separate concern (<c>branch = task.slug</c>, worktree-only
 /// <c>area_name</c>, spec/domain/006): this selector no longer supplies worktree names.
 /// </summary>
 /// <remarks>
 /// <para>
 /// Grammar, parsed as <c>&lt;app&gt;[/&lt;module&gt;]/&lt;scope&gt;</c> — two or three segments;
-/// concrete addresses are exactly 3 segments (<c>app/module/scope</c>, plan/addendum/046):
+/// concrete addresses are exactly 3 segments (<c>app/module/scope</c>):
 /// </para>
 /// <list type="bullet">
 ///   <item><description><c>*</c> — unlimited: covers every concrete area, unowned included (no area recorded).</description></item>
@@ -25,42 +25,42 @@ namespace PriroTec.Conductor.Dispatch;
 ///   <item><description><c>checkpoint-rs/conductor-dotnet/*</c> — descent to module: the whole subtree, every scope of that module.</description></item>
 ///   <item><description><c>checkpoint-rs/lane</c> — app and scope: that scope under any module of the app.</description></item>
 ///   <item><description><c>checkpoint-rs/*</c> — whole app: every concrete area under that app.</description></item>
-///   <item><description><c>*/&lt;x&gt;</c>, <c>&lt;app&gt;/*/&lt;x&gt;</c>, <c>&lt;app&gt;/&lt;module&gt;/x*</c> — app wildcard / module wildcard / partial scope wildcard: rejected with code <c>lane.area.invalid</c> (id/lane PAT-101/002, AC16).</description></item>
-///   <item><description><c>~</c> — project level (plan/012.9 AC6): covers only areas with NO area recorded (unowned), like <c>*</c> does, minus the owned ones — the first-class verb for «this lane's work is outside every area». An app literally named <c>~</c> is rejected; the <c>~</c> form never carries a wildcard or slashes.</description></item>
+///   <item><description><c>*/&lt;x&gt;</c>, <c>&lt;app&gt;/*/&lt;x&gt;</c>, <c>&lt;app&gt;/&lt;module&gt;/x*</c> — app wildcard / module wildcard / partial scope wildcard: rejected with code <c>lane.area.invalid</c>.</description></item>
+///   <item><description><c>~</c> — project level: covers only areas with NO area recorded (unowned), like <c>*</c> does, minus the owned ones — the first-class verb for «this lane's work is outside every area». An app literally named <c>~</c> is rejected; the <c>~</c> form never carries a wildcard or slashes.</description></item>
 /// </list>
 /// <para>
 /// A lane's selector is immutable: <see cref="Covers"/> is pure pattern matching, usable both as an
 /// admission veto at parent spawn and as the per-request enforcement of <c>build_branch</c> /
-/// <c>worktree_provision</c> (AC11). Worktrees are addressed by branch, NOT by area, so matching is
+/// <c>worktree_provision</c>. Worktrees are addressed by branch, NOT by area, so matching is
 /// on the concrete area segments only. Segments must be non-empty, match case-insensitively
-/// (folding at parse), and carry no whitespace; a <c>$</c>-prefixed app is rejected as reserved (plan/project/021);
-/// empty segments and fewer than two or more than three segments are rejected (PAT-101).
+/// (folding at parse), and carry no whitespace; a <c>$</c>-prefixed app is rejected as reserved;
+/// empty segments and fewer than two or more than three segments are rejected.
 /// </para>
 /// </remarks>
 [JsonConverter(typeof(LaneAreaSelectorJsonConverter))]
 public sealed record LaneAreaSelector
 {
-    /// <summary>Error code for a rejected selector (id/lane PAT-101/002 and AC16).</summary>
+    /// <summary>Error code for a rejected selector.</summary>
     public const string InvalidCode = "lane.area.invalid";
 
-    /// <summary>The unlimited pattern (id/lane PAT-101/002): covers every concrete area, unowned included.</summary>
+    /// <summary>The unlimited pattern: covers every concrete area, unowned included.</summary>
     public const string Wildcard = "*";
 
     /// <summary>
-    /// RE-hook 047 — the <c>~</c> project-level verb (plan/project/012.9 AC6, 046 §переехавшие): a
-    /// lane spawned in bare mode (no worktrees/ ABD, no git — server/step023) binds to the reserved
+    /// The <c>~</c> project-level verb: a
+    /// lane spawned in bare mode (no worktrees/ ABD, no git) binds to the reserved
     /// project-level area of its project. It is a first-class selector form, NOT the unlimited
     /// <see cref="All"/>: <c>~</c> covers exactly the areas with NO area recorded (<c>areaKey</c>
     /// null/blank), i.e. <see cref="All"/> covers everything while <c>~</c> covers only the unowned
-    /// subset. An app literally named <c>~</c> is rejected as the reserved marker (AC16). Specificity
+    /// subset. An app literally named <c>~</c> is rejected as the reserved marker. Specificity
     /// (<see cref="Specificity"/> = 3, id/lane table) ranks it like a whole-app pin.
     /// </summary>
     public const string ProjectLevelText = "~";
 
-    /// <summary>RE-hook 047 — the unlimited pattern (028 addendum 3): covers every concrete area, unowned included. Parsed from <see cref="Wildcard"/>. NOT the bare-mode verb — that is <see cref="ProjectLevel"/> (<c>~</c>).</summary>
+    /// <summary>The unlimited pattern: covers every concrete area, unowned included. Parsed from <see cref="Wildcard"/>. NOT the bare-mode verb — that is <see cref="ProjectLevel"/> (<c>~</c>).</summary>
     public static readonly LaneAreaSelector All = new(null, null, null);
 
-    /// <summary>RE-hook 047 — the <c>~</c> project-level selector (plan/project/012.9 AC6, 046 §переехавшие): covers exactly the areas with NO area recorded — <c>areaKey</c> null/blank — and everything <see cref="All"/> covers minus the owned ones. Specificity 3, id/lane table.</summary>
+    /// <summary>The <c>~</c> project-level selector: covers exactly the areas with NO area recorded — <c>areaKey</c> null/blank — and everything <see cref="All"/> covers minus the owned ones. Specificity 3, id/lane table.</summary>
     public static readonly LaneAreaSelector ProjectLevel = new(null, null, null, projectLevel: true);
 
     private readonly string? app;
@@ -75,14 +75,14 @@ public sealed record LaneAreaSelector
 
     /// <summary>
     /// The app level — exactly one concrete area segment under the pattern the areas are designed
-    /// around (<c>app/module/scope</c>, plan/project/016, spec/domain/001). <c>null</c> only for
+    /// around (<c>app/module/scope</c>, spec/domain/001). <c>null</c> only for
     /// the two whole-pool selectors: <see cref="All"/> (<c>*</c>) and the reserved <c>~</c>
     /// project-level selector (<see cref="IsProjectLevel"/>).
     /// </summary>
     public string? App => app;
 
     /// <summary>
-    /// The <c>~</c> project-level selector (plan/project/012.9 AC6): covers only areas with NO
+    /// The <c>~</c> project-level selector: covers only areas with NO
     /// area recorded. Distinct from <see cref="All"/> (which covers the unowned too) and from a
     /// concrete selector.
     /// </summary>
@@ -90,7 +90,7 @@ public sealed record LaneAreaSelector
 
     private readonly bool projectLevel;
 
-    /// <summary>Second level: the module — the middle segment under the <c>app/module/scope</c> pattern (plan/project/016). <c>null</c> on the all-, whole-app, app-and-scope and <c>~</c> selectors.</summary>
+    /// <summary>Second level: the module — the middle segment under the <c>app/module/scope</c> pattern. <c>null</c> on the all-, whole-app, app-and-scope and <c>~</c> selectors.</summary>
     public string? Module => module;
 
     private readonly string? module;
@@ -115,12 +115,12 @@ public sealed record LaneAreaSelector
     /// </summary>
     public string? AreaKey => App is null ? null : WorktreeAreaKey.Of(App, Module);
 
-    /// <summary>The canonical text of the selector (PAT-101 grammar), e.g. <c>checkpoint-rs/conductor-dotnet/lane</c>. Matches <see cref="TryParse"/>'s accepted input — including the reserved <c>~</c> project-level selector (RE-hook 047 / 051b).</summary>
+    /// <summary>The canonical text of the selector, e.g. <c>checkpoint-rs/conductor-dotnet/lane</c>. Matches <see cref="TryParse"/>'s accepted input — including the reserved <c>~</c> project-level selector.</summary>
     public override string ToString()
         => IsProjectLevel ? ProjectLevelText : App is null ? Wildcard : AreaKey + "/" + (Scope ?? Wildcard);
 
     /// <summary>
-    /// Specificity for routing OVERLAP (PAT-130 admin provisioning): all = 4 ⊃ whole app =
+    /// Specificity for routing OVERLAP: all = 4 ⊃ whole app =
     /// project level = 3 ⊃ app and scope = 2 ⊃ module 1 ⊃ concrete 0. The maximum among
     /// overlapping selectors wins.
     /// </summary>
@@ -128,7 +128,7 @@ public sealed record LaneAreaSelector
 
     /// <summary>
     /// Whether this selector covers a worktree area. <paramref name="areaKey"/> — the worktree's
-    /// recorded <c>app/module/scope</c> (plan/project/016) or <c>null</c>/empty for an unowned
+    /// recorded <c>app/module/scope</c> or <c>null</c>/empty for an unowned
     /// worktree; <paramref name="scope"/> — the command's scope. The wildcard <see cref="All"/> covers
     /// every area, including an unowned one; the <c>~</c> project-level selector
     /// (<see cref="IsProjectLevel"/>) covers only the unowned areas; the other forms require a recorded
@@ -149,7 +149,7 @@ public sealed record LaneAreaSelector
     /// <summary>Whether a recorded area key is the «no area recorded» state: <c>null</c>, empty or whitespace.</summary>
     public static bool IsUnowned(string? areaKey) => string.IsNullOrWhiteSpace(areaKey);
 
-    /// <summary>Parses <paramref name="raw"/> into a selector, rejecting anything outside the PAT-101/002 grammar with <c>lane.area.invalid</c>; the message carries the input, the <c>reason</c> and the forms hint (AC16).</summary>
+    /// <summary>Parses <paramref name="raw"/> into a selector, rejecting anything outside the selector grammar with <c>lane.area.invalid</c>; the message carries the input, the <c>reason</c> and the forms hint.</summary>
     /// <exception cref="ConductorException">The input is not a valid selector.</exception>
     public static LaneAreaSelector Parse(string raw)
     {
@@ -158,14 +158,14 @@ public sealed record LaneAreaSelector
         return selector;
     }
 
-    /// <summary>The machine detail for a rejected selector (PAT-123, datacontract.md §2.1): the offending <c>raw</c> input, the <c>reason</c>, the rejected <c>items</c> list (set only on the atomic list check), plus the admission context — <c>lane</c> / <c>areas</c> / <c>project</c> — when known.</summary>
+    /// <summary>The machine detail for a rejected selector (datacontract.md §2.1): the offending <c>raw</c> input, the <c>reason</c>, the rejected <c>items</c> list (set only on the atomic list check), plus the admission context — <c>lane</c> / <c>areas</c> / <c>project</c> — when known.</summary>
     public static IReadOnlyDictionary<string, object?> InvalidParams(string? raw = null, string? reason = null, IReadOnlyList<string>? items = null, string? project = null, string? lane = null, string? areas = null)
         => ErrorParams.Of(("raw", raw), ("reason", reason), ("items", items), ("project", project), ("lane", lane), ("areas", areas));
 
     /// <summary>The «forms» hint line of a rejection message.</summary>
     private static string Forms => ConductorMessages.Text("lane.area.invalid#part.forms");
 
-    /// <summary>Parses a list of selectors atomically: any invalid element rejects the whole list (AC16 — «любой невалидный элемент отклоняет весь список»), reporting every invalid element at once. Duplicates are kept once.</summary>
+    /// <summary>Parses a list of selectors atomically: any invalid element rejects the whole list («любой невалидный элемент отклоняет весь список»), reporting every invalid element at once. Duplicates are kept once.</summary>
     /// <exception cref="ConductorException">At least one element is not a valid selector.</exception>
     public static IReadOnlyList<LaneAreaSelector> ParseList(IEnumerable<string?> raw)
     {
@@ -192,12 +192,12 @@ public sealed record LaneAreaSelector
     /// human-readable <paramref name="reason"/>) on: an empty selector, fewer than two or more than
     /// three segments, an empty segment (so <c>vendor/</c> is rejected), any internal whitespace, an
     /// app wildcard (<c>*/ds</c>), an app named <c>~</c> (<c>~/ds</c>), a <c>$</c>-prefixed app
-    /// (<c>$work/ds</c>, a plan/project/021 reserved app name), a module wildcard, or a partial
+    /// (<c>$work/ds</c>, a reserved app name), a module wildcard, or a partial
     /// wildcard inside a scope (<c>vendor/dspy*</c>). A trailing <c>*</c> scope is accepted and
     /// leaves <see cref="Scope"/> unset. The whole text <c>*</c> is <see cref="All"/> and the whole
     /// text <c>~</c> is <see cref="ProjectLevel"/>. Segments are folded to lowercase at parse —
     /// <c>CheckPoint-rs/Conductor-DotNet/DS</c> and <c>checkpoint-rs/conductor-dotnet/ds</c> yield the
-    /// same selector (plan/project/012.9).
+    /// same selector.
     /// </summary>
     public static bool TryParse(string? raw, out LaneAreaSelector selector, out string reason)
     {
@@ -209,7 +209,7 @@ public sealed record LaneAreaSelector
             reason = string.Empty;
             return true;
         }
-        // The reserved <c>~</c> project-level verb (AC6) is recognized only as the WHOLE selector
+        // The reserved <c>~</c> project-level verb is recognized only as the WHOLE selector
         // text — an app literally named <c>~</c> with module/scope (<c>~/ds</c>) never reaches this
         // check and is rejected below as a reserved app name: the verb lives on the selector level,
         // not on the area namespace.

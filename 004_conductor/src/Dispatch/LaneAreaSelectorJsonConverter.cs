@@ -5,8 +5,8 @@ namespace PriroTec.Conductor.Dispatch;
 
 /// <summary>
 /// JSON (de)serialization of a <see cref="LaneAreaSelector"/> as a single string — the canonical
-/// PAT-101 selector text (plan/project/016). Reading uses the strict
-/// <see cref="LaneAreaSelector.Parse"/> (reject otherwise, AC16), and writing emits the canonical text.
+/// selector text. Reading uses the strict
+/// <see cref="LaneAreaSelector.Parse"/> (reject otherwise), and writing emits the canonical text.
 /// </summary>
 public sealed class LaneAreaSelectorJsonConverter : JsonConverter<LaneAreaSelector>
 {

@@ -1,19 +1,19 @@
 namespace PriroTec.Conductor.Dispatch;
 
-/// <summary>The lane SSE/build route (PAT-075/PAT-086 <c>/mcp/lane/{project}/{slot}</c>): carries only a
+/// <summary>The lane SSE/build route (<c>/mcp/lane/{project}/{slot}</c>): carries only a
 /// project URL unit and a slot URL unit. URL builders percent-encode segments in matching order.</summary>
 /// <param name="Project">The lane request URL's <c>{project}</c> segment.</param>
 /// <param name="Slot">The lane request URL's <c>{slot}</c> segment.</param>
 public sealed record LaneRoute(string Project, string Slot)
 {
     /// <summary>The literal route template — the single scoping point where the lane request URL's project and
-    /// slot units meet this surface (PAT-086.2/PAT-117.1). Source of truth for the URL builder and the route
+    /// slot units meet this surface. Source of truth for the URL builder and the route
     /// mapping.</summary>
     public const string Pattern = "/mcp/lane/{project}/{slot}";
 
     /// <summary>The lane route URL on <paramref name="baseUrl"/> — the
     /// lane handshake passes <see cref="ClientBaseUrl"/>(the resolved listenAddress) as a DATA argument
-    /// (PAT-114.1) and this builder substitutes both URL units (their escaped values → the
+    /// and this builder substitutes both URL units (their escaped values → the
     /// template). <c>null</c> for a blank base.</summary>
     public string? UrlOn(string? baseUrl)
     {

@@ -144,7 +144,7 @@ public sealed class ProfileSyncRunner
     // (Sistem A ayrımı). Options.PatToken yedeği yalnızca secret store yokken.
     private string? GatewayPat(PriroTec.Conductor.Configuration.ConductorOptions opt) => _secrets is not null ? _secrets.Get(PriroTec.Conductor.Settings.Secrets.SecretKeys.GatewayPat) : opt.Gateway.Pat;
 
-    // ISS-020/033: the one subprocess wrapper. A failing exit is structured:
+    // The one subprocess wrapper. A failing exit is structured:
     // Extensions carries the step/exit/target and the trimmed stderr as the
     // exception's DATA — never in the Message (the data rides along for whoever
     // renders, this layer formats nothing). A command that cannot be launched at
@@ -197,8 +197,8 @@ public sealed class ProfileSyncRunner
         => EnsureSatisfied(EvaluateMachineVersion(await _versions.ReadAsync(cancellationToken)));
 
     /// <summary>
-    /// "conductor is updated" — <b>machine-authoritative</b>, no target folder in scope
-    /// (ISS-064): every surface threshold is required. Pure of IO so it is testable
+    /// "conductor is updated" — <b>machine-authoritative</b>, no target folder in scope:
+    /// every surface threshold is required. Pure of IO so it is testable
     /// without a subprocess. Callers hold a <see cref="ProfileSyncVersionReading"/> they
     /// already measured.
     /// </summary>
@@ -321,7 +321,7 @@ public sealed class ProfileSyncRunner
         => thresholds.Where(t => t.Required).MaxBy(t => t.Minimum)!;
 
     /// <summary>
-    /// ISS-013: sync aracı atlanan her `--project` için stderr'e "UYARI (proje): …"
+    /// Sync aracı atlanan her `--project` için stderr'e "UYARI (proje): …"
     /// satırı basıyor — hariç-tutulan ama HATA OLMAYAN proje bu satırla biter. Saf
     /// ayrıştırıcı burada, transport'tan ayrı.
     /// </summary>
@@ -348,7 +348,7 @@ public sealed class ProfileSyncRunner
     public static IReadOnlyList<string> BuildArgs(ProfileSelector selector, string targetDir, string editor, string? apiBase, string? project = null)
         => BuildArgs(selector, targetDir, editor, apiBase, string.IsNullOrWhiteSpace(project) ? [] : [project]);
 
-    // ISS-013 pair-binding: boş olmayan her proje için bir `--project` eklenir; proje
+    // Pair-binding: boş olmayan her proje için bir `--project` eklenir; proje
     // yoksa argv eskisiyle bayt-özdeş. Tekrarlar (kırpıldıktan sonra) tekilleştirilir.
     public static IReadOnlyList<string> BuildArgs(ProfileSelector selector, string targetDir, string editor, string? apiBase, IReadOnlyList<string> projects)
     {
@@ -510,7 +510,7 @@ public sealed class ProfileSyncRunner
         => McpFileEditors.Contains(editor, StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
-    /// ISS-044 read-only identity refresh must know whether its LANE member is
+    /// A read-only identity refresh must know whether its LANE member is
     /// the whole route: without the `mcp` surface only the lane can carry identity.
     /// </summary>
     public static bool IdentityInLaneOnly(McpPlan plan)

@@ -89,7 +89,7 @@ public static class ModelMerge
                 if (existing.Availability != d.Availability) { existing.Availability = d.Availability; changed = true; }
                 if (existing.Preferred != d.Preferred) { existing.Preferred = d.Preferred; changed = true; }
                 if (!string.Equals(existing.Source, d.Source, StringComparison.Ordinal)) { existing.Source = d.Source; changed = true; }
-                // Tags are mixed-owner (F-P2-14): source-OWNED system tags (residency,
+                // Tags are mixed-owner: source-OWNED system tags (residency,
                 // T2 calibration, pin resolution) are adopted fresh from discovery; only
                 // user-owned labels are preserved. Otherwise a once-pinned model's stale
                 // pin:/ctx: tags are immortal — and under the staleness rule they'd take

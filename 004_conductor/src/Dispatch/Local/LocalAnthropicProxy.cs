@@ -201,7 +201,7 @@ public static class LocalAnthropicProxy
         var dumpId = DumpIfEnabled(dumpDir, "pre", text, log);
 
         var normalized = AnthropicSystemRoleNormalizer.Normalize(parsed);
-        // Arac arama bicimi ayri bir normalizer ile donusturulur (AIT-1684).
+        // Arac arama bicimi ayri bir normalizer ile donusturulur.
         var searchNormalized = AnthropicToolSearchNormalizer.Normalize(parsed.Root);
         var outputBody = searchNormalized.Changed
             ? parsed.Root.ToJsonString()
