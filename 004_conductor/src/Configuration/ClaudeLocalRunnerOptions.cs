@@ -1,6 +1,6 @@
 namespace PriroTec.Conductor.Configuration;
 
-/// <summary>AIT-902: yerel (lokal LLM) dagitim icin yönlendirme ayarlari; Conductor:ClaudeLocal appsettings bolumunden okunur.</summary>
+/// <summary>Yerel (lokal LLM) dagitim icin yönlendirme ayarlari; Conductor:ClaudeLocal appsettings bolumunden okunur.</summary>
 public sealed class ClaudeLocalRunnerOptions
 {
 	/// <summary>LM Studio'nun Anthropic-uyumlu uc noktasi.</summary>

@@ -3,13 +3,13 @@ using PriroTec.AgentCli;
 namespace PriroTec.Conductor.Configuration;
 
 /// <summary>
-/// AIT-140: .NET sandbox is bounded by AIT-16 Linux runner evidence; extend limits only
-/// for these measured constraints and keep boolean env contracts fail-closed (AIT-68
-/// polarity matrix).
+/// .NET sandbox is bounded by Linux runner evidence; extend limits only
+/// for these measured constraints and keep boolean env contracts fail-closed
+/// (polarity matrix).
 ///
-/// TR: AIT-16 Linux kosu runner'indan gelen kanitla sinirlandirilmis .NET sandbox; yalnizca
+/// TR: Linux kosu runner'indan gelen kanitla sinirlandirilmis .NET sandbox; yalnizca
 /// bu olculmus kisitlamalar icin limitleri genislet ve boolean env sozlesmelerini fail-closed
-/// tut (AIT-68 polarite matrisi).
+/// tut (polarite matrisi).
 /// </summary>
 public sealed class SandboxOptions
 {
@@ -48,24 +48,24 @@ public sealed class SandboxOptions
 	/// <summary>Per-excerpt read cap; kept above the 1 MiB result ceiling so a near-max result is not truncated.</summary>
 	public int ResultReadMaxBytes { get; set; } = 16 * 1024 * 1024;
 
-	/// <summary>AIT-16 keeps the runtime image channel "latest" with 24h tool-kit refresh cadence.</summary>
+	/// <summary>Keeps the runtime image channel "latest" with 24h tool-kit refresh cadence.</summary>
 	public int KitRefreshHours { get; set; } = 24;
 
 	/// <summary>
-	/// AIT-125: tazelik esigi KitRefreshHours'tan ayri bir sabittir. 0 = tazelik denetimi kapali.
+	/// Tazelik esigi KitRefreshHours'tan ayri bir sabittir. 0 = tazelik denetimi kapali.
 	/// </summary>
 	public int KitMaxAgeMinutes { get; set; } = 60;
 
 	public int KitPullWaitSeconds { get; set; } = 120;
 
 	/// <summary>
-	/// AIT-512: grace added to the in-process revoke timer armed at lane-acquire time, so the
+	/// Grace added to the in-process revoke timer armed at lane-acquire time, so the
 	/// dequeue-handoff + child-spawn + ephemeral-prep + result-read window collapses to a
 	/// constant the operator tunes via <c>Conductor:Sandbox:RevokeGraceSeconds</c>.
 	/// </summary>
 	public int RevokeGraceSeconds { get; set; } = 60;
 
-	/// <summary>AIT-140 retention: cleanup inventory defaults to 90 days.</summary>
+	/// <summary>Retention: cleanup inventory defaults to 90 days.</summary>
 	public int RetentionDays { get; set; } = 90;
 
 	public int ToolWaitSeconds { get; set; } = 30;

@@ -51,7 +51,7 @@ public sealed class TurnOptions
 
 	public static readonly System.Collections.Generic.IReadOnlyList<string> CodeDisallowedTools =
 	[
-		// AIT-17 / AIT-26: self-write deny rules come from ClaudeTurnPermissionWriter.
+		// Self-write deny rules come from ClaudeTurnPermissionWriter.
 		.. ClaudeTurnPermissionWriter.SelfWriteDenyRules,
 		"Edit(.agent-runtime/**)",
 		"Write(.agent-runtime/**)",
