@@ -8,17 +8,17 @@ using PriroTec.Conductor.Pending;
 namespace PriroTec.Conductor.Settings;
 
 /// <summary>
-/// The machine setting store's home and key index (AIT-1422 R10a): every key the store accepts,
+/// The machine setting store's home and key index: every key the store accepts,
 /// its allowed values, its retire notice, and its env/appsettings fallback, plus the validators
 /// every write passes. The <c>claude.path.*</c> keys are retired — <see cref="Retired"/>.
 /// </summary>
 public static class MachineSettingKeys
 {
     /// <summary>The store home, resolved once through the conductor message catalog
-    /// (AIT-4597 stage 5, OA-R1 class b: an externally visible path leaf is catalog data).</summary>
+    /// (OA-R1 class b: an externally visible path leaf is catalog data).</summary>
     public static readonly string Home = ConductorMessages.Text("settings.machine#home");
 
-    /// <summary>The preserved-deny retire notices (AIT-1422 F5): RETIRED binary-path keys → the
+    /// <summary>The preserved-deny retire notices: RETIRED binary-path keys → the
     /// request that replaces them. <see cref="Validate"/> rejects a write carrying one of them.</summary>
     public static readonly IReadOnlyDictionary<string, string> Retired = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
     {
@@ -40,7 +40,7 @@ public static class MachineSettingKeys
     public const string LocalNormalizerEnabled = "local.normalizer.enabled";
     public const string SandboxEnabled = "sandbox.enabled";
     public const string CommitAttribution = "commit.attribution";
-    // AIT-4048 G5: the worktree digest uses Git's real tree for the first readiness check.
+    // The worktree digest uses Git's real tree for the first readiness check.
     public const string BuildAcceptTree = "build.accept.tree";
     public static string? ConfigKeyOf(string key) => EnvFallbackOf(key)?.ConfigKey;
     public static string? EnvNameOf(string key)
@@ -68,7 +68,7 @@ public static class MachineSettingKeys
             [LocalMaxOutputTokens] = new("Conductor:ClaudeLocal:MaxOutputTokens", o => o.ClaudeLocal.MaxOutputTokens.ToString(CultureInfo.InvariantCulture)),
             [LocalWindowGuardTokens] = new("Conductor:ClaudeLocal:LoadedWindowGuardTokens", o => o.ClaudeLocal.LoadedWindowGuardTokens.ToString(CultureInfo.InvariantCulture)),
             [LocalNormalizerEnabled] = new("Conductor:ClaudeLocal:NormalizerBaseUrl", o => string.IsNullOrWhiteSpace(o.ClaudeLocal.NormalizerBaseUrl) ? null : "true"),
-            // AIT-4048 G5: only the explicit bool true needs a persisted seed; false matches the
+            // Only the explicit bool true needs a persisted seed; false matches the
             // option/config baseline and remains an env residual.
             [BuildAcceptTree] = new("Conductor:BuildService:AcceptTree", o => o.BuildService.AcceptTree ? "true" : null),
         };
@@ -85,7 +85,7 @@ public static class MachineSettingKeys
         [PendingNotifyMode] = PendingNotifySettings.Modes.ToArray(),
         [PendingNotifyQuiet] = [],
         [AgentOpsPanelBase] = [],
-        // Local dispatch lane (LocalCatalogOptions doctrine, AIT-1706).
+        // Local dispatch lane (LocalCatalogOptions doctrine).
         [LocalCatalogEnabled] = Booleans,
         [LmStudioBaseUrl] = [],
         [LocalMaxOutputTokens] = [],
@@ -97,7 +97,7 @@ public static class MachineSettingKeys
     };
 
     /// <summary>The gateway base without trailing slashes; an address the classifier blocks is
-    /// rejected with its precise code (AIT-1561 D7).</summary>
+    /// rejected with its precise code.</summary>
     private static string ValidateApiBase(string value)
     {
         var stored = (value ?? string.Empty).Trim().TrimEnd('/');
@@ -111,7 +111,7 @@ public static class MachineSettingKeys
         var root = (value ?? string.Empty).Trim();
         if (root.Length == 0 || !Path.IsPathFullyQualified(root))
             throw ConductorException.Rejected("worktree.root.not.absolute", $"'{WorktreeRoot}' icin '{value}' mutlak bir dizin yolu degil.", null, null);
-        // AIT-4400 (roots v2): the root is stored in its normalized spelling.
+        // Roots v2: the root is stored in its normalized spelling.
         return RepoRootNormalizer.Normalize(root);
     }
 
@@ -140,7 +140,7 @@ public static class MachineSettingKeys
     public const string LmStudioBaseUrlInvalidCode = "lmstudio.base.url.invalid";
     public const string LocalTokensInvalidCode = "local.tokens.invalid";
 
-    /// <summary>A non-negative token count (AIT-2062 C-1), stored in invariant digits.</summary>
+    /// <summary>A non-negative token count, stored in invariant digits.</summary>
     private static string ValidateTokenCount(string key, string value)
     {
         var stored = (value ?? string.Empty).Trim();
@@ -169,7 +169,7 @@ public static class MachineSettingKeys
         return normalized;
     }
 
-    /// <summary>AIT-1422 F5: the retired preserved-deny path KEYS are REJECTED on write, naming the
+    /// <summary>The retired preserved-deny path KEYS are REJECTED on write, naming the
     /// request that replaces them.</summary>
     public static void RejectRetired(string key)
     {
@@ -180,7 +180,7 @@ public static class MachineSettingKeys
     }
 }
 
-/// <summary>The configuration counterpart of one setting (AIT-1560 R13b): its config key, from
+/// <summary>The configuration counterpart of one setting: its config key, from
 /// which <see cref="ConductorConfigProblem.EnvNameOf"/> derives the env name, and the options read
 /// that yields its baseline value.
 /// </summary>

@@ -8,7 +8,7 @@ using PriroTec.Conductor.Persistence;
 namespace PriroTec.Conductor.Settings;
 
 /// <summary>
-/// Validated, validate-then-commit writes to the machine setting store (AIT-1422 R10).
+/// Validated, validate-then-commit writes to the machine setting store.
 /// Every write lands here first: the key and value pass <see cref="MachineSettingKeys.Validate"/>,
 /// the gateway base is probed, and a Worktree Root must be usable and may not change while a
 /// turn is open. The retired <c>claude.path.*</c> keys are REJECTED here; device binary paths
@@ -48,7 +48,7 @@ public sealed class MachineSettingsService
         }
         else if (string.Equals(key, MachineSettingKeys.WorktreeRoot, StringComparison.OrdinalIgnoreCase))
         {
-            // AIT-4466 C-8: an unusable root (missing, overlapping the conductor's own tree, or not
+            // An unusable root (missing, overlapping the conductor's own tree, or not
             // writable) rejects with a structured code instead of being persisted; re-homing under
             // an open turn is a conflict.
             RequireUsableRoot(value);

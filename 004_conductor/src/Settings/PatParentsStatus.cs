@@ -6,7 +6,7 @@ using PriroTec.Conductor.Settings.Provisioning;
 namespace PriroTec.Conductor.Settings;
 
 /// <summary>
-/// kayitli PAT ata koplarinin (ebeveyn kaydi: PAT_PARENTS) ozet sunumu — STA-97. Kaydi okuyup
+/// kayitli PAT ata koplarinin (ebeveyn kaydi: PAT_PARENTS) ozet sunumu. Kaydi okuyup
 /// her projenin rollerini "kendisine uretici ebeveyn formali tanimli mi" var/yok haritasina,
 /// her aktif rolu de "rol duzeyinde tanim var mi" haritasina ve tanimli oldugu projelerin
 /// listesine cevirir; <see cref="PatParentsStatusView.CatalogGap"/> cagiranin verdigi degerden
@@ -16,7 +16,7 @@ public static class PatParentsStatus
 {
     /// <param name="source">kaydi okuyan kaynak — dosya ya da test sahte kaynagi.</param>
     /// <param name="seats">arac serit listesi (her projenin kullandigi rol).</param>
-    /// <param name="checkouts">sunucu-yonetimli repo yollari (STA-118): her checkout'un projesi
+    /// <param name="checkouts">sunucu-yonetimli repo yollari: her checkout'un projesi
     /// de karta girer.</param>
     public static PatParentsStatusView Read(
         IPatParentsSource source,
@@ -57,12 +57,12 @@ public static class PatParentsStatus
             .Select(project =>
             {
                 var definedRoles = config.Projects.TryGetValue(project, out var roles) ? roles.Keys : [];
-                // Devre disi seritlerin rolu proje blogunun kapsamina girmez (STA-118).
+                // Devre disi seritlerin rolu proje blogunun kapsamina girmez.
                 var projectRoles = definedRoles
                     .Concat(seats
                         .Where(s => !s.IsDisabled && string.Equals(s.Project, project, StringComparison.OrdinalIgnoreCase))
                         .Select(s => s.EffectiveRole))
-                    // Repodan cozulebilen roller de her proje blogunda gosterilir (STA-118).
+                    // Repodan cozulebilen roller de her proje blogunda gosterilir.
                     .Concat(resolvableRoles)
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .OrderBy(r => r, StringComparer.Ordinal)
@@ -93,7 +93,7 @@ public static class PatParentsStatus
             activeRoles,
             null,
             null,
-            // Salt okunur katalog listesi servisin kendisinde yok (STA-97) — sunum katmani
+            // Salt okunur katalog listesi servisin kendisinde yok — sunum katmani
             // kendi catalog.yaml parse'indan verebildigini buraya tasir; bilinmediginde bos liste.
             catalogGap is null
                 ? Array.Empty<CredentialText>()

@@ -1,7 +1,7 @@
 namespace PriroTec.Conductor.Settings;
 
 /// <summary>
-/// Bir proje havuzunun sunucunun KENDI girdisiyle alinmis bir checkout'u (STA-118) — defteri
+/// Bir proje havuzunun sunucunun KENDI girdisiyle alinmis bir checkout'u — defteri
 /// sunucu yazar. <see cref="ExpectedBranch"/> bilinmiyorsa null.
 /// </summary>
 public sealed record ProjectCheckout(string Project, string Path, System.DateTimeOffset AddedAt,

@@ -5,7 +5,7 @@ using Dapper;
 namespace PriroTec.Conductor.Settings;
 
 /// <summary>
-/// SQLite-backed defter (STA-118). Ekleme <c>ON CONFLICT DO NOTHING</c> ile yapilir: ayni girdi
+/// SQLite-backed defter. Ekleme <c>ON CONFLICT DO NOTHING</c> ile yapilir: ayni girdi
 /// tekrar gelirse satir ve ozgun <see cref="ProjectCheckout.AddedAt"/> kalir.
 /// </summary>
 public sealed class SqliteProjectCheckoutStore : SqliteRepositoryBase, IProjectCheckoutStore
