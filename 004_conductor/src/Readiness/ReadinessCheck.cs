@@ -4,22 +4,22 @@ using PriroTec.Conductor.Messages;
 
 namespace PriroTec.Conductor.Readiness;
 
-/// <summary>One readiness measurement (G-20/AIAPP-32). <para><paramref name="Key"/> is the stable identifier other tools match on. <paramref name="Scope"/> is what measured it. <paramref name="Subject"/> names the measured frame, fork, worktree, or profile — null for turn-scoped items. <paramref name="Result"/> is one of ok|broken|warning|unmeasured, with <paramref name="Code"/> carrying its code (null for ok). <paramref name="Measured"/> is the measured state and <paramref name="Resolution"/> the human-readable remedy.</para></summary>
+/// <summary>One readiness measurement. <para><paramref name="Key"/> is the stable identifier other tools match on. <paramref name="Scope"/> is what measured it. <paramref name="Subject"/> names the measured frame, fork, worktree, or profile — null for turn-scoped items. <paramref name="Result"/> is one of ok|broken|warning|unmeasured, with <paramref name="Code"/> carrying its code (null for ok). <paramref name="Measured"/> is the measured state and <paramref name="Resolution"/> the human-readable remedy.</para></summary>
 public sealed record ReadinessCheck(string Key, string Scope, string? Subject, string Result, string? Code, string Measured, string Resolution)
 {
     /// <summary>Whether this result refuses start and dispatch (a broken gate). Ok, warning, and unmeasured never block.</summary>
     public bool Blocks => Result == "broken";
 
-    /// <summary>The frame's discoverable acceptance areas (AIAPP-26). Null when the frame declares no acceptance areas.</summary>
+    /// <summary>The frame's discoverable acceptance areas. Null when the frame declares no acceptance areas.</summary>
     public IReadOnlyList<PhaseAreaCandidate>? Candidates { get; init; }
 
-    /// <summary>The exact JSON request body a caller must send to fix this readiness item (AIAPP-32). Null when the correction has no single request body.</summary>
+    /// <summary>The exact JSON request body a caller must send to fix this readiness item. Null when the correction has no single request body.</summary>
     public string? Call { get; init; }
 
-    /// <summary>The numbers (and only the numbers) behind this check's count/window sentence, so a surface localizes the sentence with the observed values (AIAPP-10).</summary>
+    /// <summary>The numbers (and only the numbers) behind this check's count/window sentence, so a surface localizes the sentence with the observed values.</summary>
     public IReadOnlyDictionary<string, object?>? Params { get; init; }
 
-    /// <summary>The check's plural facts as separately keyed structured data — one <see cref="CodedPart"/> per fact (AIAPP-10.2). Null when there are none.</summary>
+    /// <summary>The check's plural facts as separately keyed structured data — one <see cref="CodedPart"/> per fact. Null when there are none.</summary>
     public IReadOnlyList<CodedPart>? Parts { get; init; }
 
     /// <summary>Return this check with <see cref="Parts"/> set — null unless the list is non-empty.</summary>
@@ -29,14 +29,14 @@ public sealed record ReadinessCheck(string Key, string Scope, string? Subject, s
         return this with { Parts = list.Count > 0 ? list : null };
     }
 
-    /// <summary>Return this check with its code and params replaced from the coded error <paramref name="ex"/> carries (AIAPP-10); a non-coded exception leaves the check untouched.</summary>
+    /// <summary>Return this check with its code and params replaced from the coded error <paramref name="ex"/> carries; a non-coded exception leaves the check untouched.</summary>
     public ReadinessCheck WithError(Exception ex)
     {
         var coded = CodedError.FromTyped(ex);
         return coded is null ? this : With(coded);
     }
 
-    /// <summary>Return this check with its code and params replaced from the <see cref="ConductorError"/> <paramref name="error"/> (AIAPP-33.5).</summary>
+    /// <summary>Return this check with its code and params replaced from the <see cref="ConductorError"/> <paramref name="error"/>.</summary>
     public ReadinessCheck WithError(ConductorError error) => With(CodedError.From(error));
 
     /// <summary>Replace this check's code and params from a <see cref="CodedError"/>.</summary>
@@ -47,7 +47,7 @@ public sealed record ReadinessCheck(string Key, string Scope, string? Subject, s
             Params = coded.Params,
         };
 
-    /// <summary>Return this check with its numeric measurement facts attached (AIAPP-10).</summary>
+    /// <summary>Return this check with its numeric measurement facts attached.</summary>
     public ReadinessCheck WithParams(params (string Key, object? Value)[] parameters) =>
         this with { Params = ErrorParams.Of(parameters) };
 
@@ -58,7 +58,7 @@ public sealed record ReadinessCheck(string Key, string Scope, string? Subject, s
         return measured + ConductorMessages.Text("turn.note.readiness.item#part.resolution", ("resolution", Resolution));
     }
 
-    /// <summary>The registry code of this check's <see cref="Resolution"/> sentence (AIAPP-10.3). Null when the resolution was caller-supplied.</summary>
+    /// <summary>The registry code of this check's <see cref="Resolution"/> sentence. Null when the resolution was caller-supplied.</summary>
     public string? ResolutionCode { get; init; }
 
     /// <summary>The typed params behind <see cref="ResolutionCode"/>.</summary>

@@ -3,16 +3,16 @@ using PriroTec.Conductor.Messages;
 
 namespace PriroTec.Conductor.Readiness;
 
-/// <summary>Error code and extension keys of the not-ready refusal (AIAPP-10.2).</summary>
+/// <summary>Error code and extension keys of the not-ready refusal.</summary>
 public static class ReadinessErrors
 {
     public const string NotReadyCode = "turn.dispatch.not.ready";
     public const string ItemsExtension = "items";
 
-    /// <summary>Extension key of the discoverable acceptance areas (AIAPP-26): one <c>{area, label, about}</c> entry per candidate of the first failing check that carries candidates.</summary>
+    /// <summary>Extension key of the discoverable acceptance areas: one <c>{area, label, about}</c> entry per candidate of the first failing check that carries candidates.</summary>
     public const string CandidatesExtension = "candidates";
 
-    /// <summary>Extension key of the exact-call correction (AIAPP-32): the call of the same check that supplied the candidates.</summary>
+    /// <summary>Extension key of the exact-call correction: the call of the same check that supplied the candidates.</summary>
     public const string CallExtension = "call";
 
     /// <summary>The not-ready refusal: the items extension lists every failing check by Key/Scope/Subject/Result/Code/Measured/Resolution; the candidates and call extensions come from the first failing check that carries candidates.</summary>

@@ -1,6 +1,6 @@
 namespace PriroTec.Conductor.Readiness;
 
-/// <summary>The closed set of turn.readiness.fix.* resolution codes (AIAPP-10.3): a check's Resolution sentence is a registry resource rendered through the locale hop, so the payload carries the code and its typed params. <see cref="ReadinessFixCodes.All"/> is the completeness roster.</summary>
+/// <summary>The closed set of turn.readiness.fix.* resolution codes: a check's Resolution sentence is a registry resource rendered through the locale hop, so the payload carries the code and its typed params. <see cref="ReadinessFixCodes.All"/> is the completeness roster.</summary>
 public static class ReadinessFixCodes
 {
     public const string Setup = "turn.readiness.fix.setup";

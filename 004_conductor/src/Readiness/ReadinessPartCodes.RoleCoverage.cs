@@ -1,6 +1,6 @@
 namespace PriroTec.Conductor.Readiness;
 
-/// <summary>The <see cref="CodedPart"/> codes a role-coverage readiness item's parts array may carry (AIAPP-10.2).</summary>
+/// <summary>The <see cref="CodedPart"/> codes a role-coverage readiness item's parts array may carry.</summary>
 public static class RoleCoveragePartCodes
 {
     /// <summary>The role-coverage row: one part per required role, naming who covers it and from where.</summary>

@@ -1,6 +1,6 @@
 namespace PriroTec.Conductor.Readiness;
 
-/// <summary>The <see cref="CodedPart"/> codes a readiness item's parts array may carry for the phase area (AIAPP-10.2).</summary>
+/// <summary>The <see cref="CodedPart"/> codes a readiness item's parts array may carry for the phase area.</summary>
 public static class ReadinessPartCodes
 {
     /// <summary>The phase-mode verdict that no valid area choice was made.</summary>
