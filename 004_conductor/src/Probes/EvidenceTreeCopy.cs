@@ -81,7 +81,7 @@ internal sealed class EvidenceTreeCopy
 
     private void CopyTree()
     {
-        // AI-2027-10: üst dizinler önce; yeni üst altında sahte anlaşmazlık çıkmasın
+        // Üst dizinler önce; yeni üst altında sahte anlaşmazlık çıkmasın
         var directories = Directory.EnumerateDirectories(SourceRoot, "*", SearchOption.AllDirectories)
             .Select(d => Path.GetRelativePath(SourceRoot, d))
             .Prepend(".")
@@ -133,7 +133,7 @@ internal sealed class EvidenceTreeCopy
     {
         var candidate = value.Trim();
         if (!Path.IsPathFullyQualified(candidate)
-         && !WindowsRooted.IsMatch(candidate)) // AI-2027-10: Unix host'ta UNC/drive yolu göreli sayılırdı
+         && !WindowsRooted.IsMatch(candidate)) // Unix host'ta UNC/drive yolu göreli sayılırdı
         {
             return EvidenceResolution.NotAPath;
         }

@@ -80,7 +80,7 @@ public sealed class GpuResourceLock
         }
     }
 
-    /// <summary>AI-2027-33: kuyruk yalnız canlı bekleyenlerden oluşmalı.</summary>
+    /// <summary>Kuyruk yalnız canlı bekleyenlerden oluşmalı.</summary>
     public IDisposable EnterWaiting()
         => new WaitTicket(this);
 

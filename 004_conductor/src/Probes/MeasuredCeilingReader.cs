@@ -5,7 +5,7 @@ using PriroTec.ProbeSuite.Orchestration.Screens;
 namespace PriroTec.Conductor.Probes;
 
 /// <summary>
-/// The SINGLE reader of a model's measured ceiling (OTK ADIM2). It never
+/// The SINGLE reader of a model's measured ceiling. It never
 /// invents a number. Only a COMPLETED run counts and only a TAVAN_VAR /
 /// TAVAN_YOK verdict; a running / failed / killed probe says nothing
 /// ceiling-shaped.
@@ -14,7 +14,7 @@ public sealed class MeasuredCeilingReader
 {
     private readonly IProbeRunStore _runs;
 
-    // ADIM3: a model with ≥3 completed runs is well past the default
+    // A model with ≥3 completed runs is well past the default
     // history window, and the DOM guard must see every config attempt.
     public const int ScanDepth = 20;
 
@@ -29,7 +29,7 @@ public sealed class MeasuredCeilingReader
     /// The one place that decides which ceiling counts as the model's. Runs
     /// are ordered newest-first, so element 0 is the latest run. The latest
     /// run is always reported; older runs are reported only while they were
-    /// made on this same disk configuration (K-5) — on a change, prior
+    /// made on this same disk configuration — on a change, prior
     /// values are history, not the model's state.
     /// </summary>
     public MeasuredCeilingHistory History(string modelKey, int max = HistoryDepth)
@@ -70,7 +70,7 @@ public sealed class MeasuredCeilingReader
     }
 
     /// <summary>
-    /// ADIM3: the newest completed run, read as a blocked attempt when its
+    /// The newest completed run, read as a blocked attempt when its
     /// verdict is KOSULAMADI; null otherwise. Completed runs only — a
     /// running probe blocks nothing.
     /// </summary>
@@ -257,7 +257,7 @@ public sealed class MeasuredCeilingReader
 }
 
 /// <summary>
-/// The DOM's ONE ceiling endpoint (OTK ADIM2): the measured ceiling, its
+/// The DOM's ONE ceiling endpoint: the measured ceiling, its
 /// staleness against the current disk config, the same-config history and
 /// the newest blocked attempt.
 /// </summary>
@@ -272,12 +272,12 @@ public static class MeasuredCeilingEndpoints
 
         var key = model.Trim();
 
-        // ADIM3: the disk hash this ceiling is judged against.
+        // The disk hash this ceiling is judged against.
         var history = reader.History(key);
         var latest = history.Latest;
         var disk = LoadConfigProbe.Locate(key, null, null);
 
-        // ADIM3: verdict vs CONFIG, not vs the clock (PLAN K-2/K-3) — no
+        // Verdict vs CONFIG, not vs the clock — no
         // timestamp path, and never judged off a not-measured ceiling.
         var staleness = latest.State == "OLCULMEDI"
             ? null
@@ -311,7 +311,7 @@ public static class MeasuredCeilingEndpoints
                         c.MeasuredAt))
             ],
             history.OtherCount,
-            // ADIM3 DOM guard: the search cap, the hardware and the newest
+            // DOM guard: the search cap, the hardware and the newest
             // KOSULAMADI attempt.
             latest.SearchCapped,
             latest.Hardware,

@@ -4,19 +4,19 @@ using PriroTec.ProbeSuite.Orchestration.Screens;
 namespace PriroTec.Conductor.Probes;
 
 /// <summary>
-/// #491: the served <c>MeasureCeiling</c> terminal payload — the SHIPPED
-/// wire value. Superset of the #487 table row: Ceiling/CeilingTps/
+/// The served <c>MeasureCeiling</c> terminal payload — the SHIPPED
+/// wire value. Superset of the table row: Ceiling/CeilingTps/
 /// HeadroomMib/RunId/MeasuredAt are the EXISTING recorded fields,
-/// <c>DiskConfigHash</c> the #485 disk-content hash,
+/// <c>DiskConfigHash</c> the disk-content hash,
 /// <c>AllocObservation</c>/<c>KCacheQuantization</c>/
-/// <c>VCacheQuantization</c> the #481/#482 dedicated observation columns
-/// (null = not recorded), <c>OffloadRatio</c> #482 — and
-/// <c>Prediction</c> the involved model's #490 prediction inputs. State
+/// <c>VCacheQuantization</c> the dedicated observation columns
+/// (null = not recorded), <c>OffloadRatio</c> — and
+/// <c>Prediction</c> the involved model's prediction inputs. State
 /// comes from the live screen verdict, never from the saved EffortState.
 /// </summary>
 /// <param name="State">Live ceiling-search verdict: DOLUYOR / OLCULDU / OLCULMEDI / ULASILAMADI.</param>
 /// <param name="Prediction">
-/// #490: the involved (model,<see cref="Ceiling"/>) pair's prediction
+/// The involved (model,<see cref="Ceiling"/>) pair's prediction
 /// inputs — every key/type/semantics via
 /// <c>PredictionConfigSnapshot.Describe</c> (single source shared with
 /// the GPUKONTROL prediction card).
@@ -45,7 +45,7 @@ public sealed record MeasuredCeilingView(
     CeilingBlockedAttempt? LastBlockedAttempt);
 
 /// <summary>
-/// #491: the served <c>MeasureEffort</c> terminal payload — the SHIPPED
+/// The served <c>MeasureEffort</c> terminal payload — the SHIPPED
 /// wire value, RECEIPT-PROVEN complete (docs/EFFORT-OBSERVED.md): the
 /// CURRENT probe state (<c>State</c> — screen without a ceiling baseline,
 /// LIVE); the stored snapshot (<c>Classes</c>/<c>RunId</c>/<c>MeasuredAt</c>/

@@ -21,7 +21,7 @@ public sealed class MeasuredEffortReader
     /// <summary>Taranan en fazla etki koşusu sayısı — arşivin tamamı değil, tarama tavanıdır.</summary>
     public const int ScanDepth = 20;
 
-    /// <summary>Etki geçmişi serisinin varsayılan uzunluğu (DoD-5) — Latest dahil.</summary>
+    /// <summary>Etki geçmişi serisinin varsayılan uzunluğu — Latest dahil.</summary>
     public const int HistoryDepth = 3;
 
     public MeasuredEffortReader(IProbeRunStore runs)
@@ -36,7 +36,7 @@ public sealed class MeasuredEffortReader
         return ReadAll(modelKey).FirstOrDefault() ?? MeasuredEffort.NotMeasured(modelKey);
     }
 
-    /// <summary>DoD-5 etki geçmişi: en son ölçüm, son run'ın DiskConfigHash'iyle aynı config'teki en
+    /// <summary>Etki geçmişi: en son ölçüm, son run'ın DiskConfigHash'iyle aynı config'teki en
     /// fazla <paramref name="max"/> run (en yenisi ilk) ve farklı config'teki ölçümlerin sayısı.
     /// Hash yoksa seri yalnız en son ölçümdür.</summary>
     public MeasuredEffortHistory History(string modelKey, int max = HistoryDepth)

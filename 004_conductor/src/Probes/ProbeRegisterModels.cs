@@ -1,7 +1,7 @@
 namespace PriroTec.Conductor.Probes;
 
 #if SECOND_COPY // ArchiveCellBody: ProbeRoutes.cs derlenir
-/// <summary>A register body: archive one cell (operator correction — archive, never DELETE), just one body now (prr-20).</summary>
+/// <summary>A register body: archive one cell (operator correction — archive, never DELETE), just one body now.</summary>
 public sealed record ArchiveCellBody(string? Model, string? Axis, string? Topology, string? Reasoning, string? Reason);
 #endif
 

@@ -6,7 +6,7 @@ namespace PriroTec.Conductor.Probes;
 #pragma warning disable CS1591 // body + result records mirror the hand-written TS CAs one-to-one
 
 /// <summary>
-/// Application service over the probe register (slice 21 / prr-20): archives one cell (operator
+/// Application service over the probe register: archives one cell (operator
 /// correction — archive, never DELETE), and re-imports the bundled baseline on demand. Instance
 /// (resolved from the <c>IProbeRegisterStore</c> DI seam, which already carries the byte ceiling —
 /// a singleton <c>static</c> could not inject that). <see cref="Register"/> still carries the
@@ -51,7 +51,7 @@ public sealed class ProbeRegisterService(IProbeRegisterStore register)
         {
             return CellNotFound(body.Model, axis, topology, reasoning);
         }
-        // prr-40's other half: a published synthetic floor (untested:/excluded: score, e.g. CS1027's
+        // A published synthetic floor (untested:/excluded: score, e.g. CS1027's
         // affordance alignment) has a representative entry in the derived role pin of its probe — the
         // effective fact cell no archive row removes. Refuse that instead of answering with a pin the
         // next registry derivation silently overrides (cell-carries-role, § 6). Operational floors
@@ -77,7 +77,7 @@ public sealed class ProbeRegisterService(IProbeRegisterStore register)
 
     /// <summary>
     /// Re-imports the committed baseline (bundled file, or a pasted JSON body). Refused recomputes
-    /// are skipped and counted — a bad echo does not fail the whole import (prr-21 a4/a6).
+    /// are skipped and counted — a bad echo does not fail the whole import.
     /// </summary>
     public ProbeOutcome<BackfillReportView> Backfill(string payload)
     {
@@ -97,7 +97,7 @@ public sealed class ProbeRegisterService(IProbeRegisterStore register)
         }
         catch (FileNotFoundException)
         {
-            // prr-40 semantic split: the RESOURCE is missing (300 is a valid count), so 404 — never a
+            // Semantic split: the RESOURCE is missing (300 is a valid count), so 404 — never a
             // 400 "payload invalid". The committed file comes back with the next build.
             return ProbeRejection.NotFound(
                 "probe.register.backfill.file.not.found",
