@@ -131,7 +131,7 @@ public sealed class ConductorDbBootstrapper
         }),
         new(8, (conn, tx) =>
         {
-            // T#818: calisma klasoru Apply sonuc damgasi. KeyId/KeyExpiresAt son BASARILI mint'in, AppliedAt/
+            // Calisma klasoru Apply sonuc damgasi. KeyId/KeyExpiresAt son BASARILI mint'in, AppliedAt/
             // ApplyOutcome ise EN SON Apply denemesinin sonucudur.
             Execute(conn, tx, """
                               CREATE TABLE IF NOT EXISTS WorkFolders (

@@ -4,10 +4,10 @@ using PriroTec.Conductor.Dispatch.Paths;
 
 namespace PriroTec.Conductor.Status;
 
-/// <summary>Projenin (platformun) kapsam sihirbazi katmani (ADR-0001 Gun 6) —
+/// <summary>Projenin (platformun) kapsam sihirbazi katmani (ADR-0001) —
 /// KODSUZ: okuma + olcme + secim SUNUMU, yazma yok. Platform kok dosyalari,
 /// proje seviyesindeki kodsuz dizinler, ortak kilitler ve haritadan dusmus kayitlar
-/// bu katmanin isidir; her uygulamanin Gun 5 karari
+/// bu katmanin isidir; her uygulamanin karari
 /// <see cref="ScopeAppWizard"/>dan gelir, BASKA BIR SEY CIKARILMAZ.</summary>
 public static class ScopeProjectWizard
 {

@@ -59,7 +59,7 @@ public static class ScopeAreaMapCodes
     /// <summary>A single step's own domain would be wrong because the step's command
     /// declares no projects constant -- so discovery found at least two graphs under its
     /// resolved root and none is provably the one it is about to build. Scopes the whole
-    /// render (issue #20): the run builds exactly that unprovable one.</summary>
+    /// render: the run builds exactly that unprovable one.</summary>
     public const string StepGraphIncomplete = "scope.area.step.graph.incomplete";
 
     /// <summary>The slot the unmeasured paths count (<c>gaps</c>), shared with the passing

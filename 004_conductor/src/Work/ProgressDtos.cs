@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace PriroTec.Conductor.Work;
 
 /// <summary>
-/// One actionable item derived from a phase's Review/DoD text (#394): review
+/// One actionable item derived from a phase's Review/DoD text: review
 /// § "Required follow-up actions" and phase/task DoD lines. <see cref="Category"/>
 /// tags which list the text came from; <see cref="Text"/> is the item itself with the
 /// leading checkbox marker stripped.
@@ -14,7 +14,7 @@ public sealed record WorkFollowUp(string Category, string Text);
 // Ikinci kopya: derlenen WorkPhase Work/WorkPhase.cs (cagiranlar onu kullanir).
 #if SECOND_COPY
 /// <summary>
-/// One DAG phase as the unified UI needs it (#256): the design task spec, the AI-written
+/// One DAG phase as the unified UI needs it: the design task spec, the AI-written
 /// review, the applied tweak, and every plan/review/tweak/resolve session row with its
 /// provider-emitted tokens. Fields absent from the on-disk arc files (a session with no
 /// finished_at/token-count lines, a pre-schema DAG) serialize as JSON null — the view
@@ -45,7 +45,7 @@ public sealed record WorkPhase(
 #endif
 
 /// <summary>
-/// One DAG session row (#256) — phases.json + outputs/ only, never .scratch/ (the
+/// One DAG session row — phases.json + outputs/ only, never .scratch/ (the
 /// sidecars are discarded after each task, so nothing ever reads them; only the
 /// per-task *.log carries byte totals, folded into <see cref="WorkTask.Summary"/>).
 /// </summary>
@@ -62,7 +62,7 @@ public sealed record WorkDagSession(
     string Unit);
 
 /// <summary>
-/// One task in the unified issue view (#256) — a DAG phase shown first-class (not a
+/// One task in the unified issue view — a DAG phase shown first-class (not a
 /// peer of subtasks). <see cref="PhaseCount"/> is the on-disk phase count (0 = no
 /// design run yet → the view labels the task's sessions "Sessions" and shows no
 /// lifecycle bar; <see cref="PhasesAbsenceParams"/> &amp; co. name why phases is null),
@@ -87,7 +87,7 @@ public sealed record WorkTask(
     IReadOnlyDictionary<string, object?>? PhasesAbsenceParams = null);
 
 /// <summary>
-/// One issue's unified progress view (#256; GitHub issue #342 retires PLAN.md as a
+/// One issue's unified progress view (PLAN.md is retired as a
 /// source). <see cref="Progress"/>/<see cref="ProgressPercent"/> are the three-state
 /// task progress ("N/M done", "N/M started", "Planning") and <see cref="AcceptanceVerdict"/>
 /// / <see cref="CriteriaTotal"/> / <see cref="CriteriaApproved"/> the acceptance-criteria

@@ -18,7 +18,7 @@ public sealed record WorkFlowEvent(
 
 /// <summary>One parsed workbench-accept source row, physical-signature-joined to the already-read
 /// source-artifact set and the accepted task/phase. Nothing is surfaced from an unjoined or
-/// out-of-range row. Work-Flow Visualization Phase 2.</summary>
+/// out-of-range row.</summary>
 public sealed record WorkFlowAccept(
     string Id,
     string MergeCommit,
@@ -32,8 +32,7 @@ public sealed record WorkFlowAccept(
 
 /// <summary>One readable source artifact's per-phase item count and a pending failure when its
 /// absence was legitimate. The flow's fixed presentation labels are machine values for the view to
-/// translate; Absence/failure wording is already in the response language.
-/// Work-Flow Visualization Phase 6.</summary>
+/// translate; Absence/failure wording is already in the response language.</summary>
 /// <param name="AbsenceCode">Durable absence classification for a legitimately unreadable turns/builds artifact:
 /// Unsupported, Malformed, or TooLarge.</param>
 public sealed record WorkFlowSource(

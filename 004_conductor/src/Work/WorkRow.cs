@@ -2,7 +2,7 @@ using PriroTec.Conductor.Pending;
 
 namespace PriroTec.Conductor.Work;
 
-// What the Workboard (PRD-0021, issue #85) renders. The unit--of-work shape (PRD-0021 Assumption A):
+// What the Workboard (PRD-0021) renders. The unit--of-work shape (PRD-0021 Assumption A):
 // exactly one of Issue / Task is set — an open backlog issue, or an in-flight (not-yet-Resolved)
 // live/orphaned/spent Pending Task. A Closed issue belongs to "recently closed", never to the
 // "working" table, so it has no place here.
@@ -64,7 +64,7 @@ public static class WorkAbsenceCodes
 
 // One bounded re-read's outcome (PRD-0021 §10: "the bounded re-reads surface as the same per-source
 // freshness metadata the Pending Tasks view already publishes (count, total)"). `Failure` carries the
-// answerable exception on the returned SNAPSHOT only (PSC-030): the HTTP boundary returns the board's
+// answerable exception on the returned SNAPSHOT only: the HTTP boundary returns the board's
 // `absence` ledger, never an exception.
 public sealed record WorkSourceState(string Source, bool Read, int Count, int? Total, PendingSourceFailure? Failure)
 {
