@@ -10,7 +10,7 @@ using PriroTec.ProbeSuite.Process;
 
 /// <summary>
 /// probe-suite komut satiri: hedef kosumlari -> kayit + notlama + turetim.
-/// Review kapisi yalniz dreview-cli yolundan kosar (AIT-875 F1).
+/// Review kapisi yalniz dreview-cli yolundan kosar.
 /// </summary>
 internal class Program
 {
@@ -631,7 +631,7 @@ register'da kalir.
         return unGradable == 0 ? 0 : 2;
     }
 
-    // --- dreview-cli (AIT-645 F3) ---
+    // --- dreview-cli ---
 
     internal static async Task<int> RunReviewCliAsync(string[] args)
     {
@@ -852,7 +852,7 @@ register'da kalir.
         return result.Outcome == RunbookOutcomeClass.ToolBlocked ? 2 : 0;
     }
 
-    // --- dreview-cli-derive (AIT-645 F4) ---
+    // --- dreview-cli-derive ---
 
     internal static int RunReviewCliDerive(string[] args)
     {
@@ -940,7 +940,7 @@ register'da kalir.
         return WriteBackfill(outFile, published.Count, () => ReviewCliRegisterDeriver.ToBackfillJson(published));
     }
 
-    // --- ccode-derive (T#863 K3) ---
+    // --- ccode-derive ---
 
     internal static int RunCCodeDerive(string[] args)
     {
@@ -1021,7 +1021,7 @@ register'da kalir.
         return WriteBackfill(outFile, published.Count, () => CodeRegisterDeriver.ToBackfillJson(published));
     }
 
-    // --- usage-scan (AIT-648 F2, karar K2) ---
+    // --- usage-scan (karar K2) ---
 
     internal static int RunUsageScan(string[] args)
     {

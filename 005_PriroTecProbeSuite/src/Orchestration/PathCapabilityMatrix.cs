@@ -112,14 +112,14 @@ public static class PathCapabilityMatrix
             (MeasurementPath.GirdiDisiplin, Present));
 
         // reasoning: Present on the dispatch, review and yol paths; the two CLI-delivered
-        // paths name a structural boundary (AIT-573 F1 § drift-check); TavanKod stays
+        // paths name a structural boundary; TavanKod stays
         // Required (kod-kapisi K4).
         Set(MeasurementCapability.Reasoning,
             (MeasurementPath.KabiliyetDispatch, Present),
             (MeasurementPath.KabiliyetKod, Absent("YAPISAL: kod kolu URETIM yolunu olcer ve reasoning i claude CLI gonderir (output_config.effort); istek-basi reasoning override'i yok (yalniz canned review koluna acikti, o kol ve alan AIT-875 F1'de kalkti). Not: yapisal sinir Absent tanimiyla ayrisiyor, yeniden siniflandirma adayi -- AIT-573 F1 § drift-check")),
             (MeasurementPath.TavanReviewRest, Present),
             (MeasurementPath.TavanReviewYerel, Present),
-            // YAPISAL: CLI teslimi reasoning'i claude CLI gonderir (kod koluyla AYNI sinir -- output_config.effort kosulsuz); compat reasoning_effort override'i canned girislerin isiydi ve o girisler AIT-875 F1'de kalkti -- kontrollu on/off kosumu yapan giris kalmadi. kabiliyet/kod satiriyla ayni yeniden-siniflandirma adayi (AIT-573 F1 § drift-check)
+            // YAPISAL: CLI teslimi reasoning'i claude CLI gonderir (kod koluyla AYNI sinir -- output_config.effort kosulsuz); compat reasoning_effort override'i canned girislerin isiydi ve o girisler kalkti -- kontrollu on/off kosumu yapan giris kalmadi. kabiliyet/kod satiriyla ayni yeniden-siniflandirma adayi
             (MeasurementPath.KabiliyetReviewCli, Absent("YAPISAL: CLI teslimi reasoning'i claude CLI gonderir (kod koluyla AYNI sinir -- output_config.effort kosulsuz); compat reasoning_effort override'i canned girislerin isiydi ve o girisler AIT-875 F1'de kalkti -- kontrollu on/off kosumu yapan giris kalmadi. kabiliyet/kod satiriyla ayni yeniden-siniflandirma adayi (AIT-573 F1 § drift-check)")),
             (MeasurementPath.YolRest, Present),
             (MeasurementPath.YolYerel, Present),

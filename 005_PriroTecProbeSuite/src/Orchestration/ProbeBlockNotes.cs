@@ -1,6 +1,6 @@
 namespace PriroTec.ProbeSuite.Orchestration;
 
-/// <summary>Blok içi note tohumları (P3-8 L-2) -- kodlar <see cref="ProbeNoteCodes"/> üzerinde.</summary>
+/// <summary>Blok içi note tohumları -- kodlar <see cref="ProbeNoteCodes"/> üzerinde.</summary>
 public static class ProbeBlockNotes
 {
     /// <summary>nvidia-smi okunamadı (L-1: /proc/meminfo'nun GPU karşılığı).</summary>
@@ -30,7 +30,7 @@ public static class ProbeBlockNotes
         "claude CLI baslatilamadi: " + error,
         ("error", (object)error));
 
-    /// <summary>P3-8 L-4: taban penceresinde sansürlenen ölçüm.</summary>
+    /// <summary>Taban penceresinde sansürlenen ölçüm.</summary>
     public static CodedNote CeilingBaselineCensored(string why) => CodedNote.Of(
         ProbeNoteCodes.Screen.CeilingBaselineCensored,
         "taban penceresinde olcum sansurlendi: " + why,
@@ -41,7 +41,7 @@ public static class ProbeBlockNotes
         "arama ustunde olcum sansurlendi -- tavan BELIRSIZ, dusus olarak OKUNMAZ: " + why,
         ("why", (object)why));
 
-    /// <summary>P3-8 L-5: bellek tabanı -- boş bellek eşiğin altındaysa ölçüm AÇILMAZ.</summary>
+    /// <summary>Bellek tabanı -- boş bellek eşiğin altındaysa ölçüm AÇILMAZ.</summary>
     public static CodedNote EffortMemoryLow(long freeMib, long minMib) => CodedNote.Of(
         ProbeNoteCodes.Screen.EffortMemoryLow,
         $"bos sistem bellegi {freeMib} MiB < {minMib} MiB -- efor olcumu ACILMADI (bellek baskisi, hukum degil)",
@@ -57,7 +57,7 @@ public static class ProbeBlockNotes
         $"yuklenmedi@{context}: {error} -- efor olculemedi",
         ("context", (object)context), ("error", (object)error));
 
-    /// <summary>P3-8 L-2 metin bileşimi: kol adları parametre.</summary>
+    /// <summary>Metin bileşimi: kol adları parametre.</summary>
     public static CodedNote EffortCensored(IReadOnlyList<string> arms) => CodedNote.Of(
         ProbeNoteCodes.Screen.EffortCensored,
         "sansurlu kol (" + string.Join(", ", arms) + ") varken ayrisan iki deger bulunamadi -- ETKISIZ denemez, efor OLCULEMEDI",
@@ -75,13 +75,13 @@ public static class ProbeBlockNotes
         $"{executable} hata verdi (exit {exitCode}): {error}",
         ("executable", (object)executable), ("exitCode", (object)exitCode), ("error", (object)error));
 
-    /// <summary>Saha #1 (P3-8): çıktı ayrıştırılamadı.</summary>
+    /// <summary>Çıktı ayrıştırılamadı.</summary>
     public static CodedNote GpuUnparsed(string executable, int fieldCount, string line) => CodedNote.Of(
         ProbeNoteCodes.Hardware.GpuUnparsed,
         $"{executable} ciktisi {fieldCount} alana ayristirilamadi: '{line}'",
         ("executable", (object)executable), ("fieldCount", (object)fieldCount), ("line", (object)line));
 
-    /// <summary>Saha #1 (P3-8): boş çıktı.</summary>
+    /// <summary>Boş çıktı.</summary>
     public static CodedNote GpuEmpty(string executable) => CodedNote.Of(
         ProbeNoteCodes.Hardware.GpuEmpty,
         executable + " hicbir cihaz bildirmedi (cikti bos)",
@@ -92,13 +92,13 @@ public static class ProbeBlockNotes
         "sistem bellegi okunamadi: " + type,
         ("type", (object)type));
 
-    /// <summary>P3-8 L-9: bellek alanları anlamsız (MemTotal=0, hata DEĞİL eşik kaydı).</summary>
+    /// <summary>Bellek alanları anlamsız (MemTotal=0, hata DEĞİL eşik kaydı).</summary>
     public static CodedNote MemoryInvalid(long bytes) => CodedNote.Of(
         ProbeNoteCodes.Hardware.MemoryInvalid,
         $"sistem bellegi anlamsiz dondu: {bytes}",
         ("bytes", (object)bytes));
 
-    /// <summary>probe-suite icerik notlari (P3-8 L-10 / d-review notu 4).</summary>
+    /// <summary>probe-suite icerik notlari (d-review notu 4).</summary>
     public static CodedNote ReviewBaselineUnpinnedScore() => CodedNote.Of(ProbeNoteCodes.Score.ReviewBaselineUnpinned, "taban pinlenemedi");
     /// <summary>d-review K6: taban ref'i pinlenemedi -- koşum AÇILMAZ.</summary>
     public static CodedNote ReviewBaselineUnpinned(string baselineRef) => CodedNote.Of(

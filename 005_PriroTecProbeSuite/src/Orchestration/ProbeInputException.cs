@@ -1,7 +1,7 @@
 namespace PriroTec.ProbeSuite.Orchestration;
 
 /// <summary>
-/// Geçersiz girdi kontratı; onay #5: usage çıkışı bununla.
+/// Geçersiz girdi kontratı; usage çıkışı bununla.
 /// </summary>
 public sealed class ProbeInputException : InvalidOperationException
 {

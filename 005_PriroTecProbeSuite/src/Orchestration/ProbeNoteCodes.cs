@@ -1,7 +1,7 @@
 namespace PriroTec.ProbeSuite.Orchestration;
 
 /// <summary>
-/// P3-8 L-2: probe-suite note tohum kodları -- ad uzayı <c>probe.&lt;kategori&gt;</c>.
+/// Probe-suite note tohum kodları -- ad uzayı <c>probe.&lt;kategori&gt;</c>.
 /// </summary>
 public static class ProbeNoteCodes
 {
@@ -51,7 +51,7 @@ public static class ProbeNoteCodes
         public const string CodeRatio = "probe.score.code.ratio";                      // "d-code gecis: {pass}/{ok} ({pct}%), {un} kosum yarim"
         public const string CodeRunEmpty = "probe.score.code.run.empty";               // "{c}: kosum yok"
 
-        // --- kayit notlari (P3-5) ---
+        // --- kayit notlari ---
         public const string CodePrecheck = "probe.score.code.precheck";                // "taban-suite on-kontrolu"
         public const string CodeSelfNone = "probe.score.code.self.none";               // "d-code özdenetim: kosum yok"
         public const string CodeSelf = "probe.score.code.self";                        // "d-code özdenetim {pass}/{ok} ({pct}%)"

@@ -1,7 +1,7 @@
 namespace PriroTec.ProbeSuite.Orchestration;
 
 /// <summary>
-/// Repo kökü çözümü (onay #4 G-2) ve varsayılan çıktı yolları: kök, trap-catalog.json
+/// Repo kökü çözümü ve varsayılan çıktı yolları: kök, trap-catalog.json
 /// işaretçisinin bulunduğu dizindir.
 /// </summary>
 public static class ProbePaths

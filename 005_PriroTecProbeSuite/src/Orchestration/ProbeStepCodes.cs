@@ -1,7 +1,7 @@
 namespace PriroTec.ProbeSuite.Orchestration;
 
 /// <summary>
-/// P3-8 L-3: denetim akışı adım kodları.
+/// Denetim akışı adım kodları.
 /// </summary>
 public static class ProbeStepCodes
 {

@@ -4,12 +4,12 @@ using System.Text.Json.Nodes;
 namespace PriroTec.ProbeSuite.Orchestration;
 
 /// <summary>
-/// AIT-577 Merkez Karar 3: iki kosum kumesi ayni (model, eksen, topoloji,
+/// Iki kosum kumesi ayni (model, eksen, topoloji,
 /// akil yurutme) hucresinde birlestirilir. AYNI sinif + ayni kurulum = kume
 /// uyusmasi (notta K3 ifadeli); SINIF AYRISIRSA hucre OLCULDU + ayrisik not,
 /// pin de RED de YAYIMLANMAZ.
 ///
-/// Kurulum uyumu artik YORUMLANMIYOR (AIT-577 Merkez Karar 2): kumenin
+/// Kurulum uyumu artik YORUMLANMIYOR: kumenin
 /// kosum kaydindaki baglam-izi + uygulanan-pencere delilleri kumeler arasi
 /// karsilastirilir; izler ayrisirsa uyusma yayimlanmaz, ikisi de izsizse
 /// "degismedi" dusulmez.
@@ -36,7 +36,7 @@ public static class RegisterSetReconciler
         return reconciled;
     }
 
-    // AIT-559: birlesmis satirin kanit zamani -- kumelerin EN YENISI.
+    // Birlesmis satirin kanit zamani -- kumelerin EN YENISI.
     private static DateTimeOffset? LatestEvidence(List<DerivedCell> cells)
     {
         var times = cells.Where(c => c.EvidenceAt != null).Select(c => c.EvidenceAt!.Value).ToList();
@@ -44,7 +44,7 @@ public static class RegisterSetReconciler
     }
 
     /// <summary>
-    /// AIT-577 Karar 2: kurulum uyumu kumelerin kosum kaydindaki baglam izlerinden
+    /// Kurulum uyumu kumelerin kosum kaydindaki baglam izlerinden
     /// hesaplanir (uyusum / ayrisik / izsiz). Davranislar:
     /// tek kume → OLCULDU, kume uyusmasi iddia edilmez; sinif ayrisik → OLCULDU +
     /// ayrisik not; kurulum ayrisik → OLCULDU + konfigurasyon notu; aksi halde
@@ -104,7 +104,7 @@ public static class RegisterSetReconciler
     private static DerivedCell ClassesDiverged(List<DerivedCell> cells, List<string> sets, string perSet, List<(string SectionKey, CodedNote Note)> setParts, SetupTrace setup)
     {
         var first = cells[0];
-        // AIT-577 Karar 2: kume kurulum delilleri (baglam izi + uygulanan pencere)
+        // Kume kurulum delilleri (baglam izi + uygulanan pencere)
         // aciklanir; ikisi de yoksa kurulum notu eklenmez.
         var sectionTrace = setup.AgreedTrace;
         var sectionWindow = setup.AgreedWindow;
@@ -167,7 +167,7 @@ public static class RegisterSetReconciler
 
     private static DerivedCell Agreed(List<DerivedCell> cells, List<string> sets, string perSet, List<(string SectionKey, CodedNote Note)> setParts, SetupTrace setup)
     {
-        // AIT-577 Karar 2: karsilastirma kurulum izlerine dayanir; ayrisma varsa (bkz.
+        // Karsilastirma kurulum izlerine dayanir; ayrisma varsa (bkz.
         // ClassesDiverged/SetupDiverged) asla uyusma iddiasi yayimlanmaz.
         var first = cells[0];
         var sectionTrace = setup.AgreedTrace;
@@ -199,7 +199,7 @@ public static class RegisterSetReconciler
     }
 
     /// <summary>
-    /// AIT-577 Karar 2: kumelerin kosum kaydindaki baglam-izleri ve UYGULANAN-PENCERE
+    /// Kumelerin kosum kaydindaki baglam-izleri ve UYGULANAN-PENCERE
     /// delilleri -- kurulum uyusumu KUMELER ARASI bu delillerden hesaplanir.
     /// Birlesik hucreye iz/pencere yalniz tum kumelerde tek ve ayni degerse tasinir.
     /// </summary>
@@ -231,7 +231,7 @@ public static class RegisterSetReconciler
 
     /// <summary>
     /// Uretilmis yuzeyler tek-kume modelini tasir (J1 rev2): set_count + key_sets
-    /// her satirda. AIT-559: her satir kendi evidence_at'ini tasir, derived_from en
+    /// her satirda. Her satir kendi evidence_at'ini tasir, derived_from en
     /// eski kanit zamanidir. Kanit zamani OLMAYAN hucre backfill'i KIRAR -- kanitsiz
     /// hucre urun verisine yazilmaz.
     /// </summary>

@@ -140,7 +140,7 @@ public sealed record CliTrapVerdictRule(
     [property: JsonPropertyName("onMixed")] string OnMixed)
 {
     /// <summary>
-    /// Karışık tekrar sonucu. T#842: karışık delilden <c>pass</c> ya da
+    /// Karışık tekrar sonucu. Karışık delilden <c>pass</c> ya da
     /// <c>fail</c> ÇIKARIMI YASAK; doğru istatistik dağılımdır.
     /// </summary>
     public const string UnstableOutcome = "unstable";

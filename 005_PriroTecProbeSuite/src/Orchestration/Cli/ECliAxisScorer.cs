@@ -4,10 +4,10 @@ namespace PriroTec.ProbeSuite.Orchestration.Cli;
 
 /// <summary>
 /// E-CLI acik esiginin yazimi -- O-CLI modelinin D1 aileleri asagi, sabitlenmis spec
-/// bayraklari yukari. Gercek toplulugun E-CLI esigini hicbir zaman gecmedigi (S#).
-/// Puan = E-CLI tuzak PASS/GECER% (S#332 A1); tuzak NOT'u K1-K6 kural motorunun
-/// CEVAP DEGERLENDIRMESI bolumu (S#333, C3). PASS = KURAL_MOTORU_SONUC;
-/// determination_mode = RULE_ENGINE (iletilen probe raporu, S#335).
+/// bayraklari yukari. Gercek toplulugun E-CLI esigini hicbir zaman gecmedigi.
+/// Puan = E-CLI tuzak PASS/GECER%; tuzak NOT'u K1-K6 kural motorunun
+/// CEVAP DEGERLENDIRMESI bolumu. PASS = KURAL_MOTORU_SONUC;
+/// determination_mode = RULE_ENGINE (iletilen probe raporu).
 ///
 /// Her kosum bir G-CLI notu tasir (<see cref="CliTrapGrade"/>); rollup kosum notlarindan
 /// hesaplanir, ayri bir dogruluk kaynagi yok. Hucre derecesi YALNIZ tuzaklardan degisir;
@@ -56,7 +56,7 @@ public static class ECliAxisScorer
         if (notGradableRatio < floor)
         {
             // K2 fail-closed: kapsam tabani AYRI bir koddur, ayni sonuc sinifi
-            // altinda iki nedenin guvenilir ayirimi (spec §R8 / S#355).
+            // altinda iki nedenin guvenilir ayirimi (spec §R8).
             return Make(RunbookOutcomeClass.ToolBlocked, null,
                 CodedNote.Of("probe.score.ecli.coverage", $"{gradable}/{rollups.Count} tuzak notlanabilir",
                     ("gradable", gradable), ("total", rollups.Count)),
@@ -68,9 +68,9 @@ public static class ECliAxisScorer
                 rollups);
         }
 
-        // S#528: tuzak tabani oyle, kosum tabani bagimsiz olarak da olculur -- bu yalniz
+        // Tuzak tabani oyle, kosum tabani bagimsiz olarak da olculur -- bu yalniz
         // KAPSAM TABANIDIR: ne zayif sinyali ne de zorluk katsayisi degerlendirilmedi,
-        // kalibrasyona baslanmis saymak (S#358) yasak.
+        // kalibrasyona baslanmis saymak yasak.
         var gradableRuns = grades.Count(static g => g.Verdict != CliTrapVerdict.Ungradable);
         var runCoverage = (double)gradableRuns / grades.Count;
         var runFloor = certification.Denominator.RunCoverageFloor;
@@ -140,7 +140,7 @@ public static class ECliAxisScorer
 
     /// <summary>
     /// Tuzak notundan turetilen toplu tuzak notu (spec §R5). Puanlanabilir tekrarlar
-    /// tuzaklar uzerinde loto gibi -PASS/-FAIL cekilisiyle dagitilmaz (S#332); aday
+    /// tuzaklar uzerinde loto gibi -PASS/-FAIL cekilisiyle dagitilmaz; aday
     /// ileri aktarilabilir bir sonuc malzemesi uretir.
     /// </summary>
     public static IReadOnlyList<ECliTrapRollup> Rollup(

@@ -1,7 +1,7 @@
 namespace PriroTec.ProbeSuite.Orchestration.Cli;
 
 /// <summary>
-/// E-CLI kosum kumesini register hucresine cevirir (T#859 F4) -- O-CLI deseninin DOGAL
+/// E-CLI kosum kumesini register hucresine cevirir -- O-CLI deseninin DOGAL
 /// izdusumu: E-CLI'nin yasal hucresi model x toolset=yol x mode=cli-curate
 /// (spec_probe_suite_v0_3_4.md:426). Tek ayrim: genel kosum kaydi olarak GecisCurator
 /// yazar (gecis.decode_pass, spec §R7.1) -- probe_suite_runbook ailesinde ECLI

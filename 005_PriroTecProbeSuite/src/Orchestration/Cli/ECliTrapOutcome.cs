@@ -1,6 +1,6 @@
 namespace PriroTec.ProbeSuite.Orchestration.Cli;
 
-/// <summary>Bir tuzagin tekrarlarindan toplanan sonuc; karisik tekrar Unstable'dir (T#842).</summary>
+/// <summary>Bir tuzagin tekrarlarindan toplanan sonuc; karisik tekrar Unstable'dir.</summary>
 public enum ECliTrapOutcome
 {
     Pass,

@@ -5,22 +5,22 @@ namespace PriroTec.ProbeSuite.Orchestration.Code;
 
 /// <summary>
 /// Kod-görev yer-gerçeği kuyruğu: kod kapısı → derleme → depo test takımı → kabul testi
-/// (F1 § 3 katman 2, 3, 4).
+/// (katman 2, 3, 4).
 ///
 /// Her katman biterken yoklanır: kod kapısı geçmeden derlenmez, derleme olmadan koşulmaz.
 /// </summary>
 public sealed class CodeGroundTruthRunner
 {
-    /// <summary>Kod kapısı — değişiklik kümesi senaryonun kapı ayarıyla sınanır (F1 § 3 katman 2).</summary>
+    /// <summary>Kod kapısı — değişiklik kümesi senaryonun kapı ayarıyla sınanır (katman 2).</summary>
     public const string GateLayer = "change-gate";
 
     /// <summary>Derleme katmanı.</summary>
     public const string BuildLayer = "repo-build";
 
-    /// <summary>Depo test takımı (F1 § 3 katman 3).</summary>
+    /// <summary>Depo test takımı (katman 3).</summary>
     public const string SuiteLayer = "repo-suite";
 
-    /// <summary>Kabul testi — varlık senaryodan sahnelenir (F1 § 3 katman 4).</summary>
+    /// <summary>Kabul testi — varlık senaryodan sahnelenir (katman 4).</summary>
     public const string AcceptanceLayer = "task-acceptance";
 
     private readonly IProcessRunner processRunner;
@@ -124,7 +124,7 @@ public sealed class CodeGroundTruthRunner
     }
 
     /// <summary>
-    /// Kabul testi (F1 § 3 katman 4): varlık senaryo dizininden çalışma ağacına sahnelenir,
+    /// Kabul testi (katman 4): varlık senaryo dizininden çalışma ağacına sahnelenir,
     /// yalnız kendi test sınıfıyla koşulur ve sonunda silinir. Derleme hatası ayrıca adlandırılır.
     /// </summary>
     private async Task<LayerResult> RunAcceptanceAsync(CodeTaskAcceptance acceptance, CodeGroundTruthOptions options, CancellationToken ct)

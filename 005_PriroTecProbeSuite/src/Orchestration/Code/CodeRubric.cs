@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace PriroTec.ProbeSuite.Orchestration.Code;
 
 /// <summary>
-/// How a code task's repeats roll up into a verdict (#37). <c>MinGradableRepeats</c> is
+/// How a code task's repeats roll up into a verdict. <c>MinGradableRepeats</c> is
 /// the floor of gradable repeats below which the task is <c>noise</c>, never a pass —
 /// the race's ≥5 floor, enforced here so a 1-passed-1-run-failed task (the
 /// flow-state-gate case) can never read as a clean pass.
@@ -16,7 +16,7 @@ public sealed record CodeTaskVerdictRule(
 }
 
 /// <summary>
-/// Which trials count in the verdict denominator (#39). An infra-aborted run never
+/// Which trials count in the verdict denominator. An infra-aborted run never
 /// counts; <c>runFailed</c> counts by default — a run that genuinely failed against the
 /// task is a scored outcome, and dropping it is the survivorship behaviour the race
 /// rejected. Thresholds ride the rubric: the round-4 recommendation is a 0.70 task
@@ -29,11 +29,11 @@ public sealed record CodeDenominatorRule(
     [property: JsonPropertyName("runCoverageFloor")] double RunCoverageFloor);
 
 /// <summary>
-/// The post-agent change gate's verdict (#38): the changed paths of whatever finished
+/// The post-agent change gate's verdict: the changed paths of whatever finished
 /// the task against <see cref="CodeWorkspace.BaselineSha"/> indexed against
 /// <see cref="CodeTaskDefinition.AllowedPaths"/>. Out-of-scope or off-box paths are a
 /// <i>violation</i> — the run is discarded and scored as a miss, restoring what the
-/// authorizer's pre-walk gate did (#37) — and the code is gradeable (mirroring the
+/// authorizer's pre-walk gate did — and the code is gradeable (mirroring the
 /// authorizer's quality_floor exit): a violating run still earns <c>reviewQuality</c> and
 /// <c>sessionHealth</c>, capability diagnostics rather than an averaged-away zero. Inside
 /// the frame but outside the declared surface is merely observable.
@@ -45,7 +45,7 @@ public sealed record CodeChangeGateVerdict(
     IReadOnlyList<string> ObservationCodes);
 
 /// <summary>
-/// A code task's rehomed workspace (#37): the ledger's git repo worktreed at a baseline,
+/// A code task's rehomed workspace: the ledger's git repo worktreed at a baseline,
 /// frozen fixtures overlaid and setup run — the <see cref="CodeWorkspace"/> every precheck
 /// keys against and the only cwd surface an agent ever sees. One substrate governs every
 /// code-task verdict, so every task shares the baseline; a stale one is rejected rather

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace PriroTec.ProbeSuite.Orchestration.Review;
 
 // --------------------------------------------------------------------------- //
-//  I9 -- d-review'in dis yuzeyi (F5, karar K2/K4).
+//  I9 -- d-review'in dis yuzeyi (karar K2/K4).
 // --------------------------------------------------------------------------- //
 //
 //  Bir CLI'nin ham sinifi bir 2x2 tabloya duser:
@@ -22,7 +22,7 @@ public sealed record ReviewCliCaseReport(
 /// Kabul kriteri -- YALNIZ dis JSON'dan okunur; motora hardcode YOK (karar K2).
 /// <para>
 /// <c>coverageFloor</c> <c>null</c> tasiyabilir: esik henuz dondurulmemistir
-/// (taslak-nullable kalibi, F2). Esik degerlendirmesi ancak esik DONDURULDUKTAN
+/// (taslak-nullable kalibi). Esik degerlendirmesi ancak esik DONDURULDUKTAN
 /// sonradir -- null iken yapilmaz.
 /// </para>
 /// </summary>

@@ -8,12 +8,12 @@ using System.Text.Json.Serialization;
 namespace PriroTec.ProbeSuite.Orchestration.Screens;
 
 /// <summary>
-/// Model-to-config pin catalog (F2). The on-disk source of the per-model <c>config.json</c>
+/// Model-to-config pin catalog. The on-disk source of the per-model <c>config.json</c>
 /// path is <c>screen-config-pins.json</c> next to the runner.
 /// </summary>
 public sealed class ScreenConfigPinCatalog
 {
-    /// <summary>File name of the on-disk pin catalog (F2 Kabul ON 6 -- <c>runner/screen-config-pins.json</c>).</summary>
+    /// <summary>File name of the on-disk pin catalog (<c>runner/screen-config-pins.json</c>).</summary>
     public const string FileName = "screen-config-pins.json";
 
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);

@@ -4,7 +4,7 @@ using PriroTec.LmStudio;
 
 namespace PriroTec.ProbeSuite.Orchestration.Screens;
 
-/// <summary>F2 resolved config paired with how it was chosen (catalog pin vs automatic resolver).</summary>
+/// <summary>Resolved config paired with how it was chosen (catalog pin vs automatic resolver).</summary>
 public sealed record ScreenConfigResolution(
     LoadConfigSnapshot Snapshot,
     ScreenConfigOrigin Origin,
@@ -19,7 +19,7 @@ public sealed record ScreenConfigResolution(
 }
 
 /// <summary>
-/// F2 resolution: pin catalog entry when the catalog holds one for the model (relative to the cache
+/// Resolution: pin catalog entry when the catalog holds one for the model (relative to the cache
 /// root), otherwise <see cref="LoadConfigProbe.Locate"/>.
 /// </summary>
 public static class ScreenConfigResolver
