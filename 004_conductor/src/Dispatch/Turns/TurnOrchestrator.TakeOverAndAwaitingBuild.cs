@@ -61,7 +61,7 @@ public sealed partial class TurnOrchestrator
             kmr.ForCoordinator(name, peers));
     }
 
-#if SECOND_COPY // derlenen: CheckDependenciesMergedAsync (TurnOrchestrator.4.cs)
+#if SECOND_COPY // derlenen: CheckDependenciesMergedAsync (TurnOrchestrator.VerifySummaryAndDependencies.cs)
     internal static async Task<List<string>> CheckDependenciesMergedAsync(
         TurnCarriage carriage, int taskNumber, int phaseNumber, int? resolvesPhase,
         IReadOnlyList<PhaseSummary>? summaries, string? listFailure,
@@ -257,7 +257,7 @@ public sealed partial class TurnOrchestrator
     }
 #endif
 
-#if SECOND_COPY // derlenen: StartVerifyBuildAsync (TurnOrchestrator.8.cs)
+#if SECOND_COPY // derlenen: StartVerifyBuildAsync (TurnOrchestrator.SeatAndVerifyBuild.cs)
     /// <summary>Starts a verify build for a dispatched phase. The entry is marked submitted
     /// before the start, so a lost response never strands a build already running; a start
     /// that faults releases the mark.</summary>
