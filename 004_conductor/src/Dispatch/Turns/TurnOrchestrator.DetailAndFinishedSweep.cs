@@ -17,9 +17,9 @@ public sealed partial class TurnOrchestrator
         string coordinator, IReadOnlyList<TurnView> views, IReadOnlyList<TurnPeer> peers,
         IReadOnlyList<string> rosterWarnings)
     {
-        var roster = TurnRosterLedger.Enrich(views, kmj.FindMany(views.Select(v => v.Id)), peers, rosterWarnings);
+        var roster = TurnRosterLedger.Enrich(views, _ledger.FindMany(views.Select(v => v.Id)), peers, rosterWarnings);
         return FilterByCoordinator(roster.Concat(
-                    LedgerOnlyRows(kmj.ListOpen(), views, peers, rosterWarnings)).ToArray(),
+                    LedgerOnlyRows(_ledger.ListOpen(), views, peers, rosterWarnings)).ToArray(),
                 TurnCoordinatorGate.BareAddress(coordinator), peers, rosterWarnings)
             .Rows;
     }
@@ -32,7 +32,7 @@ public sealed partial class TurnOrchestrator
         IReadOnlyList<TurnLedgerEntry> open, IReadOnlyList<TurnView> roster,
         IReadOnlyList<TurnPeer> peers, IReadOnlyList<string> rosterWarnings)
     {
-        var now = kmp.GetUtcNow();
+        var now = _clock.GetUtcNow();
         var awaitingBuild = TurnRosterLedger.AwaitingBuild(open, roster, ReadBuildState, peers, rosterWarnings, now);
         var awaitingBirth = TurnRosterLedger.AwaitingBirth(open, roster, peers, rosterWarnings, now);
         var rows = new TurnView[awaitingBuild.Count + awaitingBirth.Count];
@@ -53,7 +53,7 @@ public sealed partial class TurnOrchestrator
             .OfType<string>().ToList();
         if (held.Count == 0) return rows;
 
-        var unread = kmj.ListUnreadReturnSignals(held);
+        var unread = _ledger.ListUnreadReturnSignals(held);
         return rows
             .Select(view =>
             {
@@ -80,7 +80,7 @@ public sealed partial class TurnOrchestrator
         BuildJobRecord job;
         try
         {
-            job = kmm.FindByDispatch(entry.DispatchId)
+            job = _buildService.FindByDispatch(entry.DispatchId)
                 .FirstOrDefault(j => !string.Equals(j.Id, entry.BuildJobId, StringComparison.Ordinal)
                     && j.Kind == BuildMeasurementKind.Normal);
         }
@@ -91,7 +91,7 @@ public sealed partial class TurnOrchestrator
         }
 
         return job is not null
-            ? TurnLaneBuild.Of(job, entry.DispatchId, kmm.FindRead)
+            ? TurnLaneBuild.Of(job, entry.DispatchId, _buildService.FindRead)
             : null;
     }
 
@@ -125,14 +125,14 @@ public sealed partial class TurnOrchestrator
         var id = (turnId ?? "").Trim();
         if (id.Length == 0) throw TurnErrors.IdRequired();
 
-        var (roster, peers, rosterWarnings, liveIds) = await kmk.ReadRosterCodedAsync(true, ct, true);
+        var (roster, peers, rosterWarnings, liveIds) = await _sessionHost.ReadRosterCodedAsync(true, ct, true);
         var rosterText = rosterWarnings.Select(warning => warning.Text).ToList();
         var rosterParts = rosterWarnings.Count > 0
             ? rosterWarnings.Select(warning => warning.Part("warnings", null)).ToList()
             : null;
 
         var our = roster.Where(view => string.Equals(view.Id, id, StringComparison.Ordinal)).ToList();
-        var entries = kmj.FindMany(new[] { id });
+        var entries = _ledger.FindMany(new[] { id });
         var enriched = TurnRosterLedger.Enrich(our, entries, peers, rosterText).FirstOrDefault();
         var entry = entries.GetValueOrDefault(id);
 
@@ -270,7 +270,7 @@ public sealed partial class TurnOrchestrator
 
         try
         {
-            var job = kmm.Get(jobId);
+            var job = _buildService.Get(jobId);
             return job is not null
                 ? new TurnBuildState(jobId, job.Status, job.QueuePosition, job.StartedAt, job.Outcome, null, null, null)
                 : TurnBuildState.Unread(jobId, CodedText.Of(
@@ -293,8 +293,8 @@ public sealed partial class TurnOrchestrator
     /// </summary>
     public async Task<TurnSweepReport> SweepFinishedTurnsAsync(CancellationToken ct = default)
     {
-        var (roster, _, warnings, _) = await kmk.ReadRosterAsync(false, ct);
-        var open = kmj.ListOpen();
+        var (roster, _, warnings, _) = await _sessionHost.ReadRosterAsync(false, ct);
+        var open = _ledger.ListOpen();
 
         var closed = new List<string>();
         var warned = new List<string>();
@@ -322,13 +322,13 @@ public sealed partial class TurnOrchestrator
                     entry, open, roster, warnings.Count == 0);
 
                 // One transcript read serves the exemption and the close.
-                var transcript = await kmk.LoadTranscriptAsync(
+                var transcript = await _sessionHost.LoadTranscriptAsync(
                     view.Id, view.SessionId, view.Cwd, view.Lane, view.Target, ct);
                 var exemption = await MeasureCloseExemptionAsync(
                     view, entry, transcript, new TurnSweepGuard(held), ct);
                 if (exemption.Arm is null) continue;
 
-                var fresh = kmj.Find(entry.DispatchId);
+                var fresh = _ledger.Find(entry.DispatchId);
                 if (fresh is { ClosedAt: null })
                 {
                     var (close, applied) = await CloseMeasuredAsync(

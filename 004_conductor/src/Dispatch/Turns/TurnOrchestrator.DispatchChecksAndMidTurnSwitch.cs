@@ -32,7 +32,7 @@ public sealed partial class TurnOrchestrator
         {
             if (!disjointTopology && !string.IsNullOrWhiteSpace(returnAddress))
             {
-                return kmr.ForBlockers(returnAddress, blockers, peers);
+                return _waitCommands.ForBlockers(returnAddress, blockers, peers);
             }
             return !disjointTopology
                 ? TurnWaitCommandSource.Unresolved(ConductorMessages.Text("turn.wait.reason#part.address.missing"))
@@ -46,7 +46,7 @@ public sealed partial class TurnOrchestrator
     private string? ResolveLiveCounterpart(int taskNumber, int phaseNumber, string lane, IReadOnlyList<TurnPeer> peers,
         IReadOnlyList<string> rosterWarnings, List<string> warnings)
     {
-        var dispatched = kmj.FindCounterpart(taskNumber, phaseNumber, lane)?.SessionName;
+        var dispatched = _ledger.FindCounterpart(taskNumber, phaseNumber, lane)?.SessionName;
         if (dispatched is null || TurnCoordinatorGate.IsLiveInBook(dispatched, peers))
         {
             return dispatched;
@@ -71,7 +71,7 @@ public sealed partial class TurnOrchestrator
         var ctx = phase.TaskContext;
         var (checks, laneRole, laneLaunch) = await CheckLaneSeatAsync(
             ctx.Project, ctx.App, ctx.Module, lane, ct);
-        var areaCheck = await kml.CheckAreaAsync(ctx.Project, lane, phase, area, ct);
+        var areaCheck = await _laneSlots.CheckAreaAsync(ctx.Project, lane, phase, area, ct);
         if (areaCheck is not null)
         {
             checks.Add(areaCheck);
@@ -85,7 +85,7 @@ public sealed partial class TurnOrchestrator
         TurnExecutionProfile? profile = null;
         try
         {
-            (profileContext, profile) = await kml.ResolveProfileAsync(
+            (profileContext, profile) = await _laneSlots.ResolveProfileAsync(
                 phase, phaseNumber, intent, lane, warnings, ct, reservation);
             checks.Add(ReadinessChecks.ResolvedProfile(profile));
         }
@@ -103,14 +103,14 @@ public sealed partial class TurnOrchestrator
     private async Task<(List<ReadinessCheck> Checks, LaneRole? Role, LaneLaunch Launch)> CheckLaneSeatAsync(
         string project, string app, string module, string lane, CancellationToken ct)
     {
-        var (bindCheck, laneRole) = kml.CheckSeat(project, lane);
-        var laneLaunch = kmk.ResolveLaunch(project, lane);
+        var (bindCheck, laneRole) = _laneSlots.CheckSeat(project, lane);
+        var laneLaunch = _sessionHost.ResolveLaunch(project, lane);
         var checks = new List<ReadinessCheck>
         {
             bindCheck,
             ReadinessChecks.Launch(laneLaunch, lane),
         };
-        checks.Add(await kml.CheckAppAsync(project, app, module, ct));
+        checks.Add(await _laneSlots.CheckAppAsync(project, app, module, ct));
         return (checks, laneRole, laneLaunch);
     }
 
@@ -152,9 +152,9 @@ public sealed partial class TurnOrchestrator
                 warnings.Add(presence.Warning);
             }
             coordinatorSessionId = presence.CoordinatorSessionId;
-            if (kmx is not null)
+            if (_callerSessions is not null)
             {
-                var callerFailure = TurnCoordinatorGate.EvaluateCaller(returnAddress, kmx.Measure(), peers);
+                var callerFailure = TurnCoordinatorGate.EvaluateCaller(returnAddress, _callerSessions.Measure(), peers);
                 if (callerFailure is not null)
                 {
                     throw callerFailure.ToException();
@@ -219,7 +219,7 @@ public sealed partial class TurnOrchestrator
     /// </summary>
     public async Task<IReadOnlyList<string>> SweepExecutionFailuresAsync(TurnExecutionFailureWatch watch, CancellationToken ct = default)
     {
-        var (views, _, _, _) = await kmk.ReadRosterAsync(false, ct);
+        var (views, _, _, _) = await _sessionHost.ReadRosterAsync(false, ct);
         var notes = new List<string>();
         foreach (var view in views)
         {
@@ -227,7 +227,7 @@ public sealed partial class TurnOrchestrator
             {
                 continue;
             }
-            var entry = kmj.Find(view.Id);
+            var entry = _ledger.Find(view.Id);
             if (entry is null || entry.ClosedAt is not null || entry.ExecutionFailure is not null)
             {
                 continue;
@@ -243,7 +243,7 @@ public sealed partial class TurnOrchestrator
             {
                 continue;
             }
-            var read = await kmk.LoadTranscriptAsync(view.Id, view.SessionId, view.Cwd, view.Lane, view.Target, ct);
+            var read = await _sessionHost.LoadTranscriptAsync(view.Id, view.SessionId, view.Cwd, view.Lane, view.Target, ct);
             if (read.Reading.Status != "read" || read.Digest.Unproduced("execution-error") is not null)
             {
                 continue;
@@ -281,7 +281,7 @@ public sealed partial class TurnOrchestrator
                 ("profile", current.Describe()), ("error", error.Describe()), ("line", error.Line));
             if (current.IsFallback)
             {
-                kmj.RecordExecutionFailure(entry.DispatchId,
+                _ledger.RecordExecutionFailure(entry.DispatchId,
                     "turn.profile.fallback.failed: " + ConductorMessages.Text("turn.profile.fallback.failed#mid.turn",
                         ("reason", entry.FallbackReason), ("error", error.Describe())));
                 return;
@@ -289,7 +289,7 @@ public sealed partial class TurnOrchestrator
             var parts = await FallbackPartsAsync(entry, current, ct);
             if (parts is null)
             {
-                kmj.RecordExecutionFailure(entry.DispatchId, "turn.execution.failed: " +
+                _ledger.RecordExecutionFailure(entry.DispatchId, "turn.execution.failed: " +
                     ConductorMessages.Text("turn.execution.failed#fallback.parts",
                         ("reason", reason), ("ref", entry.RefOrNumber())));
                 return;
@@ -298,16 +298,16 @@ public sealed partial class TurnOrchestrator
             TurnExecutionProfile? fallback;
             try
             {
-                fallback = await kml.ResolveFallbackAsync(context, current, reason, ct);
+                fallback = await _laneSlots.ResolveFallbackAsync(context, current, reason, ct);
             }
             catch (ConductorException rejected)
             {
-                kmj.RecordExecutionFailure(entry.DispatchId, rejected.CodedMessage);
+                _ledger.RecordExecutionFailure(entry.DispatchId, rejected.CodedMessage);
                 return;
             }
             if (fallback is null)
             {
-                kmj.RecordExecutionFailure(entry.DispatchId, "turn.execution.failed: " +
+                _ledger.RecordExecutionFailure(entry.DispatchId, "turn.execution.failed: " +
                     ConductorMessages.Text("turn.execution.failed#no.fallback",
                         ("reason", reason), ("profile", entry.ExecutionProfile ?? "-")));
                 return;
@@ -317,8 +317,8 @@ public sealed partial class TurnOrchestrator
             {
                 return;
             }
-            var setup = kmk.SetupForTurn(view);
-            var (stopSwitch, stopFailure) = await kmk.TryRunLegAsync(kmk.Driver.Stop(setup, view.Id), "turn.close.stop.failed", ct);
+            var setup = _sessionHost.SetupForTurn(view);
+            var (stopSwitch, stopFailure) = await _sessionHost.TryRunLegAsync(_sessionHost.Driver.Stop(setup, view.Id), "turn.close.stop.failed", ct);
             if (stopFailure is not null)
             {
                 NoteMidTurnBlocker(entry, watch, MidTurnStopBlocker, ConductorMessages.Text("turn.note.execution.blocked#stop", ("id", view.Id), ("failure", stopFailure)), null);
@@ -328,17 +328,17 @@ public sealed partial class TurnOrchestrator
             FallbackSwitch switched;
             try
             {
-                switched = await kml.ReadyFallbackAsync(site, entry.Surface,
+                switched = await _laneSlots.ReadyFallbackAsync(site, entry.Surface,
                     entry.Catalog is null ? null : current.IsLocal,
                     fallback, reason, ct);
             }
             catch (ConductorException rejected)
             {
-                kmj.RecordExecutionFailure(entry.DispatchId, rejected.CodedMessage);
+                _ledger.RecordExecutionFailure(entry.DispatchId, rejected.CodedMessage);
                 return;
             }
-            if (!kmj.SwitchToFallback(entry.DispatchId, fallback, view.Id,
-                    message, kml.LaneKeyId(entry.WorktreePath)))
+            if (!_ledger.SwitchToFallback(entry.DispatchId, fallback, view.Id,
+                    message, _laneSlots.LaneKeyId(entry.WorktreePath)))
             {
                 return;
             }
@@ -347,7 +347,7 @@ public sealed partial class TurnOrchestrator
             {
                 var stamped = "turn.profile.fallback.failed: " + ConductorMessages.Text("turn.profile.fallback.failed#launch",
                     ("reason", reason), ("profile", fallback.Describe()), ("failure", attempt.Failure));
-                kmj.RecordExecutionFailure(entry.DispatchId, stamped);
+                _ledger.RecordExecutionFailure(entry.DispatchId, stamped);
                 StampLaunchFailure(entry.DispatchId, stamped);
                 return;
             }

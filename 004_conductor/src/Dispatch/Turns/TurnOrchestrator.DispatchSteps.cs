@@ -18,12 +18,12 @@ public sealed partial class TurnOrchestrator
         switch (entry.Bound())
         {
             case TurnRecordBinding.Phase binding:
-                var phase = await kmi.GetPhaseAsync(binding.TaskNumber, binding.PhaseNumber, ct);
+                var phase = await _taskServer.GetPhaseAsync(binding.TaskNumber, binding.PhaseNumber, ct);
                 return (
                     TurnLaneSlots.ProfileContextOf(phase, binding.PhaseNumber, entry.Intent, entry.Lane),
                     TurnLaneSlots.PrepareTemplateOf(phase, entry.Lane, entry.Intent, current) with { Area = entry.Area() });
             case TurnRecordBinding.IssueWork issueWork:
-                return kml.IssueFallbackPartsOf(entry, issueWork, current);
+                return _laneSlots.IssueFallbackPartsOf(entry, issueWork, current);
             default:
                 return null;
         }
@@ -50,7 +50,7 @@ public sealed partial class TurnOrchestrator
 
     public PhaseAreaChoice RemovePhaseAreaChoice(string project, int taskNumber, int phaseNumber, string removedBy)
     {
-        var openTurns = kmj.ListOpen()
+        var openTurns = _ledger.ListOpen()
             .Where(t => t.TaskNumber == taskNumber
                 && t.PhaseNumber == phaseNumber
                 && string.Equals(t.Project, project, StringComparison.OrdinalIgnoreCase))
@@ -67,7 +67,7 @@ public sealed partial class TurnOrchestrator
                 ]));
         }
 
-        return kml.RemoveAreaChoice(project, taskNumber, phaseNumber, removedBy, kmp.GetUtcNow());
+        return _laneSlots.RemoveAreaChoice(project, taskNumber, phaseNumber, removedBy, _clock.GetUtcNow());
     }
 
     private static string? WithAreaLine(string? environment, PhaseAreaDecision? decision)
@@ -110,12 +110,12 @@ public sealed partial class TurnOrchestrator
         if (decision?.Pending is { } pending)
         {
             return TurnAreaChoice.Of(
-                kml.RecordAreaChoice(
+                _laneSlots.RecordAreaChoice(
                     TurnLaneSlots.PhaseAreaRequestOf(phase, request.PhaseNumber, request.Area),
                     pending,
                     dispatchId,
                     chosenBy,
-                    kmp.GetUtcNow()),
+                    _clock.GetUtcNow()),
                 "given",
                 language);
         }
@@ -129,11 +129,11 @@ public sealed partial class TurnOrchestrator
     {
         try
         {
-            kml.WithdrawAreaChoice(TurnLaneSlots.PhaseAreaRequestOf(phase, request.PhaseNumber, request.Area), dispatchId);
+            _laneSlots.WithdrawAreaChoice(TurnLaneSlots.PhaseAreaRequestOf(phase, request.PhaseNumber, request.Area), dispatchId);
         }
         catch (Exception ex) when (ExpectedFailures.IsExpected(ex))
         {
-            kmq.LogWarning(
+            _logger.LogWarning(
                 ex,
                 "Faz alani secimi geri alinamadi ({Project} #{Task} F{Phase}, dispatch {DispatchId}); dispatch satiri da yazilamadi: {RowFailure}",
                 phase.TaskContext.Project,
@@ -157,25 +157,25 @@ public sealed partial class TurnOrchestrator
         => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 
     private TurnResolution Resolutions => new(
-        kmi,
-        (args, dir, token) => kmk.RunGitAsync(args, dir, token),
-        kmj,
-        kmp);
+        _taskServer,
+        (args, dir, token) => _sessionHost.RunGitAsync(args, dir, token),
+        _ledger,
+        _clock);
 
     private TurnCarriage Carriage => new(
-        kmj,
-        (args, dir, token) => kmk.RunGitAsync(args, dir, token));
+        _ledger,
+        (args, dir, token) => _sessionHost.RunGitAsync(args, dir, token));
 
     private (string SettingsPath, string PermissionMode, double? IdentityAge) ApplyDispatchEnvironment(string worktreePath, TurnExecutionProfile profile, List<string> refreshed, List<string> warnings)
     {
-        refreshed.AddRange(kml.ApplyProfileSurface(worktreePath, profile));
-        refreshed.AddRange(kmk.Driver.Writers.Profile.ApplySessionSurface(worktreePath, Opt.Turns.ResidualSkillOverrides));
-        refreshed.AddRange(kml.ApplyBackendEnv(worktreePath, profile));
-        refreshed.AddRange(kml.ApplyCommitAttribution(worktreePath, profile));
-        var permissions = kmk.Driver.Writers.Permissions;
+        refreshed.AddRange(_laneSlots.ApplyProfileSurface(worktreePath, profile));
+        refreshed.AddRange(_sessionHost.Driver.Writers.Profile.ApplySessionSurface(worktreePath, Opt.Turns.ResidualSkillOverrides));
+        refreshed.AddRange(_laneSlots.ApplyBackendEnv(worktreePath, profile));
+        refreshed.AddRange(_laneSlots.ApplyCommitAttribution(worktreePath, profile));
+        var permissions = _sessionHost.Driver.Writers.Permissions;
         var settingsPath = permissions.SettingsPath(worktreePath);
         var permissionMode = permissions.PermissionMode(Opt.Turns.PermissionMode);
-        var identityAge = TurnEnvironment.IdentityAgeHours(worktreePath, kmp.GetUtcNow());
+        var identityAge = TurnEnvironment.IdentityAgeHours(worktreePath, _clock.GetUtcNow());
         if (identityAge is { } age && age > TurnEnvironment.LeaseLifetimeHours)
         {
             warnings.Add(ConductorMessages.Text("turn.warning.dispatch.identity.age", [
@@ -209,7 +209,7 @@ public sealed partial class TurnOrchestrator
         var worktreePath = site.WorktreePath;
         var phaseBinding = anchor.Binding as TurnRecordBinding.Phase;
         var issueBinding = anchor.Binding as TurnRecordBinding.IssueWork;
-        var recorded = kmj.Record(new TurnLedgerEntry(
+        var recorded = _ledger.Record(new TurnLedgerEntry(
             dispatchId,
             null,
             sessionName,
@@ -223,7 +223,7 @@ public sealed partial class TurnOrchestrator
             worktreePath,
             counterpart,
             coordinatorAddress,
-            kmp.GetUtcNow(),
+            _clock.GetUtcNow(),
             null,
             profile.Name,
             NullIfBlank(profile.Model),
@@ -244,7 +244,7 @@ public sealed partial class TurnOrchestrator
             profile.Catalog,
             message,
             null,
-            kml.LaneKeyId(worktreePath),
+            _laneSlots.LaneKeyId(worktreePath),
             buildJobId,
             null,
             null,
@@ -295,7 +295,7 @@ public sealed partial class TurnOrchestrator
     {
         var worktreePath = site.WorktreePath;
         var laneLaunch = site.LaneLaunch;
-        kmn.Run(token => LaunchAfterBuildAsync(
+        _birthScheduler.Run(token => LaunchAfterBuildAsync(
             new TurnOrchestrator.TurnVerifyLaunch(
                 dispatchId,
                 sessionName,
@@ -337,10 +337,10 @@ public sealed partial class TurnOrchestrator
 
         var occupants = await ReadSeatOccupantsAsync(warnings, ct);
         IReadOnlyList<string> producers = intent == "verify"
-            ? kmj.ListPhaseWriterLanes(context.TaskNumber, request.PhaseNumber)
+            ? _ledger.ListPhaseWriterLanes(context.TaskNumber, request.PhaseNumber)
             : Array.Empty<string>();
         return await SelectOrOpenSeatAsync(
-            () => kml.MeasureLaneCandidatesAsync(phase, intent, role, area, occupants, kmj.ListWorktreeUse(), producers, ct),
+            () => _laneSlots.MeasureLaneCandidatesAsync(phase, intent, role, area, occupants, _ledger.ListWorktreeUse(), producers, ct),
             lane => TurnSessionName.Derive(context.RefOrNumber(), request.PhaseNumber, lane));
     }
 
@@ -348,7 +348,7 @@ public sealed partial class TurnOrchestrator
     {
         var occupants = await ReadSeatOccupantsAsync(warnings, ct);
         return await SelectOrOpenSeatAsync(
-            () => kml.MeasureIssueLaneCandidatesAsync(project, app, occupants, kmj.ListWorktreeUse(), ct),
+            () => _laneSlots.MeasureIssueLaneCandidatesAsync(project, app, occupants, _ledger.ListWorktreeUse(), ct),
             lane => TurnSessionName.DeriveIssue(work.IssueRef, work.Ordinal, lane));
     }
 

@@ -27,18 +27,18 @@ public sealed partial class TurnOrchestrator
         TurnMessageComposer.NormalizeDelta(request.Delta);
 
         var project = request.Project;
-        var works = await (kmt ?? throw TurnErrors.IssueClientMissing()).ListIssueWorksAsync(project, request.IssueRef, ct);
+        var works = await (_issues ?? throw TurnErrors.IssueClientMissing()).ListIssueWorksAsync(project, request.IssueRef, ct);
         var work = works.FirstOrDefault(w => w.Ordinal == request.WorkOrdinal)
             ?? throw TurnErrors.IssueWorkNotFound(request.IssueRef, request.WorkOrdinal, works.Count);
         if (work.Status != "open") throw TurnErrors.IssueWorkNotOpen(work.IssueRef, work.Ordinal, work.Status);
         var (lane, laneSelection) = await ResolveIssueLaneAsync(project, request.App, work, warnings, ct);
         var app = request.App;
-        var worktreePath = kml.WorktreePath(project, app, "", lane);
+        var worktreePath = _laneSlots.WorktreePath(project, app, "", lane);
 
-        var laneLaunch = kmk.ResolveLaunch(project, lane);
+        var laneLaunch = _sessionHost.ResolveLaunch(project, lane);
         var dispatchTarget = laneLaunch.Target.ToString().ToLowerInvariant();
         var profileContext = TurnLaneSlots.IssueProfileContextOf(project, work.Stage, lane);
-        var profile = await kml.ResolveProfileAsync(profileContext, warnings, ct);
+        var profile = await _laneSlots.ResolveProfileAsync(profileContext, warnings, ct);
         var language = await TurnProjectLanguage.ReadAsync(projects!, project, ct);
         if (language.Warning is not null) warnings.Add(language.Warning);
         var prepareTemplate = TurnLaneSlots.IssuePrepareTemplateOf(project, app, "", lane, work.Stage, profile);

@@ -31,7 +31,7 @@ public sealed partial class TurnOrchestrator
             return;
         }
 
-        if (!kmj.ReleaseForLaunch(ctx,
+        if (!_ledger.ReleaseForLaunch(ctx,
                 ConductorMessages.Text("turn.note.verify.released", ("summary", summary)), message))
             return;
         IReadOnlySet<string> priorPeers;
@@ -91,7 +91,7 @@ public sealed partial class TurnOrchestrator
                 profile = switched.Profile;
                 message = compose(profile, summary);
                 args = launchArgs(profile, message);
-                if (!kmj.SwitchToFallback(ctx, profile, null, message,
+                if (!_ledger.SwitchToFallback(ctx, profile, null, message,
                         laneSlot.LaneKeyId(cwd)))
                 {
                     StampLaunchFailure(ctx,

@@ -101,7 +101,7 @@ public sealed partial class TurnOrchestrator
         var birth = new TurnBirthStamp(
             outcome,
             note,
-            kmp.GetUtcNow(),
+            _clock.GetUtcNow(),
             turn?.Id,
             turn?.SessionId);
         return (birth, turn);

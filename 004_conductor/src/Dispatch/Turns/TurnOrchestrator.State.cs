@@ -15,67 +15,67 @@ namespace PriroTec.Conductor.Dispatch.Turns;
 // Orkestratorun durumu: kurucunun doldurdugu alanlar.
 public sealed partial class TurnOrchestrator
 {
-    private readonly ITaskServerClient kmi;
-    private readonly ITurnLedger kmj;
-    private readonly TurnSessionHost kmk;
-    private readonly TurnLaneSlots kml;
-    private readonly BuildService kmm;
-    private readonly ITurnBirthScheduler kmn;
-    private readonly IOptions<ConductorOptions> kmo;
-    private readonly TimeProvider kmp;
-    private readonly ILogger<TurnOrchestrator> kmq;
-    private readonly TurnWaitCommandSource kmr;
-    private readonly ITurnPermissionRuleSource? kms;
-    private readonly IIssueClient? kmt;
-    private readonly IIdentityClient? kmu;
-    private readonly LocalModelReservations? kmv;
-    private readonly TurnPhaseHolderGate? kmw;
-    private readonly ITurnCallerSessionProbe? kmx;
+    private readonly ITaskServerClient _taskServer;
+    private readonly ITurnLedger _ledger;
+    private readonly TurnSessionHost _sessionHost;
+    private readonly TurnLaneSlots _laneSlots;
+    private readonly BuildService _buildService;
+    private readonly ITurnBirthScheduler _birthScheduler;
+    private readonly IOptions<ConductorOptions> _options;
+    private readonly TimeProvider _clock;
+    private readonly ILogger<TurnOrchestrator> _logger;
+    private readonly TurnWaitCommandSource _waitCommands;
+    private readonly ITurnPermissionRuleSource? _permissionRules;
+    private readonly IIssueClient? _issues;
+    private readonly IIdentityClient? _identity;
+    private readonly LocalModelReservations? _reservations;
+    private readonly TurnPhaseHolderGate? _phaseHolders;
+    private readonly ITurnCallerSessionProbe? _callerSessions;
 
     // Govdelerin ayni durumu okudugu diger adlar.
-    private ITurnLedger ledger => kmj;
-    private ITurnLedger turnLedger => kmj;
-    private ITurnLedger dispatchLedger => kmj;
-    private ITurnLedger _orders => kmj;
-    private ITurnLedger _registry => kmj;
-    private TurnSessionHost turns => kmk;
-    private TurnSessionHost _clients => kmk;
-    private TurnSessionHost _client => kmk;
-    private TurnSessionHost _transcripts => kmk;
-    private TurnSessionHost _git => kmk;
-    private TurnSessionHost processes => kmk;
-    private TurnSessionHost rosterSource => kmk;
-    private TurnSessionHost rosters => kmk;
-    private TurnSessionHost roster => kmk;
-    private TurnSessionHost rosterReader => kmk;
-    private TurnSessionHost turnRead => kmk;
-    private TurnSessionHost cluster => kmk;
-    private TurnLaneSlots laneSlots => kml;
-    private TurnLaneSlots laneSlot => kml;
-    private TurnLaneSlots workspaces => kml;
-    private TurnLaneSlots prepare => kml;
-    private TurnLaneSlots _repos => kml;
-    private TurnLaneSlots keys => kml;
-    private TurnLaneSlots laneIdentities => kml;
-    private ITaskServerClient store => kmi;
-    private ITaskServerClient phases => kmi;
-    private ITaskServerClient _upstream => kmi;
-    private BuildService jobs => kmm;
-    private BuildService _builds => kmm;
-    private ITurnBirthScheduler backgroundTasks => kmn;
-    private TimeProvider timeProvider => kmp;
-    private TimeProvider _timeProvider => kmp;
-    private TimeProvider clock => kmp;
-    private TimeProvider _gate => kmp;
-    private ILogger<TurnOrchestrator> logger => kmq;
-    private TurnWaitCommandSource coordinators => kmr;
-    private TurnWaitCommandSource coordination => kmr;
-    private TurnWaitCommandSource returnSites => kmr;
-    private TurnWaitCommandSource turnLeases => kmr;
-    private IIdentityClient? projects => kmu;
-    private LocalModelReservations? reservations => kmv;
-    private TurnPhaseHolderGate? phaseHolders => kmw;
-    private TurnPhaseHolderGate? workerLease => kmw;
+    private ITurnLedger ledger => _ledger;
+    private ITurnLedger turnLedger => _ledger;
+    private ITurnLedger dispatchLedger => _ledger;
+    private ITurnLedger _orders => _ledger;
+    private ITurnLedger _registry => _ledger;
+    private TurnSessionHost turns => _sessionHost;
+    private TurnSessionHost _clients => _sessionHost;
+    private TurnSessionHost _client => _sessionHost;
+    private TurnSessionHost _transcripts => _sessionHost;
+    private TurnSessionHost _git => _sessionHost;
+    private TurnSessionHost processes => _sessionHost;
+    private TurnSessionHost rosterSource => _sessionHost;
+    private TurnSessionHost rosters => _sessionHost;
+    private TurnSessionHost roster => _sessionHost;
+    private TurnSessionHost rosterReader => _sessionHost;
+    private TurnSessionHost turnRead => _sessionHost;
+    private TurnSessionHost cluster => _sessionHost;
+    private TurnLaneSlots laneSlots => _laneSlots;
+    private TurnLaneSlots laneSlot => _laneSlots;
+    private TurnLaneSlots workspaces => _laneSlots;
+    private TurnLaneSlots prepare => _laneSlots;
+    private TurnLaneSlots _repos => _laneSlots;
+    private TurnLaneSlots keys => _laneSlots;
+    private TurnLaneSlots laneIdentities => _laneSlots;
+    private ITaskServerClient store => _taskServer;
+    private ITaskServerClient phases => _taskServer;
+    private ITaskServerClient _upstream => _taskServer;
+    private BuildService jobs => _buildService;
+    private BuildService _builds => _buildService;
+    private ITurnBirthScheduler backgroundTasks => _birthScheduler;
+    private TimeProvider timeProvider => _clock;
+    private TimeProvider _timeProvider => _clock;
+    private TimeProvider clock => _clock;
+    private TimeProvider _gate => _clock;
+    private ILogger<TurnOrchestrator> logger => _logger;
+    private TurnWaitCommandSource coordinators => _waitCommands;
+    private TurnWaitCommandSource coordination => _waitCommands;
+    private TurnWaitCommandSource returnSites => _waitCommands;
+    private TurnWaitCommandSource turnLeases => _waitCommands;
+    private IIdentityClient? projects => _identity;
+    private LocalModelReservations? reservations => _reservations;
+    private TurnPhaseHolderGate? phaseHolders => _phaseHolders;
+    private TurnPhaseHolderGate? workerLease => _phaseHolders;
     // Kapsam sorusu konsola yazilir (TurnReadLine konsoldan okur).
     private TextWriter interactive => Console.Out;
 
@@ -99,12 +99,12 @@ public sealed partial class TurnOrchestrator
     // Sinir hatasini gunluge yazar, satira yazilacak metni dondurur.
     private string BoundaryFault(Exception ex, string dispatchId, string where)
     {
-        kmq.LogError(ex, "Tur {DispatchId} {Where} adiminda dustu", dispatchId, where);
+        _logger.LogError(ex, "Tur {DispatchId} {Where} adiminda dustu", dispatchId, where);
         return where + ": " + ConductorException.Describe(ex);
     }
 
     private void StampLaunchFailure(string dispatchId, string failure) =>
-        kmj.StampBirth(dispatchId, new TurnBirthStamp(TurnBirthOutcome.LaunchFailed, failure, kmp.GetUtcNow()));
+        _ledger.StampBirth(dispatchId, new TurnBirthStamp(TurnBirthOutcome.LaunchFailed, failure, _clock.GetUtcNow()));
 
     private void StampShutdownCut(string dispatchId, string sessionName, string job, string what) =>
         StampLaunchFailure(dispatchId, ConductorMessages.Text("turn.note.birth.shutdown",
@@ -115,7 +115,7 @@ public sealed partial class TurnOrchestrator
     {
         var failure = BoundaryFault(fault, dispatchId, where);
         StampLaunchFailure(dispatchId, failure);
-        kmj.MarkUnbornClosed(dispatchId, kmp.GetUtcNow(), where, failure);
+        _ledger.MarkUnbornClosed(dispatchId, _clock.GetUtcNow(), where, failure);
     }
 
     private void CloseFaultedBirth(string dispatchId, Exception fault, string where) =>
@@ -125,7 +125,7 @@ public sealed partial class TurnOrchestrator
     private async Task RecordBirthAsync(TurnBirthWatch watch, CancellationToken ct)
     {
         var (stamp, _) = await ObserveBirthAsync(watch, ct);
-        kmj.StampBirth(watch.DispatchId, watch.NotePrefix is null ? stamp : stamp with { Note = watch.NotePrefix + " " + stamp.Note });
+        _ledger.StampBirth(watch.DispatchId, watch.NotePrefix is null ? stamp : stamp with { Note = watch.NotePrefix + " " + stamp.Note });
     }
 
     private TurnBirthReading PendingBirth(string dispatchId, string sessionName) =>
@@ -140,7 +140,7 @@ public sealed partial class TurnOrchestrator
     {
         var id = (dispatchId ?? "").Trim();
         if (id.Length == 0) throw TurnErrors.IdRequired();
-        var entry = kmj.Find(id) ?? throw TurnErrors.NotFound(id, ConductorMessages.Text("turn.not.found#part.where.ledger"));
+        var entry = _ledger.Find(id) ?? throw TurnErrors.NotFound(id, ConductorMessages.Text("turn.not.found#part.where.ledger"));
         return (BirthOf(entry), entry.ClosedAt is null);
     }
 
@@ -159,16 +159,16 @@ public sealed partial class TurnOrchestrator
 
     private TurnUsageSummary RecordAndReadUsage(string dispatchId, TurnUsageMeasurement measurement)
     {
-        kmj.RecordUsage(dispatchId, measurement);
-        return TurnUsageSummary.From(kmj.Find(dispatchId)!, kmj.ListUsage(dispatchId));
+        _ledger.RecordUsage(dispatchId, measurement);
+        return TurnUsageSummary.From(_ledger.Find(dispatchId)!, _ledger.ListUsage(dispatchId));
     }
 
     // Tur ortasi gecisin engeli: ayni engel bir kez, sabit onekle dogum notuna yazilir.
     private void NoteMidTurnBlocker(TurnLedgerEntry entry, TurnExecutionFailureWatch watch, string blocker, string note, Exception? failure)
     {
         if (watch.BlockerNoted(entry.DispatchId, blocker)) return;
-        if (failure is not null) kmq.LogWarning(failure, "Tur {DispatchId} tur ortasi gecisi kosamadi", entry.DispatchId);
-        if (kmj.AppendBirthNote(entry.DispatchId, MidTurnBlockedNote + " " + note)) watch.MarkBlockerNoted(entry.DispatchId, blocker);
+        if (failure is not null) _logger.LogWarning(failure, "Tur {DispatchId} tur ortasi gecisi kosamadi", entry.DispatchId);
+        if (_ledger.AppendBirthNote(entry.DispatchId, MidTurnBlockedNote + " " + note)) watch.MarkBlockerNoted(entry.DispatchId, blocker);
     }
 
     // Yedek profille yeniden baslatma mesaji: turun defterdeki ilk mesaji; yoksa gecis olmaz.
@@ -194,7 +194,7 @@ public sealed partial class TurnOrchestrator
     private async Task<LaneIdentityRefresh?> RefreshReviveIdentityAsync(string worktree, string? surface,
         List<string> refreshed, CancellationToken ct)
     {
-        var refresh = await kml.Prepare.RefreshIdentityAsync(worktree, surface!, kmk.Driver.Writers.Profile.ProfileSyncEditor, ct);
+        var refresh = await _laneSlots.Prepare.RefreshIdentityAsync(worktree, surface!, _sessionHost.Driver.Writers.Profile.ProfileSyncEditor, ct);
         refreshed.AddRange(refresh?.Lines ?? [LaneIdentityRefresh.NoTargetLine]);
         return refresh;
     }
@@ -202,8 +202,8 @@ public sealed partial class TurnOrchestrator
     // Canlandirma kosamadiysa yeni basilan anahtar iptal edilir.
     private async Task RevokeUnusedAsync(string worktree, LaneIdentityRefresh? refresh, CancellationToken ct)
     {
-        if (refresh is null || kml.Prepare.FindLaneTree(worktree) is not { } tree) return;
-        await kml.Prepare.RevokeLaneKeyAsync(tree.Project, tree.Lane, refresh.KeyId, ct);
+        if (refresh is null || _laneSlots.Prepare.FindLaneTree(worktree) is not { } tree) return;
+        await _laneSlots.Prepare.RevokeLaneKeyAsync(tree.Project, tree.Lane, refresh.KeyId, ct);
     }
 
     public async Task<ReviveTurnReport> ReviveTurnAsync(string turnId, string? message, CancellationToken ct)
@@ -219,18 +219,18 @@ public sealed partial class TurnOrchestrator
         TurnTranscriptLoad transcript, bool force, TurnCloseExemptionVerdict? exemption, string closedBy, string reason,
         CancellationToken ct)
     {
-        var setup = kmk.SetupForTurn(view);
+        var setup = _sessionHost.SetupForTurn(view);
         var events = transcript.Reading.Status == "read" ? Summarize(view.Id, ProducedOnly(transcript.Digest)) : null;
-        var (harvest, harvestFailure) = await kmk.TryRunLegAsync(kmk.Driver.Harvest(setup, view.Id), "turn.close.harvest.failed", ct);
-        var (_, stopFailure) = await kmk.TryRunLegAsync(kmk.Driver.Stop(setup, view.Id), "turn.close.stop.failed", ct);
+        var (harvest, harvestFailure) = await _sessionHost.TryRunLegAsync(_sessionHost.Driver.Harvest(setup, view.Id), "turn.close.harvest.failed", ct);
+        var (_, stopFailure) = await _sessionHost.TryRunLegAsync(_sessionHost.Driver.Stop(setup, view.Id), "turn.close.stop.failed", ct);
         TurnUsageSummary? usage = null;
         IReadOnlyList<string>? revoked = null;
         var applied = false;
         if (entry is not null)
         {
-            var measurement = await kmk.MeasureUsageAsync(view.Id, view.SessionId, view.Cwd, view.Lane, view.Target,
-                transcript, kmj.ListReplacedSessions(entry.DispatchId), ct);
-            applied = kmj.MarkClosed(entry.DispatchId, kmp.GetUtcNow(), closedBy, exemption?.Arm, reason);
+            var measurement = await _sessionHost.MeasureUsageAsync(view.Id, view.SessionId, view.Cwd, view.Lane, view.Target,
+                transcript, _ledger.ListReplacedSessions(entry.DispatchId), ct);
+            applied = _ledger.MarkClosed(entry.DispatchId, _clock.GetUtcNow(), closedBy, exemption?.Arm, reason);
             usage = RecordAndReadUsage(entry.DispatchId, measurement);
             revoked = entry.Bound() switch
             {
@@ -249,7 +249,7 @@ public sealed partial class TurnOrchestrator
     private Task ResumeAwaitingBuildAsync(LaneLaunch setup, string dispatchId, TurnExecutionProfile profile,
         string? stored, string jobId, BuildJobRecord job, CancellationToken ct)
     {
-        var entry = kmj.Find(dispatchId)!;
+        var entry = _ledger.Find(dispatchId)!;
         PriroTec.AgentCli.LaunchCommand Args(TurnExecutionProfile p, string body) =>
             TurnLaunchArgs(setup, entry.SessionName, entry.WorktreePath, entry.Intent, entry.Project, entry.Lane, p, body);
         return LaunchAfterBuildAsync(new TurnVerifyLaunch(dispatchId, entry.SessionName, entry.WorktreePath, jobId, profile,
@@ -264,11 +264,11 @@ public sealed partial class TurnOrchestrator
     {
         List<string> refreshed = [], warnings = [];
         var held = await BeginIssueAsync(request, refreshed, warnings, ct);
-        var entry = kmj.Find(held.DispatchId)!;
+        var entry = _ledger.Find(held.DispatchId)!;
         var site = held.Site;
         var (birth, profile, message) = await LaunchDispatchNowAsync(held.DispatchId, entry.SessionName, held.Roster, site,
             CurrentProfileOf(entry), held.Message, held.Args, null, held.ComposeMessage, held.LaunchArgs, refreshed, warnings, ct);
-        var permissions = ResolvePermissions("do", entry.Project, site.Lane, kml.RoleOf(entry.Project, site.Lane));
+        var permissions = ResolvePermissions("do", entry.Project, site.Lane, _laneSlots.RoleOf(entry.Project, site.Lane));
         return new DispatchIssueTurnReport(entry.SessionName, held.DispatchId, site.Lane, site.WorktreePath, entry.Intent,
             entry.IssueRef, request.WorkOrdinal, entry.IssueWorkStage, site.DispatchTarget, site.LaneLaunch.Source,
             site.LaneLaunch.Evidence, held.ReturnSource ?? "", held.JournalChannel, held.SettingsPath ?? "",

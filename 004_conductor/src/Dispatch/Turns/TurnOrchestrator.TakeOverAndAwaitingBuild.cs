@@ -15,13 +15,13 @@ public sealed partial class TurnOrchestrator
         var name = TurnCoordinatorGate.BareAddress(request.Coordinator ?? "");
         if (name.Length == 0) throw TurnTakeOverErrors.CoordinatorRequired();
 
-        var (_, peers, rosterWarnings, _) = await kmk.ReadRosterAsync(false, ct);
+        var (_, peers, rosterWarnings, _) = await _sessionHost.ReadRosterAsync(false, ct);
         var identity = TurnCoordinatorGate.ResolveCoordinatorIdentity(name, peers, rosterWarnings);
         if (identity.Failure is { } failure) throw failure.ToException();
         var sessionId = identity.SessionId
             ?? throw TurnTakeOverErrors.Unresolved(name, identity.Evidence, rosterWarnings.Count);
 
-        var open = kmj.ListOpen().Where(e => e.TaskNumber == request.TaskNumber).ToList();
+        var open = _ledger.ListOpen().Where(e => e.TaskNumber == request.TaskNumber).ToList();
         if (open.Count == 0) throw TurnTakeOverErrors.NoOpenTurns(request.TaskRef);
 
         var theirs = open
@@ -39,7 +39,7 @@ public sealed partial class TurnOrchestrator
         if (unevidenced.Count > 0 && reason is null)
             throw TurnTakeOverErrors.ReasonRequired(request.TaskRef, unevidenced, e => readings[e.DispatchId]);
 
-        var stamp = kmp.GetUtcNow();
+        var stamp = _clock.GetUtcNow();
         var taken = new List<TakenOverTurn>(open.Count);
         foreach (var entry in open)
         {
@@ -52,13 +52,13 @@ public sealed partial class TurnOrchestrator
             var handoff = new TurnCoordinatorHandoff(
                 entry.CoordinatorAddress, entry.CoordinatorSessionId, reading?.Liveness,
                 name, sessionId, reason, stamp);
-            var handedOver = kmj.HandOverCoordinator(entry.DispatchId, handoff);
+            var handedOver = _ledger.HandOverCoordinator(entry.DispatchId, handoff);
             taken.Add(TakenOverTurn.Of(entry, reading, handedOver ? "taken" : "closed"));
         }
 
         return new TakeOverTurnsReport(request.TaskRef, name, sessionId, reason, taken,
             rosterWarnings,
-            kmr.ForCoordinator(name, peers));
+            _waitCommands.ForCoordinator(name, peers));
     }
 
 #if SECOND_COPY // derlenen: CheckDependenciesMergedAsync (TurnOrchestrator.VerifySummaryAndDependencies.cs)
@@ -110,7 +110,7 @@ public sealed partial class TurnOrchestrator
             try
             {
                 readings.Add(new DependencyReading(dependency,
-                    await kmi.GetPhaseAsync(taskNumber, dependency.Number, ct), null));
+                    await _taskServer.GetPhaseAsync(taskNumber, dependency.Number, ct), null));
             }
             // An expected read failure keeps the dependency with its failure message.
             catch (Exception error) when (ExpectedFailures.IsExpected(error))
@@ -206,7 +206,7 @@ public sealed partial class TurnOrchestrator
     {
         try
         {
-            return (await kmi.ListPhasesAsync(taskNumber, ct), null);
+            return (await _taskServer.ListPhasesAsync(taskNumber, ct), null);
         }
         catch (Exception error) when (ExpectedFailures.IsExpected(error))
         {
@@ -266,11 +266,11 @@ public sealed partial class TurnOrchestrator
     {
         var location = new TurnBuildLocation(phase.TaskContext.Project, phase.TaskContext.App,
             phase.TaskContext.Module, phase.TaskContext.Name);
-        if (!kmm.TryMarkSubmitted(dispatchId, location, origin))
+        if (!_buildService.TryMarkSubmitted(dispatchId, location, origin))
         {
             // A verdict landed while this dispatch traveled; submitting now would pair a
             // real build with a dead receipt.
-            var pace = kmj.Find(dispatchId)?.Phase ?? TurnPhaseEntry.Submitted;
+            var pace = _ledger.Find(dispatchId)?.Phase ?? TurnPhaseEntry.Submitted;
             throw _entry.DispatchFailed("turn.verify.build.closed.before.submit",
                 ConductorMessages.Text("turn.verify.build.closed.before.submit",
                     ("dispatchId", dispatchId)), pace);
@@ -282,10 +282,10 @@ public sealed partial class TurnOrchestrator
         }
         catch (Exception error) when (ExpectedFailures.IsExpected(error))
         {
-            kmm.TryRelease(dispatchId, location);
+            _buildService.TryRelease(dispatchId, location);
             throw _entry.BuildRefused(error, phase.TaskContext.TaskNumber, phaseNumber, dispatchId);
         }
-        if (!kmm.TryAttach(dispatchId, started.JobId, kmp.GetUtcNow(), defer: true))
+        if (!_buildService.TryAttach(dispatchId, started.JobId, _clock.GetUtcNow(), defer: true))
         {
             // A release resolved a finished build while the start was still in flight;
             // its attach lost the race.
@@ -316,7 +316,7 @@ public sealed partial class TurnOrchestrator
     /// <summary>Releases an awaiting-build dispatch and, when the release took, stamps the launch failure.</summary>
     private void CloseAwaitingBuild(string dispatchId, string releaseNote, string failure)
     {
-        if (kmj.ReleaseForLaunch(dispatchId, releaseNote, null))
+        if (_ledger.ReleaseForLaunch(dispatchId, releaseNote, null))
         {
             StampLaunchFailure(dispatchId, failure);
         }
@@ -326,14 +326,14 @@ public sealed partial class TurnOrchestrator
     /// naming who closed it.</summary>
     private bool ClosedBeforeLaunch(string dispatchId, string what, string summary)
     {
-        var entry = kmj.Find(dispatchId);
+        var entry = _ledger.Find(dispatchId);
         if (entry?.ClosedAt is null) return false;
-        kmj.StampBirth(dispatchId, new TurnBirthStamp("launch-failed",
+        _ledger.StampBirth(dispatchId, new TurnBirthStamp("launch-failed",
             ConductorMessages.Text("turn.note.verify.closed.before.launch",
                 ("what", what),
                 ("closer", entry.ClosedBy ?? ConductorMessages.Text("turn.note.birth.closed.row#part.closer.unknown")),
                 ("summary", summary)),
-            kmp.GetUtcNow(), null, null, null, null));
+            _clock.GetUtcNow(), null, null, null, null));
         return true;
     }
 
@@ -345,11 +345,11 @@ public sealed partial class TurnOrchestrator
     {
         var settled = new List<string>();
         var releases = new List<string>();
-        foreach (var entry in kmj.ListOpen()
+        foreach (var entry in _ledger.ListOpen()
             .Where(entry => entry.ClosedAt is null && entry.BirthOutcome == "awaiting-build"))
         {
             var dispatchId = entry.DispatchId;
-            var job = entry.BuildJobId is { } recordedJobId ? kmm.Get(recordedJobId) : null;
+            var job = entry.BuildJobId is { } recordedJobId ? _buildService.Get(recordedJobId) : null;
             string? unusable;
             if (entry.BuildJobId is not null)
             {
@@ -369,7 +369,7 @@ public sealed partial class TurnOrchestrator
             {
                 try
                 {
-                    setup = kmk.SetupForTurn(dispatchId, entry.Lane!, entry.Target!);
+                    setup = _sessionHost.SetupForTurn(dispatchId, entry.Lane!, entry.Target!);
                 }
                 catch (Exception error) when (IsBoundaryFault(error))
                 {
@@ -388,7 +388,7 @@ public sealed partial class TurnOrchestrator
             var recovered = setup!;
             var current = CurrentProfileOf(entry);
             var stored = entry.LaunchMessage;
-            kmn.Run(cancelToken => ResumeAwaitingBuildAsync(recovered, dispatchId, current, stored, entry.BuildJobId!, job!, cancelToken));
+            _birthScheduler.Run(cancelToken => ResumeAwaitingBuildAsync(recovered, dispatchId, current, stored, entry.BuildJobId!, job!, cancelToken));
             settled.Add($"{dispatchId}: {entry.BuildJobId} ({job!.Status})");
         }
         return new TurnAwaitingBuildRecovery(settled, releases);

@@ -21,15 +21,15 @@ public sealed partial class TurnOrchestrator
     /// a not-reached, not a failure.</summary>
     private CloseTurnReport TryCloseUnbornRow(TurnLedgerEntry entry, bool force)
     {
-        if (!kmj.MarkUnbornClosed(entry.DispatchId, kmp.GetUtcNow(), "close_turn", "cancelled"))
+        if (!_ledger.MarkUnbornClosed(entry.DispatchId, _clock.GetUtcNow(), "close_turn", "cancelled"))
         {
-            var prior = kmj.Find(entry.DispatchId);
+            var prior = _ledger.Find(entry.DispatchId);
             if (prior?.ClosedAt is not null) return AlreadyClosedUnborn(prior, force);
             if (prior is null || prior.TurnId is not null) return null!;
             entry = prior;  // bound since the read: the bound-turn path closes it
         }
 
-        var usage = RecordAndReadUsage(entry.DispatchId, kmk.UnmeasuredUsage(TurnUsageReporter.UnbornUsageNote));
+        var usage = RecordAndReadUsage(entry.DispatchId, _sessionHost.UnmeasuredUsage(TurnUsageReporter.UnbornUsageNote));
         var harvestFailure = "turn.close.harvest.failed: " + ConductorMessages.Text("turn.close.harvest.failed#unborn");
         var stopFailure = "turn.close.stop.failed: " + ConductorMessages.Text("turn.close.stop.failed#unborn");
         var evidence = ConductorMessages.Text("turn.note.close.unborn", ("birth", entry.BirthOutcome),
@@ -50,7 +50,7 @@ public sealed partial class TurnOrchestrator
         var at = entry.ClosedAt!.Value.UtcDateTime.ToString("yyyy-MM-dd HH:mm:ss");
         var harvestFailure = "turn.close.harvest.failed: " + ConductorMessages.Text("turn.close.harvest.failed#already.closed", ("at", at));
         var stopFailure = "turn.close.stop.failed: " + ConductorMessages.Text("turn.close.stop.failed#already.closed", ("at", at));
-        var usage = TurnUsageSummary.From(entry, kmj.ListUsage(entry.DispatchId));
+        var usage = TurnUsageSummary.From(entry, _ledger.ListUsage(entry.DispatchId));
         var evidence = ConductorMessages.Text("turn.note.close.unborn#already.closed", ("at", at),
             ("closer", entry.ClosedBy ?? ConductorMessages.Text("turn.note.birth.closed.row#part.closer.unknown")),
             ("reason", entry.CloseReason ?? "olculemedi"), ("birth", entry.BirthOutcome),
@@ -71,12 +71,12 @@ public sealed partial class TurnOrchestrator
         // Measured before the row is closed — a turn whose transcript still reads gives the
         // close a grounded count instead of a forever-unmeasured row.
         var turnId = entry.TurnId!;
-        var transcript = await kmk.LoadTranscriptAsync(
+        var transcript = await _sessionHost.LoadTranscriptAsync(
             turnId, entry.SessionId, entry.WorktreePath, entry.Lane, entry.Target, ct);
         var events = transcript.Reading.Status == "read" ? Summarize(turnId, transcript.Digest.Events) : null;
-        var measurement = await kmk.MeasureUsageAsync(turnId, entry.SessionId,
-            entry.WorktreePath, entry.Lane, entry.Target, transcript, kmj.ListReplacedSessions(entry.DispatchId), ct);
-        kmj.MarkClosed(entry.DispatchId, kmp.GetUtcNow(), "close_turn", null, RosterlessStanding);
+        var measurement = await _sessionHost.MeasureUsageAsync(turnId, entry.SessionId,
+            entry.WorktreePath, entry.Lane, entry.Target, transcript, _ledger.ListReplacedSessions(entry.DispatchId), ct);
+        _ledger.MarkClosed(entry.DispatchId, _clock.GetUtcNow(), "close_turn", null, RosterlessStanding);
         var usage = RecordAndReadUsage(entry.DispatchId, measurement);
         var harvestFailure = events is null
             ? "turn.close.harvest.failed: " + ConductorMessages.Text("turn.close.harvest.failed#rosterless", ("status", transcript.Reading.Status), ("failure", transcript.Reading.Failure))
@@ -144,10 +144,10 @@ public sealed partial class TurnOrchestrator
     private async Task<(IssueWork? Work, string? Failure)> ReadTurnWorkAsync(
         string project, TurnRecordBinding.IssueWork binding, CancellationToken ct)
     {
-        if (kmt is null) return (null, ConductorMessages.Text("turn.note.close.work#client.missing"));
+        if (_issues is null) return (null, ConductorMessages.Text("turn.note.close.work#client.missing"));
         try
         {
-            var works = await kmt.ListIssueWorksAsync(project, binding.IssueRef, ct);
+            var works = await _issues.ListIssueWorksAsync(project, binding.IssueRef, ct);
             var work = works.FirstOrDefault(w => w.Ordinal == binding.Ordinal);
             if (work is null)
                 return (null, ConductorMessages.Text("turn.note.close.work#not.listed",
@@ -163,7 +163,7 @@ public sealed partial class TurnOrchestrator
     private DateTimeOffset? LastReopenedAt(TurnLedgerEntry entry)
     {
         DateTimeOffset? last = null;
-        foreach (var close in kmj.ListTurnCloses(entry.DispatchId))
+        foreach (var close in _ledger.ListTurnCloses(entry.DispatchId))
         {
             if (close.ReopenedAt is { } reopened && (last is null || reopened > last))
                 last = reopened;
@@ -181,13 +181,13 @@ public sealed partial class TurnOrchestrator
         {
             try
             {
-                questions = await kmi.ListPhaseQuestionsAsync(bound.TaskNumber, bound.PhaseNumber, ct);
+                questions = await _taskServer.ListPhaseQuestionsAsync(bound.TaskNumber, bound.PhaseNumber, ct);
             }
             catch (Exception e) when (e is not OperationCanceledException)
             {
                 questionsFailure = ConductorException.Describe(e);
             }
-            patIdentities = kmj.ListTurnKeys(entry.DispatchId).Select(k => k.KeyId).Append(entry.KeyId)
+            patIdentities = _ledger.ListTurnKeys(entry.DispatchId).Select(k => k.KeyId).Append(entry.KeyId)
                 .OfType<string>().Where(k => k.Length > 0).Select(TurnCloseExemption.PatIdentity)
                 .ToHashSet(StringComparer.Ordinal);
         }
@@ -202,36 +202,36 @@ public sealed partial class TurnOrchestrator
         IIssueClient? issues = null, IIdentityClient? identity = null, LocalModelReservations? reservations = null,
         TurnPhaseHolderGate? phaseHolders = null, ITurnCallerSessionProbe? callerSessions = null)
     {
-        kmi = taskServer;
-        kmj = ledger;
-        kmk = host;
-        kml = slots;
-        kmm = buildService;
-        kmn = birthScheduler;
-        kmo = options;
-        kmp = clock;
-        kmq = log;
-        kmr = waitCommands;
-        kms = permissionRules;
-        kmt = issues;
-        kmu = identity;
-        kmv = reservations;
-        kmw = phaseHolders;
-        kmx = callerSessions;
+        _taskServer = taskServer;
+        _ledger = ledger;
+        _sessionHost = host;
+        _laneSlots = slots;
+        _buildService = buildService;
+        _birthScheduler = birthScheduler;
+        _options = options;
+        _clock = clock;
+        _logger = log;
+        _waitCommands = waitCommands;
+        _permissionRules = permissionRules;
+        _issues = issues;
+        _identity = identity;
+        _reservations = reservations;
+        _phaseHolders = phaseHolders;
+        _callerSessions = callerSessions;
     }
 
-    private ConductorOptions Opt => kmo.Value;
+    private ConductorOptions Opt => _options.Value;
 
     private TurnPermissionSet ResolvePermissions(string intent, string project, string lane, string role) =>
-        TurnPermissions.Resolve(intent, Opt.Turns, project, kms?.List(), lane, role,
-            kmr.BuildWaitRule(), kmk.Driver.Writers.Permissions.SelfWriteDeny,
-            kmr.LockWaitRule());
+        TurnPermissions.Resolve(intent, Opt.Turns, project, _permissionRules?.List(), lane, role,
+            _waitCommands.BuildWaitRule(), _sessionHost.Driver.Writers.Permissions.SelfWriteDeny,
+            _waitCommands.LockWaitRule());
 
     private async Task<TurnView> RequireTurnAsync(string? turnId, CancellationToken ct, bool includeCompleted = true)
     {
         var id = (turnId ?? "").Trim();
         if (id.Length == 0) throw TurnErrors.IdRequired();
-        var (turns, _, _, _) = await kmk.ReadRosterAsync(includeCompleted, ct);
+        var (turns, _, _, _) = await _sessionHost.ReadRosterAsync(includeCompleted, ct);
         var turn = turns.FirstOrDefault(v => string.Equals(v.Id, id, StringComparison.Ordinal));
         if (turn is null)
             throw TurnErrors.NotFound(id, ConductorMessages.Text("turn.not.found#part.where.roster"),
@@ -242,9 +242,9 @@ public sealed partial class TurnOrchestrator
     private LaunchCommand TurnLaunchArgs(LaneLaunch laneLaunch, string sessionName, string worktreePath, string intent,
         string project, string lane, TurnExecutionProfile profile, string body, TurnPermissionSet? permissions = null)
     {
-        permissions ??= ResolvePermissions(intent, project, lane, kml.RoleOf(project, lane));
-        var writer = kmk.Driver.Writers.Permissions;
-        return kmk.Driver.Launch(laneLaunch, new TurnLaunchSpec(sessionName, body, worktreePath,
+        permissions ??= ResolvePermissions(intent, project, lane, _laneSlots.RoleOf(project, lane));
+        var writer = _sessionHost.Driver.Writers.Permissions;
+        return _sessionHost.Driver.Launch(laneLaunch, new TurnLaunchSpec(sessionName, body, worktreePath,
             writer.SettingsPath(worktreePath), writer.PermissionMode(Opt.Turns.PermissionMode),
             permissions.AllowedTools, permissions.DisallowedTools, profile.Model, profile.Effort));
     }
