@@ -35,7 +35,7 @@ public sealed partial class TurnOrchestrator
             throw TurnErrors.IdRequired();
         }
 
-        var row = ledger.Find(id);
+        var row = _ledger.Find(id);
         var bornWhileCancelling = false;
         if (row is not null && row.TurnId is null && row.ClosedAt.HasValue)
         {
@@ -51,12 +51,12 @@ public sealed partial class TurnOrchestrator
             }
 
             // The row gained a turn while it was being cancelled; re-read it.
-            row = ledger.Find(id);
+            row = _ledger.Find(id);
             bornWhileCancelling = true;
         }
 
         var rosterId = row?.TurnId ?? id;
-        var (turns, _, warnings, _) = await cluster.ReadRosterAsync(true, ct);
+        var (turns, _, warnings, _) = await _sessionHost.ReadRosterAsync(true, ct);
         var view = turns.FirstOrDefault(t => t.Id == rosterId);
         if (view is null)
         {
@@ -73,7 +73,7 @@ public sealed partial class TurnOrchestrator
             throw TurnErrors.NotFound(rosterId, where, detail + partial);
         }
 
-        var transcript = await cluster.LoadTranscriptAsync(view.Id, view.SessionId, view.Cwd, view.Lane, view.Target, ct);
+        var transcript = await _sessionHost.LoadTranscriptAsync(view.Id, view.SessionId, view.Cwd, view.Lane, view.Target, ct);
         if (bornWhileCancelling)
         {
             force = true;

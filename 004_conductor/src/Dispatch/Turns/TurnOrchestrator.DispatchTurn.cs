@@ -12,7 +12,7 @@ public sealed partial class TurnOrchestrator
     {
         var intent = TurnIntent.Parse(request.Intent);
 
-        var phase = await store.GetPhaseAsync(request.TaskNumber, request.PhaseNumber, ct);
+        var phase = await _taskServer.GetPhaseAsync(request.TaskNumber, request.PhaseNumber, ct);
         var ctx = phase.TaskContext;
         var taskRef = ctx.RefOrNumber();
         var refreshed = new List<string>();
@@ -21,7 +21,7 @@ public sealed partial class TurnOrchestrator
         var skillExclusion = TurnSkillExclusionGate.Resolve(
             request.ExcludeSkills, request.SkillExclusionMeasurement, intent, taskRef, request.PhaseNumber);
 
-        var areaDecision = await workspaces.ResolvePhaseAreaAsync(phase, request.PhaseNumber, request.Area, ct);
+        var areaDecision = await _laneSlots.ResolvePhaseAreaAsync(phase, request.PhaseNumber, request.Area, ct);
         var area = areaDecision?.Usable(taskRef, request.PhaseNumber, intent);
         var environment = WithAreaLine(request.Environment, areaDecision);
 
@@ -29,11 +29,11 @@ public sealed partial class TurnOrchestrator
         var chain = await ReadDependencyChainAsync(request.TaskNumber, request.PhaseNumber, phaseList, ct);
         RequireDependenciesDone(phase, request.PhaseNumber, intent, chain);
         var foreignHolder = await TurnPhaseHolderGate.RequireAsync(
-            phaseHolders, phase, request.PhaseNumber, intent, request.TakeOverReason, warnings, ct);
+            _phaseHolders, phase, request.PhaseNumber, intent, request.TakeOverReason, warnings, ct);
 
         var (lane, laneSelection) = await ResolveDispatchLaneAsync(
             request, phase, intent, area, warnings, ct);
-        using var reservation = reservations?.Open(ConductorMessages.Text(
+        using var reservation = _reservations?.Open(ConductorMessages.Text(
             "turn.profile.local.in.use#part.reserved",
             ("address", $"{taskRef} F{request.PhaseNumber}"),
             ("lane", lane)));
@@ -43,9 +43,9 @@ public sealed partial class TurnOrchestrator
         var profileContext = ready.ProfileContext;
         var profile = ready.Profile;
 
-        workspaces.RequireLaneParent(ctx.Project, laneRole);
-        workspaces.RequireSurface(profile);
-        var worktreePath = workspaces.WorktreePath(ctx.Project, ctx.App, ctx.Module, lane);
+        _laneSlots.RequireLaneParent(ctx.Project, laneRole);
+        _laneSlots.RequireSurface(profile);
+        var worktreePath = _laneSlots.WorktreePath(ctx.Project, ctx.App, ctx.Module, lane);
 
         var resolutionTarget = await Resolutions.ResolveTargetAsync(phase, request.PhaseNumber, request.ResolvesPhase, intent,
             () =>
@@ -63,7 +63,7 @@ public sealed partial class TurnOrchestrator
         var requestedStamp = TurnLaneStamp.Requested(
             phase, intent, laneRole.Role, profile, prepareTemplate.ExcludeSkills);
 
-        var language = await TurnProjectLanguage.ReadAsync(projects, ctx.Project, ct);
+        var language = await TurnProjectLanguage.ReadAsync(_identity, ctx.Project, ct);
         if (language.Warning is not null) warnings.Add(language.Warning);
         if (SteplessAreaWarning(phase, request.PhaseNumber, intent, area) is { } stepless)
             warnings.Add(stepless);
@@ -71,7 +71,7 @@ public sealed partial class TurnOrchestrator
         var permissions = ResolvePermissions(intent, ctx.Project, lane, laneRole.Role);
         var sessionName = TurnSessionName.Derive(taskRef, request.PhaseNumber, lane);
 
-        var held = await workspaces.RunInLaneTreeAsync(worktreePath, () => PrepareHeldDispatchAsync(
+        var held = await _laneSlots.RunInLaneTreeAsync(worktreePath, () => PrepareHeldDispatchAsync(
             request, phase, ctx, taskRef, intent, lane, laneRole, laneSelection, ready, profile, profileContext,
             worktreePath, resolutionTarget, prepareTemplate, requestedStamp, language, permissions, sessionName,
             environment, phaseList, phaseListFailure, chain, foreignHolder, areaDecision, skillExclusion,

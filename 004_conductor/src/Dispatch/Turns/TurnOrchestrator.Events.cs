@@ -30,9 +30,9 @@ public sealed partial class TurnOrchestrator
             throw ConductorException.Rejected(
                 "turn.events.cursor.invalid",
                 ConductorMessages.Text("turn.events.cursor.invalid"));
-        var (roster, _, _, _) = await turns.ReadRosterAsync(true, ct);
+        var (roster, _, _, _) = await _sessionHost.ReadRosterAsync(true, ct);
         var view = roster.FirstOrDefault(v => v.Id == id);
-        var entry = view is null ? ledger.Find(id) : null;
+        var entry = view is null ? _ledger.Find(id) : null;
         if (view is null && entry is null)
             throw TurnErrors.NotFound(id,
                 ConductorMessages.Text("turn.not.found#part.where.both"),
@@ -43,9 +43,9 @@ public sealed partial class TurnOrchestrator
                 ConductorMessages.Text(
                     "turn.events.not.born", ("id", id), ("birth", entry.BirthOutcome)));
         var load = view is not null
-            ? await turns.LoadTranscriptAsync(view.Id, view.SessionId, view.Cwd, view.Lane, view.Target,
+            ? await _sessionHost.LoadTranscriptAsync(view.Id, view.SessionId, view.Cwd, view.Lane, view.Target,
                 ct)
-            : await turns.LoadTranscriptAsync(entry!.TurnId!, entry.SessionId, entry.WorktreePath,
+            : await _sessionHost.LoadTranscriptAsync(entry!.TurnId!, entry.SessionId, entry.WorktreePath,
                 entry.Lane, entry.Target, ct);
         if (load.Reading.Status != "read")
             return new TurnEventPage(
@@ -89,7 +89,7 @@ public sealed partial class TurnOrchestrator
                 "turn.note.close.phase.unbound", ("binding", entry.Bound().Describe())));
         try
         {
-            var detail = await phases.GetPhaseAsync(binding.TaskNumber, binding.PhaseNumber, ct);
+            var detail = await _taskServer.GetPhaseAsync(binding.TaskNumber, binding.PhaseNumber, ct);
             return (detail, null);
         }
         catch (Exception e) when (e is not OperationCanceledException)
@@ -108,7 +108,7 @@ public sealed partial class TurnOrchestrator
         PhaseDetail detail;
         try
         {
-            detail = await phases.GetPhaseAsync(binding.TaskNumber, binding.PhaseNumber, ct);
+            detail = await _taskServer.GetPhaseAsync(binding.TaskNumber, binding.PhaseNumber, ct);
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {
@@ -120,7 +120,7 @@ public sealed partial class TurnOrchestrator
             };
         }
         return TurnCloseExemption.ReviewDecidedByTurn(entry, detail)
-            ? await new TurnKeyRevocation(ledger, keys.Prepare)
+            ? await new TurnKeyRevocation(_ledger, _laneSlots.Prepare)
                 .RevokeTurnAsync(entry.DispatchId, ct)
             : new[] { ConductorMessages.Text("turn.note.close.revoke#review.kept") };
     }
@@ -140,7 +140,7 @@ public sealed partial class TurnOrchestrator
         var open = TurnCloseExemption.WorkClosedAfterBirth(entry, work, failure);
         return open is not null
             ? new[] { ConductorMessages.Text("turn.note.close.revoke#work.kept", ("open", open)) }
-            : await new TurnKeyRevocation(ledger, keys.Prepare)
+            : await new TurnKeyRevocation(_ledger, _laneSlots.Prepare)
                 .RevokeTurnAsync(entry.DispatchId, ct);
     }
 }

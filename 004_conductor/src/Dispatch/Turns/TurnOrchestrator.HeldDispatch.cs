@@ -24,22 +24,22 @@ public sealed partial class TurnOrchestrator
     {
         (IReadOnlyList<TurnView> roster, IReadOnlyList<TurnPeer> peers,
                 IReadOnlyList<string> issues, IReadOnlySet<string> _) =
-            await turnRead.ReadRosterAsync(false, ct);
-        var ledgerEntries = ledger.ListOpen();
+            await _sessionHost.ReadRosterAsync(false, ct);
+        var ledgerEntries = _ledger.ListOpen();
         var laneWait = BlockerWait(request.ReturnAddress, request.DisjointTopology, peers);
         TurnOrchestrator.RequireLaneFree(roster, ledgerEntries, issues, worktreePath, lane,
             waitFor: laneWait);
-        await laneSlots.RequireScopeFreeAsync(
+        await _laneSlots.RequireScopeFreeAsync(
             phase, intent, worktreePath, laneRole, ledgerEntries, warnings, waitFor: laneWait,
             ct, area: ready.Area);
 
-        IReadOnlyList<TurnLedgerEntry> phaseTurns = ledger.ListPhaseTurns(ctx.TaskNumber, request.PhaseNumber);
+        IReadOnlyList<TurnLedgerEntry> phaseTurns = _ledger.ListPhaseTurns(ctx.TaskNumber, request.PhaseNumber);
         string sameCwd = intent, sameDir = laneRole.Role;
         IReadOnlyList<string> docLaneWriters = intent == "verify"
-            ? ledger.ListPhaseWriterLanes(ctx.TaskNumber, request.PhaseNumber)
+            ? _ledger.ListPhaseWriterLanes(ctx.TaskNumber, request.PhaseNumber)
             : [];
         var reviveTarget = TurnReviveCandidates.Find(phaseTurns, sameCwd, sameDir, docLaneWriters,
-            laneSlots.RoleOf, roster);
+            _laneSlots.RoleOf, roster);
         if (reviveTarget != null) warnings.Add(reviveTarget.Warning());
         var returnLeg = TurnReturnLeg.Resolve(request, ctx.Project, taskRef);
         var ret = returnLeg.Return;
@@ -62,18 +62,18 @@ public sealed partial class TurnOrchestrator
 
         string? PreviousSessionNote()
         {
-            TurnLedgerEntry? last = ledger.FindLatestSessionInWorktree(worktreePath);
+            TurnLedgerEntry? last = _ledger.FindLatestSessionInWorktree(worktreePath);
             return last is null
                 ? null
                 : $"{last.SessionName} ({last.DispatchId}, {last.Address()}, {(last.ClosedAt is null ? ConductorMessages.Text("turn.refresh.previous.session#part.open") : ConductorMessages.Text("turn.refresh.previous.session#part.closed"))})";
         }
 
-        bool refresh = await laneSlots.NeedsRefreshAsync(worktreePath, request.Refresh, requestedStamp,
+        bool refresh = await _laneSlots.NeedsRefreshAsync(worktreePath, request.Refresh, requestedStamp,
             PreviousSessionNote, refreshed, ct, resolutionTarget?.KeepsTree(worktreePath) ?? false);
 
-        (worktreePath, var preWrittenReading) = await laneSlots.PrepareForDispatchAsync(
+        (worktreePath, var preWrittenReading) = await _laneSlots.PrepareForDispatchAsync(
             worktreePath, refresh, prepareTemplate, profile, refreshed, warnings, ct);
-        await laneSlots.AlignLaneBaseAsync(
+        await _laneSlots.AlignLaneBaseAsync(
             ctx, worktreePath, TurnOrchestrator.LaneBaseRequestOf(phase, taskRef, request.PhaseNumber, chain, intent, lane),
             refreshed, warnings, ct);
 
@@ -85,7 +85,7 @@ public sealed partial class TurnOrchestrator
                     resolutionTarget.RepoPath, ct)
                 : null;
 
-        await laneSlots.EnsureLaneDependenciesAsync(worktreePath, ready.Area, refreshed, warnings, ct);
+        await _laneSlots.EnsureLaneDependenciesAsync(worktreePath, ready.Area, refreshed, warnings, ct);
         List<string> dependencies = await TurnOrchestrator.CheckDependenciesMergedAsync(
             Carriage, ctx.TaskNumber, request.PhaseNumber, resolutionTarget?.OriginalPhase,
             phaseList, phaseListFailure, chain, worktreePath, warnings, ct);
@@ -99,7 +99,7 @@ public sealed partial class TurnOrchestrator
         LaneLaunch laneLaunch = deliveryTarget;
         FallbackSite site = new(profileContext, worktreePath, laneLaunch, target, lane,
             prepareTemplate);
-        profile = await laneSlots.EnsureLaunchReadyAsync(
+        profile = await _laneSlots.EnsureLaunchReadyAsync(
             site, profile, preWrittenReading, refreshed, warnings, ct);
         string dispatchId = TurnDispatchId.Mint();
 
@@ -128,7 +128,7 @@ public sealed partial class TurnOrchestrator
         string? awayReason = null;
         if (foreignHolder is not null)
         {
-            awayReason = await workerLease.TakeOverAsync(phase, request.PhaseNumber, foreignHolder,
+            awayReason = await _phaseHolders.TakeOverAsync(phase, request.PhaseNumber, foreignHolder,
                  request.TakeOverReason, worktreePath, ct);
         }
 
@@ -152,7 +152,7 @@ public sealed partial class TurnOrchestrator
         return new HeldDispatch(
             roster, returnLeg, site, (envPath, envStage, envCwd, envWarning, allowedRepos),
             dependencies, launchAuth, subject, dailyLimit, dispatchId, verify, shotBuild, args,
-            command, ComposeMessage, ResponseString, Cmd, turnLeases.ForReturnLeg(
+            command, ComposeMessage, ResponseString, Cmd, _waitCommands.ForReturnLeg(
                 ret.Address, peers),
             areaChoice, reviveTarget, awayReason);
     }

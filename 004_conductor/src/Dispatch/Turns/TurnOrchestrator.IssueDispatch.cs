@@ -39,10 +39,10 @@ public sealed partial class TurnOrchestrator
         var dispatchTarget = laneLaunch.Target.ToString().ToLowerInvariant();
         var profileContext = TurnLaneSlots.IssueProfileContextOf(project, work.Stage, lane);
         var profile = await _laneSlots.ResolveProfileAsync(profileContext, warnings, ct);
-        var language = await TurnProjectLanguage.ReadAsync(projects!, project, ct);
+        var language = await TurnProjectLanguage.ReadAsync(_identity!, project, ct);
         if (language.Warning is not null) warnings.Add(language.Warning);
         var prepareTemplate = TurnLaneSlots.IssuePrepareTemplateOf(project, app, "", lane, work.Stage, profile);
-        var permissions = ResolvePermissions("do", project, lane, prepare.RoleOf(project, lane));
+        var permissions = ResolvePermissions("do", project, lane, _laneSlots.RoleOf(project, lane));
 
         var binding = new TurnRecordBinding.IssueWork(work.IssueRef, work.Ordinal, work.Stage);
         var sessionName = TurnSessionName.DeriveIssue(work.IssueRef, work.Ordinal, lane);
@@ -51,8 +51,8 @@ public sealed partial class TurnOrchestrator
 
         async Task<HeldIssueDispatch> PrepareHeldAsync()
         {
-            var (open, roster, leakedDesired, _) = await rosters.ReadRosterAsync(false, ct);
-            var openLedger = ledger.ListOpen();
+            var (open, roster, leakedDesired, _) = await _sessionHost.ReadRosterAsync(false, ct);
+            var openLedger = _ledger.ListOpen();
             RequireLaneFree(open, openLedger, leakedDesired, worktreePath, lane, BlockerWait(request.ReturnAddress, request.DisjointTopology, roster));
             RequireIssueFree(project, work.IssueRef, openLedger);
 
@@ -62,10 +62,10 @@ public sealed partial class TurnOrchestrator
             var gates = EvaluateCoordinatorGates(returnLeg.Address, dispatchTarget, lane, openLedger, roster, leakedDesired, warnings);
             warnings.AddRange(TurnMessageComposer.DetectCarriedRefs(request.Delta));
             _ = TurnMessageComposer.ComposeIssue(IssueMessageInput(project, work, lane, worktreePath, returnLeg, request, profile, language));
-            var (preparedPath, authentication) = await prepare.PrepareForDispatchAsync(worktreePath, true, prepareTemplate, profile, refreshed, warnings, ct);
+            var (preparedPath, authentication) = await _laneSlots.PrepareForDispatchAsync(worktreePath, true, prepareTemplate, profile, refreshed, warnings, ct);
             worktreePath = preparedPath;
             var branch = PrepareOrchestrator.BranchName(AppPathResolver.BuildKey(project, app, null), lane);
-            await prepare.AlignLaneBaseAsync(
+            await _laneSlots.AlignLaneBaseAsync(
                 project, app, "", worktreePath,
                 LaneBaseRequest.Unowned(work.IssueRef, branch),
                 refreshed, warnings, ct);
@@ -73,7 +73,7 @@ public sealed partial class TurnOrchestrator
             warnings.AddRange(TurnPermissions.Warnings(appliedEffort, permissions));
 
             var launchContext = new FallbackSite(profileContext, worktreePath, laneLaunch, dispatchTarget, lane, prepareTemplate);
-            profile = RequireFrontier(await prepare.EnsureLaunchReadyAsync(launchContext, profile, authentication, refreshed, warnings, ct));
+            profile = RequireFrontier(await _laneSlots.EnsureLaunchReadyAsync(launchContext, profile, authentication, refreshed, warnings, ct));
             var dispatchId = TurnDispatchId.Mint();
             var launchPath = worktreePath;
             TurnIssueMessageInput MessageInput(TurnExecutionProfile p) => IssueMessageInput(project, work, lane, launchPath, returnLeg, request, p, language);
@@ -88,7 +88,7 @@ public sealed partial class TurnOrchestrator
                 gates.Item3, profile, body, null, null, null, laneSelection, null);
             return new HeldIssueDispatch(open, verifyDisplaySession, journalChannel, returnLeg.Address, launchContext, gates,
                 appliedModel, appliedEffort, budgetUsd, dispatchId, body, args,
-                LaunchBody, ResponseBody, LaunchArgs, returnSites.ForReturnLeg(returnLeg.Address, roster));
+                LaunchBody, ResponseBody, LaunchArgs, _waitCommands.ForReturnLeg(returnLeg.Address, roster));
         }
     }
 }

@@ -38,7 +38,7 @@ public sealed partial class TurnOrchestrator
         LaunchAttempt attempt;
         try
         {
-            var (snapshot, _, _, _) = await roster.ReadRosterAsync(false, ct);
+            var (snapshot, _, _, _) = await _sessionHost.ReadRosterAsync(false, ct);
             priorPeers = snapshot.Select(v => v.Id).ToHashSet(StringComparer.Ordinal);
             if (ClosedBeforeLaunch(ctx,
                     ConductorMessages.Text("turn.note.verify.closed.before.launch#part.what.launch"),
@@ -72,7 +72,7 @@ public sealed partial class TurnOrchestrator
             TurnLaneSlots? swap;
             try
             {
-                swap = laneSlot;
+                swap = _laneSlots;
                 var step = await fallback(ct);
                 var switched = await swap.SwitchToFallbackAsync(step, profile,
                     ConductorMessages.Text("turn.warning.lane.launch.fallback#part.reason.launch",
@@ -92,7 +92,7 @@ public sealed partial class TurnOrchestrator
                 message = compose(profile, summary);
                 args = launchArgs(profile, message);
                 if (!_ledger.SwitchToFallback(ctx, profile, null, message,
-                        laneSlot.LaneKeyId(cwd)))
+                        _laneSlots.LaneKeyId(cwd)))
                 {
                     StampLaunchFailure(ctx,
                         ConductorMessages.Text("turn.note.verify.launch.failed",

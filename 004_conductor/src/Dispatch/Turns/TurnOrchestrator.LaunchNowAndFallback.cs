@@ -47,7 +47,7 @@ public sealed partial class TurnOrchestrator
             string? failure = attempt.Failure;
             if (failure is not null)
             {
-                        FallbackSwitch? switched = await this.laneSlots.SwitchToFallbackAsync(
+                        FallbackSwitch? switched = await this._laneSlots.SwitchToFallbackAsync(
                             site,
                             current,
                             ConductorMessages.Text(
@@ -76,7 +76,7 @@ public sealed partial class TurnOrchestrator
                         warnings.AddRange(switched.Warnings);
                         message = compose(current, verifySummary);
                         args = launchArgs(current, message);
-                        if (!this.dispatchLedger.SwitchToFallback(dispatchId, current, null, message, this.laneSlots.LaneKeyId(worktreePath)))
+                        if (!this._ledger.SwitchToFallback(dispatchId, current, null, message, this._laneSlots.LaneKeyId(worktreePath)))
                         {
                             this.StampLaunchFailure(dispatchId, ConductorMessages.Text(
                                 "turn.note.dispatch.fallback.unrecorded",
@@ -113,7 +113,7 @@ public sealed partial class TurnOrchestrator
 
         var birth = PendingBirth(dispatchId, sessionName);
         HashSet<string> preLaunchIds = roster.Select(v => v.Id).ToHashSet(StringComparer.Ordinal);
-        this.backgroundTasks.Run(async ct =>
+        this._birthScheduler.Run(async ct =>
         {
             try
             {
@@ -144,7 +144,7 @@ public sealed partial class TurnOrchestrator
     {
         try
         {
-            (IReadOnlyList<TurnView> refreshedRoster, _, _, _) = await this.rosterReader.ReadRosterAsync(false, ct);
+            (IReadOnlyList<TurnView> refreshedRoster, _, _, _) = await this._sessionHost.ReadRosterAsync(false, ct);
             HashSet<string> preLaunchIds = refreshedRoster.Select(view => view.Id).ToHashSet(StringComparer.Ordinal);
             LaunchAttempt attempt = await this.TryLaunchAsync(
                 this.TurnLaunchArgs(setup, entry.SessionName, entry.WorktreePath, entry.Intent, entry.Project, entry.Lane, fallback, message, null),

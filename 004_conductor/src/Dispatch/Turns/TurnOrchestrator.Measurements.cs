@@ -32,7 +32,7 @@ public sealed partial class TurnOrchestrator
             return TurnReturnDelivery.Measure(null, entry);
         try
         {
-            TurnTranscriptLoad probe = await _client.LoadTranscriptAsync(
+            TurnTranscriptLoad probe = await _sessionHost.LoadTranscriptAsync(
                 view.Id,
                 view.SessionId,
                 view.Cwd,
@@ -73,7 +73,7 @@ public sealed partial class TurnOrchestrator
         string? measuredFailure = null;
         for (int attempt = 1; attempt <= attempts; attempt++)
         {
-            (IReadOnlyList<TurnView> turns, _, _, _) = await _client.ReadRosterAsync(false, ct);
+            (IReadOnlyList<TurnView> turns, _, _, _) = await _sessionHost.ReadRosterAsync(false, ct);
             TurnView? opened = turns.FirstOrDefault(candidate =>
                 candidate.Id != turn.Id && !preResumeIds.Contains(candidate.Id)
                 && string.Equals(candidate.Cwd, turn.Cwd, StringComparison.OrdinalIgnoreCase));
@@ -91,7 +91,7 @@ public sealed partial class TurnOrchestrator
                 candidate.Id == turn.Id);
             if (copy != null)
             {
-                TurnTranscriptLoad load = await _client.LoadTranscriptAsync(
+                TurnTranscriptLoad load = await _sessionHost.LoadTranscriptAsync(
                     turn.Id,
                     turn.SessionId,
                     turn.Cwd,
@@ -128,7 +128,7 @@ public sealed partial class TurnOrchestrator
                 }
             }
             if (attempt < attempts)
-                await Task.Delay(interval, _gate, ct);
+                await Task.Delay(interval, _clock, ct);
         }
         if (copy != null)
         {
@@ -238,7 +238,7 @@ public sealed partial class TurnOrchestrator
             string? signal = TurnCloseExemption.Signaled(
                 turn,
                 entry,
-                _registry.ListReturnSignals(entry.DispatchId),
+                _ledger.ListReturnSignals(entry.DispatchId),
                 LastReopenedAt(entry));
             if (signal != null)
                 return new TurnCloseExemptionVerdict(

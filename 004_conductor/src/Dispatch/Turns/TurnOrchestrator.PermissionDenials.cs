@@ -19,7 +19,7 @@ public sealed partial class TurnOrchestrator
         }
 
         (IReadOnlyList<TurnView> views, _, IReadOnlyList<CodedText> notes, _)
-            = await _clients.ReadRosterCodedAsync(true, ct);
+            = await _sessionHost.ReadRosterCodedAsync(true, ct);
         // Every measured lane turn by the envelope's own start time. The requested
         // evidence window, not a ledger of every denial the dormitory has witnessed.
         List<TurnView> laneTurns = views
@@ -34,7 +34,7 @@ public sealed partial class TurnOrchestrator
         List<(TurnView view, TurnEvent evt)> denials = new List<(TurnView view, TurnEvent evt)>();
         foreach (TurnView view in laneTurns)
         {
-            TurnTranscriptLoad transcript = await _clients.LoadTranscriptAsync(
+            TurnTranscriptLoad transcript = await _sessionHost.LoadTranscriptAsync(
                 view.Id, view.SessionId, view.Cwd, view.Lane, view.Target, ct);
             if (transcript.Reading.Status != "read")
             {
@@ -52,8 +52,8 @@ public sealed partial class TurnOrchestrator
                 .Select((TurnEvent e) => (view, e)));
         }
 
-        var entries = _orders.FindMany(laneTurns.Select((TurnView v) => v.Id));
-        string[] layerPaths = _clients
+        var entries = _ledger.FindMany(laneTurns.Select((TurnView v) => v.Id));
+        string[] layerPaths = _sessionHost
             .ProjectClaudeDirectories("selected")
             .Select((string directory) => Path.Combine(directory, "settings.json"))
             .ToArray();
@@ -145,13 +145,13 @@ public sealed partial class TurnOrchestrator
     public async Task<IReadOnlyList<TurnLaneOccupant>> ReadSeatOccupantsAsync(List<string> warnings, CancellationToken ct)
     {
         (IReadOnlyList<TurnView> views, _, IReadOnlyList<string> unreadErrors, _)
-            = await _clients.ReadRosterAsync(false, ct);
+            = await _sessionHost.ReadRosterAsync(false, ct);
         if (unreadErrors.Count > 0)
         {
             warnings.Add(ConductorMessages.Text("turn.warning.dispatch.seat.occupancy.partial",
                 ("unread", unreadErrors.Count)));
         }
-        return TurnLaneOccupancy.Of(views, _orders.ListOpen(), unreadErrors.Count == 0);
+        return TurnLaneOccupancy.Of(views, _ledger.ListOpen(), unreadErrors.Count == 0);
     }
 
     async Task<(bool? Clear, TurnBindingSource Source)> ReadPreviousPhaseBindingAsync(PhaseDetail target,

@@ -25,14 +25,14 @@ public sealed partial class TurnOrchestrator
         CancellationToken ct)
     {
         string worktree = turn.Cwd;
-        TurnLedgerEntry? entry = ledger.Find(turn.Id);
+        TurnLedgerEntry? entry = _ledger.Find(turn.Id);
 
         (
             IReadOnlyList<TurnView> views,
             IReadOnlyList<TurnPeer> peers,
             IReadOnlyList<string> launchers,
             _
-        ) = await processes.ReadRosterAsync(false, ct);
+        ) = await _sessionHost.ReadRosterAsync(false, ct);
 
         TurnView? rosterTurn = views.FirstOrDefault(v => string.Equals(v.Id, turn.Id, StringComparison.Ordinal));
 
@@ -41,9 +41,9 @@ public sealed partial class TurnOrchestrator
             throw AlreadyLive(rosterTurn);
         }
 
-        RequireReviveLaneFree(views, ledger.ListOpen(), launchers, worktree, turn.Id, entry?.DispatchId);
+        RequireReviveLaneFree(views, _ledger.ListOpen(), launchers, worktree, turn.Id, entry?.DispatchId);
 
-        laneIdentities.Prepare.RequireSurface(entry?.Surface);
+        _laneSlots.Prepare.RequireSurface(entry?.Surface);
         var refreshed = new List<string>();
         LaneIdentityRefresh? logical = await RefreshReviveIdentityAsync(
             worktree,
@@ -56,7 +56,7 @@ public sealed partial class TurnOrchestrator
 
         try
         {
-            heartbeatAgeHours = TurnEnvironment.IdentityAgeHours(turn.Cwd, clock.GetUtcNow());
+            heartbeatAgeHours = TurnEnvironment.IdentityAgeHours(turn.Cwd, _clock.GetUtcNow());
 
             if (heartbeatAgeHours is null)
             {
@@ -66,17 +66,17 @@ public sealed partial class TurnOrchestrator
                 throw TurnErrors.IdentityMissing(identityPath, consequence);
             }
 
-            LaneLaunch setup = processes.SetupForTurn(turn);
+            LaneLaunch setup = _sessionHost.SetupForTurn(turn);
 
-            reviveBaseline = await processes.MeasureTranscriptAsync(
+            reviveBaseline = await _sessionHost.MeasureTranscriptAsync(
                 setup, turn.Cwd, turn.SessionId, ct);
-            LaunchCommand launch = processes.Driver.Resume(
+            LaunchCommand launch = _sessionHost.Driver.Resume(
                 setup,
                 turn.SessionId,
                 turn.Cwd,
                 body);
 
-            ProcessResult result = await processes.RunProcessAsync(
+            ProcessResult result = await _sessionHost.RunProcessAsync(
                 launch,
                 turn.Cwd,
                 null,
@@ -144,10 +144,10 @@ public sealed partial class TurnOrchestrator
         {
             if (logical is not null)
             {
-                ledger.BindKey(entry.DispatchId, logical.KeyId, clock.GetUtcNow());
+                _ledger.BindKey(entry.DispatchId, logical.KeyId, _clock.GetUtcNow());
             }
 
-            note = note + " " + (ledger.Reopen(entry.DispatchId, clock.GetUtcNow())
+            note = note + " " + (_ledger.Reopen(entry.DispatchId, _clock.GetUtcNow())
                 ? ConductorMessages.Text("turn.note.revive#part.ledger.reopened", ("dispatchId", entry.DispatchId))
                 : ConductorMessages.Text("turn.note.revive#part.ledger.open", ("dispatchId", entry.DispatchId)));
         }
@@ -167,7 +167,7 @@ public sealed partial class TurnOrchestrator
             source,
             entry is null
                 ? TurnWaitCommandSource.Unresolved(ConductorMessages.Text("turn.wait.reason#part.ledger.missing"))
-                : coordination.ForRecordedCoordinator(
+                : _waitCommands.ForRecordedCoordinator(
                     entry.CoordinatorAddress,
                     entry.CoordinatorSessionId,
                     peers,

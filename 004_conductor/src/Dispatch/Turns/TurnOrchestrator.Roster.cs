@@ -16,7 +16,7 @@ public sealed partial class TurnOrchestrator
     {
         var resolved = query is null ? null : TurnRosterPaging.Resolve(query);
         var (views, peers, warns, _) =
-            await rosterSource.ReadRosterCodedAsync(includeCompleted, ct, true);
+            await _sessionHost.ReadRosterCodedAsync(includeCompleted, ct, true);
         var warnings = warns.Select(w => w.Text).ToList();
         IReadOnlyList<PriroTec.Conductor.Errors.CodedPart>? warningParts =
             warns.Count > 0
@@ -25,9 +25,9 @@ public sealed partial class TurnOrchestrator
         var listed = string.IsNullOrWhiteSpace(lane)
             ? views
             : views.Where(v => string.Equals(v.Lane, lane, StringComparison.Ordinal)).ToList();
-        var ledger = turnLedger.FindMany(listed.Select(v => v.Id));
+        var ledger = _ledger.FindMany(listed.Select(v => v.Id));
         IReadOnlyList<TurnView> enriched = TurnRosterLedger.Enrich(listed, ledger, peers, warnings);
-        var open = turnLedger.ListOpen().Where(e => string.IsNullOrWhiteSpace(lane) || string.Equals(e.Lane, lane, StringComparison.Ordinal)).ToList();
+        var open = _ledger.ListOpen().Where(e => string.IsNullOrWhiteSpace(lane) || string.Equals(e.Lane, lane, StringComparison.Ordinal)).ToList();
         var conflicts = TurnLaneOccupancy.ConflictsCoded(
             TurnLaneOccupancy.Of(listed, open, warnings.Count == 0));
         var laneConflicts = conflicts.Select(c => c.Text).ToList();
@@ -53,7 +53,7 @@ public sealed partial class TurnOrchestrator
         var coordinatorUnresolvedText = coordinatorUnresolved?.Text;
         var handedOver = badCoordinator is null
             ? null
-            : turnLedger.ListOpenHandedOverFrom(badCoordinator).Select(TurnHandedOverView.Of).ToList();
+            : _ledger.ListOpenHandedOverFrom(badCoordinator).Select(TurnHandedOverView.Of).ToList();
         var scopedHandedOver = string.IsNullOrWhiteSpace(lane)
             ? handedOver
             : handedOver?.Where(
@@ -62,7 +62,7 @@ public sealed partial class TurnOrchestrator
         if (!string.IsNullOrWhiteSpace(coordinator))
         {
             if (warnings.Count > 0)
-                waitCommand = coordinators.ForCoordinator(coordinator, peers);
+                waitCommand = _waitCommands.ForCoordinator(coordinator, peers);
             else if (badCoordinator is null)
                 waitCommand = TurnWaitCommandSource.Unresolved(ConductorMessages.Text(
                     "turn.wait.reason#part.empty.list", ("resolution", coordinatorUnresolvedText)));
@@ -70,7 +70,7 @@ public sealed partial class TurnOrchestrator
                         ? enriched
                         : CoordinatorRowsInAllLanes(coordinator, views, peers, warnings))
                     .Any(v => v.Standing != "cooled"))
-                waitCommand = coordinators.ForCoordinator(coordinator, peers);
+                waitCommand = _waitCommands.ForCoordinator(coordinator, peers);
             else if (handedOver is { Count: > 0 })
                 waitCommand = TurnWaitCommandSource.HandedOver(handedOver);
         }
@@ -79,7 +79,7 @@ public sealed partial class TurnOrchestrator
             TurnCooledWindow? cooledWindow = null;
             if (cooledOlderThanHours is not null)
                 (enriched, cooledWindow) = TurnRosterPaging.ApplyCooledWindow(
-                    enriched, cooledOlderThanHours, timeProvider.GetUtcNow());
+                    enriched, cooledOlderThanHours, _clock.GetUtcNow());
             var measured = measureReturnDelivery
                 ? await WithReturnDeliveryAsync(enriched, ledger, ct)
                 : enriched;
@@ -95,7 +95,7 @@ public sealed partial class TurnOrchestrator
                 scopedHandedOver, null);
         }
         var (windowed, screen) = TurnRosterPaging.ApplyCooledWindow(
-            enriched, resolved.CooledHours, timeProvider.GetUtcNow());
+            enriched, resolved.CooledHours, _clock.GetUtcNow());
         var (page, groupPage) = TurnRosterPaging.Page(windowed, resolved);
         var deliveryMeasured = measureReturnDelivery
             ? await WithReturnDeliveryAsync(page, ledger, ct)
@@ -129,9 +129,9 @@ public sealed partial class TurnOrchestrator
             try
             {
                 if (attempt > 0)
-                    await Task.Delay(pollInterval, timeProvider, ct);
+                    await Task.Delay(pollInterval, _clock, ct);
                 attempt++;
-                var (views, _, _, _) = await rosterSource.ReadRosterAsync(false, ct);
+                var (views, _, _, _) = await _sessionHost.ReadRosterAsync(false, ct);
                 var binding = TurnLaunchBinding.Resolve(views, session, knownTurnIds, result.Stdout);
                 var ambiguity = binding.Ambiguity;
                 if (ambiguity is not null)
@@ -148,7 +148,7 @@ public sealed partial class TurnOrchestrator
             catch (Exception exception) when (seen.HasValue && ExpectedFailures.IsExpected(exception))
             {
                 turn = seen.Value.Turn;
-                logger.LogWarning(exception,
+                _logger.LogWarning(exception,
                     "Dogum yoklamasi {Attempt}/{Attempts} roster okuyamadi ({DispatchId}); gorulmus oturum {TurnId} adresi duruyor.",
                     attempt, attempts, watch.DispatchId, turn.Id);
             }

@@ -18,7 +18,7 @@ public sealed partial class TurnOrchestrator
         if (opening is not null)
         {
             deriveSessionName(opening.Lane);
-            var opened = _repos.OpenSeat(opening);
+            var opened = _laneSlots.OpenSeat(opening);
             input = await measure();
             var selected = TurnLaneSelector.Select(input);
             var openingNote = opened
@@ -53,8 +53,8 @@ public sealed partial class TurnOrchestrator
         string root;
         try
         {
-            appPath = await _repos.AppPathAsync(context, ct);
-            var (measuredRoot, failure) = await _git.MeasureRepoRootAsync(appPath, ct);
+            appPath = await _laneSlots.AppPathAsync(context, ct);
+            var (measuredRoot, failure) = await _sessionHost.MeasureRepoRootAsync(appPath, ct);
             if (measuredRoot is null)
                 return new(null, ConductorMessages.Text("turn.verify.build#root.unmeasured",
                     ("failure", failure)), null);
@@ -69,7 +69,7 @@ public sealed partial class TurnOrchestrator
         string? sourceCommit;
         try
         {
-            sourceCommit = await _git.ReadHeadAsync(root, ct);
+            sourceCommit = await _sessionHost.ReadHeadAsync(root, ct);
         }
         catch (Exception ex) when (ExpectedFailures.IsExpected(ex))
         {
@@ -79,7 +79,7 @@ public sealed partial class TurnOrchestrator
         BuildJobRecord job;
         try
         {
-            job = await _builds.StartMeasurementAsync(new BuildRequest(context.Project, context.App, phase.Scope,
+            job = await _buildService.StartMeasurementAsync(new BuildRequest(context.Project, context.App, phase.Scope,
                 phase.Role, context.TaskNumber, phaseNumber, BuildTreeKind.Verify, root, null, commit,
                 taskRef, null, sourceCommit, null, dispatchId, null, Origin: origin, Area: area),
                 ct);
@@ -99,7 +99,7 @@ public sealed partial class TurnOrchestrator
     {
         try
         {
-            var proc = await _git.RunProcessAsync(args, worktreePath, null, ct);
+            var proc = await _sessionHost.RunProcessAsync(args, worktreePath, null, ct);
             return proc.Success
                 ? new(proc, null, null)
                 : new(proc, $"launch exit {proc.ExitCode}: {TurnSessionHost.Tail(proc.Stderr, proc.Stdout)}", null);

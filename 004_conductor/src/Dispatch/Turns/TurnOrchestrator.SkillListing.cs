@@ -32,12 +32,12 @@ public sealed partial class TurnOrchestrator
         var pause = TimeSpan.FromMilliseconds(Math.Max(0, Opt.Turns.DeliveryPollIntervalMs));
         for (var attempt = 1; ; attempt++)
         {
-            var skillsLoad = await _transcripts.LoadTranscriptAsync(
+            var skillsLoad = await _sessionHost.LoadTranscriptAsync(
                 opened.Id, opened.SessionId, opened.Cwd, opened.Lane, opened.Target, ct);
             var skills = TurnSkillEvidenceReader.Listing(skillsLoad);
             if (skills.Status != "olculdu" && attempt < attempts)
             {
-                await Task.Delay(pause, _timeProvider, ct);
+                await Task.Delay(pause, _clock, ct);
                 continue;
             }
             if (attempt > 1 && skills.Note is not null)
@@ -87,7 +87,7 @@ public sealed partial class TurnOrchestrator
         }
         try
         {
-            var previous = await _upstream.GetPhaseAsync(taskNumber, source.PhaseNumber, ct);
+            var previous = await _taskServer.GetPhaseAsync(taskNumber, source.PhaseNumber, ct);
             return (previous.HasBinding, source);
         }
         catch (Exception ex) when (ExpectedFailures.IsExpected(ex))

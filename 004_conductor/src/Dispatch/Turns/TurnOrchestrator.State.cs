@@ -32,50 +32,6 @@ public sealed partial class TurnOrchestrator
     private readonly TurnPhaseHolderGate? _phaseHolders;
     private readonly ITurnCallerSessionProbe? _callerSessions;
 
-    // Govdelerin ayni durumu okudugu diger adlar.
-    private ITurnLedger ledger => _ledger;
-    private ITurnLedger turnLedger => _ledger;
-    private ITurnLedger dispatchLedger => _ledger;
-    private ITurnLedger _orders => _ledger;
-    private ITurnLedger _registry => _ledger;
-    private TurnSessionHost turns => _sessionHost;
-    private TurnSessionHost _clients => _sessionHost;
-    private TurnSessionHost _client => _sessionHost;
-    private TurnSessionHost _transcripts => _sessionHost;
-    private TurnSessionHost _git => _sessionHost;
-    private TurnSessionHost processes => _sessionHost;
-    private TurnSessionHost rosterSource => _sessionHost;
-    private TurnSessionHost rosters => _sessionHost;
-    private TurnSessionHost roster => _sessionHost;
-    private TurnSessionHost rosterReader => _sessionHost;
-    private TurnSessionHost turnRead => _sessionHost;
-    private TurnSessionHost cluster => _sessionHost;
-    private TurnLaneSlots laneSlots => _laneSlots;
-    private TurnLaneSlots laneSlot => _laneSlots;
-    private TurnLaneSlots workspaces => _laneSlots;
-    private TurnLaneSlots prepare => _laneSlots;
-    private TurnLaneSlots _repos => _laneSlots;
-    private TurnLaneSlots keys => _laneSlots;
-    private TurnLaneSlots laneIdentities => _laneSlots;
-    private ITaskServerClient store => _taskServer;
-    private ITaskServerClient phases => _taskServer;
-    private ITaskServerClient _upstream => _taskServer;
-    private BuildService jobs => _buildService;
-    private BuildService _builds => _buildService;
-    private ITurnBirthScheduler backgroundTasks => _birthScheduler;
-    private TimeProvider timeProvider => _clock;
-    private TimeProvider _timeProvider => _clock;
-    private TimeProvider clock => _clock;
-    private TimeProvider _gate => _clock;
-    private ILogger<TurnOrchestrator> logger => _logger;
-    private TurnWaitCommandSource coordinators => _waitCommands;
-    private TurnWaitCommandSource coordination => _waitCommands;
-    private TurnWaitCommandSource returnSites => _waitCommands;
-    private TurnWaitCommandSource turnLeases => _waitCommands;
-    private IIdentityClient? projects => _identity;
-    private LocalModelReservations? reservations => _reservations;
-    private TurnPhaseHolderGate? phaseHolders => _phaseHolders;
-    private TurnPhaseHolderGate? workerLease => _phaseHolders;
     // Kapsam sorusu konsola yazilir (TurnReadLine konsoldan okur).
     private TextWriter interactive => Console.Out;
 

@@ -16,7 +16,7 @@ public sealed partial class TurnOrchestrator
     {
         try
         {
-            var build = await jobs.WaitAsync(jobId, ct);
+            var build = await _buildService.WaitAsync(jobId, ct);
             return build is null
                 ? ConductorMessages.Text("turn.verify.build.result#missing", [("jobId", jobId)])
                 : VerifySummary(build);
