@@ -41,7 +41,7 @@ public sealed partial class WorktreeProvisioner
         ConductorMessages.Text("turn.lane.base.dirty#detach", ("worktree", worktreePath), ("base", Short(baseCommit)), ("source", source)) + Environment.NewLine + dirty);
     }
 
-    ProcessResult result = await jfx.RunAsync("git", ["checkout", "--detach", baseCommit], worktreePath, ct: ct);
+    ProcessResult result = await _processRunner.RunAsync("git", ["checkout", "--detach", baseCommit], worktreePath, ct: ct);
     if (!result.Success)
     {
       throw ConductorException.Instrument(
@@ -69,7 +69,7 @@ public sealed partial class WorktreeProvisioner
 
   async Task<bool?> IsDetachedAsync(string worktreePath, CancellationToken ct)
   {
-    ProcessResult result = await jfx.RunAsync("git", ["symbolic-ref", "-q", "HEAD"], worktreePath, ct: ct);
+    ProcessResult result = await _processRunner.RunAsync("git", ["symbolic-ref", "-q", "HEAD"], worktreePath, ct: ct);
     return result.ExitCode switch
     {
       0 => false,
@@ -80,7 +80,7 @@ public sealed partial class WorktreeProvisioner
 
   async Task RequireDetachedWorkReachableAsync(string worktreePath, CancellationToken ct)
   {
-    ProcessResult result = await jfx.RunAsync("git", ["rev-list", "HEAD", "--not", "--branches"], worktreePath, ct: ct);
+    ProcessResult result = await _processRunner.RunAsync("git", ["rev-list", "HEAD", "--not", "--branches"], worktreePath, ct: ct);
     if (!result.Success)
     {
       throw ConductorException.Instrument(
@@ -100,7 +100,7 @@ public sealed partial class WorktreeProvisioner
     }
   }
 
-  OriginBranchSync BaseOrigin => OriginSyncFor((args, dir, env, ct) => jfx.RunAsync("git", args, dir, env, ct: ct));
+  OriginBranchSync BaseOrigin => OriginSyncFor((args, dir, env, ct) => _processRunner.RunAsync("git", args, dir, env, ct: ct));
 
   internal OriginBranchSync OriginSyncFor(Func<IReadOnlyList<string>, string, IReadOnlyDictionary<string, string>?, CancellationToken, Task<ProcessResult>> git)
   {
@@ -150,7 +150,7 @@ public sealed partial class WorktreeProvisioner
 #if SECOND_COPY
   async Task<IReadOnlyList<HoldRef>> ListHoldsAsync(string worktreePath, List<string> warnings, CancellationToken ct)
   {
-    ProcessResult listed = await jfx.RunAsync("git", ["for-each-ref", "--format=%(refname:short) %(objectname)", "refs/heads/conductor/hold/"], worktreePath, ct: ct);
+    ProcessResult listed = await _processRunner.RunAsync("git", ["for-each-ref", "--format=%(refname:short) %(objectname)", "refs/heads/conductor/hold/"], worktreePath, ct: ct);
     if (!listed.Success)
     {
       warnings.Add(ConductorMessages.Text("turn.warning.lane.hold.unlisted", ("exitCode", listed.ExitCode), ("stderr", listed.Stderr.Trim())));
@@ -174,7 +174,7 @@ public sealed partial class WorktreeProvisioner
     List<string> warnings,
     CancellationToken ct)
   {
-    ProcessResult main = await jfx.RunAsync("git", ["rev-parse", "--verify", "--quiet", recordedCommit + "^{commit}"], worktreePath, ct: ct);
+    ProcessResult main = await _processRunner.RunAsync("git", ["rev-parse", "--verify", "--quiet", recordedCommit + "^{commit}"], worktreePath, ct: ct);
     if (!main.Success)
     {
       throw ConductorException.Conflict("turn.lane.base.missing", ConductorMessages.Text("turn.lane.base.missing", ("label", label), ("sha", Short(recordedCommit))));
@@ -187,7 +187,7 @@ public sealed partial class WorktreeProvisioner
 
     foreach (string branch in LaneBranches.Select(static group => group.Ref).Distinct(StringComparer.OrdinalIgnoreCase))
     {
-      ProcessResult sub = await jfx.RunAsync("git", ["rev-parse", "--verify", "--quiet", branch + "^{commit}"], worktreePath, ct: ct);
+      ProcessResult sub = await _processRunner.RunAsync("git", ["rev-parse", "--verify", "--quiet", branch + "^{commit}"], worktreePath, ct: ct);
       if (!sub.Success)
         continue;
 
@@ -204,7 +204,7 @@ public sealed partial class WorktreeProvisioner
 
   async Task<string?> OutsideMainAsync(string sha, string label, string mainHead, string worktreePath, List<string> warnings, CancellationToken ct)
   {
-    ProcessResult contained = await jfx.RunAsync("git", ["merge-base", "--is-ancestor", sha, mainHead], worktreePath, ct: ct);
+    ProcessResult contained = await _processRunner.RunAsync("git", ["merge-base", "--is-ancestor", sha, mainHead], worktreePath, ct: ct);
     if (contained.ExitCode == 1)
     {
       return sha;
@@ -220,7 +220,7 @@ public sealed partial class WorktreeProvisioner
 
   async Task<bool> IsAncestorAsync(string ancestor, string descendant, string worktreePath, CancellationToken ct)
   {
-    ProcessResult result = await jfx.RunAsync("git", ["merge-base", "--is-ancestor", ancestor, descendant], worktreePath, ct: ct);
+    ProcessResult result = await _processRunner.RunAsync("git", ["merge-base", "--is-ancestor", ancestor, descendant], worktreePath, ct: ct);
     return result.ExitCode == 0;
   }
 
@@ -263,7 +263,7 @@ public sealed partial class WorktreeProvisioner
   {
     foreach (string second in merge.Parents.Skip(1))
     {
-      ProcessResult sub = await jfx.RunAsync("git", ["merge-base", "--is-ancestor", second, mainHead], worktreePath, ct: ct);
+      ProcessResult sub = await _processRunner.RunAsync("git", ["merge-base", "--is-ancestor", second, mainHead], worktreePath, ct: ct);
       if (sub.ExitCode != 0)
       {
         return false;
@@ -276,12 +276,12 @@ public sealed partial class WorktreeProvisioner
   async Task<string> HoldAsync(PhaseCommitOwner owner, LaneCommit tip, string worktreePath, CancellationToken ct)
   {
     string branch = owner.HoldBranch;
-    ProcessResult attempt = await jfx.RunAsync("git", ["rev-parse", "--verify", "--quiet", "refs/heads/" + branch], worktreePath, ct: ct);
+    ProcessResult attempt = await _processRunner.RunAsync("git", ["rev-parse", "--verify", "--quiet", "refs/heads/" + branch], worktreePath, ct: ct);
     string current = attempt.Stdout.Trim();
 
     if (!attempt.Success || current.Length == 0)
     {
-      ProcessResult created = await jfx.RunAsync("git", ["branch", branch, tip.Sha], worktreePath, ct: ct);
+      ProcessResult created = await _processRunner.RunAsync("git", ["branch", branch, tip.Sha], worktreePath, ct: ct);
       if (!created.Success)
       {
         throw HoldFailed(branch, tip, $"git branch exit {created.ExitCode}: {created.Stderr.Trim()}");
@@ -295,16 +295,16 @@ public sealed partial class WorktreeProvisioner
       return ConductorMessages.Text("turn.note.lane.hold#in.place", ("branch", branch), ("tip", tip.Describe()));
     }
 
-    ProcessResult contained = await jfx.RunAsync("git", ["merge-base", "--is-ancestor", tip.Sha, current], worktreePath, ct: ct);
+    ProcessResult contained = await _processRunner.RunAsync("git", ["merge-base", "--is-ancestor", tip.Sha, current], worktreePath, ct: ct);
     if (contained.ExitCode == 0)
     {
       return ConductorMessages.Text("turn.note.lane.hold#contained", ("tip", tip.Describe()), ("branch", branch), ("current", Short(current)));
     }
 
-    ProcessResult behind = await jfx.RunAsync("git", ["merge-base", "--is-ancestor", current, tip.Sha], worktreePath, ct: ct);
+    ProcessResult behind = await _processRunner.RunAsync("git", ["merge-base", "--is-ancestor", current, tip.Sha], worktreePath, ct: ct);
     if (behind.ExitCode == 0)
     {
-      ProcessResult moved = await jfx.RunAsync("git", ["update-ref", "refs/heads/" + branch, tip.Sha, current], worktreePath, ct: ct);
+      ProcessResult moved = await _processRunner.RunAsync("git", ["update-ref", "refs/heads/" + branch, tip.Sha, current], worktreePath, ct: ct);
       if (!moved.Success)
       {
         throw HoldFailed(branch, tip, $"git update-ref exit {moved.ExitCode}: {moved.Stderr.Trim()}");

@@ -48,7 +48,7 @@ public sealed partial class WorktreeProvisioner
         => new([], [ConductorMessages.Text("turn.warning.lane.base.origin.unmeasured", ("reason", detail))]);
 
     private Task<ProcessResult> GitAsync(string path, IReadOnlyList<string> args, CancellationToken ct)
-        => jfx.RunAsync("git", args, path, ct: ct);
+        => _processRunner.RunAsync("git", args, path, ct: ct);
 
     private async Task<IReadOnlyList<LaneCommit>> CommitsAsync(string worktreePath, string from, string mainHead, CancellationToken ct)
         => await LogAsync(worktreePath, [from, "^" + mainHead], ct) ?? [];

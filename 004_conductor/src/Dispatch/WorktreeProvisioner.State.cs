@@ -11,7 +11,6 @@ public sealed partial class WorktreeProvisioner
 
     private static readonly string[] IdentityKeys = ["user.name", "user.email"];
 
-    private IProcessRunner jfx => _processRunner;
     private IProcessRunner git => _processRunner;
     private IProcessRunner runner => _processRunner;
     private IProcessRunner _git => _processRunner;
