@@ -19,7 +19,7 @@ namespace PriroTec.Conductor.Dispatch;
 /// </summary>
 public sealed class ProfileSyncRunner
 {
-    private readonly IProcessRunner _jobs;
+    private readonly IProcessRunner _processRunner;
     private readonly IOptions<ConductorOptions> _options;
     private readonly IProfileSyncVersionReader _versions;
     private readonly PriroTec.Conductor.Settings.Secrets.ConductorSecrets? _secrets;
@@ -52,7 +52,7 @@ public sealed class ProfileSyncRunner
     public const string CoordinatorPatEnvVar = "PROFILE_SYNC_COORDINATOR_PAT";
 
     public ProfileSyncRunner(IProcessRunner processRunner, IOptions<ConductorOptions> options, IProfileSyncVersionReader versionReader, PriroTec.Conductor.Settings.Secrets.ConductorSecrets? secrets = null, PriroTec.Conductor.Settings.ConductorSettings? settings = null, ProfileSyncToolLock? toolLock = null)
-    { _jobs = processRunner; _options = options; _versions = versionReader; _secrets = secrets; _settings = settings; _toolLock = toolLock; }
+    { _processRunner = processRunner; _options = options; _versions = versionReader; _secrets = secrets; _settings = settings; _toolLock = toolLock; }
 
     /// <summary>
     /// Same as <see cref="RunPrepareAsync(ProfileSelector, string, string, CancellationToken, string)"/>
@@ -156,7 +156,7 @@ public sealed class ProfileSyncRunner
         ProcessResult result;
         try
         {
-            result = await _jobs.RunAsync(opt.ProfileSync.Command, args, targetDir, environment, null, null, cancellationToken);
+            result = await _processRunner.RunAsync(opt.ProfileSync.Command, args, targetDir, environment, null, null, cancellationToken);
         }
         catch (System.ComponentModel.Win32Exception ex)
         {
