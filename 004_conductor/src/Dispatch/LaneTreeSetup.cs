@@ -7,7 +7,7 @@ using PriroTec.Conductor.Messages;
 using PriroTec.Conductor.Sandbox;
 using Microsoft.Extensions.Options;
 // Yuzey adlari (none, sandbox) ExecutionProfileVocabulary'dedir.
-using LanePatLeaser = PriroTec.Conductor.Dispatch.Profiles.ExecutionProfileVocabulary;
+using PriroTec.Conductor.Dispatch.Profiles;
 
 namespace PriroTec.Conductor.Dispatch;
 
@@ -45,7 +45,7 @@ public sealed partial class LaneTreeSetup(WorktreeProvisioner worktreeProvisione
         LaneTree? previous = laneTrees.Find(worktree.Path);
         // "none" is the deliberate plain surface (a read/research lane): no
         // leased pin, no token.
-        AgentPatLease? lease = surface == LanePatLeaser.SurfaceNone
+        AgentPatLease? lease = surface == ExecutionProfileVocabulary.SurfaceNone
             ? null
             : await identity.MintForLaneAsync(project, laneRole.Lane, laneRole.Role, cancellationToken);
         IReadOnlyList<string> clearedCred = identity.ClearStaleSurface(worktree.Path);
@@ -73,7 +73,7 @@ public sealed partial class LaneTreeSetup(WorktreeProvisioner worktreeProvisione
                                 "the reset token retires.");
         }
         // Without a lane route, only the sandbox surface goes on without a seat.
-        if (laneMcpUrl is null && surface is not LanePatLeaser.SurfaceSandbox)
+        if (laneMcpUrl is null && surface is not ExecutionProfileVocabulary.SurfaceSandbox)
             mcpSkipped.Add(string.Format(LaneMessages.ConductorLaneSeatSkipped, laneRole.Lane));
         // The key the tree carried before is revoked once the new one is on record.
         laneTrees.Record(new LaneTreeRecord(worktree.Path, project, request.App, request.Module, laneRole.Lane, lease?.KeyId,
@@ -83,7 +83,7 @@ public sealed partial class LaneTreeSetup(WorktreeProvisioner worktreeProvisione
             : null;
         // A failed sandbox-guide write is non-fatal: the tree and the ledger
         // row are already up. Yuzey bir kumedir (mcp,sandbox): sandbox uyesi olan her seride yazilir.
-        if (surface?.Split(',').Contains(LanePatLeaser.SurfaceSandbox) == true && sandboxGuide is not null)
+        if (surface?.Split(',').Contains(ExecutionProfileVocabulary.SurfaceSandbox) == true && sandboxGuide is not null)
         {
             try { await sandboxGuide.WriteLocalAsync(worktree.Path, laneRole.Role, cancellationToken); }
             catch (OperationCanceledException) { throw; }
@@ -97,7 +97,7 @@ public sealed partial class LaneTreeSetup(WorktreeProvisioner worktreeProvisione
         if (syncWarning is not null)
             message += $" {syncWarning}";
         // Sandbox-default is a fact the agent acts on (PrepareReport'ta Critical alani yok: mesaja eklenir).
-        if (lease is not null && surface == LanePatLeaser.SurfaceSandbox)
+        if (lease is not null && surface == ExecutionProfileVocabulary.SurfaceSandbox)
             message += " " + PriroTec.Conductor.Mcp.ExecuteTool.SandboxLaneWarning;
         return new PrepareReport(project, request.App, laneRole.Lane, laneRole.Role, worktree.Path, worktree.Branch, lease is not null, lease?.KeyId ?? string.Empty, message,
             worktree.Identity, auth.LoggedIn, auth.Failure, launch.Target.ToString(), laneRole.Source, laneRole.Evidence, worktree.SparseDisabled, replaced);
