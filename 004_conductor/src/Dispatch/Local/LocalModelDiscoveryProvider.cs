@@ -85,25 +85,25 @@ public sealed class LocalModelDiscoveryProvider : IModelDiscoveryProvider
         var verdicts = new List<PriroTec.Conductor.Dispatch.Discovery.DiscoveredModel>();
         foreach (var key in keys)
         {
-            var capabilities = new List<string>();
+            var tags = new List<string>();
             if (pinsByKey.TryGetValue(key, out var pins))
             {
                 // Pin'i olan modeller: pin:role@topology/reasoning.
-                capabilities.AddRange(pins
+                tags.AddRange(pins
                     .Select(v => $"pin:{v.Role}@{v.Topology}/{v.Reasoning}")
                     .Distinct(StringComparer.Ordinal));
             }
-            capabilities.Add(ContentTag);
+            tags.Add(ContentTag);
 
             string? availability = null;
-            var capabilities2 = new List<string>();
+            var capabilities = new List<string>();
             if (catalog.IsMeasured)
             {
                 if (live.TryGetValue(key, out var info))
                 {
                     availability = info.Loaded ? "available" : "present";
-                    capabilities.AddRange(LmStudioAvailabilityOverlay.LiveTags(info));
-                    capabilities2 = LmStudioAvailabilityOverlay.LiveCapabilities(info);
+                    tags.AddRange(LmStudioAvailabilityOverlay.LiveTags(info));
+                    capabilities = LmStudioAvailabilityOverlay.LiveCapabilities(info);
                 }
                 else
                 {
@@ -113,7 +113,7 @@ public sealed class LocalModelDiscoveryProvider : IModelDiscoveryProvider
                     var liveKey = LmStudioAvailabilityOverlay.FindKeyByBase(live.Keys, key);
                     if (liveKey is not null)
                     {
-                        capabilities.Add("stale-key:" + liveKey);
+                        tags.Add("stale-key:" + liveKey);
                         _logger?.LogWarning(
                             "BAYAT local katalog key'i: '{Key}' LM Studio katalogda yok, ayni model '{LiveKey}' olarak listeleniyor (LM Studio tek varyant kalinca @quant son ekini duser). Pin key'i olculdugu haliyle kalir; aday isareti ise '{LiveKey}' anahtarina verilmeli.",
                             key, liveKey, liveKey);
@@ -132,8 +132,8 @@ public sealed class LocalModelDiscoveryProvider : IModelDiscoveryProvider
                 key,
                 canonicalName,
                 CandidateSource,
+                tags,
                 capabilities,
-                capabilities2,
                 availability,
                 true));
         }
