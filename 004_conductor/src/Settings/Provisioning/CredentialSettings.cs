@@ -81,18 +81,18 @@ public static class CredentialProfileMap
     /// <summary>parent:{rol} anahtarından rol; altsız parent anahtarı geçerli parent yuvası değildir.</summary>
     public static string? ParentRole(string key)
     {
-        var key2 = key.Trim().ToLowerInvariant();
-        if (!key2.StartsWith("parent:", StringComparison.Ordinal) || key2.Length <= "parent:".Length) return null;
-        return key2["parent:".Length..];
+        var normalizedKey = key.Trim().ToLowerInvariant();
+        if (!normalizedKey.StartsWith("parent:", StringComparison.Ordinal) || normalizedKey.Length <= "parent:".Length) return null;
+        return normalizedKey["parent:".Length..];
     }
 
     /// <summary>Anahtarın sabit varsayılanı. Parent anahtarı <see langword="null"/>: onu
     /// katalog aday listesiyle birlikte <see cref="ResolveParent"/> çözer.</summary>
     public static CredentialProfileMapping? Default(string key)
     {
-        var key2 = key.Trim().ToLowerInvariant();
-        if (key2 == "gateway") return new CredentialProfileMapping(key2, GatewayProfile, null, "default");
-        if (key2 == WorkFolderKey) return new CredentialProfileMapping(key2, WorkFolderProfile, null, "default");
+        var normalizedKey = key.Trim().ToLowerInvariant();
+        if (normalizedKey == "gateway") return new CredentialProfileMapping(normalizedKey, GatewayProfile, null, "default");
+        if (normalizedKey == WorkFolderKey) return new CredentialProfileMapping(normalizedKey, WorkFolderProfile, null, "default");
         return null;
     }
 
@@ -136,13 +136,13 @@ public static class CredentialProfileMap
     /// boş ya da boşluklu slug ve hariç tutulan profil reddedilir.</summary>
     public static (string Key, string Slug, string? Role) Validate(string key, string profileSlug, string? actorRole)
     {
-        var key2 = (key ?? "").Trim().ToLowerInvariant();
-        if (key2 is not ("gateway" or WorkFolderKey))
+        var normalizedKey = (key ?? "").Trim().ToLowerInvariant();
+        if (normalizedKey is not ("gateway" or WorkFolderKey))
         {
-            if (!key2.StartsWith("parent:", StringComparison.Ordinal))
+            if (!normalizedKey.StartsWith("parent:", StringComparison.Ordinal))
                 throw ConductorException.Rejected("credential.mapping.key.invalid", $"'{key}' gecersiz esleme anahtari. Gecerli: gateway, " + WorkFolderKey + ", parent:{rol}"
-                    + (key2 == "coordinator" ? " (koordinator yuvasi kalkti; koordinasyon yetkisi calisma klasorunun agent PAT'indedir)." : "."));
-            key2 = ParentKey(CredentialSlot.Slug(key2["parent:".Length..], "credential.mapping.key.invalid", "rol"));
+                    + (normalizedKey == "coordinator" ? " (koordinator yuvasi kalkti; koordinasyon yetkisi calisma klasorunun agent PAT'indedir)." : "."));
+            normalizedKey = ParentKey(CredentialSlot.Slug(normalizedKey["parent:".Length..], "credential.mapping.key.invalid", "rol"));
         }
         var profile = (profileSlug ?? "").Trim();
         if (profile.Length == 0 || profile.Any(char.IsWhiteSpace))
@@ -150,7 +150,7 @@ public static class CredentialProfileMap
         if (string.Equals(profile, ExcludedProfile, StringComparison.OrdinalIgnoreCase))
             throw ConductorException.Rejected("credential.mapping.profile.excluded", "'agent-runtime-host' agent-runtime servis hesabi kredansiyelidir; conductor yuvasi olarak eslenemez.");
         var role = string.IsNullOrWhiteSpace(actorRole) ? (string?)null : actorRole.Trim().ToLowerInvariant();
-        return (key2, profile, role);
+        return (normalizedKey, profile, role);
     }
 }
 
