@@ -42,8 +42,8 @@ public sealed class CredentialDeliveryWriter
       if (!delivered.ContainsKey(index) && excluded.TryGetValue(index, out var kept))
       {
         // The approver excluded the item and no PAT was produced for it.
-        var kalems = Sorted(kept.Projects);
-        recorded.Add((item, kalems));
+        var keptProjects = Sorted(kept.Projects);
+        recorded.Add((item, keptProjects));
         results.Add(new CredentialItemResult(
           item.Slot.Key,
           item.Kind,
@@ -54,9 +54,9 @@ public sealed class CredentialDeliveryWriter
           {
             CredentialText.Of(
               "credential.result.excluded",
-              $"kalem basilmadi: onaylayanin [{string.Join(", ", kalems)}] projesinde yetkisi yok " +
+              $"kalem basilmadi: onaylayanin [{string.Join(", ", keptProjects)}] projesinde yetkisi yok " +
               $"(conductor:lane ya da proje erisimi); {(kept.KeyId is null ? "PAT uretilmedi" : "mevcut PAT (" + kept.KeyId + ") degismedi")}",
-              ("projects", kalems), ("keyId", kept.KeyId)),
+              ("projects", keptProjects), ("keyId", kept.KeyId)),
           }));
         continue;
       }
@@ -124,8 +124,8 @@ public sealed class CredentialDeliveryWriter
       Trace(handoff.Item, handoff.Projects, handoff.KeyId, handoff.ExpiresAt, handoff.DeliveredAt);
 
     // Excluded slots are recorded after the secret file as well, under the slot key.
-    foreach (var (item, kalems) in recorded)
-      slots.RecordExcluded(item.Slot.Key, new CredentialExclusion(kalems, now));
+    foreach (var (item, projects) in recorded)
+      slots.RecordExcluded(item.Slot.Key, new CredentialExclusion(projects, now));
 
     if (!string.IsNullOrWhiteSpace(delivery.MachineId))
       machine.Set("credentials.machine.id", delivery.MachineId.Trim());
