@@ -161,10 +161,10 @@ public static class TurnCoordinatorGate
         string unlocated = ConductorMessages.Text("turn.note.coordinator.presence#absent",
             ("address", address), ("books", books));
         const string refused = "turn.dispatch.coordinator.not.live";
-        var err2 = ConductorError.Rejected(refused,
+        var failure = ConductorError.Rejected(refused,
             ConductorMessages.Text(refused,
                 [("address", address), ("books", books), ("candidates", LiveCandidates(peers))]));
-        return new CoordinatorPresenceVerdict(unlocated, err2, null, null);
+        return new CoordinatorPresenceVerdict(unlocated, failure, null, null);
     }
 
     /// <summary>
@@ -280,13 +280,13 @@ public static class TurnCoordinatorGate
         {
             string line = ConductorMessages.Text("turn.note.coordinator.identity#ambiguous",
                 ("name", currentName), ("books", books), ("count", identity.Rows.Count));
-            var carier = CodedText.Of("turn.coordinator.resolution.ambiguous", line,
+            var evidence = CodedText.Of("turn.coordinator.resolution.ambiguous", line,
                 ("name", currentName), ("books", bookList), ("count", identity.Rows.Count));
             const string code = "turn.coordinator.query.ambiguous";
             var err = ConductorError.Rejected(code,
                 ConductorMessages.Text(code,
                     [("name", currentName), ("count", identity.Rows.Count), ("rows", ListRows(identity.Rows))]));
-            return new CoordinatorIdentityVerdict(null, carier, err);
+            return new CoordinatorIdentityVerdict(null, evidence, err);
         }
 
         if (identity.Kind == IdentityKind.None)
