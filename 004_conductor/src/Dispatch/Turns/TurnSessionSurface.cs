@@ -104,11 +104,11 @@ public static class TurnSessionSurface
         var advisories = new List<string>();
 
         // Unhide local skills a previous dispatch turned off; every other state stays untouched.
-        var unforce = overrides
+        var unhidden = overrides
             .Where(kv => local.Contains(kv.Key) && kv.Value is JsonValue value && value.TryGetValue<string>(out var state) && string.Equals(state, Off, StringComparison.Ordinal))
             .Select(kv => kv.Key)
             .ToList();
-        foreach (var name in unforce)
+        foreach (var name in unhidden)
         {
             overrides.Remove(name);
         }
@@ -127,7 +127,7 @@ public static class TurnSessionSurface
         var accountSync = root[SyncClaudeAiSkillsKey] is not { } syncFlag || syncFlag.GetValueKind() is not JsonValueKind.False;
         var deny = EnsureDeny(root, AccountSkillsDenyRule);
 
-        if (bundled.Count == 0 && unforce.Count == 0 && !disableConnectors && !disableBundled && !accountSync && !deny && exists)
+        if (bundled.Count == 0 && unhidden.Count == 0 && !disableConnectors && !disableBundled && !accountSync && !deny && exists)
         {
             return (false, Array.Empty<string>());
         }
@@ -168,9 +168,9 @@ public static class TurnSessionSurface
             advisories.Add(ConductorMessages.Text("turn.refreshed.session.surface#skills.named", ("count", bundled.Count), ("skills", string.Join(", ", bundled))));
         }
 
-        if (unforce.Count > 0)
+        if (unhidden.Count > 0)
         {
-            advisories.Add(ConductorMessages.Text("turn.refreshed.session.surface#skills.unhidden", ("skills", string.Join(", ", unforce))));
+            advisories.Add(ConductorMessages.Text("turn.refreshed.session.surface#skills.unhidden", ("skills", string.Join(", ", unhidden))));
         }
 
         return (true, advisories);
