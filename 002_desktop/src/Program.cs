@@ -61,9 +61,9 @@ static class Program
             host.AbandonStartAsync(app, ex).GetAwaiter().GetResult();
             return StartFailed(host.DataRoot, ex);
         }
-        using var shell2 = new DesktopShell(app, host.DataRoot,
+        using var desktopShell = new DesktopShell(app, host.DataRoot,
             host.Installation, host.EnvFile, host.FileLog, single, shell);
-        WinForms.Application.Run(shell2);
+        WinForms.Application.Run(desktopShell);
         return 0;
     }
 

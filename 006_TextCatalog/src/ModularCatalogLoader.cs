@@ -125,18 +125,18 @@ internal static class ModularCatalogLoader
             throw new MessageCatalogException(catalogSource, problems);
         }
 
-        var active2 = new Dictionary<string, MessageTemplate>(StringComparer.Ordinal);
+        var activeTemplates = new Dictionary<string, MessageTemplate>(StringComparer.Ordinal);
         foreach (var byLanguage in byModule.Values)
         {
             if (byLanguage.TryGetValue(active, out var templates))
             {
                 foreach (var (key, template) in templates)
                 {
-                    active2[key] = template;
+                    activeTemplates[key] = template;
                 }
             }
         }
-        return active2;
+        return activeTemplates;
     }
 
     /// <summary>The module whose file owns <paramref name="key"/>: the longest module path that is a dot-boundary prefix of the key's code, or its own module.</summary>

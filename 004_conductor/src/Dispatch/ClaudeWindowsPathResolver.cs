@@ -89,7 +89,7 @@ public static class ClaudeWindowsPathResolver
                     ("stable", install.StableExe)));
         }
 
-        string version2 = Path.GetFileName(dir);
+        string version = Path.GetFileName(dir);
         string? native = PickInVersion(dir);
         if (native is null)
         {
@@ -108,9 +108,9 @@ public static class ClaudeWindowsPathResolver
 
         return new ClaudePathResolution(
             native,
-            version2,
+            version,
             null,
-            ConductorMessages.Text("dispatch.claude.windows.origin#scan", ("version", version2)),
+            ConductorMessages.Text("dispatch.claude.windows.origin#scan", ("version", version)),
             ClaudeExeSources.VersionScan);
     }
 

@@ -72,11 +72,11 @@ public static class ProbeRegisterGrainMigration
         var collidingGroups = CollisionGroups(ReadRegisterRows(conn));
         if (collidingGroups.Count > 0)
         {
-            using var tx0 = conn.BeginTransaction();
+            using var tx = conn.BeginTransaction();
             foreach (var row in collidingGroups.SelectMany(g => g.Rows))
             {
                 using var del = conn.CreateCommand();
-                del.Transaction = tx0;
+                del.Transaction = tx;
                 del.CommandText = """
                     DELETE FROM ProbeRegister
                     WHERE ModelKey = @model AND Axis = @axis AND Topology = @topology AND Reasoning = @reasoning;
@@ -88,7 +88,7 @@ public static class ProbeRegisterGrainMigration
                 del.ExecuteNonQuery();
             }
 
-            tx0.Commit();
+            tx.Commit();
         }
 
         var report = Run(conn);

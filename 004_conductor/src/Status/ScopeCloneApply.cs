@@ -148,7 +148,7 @@ public sealed class ScopeCloneApply
                 var blockers = measured.Blockers.Concat(built.Blockers).ToList();
                 if (blockers.Count > 0)
                     throw Blocked(blockers[0]);
-                if (built is not { Text: var text2, Diff: { } diff } || text2 is null)
+                if (built is not { Text: var manifestText, Diff: { } diff } || manifestText is null)
                     throw built.Invalid ?? ConductorException.Rejected(
                         "scope.apply.edit.invalid", "duzenleme uygulanamadi. Hicbir sey YAZILMADI.", null, null);
                 if (!string.Equals(measured.BaseCommit, baseCommit.Trim(), StringComparison.OrdinalIgnoreCase))
@@ -157,7 +157,7 @@ public sealed class ScopeCloneApply
                         $"klon HEAD'i {measured.BaseCommit}, onizleme {baseCommit} uzerinde kuruldu. " +
                         "Hicbir sey YAZILMADI: onizlemeyi yenileyin.");
                 var committed = await committer.CommitAsync(
-                    clone, ScopesFile, measured.BaseCommit, text2, text, ct);
+                    clone, ScopesFile, measured.BaseCommit, manifestText, text, ct);
                 return new ScopeApplyReport(project, clone, measured.Branch, committed, diff,
                         "commit " + measured.Branch + " dalinda; push yapilmadi -- push sende.");
             },

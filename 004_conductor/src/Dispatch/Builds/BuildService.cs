@@ -116,12 +116,12 @@ public sealed partial class BuildService : IShutdownDrain
     m.SequenceReport = await MeasureSequencesAsync(job, changes, note, ct);
 
     BuildPlan? plan;
-    (plan, string? note2, BuildUncoveredTests uncoveredTests) =
+    (plan, string? planNote, BuildUncoveredTests uncoveredTests) =
       await gate.ResolvePlanAsync(job.TreePath, changes, ct, job.Request.Area);
     if (plan is not null)
       plan = ForKind(plan, job.Kind);
     m.UncoveredTests = uncoveredTests;
-    note = note2;
+    note = planNote;
     if (changeNote is not null)
       note = note is null ? changeNote : changeNote + "; " + note;
     if (plan is null)

@@ -125,10 +125,10 @@ public sealed class SessionTranscriptScanner
             digest.Reset();
         stream.Seek(digest.Offset, SeekOrigin.Begin);
         digest.Consume(stream);
-        var records2 = (ITurnSessionUsageRecords)digest.Records;
+        var usageRecords = (ITurnSessionUsageRecords)digest.Records;
         var state = new SessionTranscriptState(file.Path, file.SessionId, file.Kind, stream.Length, file.ModifiedAt,
-            digest.Position, records2.Usage, records2.RecentIds, records2.Cwd,
-            records2.FirstActivityAt, records2.LastActivityAt){Undated = records2.Undated};
+            digest.Position, usageRecords.Usage, usageRecords.RecentIds, usageRecords.Cwd,
+            usageRecords.FirstActivityAt, usageRecords.LastActivityAt){Undated = usageRecords.Undated};
         return (state, prior is null || !SameMeasure(prior, state), digest.ParsedLines);
     }
 

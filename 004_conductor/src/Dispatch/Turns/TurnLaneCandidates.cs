@@ -20,10 +20,10 @@ public static class TurnLaneCandidates
         Func<Task<ProjectAppKeys>>? appKeys = null,
         string? kind = null)
     {
-        var area0 = area is { HasApp: true, HasScope: true }
+        var areaHome = area is { HasApp: true, HasScope: true }
             ? await ReadinessChecks.ReadHomeAsync(area, home)
             : PhaseAreaHome.None;
-        var coverageHome = area0.Home
+        var coverageHome = areaHome.Home
             ?? (area?.HasApp is true ? area.App.Trim() : null);
 
         var candidates = new List<TurnLaneCandidate>();
@@ -40,7 +40,7 @@ public static class TurnLaneCandidates
 
         var input = new TurnLaneSelectionInput(
             project, role, intent, area, coverageHome,
-            candidates, producerLanes, area0.Failure, Kind: kind);
+            candidates, producerLanes, areaHome.Failure, Kind: kind);
         // The app keys are read only for an unowned input, and only when a
         // reader for them was given.
         return input.IsUnowned && appKeys is not null

@@ -35,24 +35,24 @@ public sealed record SecretDocument(
         {
             projects[p] = roles;
         }
-        var roles2 = projects.TryGetValue(project, out var existing)
+        var projectRoles = projects.TryGetValue(project, out var existing)
             ? new Dictionary<string, string>(existing, StringComparer.OrdinalIgnoreCase)
             : new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         if (parentPat is null)
         {
-            roles2.Remove(role);
+            projectRoles.Remove(role);
         }
         else
         {
-            roles2[role] = parentPat;
+            projectRoles[role] = parentPat;
         }
-        if (roles2.Count == 0)
+        if (projectRoles.Count == 0)
         {
             projects.Remove(project);
         }
         else
         {
-            projects[project] = roles2;
+            projects[project] = projectRoles;
         }
         return this with { PatParents = parents with { Projects = projects } };
     }

@@ -49,23 +49,23 @@ public sealed class ReviewCliAxisRunner
 
         // A partial (--case) run is never a qualifying run: unless blocked, it is reported as measured only.
         IReadOnlyList<ReviewCaseRollup> roll = ReviewCliScorer.Rollup(cases, reports);
-        ReviewAxisScorer.Result score0 = ReviewCliScorer.Score(scenario.Label, roll, scenario.RequireCertification());
+        ReviewAxisScorer.Result scoreResult = ReviewCliScorer.Score(scenario.Label, roll, scenario.RequireCertification());
         bool partial = chosen.Count != cases.Cases.Count;
-        if (partial && score0.Outcome != RunbookOutcomeClass.ToolBlocked)
+        if (partial && scoreResult.Outcome != RunbookOutcomeClass.ToolBlocked)
         {
             CodedNote partialNote = ProbeBlockNotes.ReviewPartial(chosen.Count, cases.Cases.Count);
-            string combined = $"{partialNote.Text} {score0.Detail}";
-            score0 = score0 with { Outcome = RunbookOutcomeClass.Measured, Detail = combined, DetailNote = score0.DetailNote?.Under(partialNote, "notes", combined) };
+            string combined = $"{partialNote.Text} {scoreResult.Detail}";
+            scoreResult = scoreResult with { Outcome = RunbookOutcomeClass.Measured, Detail = combined, DetailNote = scoreResult.DetailNote?.Under(partialNote, "notes", combined) };
         }
         string gradePath = ReviewCliGradeRecord.Write(options, scenario, modelKey, baseline,
-            pinnedSha, partial, score0, reports, DateTimeOffset.UtcNow);
+            pinnedSha, partial, scoreResult, reports, DateTimeOffset.UtcNow);
 
         int unresolved = roll.Count(r => r.Outcome == ReviewCaseOutcome.Ungradable);
         return new ReviewCliAxisResult(
-            score0.Outcome, score0.ScoreText, score0.Detail,
+            scoreResult.Outcome, scoreResult.ScoreText, scoreResult.Detail,
             RunSetDir: options.RunSetDir, Topology: scenario.Topology,
-            RunCount: reports.Count, BlockedCount: unresolved, Recall: score0.Recall, GradePath: gradePath)
-        { ScoreNote = score0.ScoreNote, DetailNote = score0.DetailNote };
+            RunCount: reports.Count, BlockedCount: unresolved, Recall: scoreResult.Recall, GradePath: gradePath)
+        { ScoreNote = scoreResult.ScoreNote, DetailNote = scoreResult.DetailNote };
     }
 
     /// <summary>Grade ONE case: classify the run, evaluate the required caveats for that

@@ -131,9 +131,9 @@ public sealed class DriveabilityScreen
         {
             timedOut = true;
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            processBlock = ProbeBlockNotes.DriveCliFailed(Clip(ex2.Message, 160));
+            processBlock = ProbeBlockNotes.DriveCliFailed(Clip(ex.Message, 160));
         }
 
         stopwatch.Stop();
