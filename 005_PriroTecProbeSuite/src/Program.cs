@@ -449,7 +449,7 @@ register'da kalir.
         }
         else
         {
-            var snapshot = LoadConfigProbe.Locate(cli.Model, (string?)null, (string?)null);
+            var snapshot = LoadConfigProbe.Locate(cli.Model, null, null);
             using var http = new HttpClient
             {
                 BaseAddress = new Uri(cli.LmStudioUrl ?? "http://localhost:1234"),
@@ -741,7 +741,7 @@ register'da kalir.
         long? backendContext = null;
         if (!frontier)
         {
-            var snapshot = LoadConfigProbe.Locate(model, (string?)null, (string?)null);
+            var snapshot = LoadConfigProbe.Locate(model, null, null);
             using var http = new HttpClient
             {
                 BaseAddress = new Uri(lmStudioUrl ?? "http://localhost:1234"),

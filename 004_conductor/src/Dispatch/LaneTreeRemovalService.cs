@@ -389,7 +389,7 @@ public sealed class LaneTreeRemovalService
             CurrentBranch: measure?.CurrentBranch ?? entry.Branch,
             Head: measure?.Head ?? entry.Head, entry.Locked,
             Dirty: measure?.Dirty ?? "",
-            Unaccepted: measure?.Unaccepted ?? (IReadOnlyList<string>)Array.Empty<string>(),
+            Unaccepted: measure?.Unaccepted ?? Array.Empty<string>(),
             Turns: turns, BlockerParts: blockers);
         return (tree, measure);
     }

@@ -70,7 +70,7 @@ public sealed class CCodeProbeExecutionService : CliProbeExecutionBase<CodeTaskS
         var suite = new ClaudeLocalCodeSuite(exec);
         var gate = new CodeGroundTruthRunner(exec, new CodeProbeChangeGate());
         var axis = await new CodeAxisRunner(suite, gate).RunAsync(
-            run.ModelKey, (CodeTaskScenario)arm.Scenario!, options,
+            run.ModelKey, arm.Scenario!, options,
             taskIds: run.Cases, progress: arm.Progress, ct: ct);
         return axis.ToAxisResult();
     }

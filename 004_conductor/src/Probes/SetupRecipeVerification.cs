@@ -67,7 +67,7 @@ public static class SetupRecipeVerification
             : null;
 
         Compare("temperature", sampling.Temperature, prediction?.Temperature);
-        Compare("top_k", sampling.TopK is { } k ? (double?)k : null, prediction?.TopK is { } ok ? (double?)ok : null);
+        Compare("top_k", sampling.TopK is { } k ? k : null, prediction?.TopK is { } ok ? ok : null);
         Compare("top_p", sampling.TopP, prediction?.TopP);
         Compare("min_p", sampling.MinP, prediction?.MinP);
         Compare("repeat_penalty", sampling.RepeatPenalty, prediction?.RepeatPenalty);

@@ -255,7 +255,7 @@ public sealed class ReadinessService(
             var readHome = await HomeReaderAsync(phase);
             var selection = await TurnLaneCandidates.MeasureAsync(
                 project, role, "do", area, seats.Seats, readHome,
-                _ => (false, (DateTimeOffset?)null),
+                _ => (false, null),
                 Array.Empty<string>(), areas.AppKeysAsync, null);
             var openRefusal = TurnLaneSelector.OpenRefusalText(selection);
             if (openRefusal is null)

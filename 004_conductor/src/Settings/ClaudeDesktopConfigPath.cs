@@ -100,7 +100,7 @@ public sealed class ClaudeDesktopTarget(
             return new ClaudeDesktopConfigPath(
                 ClaudeDesktopConfigPath.Unresolved,
                 reply.Platform,
-                (string?)null,
+                null,
                 false,
                 CodedText.Of(
                     ClaudeDesktopPathCodes.Unresolved,
@@ -109,7 +109,7 @@ public sealed class ClaudeDesktopTarget(
                 )
             );
         }
-        return new ClaudeDesktopConfigPath(ClaudeDesktopConfigPath.Resolved, reply.Platform, reply.Path, reply.Exists, (CodedText?)null);
+        return new ClaudeDesktopConfigPath(ClaudeDesktopConfigPath.Resolved, reply.Platform, reply.Path, reply.Exists, null);
     }
 
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
@@ -118,5 +118,5 @@ public sealed class ClaudeDesktopTarget(
 
     /// <summary>Ölçülemeyen sonucu gerekçesiyle kurar.</summary>
     private static ClaudeDesktopConfigPath Unmeasured(CodedText reason) =>
-        new(ClaudeDesktopConfigPath.Unmeasured, (string?)null, (string?)null, false, reason);
+        new(ClaudeDesktopConfigPath.Unmeasured, null, null, false, reason);
 }

@@ -254,7 +254,7 @@ private List<CodedText> Warnings(string rule, string intent)
 
 	var baseline = intent == "do"
 	  ? Turns.AllowedTools.Concat(Turns.DoAllowedTools)
-	  : (IEnumerable<string>)Turns.AllowedTools;
+	  : Turns.AllowedTools;
 
 	// A rule the baseline already allows is legal to save, but it changes nothing.
 	if (baseline.Any(r => string.Equals((r ?? "").Trim(), rule, StringComparison.Ordinal)))

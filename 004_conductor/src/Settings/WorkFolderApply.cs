@@ -82,7 +82,7 @@ namespace PriroTec.Conductor.Settings;
         return new WorkFolderApplyResult(missing, Failed, [
           new WorkFolderStep(StepPrepare, Failed,
             [CredentialText.Of("workfolder.step.prepare.deleted",
-              $"calisma klasoru #{folderId} onaydan once silindi; hicbir adim kosmadi.", ("folderId", (object)folderId))]),
+              $"calisma klasoru #{folderId} onaydan once silindi; hicbir adim kosmadi.", ("folderId", folderId))]),
           new WorkFolderStep(StepMcpApi, Skipped, NotWritten(handoff)),
           new WorkFolderStep(StepMcpConductor, Skipped, CoordinatorBlocked)
         ]);

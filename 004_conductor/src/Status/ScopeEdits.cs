@@ -22,7 +22,7 @@ public static class ScopeEdits
         foreach (var field in edit.Fields)
         {
             if (field.Source == "turetildi" && field.Values.Count > 0) { values[field.Name] = field.Values; continue; }
-            var raw = (IReadOnlyList<string>?)chosen?.GetValueOrDefault(field.Name) ?? [];
+            var raw = chosen?.GetValueOrDefault(field.Name) ?? [];
             var vs = raw.Select(v => v.Trim()).Where(v => v.Length > 0).ToList();
             if (vs.Count == 0 && field.Source == "onerildi") vs = [.. field.Values];
             if (vs.Count == 0) { missing.Add(field.Name); continue; }

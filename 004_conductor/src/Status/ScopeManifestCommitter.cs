@@ -110,7 +110,7 @@ public sealed class ScopeManifestCommitter(IProcessRunner runner)
         var rollback = await RollbackAsync(worktree, fileName, baseCommit, text, CancellationToken.None);
         var (code, extensions) = cause is ConductorException cf
             ? (cf.Code, cf.Extensions ?? ErrorParams.Of())
-            : (FailedCode, (IReadOnlyDictionary<string, object?>)Failed(null, null, null, cause.Message));
+            : (FailedCode, Failed(null, null, null, cause.Message));
         return ConductorException.Instrument(code, cause.Message + " " + rollback.Sentence + ".", cause,
             new Dictionary<string, object?>(extensions, StringComparer.Ordinal)
             {

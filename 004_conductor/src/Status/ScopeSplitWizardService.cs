@@ -316,7 +316,7 @@ public sealed partial class ScopeSplitWizardService
 
         // stderr'siz exit 1 = eşleşme yok.
         return search.ExitCode == 1 && string.IsNullOrWhiteSpace(search.Stderr)
-            ? ((IReadOnlyList<string>)[], (string?)null)
+            ? ([], null)
             : (null, $"git grep exit {search.ExitCode}: {search.Stderr.Trim()}");
     }
 
@@ -382,7 +382,7 @@ public sealed partial class ScopeSplitWizardService
             : new(evaluation.Blockers, Invalid: ConductorException.Rejected(
                 evaluation.Error?.Code ?? "scope.wizard.edit.invalid",
                 (evaluation.Error?.Text ?? "set uygulanamadi") + ". Hicbir sey YAZILMADI.",
-                null, evaluation.Error?.Params ?? ErrorParams.Of(("error", (string?)null))));
+                null, evaluation.Error?.Params ?? ErrorParams.Of(("error", null))));
 
     /// <summary>Önizleme zarfı.</summary>
     internal static ScopeWizardPreview Preview(

@@ -227,8 +227,8 @@ public sealed class StatusProbes
         var (result, failed) = await RunAsync(shell, "docker", args, label, ct);
         if (failed != null) return ([], failed);
         return result!.Success
-            ? ((IReadOnlyList<string>)result.Stdout.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries), null)
-            : ((IReadOnlyList<string>)[],
+            ? (result.Stdout.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries), null)
+            : ([],
                 ProbeResult.Unmeasured($"{label} exit {result.ExitCode}: {FirstLine(result.Stderr, result.Stdout)}"));
     }
 

@@ -44,7 +44,7 @@ public sealed record DiskSamplingSummary(
     private static double? ValueOf(PredictionConfigSnapshot p, string key) => key switch
     {
         DiskSamplingKeys.Temperature => p.Temperature,
-        DiskSamplingKeys.TopK => p.TopK is { } t ? t : (double?)null,
+        DiskSamplingKeys.TopK => p.TopK is { } t ? t : null,
         DiskSamplingKeys.TopP => p.TopP,
         DiskSamplingKeys.MinP => p.MinP,
         DiskSamplingKeys.RepeatPenalty => p.RepeatPenalty,

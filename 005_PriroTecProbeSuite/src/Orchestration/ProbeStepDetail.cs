@@ -40,7 +40,7 @@ public static class ProbeStepNotes
         {
             return CodedNote.Of("probe.step.ceiling.hardware",
                 $"{hardware.Gpus.Count} kart · VRAM {hardware.TotalVramMib} MiB · RAM {hardware.SystemRamMib} MiB",
-                ("gpus", (object)hardware.Gpus.Count), ("vramMib", (object)hardware.TotalVramMib), ("ramMib", (object)hardware.SystemRamMib));
+                ("gpus", hardware.Gpus.Count), ("vramMib", hardware.TotalVramMib), ("ramMib", hardware.SystemRamMib));
         }
 
         var reason = hardware.GpuBlock ?? hardware.MemoryBlock;
@@ -59,20 +59,20 @@ public static class ProbeStepNotes
     // ── probe-ceiling ────────
 
     public static CodedNote CeilingBaseline(long window) =>
-        CodedNote.Of("probe.step.ceiling.baseline", $"taban {window}", ("window", (object)window));
+        CodedNote.Of("probe.step.ceiling.baseline", $"taban {window}", ("window", window));
 
     public static CodedNote CeilingSearchTop(long window) =>
-        CodedNote.Of("probe.step.ceiling.search.top", $"arama ustu {window}", ("window", (object)window));
+        CodedNote.Of("probe.step.ceiling.search.top", $"arama ustu {window}", ("window", window));
 
     public static CodedNote CeilingVerify() =>
         CodedNote.Of("probe.step.ceiling.verify", "arama ustu GECTI -- dogrulamaya giriyor");
 
     public static CodedNote CeilingSearch(long window) =>
-        CodedNote.Of("probe.step.ceiling.search", $"pencere {window}", ("window", (object)window));
+        CodedNote.Of("probe.step.ceiling.search", $"pencere {window}", ("window", window));
 
     public static CodedNote CeilingWindow(long window, string verdict, double? tps, int? headroomMib) =>
         CodedNote.Of("probe.step.ceiling.window", $"pencere {window}: {verdict}{(tps is { } t ? $" · {t:0.#} t/s" : "")}{(headroomMib is { } h ? $" · pay {h} MiB" : "")}",
-            ("window", (object)window), ("verdict", verdict), ("tps", tps is { } t2 ? Math.Round(t2, 1, MidpointRounding.AwayFromZero) : null), ("headroomMib", (object)headroomMib));
+            ("window", window), ("verdict", verdict), ("tps", tps is { } t2 ? Math.Round(t2, 1, MidpointRounding.AwayFromZero) : null), ("headroomMib", headroomMib));
 
     // ── probe-drive: the long-running step, narrated phase by phase (settle, load, run, verdict) ──
 
@@ -124,7 +124,7 @@ public static class ProbeStepNotes
 
     public static CodedNote EffortRequest(string effort, string question, int repeat, int? outputTokens, string reaction) =>
         CodedNote.Of("probe.step.effort.request", $"{effort} {question}#{repeat}: {(outputTokens is { } t ? $"{t} token" : "yanit yok")} · {reaction}",
-            ("effort", effort), ("question", question), ("repeat", repeat), ("outputTokens", (object?)outputTokens), ("reaction", reaction));
+            ("effort", effort), ("question", question), ("repeat", repeat), ("outputTokens", outputTokens), ("reaction", reaction));
 
     // ── the screen outcome's verdict; a setup block is reported by its own note instead. ──
 

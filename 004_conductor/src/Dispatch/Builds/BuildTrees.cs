@@ -154,8 +154,8 @@ public sealed class BuildTrees
     {
         ProcessResult shown = await GitAsync(repoPath, cancellationToken, "show", commit + ":" + path);
         return shown.Success
-            ? ((string?)shown.Stdout, (string?)null)
-            : ((string?)null, ConductorMessages.Text("build.oldcode.blob.unread",
+            ? ((string?)shown.Stdout, null)
+            : (null, ConductorMessages.Text("build.oldcode.blob.unread",
                 ("path", path), ("commit", BuildChanges.Short(commit)), ("stderr", shown.Stderr.Trim())));
     }
 

@@ -161,7 +161,7 @@ public sealed class CommitBuildTreeView : IBuildTreeView
                 // caller could not tell a mirage from absence.
                 return failures.IsEmpty
                     ? new CommitBuildTreeView(label, contents, oids.Keys.ToLookup(BuildStepGraph.Parent, StringComparer.OrdinalIgnoreCase), imports, importsAbsence)
-                    : (IBuildTreeView)new UnreadableBuildTreeView(
+                    : new UnreadableBuildTreeView(
                         label,
                         ConductorMessages.Text("build.graph.blob.unread", ("failures", string.Join(", ", failures.Order()))));
             }

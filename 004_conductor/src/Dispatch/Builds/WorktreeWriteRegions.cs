@@ -113,7 +113,7 @@ public static class WorktreeWriteRegions
     {
         if (step.Kind == BuildStepKind.NpmScript)
             return (Inside(cone, [RepoPaths.Relative(step.Path)]), []);
-        var key = $"{(step.Kind is BuildStepKind.DotnetBuild or BuildStepKind.DotnetTest ? "dotnet" : (object)step.Kind)}:{step.Path}";
+        var key = $"{(step.Kind is BuildStepKind.DotnetBuild or BuildStepKind.DotnetTest ? "dotnet" : step.Kind)}:{step.Path}";
         if (!claims.TryGetValue(key, out var claim))
             claims[key] = claim = BuildStepGraph.Claim(step, tree);
         return (Inside(cone, claim.Roots), claim.Gaps);

@@ -123,11 +123,11 @@ public static class GatewayResponseClassifier
         => cls switch
         {
             GatewayResponseClass.NotEnvelope => ErrorParams.Of(
-                ("status", (object?)status),
+                ("status", status),
                 ("snippet", snippet)),
             GatewayResponseClass.Ok or GatewayResponseClass.Html
                 or GatewayResponseClass.Unauthorized or GatewayResponseClass.HttpError
-                => ErrorParams.Of(("status", (object?)status)),
+                => ErrorParams.Of(("status", status)),
             _ => null,
         };
 

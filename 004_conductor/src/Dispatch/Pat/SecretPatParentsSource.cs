@@ -30,7 +30,7 @@ public sealed class SecretPatParentsSource : IPatParentsSource
                     "secret.migration.failed",
                     ConductorMessages.Text("dispatch.pat.parents.migration.failed", ("detail", (object)state.Detail)),
                     null,
-                    ErrorParams.Of(("detail", (object)state.Detail)));
+                    ErrorParams.Of(("detail", state.Detail)));
 
             return PatParentsConfig.Empty;
         }

@@ -77,11 +77,11 @@ public static class TurnCoordinatorGate
         return ConductorError.Rejected(code,
                 ConductorMessages.Text(code,
                 [("address", address), ("reason", reason),
-                 ("folder", folder), ("count", (object)live.Count), ("rows", ListRows(live))])) with
+                 ("folder", folder), ("count", live.Count), ("rows", ListRows(live))])) with
         {
-            Extensions = ErrorParams.Of(("address", (object)address), ("reason", reason),
-                ("callerPid", (object?)caller.Pid), ("folder", folder), ("count", (object)live.Count),
-                ("candidates", (object)candidates))
+            Extensions = ErrorParams.Of(("address", address), ("reason", reason),
+                ("callerPid", caller.Pid), ("folder", folder), ("count", live.Count),
+                ("candidates", candidates))
         };
     }
 
@@ -97,12 +97,12 @@ public static class TurnCoordinatorGate
                 ConductorMessages.Text(code,
                 [("address", address),
                  ("declared", declared ?? ConductorMessages.Text("turn.dispatch.coordinator.caller#part.identity.none")),
-                 ("callerSessionId", caller.SessionId), ("callerPid", (object)caller.Pid),
+                 ("callerSessionId", caller.SessionId), ("callerPid", caller.Pid),
                  ("callerNames", nameList)])) with
         {
-            Extensions = ErrorParams.Of(("address", (object)address), ("declaredSessionId", (object?)declared),
-                ("callerSessionId", (object)caller.SessionId), ("callerPid", (object)caller.Pid),
-                ("callerNames", (object)names))
+            Extensions = ErrorParams.Of(("address", address), ("declaredSessionId", declared),
+                ("callerSessionId", caller.SessionId), ("callerPid", caller.Pid),
+                ("callerNames", names))
         };
     }
     /// <summary>
@@ -155,7 +155,7 @@ public static class TurnCoordinatorGate
             const string warning = "turn.warning.presence.unverified";
             return new CoordinatorPresenceVerdict(line, null,
                     ConductorMessages.Text(warning,
-                        [("address", address), ("count", (object)rosterWarnings.Count)]), null);
+                        [("address", address), ("count", rosterWarnings.Count)]), null);
         }
 
         string unlocated = ConductorMessages.Text("turn.note.coordinator.presence#absent",

@@ -61,7 +61,7 @@ public sealed class TurnPhaseHolderGate
         if (holder != null)
         {
             var (own, failure) = gate == null
-                ? (null as string, ConductorMessages.Text(UnmeasuredCode + "#part.identity.unbound"))
+                ? (null, ConductorMessages.Text(UnmeasuredCode + "#part.identity.unbound"))
                 : await gate.OwnRootAsync(phase, ct);
             if (!string.Equals(own, holder, StringComparison.Ordinal))
             {

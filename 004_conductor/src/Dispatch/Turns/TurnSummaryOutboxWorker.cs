@@ -72,7 +72,7 @@ public sealed class TurnSummaryOutboxWorker : BackgroundService
                 if (sweep.Stopped != null) continue;
 
                 var buildSweep = buildSummaries is null
-                    ? (TurnSummarySweepReport?)null
+                    ? null
                     : await buildSummaries.SweepAsync(stoppingToken);
 
                 // Maliyet taramasi yalniz derleme ozeti taramasi durmadiysa kosar.

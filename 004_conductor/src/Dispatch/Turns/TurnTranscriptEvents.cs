@@ -47,7 +47,7 @@ public static class TurnTranscriptEvents
         var redacted = SecretRedaction.Apply(value);
         if (redacted.Length <= DetailMaxChars) return redacted;
         return redacted[..DetailMaxChars] + ConductorMessages.Text("turn.truncated#event.detail",
-            [("dropped", (object)(redacted.Length - DetailMaxChars))]);
+            [("dropped", redacted.Length - DetailMaxChars)]);
     }
 
     static string Str(JsonElement element, string name) =>

@@ -392,7 +392,7 @@ public sealed class CredentialPlanner(
             ? desktopConfigPath
             : WorkFolderService.McpFileOf(folder.Editor) is { } file ? Path.Combine(folder.Path, file) : null;
 
-        return (IReadOnlyList<string>)new[] { configPath, Path.Combine(folder.Path, AgentRuntimeIdentityFile) }
+        return new[] { configPath, Path.Combine(folder.Path, AgentRuntimeIdentityFile) }
             .OfType<string>().SelectMany(ReadPats).Distinct(StringComparer.Ordinal).ToList();
     }
 

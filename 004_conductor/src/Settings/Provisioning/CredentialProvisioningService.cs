@@ -85,11 +85,11 @@ public sealed partial class CredentialProvisioningService : IShutdownDrain
             if (excluded.Count == 0)
                 return ConductorException.Rejected(gapCode, $"{hardReason}.",
                     null, ErrorParams.Of(
-                        [("slot", (object)gap.Slot),
+                        [("slot", gap.Slot),
                          .. gapReason.Params.Where(kv => kv.Key != "role").Select(kv => (kv.Key, kv.Value))]));
             return ConductorException.Rejected("credential.plan.catalog.excluded", $"{hardReason}; {excludedDetail}.",
                 null, ErrorParams.Of(
-                    ("slot", (object)gap.Slot),
+                    ("slot", gap.Slot),
                     ("detail", gapReason.Params.GetValueOrDefault("detail")),
                     ("where", gapReason.Params.GetValueOrDefault("where")),
                     ("slots", slots),
@@ -98,7 +98,7 @@ public sealed partial class CredentialProvisioningService : IShutdownDrain
         if (excluded.Count == 0)
             return ConductorException.Rejected("credential.plan.empty", "Akisa girecek yuva yok (esleme ve yuva kayitlarina bakin).");
         return ConductorException.Rejected("credential.plan.excluded", $"Akisa girecek yuva yok: {excludedDetail}.",
-            null, ErrorParams.Of(("slots", (object)slots), ("projects", projects)));
+            null, ErrorParams.Of(("slots", slots), ("projects", projects)));
     }
 
     public async Task<CredentialFlowView> StartAsync(
@@ -169,7 +169,7 @@ public sealed partial class CredentialProvisioningService : IShutdownDrain
                 throw ConductorException.Conflict(
                     "credential.flow.pending", "Bekleyen bir akis ayni anda baslatildi.",
                     null,
-                    ErrorParams.Of(("userCode", (object?)null), ("expiresAt", (object?)null)));
+                    ErrorParams.Of(("userCode", null), ("expiresAt", null)));
             }
             current = view;
         }

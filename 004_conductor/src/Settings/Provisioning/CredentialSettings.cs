@@ -149,7 +149,7 @@ public static class CredentialProfileMap
             throw ConductorException.Rejected("credential.mapping.profile.required", "profil slug'i zorunlu (bosluksuz).");
         if (string.Equals(profile, ExcludedProfile, StringComparison.OrdinalIgnoreCase))
             throw ConductorException.Rejected("credential.mapping.profile.excluded", "'agent-runtime-host' agent-runtime servis hesabi kredansiyelidir; conductor yuvasi olarak eslenemez.");
-        var role = string.IsNullOrWhiteSpace(actorRole) ? (string?)null : actorRole.Trim().ToLowerInvariant();
+        var role = string.IsNullOrWhiteSpace(actorRole) ? null : actorRole.Trim().ToLowerInvariant();
         return (normalizedKey, profile, role);
     }
 }

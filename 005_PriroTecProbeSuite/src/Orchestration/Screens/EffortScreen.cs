@@ -132,7 +132,7 @@ public sealed class EffortScreen(
         // judges a value it did not exercise. The trail keeps options.Efforts.
         var gateEfforts = panelDefault is not null && !options.Efforts.Contains(panelDefault)
             ? [.. options.Efforts, panelDefault]
-            : (IReadOnlyList<string>)options.Efforts;
+            : options.Efforts;
 
         // ACCEPTANCE first: one question × AcceptanceRequestsPerArm over the gate's efforts — AFTER
         // load + GPU headroom + runtime identity (§9.2 point 6/9), BEFORE any counted work.
