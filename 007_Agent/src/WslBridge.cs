@@ -85,11 +85,10 @@ public static class WslBridge
             }
         }
 
-        var merged = new Dictionary<string, string>(nonBlank, StringComparer.Ordinal)
+        return new Dictionary<string, string>(nonBlank, StringComparer.Ordinal)
         {
             [WslEnvVar] = string.Join(':', existing),
         };
-        return merged;
     }
 
     public static IReadOnlyList<string> BashLc(string script, string? distro = null)

@@ -102,14 +102,13 @@ public sealed class LaneTreeRemovalService
         var passed = false;
         try
         {
-            var removal = await InLaneTreesAsync(locks, 0, async () =>
+            return await InLaneTreesAsync(locks, 0, async () =>
             {
                 var gate = await AssessSeatRemovalAsync(seat, trees, cancellationToken);
                 if (gate.Refusal is { } refusal) throw refusal.ToException();
                 passed = true;
                 return await RemoveGatedSeatAsync(seat, gate);
             }, cancellationToken);
-            return removal;
         }
         catch (ConductorException ex) when (!passed)
         {

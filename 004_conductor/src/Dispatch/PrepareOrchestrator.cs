@@ -75,8 +75,7 @@ public sealed class PrepareOrchestrator
         string editor, CancellationToken cancellationToken = default)
     {
         RequireSurface(surface);
-        var refresh = await _identity.RefreshIdentityAsync(worktreePath, surface, editor, cancellationToken);
-        return refresh;
+        return await _identity.RefreshIdentityAsync(worktreePath, surface, editor, cancellationToken);
     }
 
     public Task<KeyRevocation> RevokeLaneKeyAsync(string project, string lane, string keyId, CancellationToken cancellationToken)
@@ -112,8 +111,7 @@ public sealed class PrepareOrchestrator
         var branch = NullIfBlank(request.Branch) ?? BranchName(appKey, lane);
         var path = LaneWorktreePath(project, request.App, request.Module, lane);
         // klasor-bazli mutex: ayni lane/app icin kurulum/idempotency ayni agacta serilir.
-        var report = await _laneTreeLock.RunAsync(path, () => PrepareTreeAsync(request, rejectOpenTurn, project, laneRole, lanes, launchDefaults, surface, repoPath, branch, path, cancellationToken), cancellationToken);
-        return report;
+        return await _laneTreeLock.RunAsync(path, () => PrepareTreeAsync(request, rejectOpenTurn, project, laneRole, lanes, launchDefaults, surface, repoPath, branch, path, cancellationToken), cancellationToken);
     }
 
     private async Task<PrepareReport> PrepareTreeAsync(PrepareRequest request, bool rejectOpenTurn, string project, LaneRole laneRole, LanesConfig lanes, LaunchDefaults launchDefaults, string surface, string repoPath, string branch, string path, CancellationToken cancellationToken)

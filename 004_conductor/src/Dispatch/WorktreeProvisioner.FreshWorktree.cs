@@ -17,8 +17,7 @@ public sealed partial class WorktreeProvisioner
     {
         WorktreeInfo baseInfo = await ProvisionCoreAsync(repoPath, path, branch, scope, area, cancellationToken);
 
-        WorktreeInfo fixedInfo = baseInfo with { Identity = await EnsureIdentityAsync(baseInfo.Path, role, cancellationToken) };
-        return fixedInfo;
+        return baseInfo with { Identity = await EnsureIdentityAsync(baseInfo.Path, role, cancellationToken) };
     }
 
     /// <summary>Narrows a freshly provisioned worktree to the cone resolved for the turn's scope and area; when the cone is absent, a stale sparse checkout is disabled instead and its note returned.</summary>

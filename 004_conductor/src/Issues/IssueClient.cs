@@ -39,19 +39,17 @@ public sealed class IssueClient : IIssueClient
         string locator = address.HasIssueRef
             ? address.IssueRef!
             : address.HasIdentity ? $"{address.Source}#{address.Number}" : address.ExternalRef!;
-        IssueDetail? detail = await _http.GetEnvelopeAsync<IssueDetail>(
+        return await _http.GetEnvelopeAsync<IssueDetail>(
             DetailPath(project, address), Json, "GET issue " + project + " " + locator, cancellationToken);
-        return detail;
     }
 
     public async Task<IReadOnlyList<IssueWork>> ListIssueWorksAsync(
         string project, string issueRef, CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(issueRef)) throw IssueAddress.Missing(project);
-        IssueWork[]? works = await _http.GetEnvelopeAsync<IssueWork[]>(
+        return await _http.GetEnvelopeAsync<IssueWork[]>(
             $"agent-ops/issues/{Uri.EscapeDataString(project)}/ref/{Uri.EscapeDataString(issueRef.Trim())}/works",
             Json, "GET issue works " + project + " " + issueRef, cancellationToken);
-        return works;
     }
 
     private static string DetailPath(string project, IssueAddress address)

@@ -272,9 +272,8 @@ public class TurnTools
         CancellationToken cancellationToken = default)
     {
         var addr = await ResolveTaskOfAnyPhaseAsync(task_ref, cancellationToken);
-        var report = await _orchestrator.TakeOverTurnsAsync(
+        return await _orchestrator.TakeOverTurnsAsync(
             new TakeOverTurnsRequest(addr.TaskNumber, addr.TaskRef, coordinator, reason), cancellationToken);
-        return report;
     }
 
     /// <summary>

@@ -69,9 +69,8 @@ public sealed class HarborLoginService
             throw HarborLoginCodes.ShellsNone().ToException();
         }
 
-        var result = await EachShellAsync("giris", login: true, conditions,
+        return await EachShellAsync("giris", login: true, conditions,
             (shell, name) => LoginAsync(shell, name, username, secret, ct), ct);
-        return result;
     }
 
     private async Task<CodedText?> LoginAsync(LaunchTarget shell, string name, string username,
@@ -172,9 +171,8 @@ public sealed class HarborLoginService
             throw HarborLogoutCodes.ShellsNone().ToException();
         }
 
-        var result = await EachShellAsync("cikis", login: false, conditions,
+        return await EachShellAsync("cikis", login: false, conditions,
             (shell, name) => LogoutAsync(shell, name, ct), ct);
-        return result;
     }
 
     private async Task<CodedText?> LogoutAsync(LaunchTarget shell, string name, CancellationToken ct)

@@ -204,12 +204,11 @@ public sealed partial class ScopeSplitWizardService
             return evaluation;
         }
 
-        var filled = evaluation with
+        return evaluation with
         {
             Losses = await ScopeWizardOpenPhases.FillAsync(
                 taskServer, project, evaluation.Losses, OpenPhasesTimeout, ct),
         };
-        return filled;
     }
 
     /// <summary>Sihirbaz ortak öncesi: kayıtlı klon ve HEAD ölçüsü; ölçülemezse hata metni.</summary>

@@ -36,13 +36,12 @@ public sealed record CodedNote(
 
     public CodedNote With(string slot, CodedNote part, string text, string? subject = null)
     {
-        CodedNote next = this with
+        return this with
         {
             Text = text,
             Parts = Parts.Concat(new[] { new CodedNotePart(slot, subject, part.Code, part.Params, part.Text) })
                 .Concat(part.Parts).ToArray()
         };
-        return next;
     }
 
     public CodedNote Under(CodedNote main, string slot, string text) =>

@@ -69,10 +69,9 @@ public static class WslCaseResidueReaper
       var result = await runner
         .RunAsync(committedBridge, args, cancellationToken: bound.Token)
         .WaitAsync(bound.Token);
-      var reapLines = result.Stdout.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+      return result.Stdout.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
         .Where(line => line.StartsWith(ReportPrefix, StringComparison.Ordinal))
         .ToList();
-      return reapLines;
     }
     catch (Exception)
     {

@@ -162,9 +162,8 @@ public sealed partial class BuildService : IShutdownDrain
         }
         var owner = new BuildChangeOwner(
             job.Request.TaskRef, job.Request.TaskNumber, job.Request.PhaseNumber);
-        var report = await gate.ReadSequenceReportAsync(
+        return await gate.ReadSequenceReportAsync(
             job.TreePath, changes, job.Request.ChangeBase, owner, ct).ConfigureAwait(false);
-        return report;
     }
 
     /// <summary>

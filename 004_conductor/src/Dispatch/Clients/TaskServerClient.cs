@@ -18,10 +18,9 @@ public sealed class TaskServerClient : ITaskServerClient
     public async Task<PhaseDetail> GetPhaseAsync(int taskNumber, int phaseNumber,
         CancellationToken cancellationToken = default)
     {
-        var phase = await httpClient.GetEnvelopeAsync<PhaseDetail>(
+        return await httpClient.GetEnvelopeAsync<PhaseDetail>(
             $"agent-ops/tasks/{taskNumber}/phases/{phaseNumber}", Json,
             $"GET phase {taskNumber}/{phaseNumber}", cancellationToken);
-        return phase;
     }
 
     public async Task<TaskListPage> ListTasksAsync(
@@ -41,49 +40,43 @@ public sealed class TaskServerClient : ITaskServerClient
         if (openOnly) queryParams.Add("openOnly=true");
 
         var query = queryParams.Count > 0 ? "?" + string.Join('&', queryParams) : "";
-        var page = await httpClient.GetEnvelopeAsync<TaskListPage>("agent-ops/tasks" + query, Json, "GET tasks", cancellationToken);
-        return page;
+        return await httpClient.GetEnvelopeAsync<TaskListPage>("agent-ops/tasks" + query, Json, "GET tasks", cancellationToken);
     }
 
     public async Task<IReadOnlyList<PhaseSummary>> ListPhasesAsync(int taskNumber,
         CancellationToken cancellationToken = default)
     {
-        var phases = await httpClient.GetEnvelopeAsync<PhaseSummary[]>(
+        return await httpClient.GetEnvelopeAsync<PhaseSummary[]>(
             $"agent-ops/tasks/{taskNumber}/phases", Json, $"GET phases {taskNumber}", cancellationToken);
-        return phases;
     }
 
     public async Task<PhaseDetail> GetPhaseAsync(string taskRef, int phaseNumber,
         CancellationToken cancellationToken = default)
     {
-        var phase = await httpClient.GetEnvelopeAsync<PhaseDetail>(
+        return await httpClient.GetEnvelopeAsync<PhaseDetail>(
             $"agent-ops/tasks/{Uri.EscapeDataString(taskRef)}/phases/{phaseNumber}", Json,
             $"GET phase {taskRef}/{phaseNumber}", cancellationToken);
-        return phase;
     }
 
     public async Task<IReadOnlyList<PhaseSummary>> ListPhasesAsync(string taskRef,
         CancellationToken cancellationToken = default)
     {
-        var phases = await httpClient.GetEnvelopeAsync<PhaseSummary[]>(
+        return await httpClient.GetEnvelopeAsync<PhaseSummary[]>(
             "agent-ops/tasks/" + Uri.EscapeDataString(taskRef) + "/phases", Json, "GET phases " + taskRef, cancellationToken);
-        return phases;
     }
 
     public async Task<PhaseQuestionList> ListPhaseQuestionsAsync(int taskNumber, int phaseNumber,
         CancellationToken cancellationToken = default)
     {
-        var questions = await httpClient.GetEnvelopeAsync<PhaseQuestionList>(
+        return await httpClient.GetEnvelopeAsync<PhaseQuestionList>(
             $"agent-ops/tasks/{taskNumber}/phases/{phaseNumber}/questions", Json,
             $"GET phase questions {taskNumber}/{phaseNumber}", cancellationToken);
-        return questions;
     }
 
     public async Task<TaskTimeline> GetTaskTimelineAsync(int taskNumber,
         CancellationToken cancellationToken = default)
     {
-        var timeline = await httpClient.GetEnvelopeAsync<TaskTimeline>(
+        return await httpClient.GetEnvelopeAsync<TaskTimeline>(
             $"agent-ops/tasks/{taskNumber}/timeline", Json, $"GET timeline {taskNumber}", cancellationToken);
-        return timeline;
     }
 }

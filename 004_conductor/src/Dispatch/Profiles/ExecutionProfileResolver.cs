@@ -194,8 +194,7 @@ public sealed class ExecutionProfileResolver : ITurnExecutionProfileResolver
             if (spec.IsLocal)
             {
                 budget = LocalBudget(entry, context, localValues);
-                var resolution = await LocalWindowAsync(name, slot, spec, context, budget, load, ct);
-                window = resolution;
+                window = await LocalWindowAsync(name, slot, spec, context, budget, load, ct);
             }
         }
         catch (ConductorException refusal)

@@ -34,8 +34,7 @@ public sealed partial class TurnOrchestrator
                 Brief = $"{openingNote}; {selected.Selection.Brief ?? selected.Selection.Rationale}"
             });
         }
-        var selectedSeat = TurnLaneSelector.Select(input);
-        return selectedSeat;
+        return TurnLaneSelector.Select(input);
     }
 
     public async Task<TurnVerifyBuild> StartVerifyBuildAsync(PriroTec.Conductor.Dispatch.Clients.PhaseDetail phase,

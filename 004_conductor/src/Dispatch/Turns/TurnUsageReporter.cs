@@ -151,8 +151,7 @@ public sealed class TurnUsageReporter
     /// its own Usage summary and turns without a worker remain unmeasured rather than failing the whole roster.</summary>
     public async Task<TurnRosterReport> WithUsageAsync(TurnRosterReport report, CancellationToken ct = default)
     {
-        TurnRosterReport result = report with { Turns = await WithUsageAsync(report.Turns, ct) };
-        return result;
+        return report with { Turns = await WithUsageAsync(report.Turns, ct) };
     }
 
     // ─── usage ─────────────────────────────────────────────────────────────────────────────────────────────────────

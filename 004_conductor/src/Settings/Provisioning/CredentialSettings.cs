@@ -178,8 +178,7 @@ public static class CredentialSlotScopes
     public static IReadOnlyList<string> Projects(CredentialSlot slot, IReadOnlyList<string> scopes)
     {
         if (slot.Kind != CredentialSlotKind.Parent) return Concrete(scopes);
-        IReadOnlyList<string> projects = [slot.Project!];
-        return projects;
+        return [slot.Project!];
     }
 
     /// <summary>Projesi boş olmayan {proje}:admin:pat-issue scope'larındaki somut projeler.</summary>

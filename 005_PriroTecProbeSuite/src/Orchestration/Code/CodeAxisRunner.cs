@@ -221,7 +221,7 @@ public sealed class CodeAxisRunner
             (blockedNote is null ? "" : $" || {blockedNote.Text}") +
             $" || {malformedNote.Text}";
 
-        var result = new CodeAxisResult(
+        return new CodeAxisResult(
             scorecard.Outcome, ratio, detail, runSetDir, scenario.Topology, reports.Count, blockedRuns, scorecard)
         {
             Ratio = scorecard.Correctness.Ratio,
@@ -238,7 +238,6 @@ public sealed class CodeAxisRunner
                 ("columns", blockedNote),
                 ("columns", malformedNote))
         };
-        return result;
     }
 }
 

@@ -106,10 +106,8 @@ public static class EffortReactions
 
         if (match is null) return null;
 
-        IReadOnlyList<string> values = [.. Quoted.Matches(match.Groups[1].Value)
+        return [.. Quoted.Matches(match.Groups[1].Value)
             .Select(m => m.Groups[1].Value)];
-
-        return values;
     }
 }
 
