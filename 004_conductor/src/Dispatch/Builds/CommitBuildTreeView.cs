@@ -126,7 +126,7 @@ public sealed class CommitBuildTreeView : IBuildTreeView
                 ? []
                 : SourceImports.Escaping(imports, oids.Keys);
             var contents = new ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            var gate = new SemaphoreSlim(8);
+            var gate = new SemaphoreSlim(ReadConcurrency);
             try
             {
                 var failures = new ConcurrentBag<string>();

@@ -65,7 +65,7 @@ public sealed class DriveabilityScreen
         Directory.CreateDirectory(evidenceDir);
         string workDir = Path.Combine(options.WorkRoot, options.RunId);
         progress?.Report(ProbeStepEvent.Coded("settle", ProbeStepNotes.DriveSettle()));
-        CodedNote settleBlock = await ScreenGpuSettler.SettleAsync(lifecycle, delays, 20, ct);
+        CodedNote settleBlock = await ScreenGpuSettler.SettleAsync(lifecycle, delays, SettleAttempts, ct);
         if (settleBlock != null)
         {
             return ScreenRunOutcome.Blocked(options.ModelKey, "driveability", settleBlock, evidenceDir);
@@ -144,7 +144,7 @@ public sealed class DriveabilityScreen
             File.WriteAllText(Path.Combine(evidenceDir, "stderr.txt"), stderr.ToString());
         }
 
-        await ScreenGpuSettler.SettleAsync(lifecycle, delays, 20, ct);
+        await ScreenGpuSettler.SettleAsync(lifecycle, delays, SettleAttempts, ct);
         if (processBlock != null)
         {
             return Blocked(options, evidenceDir, processBlock);
