@@ -42,12 +42,12 @@ internal static class GatewaySummaryPost
         string surface, System.Func<TResult, string?> statusOf, CancellationToken ct)
     {
         var http = factory.CreateClient(GatewayTurnSummaryClient.ClientName);
-        System.Net.Http.HttpResponseMessage reply;
+        HttpResponseMessage reply;
         try
         {
             reply = await send(http, ct);
         }
-        catch (Exception ex) when (ex is System.Net.Http.HttpRequestException
+        catch (Exception ex) when (ex is HttpRequestException
             || (ex is OperationCanceledException && !ct.IsCancellationRequested))
         {
             return new TurnSummarySendResult(TurnSummarySendOutcome.Unavailable,
