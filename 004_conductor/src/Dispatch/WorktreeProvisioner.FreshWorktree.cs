@@ -15,7 +15,7 @@ public sealed partial class WorktreeProvisioner
     /// <summary>Materialises the worktree at <paramref name="path"/> on <paramref name="branch"/> and stamps its identity for <paramref name="role"/>. <paramref name="scope"/> is the phase scope path; <paramref name="area"/> the phase ownership area.</summary>
     public async Task<WorktreeInfo> ProvisionAsync(string repoPath, string path, string branch, string? baseSha, string role, string scope, PhaseArea? area, CancellationToken cancellationToken)
     {
-        WorktreeInfo baseInfo = await ProvisionCoreAsync(repoPath, path, branch, scope, area, cancellationToken);
+        WorktreeInfo baseInfo = await ProvisionCoreAsync(repoPath, path, branch, baseSha, scope, area, cancellationToken);
 
         return baseInfo with { Identity = await EnsureIdentityAsync(baseInfo.Path, role, cancellationToken) };
     }

@@ -90,17 +90,18 @@ public sealed partial class WorktreeProvisioner
         PhaseArea? area = null)
     {
         return _repoLock.RunAsync(RepoRootOf(repoPath),
-            () => ProvisionCoreAsync(repoPath, path, branch, scope, area, cancellationToken),
+            () => ProvisionCoreAsync(repoPath, path, branch, null, scope, area, cancellationToken),
             cancellationToken);
     }
 
     /// <summary>
     /// Reuses, switches or recreates the worktree at <paramref name="path"/> on
     /// <paramref name="branch"/>, then applies its sparse scope. A worktree that already
-    /// exists must carry a relative pointer to its repository.
+    /// exists must carry a relative pointer to its repository. A recreated worktree starts
+    /// at <paramref name="baseSha"/> when one is given.
     /// </summary>
     private async Task<WorktreeInfo> ProvisionCoreAsync(string repoPath, string path, string branch,
-        string scope, PhaseArea? area, CancellationToken cancellationToken)
+        string? baseSha, string scope, PhaseArea? area, CancellationToken cancellationToken)
     {
         // A lane worktree on the conductor's own checkout would materialise its source
         // beside the assemblies this process loaded from, so a build in it would replace
@@ -152,7 +153,7 @@ public sealed partial class WorktreeProvisioner
         }
 
         var addResult = await _processRunner.RunAsync("git",
-            ["worktree", "add", "--relative-paths", path, "-B", branch],
+            ["worktree", "add", "--relative-paths", path, "-B", branch, .. (baseSha is null ? [] : new[] { baseSha })],
             repoPath, null, cancellationToken: cancellationToken);
         if (!addResult.Success)
         {

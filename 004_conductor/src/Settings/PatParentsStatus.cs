@@ -8,7 +8,7 @@ namespace PriroTec.Conductor.Settings;
 /// <summary>
 /// kayitli PAT ata koplarinin (ebeveyn kaydi: PAT_PARENTS) ozet sunumu. Kaydi okuyup
 /// her projenin rollerini "kendisine uretici ebeveyn formali tanimli mi" var/yok haritasina,
-/// her aktif rolu de "rol duzeyinde tanim var mi" haritasina ve tanimli oldugu projelerin
+/// her aktif rolu de "rol duzeyinde tanim var mi" haritasina ve (yalniz developer rolunde) tanimli oldugu projelerin
 /// listesine cevirir; <see cref="PatParentsStatusView.CatalogGap"/> cagiranin verdigi degerden
 /// doldurulur. Basarili okumada kart hep etkin olarak doner.
 /// </summary>
@@ -79,10 +79,13 @@ public static class PatParentsStatus
             .Select(role => new PatParentRoleSlotStatus(
                 role,
                 config.Roles.ContainsKey(role),
-                [.. config.Projects
-                    .Where(p => p.Value.ContainsKey(role))
-                    .Select(p => p.Key)
-                    .Order(StringComparer.Ordinal)]))
+                // Eski projeler yalniz "developer" rolu icin listelenir; diger rollerde hep bos.
+                string.Equals(role, "developer", StringComparison.OrdinalIgnoreCase)
+                    ? [.. config.Projects
+                        .Where(p => p.Value.ContainsKey(role))
+                        .Select(p => p.Key)
+                        .Order(StringComparer.Ordinal)]
+                    : []))
             .ToList();
 
         return new PatParentsStatusView(

@@ -41,4 +41,32 @@ public sealed class LaneTreeTests : TempDirTest
         Assert.False(Directory.Exists(tree));
         Assert.Empty(await provisioner.ListLaneWorktreesAsync(repo, default));
     }
+
+    // Yeni serit agaci istenen temel commit'ten acilir, deponun HEAD'inden degil.
+    [Fact]
+    public async Task Fresh_worktree_starts_at_the_given_base_commit()
+    {
+        var repo = Directory.CreateDirectory(Path.Combine(dir, "repo")).FullName;
+        Git(repo, "init", "-q", "-b", "main");
+        Git(repo, "commit", "-q", "--allow-empty", "-m", "base");
+        var baseSha = Git(repo, "rev-parse", "HEAD");
+        Git(repo, "commit", "-q", "--allow-empty", "-m", "next");
+        var provisioner = new WorktreeProvisioner(new StubGit(), Options.Create(new ConductorOptions()), new RepoRootLock());
+
+        var info = await provisioner.ProvisionAsync(repo, Path.Combine(dir, "tree"), "conductor/lane", baseSha, "dev", "", null, default);
+
+        Assert.Equal(baseSha, await provisioner.HeadAsync(info.Path, default));
+    }
+
+    // README'deki gibi git 2.48'in yerine gecen stubs/bin/git ile kosar (2.39'da --relative-paths yok)
+    private sealed class StubGit : IProcessRunner
+    {
+        private readonly ProcessRunner real = new();
+
+        public Task<ProcessResult> RunAsync(string fileName, IReadOnlyList<string> arguments, string? workingDirectory = null,
+            IReadOnlyDictionary<string, string>? environment = null, Action<string>? onOutputLine = null,
+            Action<string>? onErrorLine = null, CancellationToken cancellationToken = default)
+            => real.RunAsync(fileName == "git" ? Path.Combine(TestRepo.Root, "stubs", "bin", "git") : fileName,
+                arguments, workingDirectory, environment, onOutputLine, onErrorLine, cancellationToken);
+    }
 }

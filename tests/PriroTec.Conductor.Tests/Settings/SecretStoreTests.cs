@@ -99,4 +99,17 @@ public sealed class SecretStoreTests : TempDirTest
         Assert.Equal(fileKept, File.Exists(file));
         Assert.Equal(fileKept ? null : "ts_pat_v1_p", store.Load().PatParents?.Projects["proj"]["dev"]);
     }
+
+    // Ebeveyn durumu: eski projeler listesi yalniz "developer" rolunde dolar, diger rollerde bos kalir.
+    [Fact]
+    public void Pat_parents_status_lists_legacy_projects_only_for_the_developer_role()
+    {
+        var file = Path.Combine(dir, "pat-parents.json");
+        File.WriteAllText(file, """{"projects":{"acme":{"developer":"ts_pat_v1_d","reviewer":"ts_pat_v1_r"}}}""");
+
+        var view = PatParentsStatus.Read(new PriroTec.Conductor.Dispatch.Pat.PatParentsFile(file), [], [], [], null);
+
+        Assert.Equal(["acme"], view.RoleParents.Single(r => r.Role == "developer").LegacyProjects);
+        Assert.Empty(view.RoleParents.Single(r => r.Role == "reviewer").LegacyProjects);
+    }
 }
