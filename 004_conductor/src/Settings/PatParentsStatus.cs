@@ -79,7 +79,6 @@ public static class PatParentsStatus
             .Select(role => new PatParentRoleSlotStatus(
                 role,
                 config.Roles.ContainsKey(role),
-                // Eski projeler yalniz "developer" rolu icin listelenir; diger rollerde hep bos.
                 string.Equals(role, "developer", StringComparison.OrdinalIgnoreCase)
                     ? [.. config.Projects
                         .Where(p => p.Value.ContainsKey(role))

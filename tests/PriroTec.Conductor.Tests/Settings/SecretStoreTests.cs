@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
+using PriroTec.Conductor.Dispatch.Pat;
 using PriroTec.Conductor.Errors;
 using PriroTec.Conductor.Settings;
 using PriroTec.Conductor.Settings.Secrets;
@@ -107,7 +108,7 @@ public sealed class SecretStoreTests : TempDirTest
         var file = Path.Combine(dir, "pat-parents.json");
         File.WriteAllText(file, """{"projects":{"acme":{"developer":"ts_pat_v1_d","reviewer":"ts_pat_v1_r"}}}""");
 
-        var view = PatParentsStatus.Read(new PriroTec.Conductor.Dispatch.Pat.PatParentsFile(file), [], [], [], null);
+        var view = PatParentsStatus.Read(new PatParentsFile(file), [], [], [], null);
 
         Assert.Equal(["acme"], view.RoleParents.Single(r => r.Role == "developer").LegacyProjects);
         Assert.Empty(view.RoleParents.Single(r => r.Role == "reviewer").LegacyProjects);
